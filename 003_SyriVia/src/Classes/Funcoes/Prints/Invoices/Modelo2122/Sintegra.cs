@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using SyriVia.Classes.AcessoDados;
+using SyriVia.Classes.AcessoDados.Cadastros;
+using SyriVia.Classes.AcessoDados.Crediario;
+using SyriVia.Classes.AcessoDados.Financeiro;
+using SyriVia.Classes.AcessoDados.NotasFiscais;
+using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
+using SyriVia.Classes.AcessoDados.Posto;
+using SyriVia.Classes.AcessoDados.PressOrder;
+using PdfSharp.Pdf;
+using static System.Net.Mime.MediaTypeNames;
+
+namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
+{
+    /// <summary>
+    /// Builds the Sintegra report, either as a paged list of files or as a one-page detail sheet,
+    /// depending on the constructor used.
+    /// </summary>
+    public class Sintegra
+    {
+        private string _logoPrints = "";
+        private int _totalPorPagina;
+        private List<NFModelo2122_Sintegra> _lista;
+        private NFModelo2122_Sintegra _item;
+        private Empresas _empresa;
+        private DefaultPrints _defaultPrints;
+        private bool _landscape;
+        private string _bodyFull = "";
+        private string _titulo = "";
+
+        public byte[]? PDF;
+        public string HTML = "";
+
+        public Sintegra(List<NFModelo2122_Sintegra> lista, Empresas empresa, bool landscape, string logoPrints)
+        {
+            _landscape = landscape;
+            // Rows per list page: 10 in landscape and 15 in portrait. The page count and the page
+            // breaks share this value.
+            _totalPorPagina = landscape ? 10 : 15;
+            _lista = lista;
+            _empresa = empresa;
+            _titulo = "Listagem dos Arquivos Sintegra";
+            _logoPrints = logoPrints;
+
+            _defaultPrints = new DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, _lista.Count.ToString());
+            _defaultPrints.GetBody();
+
+            // Ceiling division gives the page count: 30 files in portrait give (30 + 14) / 15 = 2.
+            // An empty list still counts as 1 page, matching the blank page GetHTMLList yields.
+            PDF = _defaultPrints.GetListPDF(GetHTMLList(), Math.Max(1, ((_lista.Count + _totalPorPagina - 1) / _totalPorPagina)));
+        }
+
+        public Sintegra(NFModelo2122_Sintegra item, Empresas empresa, bool landscape, string logoPrints)
+        {
+            _landscape = landscape;
+            _totalPorPagina = landscape ? 10 : 15;
+            _item = item;
+            _empresa = empresa;
+            _titulo = "Dados do Sintegra";
+            _logoPrints = logoPrints;
+
+            _defaultPrints = new DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, "1");
+            _defaultPrints.GetBody();
+
+            // Fills _bodyFull, which GetStruct needs next.
+            GetHTMLDetail();
+
+            _defaultPrints.GetStruct(_bodyFull);
+
+            HTML = _defaultPrints.GetHTML();
+            PDF = _defaultPrints.GetPDF();
+        }
+
+        #region GetHTML
+
+        #region GetHTML - List
+
+
+        /// <summary>
+        /// Splits the rows into pages of _totalPorPagina. Each page is told whether another page
+        /// follows.
+        /// </summary>
+        private IEnumerable<string> GetHTMLList()
+        {
+            var pagina0 = 0;
+            var countReal = 0;
+            var pagina = 1;
+            StringBuilder sb = new StringBuilder();
+
+            foreach (var item in _lista)
+            {
+                // Cancellation is honoured once per row, not only at the end.
+                ValbeVo_PDF.PdfRenderScope.CurrentCancellationToken.ThrowIfCancellationRequested();
+                sb.AppendLine(GetHTMLListItem(item));
+                pagina0++;
+                countReal++;
+
+                if (pagina0 == _totalPorPagina)
+                {
+                    var headerListPaginated = string.Format(@"<table class='pagina-" + pagina.ToString() + @"'>
+                            <thead>{0}</thead>
+                            <tbody>{1}</tbody>
+                    </table>", GetHTMLListHeader(), sb.ToString());
+
+                    yield return _defaultPrints.GetListPageContent(headerListPaginated, pagina.ToString(), (countReal < _lista.Count));
+                    // The number stays the same after the last full page, so an exact multiple
+                    // does not add a page.
+                    pagina = ((countReal < _lista.Count) ? (pagina + 1) : pagina);
+                    sb = new StringBuilder();
+                    pagina0 = 0;
+                }
+            }
+
+            // The partial final page. It is skipped when the rows divided evenly into pages.
+            if (!string.IsNullOrEmpty(sb.ToString()))
+            {
+                var headerListPaginated = string.Format(@"<table>
+                            <thead>{0}</thead>
+                            <tbody>{1}</tbody>
+                    </table>", GetHTMLListHeader(), sb.ToString());
+
+                yield return _defaultPrints.GetListPageContent(headerListPaginated, pagina.ToString());
+            }
+
+            // An empty list yields one blank page, so the PDF is never empty.
+            if (_lista.Count == 0)
+            {
+                yield return _defaultPrints.GetListPageContent("", pagina.ToString(), false);
+            }
+        }
+
+        private string GetHTMLListHeader()
+        {
+            return string.Format(@"
+                <tr>
+                    <td>Descrição</td>
+                    <td class='text-center' width='80px'>Mês</td>
+                    <td class='text-center' width='80px'>Ano</td>
+                    <td class='text-center' width='80px'>Finalidade</td>
+                    <td class='text-center' width='120px'>Gerado</td>
+                    <td class='text-center' width='50px'>Status</td>
+                </tr>
+            ");
+        }
+
+        private string GetHTMLListItem(NFModelo2122_Sintegra item)
+        {
+            var descricao = item.Descricao;
+            // Long descriptions are cut to 50 characters plus "..." before encoding, which keeps
+            // HTML entities intact.
+            if (!string.IsNullOrEmpty(descricao) && descricao.Length > 50)
+            {
+                descricao = descricao.Substring(0, 50) + "...";
+            }
+
+            return string.Format(@"
+                <tr>
+                    <td>{0}</td>
+                    <td class='text-center'>{1}</td>
+                    <td class='text-center'>{2}</td>
+                    <td class='text-center'>{3}</td>
+                    <td class='text-center dataTable-item-1'><b>{4}</b><br />{5}</td>
+                    <td class='text-center'><div class='status'>{6}</div></td>
+                </tr>
+            ",
+                WebUtility.HtmlEncode(descricao),
+                WebUtility.HtmlEncode(item.Mes_Str),
+                item.Ano,
+                (item.Status == "Substituto") ? "Substituição" : WebUtility.HtmlEncode(item.Status),
+                WebUtility.HtmlEncode(item.GeradoEm),
+                WebUtility.HtmlEncode(item.GeradoPor),
+                item.Cancelado ? "Cancelado" : "Ativo"
+            );
+        }
+
+        #endregion
+
+        #region GetHTML - Detail
+        private void GetHTMLDetail()
+        {
+            // The resource name must match the embedded Sintegra template exactly.
+            var reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(string.Format("SyriVia.Html.Invoices.Model2122.Sintegra.Detail.html"))).ReadToEnd();
+
+            reader = reader
+                .Replace("[DESCRICAO]", WebUtility.HtmlEncode(_item.Descricao))
+                .Replace("[GERADO_EM]", WebUtility.HtmlEncode(_item.GeradoEm))
+                .Replace("[GERADO_POR]", WebUtility.HtmlEncode(_item.GeradoPor))
+                .Replace("[FINALIDADE]", (_item.Status == "Substituto") ? "Substituição" : WebUtility.HtmlEncode(_item.Status))
+                .Replace("[STATUS]", _item.Cancelado ? "Cancelado" : "Ativo")
+                .Replace("[REFERENCIA]", WebUtility.HtmlEncode(_item.Mes_Str + "/" + _item.Ano.ToString()));
+
+            // Inserting the row and then filling its placeholder must happen in this order, or the
+            // raw placeholder stays in the output.
+            if (_item.Cancelado)
+            {
+                reader = reader
+                    .Replace("[CANCELADA_DATA]", @"<tr>
+    <td style=""font-weight: bolder; text-align: left; color: #fff; background-color: #3056D3 !important; -webkit-print-color-adjust: exact; padding: 10px; border: 1px solid white; width: 100px;"">Cancelado Em:</td>
+    <td style=""padding: 10px; border: 1px solid #dee2e6; color: #3e5569;"">[CANCELADA_DATA]</td>
+</tr>
+")
+                    .Replace("[CANCELADA_DATA]", WebUtility.HtmlEncode(_item.DataCancelada_Str))
+                    .Replace("[CANCELADA_RESPONSAVEL]", @"<tr>
+    <td style=""font-weight: bolder; text-align: left; color: #fff; background-color: #3056D3 !important; -webkit-print-color-adjust: exact; padding: 10px; border: 1px solid white; width: 100px;"">Cancelado Por:</td>
+    <td style=""padding: 10px; border: 1px solid #dee2e6; color: #3e5569;"">[CANCELADA_RESPONSAVEL]</td>
+</tr>
+")
+                    .Replace("[CANCELADA_RESPONSAVEL]", WebUtility.HtmlEncode(_item.GeradoPor));
+            }
+            else
+            {
+                // Active files get no cancellation rows.
+                reader = reader
+                    .Replace("[CANCELADA_DATA]", "")
+                    .Replace("[CANCELADA_RESPONSAVEL]", "");
+            }
+
+            var pagina = 1;
+            _bodyFull += _defaultPrints.GetBodyContent(reader, pagina.ToString());
+            // Detail output is a single page, so the total is fixed at 1.
+            _bodyFull = _bodyFull.Replace("[PAGINATOTAL]", pagina.ToString());
+        }
+
+
+        #endregion
+        #endregion
+    }
+}

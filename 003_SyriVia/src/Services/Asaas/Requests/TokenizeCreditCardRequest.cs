@@ -1,0 +1,18 @@
+using Newtonsoft.Json;
+
+namespace SyriVia.Services.Asaas.Requests
+{
+    /// <summary>
+    /// Data for tokenizing a card. It either names an existing customer or carries the client data.
+    /// </summary>
+    public class TokenizeCreditCardRequest
+    {
+        public string CustomerIdAsaas { get; set; }
+        public string RemoteIp { get; set; }
+        public Clientes Cliente { get; set; }
+        public ClientesEnderecos EnderecoCliente { get; set; }
+        public CreditCardData CreditCard { get; set; }
+        public CreditCardHolderInfoData CreditCardHolderInfo { get; set; }
+        public CredentialsRequest CredenciaisAsaas { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace SyriVia.Services.PagSeguro.Requests
+{
+    public class ConsultSessionRequest
+    {
+        public CredentialsRequest CredenciaisPagSeguro { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using NFModelo5565_lib;
+using NFModelo5565_lib.EnvioXML;
+using NFModelo5565_lib.NF;
+using NFModelo5565_lib.Exceptions;
+
+namespace NFModelo5565_lib
+{
+    /// <summary>
+    /// Event signature used to report NF-e integration results to subscribers.
+    /// </summary>
+    public delegate void IntegracaoNfeHandle(object sender, NFeEventArgs e);
+    /// <summary>
+    /// Event signature used to report correction-letter results.
+    /// </summary>
+    public delegate void IntegracaoCartaCorrecaoHandle(object sender, CartaCorrecaoEventArgs e);	
+    
+}
