@@ -30,16 +30,15 @@ namespace Emissor.Core.Interfaces
         Task<List<NFeCacheDto>> GetCartaCorrecaoNFeAsync(string key);
         Task<bool> SetNFeCancelarAsync(string key);
         /// <summary>
-        /// The default body drops xmlEvento and calls the key-only overload. Only implementations
-        /// that override this actually send the event XML.
+        /// Sends the signed event XML along with the key (each implementation provides it).
         /// </summary>
-        Task<bool> SetNFeCancelarAsync(string key, string xmlEvento) => SetNFeCancelarAsync(key);
+        Task<bool> SetNFeCancelarAsync(string key, string xmlEvento);
         Task<bool> SetNFeInutilizarAsync(string key);
         Task<bool> SetNFeCartaCorrecaoAsync(string key);
         /// <summary>
-        /// The same applies here: without an override, xmlEvento is never sent.
+        /// The same applies here: the event XML goes along with the key.
         /// </summary>
-        Task<bool> SetNFeCartaCorrecaoAsync(string key, string xmlEvento) => SetNFeCartaCorrecaoAsync(key);
+        Task<bool> SetNFeCartaCorrecaoAsync(string key, string xmlEvento);
         Task<string[]> GetXMLAsync(string key, string xmlPathMin);
         Task<bool> SetXMLAsync(string key, string xmlPathMin, string xmlContent, string fileName);
 
