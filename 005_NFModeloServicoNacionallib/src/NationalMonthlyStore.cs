@@ -491,6 +491,9 @@ WHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='
             CancellationReasonCode = "9", CancellationReason = Convert.ToString(r["CanceladaMotivo"])
         };
     }
+    /// <summary>Stores a cancellation SEFIN already confirmed as an ordinary cancellation attempt.</summary>
+    public Task<long> CreateRecoveredCancellationAsync(NfseDocument document, string signedXml, string requestJson, string eventId, string hash, NfseTransportResult evidence, CancellationToken cancellationToken = default)
+        => CreateCancellationAsync(document, signedXml, requestJson, eventId, hash, cancellationToken);
     /// <summary>Reuses the active attempt for the same event or stores a new one.</summary>
     public async Task<long> CreateCancellationAsync(NfseDocument d, string xml, string json, string eventId, string hash, CancellationToken ct = default)
     {

@@ -14,7 +14,7 @@ public static class NfseCorrelation
     /// </summary>
     public static bool MatchesPreparedXml(string expected, string signed, NfseOperation operation)
     {
-        var element = (XNamespace)"http://www.sped.fazenda.gov.br/nfse" + (operation == NfseOperation.Emission ? "infDPS" : "infPedReg");
+        var element = (XNamespace)"http://www.sped.fazenda.gov.br/nfse" + (operation == NfseOperation.Send ? "infDPS" : "infPedReg");
         var expectedElement = SecureParse(expected).Root?.Element(element);
         var signedElement = SecureParse(signed).Root?.Element(element);
         return expectedElement is not null && signedElement is not null && XNode.DeepEquals(NormalizeElement(expectedElement), NormalizeElement(signedElement));
@@ -74,7 +74,7 @@ public static class NfseCorrelation
             var number = Value(document, "nDPS");
             var service = Value(document, "vServ");
             // Without a returned key, the key is derived from the infNFSe Id by removing "NFS".
-            var key = returnedKey ?? document.Descendants().FirstOrDefault(e => e.Name.LocalName == "infNFSe")?.Attribute("Id")?.Value?.Replace("NFS", "", StringComparison.Ordinal);
+            var key = returnedKey ?? document.Descendants().FirstOrDefault(e => e.Name.LocalName == "infNFSe")?.Attribute("Id")?.Value?.Replace("NFS", "");
             var differences = new List<string>();
             if (signedAttempt is not null)
             {

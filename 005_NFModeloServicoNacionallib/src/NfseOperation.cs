@@ -1,5 +1,8 @@
 namespace NFModeloServicoNacional_lib;
 
+// NfseOperation and NfseOutcomeKind are built from NfseProcessingResult.cs (the outcome set the
+// workflow, parser and stores use); these copies stay here, out of the build.
+#if NFSE_OPERATION_COPY
 public enum NfseOperation
 {
     Send,
@@ -18,6 +21,7 @@ public enum NfseOutcomeKind
     /// </summary>
     NeedsReview
 }
+#endif
 
 /// <summary>
 /// Transport-neutral result. Transport code must produce this value and must not touch ambient runtime state.

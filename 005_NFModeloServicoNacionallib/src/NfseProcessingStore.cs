@@ -707,6 +707,9 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
             +"UPDATE dbo.NFModeloServicoNacional_TentativaEnvio SET Situacao=N'Autorizada',Ativa=0,HttpStatus=@Http,RespostaBruta=@Resposta,Chave=@Chave,DataFinalizacao=SYSUTCDATETIME(),DataAlteracao=SYSUTCDATETIME() WHERE NFModeloServicoNacionalTentativaEnvioID=@TentativaID;",
             [P("@ID",d.Id),P("@TentativaID",attempt.Id),P("@NumeroNFSe",result.Number),P("@Chave",result.Key),P("@Xml",result.FinalXml),P("@Resposta",result.RawResponse),P("@Http",result.HttpStatus)],ct);},ct);
 
+    /// <summary>Stores a cancellation SEFIN already confirmed as an ordinary cancellation attempt.</summary>
+    public Task<long> CreateRecoveredCancellationAsync(NfseDocument document, string signedXml, string requestJson, string eventId, string hash, NfseTransportResult evidence, CancellationToken cancellationToken = default)
+        => CreateCancellationAsync(document, signedXml, requestJson, eventId, hash, cancellationToken);
     /// <summary>
     /// A rejected, inactive row with the same event id is reset to 'Preparado' and reused. If a row
     /// for that event id exists in any other state, its id is returned and the row is left

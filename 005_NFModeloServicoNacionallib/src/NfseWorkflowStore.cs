@@ -121,8 +121,7 @@ public interface INfseWorkflowStore
         string eventId,
         string hash,
         NfseTransportResult evidence,
-        CancellationToken cancellationToken = default)
-        => CreateCancellationAsync(document, signedXml, requestJson, eventId, hash, cancellationToken);
+        CancellationToken cancellationToken = default);
 }
 
 /// <summary>
