@@ -18,10 +18,10 @@ namespace SyncNFe_PDF
                 .GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(value => value.Key == "SyncNFeSourceRoot")?.Value;
 
-            // No configured path is passed here, so resolution always starts with the
-            // published-environment probe.
+            // The configured path is SYNCNFE_PDF_TEMP, the variable the failure messages name;
+            // without it, resolution starts with the published-environment probe.
             return ResolveRoot(
-                string.Empty,
+                Environment.GetEnvironmentVariable("SYNCNFE_PDF_TEMP") ?? string.Empty,
                 AppContext.BaseDirectory,
                 sourceRoot);
         }
@@ -169,7 +169,8 @@ namespace SyncNFe_PDF
         /// </summary>
         private static string ValidateAbsolutePath(string path)
         {
-            if (!Path.IsPathFullyQualified(path))
+            // net48 has no Path.IsPathFullyQualified: rooted, and neither \x nor C:x (drive- or root-relative).
+            if (!Path.IsPathRooted(path) || Path.GetPathRoot(path) == "\\" || Path.GetPathRoot(path).EndsWith(":"))
             {
                 throw new ArgumentException("A pasta central de PDF deve ser um caminho absoluto: '" + path + "'.");
             }
