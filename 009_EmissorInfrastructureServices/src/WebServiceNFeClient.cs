@@ -694,8 +694,8 @@ namespace Emissor.Infrastructure.Services
             NfseOperation operation,
             CancellationToken ct = default)
         {
-            // Every operation other than Emission is routed to "cancelamento".
-            string route = operation == NfseOperation.Emission
+            // Every operation other than Send is routed to "cancelamento".
+            string route = operation == NfseOperation.Send
                 ? "xml"
                 : "cancelamento";
             var request = new KeyRequest { Key = key };
@@ -748,10 +748,10 @@ namespace Emissor.Infrastructure.Services
 
         public Task FinalizeNfseAsync(NfseEmissorFinalizeRequest request, CancellationToken ct)
         {
-            // Emission uses the authorization route. Every other operation uses the cancellation
+            // Send uses the authorization route. Every other operation uses the cancellation
             // route. A null Claim throws before any request is sent.
             return PostNfseAsync<bool>(
-                request.Claim.Operation == NfseOperation.Emission
+                request.Claim.Operation == NfseOperation.Send
                     ? "autorizacao/finalizar"
                     : "cancelamento/finalizar",
                 request,
