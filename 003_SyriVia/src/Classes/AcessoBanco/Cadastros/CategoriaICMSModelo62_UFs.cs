@@ -6,8 +6,6 @@ using System.Data.SqlClient;
 using SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.Funcoes.Ixbevex;
-using SyriVia.Classes.AcessoDados.Fiscal;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros
 {

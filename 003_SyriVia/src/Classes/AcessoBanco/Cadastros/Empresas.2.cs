@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyriVia.BusinessObject;
-using SyriVia.Classes.Sistema;
 using SyriVia.Services.Billet;
 using System;
 using System.Data;

@@ -1,16 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using System.Data.SqlClient;
 using Newtonsoft.Json.Linq;
-using SyncNFe_bib.Complementos;
-using SyncNFe_bib.Complementos.Emails;
-using SyriVia.Classes.AcessoBanco.CPP;
-using SyriVia.Classes.AcessoBanco.Pessoa;
-using SyriVia.Classes.AcessoBanco.Registros;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.Complementos;
-using SyriVia.Classes.IBPT;
-using SyriVia.Classes.NFe;
-using SyriVia.Classes.Objetos.Base;
 using System.Data;
 using System.Text;
 using System.Text.Json;

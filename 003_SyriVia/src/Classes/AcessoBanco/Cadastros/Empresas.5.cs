@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.ModuloContasReceber;
 using SyriVia.Enuns;
 
 

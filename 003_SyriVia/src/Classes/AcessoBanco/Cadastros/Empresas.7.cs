@@ -7,7 +7,6 @@ using System.Linq;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.MenuSync;
-using SyriVia.Classes.Global;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros
 {

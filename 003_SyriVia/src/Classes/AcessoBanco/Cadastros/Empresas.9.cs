@@ -10,22 +10,6 @@ using SyriVia.BusinessObject;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros {
 	public partial class Empresas {
-		/// <summary>
-		/// STUFF drops the leading '|' from the joined parts. If no flag is set, NULLIF turns the
-		/// empty result into NULL and COALESCE gives the default. Example: SemIBGE=1 and
-		/// NotaParada=1 give 'missing-city-ibge|stopped-notes'.
-		/// </summary>
-		private const string InvoiceCompanyStatusSql = @"UPDATE c SET
-            StatusCategory = COALESCE(NULLIF(STUFF(CONCAT(
-                CASE WHEN SemIBGE = 1 THEN '|missing-city-ibge' ELSE '' END,
-                CASE WHEN TelefoneInvalido = 1 THEN '|invalid-phone' ELSE '' END,
-                CASE WHEN NotaParada = 1 THEN '|stopped-notes' ELSE '' END), 1, 1, ''), ''), 'no-pending'),
-            StatusDescription = COALESCE(NULLIF(STUFF(CONCAT(
-                CASE WHEN SemIBGE = 1 THEN N'|Sem IBGE da Cidade' ELSE N'' END,
-                CASE WHEN TelefoneInvalido = 1 THEN N'|Telefone inválido' ELSE N'' END,
-                CASE WHEN NotaParada = 1 THEN N'|Nota parada' ELSE N'' END), 1, 1, N''), N''), N'Sem pendências')
-            FROM #InvoiceCompanies c INNER JOIN #InvoiceTargets t ON t.EmpresaID = c.EmpresaID;";
-
 		private static SqlCommand BuildInvoiceCompanyListCommand(DataTableAjaxPostModelBO table, int model) {
 			// The fixed formats are tried before a pt-BR culture parse. Only the date part is
 			// returned, and null if nothing parses.

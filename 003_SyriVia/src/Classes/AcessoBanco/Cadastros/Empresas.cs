@@ -1,8 +1,6 @@
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.MenuSync;
-using SyriVia.Classes.AcessoDados.Resources;
-using SyriVia.Models.Funcoes.ConfiguracoesIniciais;
 using System;
 using System.Collections.Generic;
 using System.Data;

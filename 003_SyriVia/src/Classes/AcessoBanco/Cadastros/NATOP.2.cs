@@ -9,10 +9,8 @@ using SyriVia.BusinessObject;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros
 {
-    public class NATOP
+    public partial class NATOP
     {
-        Connection _cn;
-        UsuarioBO _userBO;
 
         /// <summary>
         /// Returns one page of the company's NATOP rows for the grid and writes recordsTotal and

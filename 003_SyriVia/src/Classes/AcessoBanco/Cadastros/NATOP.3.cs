@@ -1,8 +1,6 @@
 using System.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.AcessoDados.Modelos;
-using SyriVia.Classes.AcessoDados.NF;
 using System;
 using System.Collections.Generic;
 using System.Text;

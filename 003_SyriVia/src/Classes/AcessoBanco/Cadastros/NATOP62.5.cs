@@ -3,12 +3,8 @@ using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using System.Data.SqlClient;
 using System.Data.SqlTypes;
-using SyriVia.Classes.AcessoDados.Impostos;
 using System.Data.Common;
-using EasyConvert;
-using SyriVia.DBContext;
 using SyriVia.BusinessObject;
-using SyriVia.Classes.Log;
 using static SyriVia.Classes.AcessoDados.Cadastros.NATOP62;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros

@@ -5,13 +5,8 @@ using SyriVia.Classes.AcessoDados.Cadastros;
 using System.Data.SqlClient;
 using System.Data;
 using System.Data.SqlTypes;
-using SyriVia.Classes.AcessoDados.Impostos;
-using SyriVia.Classes.AcessoDados.Comercial;
 using System.Data.Common;
-using EasyConvert;
 using SyriVia.BusinessObject;
-using SyriVia.DBContext;
-using SyriVia.Classes.Log;
 using System.Security.Policy;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros

@@ -1,17 +1,9 @@
 using Newtonsoft.Json;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.AcessoDados.Cadastros.NFe;
-using SyriVia.Classes.AcessoDados.Contabilidade.Relatorio;
-using SyriVia.Classes.AcessoDados.Estoque;
-using SyriVia.Classes.AcessoDados.Fiscal;
-using SyriVia.Classes.AcessoDados.Oracle.Correios;
-using SyriVia.Classes.AcessoDados.Utilitario;
 using System.Data;
 using System.Data.SqlClient;
 using System.Text;
-using static SyriVia.Classes.AcessoDados.Fiscal.CFOP;
-using static SyriVia.Classes.AcessoDados.Fiscal.TabelaDom;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros

@@ -7,7 +7,6 @@ using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoBanco.Cadastros;
 using static System.Net.Mime.MediaTypeNames;
-using SyriVia.Classes.AcessoBanco.Cadastros.DTO;
 using System.Diagnostics.Metrics;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros

@@ -1,7 +1,5 @@
 using SyriVia.Classes;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.AcessoDados.Estruturas;
-using SyriVia.Classes.AcessoDados.Static;
 using SyriVia.BusinessObject;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using SyriVia.BusinessObject;
-using SyriVia.Classes.AcessoDados.Arquivos;
 using System;
 using System.Collections.Immutable;
 using System.Runtime.InteropServices;

@@ -5,17 +5,12 @@ using System.Text;
 using System.Text.Json;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.MenuSync;
-using SyriVia.Funcoes;
-using SyriVia.Funcoes.Datatable;
-using SyriVia.Funcoes.Geral;
 using System.Data.SqlClient;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros
 {
-    public class Pessoas
+    public partial class Pessoas
     {
-        private Connection _cn;
-        private UsuarioBO _userBO;
 
         /// <summary>
         /// Returns null, not an empty list, when there is no user, when the query fails, or when no

@@ -5,8 +5,6 @@ using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.MenuSync;
-using SyriVia.Classes.AcessoDados.Sistema;
-using SyriVia.Classes.Acessotypes;
 using SyriVia.Services.Billet;
 using SqlClient = System.Data.SqlClient;
 

@@ -1,8 +1,5 @@
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.AcessoDados.Logs;
-using SyriVia.Classes.Auxiliar;
-using SyriVia.Classes.AcessoDados.Old;
 using System;
 using System.Collections.Generic;
 using System.Linq;

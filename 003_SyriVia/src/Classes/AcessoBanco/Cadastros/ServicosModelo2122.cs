@@ -1,6 +1,4 @@
 using Newtonsoft.Json.Linq;
-using SyriVia.BusinessLogic;
-using SyriVia.BusinessLogic.Cadastros;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;

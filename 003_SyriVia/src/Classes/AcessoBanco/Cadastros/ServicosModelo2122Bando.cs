@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using SyriVia.Util;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
 

@@ -4,7 +4,6 @@ using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoBanco;
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using SyriVia.Utilities.Minutas;
-using SyriVia.Utilities.Minutas.Modelo62Comunicacao;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros
 {

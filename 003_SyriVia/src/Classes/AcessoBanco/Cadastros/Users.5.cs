@@ -1,6 +1,5 @@
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.AcessoDados.CTB;
 using SyriVia.Enuns;
 using MDF = SyncNFe_PDF.MeuDanfe;
 using System;
@@ -11,10 +10,8 @@ using System.Xml.Schema;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros
 {
-    public class Users
+    public partial class Users
     {
-        private Connection _cn;
-        private UsuarioBO _userBO;
         /// <summary>
         /// Matches either the exact login or the document after both sides pass through
         /// fn_NormalizaDocumentoAlfanumerico. Users with TipoAcesso 3 are excluded, as are

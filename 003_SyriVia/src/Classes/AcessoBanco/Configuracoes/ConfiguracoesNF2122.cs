@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Data.SqlClient;
 using System.Text;
-using SyriVia.NotaFiscal;
 using System.Text.RegularExpressions;
 using System.Transactions;
 using System.Data;
-using SyriVia.Classes.AcessoDados.Json;
 using Newtonsoft.Json;
 
 namespace SyriVia.Classes.AcessoBanco.Configuracoes

@@ -1,4 +1,3 @@
-using SyriVia.Classes.UTIL;
 using System;
 using System.Data;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Data;
 using SyriVia.Classes.AcessoDados;
-using SyriVia.BusinessObject.BalcaoCaixa;
 using System.Text;
 using SyriVia.Classes;
 using System.Linq;

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.Common;
 using SyriVia.Classes.AcessoDados.Financeiro;
-using SyncNFe_PDF.Entities;
 using System.Linq;
 using System.Text;
 

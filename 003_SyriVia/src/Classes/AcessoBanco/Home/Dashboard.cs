@@ -1,4 +1,3 @@
-using SyriVia.Classes.Configuracao.SQL;
 using System;
 using System.Data;
 using System.Data.SqlClient;

@@ -1,4 +1,3 @@
-using SyriVia.Classes.Auxiliar;
 using System.Data.Common;
 using System;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Data.Common;
-using SyriVia.Classes.Auxiliar;
 
 namespace SyriVia.Classes.AcessoDados.Cadastros
 {

@@ -1,5 +1,4 @@
 using System;
-using SyriVia.Utilidades;
 
 namespace SyriVia.Classes.AcessoDados.Cadastros
 {

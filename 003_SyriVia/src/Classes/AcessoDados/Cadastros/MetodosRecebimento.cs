@@ -1,5 +1,4 @@
 using System;
-using SyriVia.Utilidades;
 using System.Data.SqlClient;
 
 namespace SyriVia.Classes.AcessoDados.Cadastros

@@ -1,4 +1,3 @@
-using SyriVia.Utilidades;
 
 namespace SyriVia.Classes.AcessoDados.Cadastros
 {
