@@ -6,7 +6,7 @@ using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Utils.Configuracoes;
+using static SyriVia.Utils.Configuracoes;
 namespace SyriVia
 {
     /// <summary>
@@ -635,6 +635,18 @@ namespace SyriVia
                 if (!transacao)
                     FechaConexao();
             }
+            return retorno;
+        }
+
+        /// <summary>
+        /// Same as ExecutaComando(bool); with ignoreError an UPDATE or DELETE that matched no row
+        /// still counts as success (an exception never does).
+        /// </summary>
+        public ErrorComando ExecutaComando(bool inTransacao = false, bool ignoreError = false)
+        {
+            ErrorComando retorno = ExecutaComando(inTransacao);
+            if (ignoreError && retorno.LinhasAfetadas == 0)
+                retorno.Success = true;
             return retorno;
         }
 

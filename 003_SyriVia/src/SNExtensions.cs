@@ -46,7 +46,7 @@ namespace SyriVia
         /// Null or DBNull yield default(T), not defaultValue; only a failed conversion returns
         /// defaultValue.
         /// </summary>
-        public static T GetValue<T>(object value, T defaultValue)
+        public static T GetValue<T>(this object value, T defaultValue = default)
         {
             try
             {
