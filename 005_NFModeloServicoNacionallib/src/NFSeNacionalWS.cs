@@ -20,6 +20,16 @@ namespace NFModeloServicoNacional_lib
             : this(new NFModeloServicoNacional_lib.SEFIN.SefinNacionalWs(certificate, ambiente)) { }
 
         /// <summary>
+        /// Notes issued in Campinas (IBGE 3509502) go through the Campinas transition adapter,
+        /// which falls back to the municipal ADN on E0039 or not-found; every other city uses
+        /// SEFIN Nacional.
+        /// </summary>
+        public NFSeNacionalWS(X509Certificate2 certificate, int ambiente, string issuingCityCode)
+            : this(string.Equals(issuingCityCode, "3509502", StringComparison.Ordinal)
+                ? new NFModeloServicoNacional_lib.SEFIN.CampinasTransitionWs(certificate, ambiente)
+                : new NFModeloServicoNacional_lib.SEFIN.SefinNacionalWs(certificate, ambiente)) { }
+
+        /// <summary>
         /// Lets another INfseNacionalWS stand in for the real client. A null argument throws
         /// immediately rather than failing on the first call.
         /// </summary>

@@ -1,6 +1,5 @@
 using NFModeloServicoNacional_lib;
 using NFServicoABRASF;
-using SyriVia.Models.Nfse;
 using SyriVia.Services.Concurrency;
 using SyriVia.Services.Fiscal;
 using static SyriVia.Utils;

@@ -229,7 +229,7 @@ WHERE EmpresaID=@EmpresaID;", [P("@EmpresaID", ProviderId)], ct);
             Number = Convert.ToInt64(r["NumeroRPS"]) <= 0 ? null : Convert.ToInt64(r["NumeroRPS"]),
             IdDps = r.IsNull("IdDPS") ? null : S("IdDPS"),
             IssuingCityCode = City("MunicipioPrestacao"),
-            IssuerDocument = Digits(S("")),
+            IssuerDocument = Digits(S("CPFCNPJPrestador")),
             IssuerDocumentType = "J",
             IssuerMunicipalRegistration = "",
             IssuerTaxRegime = "0",

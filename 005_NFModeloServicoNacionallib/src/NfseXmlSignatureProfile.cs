@@ -1,5 +1,3 @@
-using NFModeloServicoNacional_lib.Assinaturas;
-
 namespace NFModeloServicoNacional_lib;
 
 /// <summary>

@@ -44,7 +44,7 @@ public sealed class NfseXmlSigner
 
         var reference = new Reference("#" + id)
         {
-            DigestMethod = usesSha1 ? SignedXml.XmlDsigSHA1Url : SignedXml.XmlEncSHA256Url
+            DigestMethod = usesSha1 ? SignedXml.XmlDsigSHA1Url : SignedXml.XmlDsigSHA256Url
         };
         // The enveloped transform comes first so the signature, which sits beside the target, is
         // removed before the digest; HasValidSignature requires this exact order.
@@ -101,7 +101,7 @@ public sealed class NfseXmlSigner
         // the full SHA-1 set, never a mix of the two.
         bool approved = canonicalization == SignedXml.XmlDsigExcC14NTransformUrl &&
                         method == SignedXml.XmlDsigRSASHA256Url &&
-                        digest == SignedXml.XmlEncSHA256Url ||
+                        digest == SignedXml.XmlDsigSHA256Url ||
                         canonicalization == SignedXml.XmlDsigC14NTransformUrl &&
                         method == SignedXml.XmlDsigRSASHA1Url &&
                         digest == SignedXml.XmlDsigSHA1Url;

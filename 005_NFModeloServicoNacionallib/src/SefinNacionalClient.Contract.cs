@@ -26,16 +26,14 @@ public interface ISefinNacionalClient : IDisposable
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Default implementation: transports that cannot observe exchanges report false, and the
-    /// observer is ignored.
+    /// Transports that cannot observe exchanges report false, and the observer is ignored (each
+    /// implementer writes its own body: net48 has no default interface members).
     /// </summary>
-    bool TryObserveExchange(Action<NfseHttpExchange> observer) => false;
+    bool TryObserveExchange(Action<NfseHttpExchange> observer);
 
     Task<NfseTransportResult> GetCancellationAsync(
         string key,
-        CancellationToken cancellationToken = default) =>
-        Task.FromResult(new NfseTransportResult(NfseOutcomeKind.Uncertain, null, "", null, null,
-            "Transporte sem consulta de evento de cancelamento."));
+        CancellationToken cancellationToken = default);
 }
 
 public sealed class SefinNacionalClient : ISefinNacionalClient

@@ -1120,7 +1120,7 @@ namespace NFServicoABRASF
 
             foreach (NFSeCampinas_RPSRemessa rpsRemessa in remessasPendentes)
             {
-                ProximoNumeroRPS = Utils.getUltimoNumeroRPS(rpsRemessa.EmpresaID) + 1L;
+                ProximoNumeroRPS = SyriVia.Utils.getUltimoNumeroRPS(rpsRemessa.EmpresaID) + 1L;
 
                 int ct = 1;
                 while (ct <= 3)

@@ -238,7 +238,7 @@ public sealed class NFServicoAbrasfCommandOptions
     private void AddCnpjs(string value)
     {
         var raw = (value ?? string.Empty)
-            .Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            .Split([',', ';'], StringSplitOptions.RemoveEmptyEntries).Select(item => item.Trim()).Where(item => item.Length > 0).ToArray();
         if (raw.Length == 0)
         {
             throw new ArgumentException("Informe ao menos um CNPJ em --cnpj.");

@@ -31,9 +31,9 @@ internal sealed class CampinasTransitionWs : INfseNacionalWS, ISefinNacionalClie
     public CampinasTransitionWs(X509Certificate2 certificate, int ambiente)
     {
         _nacional = new SefinNacionalClient(certificate, ambiente);
-        // Municipal client posts DPS to the "dps" segment, validates the server certificate and
-        // disallows identity POST; the national client uses its defaults.
-        _municipal = new SefinNacionalClient(certificate, ambiente == 2 ? Homologacao : Producao, dataEndpointSegment: "dps", validateServiceCertificate: true, allowIdentityPost: false);
+        // Municipal client posts DPS to the "dps" segment, looks DPS up without the "DPS" prefix
+        // and sends no events; the national client uses its defaults.
+        _municipal = new SefinNacionalClient(certificate, ambiente == 2 ? Homologacao : Producao, sendDpsPath: "dps", stripDpsPrefix: true, supportsEvents: false);
     }
 
     public async Task<NfseTransportResult> SendDpsAsync(string requestJson, CancellationToken cancellationToken = default)

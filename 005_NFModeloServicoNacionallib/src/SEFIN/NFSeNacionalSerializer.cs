@@ -945,7 +945,7 @@ public class NFSeNacionalSerializer
 
         var root = _document.DocumentElement!;
         _versao = root.GetAttribute("versao");
-        var info = new InfoDPS();
+        var info = new DPS.InfoDPS();
         info.Identificacao = new Identificacao
         {
             IdDPS = infDPSNode.Attributes?["Id"]?.Value ?? string.Empty,

@@ -1,8 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
-using NFModeloServicoNacional_lib.Assinaturas;
-using NFModeloServicoNacional_lib.Extensions;
-using SyriVia.Models;
 
 namespace NFModeloServicoNacional_lib.SEFIN;
 

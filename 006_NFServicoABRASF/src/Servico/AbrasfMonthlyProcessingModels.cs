@@ -26,12 +26,16 @@ namespace NFServicoABRASF
         Cancel = 1
     }
 
+    // AbrasfComparisonResult is built from AbrasfNfseComparer.cs, the values its comparer
+    // returns; this copy stays here, out of the build.
+#if ABRASF_COMPARISON_COPY
     public enum AbrasfComparisonResult
     {
         NotFound = 0,
         Same = 1,
         Different = 2
     }
+#endif
 
     internal enum AbrasfMonthlyPipelineStage
     {
