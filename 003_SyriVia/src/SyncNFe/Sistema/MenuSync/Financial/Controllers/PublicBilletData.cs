@@ -1,7 +1,7 @@
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Financeiro;
 
-namespace SyncNFe.Sistema.MenuSync.Financial.Controllers
+namespace SyriVia.Models.Billet
 {
     /// <summary>
     /// Holds whatever the public slip page could load. Receivable, Company, BankAccount and Payer

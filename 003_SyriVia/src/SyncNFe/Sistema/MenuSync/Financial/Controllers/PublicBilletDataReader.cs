@@ -1,6 +1,7 @@
 using SyriVia.Classes.AcessoBanco.Financeiro;
 using SyriVia.Classes.AcessoBanco.Cadastros;
 using SyriVia.Services.Billet;
+using SyriVia.Models.Billet;
 
 namespace SyncNFe.Sistema.MenuSync.Financial.Controllers
 {

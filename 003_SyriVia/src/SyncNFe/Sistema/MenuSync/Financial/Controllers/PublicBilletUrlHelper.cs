@@ -1,9 +1,8 @@
 using System;
-using MelvoNia.Utils;
 using SyriVia.Classes.AcessoDados.Financeiro;
 using SyriVia.Services.Billet;
 
-namespace SyncNFe.Sistema.MenuSync.Financial.Controllers
+namespace SyriVia.Services.Billet
 {
     public static class PublicBilletUrlHelper
     {
