@@ -1,5 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
-using Utils.Configuracoes;
+using static SyriVia.Utils.Configuracoes;
 
 namespace SyriVia.Classes.Funcoes.CertLib
 {

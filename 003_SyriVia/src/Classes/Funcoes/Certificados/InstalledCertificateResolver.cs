@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-using SyriVia.Classes.Funcoes.Criptografia;
 
 namespace SyriVia.Classes.Funcoes.Certificados;
 
@@ -94,10 +93,10 @@ public sealed class InstalledCertificateResolver {
                     if (catalogVersion != catalogGeneration()) return Fail(CertificateResolutionFailure.Deferred, "Repositório de certificados alterado durante a seleção. A operação será retomada no próximo carregamento.");
                     var validationFailure = Validate(chosen, context);
                     if (validationFailure != null) return validationFailure;
-                    // An inferred choice is labelled a legacy migration when no thumbprint was
-                    // configured, and a recovery when a configured one existed but was not found
-                    // or not valid.
-                    var source = inferred ? (string.IsNullOrWhiteSpace(context.ConfiguredThumbprint) ? CertificateResolutionSource.LegacyMigration : CertificateResolutionSource.ConfiguredThumbprintRecovered) : CertificateResolutionSource.ConfiguredThumbprint;
+                    // An inferred choice is labelled a legacy backfill when no thumbprint was
+                    // configured, and a legacy repair when a configured one existed but was not
+                    // found or not valid.
+                    var source = inferred ? (string.IsNullOrWhiteSpace(context.ConfiguredThumbprint) ? CertificateResolutionSource.LegacyBackfill : CertificateResolutionSource.LegacyRepair) : CertificateResolutionSource.ConfiguredThumbprint;
                     // The thumbprint is persisted only for inferred choices; a false return means
                     // the configuration changed concurrently, so nothing is cached and the call
                     // defers.

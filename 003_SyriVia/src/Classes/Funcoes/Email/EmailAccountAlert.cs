@@ -1,8 +1,6 @@
 using System;
 using System.Net.Mail;
 using Newtonsoft.Json;
-using SyriVia.Classes.Configuracoes;
-using SyriVia.Classes.Funcoes.Email.PayloadEmail;
 
 namespace SyriVia.Classes.Funcoes.Email
 {

@@ -2,8 +2,6 @@ using System;
 using System.Net.Mail;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SyriVia.Payloads;
-using SyriVia.Services.Http;
 
 namespace SyriVia.Classes.Funcoes.Email
 {

@@ -1,9 +1,6 @@
-using BoletoNetCore;
 using Newtonsoft.Json;
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.Entidades;
-using SyriVia.Classes.Funcoes.Auditoria;
 using System;
 using System.Collections;
 using System.Collections.Generic;

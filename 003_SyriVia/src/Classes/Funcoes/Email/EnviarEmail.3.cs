@@ -5,11 +5,8 @@ using System.Net.Mail;
 using System.Text;
 using System.Threading.Tasks;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.Funcoes.MDF_E;
-using SyriVia.Classes.Funcoes.NF_e;
 using static QRCoder.PayloadGenerator;
 using SyriVia.Classes.Funcoes;
-using SyriVia.Classes.Funcoes.CTe;
 using System.Linq;
 
 namespace SyriVia.Classes.Funcoes.Email

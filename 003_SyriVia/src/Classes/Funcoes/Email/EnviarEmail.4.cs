@@ -5,8 +5,6 @@ using System.Net.Mail;
 using System.Text;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Financeiro;
-using SyriVia.Classes.AcessoDados.NotaFiscal;
-using SyriVia.Classes.Funcoes.Licenca;
 using SyriVia.Classes.Funcoes.NotaFiscal;
 
 namespace SyriVia.Classes.Funcoes.Email
@@ -267,7 +265,7 @@ namespace SyriVia.Classes.Funcoes.Email
         /// only between parts that are present, so missing parts leave no dangling commas. Example:
         /// "Rua A, 10 Sala 2, Centro - 01000-000 - Cidade/SP".
         /// </summary>
-        private static string MontarEnderecoBemVindo(Empresas? empresa, Pessoas? pessoa)
+        private static string MontarEnderecoBemVindo(Empresas? empresa, Pessoas? pessoa = null)
         {
             string logradouro = PrimeiroTextoBemVindo(empresa?.Logradouro, pessoa?.Logradouro);
             string numero = PrimeiroTextoBemVindo(empresa?.Numero, pessoa?.Numero);

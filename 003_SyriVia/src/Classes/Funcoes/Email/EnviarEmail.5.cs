@@ -2,9 +2,6 @@ using System;
 using System.Text;
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.MenuSync;
-using BoletoNetCore;
-using SyriVia.Classes.Repositories.MenuSync;
-using SyriVia.Classes.Funcoes.Relatorios.PDF.RelatorioDre;
 
 namespace SyriVia.Classes.Funcoes.Email
 {

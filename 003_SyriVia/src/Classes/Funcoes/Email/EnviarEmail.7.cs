@@ -4,19 +4,13 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Mail;
 using System.Text;
-using SyriVia.Classes.AcessoDados.Cabecalho;
 using QRCoder;
-using BoletoNetCore;
 using SyriVia.Classes.AcessoDados.Financeiro;
 using Newtonsoft.Json;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados;
-using SyriVia.Classes.Funcoes.Chamado;
 using System.Net.Http;
-using SyriVia.Classes.Funcoes.Gerenciadores.Financeiro;
 using SyriVia.Classes.Funcoes.Certificados;
-using SyriVia.Classes.Funcoes.Gerenciadores.ContaReceber;
-using Enumerador = SyriVia.Classes.AcessoDados.Enumerador;
 
 
 namespace SyriVia.Classes.Funcoes.Email

@@ -11,7 +11,6 @@ using System.Text;
 using System.Threading.Channels;
 using SyriVia.Classes.Funcoes;
 using SyriVia.Models;
-using SyriVia.Classes.Funcoes.Email.EmailRequest;
 
 namespace SyriVia.Classes.Funcoes.Email
 {

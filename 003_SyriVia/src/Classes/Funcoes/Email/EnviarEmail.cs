@@ -10,8 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.BancoDados;
-using SyriVia.Classes.BancoDados.TX;
 
 namespace SyriVia.Classes.Funcoes.Email
 {
@@ -282,8 +280,11 @@ namespace SyriVia.Classes.Funcoes.Email
                 .Replace("\n", "<br/>");
         }
 
-        private static string DataSegura(DateTime data, bool incluirHora = false)
+        private static string DataSegura(DateTime data, bool incluirHora = false, bool definirDataAtual = false)
         {
+            if (definirDataAtual && data == DateTime.MinValue)
+                data = DateTime.Now;
+
             if (!incluirHora)
                 return EmailDateFormatter.FormatDate(data, "-");
 

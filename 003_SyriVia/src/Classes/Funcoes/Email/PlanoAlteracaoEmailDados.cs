@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SyriVia.Classes.Configuracoes;
 using SyriVia.Classes.Funcoes;
 
 namespace SyriVia.Classes.Funcoes.Email

@@ -132,7 +132,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal
                     _sNota.TipoUtilizacao = item.TipoUtilizacao;
                     // Numbering of the invoice is decided by the insert from the monthly, series
                     // and starting-number settings.
-                    apo = nota.Insert(_sNota, false, Zerarnumeromes: _config.ZerarNumeroMes, Numeroinicial: _config.NumeroIncial, Zerarnumeroserie: _config.ZerarNumeroSerie).Success;
+                    apo = nota.Insert(_sNota, false, ZerarNumeroNF2122Mes: _config.ZerarNumeroMes, NumeroIncialNF21: _config.NumeroIncial, ZerarNumeroNF21Serie: _config.ZerarNumeroSerie).Success;
                     _sNota.NotaFiscalID = nota._NotaFiscalID;
                     notaFiscalID = nota._NotaFiscalID;
                 }

@@ -7,7 +7,7 @@ using System.Text;
 using SyriVia.Classes.AcessoDados.Configuracoes;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565;
+using NFModelo5565SetNFe = SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565.NFModelo5565SetNFe;
 using SyriVia.Classes.AcessoDados.NotasFiscais;
 using System.Globalization;
 

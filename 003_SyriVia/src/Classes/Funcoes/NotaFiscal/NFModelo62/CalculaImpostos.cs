@@ -1,6 +1,5 @@
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Configuracoes;
-using SyriVia.Classes.AcessoDados.Licenciamento;
 using System;
 using System.Linq;
 using SyncModels = SyriVia.Classes.AcessoDados.Cadastros;
@@ -12,6 +11,7 @@ using SyriVia.Enuns;
 
 namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
 {
+    using NFModelo62 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62;
     public class CalculaImpostos
     {
 

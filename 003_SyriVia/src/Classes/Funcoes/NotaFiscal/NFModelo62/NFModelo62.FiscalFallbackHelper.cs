@@ -278,7 +278,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
 
         private ServicosModelo62 ResolveServico(NFModelo62_Itens item)
         {
-            var servicoID = item.ServicoID;
+            long servicoID = item.ServicoID;
             // The stored ServicoID has priority; the item's code is used only when no id is set.
             if (servicoID <= 0)
             {

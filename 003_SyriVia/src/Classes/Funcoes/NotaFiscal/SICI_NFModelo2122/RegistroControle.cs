@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Data;
-using static SICI;
+using static SyriVia.Classes.Funcoes.NotaFiscal.SICI_NFModelo2122.SICI;
 using System.Xml.Serialization;
 using System.IO;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;

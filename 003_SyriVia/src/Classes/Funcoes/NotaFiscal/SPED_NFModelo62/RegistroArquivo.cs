@@ -11,6 +11,7 @@ using AcessoBancoNF62 = SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62;
 
 namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
 {
+    using NFModelo62 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62;
     /// <summary>
     /// Builds the whole bookkeeping text in one call to GerarArquivo. The constructor loads the
     /// company's product list and gives every product without a positive numeric code a new one.
@@ -828,9 +829,33 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
             if (valorICMSRecolher == 0)
                 return "";
 
-            string codRecolhe;
             string uf = (GetEmpresaString("Uf", "UF") ?? "").ToUpper();
             int sistemaTrib = GetEmpresaInt("SistTributacao", "SistemaTributacao", "SistTributacaoID").GetValueOrDefault();
+            string codRecolhe = CodigoRecolhimentoE116(uf, sistemaTrib);
+
+            string codReceita = "01";
+            // The due month is the month after Mes. For 12 it becomes 1 while the year stays Ano.
+            // Example: Mes 5 gives "01" + "06" + year.
+            int mesCompet = _Mes == 12 ? 1 : _Mes + 1;
+
+            string mesano = codReceita + mesCompet.ToString("0#") + _Ano.ToString();
+            // Counted only once the record is certain to be written.
+            _linha++;
+
+            return string.Format("|E116|000|{0}|{1}|{2}|||||{3}|",
+                valorICMSRecolher.ToString("#,##0.#0").Replace(".", ""),
+                mesano,
+                codRecolhe,
+                _Mes.ToString("0#") + _Ano.ToString());
+        }
+
+        /// <summary>
+        /// The E116 collection code depends on the company's state, and for MS on whether it is in
+        /// the Simples Nacional regime. Also used by the model 21/22 file.
+        /// </summary>
+        internal static string CodigoRecolhimentoE116(string uf, int sistemaTrib)
+        {
+            string codRecolhe;
             switch (uf)
             {
                 case "AL": codRecolhe = "13226"; break;
@@ -849,21 +874,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
                 case "SP": codRecolhe = "112-0"; break;
                 default: codRecolhe = "9999"; break;
             }
-
-            string codReceita = "01";
-            // The due month is the month after Mes. For 12 it becomes 1 while the year stays Ano.
-            // Example: Mes 5 gives "01" + "06" + year.
-            int mesCompet = _Mes == 12 ? 1 : _Mes + 1;
-
-            string mesano = codReceita + mesCompet.ToString("0#") + _Ano.ToString();
-            // Counted only once the record is certain to be written.
-            _linha++;
-
-            return string.Format("|E116|000|{0}|{1}|{2}|||||{3}|",
-                valorICMSRecolher.ToString("#,##0.#0").Replace(".", ""),
-                mesano,
-                codRecolhe,
-                _Mes.ToString("0#") + _Ano.ToString());
+            return codRecolhe;
         }
 
         /// <summary>

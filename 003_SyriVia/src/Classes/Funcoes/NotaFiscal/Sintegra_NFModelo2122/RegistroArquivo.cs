@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
-using SyriVia.Classes.AcessoDados.Login;
 
 namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122
 {

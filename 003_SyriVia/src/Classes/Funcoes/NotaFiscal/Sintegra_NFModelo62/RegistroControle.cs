@@ -30,6 +30,7 @@ using DadosNF62 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
 
 namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
 {
+	using NFModelo62 = SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62.NFModelo62;
 	/// <summary>
 	/// Builds the report for one company and month: the constructor selects the invoices,
 	/// GerarArquivos persists the text and links the invoices, and GeraDownload writes the zip.

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 
 namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
 {
+    using NFModelo62 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62;
     /// <summary>
     /// Loads the items, ICMS items and recipient of one invoice at construction, using one query
     /// each.

@@ -19,7 +19,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
 
         private List<CategoriaICMSModelo5565> _lista;
         private CategoriaICMSModelo5565 _item;
-        private Empresas _empresa;
+        private AcessoDados.Cadastros.Empresas _empresa;
         private List<CategoriaICMSModelo5565_UFs> _listaItens;
         private DefaultPrints _defaultPrints;
         private bool _landscape;
@@ -32,7 +32,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         public string HTML = "";
         public byte[] PDF;
 
-        public CategoriaICMS(List<CategoriaICMSModelo5565> lista, Empresas empresa, bool landscape, string logoPrints, Action<int, int, string> progress = null)
+        public CategoriaICMS(List<CategoriaICMSModelo5565> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints, Action<int, int, string> progress = null)
         {
             _landscape = landscape;
             _totalPorPagina = _landscape ? 10 : 15;
@@ -50,7 +50,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             this.PDF = _defaultPrints.GetListPDF(GetHTMLList(progress), Math.Max(1, (_lista.Count + _totalPorPagina - 1) / _totalPorPagina), progress);
         }
 
-        public CategoriaICMS(CategoriaICMSModelo5565 item, List<CategoriaICMSModelo5565_UFs> listaItens, Empresas empresa, bool landscape, string logoPrints)
+        public CategoriaICMS(CategoriaICMSModelo5565 item, List<CategoriaICMSModelo5565_UFs> listaItens, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
             _totalPorPagina = _landscape ? 10 : 15;

@@ -22,7 +22,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         private bool _landscape;
         private List<CategoriaICMSModelo62> _lista;
         private CategoriaICMSModelo62 _item;
-        private Empresas _empresa;
+        private AcessoDados.Cadastros.Empresas _empresa;
         private List<CategoriaICMSModelo62_UFs> _listaItens;
         private List<DetailPrintSection> _detailSections = new List<DetailPrintSection>();
 
@@ -34,7 +34,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
 
         private string _titulo = "";
 
-        public CategoriaICMS62(List<CategoriaICMSModelo62> lista, Empresas empresa, bool landscape, string logoPrints, Action<int, int, string> progress = null)
+        public CategoriaICMS62(List<CategoriaICMSModelo62> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints, Action<int, int, string> progress = null)
         {
             _landscape = landscape;
             // Rows per list page: 10 in landscape, 15 in portrait. The page count passed to the
@@ -53,7 +53,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             PDF = _defaultPrints.GetListPDF(GetHTMLList(progress), Math.Max(1, (_lista.Count + _totalPorPagina - 1) / _totalPorPagina), progress, null);
         }
 
-        public CategoriaICMS62(CategoriaICMSModelo62 item, List<CategoriaICMSModelo62_UFs> listaItens, Empresas empresa, bool landscape, string logoPrints)
+        public CategoriaICMS62(CategoriaICMSModelo62 item, List<CategoriaICMSModelo62_UFs> listaItens, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
             _totalPorPagina = landscape ? 10 : 15;

@@ -19,7 +19,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         private bool _landscape;
         private List<SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias> _lista;
         private SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias _item;
-        private Empresas _empresa;
+        private AcessoDados.Cadastros.Empresas _empresa;
 
         private DefaultPrints _defaultPrints;
         public byte[] PDF;
@@ -29,7 +29,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
 
         private string _titulo = "";
 
-        public ContasBancarias(List<SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias> lista, Empresas empresa, bool landscape, string logoPrints, Action<int, int, string> progress = null)
+        public ContasBancarias(List<SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints, Action<int, int, string> progress = null)
         {
             _landscape = landscape;
             // Rows per list page; the page count passed to the renderer uses the same value.
@@ -47,7 +47,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             PDF = _defaultPrints.GetListPDF(GetHTMLList(progress), Math.Max(1, (_lista.Count + _totalPorPagina - 1) / _totalPorPagina), progress, null);
         }
 
-        public ContasBancarias(SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias item, Empresas empresa, bool landscape, string logoPrints)
+        public ContasBancarias(SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias item, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
             _totalPorPagina = landscape ? 10 : 15;

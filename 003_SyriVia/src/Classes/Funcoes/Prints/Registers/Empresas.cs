@@ -168,7 +168,7 @@ public class Empresas
 
 
         var pagina = 1;
-        _bodyFull += _defaultPrints.GetBodyContent(html, pagina.ToString());
+        _bodyFull += _defaultPrints.GetBodyContent(html, pagina.ToString(), false);
 
         // The detail sheet is always a single page, so the total-pages marker is filled with 1.
         _bodyFull = _bodyFull.Replace("[PAGINATOTAL]", pagina.ToString());

@@ -152,7 +152,7 @@ public class GatewayPagamentos
         html = html.Replace("[GERADOPOR]", Encode(_item.GeradoPor ?? string.Empty));
 
         var pagina = 1;
-        _bodyFull += _defaultPrints.GetBodyContent(html, pagina.ToString());
+        _bodyFull += _defaultPrints.GetBodyContent(html, pagina.ToString(), false);
         // The detail is always one page, so the total-pages marker is set to 1.
         _bodyFull = _bodyFull.Replace("[PAGINATOTAL]", pagina.ToString());
     }

@@ -17,8 +17,8 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
 
         private List<OrdemdeServicoCadastro> _lista;
         private OrdemdeServicoCadastro _item;
-        private Empresas _empresa;
-        private Pessoas _pessoa;
+        private AcessoDados.Cadastros.Empresas _empresa;
+        private AcessoDados.Cadastros.Pessoas _pessoa;
         private List<OrdemdeServicoItens> _listaItens;
         private List<DetailPrintSection> _detailSections = new List<DetailPrintSection>();
 
@@ -32,7 +32,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         public byte[] PDF;
         public string HTML = "";
 
-        public OrdemdeServico(List<OrdemdeServicoCadastro> lista, Empresas empresa, bool landscape, string logoPrints, System.Action<int, int, string> progress = null)
+        public OrdemdeServico(List<OrdemdeServicoCadastro> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints, System.Action<int, int, string> progress = null)
         {
             _landscape = landscape;
             _totalPorPagina = landscape ? 10 : 15;
@@ -51,7 +51,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             PDF = _defaultPrints.GetListPDF(GetHTMLList(progress), System.Math.Max(1, (_lista.Count + _totalPorPagina - 1) / _totalPorPagina), progress, null);
         }
 
-        public OrdemdeServico(OrdemdeServicoCadastro item, List<OrdemdeServicoItens> listaItens, Empresas empresa, bool landscape, string logoPrints)
+        public OrdemdeServico(OrdemdeServicoCadastro item, List<OrdemdeServicoItens> listaItens, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _item = item;
             _listaItens = listaItens ?? new List<OrdemdeServicoItens>();
@@ -75,7 +75,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             PDF = _defaultPrints.GetPDF();
         }
 
-        public OrdemdeServico(Pessoas pessoa, OrdemdeServicoCadastro item, List<OrdemdeServicoItens> listaItens, Empresas empresa, bool landscape, string logoPrints)
+        public OrdemdeServico(AcessoDados.Cadastros.Pessoas pessoa, OrdemdeServicoCadastro item, List<OrdemdeServicoItens> listaItens, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
             _totalPorPagina = landscape ? 10 : 15;

@@ -1,9 +1,4 @@
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.AcessoDados.NFCes;
-using SyriVia.Classes.AcessoDados.NFes;
-using SyriVia.Classes.AcessoDados.Servicos;
-using SyriVia.Classes.Comandos;
-using SyriVia.Classes.Util;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

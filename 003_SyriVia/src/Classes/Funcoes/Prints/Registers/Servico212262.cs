@@ -25,7 +25,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         List<ServicosModelo62> _lista2;
         ServicosModelo62 _item2;
 
-        Empresas _empresa;
+        AcessoDados.Cadastros.Empresas _empresa;
 
         public string HTML = "";
 
@@ -37,7 +37,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         public byte[] PDF;
 
 
-        public Servico212262(List<ServicosModelo62> lista, Empresas empresa, bool landscape, string logoPrints)
+        public Servico212262(List<ServicosModelo62> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
             // Landscape pages hold 10 rows and portrait pages hold 15. The same value drives both
@@ -59,7 +59,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             PDF = _defaultPrints.GetListPDF(GetHTMLList(), Math.Max(1, (_lista.Count + _totalPorPagina - 1) / _totalPorPagina), null, null);
         }
 
-        public Servico212262(ServicosModelo62 item, Empresas empresa, bool landscape, string logoPrints)
+        public Servico212262(ServicosModelo62 item, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
             _totalPorPagina = landscape ? 10 : 15;
@@ -82,7 +82,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             PDF = _defaultPrints.GetPDF();
         }
 
-        public Servico212262(List<ServicosModelo2122> lista, Empresas empresa, bool landscape, string logoPrints)
+        public Servico212262(List<ServicosModelo2122> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
             _totalPorPagina = landscape ? 10 : 15;
@@ -100,7 +100,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             PDF = _defaultPrints.GetListPDF(GetHTMLList(), Math.Max(1, (_lista.Count + _totalPorPagina - 1) / _totalPorPagina), null, null);
         }
 
-        public Servico212262(ServicosModelo2122 item, Empresas empresa, bool landscape, string logoPrints)
+        public Servico212262(ServicosModelo2122 item, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
             _totalPorPagina = landscape ? 10 : 15;

@@ -24,7 +24,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         private int _totalPorPagina;
         private List<ServicosModelo62> _lista;
         private ServicosModelo62 _item;
-        private Empresas _empresa;
+        private AcessoDados.Cadastros.Empresas _empresa;
         private DefaultPrints _defaultPrints;
         private string _logoPrints = "";
         private bool _landscape;
@@ -35,7 +35,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         public byte[] PDF;
         public string HTML = "";
 
-        public Servico62(List<ServicosModelo62> lista, Empresas empresa, bool landscape,
+        public Servico62(List<ServicosModelo62> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape,
             string logoPrints, int valorSugeridoPrecision = 2,
             Action<int, int, string>? progress = null)
         {
@@ -57,7 +57,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
                 progress: progress);
         }
 
-        public Servico62(ServicosModelo62 item, Empresas empresa, bool landscape, string logoPrints,
+        public Servico62(ServicosModelo62 item, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints,
             int valorSugeridoPrecision = 2)
         {            
             _item = item;
@@ -410,7 +410,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
 
         private static string FormatTipoTecnologia(int tipoTecnologia)
         {
-            return DICI_NFModelo62.TecnologiasDici62.Nome(tipoTecnologia);
+            return NotaFiscal.DICI_NFModelo62.TecnologiasDici62.Nome(tipoTecnologia);
         }
 
         private static string FormatPercent(decimal value)

@@ -19,7 +19,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         private int _totalPorPagina;
         private List<AcessoDados.Cadastros.Treinamentos> _lista;
         private AcessoDados.Cadastros.Treinamentos _item;
-        private Empresas _empresa;
+        private AcessoDados.Cadastros.Empresas _empresa;
         private DefaultPrints _defaultPrints;
         private string _logoPrints = "";
         private bool _landscape;
@@ -28,7 +28,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         public byte[] PDF;
         public string HTML = "";
 
-        public Treinamentos(List<AcessoDados.Cadastros.Treinamentos> lista, Empresas empresa, bool landscape, string logoPrints,
+        public Treinamentos(List<AcessoDados.Cadastros.Treinamentos> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints,
             Action<int, int, string>? progress = null)
         {
             _landscape = landscape;
@@ -46,7 +46,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
                 progress: progress);
         }
 
-        public Treinamentos(AcessoDados.Cadastros.Treinamentos item, Empresas empresa, bool landscape, string logoPrints)
+        public Treinamentos(AcessoDados.Cadastros.Treinamentos item, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {            
             _landscape = landscape;
             _totalPorPagina = landscape ? 10 : 15;

@@ -19,7 +19,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         int _totalPorPagina = 0;
         List<CadastroUsers> _lista = null;
         CadastroUsers _item = null;
-        Empresas _empresa = null;
+        AcessoDados.Cadastros.Empresas _empresa = null;
         DefaultPrints _defaultPrints = null;
         bool _landscape;
         string _logoPrints = "";
@@ -31,7 +31,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
 
         public Users(
             List<CadastroUsers> lista,
-            Empresas empresa,
+            AcessoDados.Cadastros.Empresas empresa,
             bool landscape,
             string logoPrints,
             Action<int, int, string> progress = null)
@@ -59,7 +59,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
 
         public Users(
             CadastroUsers item,
-            Empresas empresa,
+            AcessoDados.Cadastros.Empresas empresa,
             bool landscape,
             string logoPrints)
         {

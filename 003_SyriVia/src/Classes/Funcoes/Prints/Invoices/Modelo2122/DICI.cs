@@ -1,7 +1,5 @@
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
-using SyriVia.Classes.Funcoes.Design;
-using SyriVia.Classes.Funcoes.Geral;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -11,7 +11,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using SyriVia.Classes.AcessoDados.Configuracoes;
-using SyriVia.Classes.AcessoDados.Generic;
 using System.Globalization;
 using SyncNFe_PDF;
 using System.Linq;

@@ -8,12 +8,9 @@ using System.Text;
 using System.Text.Json;
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using SyriVia.Classes.AcessoDados.Crediario;
 using SyriVia.Classes.AcessoDados.Financeiro;
 using SyriVia.Classes.AcessoDados.NotasFiscais;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
-using SyriVia.Classes.AcessoDados.Posto;
-using SyriVia.Classes.AcessoDados.PressOrder;
 using PdfSharp.Pdf;
 using static System.Net.Mime.MediaTypeNames;
 
@@ -102,7 +99,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
             {
                 // The cancellation check runs once per row, so a cancelled render stops between
                 // rows rather than only after the whole list is built.
-                ValbeVo_PDF.PdfRenderScope.CurrentCancellationToken.ThrowIfCancellationRequested();
+                SyncNFe_PDF.PdfRenderScope.CurrentCancellationToken.ThrowIfCancellationRequested();
                 sb.AppendLine(GetHTMLListItem(item));
                 pagina0++;
                 countReal++;
@@ -225,7 +222,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
             }
 
             var pagina = 1;
-            _bodyFull += _defaultPrints.GetBodyContent(reader, pagina.ToString());
+            _bodyFull += _defaultPrints.GetBodyContent(reader, pagina.ToString(), false);
             // The detail sheet is always a single page, so the total-pages marker is set to 1.
             _bodyFull = _bodyFull.Replace("[PAGINATOTAL]", pagina.ToString());
         }

@@ -115,7 +115,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo5565
                 .Replace("[GERADOPOR]", System.Net.WebUtility.HtmlEncode(_item.GeradoPor));
 
             int pagina = 1;
-            _bodyFull = _bodyFull + _defaultPrints.GetBodyContent(bodyContent, pagina.ToString());
+            _bodyFull = _bodyFull + _defaultPrints.GetBodyContent(bodyContent, pagina.ToString(), false);
             _bodyFull = _bodyFull.Replace("[PAGINATOTAL]", pagina.ToString());
         }
 

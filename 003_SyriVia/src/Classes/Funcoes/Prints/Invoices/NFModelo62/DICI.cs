@@ -17,7 +17,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
         List<NFModelo62_DICI> _lista;
         NFModelo62_DICI _item;
         Empresas _empresa;
-        DefaultPrints _defaultPrints;
+        Prints.DefaultPrints _defaultPrints;
         bool _landscape;
         string _logoPrints = "";
         string _bodyFull = "";
@@ -34,7 +34,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             _empresa = empresa;
             _titulo = "Listagem dos Arquivos DICI (Modelo 62)";
             _logoPrints = logoPrints;
-            _defaultPrints = new DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, _lista.Count.ToString());
+            _defaultPrints = new Prints.DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, _lista.Count.ToString());
 
             _defaultPrints.GetBody();
             if (progress != null)
@@ -54,7 +54,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             _empresa = empresa;
             _titulo = "Dados do DICI (Modelo 62)";
             _logoPrints = logoPrints;
-            _defaultPrints = new DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, "1");
+            _defaultPrints = new Prints.DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, "1");
 
             _defaultPrints.GetBody();
             GetHTMLDetail();

@@ -10,7 +10,7 @@ using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
 using SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62;
 using SyriVia.Enuns;
 using SyriVia.BusinessObject;
-using ValbeVo_PDF;
+using SyncNFe_PDF;
 
 namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
 {

@@ -1,5 +1,5 @@
 using SyriVia.BusinessObject;
-using SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62;
+using NFModelo62GetNFe = SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62.NFModelo62GetNFe;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Configuracoes;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;

@@ -17,7 +17,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
         private List<NFModelo62_SICI> _lista;
         private NFModelo62_SICI _item;
         private Empresas _empresa;
-        private DefaultPrints _defaultPrints;
+        private Prints.DefaultPrints _defaultPrints;
         private bool _landscape = false;
 
         private string _logoPrints = "";
@@ -40,7 +40,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             _titulo = "Listagem dos Arquivos SICI (Modelo 62)";
 
             _logoPrints = logoPrints;
-            _defaultPrints = new DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, _lista.Count.ToString());
+            _defaultPrints = new Prints.DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, _lista.Count.ToString());
             _defaultPrints.GetBody();
             if (progress != null) progress(0, _lista.Count, "Preparando os arquivos SICI da listagem...");
             // Page count is a ceiling division, floored at 1 so an empty list still gets one page;
@@ -59,7 +59,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             _titulo = "Dados do SICI (Modelo 62)";
 
             _logoPrints = logoPrints;
-            _defaultPrints = new DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, "1");
+            _defaultPrints = new Prints.DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, "1");
             _defaultPrints.GetBody();
             GetHTMLDetail();
             _defaultPrints.GetStruct(_bodyFull);
@@ -182,7 +182,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             }
 
             // The detail report is always one page, so the total-page placeholder is fixed to "1".
-            _bodyFull = _bodyFull + _defaultPrints.GetBodyContent(bodyContent, "1");
+            _bodyFull = _bodyFull + _defaultPrints.GetBodyContent(bodyContent, "1", false);
             _bodyFull = _bodyFull.Replace("[PAGINATOTAL]", "1");
         }
     }

@@ -15,7 +15,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
         private List<NFModelo62_Sintegra> _lista;
         private NFModelo62_Sintegra _item;
         private Empresas _empresa;
-        private DefaultPrints _defaultPrints;
+        private Prints.DefaultPrints _defaultPrints;
         private bool _landscape = false;
 
         private string _logoPrints = "";
@@ -38,7 +38,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             _titulo = "Listagem dos Arquivos Sintegra (Modelo 62)";
 
             _logoPrints = logoPrints;
-            _defaultPrints = new DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, _lista.Count.ToString());
+            _defaultPrints = new Prints.DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, _lista.Count.ToString());
             _defaultPrints.GetBody();
             if (progress != null) progress(0, _lista.Count, "Preparando os arquivos Sintegra da listagem...");
             // Ceiling division, floored at 1; e.g. 30 items at 10 per page gives 39/10 = 3 pages.
@@ -56,7 +56,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             _titulo = "Dados do Sintegra (Modelo 62)";
 
             _logoPrints = logoPrints;
-            _defaultPrints = new DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, "1");
+            _defaultPrints = new Prints.DefaultPrints(_empresa, _landscape, _logoPrints, _titulo, "1");
             _defaultPrints.GetBody();
             GetHTMLDetail();
             _defaultPrints.GetStruct(_bodyFull);
@@ -202,7 +202,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             }
 
             int pagina = 1;
-            _bodyFull = _bodyFull + _defaultPrints.GetBodyContent(bodyContent, pagina.ToString());
+            _bodyFull = _bodyFull + _defaultPrints.GetBodyContent(bodyContent, pagina.ToString(), false);
             _bodyFull = _bodyFull.Replace("[PAGINATOTAL]", pagina.ToString());
         }
     }

@@ -40,7 +40,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFSeMunicipios
                 "<meta name=\"syncnfe-national-pdf\" content=\"" + Convert.ToBase64String(document.Pdf) + "\"/>" +
                 "<title>DANFSe Nacional</title>" +
                 "<style>html,body{margin:0;background:white}svg{display:block;width:210mm;height:297mm;margin:auto}@page{size:A4;margin:0}</style></head><body data-layout=\"nfse-nacional-mensal\">" +
-                document.Html + "<aside hidden>" + SecurityElement.Escape(note) + "</aside></body></html>";
+                document.Svg + "<aside hidden>" + SecurityElement.Escape(note) + "</aside></body></html>";
         }
 
         /// <summary>

@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Net;
 using System.Reflection;
 using System.Text;
-using Utils = SyriVia.Classes.Funcoes.Utils;
 
 namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFSeMunicipios
 {

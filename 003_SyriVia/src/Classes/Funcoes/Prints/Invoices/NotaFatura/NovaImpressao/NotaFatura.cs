@@ -162,7 +162,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NotaFatura.NovaImpressao
         /// <summary>Gera o binário do PDF a partir de HTML já montado.</summary>
         public static byte[] RenderHtmlToPdf(string html)
         {
-            return PrintPDF.GetPDF(html, "NotaFatura");
+            return PrintPDF.GetPDF(html, "NotaFatura", false);
         }
 
         /// <summary>Retorna apenas o conteúdo interno do &lt;body&gt;; o HTML inteiro só como último recurso.</summary>
