@@ -1,4 +1,3 @@
-using BoletoNetCore;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using System;

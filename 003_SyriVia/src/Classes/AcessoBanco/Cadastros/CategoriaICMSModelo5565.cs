@@ -481,11 +481,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
         /// Lists the per-state rates of one category, found by the category's GUID. The company
         /// check on the parent stops another company's GUID from showing its rows.
         /// </summary>
-        public List<CategoriaICMSModelo5565_UFs> SelectDataUFsToDatatable(DataTableAjaxPostModelBO datatable, Guid CategoriaICMSGUID)
+        public List<AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs> SelectDataUFsToDatatable(DataTableAjaxPostModelBO datatable, Guid CategoriaICMSGUID)
         {
             if (_userBO == null) return null;
 
-            var listReturn = new List<CategoriaICMSModelo5565_UFs>();
+            var listReturn = new List<AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs>();
 
             var str = new StringBuilder();
 
@@ -548,7 +548,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             {
                 foreach (DataRow row in dt.Rows)
                 {
-                    CategoriaICMSModelo5565_UFs Classe = new CategoriaICMSModelo5565_UFs();
+                    AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs Classe = new AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs();
                     Classe.ID = long.Parse(row["ID"].ToString());
                     Classe.GUID = (Guid)row["GUID"];
                     Classe.CategoriaICMSID = (long)row["CategoriaICMSID"];

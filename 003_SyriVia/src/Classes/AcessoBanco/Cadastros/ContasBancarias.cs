@@ -57,7 +57,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", (long)_userBO.EmpresaID.Value));
 
                 /* Executa o ADO */
-                SyriVia.Classes.AcessoDados.ErrorComando errorComando = _cn.ExecutaComando();
+                SyriVia.ErrorComando errorComando = _cn.ExecutaComando();
                 // A log entry is written only if the DELETE removed a row. A failure while writing
                 // the log is ignored and does not alter the returned result.
                 if (errorComando.LinhasAfetadas > 0)
@@ -272,7 +272,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", (long)_userBO.EmpresaID.Value));
 
                 /* Executa o ADO */
-                SyriVia.Classes.AcessoDados.ErrorComando errorComando = _cn.ExecutaComando();
+                SyriVia.ErrorComando errorComando = _cn.ExecutaComando();
                 // The audit entry is written only when the UPDATE actually matched a row. Zero
                 // rows, for example a GUID from another company, produces no log. Logging errors
                 // are swallowed.

@@ -287,7 +287,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 					AcessoDados.Logs _logs = new AcessoDados.Logs
 					{
 						EmpresaID = _empresaID,
-						CadastroID = (int)Classes.Utils.SyncUserIDSistema,
+						CadastroID = (int)Utils.SyncUserIDSistema,
 						IDTabela = _empresaID,
 						Tabela = "Empresas",
 						Tela = "Cadastros de Empresas",
@@ -316,8 +316,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 			{
 				var crmService = new Services.Commercial.CommercialCrmService(new UsuarioBO
 				{
-					EmpresaID = (int)Classes.Utils.SyncEmpresaID,
-					UserID = (int)Classes.Utils.SyncUserIDSistema,
+					EmpresaID = (int)Utils.SyncEmpresaID,
+					UserID = (int)Utils.SyncUserIDSistema,
 					UserNome = "CRM Comercial Automático",
 					Login = "crm-comercial@empresa.example",
 					IP = _userBO?.IP ?? "TESTE-SISTEMA",

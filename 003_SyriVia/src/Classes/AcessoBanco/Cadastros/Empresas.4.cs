@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using System.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using SyriVia.Classes.AcessoDados.Cadastros;

@@ -4,6 +4,7 @@ using System.Data;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Enuns;
+using static SyriVia.Classes.AcessoDados.Cadastros.Empresas;
 
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros

@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Enuns;

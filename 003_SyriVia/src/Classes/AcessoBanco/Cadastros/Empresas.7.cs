@@ -413,7 +413,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             classe.ValorTotalPlano = empresa?.VALORTOTALPLANO ?? decimal.Zero;
         }
 
-        private static string BuildGroupedPlanDescription(IEnumerable<EmpresasPlanos>? planos)
+        private static string BuildGroupedPlanDescription(IEnumerable<AcessoDados.Cadastros.EmpresasPlanos>? planos)
         {
             // Plan id 3 or the type NFE62 marks a 62 plan. Plan id 2 or the types NFE55 or NFE5565
             // mark a 55 plan. These ids and types must stay the same as in IsPlano62 and
@@ -439,7 +439,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             return "Sem plano";
         }
 
-        private static string BuildGroupedApiDescription(IEnumerable<EmpresasPlanosAPIs>? apis)
+        private static string BuildGroupedApiDescription(IEnumerable<AcessoDados.Cadastros.EmpresasPlanosAPIs>? apis)
         {
             if (apis != null)
             {
@@ -496,13 +496,13 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
         /// <summary>
         /// A plan counts when its id or its type matches. An empty or null list sums to 0.
         /// </summary>
-        private static int GetPlanoQuantidade(IEnumerable<EmpresasPlanos>? planos, Func<EmpresasPlanos, bool> filtro)
-            => (planos ?? Enumerable.Empty<EmpresasPlanos>())
+        private static int GetPlanoQuantidade(IEnumerable<AcessoDados.Cadastros.EmpresasPlanos>? planos, Func<AcessoDados.Cadastros.EmpresasPlanos, bool> filtro)
+            => (planos ?? Enumerable.Empty<AcessoDados.Cadastros.EmpresasPlanos>())
                 .Where(plano => plano != null && filtro(plano))
                 .Sum(plano => plano.Quantidade);
 
-        private static decimal GetPlanoValor(IEnumerable<EmpresasPlanos>? planos, Func<EmpresasPlanos, bool> filtro)
-            => (planos ?? Enumerable.Empty<EmpresasPlanos>())
+        private static decimal GetPlanoValor(IEnumerable<AcessoDados.Cadastros.EmpresasPlanos>? planos, Func<AcessoDados.Cadastros.EmpresasPlanos, bool> filtro)
+            => (planos ?? Enumerable.Empty<AcessoDados.Cadastros.EmpresasPlanos>())
                 .Where(plano => plano != null && filtro(plano))
                 .Sum(plano => plano.Valor);
 
@@ -510,12 +510,12 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
         /// Only active APIs add to the value, matching the names listed by
         /// BuildGroupedApiDescription.
         /// </summary>
-        private static decimal GetApiValor(IEnumerable<EmpresasPlanosAPIs>? apis)
-            => (apis ?? Enumerable.Empty<EmpresasPlanosAPIs>())
+        private static decimal GetApiValor(IEnumerable<AcessoDados.Cadastros.EmpresasPlanosAPIs>? apis)
+            => (apis ?? Enumerable.Empty<AcessoDados.Cadastros.EmpresasPlanosAPIs>())
                 .Where(api => api != null && api.Ativo)
                 .Sum(api => api.Valor);
 
-        private static bool HasPlano(IEnumerable<EmpresasPlanos>? planos, int planoId, params string[] tiposPlano)
+        private static bool HasPlano(IEnumerable<AcessoDados.Cadastros.EmpresasPlanos>? planos, int planoId, params string[] tiposPlano)
         {
             // Blank types are dropped and the rest are trimmed and uppercased. This way the match
             // works the same as the plan type normalized in IsPlano.
@@ -523,15 +523,15 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 .Where(tipo => !string.IsNullOrWhiteSpace(tipo))
                 .Select(tipo => tipo.Trim().ToUpperInvariant()), StringComparer.OrdinalIgnoreCase);
 
-            return (planos ?? Enumerable.Empty<EmpresasPlanos>())
+            return (planos ?? Enumerable.Empty<AcessoDados.Cadastros.EmpresasPlanos>())
                 .Any(plano => IsPlano(plano, planoId, tiposEsperados));
         }
 
-        private static bool IsPlano62(EmpresasPlanos plano) => IsPlano(plano, 3, new HashSet<string>(new[] { "NFE62" }, StringComparer.OrdinalIgnoreCase));
+        private static bool IsPlano62(AcessoDados.Cadastros.EmpresasPlanos plano) => IsPlano(plano, 3, new HashSet<string>(new[] { "NFE62" }, StringComparer.OrdinalIgnoreCase));
 
-        private static bool IsPlano55(EmpresasPlanos plano) => IsPlano(plano, 2, new HashSet<string>(new[] { "NFE55", "NFE5565" }, StringComparer.OrdinalIgnoreCase));
+        private static bool IsPlano55(AcessoDados.Cadastros.EmpresasPlanos plano) => IsPlano(plano, 2, new HashSet<string>(new[] { "NFE55", "NFE5565" }, StringComparer.OrdinalIgnoreCase));
 
-        private static bool IsPlano(EmpresasPlanos plano, int planoId, HashSet<string> tiposEsperados)
+        private static bool IsPlano(AcessoDados.Cadastros.EmpresasPlanos plano, int planoId, HashSet<string> tiposEsperados)
         {
             if (plano == null)
             {

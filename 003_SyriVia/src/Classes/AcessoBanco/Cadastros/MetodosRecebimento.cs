@@ -72,7 +72,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     // delete result unchanged.
                     try
                     {
-                        AcessoBanco.Sis.Logs acessoLogBanco = new AcessoBanco.Sis.Logs();
+                        AcessoBanco.Logs acessoLogBanco = new AcessoBanco.Logs();
 
                         SyriVia.Classes.AcessoDados.Logs classeLogs = new AcessoDados.Logs();
 
@@ -168,7 +168,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     // the returned result.
                     try
                     {
-                        AcessoBanco.Sis.Logs acessoLogBanco = new AcessoBanco.Sis.Logs();
+                        AcessoBanco.Logs acessoLogBanco = new AcessoBanco.Logs();
 
                         SyriVia.Classes.AcessoDados.Logs classeLogs = new AcessoDados.Logs();
 
@@ -255,7 +255,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 {
                     try
                     {
-                        AcessoBanco.Sis.Logs acessoLogBanco = new AcessoBanco.Sis.Logs();
+                        AcessoBanco.Logs acessoLogBanco = new AcessoBanco.Logs();
 
                         SyriVia.Classes.AcessoDados.Logs classeLogs = new AcessoDados.Logs();
 
@@ -311,7 +311,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 {
                     try
                     {
-                        AcessoBanco.Sis.Logs acessoLogBanco = new AcessoBanco.Sis.Logs();
+                        AcessoBanco.Logs acessoLogBanco = new AcessoBanco.Logs();
 
                         SyriVia.Classes.AcessoDados.Logs classeLogs = new AcessoDados.Logs();
 

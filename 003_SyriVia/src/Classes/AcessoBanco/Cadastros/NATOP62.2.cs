@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Data.SqlClient;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using static SyriVia.CoreDados;
 using SyriVia;
 using SyriVia.BusinessObject;
 using System.Data;

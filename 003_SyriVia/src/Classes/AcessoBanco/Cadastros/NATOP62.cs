@@ -146,7 +146,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     // still reported as it came back from the database.
                     try
                     {
-                        var logs = new SyriVia.Classes.AcessoBanco.Cadastros.Logs();
+                        var logs = new SyriVia.Classes.AcessoBanco.Logs();
                         var logClasse = new SyriVia.Classes.AcessoDados.Logs();
 
                         logClasse.EmpresaID = _userBO.EmpresaID!.Value;
@@ -244,7 +244,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
                             try
                             {
-                                var logs = new SyriVia.Classes.AcessoBanco.Cadastros.Logs();
+                                var logs = new SyriVia.Classes.AcessoBanco.Logs();
                                 var logClasse = new SyriVia.Classes.AcessoDados.Logs();
 
                                 logClasse.EmpresaID = _userBO.EmpresaID!.Value;
@@ -328,7 +328,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 {
                     try
                     {
-                        var logs = new SyriVia.Classes.AcessoBanco.Cadastros.Logs();
+                        var logs = new SyriVia.Classes.AcessoBanco.Logs();
                         var logClasse = new SyriVia.Classes.AcessoDados.Logs();
 
                         logClasse.EmpresaID = _userBO.EmpresaID!.Value;
@@ -381,7 +381,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 {
                     try
                     {
-                        var logs = new SyriVia.Classes.AcessoBanco.Cadastros.Logs();
+                        var logs = new SyriVia.Classes.AcessoBanco.Logs();
                         var logClasse = new SyriVia.Classes.AcessoDados.Logs();
 
                         logClasse.EmpresaID = _userBO.EmpresaID!.Value;

@@ -57,11 +57,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 		/// nothing. It writes recordsTotal and recordsFiltered back into the datatable object
 		/// passed in.
 		/// </summary>
-		public List<OrdemdeServicoItens> SelectDataItensToDatatable(DataTableAjaxPostModelBO datatable, Guid OrdemServicoGUID)
+		public List<AcessoDados.Cadastros.OrdemdeServicoItens> SelectDataItensToDatatable(DataTableAjaxPostModelBO datatable, Guid OrdemServicoGUID)
 		{
 			if (_userBO == null) return null;
 
-			List<OrdemdeServicoItens> Lista = new List<OrdemdeServicoItens>();
+			List<AcessoDados.Cadastros.OrdemdeServicoItens> Lista = new List<AcessoDados.Cadastros.OrdemdeServicoItens>();
 			var strSQL = new StringBuilder();
 			string strFrom = @"       
 							FROM OrdemdeServicoItens o WITH (NOLOCK) 
@@ -138,7 +138,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 			{
 				foreach (DataRow item in dt.Rows)
 				{
-					OrdemdeServicoItens _classe = new OrdemdeServicoItens();
+					AcessoDados.Cadastros.OrdemdeServicoItens _classe = new AcessoDados.Cadastros.OrdemdeServicoItens();
 					_classe.OrdemdeServicoItemID = long.Parse(item["OrdemdeServicoItemID"].ToString());
 					_classe.GUID = (System.Guid)item["GUID"];
 					_classe.Discriminacao = item["Discriminacao"].ToString();

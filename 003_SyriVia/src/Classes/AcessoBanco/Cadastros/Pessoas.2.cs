@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using SyriVia.BusinessObject;
 using System;
-using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros

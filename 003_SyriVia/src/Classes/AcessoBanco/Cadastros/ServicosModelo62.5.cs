@@ -1,4 +1,3 @@
-using BoletoNetCore;
 using Newtonsoft.Json;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoBanco;
@@ -10,10 +9,8 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Diagnostics.Metrics;
-using System.Formats.Asn1;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Reflection.Metadata.Ecma335;
 using System.Text;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros

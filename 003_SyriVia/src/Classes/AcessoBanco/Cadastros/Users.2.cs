@@ -6,7 +6,6 @@ using SyriVia.BusinessObject;
 using System.Data.SqlClient;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using System.Text;
-using Microsoft.AspNetCore.Http;
 using System.Data.Common;
 
 namespace SyriVia.Classes.AcessoBanco.Cadastros

@@ -1,7 +1,6 @@
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Enuns;
-using MDF = SyncNFe_PDF.MeuDanfe;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -78,7 +77,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             return null;
         }
 
-        public List<UsersEmpresas> SelectEmpresasAcessoByUserID(int userId)
+        public List<AcessoDados.Cadastros.UsersEmpresas> SelectEmpresasAcessoByUserID(int userId)
         {
             UsersEmpresas bd = new UsersEmpresas(_userBO);
             return bd.SelectEmpresasAtivasByUserID(userId);

@@ -130,7 +130,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                 {
                     try
                     {
-                        BusinessObject.Logs log = new BusinessObject.Logs();
+                        AcessoBanco.Logs log = new AcessoBanco.Logs();
                         Classes.AcessoDados.Logs _Logs = new AcessoDados.Logs();
                         _Logs.EmpresaID = _userBO.EmpresaID.Value;
                         _Logs.CadastroID = _userBO.UserID.Value;
@@ -265,7 +265,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                     classe.GUID = (Guid)dt.Rows[0]["GUID"];
                     try
                     {
-                        BusinessObject.Logs log = new BusinessObject.Logs();
+                        AcessoBanco.Logs log = new AcessoBanco.Logs();
                         Classes.AcessoDados.Logs _Logs = new AcessoDados.Logs();
                         _Logs.EmpresaID = _userBO.EmpresaID.Value;
                         _Logs.CadastroID = _userBO.UserID.Value;
@@ -421,7 +421,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                 {
                     try
                     {
-                        BusinessObject.Logs log = new BusinessObject.Logs();
+                        AcessoBanco.Logs log = new AcessoBanco.Logs();
                         Classes.AcessoDados.Logs _Logs = new AcessoDados.Logs();
                         _Logs.EmpresaID = _userBO.EmpresaID.Value;
                         _Logs.CadastroID = _userBO.UserID.Value;

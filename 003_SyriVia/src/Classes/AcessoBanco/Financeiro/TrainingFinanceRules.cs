@@ -23,7 +23,7 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
             _cn = new Connection();
         }
 
-        public ContasReceber SelectByEmAbertoSyncHabilitacao(string cnpjCpf)
+        public AcessoDados.Financeiro.ContasReceber SelectByEmAbertoSyncHabilitacao(string cnpjCpf)
         {
             // Matches the document either as typed or after both sides pass through
             // fn_NormalizaDocumentoAlfanumerico, so formatted and unformatted documents find the
@@ -46,7 +46,7 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
             // "nothing open" from a database error.
             if (erro.Success && dt != null && dt.Rows.Count > 0)
             {
-                return new ContasReceber
+                return new AcessoDados.Financeiro.ContasReceber
                 {
                     ContaReceberID = int.Parse(dt.Rows[0]["ContaReceberID"].ToString()),
                     DataVencimento = DateTime.Parse(dt.Rows[0]["DataVencimento"].ToString())
@@ -55,7 +55,7 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
             return null;
         }
 
-        public ContasReceber SelectByEmAbertoSync(string cnpjCpf)
+        public AcessoDados.Financeiro.ContasReceber SelectByEmAbertoSync(string cnpjCpf)
         {
             // Unlike the activation lookup, this one excludes the system-purchase charge and
             // orders by due date, so TOP (1) returns the earliest open installment.
@@ -76,7 +76,7 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
 
             if (erro.Success && dt != null && dt.Rows.Count > 0)
             {
-                return new ContasReceber
+                return new AcessoDados.Financeiro.ContasReceber
                 {
                     ContaReceberID = int.Parse(dt.Rows[0]["ContaReceberID"].ToString()),
                     DataVencimento = DateTime.Parse(dt.Rows[0]["DataVencimento"].ToString())
@@ -89,7 +89,7 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
         /// Returns every receivable due today or earlier, newest first, including settled ones, so
         /// the caller can inspect Quitado and Status itself.
         /// </summary>
-        public List<ContasReceber> SelectByValidaClienteTreinamento(string cnpjCpf)
+        public List<AcessoDados.Financeiro.ContasReceber> SelectByValidaClienteTreinamento(string cnpjCpf)
         {
             // CONVERT to date drops the time of day, so a charge due later today still counts as
             // due.
@@ -108,13 +108,13 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
             var erro = new ErrorComando();
             DataTable dt = _cn.ExecutaSelect(ref erro);
 
-            var lista = new List<ContasReceber>();
+            var lista = new List<AcessoDados.Financeiro.ContasReceber>();
             // Returns an empty list, never null, on error or when no row matches.
             if (erro.Success && dt != null && dt.Rows.Count > 0)
             {
                 foreach (DataRow item in dt.Rows)
                 {
-                    lista.Add(new ContasReceber
+                    lista.Add(new AcessoDados.Financeiro.ContasReceber
                     {
                         ContaReceberID = int.Parse(item["ContaReceberID"].ToString()),
                         DataVencimento = DateTime.Parse(item["DataVencimento"].ToString()),

@@ -8,6 +8,16 @@ namespace SyriVia.Classes.AcessoDados.Financeiro
     /// </summary>
     public class ContasReceber
     {
+        /// <summary>
+        /// Values of Status: 0 open (a receber); 9 cancelled (set with Cancelado = 1, as the
+        /// reactivation does).
+        /// </summary>
+        public enum StatusConta
+        {
+            AReceber = 0,
+            Cancelado = 9
+        }
+
         private Int32 contaReceberID;
         private Nullable<Guid> guid;
         private Nullable<Int32> contaOrigemID;
