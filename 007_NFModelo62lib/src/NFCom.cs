@@ -11,7 +11,7 @@ namespace NFModelo62_lib
     public class NFCom
     {
         private long _notaFiscalID;
-        private InfoNFCom _infoNfcom;
+        private NF.InfoNFCom _infoNfcom;
         private X509Certificate2 _certificate;
         private StringBuilder logErros = new StringBuilder();
 
@@ -28,7 +28,7 @@ namespace NFModelo62_lib
         }
 
 
-        public InfoNFCom InfoNfcom
+        public NF.InfoNFCom InfoNfcom
         {
             get { return _infoNfcom; }
             set { _infoNfcom = value; }

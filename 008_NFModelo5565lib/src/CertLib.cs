@@ -2,7 +2,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace NFModelo5565_lib
 {
-    public class CertLib
+    public partial class CertLib
     {
         /// <summary>
         /// Exact, case-sensitive match on the full Subject DN. Returns the first match in

@@ -225,7 +225,11 @@ namespace NFModelo5565_lib
 		/// </summary>
 		ImportacaoContaPropria = 1,
 		ImportacaoContaOrdem,
-		ImportacaoEncomenda
+		ImportacaoEncomenda,
+		/// <summary>
+		/// Own-account import as the emitter names it; same code as ImportacaoContaPropria.
+		/// </summary>
+		ContaProprianaoinformada = ImportacaoContaPropria
 	}
 
     /// <summary>

@@ -130,7 +130,7 @@ namespace NFModelo5565_lib
                 ide.Uf = _EmitenteUF;
                 // NatOp is cut to its first 60 characters. A null NaturezaOperacao throws here.
                 ide.NatOp = classe.NaturezaOperacao.Substring(0, classe.NaturezaOperacao.Length >= 60 ? 60 : classe.NaturezaOperacao.Length);
-                ide.Consumidor = (classe.ConsumidorFinal ? eConsumidorFinal.ConsumidorFinal : eConsumidorFinal.ConsumidorNormal);
+                ide.Consumidor = (classe.ConsumidorFinal ? eConsumidorFinal.ConsumidorFinal : eConsumidorFinal.Nao);
                 ide.PresencaConsumidor = (ePresencaConsumidor)classe.PresencaComprador;
                 ide.CNPJIntermediador = classe.CNPJIntermediador;
                 ide.IDCadIntTran = classe.NomeUsuarioPerfilIntermediador;

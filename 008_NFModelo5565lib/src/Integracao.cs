@@ -1,7 +1,5 @@
 using NFModelo5565_lib;
-using NFModelo5565_lib.EnvioXML;
 using NFModelo5565_lib.NF;
-using NFModelo5565_lib.Exceptions;
 
 namespace NFModelo5565_lib
 {

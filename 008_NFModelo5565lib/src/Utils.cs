@@ -166,50 +166,49 @@ namespace NFModelo5565_lib
         /// XPath lookup through the namespace manager; a missing node gives "" just as an empty
         /// node does.
         /// </summary>
-        public static String getElementText(XmlNode parent, XmlNamespaceManager nsmgr, String path)
+        public static String getElementText(XmlNode node, XmlNamespaceManager nsmgr, String xpath)
         {
-            XmlNode node = parent.SelectSingleNode(path, nsmgr);
-            if (node == null)
+            XmlNode found = node.SelectSingleNode(xpath, nsmgr);
+            if (found == null)
                 return "";
-            return node.InnerText;
+            return found.InnerText;
         }
 
-        public static void getElementText(XmlNode parent, XmlNamespaceManager nsmgr, String path, out DateTime data)
+        public static void getElementText(XmlNode node, XmlNamespaceManager nsmgr, String xpath, out DateTime value)
         {
-            if (!DateTime.TryParse(getElementText(parent, nsmgr, path), out data))
-                data = DateTime.MinValue;
+            if (!DateTime.TryParse(getElementText(node, nsmgr, xpath), out value))
+                value = DateTime.MinValue;
         }
 
         /// <summary>
         /// A failed parse sets TimeSpan.MinValue, a negative span, not zero.
         /// </summary>
-        public static void getElementText(XmlNode parent, XmlNamespaceManager nsmgr, String path, out TimeSpan hora)
+        public static void getElementText(XmlNode node, XmlNamespaceManager nsmgr, String xpath, out TimeSpan value)
         {
-            if (!TimeSpan.TryParse(getElementText(parent, nsmgr, path), out hora))
-                hora = TimeSpan.MinValue;
+            if (!TimeSpan.TryParse(getElementText(node, nsmgr, xpath), out value))
+                value = TimeSpan.MinValue;
         }
 
-        public static void getElementText(XmlNode parent, XmlNamespaceManager nsmgr, String path, out int i)
+        public static void getElementText(XmlNode node, XmlNamespaceManager nsmgr, String xpath, out int value)
         {
-            if (!Int32.TryParse(getElementText(parent, nsmgr, path), out i))
-                i = 0;
+            if (!Int32.TryParse(getElementText(node, nsmgr, xpath), out value))
+                value = 0;
         }
 
-        public static void getElementText(XmlNode parent, XmlNamespaceManager nsmgr, String path, out long i)
+        public static void getElementText(XmlNode node, XmlNamespaceManager nsmgr, String xpath, out long value)
         {
-            if (!Int64.TryParse(getElementText(parent, nsmgr, path), out i))
-                i = 0;
+            if (!Int64.TryParse(getElementText(node, nsmgr, xpath), out value))
+                value = 0;
         }
 
         /// <summary>
-        /// Dots become commas before parsing with the current culture, so "10.50" reads as 10.50
-        /// under a comma-decimal culture; under a dot-decimal culture it may parse to a different
-        /// value.
+        /// The layout writes decimals with a dot, so the text is read in the invariant culture:
+        /// "10.50" reads as 10.50 whatever the machine's culture.
         /// </summary>
-        public static void getElementText(XmlNode parent, XmlNamespaceManager nsmgr, String path, out decimal d)
+        public static void getElementText(XmlNode node, XmlNamespaceManager nsmgr, String xpath, out decimal value)
         {
-            if (!Decimal.TryParse(getElementText(parent, nsmgr, path).Replace(".", ","), out d))
-                d = 0m;
+            if (!Decimal.TryParse(getElementText(node, nsmgr, xpath), NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+                value = 0m;
         }
 
         /// <summary>

@@ -40,11 +40,9 @@ namespace NFModelo5565_lib
                         p.SetValue(_object, Int32.TryParse(val, out i) ? i : 0, null);
                         break;
                     case "Decimal":
-                        // Same comma conversion as getElementText, so parsing follows the current
-                        // culture.
-                        val = val.Replace(".", ",");
+                        // Read like getElementText: the layout's dot decimals in the invariant culture.
                         decimal d;
-                        p.SetValue(_object, Decimal.TryParse(val, out d) ? d : 0, null);
+                        p.SetValue(_object, Decimal.TryParse(val, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out d) ? d : 0, null);
                         break;
                     case "DateTime":
                         DateTime date;

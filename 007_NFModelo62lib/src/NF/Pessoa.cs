@@ -25,13 +25,13 @@ namespace NFModelo62_lib.NF
         public string Cnpj
         {
             get { return _cnpj; }
-            set { _cnpj = NF.Utils.limpaNaoNumerico(value); }
+            set { _cnpj = NFModelo62_lib.Utils.limpaNaoNumerico(value); }
         }
 
         public string Cpf
         {
             get { return _cpf; }
-            set { _cpf = NF.Utils.limpaNaoNumerico(value); }
+            set { _cpf = NFModelo62_lib.Utils.limpaNaoNumerico(value); }
         }
 
         public string Nome
@@ -60,7 +60,7 @@ namespace NFModelo62_lib.NF
                 // "ISENTO" and "ISENTA" in any case are both stored as "ISENTO"; anything else
                 // keeps only digits. A null value throws here because of ToUpper.
                 _ie = (value.ToUpper() == "ISENTO" || value.ToUpper() == "ISENTA") ? "ISENTO" :
-                                                                                     NF.Utils.limpaNaoNumerico(value);
+                                                                                     NFModelo62_lib.Utils.limpaNaoNumerico(value);
             }
         }
 

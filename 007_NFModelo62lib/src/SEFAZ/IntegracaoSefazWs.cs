@@ -12,7 +12,7 @@ namespace NFModelo62_lib.SEFAZ
     /// Sends NFCom requests to the tax-authority endpoint chosen by environment, version and UF. A
     /// fresh NFComWS with the current certificate is built per call.
     /// </summary>
-    public class IntegracaoSefazWs : NFModelo62_lib.ISefazWS
+    public class IntegracaoSefazWs : NFModelo62_lib.SEFAZ.ISefazWS
     {
 
         private HttpClient _httpClient;

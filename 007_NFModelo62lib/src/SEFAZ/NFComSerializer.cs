@@ -1,4 +1,3 @@
-using NFModelo62_lib.Classes;
 using NFModelo62_lib.ItemNF;
 using NFModelo62_lib.ItemNF.Impostos;
 using NFModelo62_lib.NF;
@@ -15,7 +14,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Schema;
-using Utils;
 
 namespace NFModelo62_lib.SEFAZ
 {

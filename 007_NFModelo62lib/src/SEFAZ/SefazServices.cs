@@ -31,8 +31,13 @@ namespace NFModelo62_lib.SEFAZ
     public enum eStatusLoteNFCom
     {
         /// <summary>
-        /// The only status named; any other returned code is not an authorisation.
+        /// The only authorising code; any other returned code is not an authorisation.
         /// </summary>
-        Autorizado = 100
+        Autorizado = 100,
+
+        /// <summary>
+        /// The batch is done: NFCom is answered at once, so a concluded batch is an authorised one.
+        /// </summary>
+        Concluido = Autorizado
     }
 }

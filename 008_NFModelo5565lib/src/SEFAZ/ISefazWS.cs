@@ -18,6 +18,15 @@ namespace NFModelo5565_lib.SEFAZ
         Processado = 104,
         EmProcessamento = 105,
         NaoLocalizado = 106,
+        /// <summary>108: service paused for a short while; the emitter resends after 15 minutes.</summary>
+        Suspenso = 108,
+        /// <summary>100: the note's own authorisation code, read from a synchronous reply.</summary>
+        Sucesso = 100,
+        /// <summary>The emitter's names for a batch received but not yet processed (103) and processed (104).</summary>
+        LOTE_NAO_PROCESSADO = LoteRecebido,
+        LOTE_PROCESSADO = Processado,
+        /// <summary>A processed batch whose protocols have been read.</summary>
+        Concluido = Processado,
     }
     /// <summary>
     /// Contract for the tax authority's web services. Each call takes a SOAP header and an XML

@@ -623,7 +623,7 @@ namespace NFModelo5565_lib.SEFAZ
                 ret = await PoliticaTransmissaoNFe.ExecutarAsync(requisicao, dados =>
                 {
                     return web_service.RecepcaoLote(cabecalho, dados.XmlAssinado);
-                }, reason: null, aoAgendarNovaTentativa: aoAgendarNovaTentativa, antesDeTransmitir: antesDeTransmitir);
+                }, aguardar: null, aoAgendarNovaTentativa: aoAgendarNovaTentativa, antesDeTransmitir: antesDeTransmitir);
                 // This is updated only after a successful reply.
                 _data_ultimo_envio = DateTime.Now;
             }

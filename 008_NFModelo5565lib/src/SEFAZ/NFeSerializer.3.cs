@@ -78,9 +78,9 @@ public partial class NFeSerializer
        // produces IPINT with the CST alone.
        switch (p_ipi.CST)
        {
-           case eCST_IPI.ENT_RecuperacaoCredito:
-           case eCST_IPI.ENT_OutrasEntradas:
-           case eCST_IPI.SAI_Tributada_Normal:
+           case eCST_IPI.EntradaRecuperacaoCredito:
+           case eCST_IPI.OutrasEntradas:
+           case eCST_IPI.SaidaTributada:
            case eCST_IPI.OutrasSaidas:
                ipitrib = doc.CreateElement("IPITrib");
                ipiinfo.AppendChild(ipitrib);
@@ -162,7 +162,7 @@ public partial class NFeSerializer
 
            // Any CST not listed above also falls back to PISOutr. In this branch the values are
            // written with two decimals, unlike in PISAliq.
-           case eCST_PIS.PISOutrasOperacoes:
+           case eCST_PIS.OutrasOperacoes:
            default:
                xpisaliq = doc.CreateElement("PISOutr");
                Utils.insertXmlElement(doc, xpisaliq, "CST", ((int)p_pis.CST).int2str(2));
@@ -221,7 +221,7 @@ public partial class NFeSerializer
                break;
 
            // Unlisted CST values also end up in COFINSOutr.
-           case eCST_COFINS.COFINSOutrasOperacoes:
+           case eCST_COFINS.OutrasOperacoes:
            default:
                xcofinstrib = doc.CreateElement("COFINSOutr");
                Utils.insertXmlElement(doc, xcofinstrib, "CST", ((int)p_cofins.CST).int2str(2));

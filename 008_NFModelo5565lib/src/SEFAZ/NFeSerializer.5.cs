@@ -1,23 +1,17 @@
-using GeraNFe_Lib;
 using NFModelo5565_lib.NF;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using NFe.Certificado;
 using SyriVia;
 using SyriVia.Classes;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
-using System.Runtime.Intrinsics.Arm;
-using SyriVia.Certificado;
 using NFModelo5565_lib.SEFAZ;
-using GeraNFe_Lib.Modelos;
 using System.Globalization;
 using System.Security.AccessControl;
-using SEFAZ.Models;
 using SyriVia.Classes.Funcoes;
 
 namespace NFModelo5565_lib.SEFAZ
@@ -339,7 +333,7 @@ namespace NFModelo5565_lib.SEFAZ
 
             Utils.insertXmlElement(doc, ide, "cMunFG", _nfe.InfoNfe.Identificacao.Codigo_Municipio.ToString("0######"));
 
-            bool cpOk = _nfe.InfoNfe.Identificacao.PresencaConsumidor == ePresencaConsumidor.OperacaoNaoPresencialPelaInternet;
+            bool cpOk = _nfe.InfoNfe.Identificacao.PresencaConsumidor == ePresencaConsumidor.Internet;
             bool destOk = _nfe.InfoNfe.Destinatario?.Endereco != null;
             bool entregaOk = _nfe.InfoNfe.Entrega != null;
 

@@ -4,11 +4,8 @@ using System.Xml;
 
 
 using NFModelo5565_lib.NF;
-using NFModelo5565_lib.DestinatarioTI;
-using NFModelo5565_lib.RefECF;
 using NFModelo5565_lib.ItemNF;
 using NFModelo5565_lib.ItemNF.Impostos;
-using NFModelo5565_lib.TotalNF;
 using NFModelo5565_lib.TotalRTC;
 
 

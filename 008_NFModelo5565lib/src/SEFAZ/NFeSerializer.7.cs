@@ -23,7 +23,7 @@ namespace NFModelo5565_lib.SEFAZ
             // The binder resolves each relative path against el and writes the value into the
             // issqn property named by nameof. Renaming a property in the model keeps these
             // bindings valid, but renaming an XML tag does not.
-            var binder = new BinderNFe.XmlBinder(el, _nsmgr, issqn);
+            var binder = new XmlBinder(el, _nsmgr, issqn);
             binder.SetValue("./nfe:vBC", nameof(issqn.Base_Calculo));
             binder.SetValue("./nfe:vAliq", nameof(issqn.Aliquota));
             binder.SetValue("./nfe:vISSQN", nameof(issqn.Valor));
@@ -36,7 +36,7 @@ namespace NFModelo5565_lib.SEFAZ
             binder.SetValue("./nfe:vDescCond", nameof(issqn.DescCond));
             binder.SetValue("./nfe:vISSRet", nameof(issqn.ISSRet));
             binder.SetValue("./nfe:indISS", nameof(issqn.indISS));
-            binder.SetValue("./nfe:cServico", nameof(issqn.Servico));
+            binder.SetValue("./nfe:cServico", nameof(issqn.Codigo_Servico));
             // Both cMunFG and cMun write to Codidgo_municipio. Because cMun is read after cMunFG,
             // a present cMun wins. Whether an absent cMun leaves the cMunFG value in place depends
             // on how the binder handles a missing node.
@@ -60,7 +60,7 @@ namespace NFModelo5565_lib.SEFAZ
 
             // Paths are relative to the total node and descend into retTrib. The node passed must
             // be the parent of retTrib, not retTrib itself.
-            var binder = new NFModelo5565_lib.SEFAZ.BinderNFe.XmlBinder(total, _nsmgr, _nfe.InfoNfe.Totais.Retencoes);
+            var binder = new NFModelo5565_lib.XmlBinder(total, _nsmgr, _nfe.InfoNfe.Totais.Retencoes);
             binder.SetValue("./nfe:retTrib/nfe:vRetPIS", nameof(_nfe.InfoNfe.Totais.Retencoes.PIS));
             binder.SetValue("./nfe:retTrib/nfe:vRetCOFINS", nameof(_nfe.InfoNfe.Totais.Retencoes.COFINS));
             binder.SetValue("./nfe:retTrib/nfe:vRetCSLL", nameof(_nfe.InfoNfe.Totais.Retencoes.CSLL));
@@ -80,7 +80,7 @@ namespace NFModelo5565_lib.SEFAZ
             // the parent of ISSQNtot.
             _nfe.InfoNfe.Totais.ISSQN = new ISSQNTotal();
 
-            var binder = new NFModelo5565_lib.SEFAZ.BinderNFe.XmlBinder(total, _nsmgr, _nfe.InfoNfe.Totais.ISSQN);
+            var binder = new NFModelo5565_lib.XmlBinder(total, _nsmgr, _nfe.InfoNfe.Totais.ISSQN);
             binder.SetValue("./nfe:ISSQNtot/nfe:vServ", nameof(_nfe.InfoNfe.Totais.ISSQN.Servico));
             binder.SetValue("./nfe:ISSQNtot/nfe:vBC", nameof(_nfe.InfoNfe.Totais.ISSQN.Base_Calculo));
             binder.SetValue("./nfe:ISSQNtot/nfe:vISS", nameof(_nfe.InfoNfe.Totais.ISSQN.ISS));
@@ -105,7 +105,7 @@ namespace NFModelo5565_lib.SEFAZ
             // the parent of ICMSTot.
             _nfe.InfoNfe.Totais.ICMS = new ICMSTotal();
 
-            var binder = new NFModelo5565_lib.SEFAZ.BinderNFe.XmlBinder(total, _nsmgr, _nfe.InfoNfe.Totais.ICMS);
+            var binder = new NFModelo5565_lib.XmlBinder(total, _nsmgr, _nfe.InfoNfe.Totais.ICMS);
             binder.SetValue("./nfe:ICMSTot/nfe:vBC", nameof(_nfe.InfoNfe.Totais.ICMS.Base_Calculo));
             binder.SetValue("./nfe:ICMSTot/nfe:vICMS", nameof(_nfe.InfoNfe.Totais.ICMS.Valor_ICMS));
             binder.SetValue("./nfe:ICMSTot/nfe:vICMSDeson", nameof(_nfe.InfoNfe.Totais.ICMS.ICMSDeson));

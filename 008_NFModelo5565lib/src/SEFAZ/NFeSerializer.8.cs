@@ -171,14 +171,12 @@ namespace NFModelo5565_lib.SEFAZ
         {
             _nfe.InfoNfe.Transporte.Retencao = new RetencaoTransp();
             var retBinder = new XmlBinder(transporte, _nsmgr, _nfe.InfoNfe.Transporte.Retencao);
-            // These child paths carry no nfe prefix, unlike every other path in this file, so they
-            // only match elements that are in no namespace.
-            retBinder.SetValue("./nfe:retTransp/vServ", "Servico");
-            retBinder.SetValue("./nfe:retTransp/vBCRet", "Base_ICMS");
-            retBinder.SetValue("./nfe:retTransp/pICMSRet", "Aliquota_ICMS");
-            retBinder.SetValue("./nfe:retTransp/vICMSRet", "ICMS");
-            retBinder.SetValue("./nfe:retTransp/CFOP", "CFOP");
-            retBinder.SetValue("./nfe:retTransp/cMunFG", "Codigo_Municipio");
+            retBinder.SetValue("./nfe:retTransp/nfe:vServ", "Servico");
+            retBinder.SetValue("./nfe:retTransp/nfe:vBCRet", "Base_ICMS");
+            retBinder.SetValue("./nfe:retTransp/nfe:pICMSRet", "Aliquota_ICMS");
+            retBinder.SetValue("./nfe:retTransp/nfe:vICMSRet", "ICMS");
+            retBinder.SetValue("./nfe:retTransp/nfe:CFOP", "CFOP");
+            retBinder.SetValue("./nfe:retTransp/nfe:cMunFG", "Codigo_Municipio");
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using Microsoft.VisualBasic.CompilerServices;
 using System.Security.Cryptography;
 using System.Xml;
 
@@ -19,12 +18,10 @@ namespace NFModelo5565_lib.SEFAZ
             {
                 int modFrete;
                 this._nfe.InfoNfe.Transporte = new Transporte();
-                // This XPath is absolute, so it resolves from the document root and not from _o1.
-                // It only finds modFrete when the node belongs to a document rooted at NFe/infNFe.
-                Utils.getElementText(_o1, this._nsmgr, "/nfe:NFe/nfe:infNFe/nfe:transp/nfe:modFrete", out modFrete);
+                Utils.getElementText(_o1, this._nsmgr, "./nfe:modFrete", out modFrete);
                 // The number is cast straight to the enum without a range check. A value with no
                 // named member is kept as a bare number.
-                this._nfe.InfoNfe.Transporte.Modalidade = (SyriVia.Biblioteca.eModalidadeFrete)modFrete;
+                this._nfe.InfoNfe.Transporte.Modalidade = (eModalidadeFrete)modFrete;
                 this._nfe.InfoNfe.Transporte.Transportador = new Transportador();
                 // A carrier object is created even when transporta is absent, so all of its fields
                 // may end up holding whatever getElementText returns for a missing element.

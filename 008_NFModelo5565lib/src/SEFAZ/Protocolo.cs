@@ -29,7 +29,7 @@ namespace NFModelo5565_lib.SEFAZ
 
         private XmlNode _infProt;
 
-        public NFModelo5565_lib.SEFAZ.eAmbiente Ambiente
+        public eAmbiente Ambiente
         {
             get
             {

@@ -1,0 +1,22 @@
+using System;
+
+namespace NFModelo62_lib.NF
+{
+    /// <summary>Address of the issuer or the recipient (enderEmit / enderDest).</summary>
+    [Serializable]
+    public class Endereco
+    {
+        public string Logradouro { get; set; }
+        public string Numero { get; set; }
+        public string Complemento { get; set; }
+        public string Bairro { get; set; }
+        public int Codigo_municipio { get; set; }
+        public string Municipio { get; set; }
+        public string Uf { get; set; }
+        public string Cep { get; set; }
+        /// <summary>Country code; zero or less leaves cPais and xPais out.</summary>
+        public int Codigo_pais { get; set; }
+        public string Pais { get; set; }
+        public string Fone { get; set; }
+    }
+}
