@@ -91,7 +91,7 @@ namespace SyriVia
                 : (environmentReader ?? System.Environment.GetEnvironmentVariable)("SYNCNFE_CERTIFICATE_STORAGE_ROOT");
             if (!string.IsNullOrWhiteSpace(configurado))
             {
-                if (!Path.IsPathRooted(configurado.Trim()))
+                if (!Path.IsPathFullyQualified(configurado.Trim()))
                     throw new InvalidOperationException("O armazenamento privado de certificados precisa ter um caminho absoluto.");
                 return Path.GetFullPath(configurado.Trim());
             }

@@ -120,7 +120,7 @@ namespace SyriVia
         /// The digits of the text read as a number; text with no digits gives 0, e.g. an IE
         /// "ISENTO" or "000" gives 0.
         /// </summary>
-        public static long FiltraNumeros(string texto, int formatoNumerico)
+        public static long FiltraNumeros(string texto, long formatoNumerico)
         {
             string digitos = FiltraNumeros(texto).TrimStart('0');
             return digitos.Length == 0 ? 0L : long.TryParse(digitos, NumberStyles.None, CultureInfo.InvariantCulture, out long numero) ? numero : 0L;
@@ -390,27 +390,16 @@ namespace SyriVia
             return enderecos.Length == 0 ? "Não informado" : string.Join("\n", enderecos);
         }
 
-        /// <summary>Description of the fiscal model a trial sign-up asked for (55, 62, 21, 22, NFSe...).</summary>
-        public static string GetDescricaoModeloTeste(string modelo, bool comModelo)
+        /// <summary>
+        /// Description of the fiscal model a trial sign-up asked for, by its trial code: 2 is the
+        /// NF-e (model 55), any other code the NFCom (model 62), as the trial plans are chosen.
+        /// With comModelo the model number follows, e.g. "NF-e (Modelo 55)".
+        /// </summary>
+        public static string GetDescricaoModeloTeste(int? modelo, bool comModelo)
         {
-            string codigo = (modelo ?? string.Empty).Trim();
-            string descricao;
-            switch (codigo.ToUpperInvariant())
-            {
-                case "55": descricao = "NF-e"; break;
-                case "65": descricao = "NFC-e"; break;
-                case "62": descricao = "NFCom"; break;
-                case "21": descricao = "Nota Fiscal de Serviço de Comunicação"; break;
-                case "22": descricao = "Nota Fiscal de Serviço de Telecomunicação"; break;
-                case "2122":
-                case "21/22": descricao = "Nota Fiscal de Serviço de Comunicação/Telecomunicação"; break;
-                case "NFSE":
-                case "SE":
-                case "99": descricao = "NFS-e"; break;
-                case "": return "Não informado";
-                default: return codigo;
-            }
-            return comModelo && codigo.All(char.IsDigit) ? descricao + " (Modelo " + codigo + ")" : descricao;
+            bool nfe = modelo == 2;
+            string descricao = nfe ? "NF-e" : "NFCom";
+            return comModelo ? descricao + " (Modelo " + (nfe ? "55" : "62") + ")" : descricao;
         }
         #endregion
 
@@ -432,6 +421,13 @@ namespace SyriVia
         public static string GetPublicSiteUrl(string caminho)
         {
             return CombineUrl(GetPublicSiteBaseUrl(), caminho);
+        }
+
+        /// <summary>The path on the public site's host served on another port, e.g. ("chat.php", 8443) gives "http://host:8443/chat.php".</summary>
+        public static string GetPublicSiteUrl(string caminho, int porta)
+        {
+            var site = new UriBuilder(GetPublicSiteBaseUrl()) { Port = porta };
+            return CombineUrl(site.Uri.GetLeftPart(UriPartial.Authority), caminho);
         }
 
         public static string GetPublicSiteLoginUrl()

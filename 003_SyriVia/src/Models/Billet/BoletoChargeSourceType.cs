@@ -10,13 +10,15 @@ namespace SyriVia.Models.Billet
     }
 
     /// <summary>
-    /// Unknown means it cannot be told whether the external charge exists.
+    /// Unknown means it cannot be told whether the external charge exists; Unspecified is a
+    /// result whose provider never set the state.
     /// </summary>
     public enum BoletoExternalCreationState
     {
-        NotAttempted = 0,
-        NotCreated = 1,
-        Created = 2,
-        Unknown = 3
+        Unspecified = 0,
+        NotAttempted = 1,
+        NotCreated = 2,
+        Created = 3,
+        Unknown = 4
     }
 }
