@@ -277,7 +277,9 @@ namespace NFModeloServicoNacional_lib
             }
 
             string normalized = StringUtils.NormalizeFiscalText(value, false);
-            return MailAddress.TryCreate(normalized, out MailAddress? address) &&
+            MailAddress? address;
+            try { address = new MailAddress(normalized); } catch (FormatException) { address = null; }
+            return address != null &&
                    string.Equals(address.Address, normalized, StringComparison.OrdinalIgnoreCase)
                 ? normalized
                 : null;

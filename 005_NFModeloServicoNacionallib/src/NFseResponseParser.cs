@@ -22,7 +22,7 @@ public static class NfseResponseParser
         {
             // 4xx is a definitive rejection except 408 and 429, which like 5xx leave the outcome
             // Uncertain because the request may still have been processed.
-            NfseOutcomeKind kind = status >= 400 && status < 500 && statusCode != System.Net.HttpStatusCode.RequestTimeout && statusCode != System.Net.HttpStatusCode.TooManyRequests
+            NfseOutcomeKind kind = status >= 400 && status < 500 && statusCode != System.Net.HttpStatusCode.RequestTimeout && statusCode != (System.Net.HttpStatusCode)429
                 ? NfseOutcomeKind.Rejected
                 : NfseOutcomeKind.Uncertain;
             return new NfseTransportResult(kind, status, body, null, null, ExtractMessage(body), null);
