@@ -21,7 +21,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
         /// Metodo reponsável por adicionar novo registro ao banco de dados.
         /// </summary>
         /// <returns>Retorna um Objeto tipo ErrorComando.</returns>
-        public ErrorComando InsertImportada(List<SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada> nfs, List<NFModelo2122_Importada_Itens> nf_Itens, bool importada, bool ZerarNumeroNF2122Mes, int NumeroIncialNF21, bool ZerarNumeroNF21Serie)
+        public ErrorComando InsertImportada(List<SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada> nfs, List<SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada_Itens> nf_Itens, bool importada, bool ZerarNumeroNF2122Mes, int NumeroIncialNF21, bool ZerarNumeroNF21Serie)
         {
             if (_userBO != null)
             {

@@ -1,10 +1,6 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
-using BaseFilter;
-using Transaction;
-using SyriVia.Classes.AcessoDados.CCE;
-using SyriVia.CrossCuting;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 {
@@ -44,7 +40,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 
             // ExecutaSelect reports failure through this object instead of throwing, so Success
             // has to be checked before the table is used.
-            SyriVia.Classes.ErrorComando error = new SyriVia.Classes.ErrorComando();
+            SyriVia.ErrorComando error = new SyriVia.ErrorComando();
             // Both reads use WITH (NOLOCK) and may return uncommitted data.
             DataTable tabela = _cn.ExecutaSelect(ref error);
 
@@ -164,7 +160,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             // exists.
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
 
-            SyriVia.Classes.ErrorComando error = new SyriVia.Classes.ErrorComando();
+            SyriVia.ErrorComando error = new SyriVia.ErrorComando();
             // Errors are reported through error.Success and not by an exception.
             DataTable tabela = _cn.ExecutaSelect(ref error);
 

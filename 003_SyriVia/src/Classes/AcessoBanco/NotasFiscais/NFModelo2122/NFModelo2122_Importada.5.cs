@@ -8,15 +8,8 @@ using System.Text;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 {
-    public class NFModelo2122_Importada
+    public partial class NFModelo2122_Importada
     {
-        private Connection _cn;
-        private UsuarioBO _userBO;
-        private long _notaFiscalID;
-        
-
-        public int NumeroNF { get; set; }
-
         public List<AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada> SelectListByXYZ(object XYZ)
         {
             // Without a user this returns null instead of querying. Callers get null for both "no

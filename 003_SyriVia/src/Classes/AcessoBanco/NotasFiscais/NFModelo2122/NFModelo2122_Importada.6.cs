@@ -170,7 +170,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                 _cn.ComandoSQL.Parameters.AddWithValue("@Cancelado", filtroCancelado.Value);
             }
 
-            Classes.ErrorComando error = new Classes.ErrorComando();
+            SyriVia.ErrorComando error = new SyriVia.ErrorComando();
             DataTable dt = _cn.ExecutaSelect(ref error);
 
             List<NotasFiscaisCopy.NotasFiscais> nfsm7li = new List<NotasFiscaisCopy.NotasFiscais>();
@@ -234,7 +234,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Inicio", Inicio));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Fim", Fim));
 
-            Classes.ErrorComando error = new Classes.ErrorComando();
+            SyriVia.ErrorComando error = new SyriVia.ErrorComando();
             DataTable dt = _cn.ExecutaSelect(ref error);
             if (dt != null && dt.Rows.Count > 0)
             {

@@ -14,11 +14,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
     /// every message and must be set before either log method runs, because getLogUpdate calls
     /// ToLower on it.
     /// </summary>
-    public class NFModelo2122_Importada
+    public partial class NFModelo2122_Importada
     {
-        private string strItem;
-
-        public int NumeroNF { get; set; }
 
         #region LOG
         /// <summary>

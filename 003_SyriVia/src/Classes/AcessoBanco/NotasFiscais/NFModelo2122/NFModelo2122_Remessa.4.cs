@@ -1,6 +1,5 @@
 #region Using public
 	using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
-	using SyriVia.Classes.Logs;
 	using System.Collections.Generic;
 	using System;
 	using System.Data.SqlClient;
@@ -36,7 +35,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			// The parameter name must match the @RemessaId placeholder in the text above. It is
 			// added to the shared command object held by _cn.
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@RemessaId", RemessaId));
-			SyriVia.Classes.AcessoDados.ErrorComando error = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando error = new SyriVia.ErrorComando();
 			DataTable dt = _cn.ExecutaSelect(ref error);
 			// A null object is returned on a failed command, a null table or zero rows. Only the
 			// first row is read, since RemessaId is the primary key.
@@ -106,7 +105,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 				WHERE r.GUID = @GUID");
 			_cn.ComandoSQL.CommandText = sqlCmd;
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
-			SyriVia.Classes.AcessoDados.ErrorComando error = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando error = new SyriVia.ErrorComando();
 			DataTable dt = _cn.ExecutaSelect(ref error);
 			if (error.Success && dt != null && dt.Rows.Count > 0)
 			{
@@ -165,7 +164,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 				WHERE XYZ = @XYZ");
 			_cn.ComandoSQL.CommandText = sqlCmd;
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@XYZ", XYZ));
-			SyriVia.Classes.AcessoDados.ErrorComando error = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando error = new SyriVia.ErrorComando();
 			DataTable dt = _cn.ExecutaSelect(ref error);
 			if (error.Success && dt != null && dt.Rows.Count > 0)
 			{
@@ -228,7 +227,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@Ano", Ano));
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@Mes", Mes));
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@Status", Status));
-			SyriVia.Classes.AcessoDados.ErrorComando error = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando error = new SyriVia.ErrorComando();
 			DataTable dt = _cn.ExecutaSelect(ref error);
 			// Unlike the select methods, this checks neither _userBO nor error.Success. A failed
 			// command that returns no table yields 0, the same as "no batches".
@@ -244,7 +243,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			}
 		}
 		//##############################################################################################################################
-		public AcessoDados.ErrorComando Update_NFModelo2122_Importada_RemessaId_SetNUll(int RemessaID, SyriVia.Enuns.eStatus Status)
+		public SyriVia.ErrorComando Update_NFModelo2122_Importada_RemessaId_SetNUll(int RemessaID, SyriVia.Enuns.eStatus Status)
 		{
 			if (_userBO != null)
 			{
@@ -270,7 +269,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			{
 				// LinhasAfetadas = -1 marks that nothing was run. The message text names
 				// UpdateCancelar even though this is the detach action.
-				return new AcessoDados.ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação UpdateCancelar. UsuarioBO é NULL." };
+				return new SyriVia.ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação UpdateCancelar. UsuarioBO é NULL." };
 			}
 		}
 		#region Log

@@ -1,4 +1,3 @@
-using SyriVia.AccessoDados.Comandos;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados;
 using System;
@@ -57,7 +56,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 					//gerando log
 					try
 					{
-						BancoDados.EvmemexCommerce.Logs lgBD = new BancoDados.EvmemexCommerce.Logs(null);
+						Logs lgBD = new Logs(null);
 
 						ClassesAcessoDados.Logs lg = new ClassesAcessoDados.Logs();
 						lg.EmpresaID = _userBO.EmpresaID.Value;
@@ -139,7 +138,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 					//gerando log
 					try
 					{
-						BancoDados.EvmemexCommerce.Logs lgBD = new BancoDados.EvmemexCommerce.Logs(null);
+						Logs lgBD = new Logs(null);
 
 						ClassesAcessoDados.Logs lg = new ClassesAcessoDados.Logs();
 						lg.EmpresaID = _userBO.EmpresaID.Value;
@@ -222,7 +221,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 					//gerando log
 					try
 					{
-						BancoDados.EvmemexCommerce.Logs lgBD = new BancoDados.EvmemexCommerce.Logs(null);
+						Logs lgBD = new Logs(null);
 
 						ClassesAcessoDados.Logs lg = new ClassesAcessoDados.Logs();
 						lg.EmpresaID = _userBO.EmpresaID.Value;
@@ -275,7 +274,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 					//gerando log
 					try
 					{
-						BancoDados.EvmemexCommerce.Logs lgBD = new BancoDados.EvmemexCommerce.Logs(null);
+						Logs lgBD = new Logs(null);
 
 						ClassesAcessoDados.Logs lg = new ClassesAcessoDados.Logs();
 						lg.EmpresaID = _userBO.EmpresaID.Value;
@@ -324,7 +323,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 					//gerando log
 					try
 					{
-						BancoDados.EvmemexCommerce.Logs lgBD = new BancoDados.EvmemexCommerce.Logs(null);
+						Logs lgBD = new Logs(null);
 
 						ClassesAcessoDados.Logs lg = new ClassesAcessoDados.Logs();
 						lg.EmpresaID = _userBO.EmpresaID.Value;

@@ -1,5 +1,5 @@
 using SyriVia.BusinessObject;
-using SyriVia.Classes.Funcoes.NotaFiscal;
+using SICI_NFModelo2122 = SyriVia.Classes.Funcoes.NotaFiscal.SICI_NFModelo2122;
 using System;
 using System.Collections.Generic;
 using System.Data;

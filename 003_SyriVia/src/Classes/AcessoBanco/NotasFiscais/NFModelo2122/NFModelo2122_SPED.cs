@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
-using Microsoft.AspNetCore.Http;
 using SyriVia.BusinessObject;
 using SyriVia.Classes;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;

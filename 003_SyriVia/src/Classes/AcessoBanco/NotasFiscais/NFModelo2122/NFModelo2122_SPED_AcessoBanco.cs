@@ -6,10 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using SyriVia.Classes.AcessoDados;
-using SyriVia.Classes.AcessoDados.Controllers;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
-using SyriVia.Classes.AcessoDados.Usuarios;
-using SyriVia.Classes.Funcoes.TratarDados;
 using SyriVia.Models;
 using NFModelo2122_SPEDModel = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_SPED;
 
@@ -43,7 +40,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 
             // Empty pieces are dropped and the rest trimmed, so "1, ,0" gives ["1","0"]. An empty
             // result adds no cancellation filter at all.
-            string[] canceladoValores = cancelado.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            string[] canceladoValores = cancelado.Split(',').Select(valor => valor.Trim()).Where(valor => valor.Length > 0).ToArray();
 
             // Each value gets an indexed placeholder, so ["1","0"] becomes "s.Cancelado in
             // (@Cancelado0, @Cancelado1)". The names must match those bound in the parameter loop

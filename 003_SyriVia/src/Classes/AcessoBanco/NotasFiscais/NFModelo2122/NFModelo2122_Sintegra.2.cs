@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SyriVia;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
-using SyriVia.Classes.AcessoDados.EventoLogs;
-using SyriVia.Parameters;
 using SyriVia.BusinessObject;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
-using SyriVia.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Data;

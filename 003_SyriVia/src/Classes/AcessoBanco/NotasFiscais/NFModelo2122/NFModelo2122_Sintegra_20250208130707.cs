@@ -1,6 +1,5 @@
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
-using SyriVia.Classes.NFSe;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -3,8 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using SyriVia.Classes;
 using SyriVia.Classes.AcessoDados.NotasFiscais;
-using MDFeMonitor.Classes;
-using SyriVia.Classes.NFe;
 using SyriVia.BusinessObject;
 using NFModelo5565_BO = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565;
 

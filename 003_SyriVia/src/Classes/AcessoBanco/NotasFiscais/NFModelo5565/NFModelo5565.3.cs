@@ -6,7 +6,6 @@ using System.Linq;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.Classes.ServicoSEFAZ;
 using SyriVia.Services.Fiscal;
 using System.Data.SqlClient;
 

@@ -4,15 +4,10 @@ using System.Data;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.Classes.Xml.XMLSefaz;
-using SyriVia.Classes.Xml.XMLSefaz.Modelo55;
 using SyriVia.BusinessObject;
-using SyriVia.Fake;
-using SyriVia.Utils;
 using System.Xml.Serialization;
 using System.Linq;
 using SyriVia.Classes.AcessoDados;
-using SyriVia.Classes.Xml.XMLSefaz.Modelo55.TransmissaoSincrona;
 using SyriVia.Classes.AcessoDados.NotasFiscais;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
@@ -267,13 +262,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         public FilteredInvoiceStopCancellationResultBO PreviewFilteredStopCancellation(DataTableAjaxPostModelBO datatable)
         {
             var guids = ResolveFilteredGuids(datatable);
-            return ExecuteStopCancellation(guids, false, string.Empty, BuildReleaseFilterSummary(datatable));
+            return ExecuteStopCancellation(guids, false, string.Empty, BuildReleaseFilterSummary(datatable, null));
         }
 
         public FilteredInvoiceStopCancellationResultBO StopCancellationFiltered(DataTableAjaxPostModelBO datatable, string protocol)
         {
             var guids = ResolveFilteredGuids(datatable);
-            return ExecuteStopCancellation(guids, true, protocol, BuildReleaseFilterSummary(datatable));
+            return ExecuteStopCancellation(guids, true, protocol, BuildReleaseFilterSummary(datatable, null));
         }
 
         public FilteredInvoiceStopCancellationResultBO StopCancellation(Guid guid, string protocol = null)

@@ -6,8 +6,6 @@ using SyriVia.Classes;
 using SyriVia.Classes.AcessoDados;
 using SyriVia.BusinessObject;
 using System.Data.SqlClient;
-using SyncNFe_PDF;
-using SyriVia.Extensions;
 using SyriVia.Services.Fiscal;
 using System.Text;
 

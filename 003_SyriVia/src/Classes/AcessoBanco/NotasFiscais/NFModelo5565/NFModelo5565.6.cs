@@ -4,10 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using SyriVia.BusinessObject;
 using SyriVia.Classes;
-using SyriVia.Classes.AcessoDados.CTe;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.Classes.AcessoDados.SPED_X8X10;
-using SyriVia.Classes.Models.Logs;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 {

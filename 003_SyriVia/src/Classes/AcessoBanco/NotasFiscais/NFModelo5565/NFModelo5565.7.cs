@@ -1,5 +1,4 @@
 using SyriVia.BusinessObject;
-using SyriVia.Classes.AcessoDados.NotasFiscais.NFeItem;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
 using System;
 using System.Collections.Generic;

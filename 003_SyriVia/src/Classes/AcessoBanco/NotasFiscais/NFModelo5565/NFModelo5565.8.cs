@@ -5,14 +5,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
-using SyriVia.Classes.NParameter;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.Classes.Security;
 using System.Collections;
-using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo6566;
-using SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo6566;
-using SyriVia.Classes.AcessoDados.Socket;
-using SyriVia.Classes.SocketClient;
 using QRCoder;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565

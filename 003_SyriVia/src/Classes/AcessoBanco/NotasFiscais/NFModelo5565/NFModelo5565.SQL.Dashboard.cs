@@ -1,11 +1,8 @@
 using Newtonsoft.Json.Linq;
-using Nfe.Classes.Auxiliar;
-using Nfe.Classes.BusinessObjects;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using SyriVia.Classes.Auxiliar;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 {
@@ -204,7 +201,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             // The XFILTRO_STATUS and XFILTRO_ERRO placeholders are replaced only after the whole
             // query is built, so the raw-string literals above stay free of interpolation;
             // renaming a placeholder without updating this line leaves invalid SQL.
-            _cn.ComandoSQL.CommandText = sb.ToString().Replace("XFILTRO_STATUS", filtroStatusDashboard, StringComparison.Ordinal).Replace("XFILTRO_ERRO", filtroErroDashboard, StringComparison.Ordinal);
+            _cn.ComandoSQL.CommandText = sb.ToString().Replace("XFILTRO_STATUS", filtroStatusDashboard).Replace("XFILTRO_ERRO", filtroErroDashboard);
             // The command object is shared, so parameters left by an earlier query are cleared
             // first.
             _cn.ComandoSQL.Parameters.Clear();

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using SyriVia;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.Classes.AcessoDados.NotasFiscais.Operacoes.Envio;
 using SyriVia.BusinessObject;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
@@ -195,7 +194,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             _cn.ComandoSQL.Parameters.Add("@Cidade", SqlDbType.VarChar, 20).Value = DataTableRequestPolicy.GetColumnSearch(datatable, "Cidade");
             _cn.ComandoSQL.Parameters.Add("@TipoEmpresa", SqlDbType.Char, 1).Value = tipoEmpresa;
 
-            var erro = new SyriVia.BusinessObject.ErrorComando();
+            var erro = new SyriVia.ErrorComando();
             var dt = _cn.ExecutaSelect(ref erro);
 
             // A database error is raised as an exception instead of returning a partial or empty

@@ -1,5 +1,6 @@
 using SyriVia.Classes.AcessoDados.NotasFiscais;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
+using Dados = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -1410,7 +1411,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// Returns null, not an empty list, when the note has no referenced documents. Each field
         /// is parsed from text, so a null numeric column throws FormatException.
         /// </summary>
-        public List<NFModelo5565_Referenciado> Referenciado_SelectByNotaFiscalID(long NotaFiscalID)
+        public List<Dados.NFModelo5565_Referenciado> Referenciado_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT ID, NotaFiscalID, ChaveNFe, CodigoUF, AnoMes, CNPJ, Modelo, Serie, Numero
@@ -1423,10 +1424,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                List<NFModelo5565_Referenciado> vTabela = new List<NFModelo5565_Referenciado>();
+                List<Dados.NFModelo5565_Referenciado> vTabela = new List<Dados.NFModelo5565_Referenciado>();
                 foreach (DataRow linha in tab.Rows)
                 {
-                    vTabela.Add(new NFModelo5565_Referenciado
+                    vTabela.Add(new Dados.NFModelo5565_Referenciado
                     {
                         ID = long.Parse(linha["ID"].ToString()),
                         NotaFiscalID = long.Parse(linha["NotaFiscalID"].ToString()),
@@ -1448,7 +1449,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// TipoEmpresa goes through NormalizarTipoEmpresa, so null or unexpected values arrive as
         /// 'J'. NotaFiscalID is unboxed directly and must be bigint in the database.
         /// </summary>
-        public List<NFModelo5565_GrupoAutorizacao> GrupoAutorizacao_SelectByNotaFiscalID(long NotaFiscalID)
+        public List<Dados.NFModelo5565_GrupoAutorizacao> GrupoAutorizacao_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT NFGrupoAutorizacaoID, NotaFiscalID, Nome, TipoEmpresa, CNPJCPF 
@@ -1461,10 +1462,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                List<NFModelo5565_GrupoAutorizacao> vTabela = new List<NFModelo5565_GrupoAutorizacao>();
+                List<Dados.NFModelo5565_GrupoAutorizacao> vTabela = new List<Dados.NFModelo5565_GrupoAutorizacao>();
                 foreach (DataRow linha in tab.Rows)
                 {
-                    vTabela.Add(new NFModelo5565_GrupoAutorizacao
+                    vTabela.Add(new Dados.NFModelo5565_GrupoAutorizacao
                     {
                         NFGrupoAutorizacaoID = long.Parse(linha["NFGrupoAutorizacaoID"].ToString()),
                         NotaFiscalID = (long)linha["NotaFiscalID"],
@@ -1482,7 +1483,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// Reads only the first row. Codigo_Mun and CRT are unboxed as int, so a NULL in either
         /// throws. Codigo_Pais becomes null when the column is NULL.
         /// </summary>
-        public NFModelo5565_Emitente Emitente_SelectByNotaFiscalID(long NotaFiscalID)
+        public Dados.NFModelo5565_Emitente Emitente_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT ID, NotaFiscalID, CNPJCPF, Razao, NomeFantasia, IE, IEST, IM, CNAE, 
@@ -1496,7 +1497,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_Emitente()
+                return new Dados.NFModelo5565_Emitente()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     NotaFiscalID = long.Parse(tab.Rows[0]["NotaFiscalID"].ToString()),
@@ -1528,7 +1529,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// Codigo_Pais and IndicadorIE become null when the column is NULL. Codigo_Mun must not be
         /// NULL.
         /// </summary>
-        public NFModelo5565_Destinatario Destinatario_SelectByNotaFiscalID(long NotaFiscalID)
+        public Dados.NFModelo5565_Destinatario Destinatario_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT ID, NotaFiscalID, CNPJCPF, Razao, NomeFantasia, IE, IEST, IM, CNAE, 
@@ -1543,7 +1544,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_Destinatario()
+                return new Dados.NFModelo5565_Destinatario()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     NotaFiscalID = long.Parse(tab.Rows[0]["NotaFiscalID"].ToString()),
@@ -1581,7 +1582,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// Exterior becomes null when the column is NULL. Returns null when the note has no pickup
         /// location.
         /// </summary>
-        public NFModelo5565_LocalRetirada LocalRetirada_SelectByNotaFiscalID(long NotaFiscalID)
+        public Dados.NFModelo5565_LocalRetirada LocalRetirada_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT ID, NotaFiscalID, CNPJCPF, Logradouro, Numero, Complemento, Bairro, Codigo_Mun, Municipio, UF, CEP, Exterior
@@ -1594,7 +1595,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_LocalRetirada()
+                return new Dados.NFModelo5565_LocalRetirada()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     NotaFiscalID = long.Parse(tab.Rows[0]["NotaFiscalID"].ToString()),
@@ -1613,7 +1614,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_LocalEntrega LocalEntrega_SelectByNotaFiscalID(long NotaFiscalID)
+        public Dados.NFModelo5565_LocalEntrega LocalEntrega_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT ID, NotaFiscalID, CNPJCPF, Logradouro, Numero, Complemento, Bairro, Codigo_Mun, Municipio, UF, CEP, Exterior
@@ -1626,7 +1627,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_LocalEntrega()
+                return new Dados.NFModelo5565_LocalEntrega()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     NotaFiscalID = long.Parse(tab.Rows[0]["NotaFiscalID"].ToString()),
@@ -1645,7 +1646,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_Transporte Transporte_SelectByNotaFiscalID(long NotaFiscalID)
+        public Dados.NFModelo5565_Transporte Transporte_SelectByNotaFiscalID(long NotaFiscalID)
         {
             // TOP 1 with ORDER BY ID DESC takes the newest transport row when a note has more than
             // one.
@@ -1664,7 +1665,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_Transporte()
+                return new Dados.NFModelo5565_Transporte()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -1701,7 +1702,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public List<NFModelo5565_Cobranca> Cobranca_SelectByNotaFiscalID(long NotaFiscalID)
+        public List<Dados.NFModelo5565_Cobranca> Cobranca_SelectByNotaFiscalID(long NotaFiscalID)
         {
             // Ordered by Tipo descending, then by due date.
             var sql = string.Format(@"
@@ -1716,10 +1717,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                List<NFModelo5565_Cobranca> vTabela = new List<NFModelo5565_Cobranca>();
+                List<Dados.NFModelo5565_Cobranca> vTabela = new List<Dados.NFModelo5565_Cobranca>();
                 foreach (DataRow linha in tab.Rows)
                 {
-                    vTabela.Add(new NFModelo5565_Cobranca
+                    vTabela.Add(new Dados.NFModelo5565_Cobranca
                     {
                         ID = long.Parse(linha["ID"].ToString()),
                         NotaFiscalID = long.Parse(linha["NotaFiscalID"].ToString()),
@@ -1734,7 +1735,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public List<NFModelo5565_Pagamentos> Pagamentos_SelectByNotaFiscalID(long NotaFiscalID)
+        public List<Dados.NFModelo5565_Pagamentos> Pagamentos_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT ID, NotaFiscalID, FormaPagamento, MeioPagamento, ValorPagamento, Descricao, TipoIntegracaoTEF_POS, CnpjOperadora, BandeiraOperadora, NumeroOperacao, CnpjBeneficiario, IdentificacaoTerminalPagamento
@@ -1747,10 +1748,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                List<NFModelo5565_Pagamentos> vTabela = new List<NFModelo5565_Pagamentos>();
+                List<Dados.NFModelo5565_Pagamentos> vTabela = new List<Dados.NFModelo5565_Pagamentos>();
                 foreach (DataRow linha in tab.Rows)
                 {
-                    vTabela.Add(new NFModelo5565_Pagamentos
+                    vTabela.Add(new Dados.NFModelo5565_Pagamentos
                     {
                         ID = long.Parse(linha["ID"].ToString()),
                         NotaFiscalID = long.Parse(linha["NotaFiscalID"].ToString()),
@@ -1775,7 +1776,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// Each total except Data_Prestacao_ISSQN and Regtrib_ISSQN is required. A NULL value makes
         /// decimal.Parse throw, so the whole load fails.
         /// </summary>
-        public NFModelo5565_Totais Totais_SelectByNotaFiscalID(long NotaFiscalID)
+        public Dados.NFModelo5565_Totais Totais_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT ID, NotaFiscalID, BaseCalculo_ICMS, Valor_ICMS, ICMS_Deson, BaseCalculo_ICMSST, Valor_ICMSST, Total_Prod_Serv, 
@@ -1796,7 +1797,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_Totais()
+                return new Dados.NFModelo5565_Totais()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     NotaFiscalID = long.Parse(tab.Rows[0]["NotaFiscalID"].ToString()),
@@ -1853,7 +1854,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public List<NFModelo5565_Itens> Itens_SelectByNotaFiscalID(long NotaFiscalID)
+        public List<Dados.NFModelo5565_Itens> Itens_SelectByNotaFiscalID(long NotaFiscalID)
         {
             // Items are ordered by NFItenID so that the item order matches insertion order.
             var sql = string.Format(@"
@@ -1871,10 +1872,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                List<NFModelo5565_Itens> vTabela = new List<NFModelo5565_Itens>();
+                List<Dados.NFModelo5565_Itens> vTabela = new List<Dados.NFModelo5565_Itens>();
                 foreach (DataRow linha in tab.Rows)
                 {
-                    NFModelo5565_Itens vItens = new NFModelo5565_Itens();
+                    Dados.NFModelo5565_Itens vItens = new Dados.NFModelo5565_Itens();
                     vItens.NFItenID = long.Parse(linha["NFItenID"].ToString());
                     vItens.NotaFiscalID = long.Parse(linha["NotaFiscalID"].ToString());
                     vItens.Tipo = linha["Tipo"].ToString();
@@ -1921,7 +1922,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// <summary>
         /// The lookup matches both the note and the item. Only the first row is used.
         /// </summary>
-        public NFModelo5565_Itens_ICMS Itens_ICMS_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_Itens_ICMS Itens_ICMS_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             var sql = string.Format(@"
             SELECT ID, GUID, NFItenID, NotaFiscalID, Tipo, CST, IVA, Aliquota, ReducaoBaseCalculo, BaseCalculo, Valor,
@@ -1944,7 +1945,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_Itens_ICMS()
+                return new Dados.NFModelo5565_Itens_ICMS()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2000,7 +2001,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_Itens_ICMS_InterEstaduais Itens_ICMS_InterEstaduais_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_Itens_ICMS_InterEstaduais Itens_ICMS_InterEstaduais_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             var sql = string.Format(@"
             SELECT ID, GUID, NFItenID, NotaFiscalID, Tipo, BaseCalculoICMSUFDestino, AliquotaICMSUFDestino, ValorICMSUFDestino, ValorICMSUFRemetente,
@@ -2015,7 +2016,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_Itens_ICMS_InterEstaduais()
+                return new Dados.NFModelo5565_Itens_ICMS_InterEstaduais()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2036,7 +2037,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_itens_IPI Itens_IPI_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_itens_IPI Itens_IPI_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             var sql = string.Format(@"
             SELECT ID, GUID, NFItenID, NotaFiscalID, ClasseEnquadramento,
@@ -2051,7 +2052,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_itens_IPI()
+                return new Dados.NFModelo5565_itens_IPI()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2073,7 +2074,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_itens_Imposto_Importacao Itens_Imposto_Importacao_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_itens_Imposto_Importacao Itens_Imposto_Importacao_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             // TOP 1 with ORDER BY ID DESC keeps the newest import tax row for the item.
             var sql = string.Format(@"
@@ -2089,7 +2090,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_itens_Imposto_Importacao()
+                return new Dados.NFModelo5565_itens_Imposto_Importacao()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2106,7 +2107,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_itens_Declaracao_Importacao Itens_Declaracao_Importacao_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_itens_Declaracao_Importacao Itens_Declaracao_Importacao_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             var sql = string.Format(@"
             SELECT ID, GUID, NFItenID, NotaFiscalID, NumeroDI, DataDI, LocalDesembaraco, UFDesembaraco, DataDesembaraco, ViaTransporte, ValorAFRMM, 
@@ -2121,7 +2122,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_itens_Declaracao_Importacao()
+                return new Dados.NFModelo5565_itens_Declaracao_Importacao()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2147,7 +2148,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// Looks up by note only, without an item ID, and returns the first import declaration row
         /// found. Row order is not specified.
         /// </summary>
-        public NFModelo5565_itens_Declaracao_Importacao Itens_Declaracao_Importacao_SelectByNotaFiscalID_Unico(long NotaFiscalID)
+        public Dados.NFModelo5565_itens_Declaracao_Importacao Itens_Declaracao_Importacao_SelectByNotaFiscalID_Unico(long NotaFiscalID)
         {
             var sql = string.Format(@"
             SELECT ID, GUID, NFItenID, NotaFiscalID, NumeroDI, DataDI, LocalDesembaraco, UFDesembaraco, DataDesembaraco, ViaTransporte, ValorAFRMM, 
@@ -2161,7 +2162,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_itens_Declaracao_Importacao()
+                return new Dados.NFModelo5565_itens_Declaracao_Importacao()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2183,7 +2184,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_itens_PIS Itens_PIS_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_itens_PIS Itens_PIS_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             var sql = string.Format(@"
             SELECT ID, GUID, NFItenID, NotaFiscalID, Tipo, CST, BaseCalculo, Quantidade, Aliquota, AliquotaReais, Valor
@@ -2197,7 +2198,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_itens_PIS()
+                return new Dados.NFModelo5565_itens_PIS()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2215,7 +2216,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_itens_COFINS Itens_COFINS_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_itens_COFINS Itens_COFINS_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             var sql = string.Format(@"
             SELECT ID, GUID, NFItenID, NotaFiscalID, Tipo, CST, BaseCalculo, Quantidade, Aliquota, AliquotaReais, Valor
@@ -2229,7 +2230,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_itens_COFINS()
+                return new Dados.NFModelo5565_itens_COFINS()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2247,7 +2248,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_itens_ISSQN Itens_ISSQN_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_itens_ISSQN Itens_ISSQN_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             var sql = string.Format(@"
             SELECT ID, NFItenID, NotaFiscalID, Tipo, BaseCalculo, Valor, Aliquota, CodigoMunicipioFatoGerador, ItemListaServicos, 
@@ -2263,7 +2264,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_itens_ISSQN()
+                return new Dados.NFModelo5565_itens_ISSQN()
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     NFItenID = long.Parse(tab.Rows[0]["NFItenID"].ToString()),
@@ -2290,7 +2291,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             return null;
         }
 
-        public NFModelo5565_itens_Combustivel Itens_Combustivel_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
+        public Dados.NFModelo5565_itens_Combustivel Itens_Combustivel_SelectByNotaFiscalID(long NotaFiscalID, long NFItenID)
         {
             // Only the newest fuel row per item is used, through ORDER BY ID DESC.
             var sql = string.Format(@"
@@ -2309,7 +2310,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_itens_Combustivel
+                return new Dados.NFModelo5565_itens_Combustivel
                 {
                     ID = long.Parse(tab.Rows[0]["ID"].ToString()),
                     GUID = (Guid)tab.Rows[0]["GUID"],
@@ -2614,7 +2615,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// <summary>
         /// ID is parsed as int. Returns null when the note has no technical contact row.
         /// </summary>
-        public NFModelo5565_ResponsavelTecnico ResponsavelTecnico_SelectByNotaFiscalID(long NotaFiscalID)
+        public Dados.NFModelo5565_ResponsavelTecnico ResponsavelTecnico_SelectByNotaFiscalID(long NotaFiscalID)
         {
             var sql = string.Format(@"SELECT ID, NotaFiscalID, CNPJ, Contato, Email, TeleFone  " +
                     "FROM NFModelo5565_ResponsavelTecnico WITH (NOLOCK) " +
@@ -2626,7 +2627,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             DataTable tab = cn.ExecutaSelect(ref error);
             if (tab != null && tab.Rows.Count > 0)
             {
-                return new NFModelo5565_ResponsavelTecnico()
+                return new Dados.NFModelo5565_ResponsavelTecnico()
                 {
                     ID = int.Parse(tab.Rows[0]["ID"].ToString()),
                     NotaFiscalID = (long)tab.Rows[0]["NotaFiscalID"],

@@ -74,7 +74,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// </summary>
         public bool Insert_NFModelo5565(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565 classe)
         {
-            var dados = new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565(usuarioBO);
+            var dados = new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565.NFModelo5565(usuarioBO);
             ErrorComando retorno = dados.Insert(classe);
             Sucesso = TrackResult(retorno);
             // The generated key is copied even when the insert failed, so callers should check
@@ -214,7 +214,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 
         public bool Update_NFModelo5565(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565 classe)
         {
-            var dados = new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565(usuarioBO);
+            var dados = new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565.NFModelo5565(usuarioBO);
             // Update results are returned only. Sucesso and LastMessage still hold the outcome of
             // the last insert, so read the return value rather than those properties after an
             // update.
@@ -279,7 +279,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         {
             // Uses the user passed as the argument, not the one given to the constructor, so a
             // delete can run under a different user than the inserts.
-            var dados = new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565(usuarioBO);
+            var dados = new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565.NFModelo5565(usuarioBO);
             // Removes the invoice identified by guid from all of its tables. The other two
             // arguments are passed as null and false.
             dados.DeleteAllTables(guid, null, false);
@@ -287,7 +287,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 
         public void Delete(Guid guid, UsuarioBO usuarioBO)
         {
-            var dados = new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565(usuarioBO);
+            var dados = new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565.NFModelo5565(usuarioBO);
             // Removes the invoice by guid through DeleteException, under the caller's user rather
             // than the constructor's.
             dados.DeleteException(guid);

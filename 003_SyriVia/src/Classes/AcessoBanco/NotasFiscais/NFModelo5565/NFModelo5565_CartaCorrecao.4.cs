@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.Classes.AcessoDB;
 using SyriVia.Models.Funcoes;
 using System;
 using System.Collections.Generic;

@@ -145,7 +145,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 {
                     tipoAmbiente = 2;
                 }
-                Bloco(5, "Validando notas selecionadas");
+                var selecao = new CopyAllNFModelo55CadastroBulkSelection { progresso = progresso, selected = selected };
+                ProgressBulk(5, "Validando notas selecionadas", 0, selecao);
                 ExecutarNonQuery(@"
 CREATE TABLE #NotasSolicitadas (Ordinal int NOT NULL PRIMARY KEY, SourceGuid uniqueidentifier NOT NULL UNIQUE,
     NewGuid uniqueidentifier NOT NULL UNIQUE);
@@ -181,7 +182,7 @@ SELECT N.NotaFiscalID, N.Serie, R.Ordinal
 FROM #NotasSolicitadas R JOIN dbo.NFModelo5565 N ON N.GUID = R.SourceGuid
 WHERE N.EmpresaID = @EmpresaID AND N.Modelo = 55;", cancellationToken, P("@EmpresaID", empresaId));
                 if (sourceSummary.Rows.Count != selected.Count) throw new InvalidOperationException("Uma ou mais NF-e de origem não pertencem à empresa da sessão ou não são modelo 55.");
-                Bloco(15, "Reservando numeração");
+                ProgressBulk(15, "Reservando numeração", 0, selecao);
                 // The application lock is keyed by company and series, so concurrent copies into
                 // the same series run one after the other. Owner 'Transaction' means it is
                 // released only at commit or rollback. sp_getapplock returns a negative value on
@@ -242,9 +243,10 @@ WHERE SCHEMA_NAME(T.schema_id) = 'dbo' AND T.name IN (" + tableList + ") ORDER B
                     .Where(r => !Convert.ToBoolean(r["is_identity"]) && !Convert.ToBoolean(r["is_computed"]) && Convert.ToInt32(r["system_type_id"]) != 189)
                     .GroupBy(r => r["Tabela"].ToString(), StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.Select(r => r["Coluna"].ToString()).ToList(), StringComparer.OrdinalIgnoreCase);
+                var loader = new TableLoader { columns = columns };
                 if (!columns.ContainsKey("NFModelo5565") || !columns.ContainsKey("NFModelo5565_Itens") || !columns.ContainsKey("NFModelo5565_Emitente"))
                     throw new InvalidOperationException("Tabelas principais da NF-e não encontradas.");
-                Bloco(35, "Copiando dados das notas");
+                ProgressBulk(35, "Copiando dados das notas", 0, selecao);
                 // MERGE with an always-false ON clause is used instead of INSERT...SELECT because
                 // only MERGE lets OUTPUT read source columns (S.NotaFiscalID, S.GUID) next to
                 // inserted values. That pairing fills #NotaMap, which every later child-table copy
@@ -252,7 +254,7 @@ WHERE SCHEMA_NAME(T.schema_id) = 'dbo' AND T.name IN (" + tableList + ") ORDER B
                 ExecutarNonQuery($@"
 DECLARE @InicioParadaUtc datetime2(3) = SYSUTCDATETIME();
 MERGE dbo.NFModelo5565 AS T USING #SourceNotes AS S ON 1 = 0
-WHEN NOT MATCHED THEN INSERT ({Lista("NFModelo5565", true)}) VALUES ({Valores("NFModelo5565", true)})
+WHEN NOT MATCHED THEN INSERT ({loader.GetColumnList("NFModelo5565", true)}) VALUES ({loader.GetInsertValues("NFModelo5565", true)})
 OUTPUT S.NotaFiscalID, inserted.NotaFiscalID, S.GUID, inserted.GUID, inserted.Numero, S.PermitirIbsCbs
 INTO #NotaMap (OldNotaFiscalID, NewNotaFiscalID, SourceGuid, NewGuid, Numero, PermitirIbsCbs);", cancellationToken,
                     P("@EmpresaID", empresaId), P("@CadastroID", cadastroId), P("@DataEmissao", agora), P("@TipoAmbiente", tipoAmbiente), P("@ComErro", !opcoes.LiberarEnvio));
@@ -287,26 +289,26 @@ FROM dbo.NFModelo5565_Emitente S JOIN #NotaMap M ON M.OldNotaFiscalID = S.NotaFi
                 foreach (var table in childTables.Where(columns.ContainsKey))
                 {
                     ExecutarNonQuery($@"
-INSERT INTO dbo.{Q(table)} ({Lista(table)}) SELECT {Valores(table)}
+INSERT INTO dbo.{Q(table)} ({loader.GetColumnList(table)}) SELECT {loader.GetInsertValues(table)}
 FROM dbo.{Q(table)} S JOIN #NotaMap M ON M.OldNotaFiscalID = S.NotaFiscalID
 {(Eq(table, "NFModelo5565_Totais_IBSCBS") ? "WHERE M.PermitirIbsCbs = 1" : "")};", cancellationToken, P("@CadastroID", cadastroId));
                 }
-                Bloco(55, "Copiando itens", selected.Count);
+                ProgressBulk(55, "Copiando itens", selected.Count, selecao);
                 // Same MERGE ON 1 = 0 pattern as for the headers. OUTPUT pairs each old NFItenID
                 // with its new identity so that #ItemMap can drive the copy of item tax tables.
                 ExecutarNonQuery($@"
 MERGE dbo.NFModelo5565_Itens AS T
 USING (SELECT I.*, M.NewNotaFiscalID, M.PermitirIbsCbs FROM dbo.NFModelo5565_Itens I JOIN #NotaMap M ON M.OldNotaFiscalID = I.NotaFiscalID) AS S ON 1 = 0
-WHEN NOT MATCHED THEN INSERT ({Lista("NFModelo5565_Itens")}) VALUES ({Valores("NFModelo5565_Itens").Replace("M.NewNotaFiscalID", "S.NewNotaFiscalID")})
+WHEN NOT MATCHED THEN INSERT ({loader.GetColumnList("NFModelo5565_Itens")}) VALUES ({loader.GetInsertValues("NFModelo5565_Itens").Replace("M.NewNotaFiscalID", "S.NewNotaFiscalID")})
 OUTPUT S.NFItenID, inserted.NFItenID, S.NewNotaFiscalID, S.PermitirIbsCbs INTO #ItemMap;", cancellationToken, P("@CadastroID", cadastroId));
-                Bloco(80, "Copiando tributos dos itens", selected.Count);
+                ProgressBulk(80, "Copiando tributos dos itens", selected.Count, selecao);
 
                 // Item tax tables that are missing are skipped. IBS/CBS rows follow the
                 // PermitirIbsCbs flag stored per item in #ItemMap.
                 foreach (var table in itemDetailTables.Where(columns.ContainsKey))
                 {
                     ExecutarNonQuery($@"
-INSERT INTO dbo.{Q(table)} ({Lista(table)}) SELECT {Valores(table, false, true)}
+INSERT INTO dbo.{Q(table)} ({loader.GetColumnList(table)}) SELECT {loader.GetInsertValues(table, false, true)}
 FROM dbo.{Q(table)} S JOIN #ItemMap M ON M.OldNFItenID = S.NFItenID
 {(Eq(table, "NFModelo5565_Itens_IBSCBS") ? "WHERE M.PermitirIbsCbs = 1" : "")};", cancellationToken, P("@CadastroID", cadastroId));
                 }
@@ -351,7 +353,7 @@ FROM dbo.{Q(table)} S JOIN #ItemMap M ON M.OldNFItenID = S.NFItenID
                         logs.Insert(log);
                     } catch { }
                 }
-                Bloco(100, "Cópia concluída", selected.Count);
+                ProgressBulk(100, "Cópia concluída", selected.Count, selecao);
             }
             catch (Exception ex)
             {

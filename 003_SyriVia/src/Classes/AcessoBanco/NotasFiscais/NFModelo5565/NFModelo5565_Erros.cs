@@ -33,7 +33,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 
         public NFModelo5565_Erros(UsuarioBO userBO = null)
         {
-            _cn = new Classes.Connection();
+            _cn = new SyriVia.Connection();
             _userBO = userBO;
         }
 

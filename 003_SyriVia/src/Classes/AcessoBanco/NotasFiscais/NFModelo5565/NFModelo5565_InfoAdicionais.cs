@@ -6,16 +6,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Net.Mail;
 using System.Net.Mime;
-using SyriVia.Util;
-using SyriVia.Extensions;
-using SyriVia.Classes.AcessoBanco.Boleto;
-using SyriVia.Classes.AcessoDados.Boleto;
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.Classes.AcessoDados.NotasFiscais.UF35;
-using SyriVia.Classes.AcessoDados.Enum;
-using SyriVia.Classes.Impostos;
-using SyriVia.Classes.Util;
 using SyriVia.BusinessObject;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565

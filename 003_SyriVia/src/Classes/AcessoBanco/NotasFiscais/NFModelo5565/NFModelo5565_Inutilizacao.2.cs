@@ -1,4 +1,3 @@
-global using SyriVia.extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,6 @@ using System.Data;
 using System.Text;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using Database;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 {

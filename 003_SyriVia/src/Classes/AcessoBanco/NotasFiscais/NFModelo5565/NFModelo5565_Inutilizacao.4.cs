@@ -11,11 +11,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
     /// delete and per-field changes. Every select needs a user object and returns null when there
     /// is none.
     /// </summary>
-    public class NFModelo5565_Inutilizacao
+    public partial class NFModelo5565_Inutilizacao
     {
-        Connection _cn;
-        UsuarioBO _userBO;
-        string strItem;
 
         public SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Inutilizacao SelectByID(long ID)
         {

@@ -107,7 +107,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.CommandText = sqlCommand;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID.Value));
                 // Only the digits of the CNPJ are stored.
-                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CNPJ", SyriVia.Models.Funcoes.Utils.FiltraNumeros(classe.CNPJ)));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CNPJ", SyriVia.Utils.FiltraNumeros(classe.CNPJ)));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@UF", classe.UF));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", classe.TipoAmbiente));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Modelo", classe.Modelo));

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using ErrorComando = SyriVia.Classes.AcessoDados.ErrorComando;
+using ErrorComando = SyriVia.ErrorComando;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565;
 
@@ -23,7 +23,7 @@ public class NFModelo5565_Itens
     string strItem = "NFModelo5565_Itens";
     public NFModelo5565_Itens(UsuarioBO userBO = null)
     {
-        _cn = new SyriVia.Classes.AcessoDados.Connection();
+        _cn = new SyriVia.Connection();
         _userBO = userBO;
     }
 

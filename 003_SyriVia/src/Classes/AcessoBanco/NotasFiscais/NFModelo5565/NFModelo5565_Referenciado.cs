@@ -37,7 +37,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.CommandText = SQL;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
 
-                ErrorComando ret = _cn.ExecutaComando(false, null);
+                ErrorComando ret = _cn.ExecutaComando(false);
 
                 if (ret.LinhasAfetadas > 0)
                 {
@@ -46,7 +46,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                         Logs _Logs = new Logs();
                         AcessoDados.Logs logs = new AcessoDados.Logs();
                         logs.EmpresaID = (long)_userBO.EmpresaID;
-                        logs.CadastroID = (long)_userBO.UserID;
+                        logs.CadastroID = (int)_userBO.UserID;
                         logs.IDTabela = NFModelo5565_Referenciado.ID;
                         logs.Tabela = "NFModelo5565_Referenciado";
                         logs.Tela = "NFModelo5565_Referenciado";
@@ -102,7 +102,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                         Logs _Logs = new Logs();
                         AcessoDados.Logs logs = new AcessoDados.Logs();
                         logs.EmpresaID = (long)_userBO.EmpresaID;
-                        logs.CadastroID = (long)_userBO.UserID;
+                        logs.CadastroID = (int)_userBO.UserID;
                         logs.IDTabela = classe.ID;
                         logs.Tabela = "NFModelo5565_Referenciado";
                         logs.Tela = "NFModelo5565_Referenciado";
@@ -139,7 +139,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Serie", classe.Serie));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Numero", classe.Numero));
 
-                ErrorComando ret = _cn.ExecutaComando(false, null);
+                ErrorComando ret = _cn.ExecutaComando(false);
 
                 if (ret.LinhasAfetadas > 0)
                 {
@@ -148,7 +148,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                         Logs _Logs = new Logs();
                         AcessoDados.Logs logs = new AcessoDados.Logs();
                         logs.EmpresaID = (long)_userBO.EmpresaID;
-                        logs.CadastroID = (long)_userBO.UserID;
+                        logs.CadastroID = (int)_userBO.UserID;
                         logs.IDTabela = OldNFModelo5565_Referenciado.ID;
                         logs.Tabela = "NFModelo5565_Referenciado";
                         logs.Tela = "NFModelo5565_Referenciado";

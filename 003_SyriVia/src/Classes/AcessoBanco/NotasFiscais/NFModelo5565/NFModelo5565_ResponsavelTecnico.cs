@@ -32,7 +32,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 			string strSQL = string.Format($@"DELETE FROM NFModelo5565_ResponsavelTecnico WHERE @GUID = GUID");
 			_cn.ComandoSQL.CommandText = strSQL;
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter($"@GUID", GUID));
-			SyriVia.Classes.AcessoDados.ErrorComando Result = _cn.ExecutaComando();
+			SyriVia.ErrorComando Result = _cn.ExecutaComando();
 			if (Result.LinhasAfetadas > 0)
 			{
 				try
@@ -124,7 +124,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Contato", classe.Contato));
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Email", classe.Email));
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@TeleFone", classe.TeleFone));
-			SyriVia.Classes.AcessoDados.ErrorComando Result = _cn.ExecutaComando();
+			SyriVia.ErrorComando Result = _cn.ExecutaComando();
 			if (Result.LinhasAfetadas > 0)
 			{
 				try
@@ -155,7 +155,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 
 			_cn.ComandoSQL.CommandText = strSQL;
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter($"@EmpresaID", _userBO.EmpresaID));
-			SyriVia.Classes.AcessoDados.ErrorComando Result = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando Result = new SyriVia.ErrorComando();
 			var data = _cn.ExecutaSelect(ref Result);
 			return data;
 		}
@@ -222,7 +222,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 			_cn.ComandoSQL.Parameters.AddWithValue($"@Length", datatable.length);
 			_cn.ComandoSQL.Parameters.AddWithValue($"@Search", datatable.search == null ? "" : !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "");
 			_cn.ComandoSQL.Parameters.AddWithValue($"@ID", datatable.columns.Find(x => x.data == "ID").search.value == null ? "" : datatable.columns.Find(x => x.data == "ID").search.value.Trim());
-			SyriVia.Classes.AcessoDados.ErrorComando Result = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando Result = new SyriVia.ErrorComando();
 			var data = _cn.ExecutaSelect(ref Result);
 			if (Result.Success && data != null && data.Rows.Count > 0)
 			{
@@ -256,7 +256,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 
 			_cn.ComandoSQL.CommandText = strSQL;
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ID", ID));
-			SyriVia.Classes.AcessoDados.ErrorComando Result = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando Result = new SyriVia.ErrorComando();
 			var data = _cn.ExecutaSelect(ref Result);
 			if (Result.Success && data != null && data.Rows.Count > 0)
 			{
@@ -277,7 +277,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 
 			_cn.ComandoSQL.CommandText = strSQL;
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@GUID", GUID));
-			SyriVia.Classes.AcessoDados.ErrorComando Result = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando Result = new SyriVia.ErrorComando();
 			var data = _cn.ExecutaSelect(ref Result);
 			if (Result.Success && data != null && data.Rows.Count > 0)
 			{
@@ -298,7 +298,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 
 			_cn.ComandoSQL.CommandText = strSQL;
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@XYZ", XYZ));
-			SyriVia.Classes.AcessoDados.ErrorComando Result = new SyriVia.Classes.AcessoDados.ErrorComando();
+			SyriVia.ErrorComando Result = new SyriVia.ErrorComando();
 			var data = _cn.ExecutaSelect(ref Result);
 			if (Result.Success && data != null && data.Rows.Count > 0)
 			{

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565;
-using SyriVia.DAC;
 using ItemISSQN = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_itens_ISSQN;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565

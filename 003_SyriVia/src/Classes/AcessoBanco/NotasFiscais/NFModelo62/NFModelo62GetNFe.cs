@@ -33,7 +33,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             COMMIT TRANSACTION;
             ";
 
-        private SyriVia.Classes.AcessoBanco.Connection _cn;
+        private SyriVia.Connection _cn;
         private const int TimeoutConsultaConsoleSegundos = 30;
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
         public NFModelo62GetNFe()
         {
-            _cn = new SyriVia.Classes.AcessoBanco.Connection();
+            _cn = new SyriVia.Connection();
         }
 
         /// <summary>

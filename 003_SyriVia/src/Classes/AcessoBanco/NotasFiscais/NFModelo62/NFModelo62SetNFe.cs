@@ -1,32 +1,6 @@
-using SyriVia.Classes.AcessoBanco.Boletos;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
-using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.EnviccNFce;
-using SyriVia.Classes.Enum.Autenticacao;
-using SyriVia.Classes.Enum.NotasFiscais._Modelo65;
-using SyriVia.Classes.Enum.NotasFiscais.ModeloGenerico;
-using SyriVia.Classes.Enum.Orcamento;
-using SyriVia.Classes.Enum.Pagamento;
-using SyriVia.Classes.Function.NotasFiscais;
 using QRCoder;
-using SyriVia.Classes.Function.QRCodeFunctions;
-using SyriVia.Classes.Function.XML;
-using SyriVia.Classes.AcessoDados.NotasFiscais.NotasManifestacao;
 using SyriVia.BusinessObject;
-using SyriVia.Classes.Function.NotasFiscais._Modelo65;
-using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo65;
-using SyriVia.Classes.AcessoDados.Alterar_Banco;
-using SyriVia.Classes.AcessoDados.NotasFiscais.ModeloGenerico;
-using SyriVia.Classes.AcessoDados.Cupom;
-using SyriVia.Classes.Function.BoletoFunction;
-using SyriVia.Classes.AcessoDados.NotasFiscais._Modelo65;
-using SyriVia.Classes.Function.NotasFiscais.NFCE;
-using SyriVia.Classes.AcessoDados.NotasFiscais._Base;
-using SyriVia.Classes.Function.NotasFiscais.NFModelo62;
-using SyriVia.Classes.Function.Convenio.ICMS;
-using SyriVia.Classes.Function.NotasFiscais.IBSCBS._Base;
-using SyriVia.Classes.Function.NotasFiscais.IBSCBS;
-using SyriVia.BusinessObject.Configuracoes;
-using SyriVia.Classes.Function.NotasFiscais.ModeloGenerico;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 {
@@ -72,7 +46,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
         {
             // Both branches end up passing _usuarioBO, which is null when the parameterless
             // constructor was used.
-            var nFModelo62 = _usuarioBO != null ? new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62(_usuarioBO) : new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62(null);
+            var nFModelo62 = _usuarioBO != null ? new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62.NFModelo62(_usuarioBO) : new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62.NFModelo62(null);
             var comando = nFModelo62.Insert(classe);
             _sucesso = TrackResult(comando);
             // Copied even when the insert fails, so check the return value before using
@@ -85,14 +59,14 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
         /// Sets Sucesso and NFItenID; the item ID is what the item's tax and charge rows need, so
         /// insert the item before them.
         /// </summary>
-        public bool Insert_NFModelo62_Itens(NFModelo62_Itens classe, UsuarioBO usuarioBO)
+        public bool Insert_NFModelo62_Itens(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens classe, UsuarioBO usuarioBO)
         {
             // Reset first so a throwing insert leaves Sucesso false rather than the result of an
             // earlier call.
             _sucesso = false;
 
 
-            var nFModelo62_Itens = new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens(usuarioBO);
+            var nFModelo62_Itens = new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62.NFModelo62_Itens(usuarioBO);
             var comando = nFModelo62_Itens.Insert(classe);
             _sucesso = TrackResult(comando);
             // Zero marks a failed insert, so callers never carry an item ID from an earlier call
@@ -147,7 +121,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
         }
 
-        public bool Insert_NFModelo62_Emitente(NFModelo62_Emitente classe_emitente, UsuarioBO usuarioBO)
+        public bool Insert_NFModelo62_Emitente(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Emitente classe_emitente, UsuarioBO usuarioBO)
         {
             var nFModelo62_Emitente = new NFModelo62_Emitente(usuarioBO);
             var comando = nFModelo62_Emitente.Insert(classe_emitente);
@@ -157,28 +131,28 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
         /// <summary>
         /// Passes getNFImportada false; the imported variant below differs only in passing true.
         /// </summary>
-        public bool Insert_NFModelo62_Destinatario(NFModelo62_Destinatario classe_destinatario, UsuarioBO usuarioBO)
+        public bool Insert_NFModelo62_Destinatario(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Destinatario classe_destinatario, UsuarioBO usuarioBO)
         {
             var nFModelo62_Destinatario = new NFModelo62_Destinatario(usuarioBO);
 
-            var comando = nFModelo62_Destinatario.Insert(classe_destinatario, getNFImportada: false);
+            var comando = nFModelo62_Destinatario.Insert(classe_destinatario, preservarTerminalNulo: false);
             return TrackResult(comando);
         }
-        public bool Insert_NFModelo62_DestinatarioImportado(NFModelo62_Destinatario classe_destinatario, UsuarioBO usuarioBO)
+        public bool Insert_NFModelo62_DestinatarioImportado(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Destinatario classe_destinatario, UsuarioBO usuarioBO)
         {
             var nFModelo62_Destinatario = new NFModelo62_Destinatario(usuarioBO);
 
-            var comando = nFModelo62_Destinatario.Insert(classe_destinatario, getNFImportada: true);
+            var comando = nFModelo62_Destinatario.Insert(classe_destinatario, preservarTerminalNulo: true);
             return TrackResult(comando);
         }
 
-        public bool Insert_NFModelo62_Totais(NFModelo62_Totais classe_totais, UsuarioBO usuarioBO)
+        public bool Insert_NFModelo62_Totais(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Totais classe_totais, UsuarioBO usuarioBO)
         {
             var nFModelo62_Totais = new NFModelo62_Totais(usuarioBO);
             var comando = nFModelo62_Totais.Insert(classe_totais);
             return TrackResult(comando);
         }
-        public bool Insert_NFModelo62_Totais_IBSCBS(NFModelo62_Totais_IBSCBS classe_totais, UsuarioBO usuarioBO)
+        public bool Insert_NFModelo62_Totais_IBSCBS(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Totais_IBSCBS classe_totais, UsuarioBO usuarioBO)
         {
             var nFModelo62_Totais_IBSCBS = new NFModelo62_Totais_IBSCBS(usuarioBO);
 
@@ -186,14 +160,14 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             return TrackResult(comando);
         }
 
-        public bool Insert_NFModelo62_Faturamento(NFModelo62_Faturamento classe_faturamento, UsuarioBO usuarioBO)
+        public bool Insert_NFModelo62_Faturamento(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Faturamento classe_faturamento, UsuarioBO usuarioBO)
         {
             var nFModelo62_Faturamento = new NFModelo62_Faturamento(usuarioBO);
             var comando = nFModelo62_Faturamento.Insert(classe_faturamento);
             return TrackResult(comando);
         }
 
-        public bool Insert_NFModelo62_Substituicao(NFModelo62_Substituicao classe_substituicao, UsuarioBO usuarioBO)
+        public bool Insert_NFModelo62_Substituicao(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Substituicao classe_substituicao, UsuarioBO usuarioBO)
         {
             var nFModelo62_Substituicao = new NFModelo62_Substituicao(usuarioBO);
             var comando = nFModelo62_Substituicao.Insert(classe_substituicao);
@@ -206,79 +180,79 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
         /// </summary>
         public bool Update_NFModelo62(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62 classe)
         {
-            var comando = new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62(null).Update(classe);
+            var comando = new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62.NFModelo62(null).Update(classe);
             return comando.Success;
         }
 
-        public bool Update_NFModelo62Itens(NFModelo62_Itens classe)
+        public bool Update_NFModelo62Itens(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens classe)
         {
             var comando = new NFModelo62_Itens(null).Update(classe);
             return comando.Success;
         }
 
-        public bool Update_NFModelo62ItensICMS(NFModelo62_Itens_ICMS classe)
+        public bool Update_NFModelo62ItensICMS(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens_ICMS classe)
         {
             var comando = new NFModelo62_Itens_ICMS(null).Update(classe);
             return comando.Success;
         }
 
 
-        public bool Update_NFModelo62_Itens_ICMS_InterEstaduais(NFModelo62_Itens_ICMS_InterEstaduais classe)
+        public bool Update_NFModelo62_Itens_ICMS_InterEstaduais(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens_ICMS_InterEstaduais classe)
         {
             var comando = new NFModelo62_Itens_ICMS_InterEstaduais(null).Update(classe);
             return comando.Success;
         }
 
-        public bool Update_NFModelo62_Itens_IBSCBS(NFModelo62_Itens_IBSCBS classe)
+        public bool Update_NFModelo62_Itens_IBSCBS(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens_IBSCBS classe)
         {
             var comando = new NFModelo62_Itens_IBSCBS().Update(classe);
             return comando.Success;
         }
 
-        public bool Update_NFModelo62ItensPIS_COFINS(NFModelo62_itens_PIS_COFINS classe)
+        public bool Update_NFModelo62ItensPIS_COFINS(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_itens_PIS_COFINS classe)
         {
             var comando = new NFModelo62_itens_PIS_COFINS(null).Update(classe);
             return comando.Success;
         }
-        public bool Update_NFModelo62_itens_FUST_FUNTTEL(NFModelo62_itens_FUST_FUNTTEL classe)
+        public bool Update_NFModelo62_itens_FUST_FUNTTEL(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_itens_FUST_FUNTTEL classe)
         {
             var comando = new NFModelo62_itens_FUST_FUNTTEL().Update(classe);
             return comando.Success;
         }
 
-        public bool Update_NFModelo62_Emitente(NFModelo62_Emitente classe_emitente)
+        public bool Update_NFModelo62_Emitente(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Emitente classe_emitente)
         {
             var comando = new NFModelo62_Emitente(null).Update(classe_emitente);
             return comando.Success;
         }
 
-        public bool Update_NFModelo62_Destinatario(NFModelo62_Destinatario classe_destinatario)
+        public bool Update_NFModelo62_Destinatario(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Destinatario classe_destinatario)
         {
             var comando = new NFModelo62_Destinatario(null).Update(classe_destinatario);
             return comando.Success;
         }
 
-        public bool Update_NFModelo62_Totais(NFModelo62_Totais classe_totais)
+        public bool Update_NFModelo62_Totais(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Totais classe_totais)
         {
             var comando = new NFModelo62_Totais(null).Update(classe_totais);
             return comando.Success;
         }
 
-        public bool Update_NFModelo62_Totais_IBSCBS(NFModelo62_Totais_IBSCBS classe_totais)
+        public bool Update_NFModelo62_Totais_IBSCBS(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Totais_IBSCBS classe_totais)
         {
             var comando = new NFModelo62_Totais_IBSCBS(null).Update(classe_totais);
             return comando.Success;
 
         }
 
-        public bool Update_NFModelo62_Faturamento(NFModelo62_Faturamento classe_faturamento)
+        public bool Update_NFModelo62_Faturamento(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Faturamento classe_faturamento)
         {
             var comando = new NFModelo62_Faturamento(null).Update(classe_faturamento);
             return comando.Success;
 
         }
 
-        public bool Update_NFModelo62_Substituicao(NFModelo62_Substituicao classe_substituicao)
+        public bool Update_NFModelo62_Substituicao(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Substituicao classe_substituicao)
         {
             var comando = new NFModelo62_Substituicao(null).Update(classe_substituicao);
             return comando.Success;
@@ -290,7 +264,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
         /// </summary>
         public void Delete_NFModelo62(long NotaFiscalID)
         {
-            new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62(null).DeleteAllTables(NotaFiscalID);
+            new SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62.NFModelo62(null).DeleteAllTables(NotaFiscalID);
         }
 
     }

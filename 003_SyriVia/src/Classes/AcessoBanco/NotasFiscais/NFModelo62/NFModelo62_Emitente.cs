@@ -1,4 +1,3 @@
-using SNCoreLib.Classes;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -7,7 +6,6 @@ using System.Linq;
 using System.Text;
 using static SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Emitente;
 using Class = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Emitente;
-using SNExtensions;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
 using SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62;
 using SyriVia.Classes;

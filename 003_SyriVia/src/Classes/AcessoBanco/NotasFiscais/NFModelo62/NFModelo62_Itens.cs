@@ -3,7 +3,6 @@ using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
 using SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62;
 using SyriVia.BusinessObject;
-using SyriVia.Classes.Funcoes.Seguranca;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using SyriVia.BusinessObject;
 using SyriVia.Classes;
 using System.Text;
-using SyriVia.Interfaces;
 using System.Linq;
 using NFModelo62_Itens_ICMSBO = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens_ICMS;
 using LogsBO = SyriVia.Classes.AcessoDados.Logs;

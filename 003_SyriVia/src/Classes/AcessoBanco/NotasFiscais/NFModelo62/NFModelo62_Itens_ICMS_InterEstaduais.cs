@@ -1,5 +1,4 @@
 using SyriVia.BusinessObject;
-using SyriVia.Classes.Componentes;
 using System.Data;
 using System.Data.SqlClient;
 using NFModelo62_Itens_ICMS_InterEstaduaisEntity = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens_ICMS_InterEstaduais;

@@ -5,9 +5,7 @@ using System.Data.SqlClient;
 using System.Text;
 using System.Transactions;
 using SyriVia.BusinessObject;
-using SyriVia.Classes.AcessoDados.Core;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
-using SyriVia.Models.AcessoDados;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 {

@@ -1,11 +1,9 @@
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
-using SyriVia.Classes.Comum;
 using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
-using SyriVia.Classes.Functions;
 using System.Data.SqlClient;
 using System.Linq.Expressions;
 using System.Data;

@@ -143,11 +143,11 @@ BEGIN CATCH
     THROW;
 END CATCH;";
 
-        private readonly AcessoDados.Connection _cn;
+        private readonly SyriVia.Connection _cn;
 
         public NFModelo62_TentativaEnvio()
         {
-            _cn = new AcessoDados.Connection();
+            _cn = new SyriVia.Connection();
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ END CATCH;";
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", notaFiscalID));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
 
-            var error = new AcessoDados.ErrorComando();
+            var error = new SyriVia.ErrorComando();
             var rows = _cn.ExecutaSelect(ref error);
             if (rows == null || rows.Rows.Count == 0)
             {
@@ -191,7 +191,7 @@ END CATCH;";
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Chave", SqlDbType.VarChar, 44) { Value = chave ?? string.Empty });
 
-            var error = new AcessoDados.ErrorComando();
+            var error = new SyriVia.ErrorComando();
             var rows = _cn.ExecutaSelect(ref error);
             if (rows == null || rows.Rows.Count == 0)
             {
@@ -221,7 +221,7 @@ END CATCH;";
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", notaFiscalID));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
 
-            var error = new AcessoDados.ErrorComando();
+            var error = new SyriVia.ErrorComando();
             var rows = _cn.ExecutaSelect(ref error);
             if (rows == null || rows.Rows.Count == 0)
             {
@@ -642,7 +642,7 @@ END CATCH;");
 
         private static bool CadastroAuditoriaEhValido(int cadastroID)
         {
-            return cadastroID > 0 || cadastroID == (int)Classes.Utils.SyncUserIDSistema;
+            return cadastroID > 0 || cadastroID == (int)Utils.SyncUserIDSistema;
         }
 
         /// <summary>
@@ -1265,7 +1265,7 @@ END CATCH;");
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Motivo", SqlDbType.NVarChar, 2000) { Value = motivoNormalizado });
             // The failure history is always attributed to the system user, whoever triggered the
             // call.
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", (int)Classes.Utils.SyncUserIDSistema));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", (int)Utils.SyncUserIDSistema));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ExigirEmissorLocal", exigirEmissorLocal));
             return ExecutarOperacaoSegura();
         }
@@ -2020,7 +2020,7 @@ END CATCH;";
             // so it is never possible from this overload.
             return FinalizarAutorizacaoSegura(
                 empresaID, tentativaEnvioID, envio, recuperacaoDuplicidade,
-                (int)Classes.Utils.SyncUserIDSistema, false, 0, false, null);
+                (int)Utils.SyncUserIDSistema, false, 0, false, null);
         }
 
         public TentativaEnvioOperacaoResultado FinalizarAutorizacaoSegura(
@@ -2716,7 +2716,7 @@ END CATCH;";
         /// </summary>
         private DataTable ExecutarSelectSeguro()
         {
-            var error = new AcessoDados.ErrorComando();
+            var error = new SyriVia.ErrorComando();
             var table = _cn.ExecutaSelect(ref error);
             if (!error.Success || table == null)
             {

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using SyriVia.BusinessObject;
-using SyriVia.Classes.AcessoBanco.SAT;
 using SyriVia.Classes.AcessoBanco.Financeiro;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFServico;
 using SyriVia.Classes.AcessoDados.Financeiro;
-using SyriVia.Classes.AcessoDados.Servico;
-using SyriVia.Classes.AcessoDados.SAT;
-using SyriVia.Util;
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 {
     public partial class NFSeCampinas_RPSRemessa

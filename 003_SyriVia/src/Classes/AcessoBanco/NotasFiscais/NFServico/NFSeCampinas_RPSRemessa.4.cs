@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFServico;
-using SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.Enuns;
 using static SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRemessa;
 using NFSeCampinas_RPSRemessaDados = SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRemessa;
 

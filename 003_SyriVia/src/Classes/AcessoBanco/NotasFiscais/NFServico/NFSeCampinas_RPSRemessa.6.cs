@@ -2,32 +2,11 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Globalization;
-using SyriVia.Persistence.Context;
-using SyriVia.Persistence.Entity;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 {
     public partial class NFSeCampinas_RPSRemessa
     {
-        private Connection _cn;
-        private BusinessObject.UsuarioBO _userBO;
-
-        /// <summary>
-        /// Appended to the GUID query. OUTER APPLY keeps the batch row even when it has no error
-        /// rows. It yields a description only while the batch is unsent and flagged with an error.
-        /// The newest error wins by DataCadastro, and ties go to the highest error ID.
-        /// </summary>
-        private const string UltimoErroEnvioApplySql =
-            @"
-                                OUTER APPLY (
-                                    SELECT TOP (1) Err.Descricao
-                                    FROM NFSeCampinas_RPSRemessaErrosRetorno Err WITH (NOLOCK)
-                                    WHERE Err.NFSeCampinas_RPSRemessaID = REM.NFSeCampinas_RPSRemessaID
-                                      AND REM.Enviada = 0
-                                      AND REM.ComErro = 1
-                                    ORDER BY Err.DataCadastro DESC, Err.NFSeCampinas_RPSRemessaErrosRetornoID DESC
-                                ) UltimoErro";
-
         /// <summary>
         /// Loads one batch by its numeric ID with its own columns only. Totals, return data,
         /// ParadaEnvio and Cadastro are left unset.

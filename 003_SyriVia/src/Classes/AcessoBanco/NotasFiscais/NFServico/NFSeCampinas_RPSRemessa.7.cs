@@ -3,10 +3,7 @@ using System.Data.SqlClient;
 using System.Linq.Expressions;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados;
-using SyriVia.Classes.AcessoDados.Enderecos;
-using SyriVia.Classes.AcessoDados.Impostos;
 using SyriVia.Classes.AcessoDados.NotasFiscais.NFServico;
-using SyriVia.DataAccess;
 using NFSeCampinas_RPSRemessaDados = SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRemessa;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico

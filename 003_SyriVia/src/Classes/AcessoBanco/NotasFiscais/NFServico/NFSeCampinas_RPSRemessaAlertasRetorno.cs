@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using SyriVia.BusinessObject;
 using Utils = SyriVia.Utils;
-using Support;
 using Logs = SyriVia.Classes.AcessoBanco.Logs;
 using SyriVia.Classes.AcessoDados;
 

@@ -1,13 +1,6 @@
 using SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura;
-using SyriVia.Classes.AcessoDados.Financeiro.RelacaoFatura.RegrasUsuario;
-using SyriVia.Classes.Tools.NotasFiscais.NotaFatura;
 using SyriVia.BusinessObject;
-using SyriVia.Classes.AcessoBanco.CTe.Financeiro;
-using SyriVia.Classes.Tools.CTe;
-using SyriVia.Models.CTe.Financeiro;
-using SyriVia.Models.CTe.Financeiro.RelacaoFatura;
 using System.Data;
-using DataTableColumn = SyriVia.BusinessObject.DataTableColumn;
 using NotaFaturaModel = SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura

@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;
@@ -7,14 +6,10 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Dynamic;
 using System.Reflection;
-using static SyriVia.Classes.ClassesGlobais.ClassGlobal;
-using SyncNFe_PDF;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoBanco;
-using SyriVia.Classes.AcessoBanco.Emails;
 using System.Net.Mail;
 using System.Net.Mime;
-using SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFiscalNFSe;
 using SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura;
 
 namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura

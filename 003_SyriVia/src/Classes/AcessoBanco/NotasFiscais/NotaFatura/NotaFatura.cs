@@ -79,13 +79,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             }
         }
 
-        public Classes.AcessoDados.ErrorComando Delete(Guid GUID)
+        public SyriVia.ErrorComando Delete(Guid GUID)
         {
             // Every change needs the user for CadastroID, EmpresaID and IP in the log, so without
             // a user the call returns LinhasAfetadas = -1 and nothing is executed.
             if ((_userBO == null))
             {
-                return new Classes.AcessoDados.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação Delete. UsuarioBO é NULL."};
+                return new SyriVia.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação Delete. UsuarioBO é NULL."};
             }
 
             //Carrega os dados atuais
@@ -111,7 +111,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
                 // error for the caller.
                 try
                 {
-                    var salvarLogs = new AcessoBanco.Logs.Logs().Insert(
+                    var salvarLogs = new AcessoBanco.Logs().Insert(
                         new Classes.AcessoDados.Logs
                         {
                             EmpresaID = _userBO.EmpresaID.Value,
@@ -131,11 +131,11 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             return err;
         }
 
-        public Classes.AcessoDados.ErrorComando Insert(ref Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura classe)
+        public SyriVia.ErrorComando Insert(ref Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura classe)
         {
             if ((_userBO == null))
             {
-                return new Classes.AcessoDados.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação Insert. UsuarioBO é NULL." };
+                return new SyriVia.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação Insert. UsuarioBO é NULL." };
             }
 
             //Carrega o Log
@@ -173,7 +173,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             // Reset before executing so that a failed or empty insert leaves 0 instead of an
             // earlier record's ID.
             _notaFaturaID = 0;
-            Classes.AcessoDados.ErrorComando err = new Classes.AcessoDados.ErrorComando();
+            SyriVia.ErrorComando err = new SyriVia.ErrorComando();
             DataTable dt = _cn.ExecutaSelect(ref err);
             if (err.Success && dt != null && dt.Rows.Count > 0)
             {
@@ -185,7 +185,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
                 //Log Mudanças
                 try
                 {
-                    var salvarLogs = new AcessoBanco.Logs.Logs().Insert(
+                    var salvarLogs = new AcessoBanco.Logs().Insert(
                         new Classes.AcessoDados.Logs
                         {
                             EmpresaID = _userBO.EmpresaID.Value,
@@ -205,11 +205,11 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             return err;
         }
 
-        public Classes.AcessoDados.ErrorComando Update(ref Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura classe)
+        public SyriVia.ErrorComando Update(ref Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura classe)
         {
             if ((_userBO == null))
             {
-                return new Classes.AcessoDados.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação Update. UsuarioBO é NULL." };
+                return new SyriVia.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação Update. UsuarioBO é NULL." };
             }
 
             //Carrega os dados atuais
@@ -286,7 +286,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             {
                 try
                 {
-                    var salvarLogs = new AcessoBanco.Logs.Logs().Insert(
+                    var salvarLogs = new AcessoBanco.Logs().Insert(
                         new Classes.AcessoDados.Logs
                         {
                             EmpresaID = _userBO.EmpresaID.Value,
@@ -306,11 +306,11 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             return err;
         }
 
-        public Classes.AcessoDados.ErrorComando UpdateCancelar(Guid GUID, int CanceladoID)
+        public SyriVia.ErrorComando UpdateCancelar(Guid GUID, int CanceladoID)
         {
             if ((_userBO == null))
             {
-                return new Classes.AcessoDados.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação UpdateCancelar. UsuarioBO é NULL." };
+                return new SyriVia.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação UpdateCancelar. UsuarioBO é NULL." };
             }
 
             //Carrega os dados atuais
@@ -341,7 +341,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             {
                 try
                 {
-                    var salvarLogs = new AcessoBanco.Logs.Logs().Insert(
+                    var salvarLogs = new AcessoBanco.Logs().Insert(
                         new Classes.AcessoDados.Logs
                         {
                             EmpresaID = _userBO.EmpresaID.Value,
@@ -360,11 +360,11 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             return err;
         }
 
-        public Classes.AcessoDados.ErrorComando SetCancel(Guid GUID, int CanceladoID)
+        public SyriVia.ErrorComando SetCancel(Guid GUID, int CanceladoID)
         {
             if ((_userBO == null))
             {
-                return new Classes.AcessoDados.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação SetCancel. UsuarioBO é NULL." };
+                return new SyriVia.ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação SetCancel. UsuarioBO é NULL." };
             }
 
             //Carrega os dados atuais
@@ -404,7 +404,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             {
                 try
                 {
-                    var salvarLogs = new AcessoBanco.Logs.Logs().Insert(
+                    var salvarLogs = new AcessoBanco.Logs().Insert(
                         new Classes.AcessoDados.Logs
                         {
                             EmpresaID = _userBO.EmpresaID.Value,

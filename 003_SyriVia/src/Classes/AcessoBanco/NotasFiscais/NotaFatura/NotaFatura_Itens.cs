@@ -28,7 +28,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             _userBO = userBO;
         }
 
-        public SyriVia.Classes.AcessoDados.ErrorComando Delete(Guid GUID)
+        public SyriVia.ErrorComando Delete(Guid GUID)
         {
             if (_userBO != null)
             {
@@ -61,10 +61,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
                 return resultado;
             }
             else
-                return new AcessoDados.ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Delete. UsuarioBO é NULL." };
+                return new SyriVia.ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Delete. UsuarioBO é NULL." };
         }
 
-        public SyriVia.Classes.AcessoDados.ErrorComando Insert(ref SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura_Itens classe)
+        public SyriVia.ErrorComando Insert(ref SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura_Itens classe)
         {
             if (_userBO != null)
             {
@@ -119,10 +119,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
                 return returnCmd;
             }
             else
-                return new AcessoDados.ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Insert. UsuarioBO é NULL." };
+                return new SyriVia.ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Insert. UsuarioBO é NULL." };
         }
 
-        public SyriVia.Classes.AcessoDados.ErrorComando Update(SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura_Itens classe)
+        public SyriVia.ErrorComando Update(SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura_Itens classe)
         {
             if (_userBO != null)
             {
@@ -166,7 +166,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
                 return resultado;
             }
             else
-                return new AcessoDados.ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Update. UsuarioBO é NULL." };
+                return new SyriVia.ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Update. UsuarioBO é NULL." };
         }
 
         public List<SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura.NotaFatura_Itens>? SelectDataToDatatable(DataTableAjaxPostModelBO datatable)

@@ -1,8 +1,6 @@
 using ICSharpCode.SharpZipLib.Zip;
 using System.Runtime.Serialization.Json;
-using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
-using SyriVia.Classes.Funcoes.AcessoDados;
 
 namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
 {

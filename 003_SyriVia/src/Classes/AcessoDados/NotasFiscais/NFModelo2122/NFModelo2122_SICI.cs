@@ -1,8 +1,7 @@
 using System.Security.Cryptography;
 using System.Runtime.Serialization.Json;
-using SyriVia.Classes.Funcoes.AcessoDados;
 using SyriVia.Classes.Funcoes.NotaFiscal.SICI_NFModelo2122;
-using SyriVia.Classes.Funcoes.NotaFiscal.SICI_NFModelo2122.SICI;
+using static SyriVia.Classes.Funcoes.NotaFiscal.SICI_NFModelo2122.SICI;
 
 namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
 {

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Runtime.Serialization.Json;
-using SyriVia.Classes.Funcoes.AcessoDados;
 
 namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
 {

@@ -1,4 +1,3 @@
-using SyriVia.Classes.Funcoes.AcessoDados;
 
 namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
 {

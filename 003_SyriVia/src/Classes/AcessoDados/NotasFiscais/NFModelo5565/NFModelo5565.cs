@@ -1,4 +1,3 @@
-using SyriVia.Classes.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -675,6 +674,10 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565
         public string Exportador { get => exportador; set => exportador = value; }
     }
 
+#if NFMODELO5565_COPIAS_EMBUTIDAS
+    // Out of the build: these classes stand again, in the shape the DAOs, NFModelo5565GetNFe and 008 read,
+    // in their own files (NFModelo5565_Cobranca.cs, _Pagamentos.cs, _Referenciado.cs, _LocalRetirada.cs,
+    // _LocalEntrega.cs, _ResponsavelTecnico.cs). The header's child lists above bind to those.
     /// <summary>
     /// One installment of the billing group. NotaFiscalID is nullable, so an installment can exist
     /// before it is tied to a stored invoice.
@@ -797,6 +800,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565
         public int? DevolucaoTipoID { get; set; }
         public DateTime DataCadastro { get; set; }
     }
+#endif
 
     /// <summary>
     /// Card details for a payment. Only CNPJ and Idpagamento carry explicit JSON and binding names
@@ -821,6 +825,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565
         public int? Idpagamento { get; set; }
     }
 
+#if NFMODELO5565_COPIAS_EMBUTIDAS
     /// <summary>
     /// Same shape as NFModelo5565_LocalEntrega, including the property named LocalEntregaGuid,
     /// which here identifies the pickup record.
@@ -923,4 +928,5 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565
 
         public string IDCSRT { get; set; }
     }
+#endif
 }

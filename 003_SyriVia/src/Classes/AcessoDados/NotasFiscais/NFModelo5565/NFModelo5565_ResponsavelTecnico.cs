@@ -1,4 +1,3 @@
-using SyriVia.Classes.Util;
 using System;
 
 namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565

@@ -1,5 +1,4 @@
 using SyriVia.Classes.Funcoes;
-using SyriVia.Classes.Util;
 using System;
 
 namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565

@@ -1,4 +1,3 @@
-using SyriVia.Classes.Utils;
 
 namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62
 {
