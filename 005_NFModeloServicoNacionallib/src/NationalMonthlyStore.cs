@@ -120,12 +120,12 @@ END;";
     public async Task<bool> PrepareAndClaimAsync(long id, CancellationToken ct = default)
     {
         if (cancellationOnly) return await PrepareCancellationClaimAsync(id, ct);
-        await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
-        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        await using var q = Command(c, monthlyOnly ? PrepareClaimSql : PrepareScreenClaimSql,
+        using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
+        using var tx = c.BeginTransaction(IsolationLevel.Serializable);
+        using var q = Command(c, monthlyOnly ? PrepareClaimSql : PrepareScreenClaimSql,
             [P("@ID", id), P("@EmpresaID", ProviderId)], tx);
         bool claimed = Convert.ToInt32(await q.ExecuteScalarAsync(ct)) == 1;
-        await tx.CommitAsync(ct);
+        tx.Commit();
         return claimed;
     }
     /// <summary>Claims a screen DPS only before its first remessa/provider-call side effect.</summary>
@@ -285,14 +285,14 @@ WHERE EmpresaID=@EmpresaID;", [P("@EmpresaID", ProviderId)], ct);
     /// <summary>Reserves once and freezes the immutable snapshot in the same locked transaction.</summary>
     public async Task ReserveNumberAsync(NfseDocument document, CancellationToken ct = default)
     {
-        await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
-        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        await using (var l = Command(c, NumberLockSql, [
+        using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
+        using var tx = c.BeginTransaction(IsolationLevel.Serializable);
+        using (var l = Command(c, NumberLockSql, [
             P("@Prestador", document.IssuerDocument), P("@Ambiente", document.Environment), P("@Serie", document.Series)], tx))
             await l.ExecuteNonQueryAsync(ct);
-        await using (var lock_ = Command(c, "SELECT NumeroRPS,IdDPS,DocumentoDPS FROM dbo.NFSeCampinas_RPSRemessa WITH(UPDLOCK,HOLDLOCK)\nWHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='DPS' AND EmProcessamento=1 AND Enviada=0;",
+        using (var lock_ = Command(c, "SELECT NumeroRPS,IdDPS,DocumentoDPS FROM dbo.NFSeCampinas_RPSRemessa WITH(UPDLOCK,HOLDLOCK)\nWHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='DPS' AND EmProcessamento=1 AND Enviada=0;",
             [P("@ID", document.Id), P("@EmpresaID", document.CompanyId)], tx))
-        await using (var rd = await lock_.ExecuteReaderAsync(ct))
+        using (var rd = await lock_.ExecuteReaderAsync(ct))
         {
             if (!await rd.ReadAsync(ct)) throw new InvalidOperationException("Remessa indisponível para reservar a DPS.");
             if (!await rd.IsDBNullAsync(1, ct))
@@ -301,9 +301,9 @@ WHERE EmpresaID=@EmpresaID;", [P("@EmpresaID", ProviderId)], ct);
             }
             else
             {
-                await rd.DisposeAsync();
+                rd.Dispose();
                 string legacy = LegacyMaximumSql(legacyDatabase);
-                await using (var max = Command(c, NumberSql + legacy, [
+                using (var max = Command(c, NumberSql + legacy, [
                     P("@ID", document.Id), P("@EmpresaID", document.CompanyId), P("@Prestador", document.IssuerDocument), P("@Ambiente", document.Environment), P("@Serie", document.Series),
                     P("@PreservarNumero", document.Number ?? 0L)], tx))
                 {
@@ -311,7 +311,7 @@ WHERE EmpresaID=@EmpresaID;", [P("@EmpresaID", ProviderId)], ct);
                     document.Number = number;
                     document.IdDps = BuildDpsId(document.IssuingCityCode, document.IssuerDocument, document.Series, number);
                 }
-                await using var save = Command(c, @"UPDATE dbo.NFSeCampinas_RPSRemessa SET NumeroRPS=@Numero,SerieRPS=@Serie,IdDPS=@DPS,DocumentoDPS=@Documento
+                using var save = Command(c, @"UPDATE dbo.NFSeCampinas_RPSRemessa SET NumeroRPS=@Numero,SerieRPS=@Serie,IdDPS=@DPS,DocumentoDPS=@Documento
 WHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='DPS' AND Enviada=0;
 IF @@ROWCOUNT<>1 THROW 51110,N'Falha ao persistir a reserva da DPS.',1;", [
                     P("@Numero", document.Number), P("@Serie", document.Series), P("@DPS", document.IdDps),
@@ -319,7 +319,7 @@ IF @@ROWCOUNT<>1 THROW 51110,N'Falha ao persistir a reserva da DPS.',1;", [
                 await save.ExecuteNonQueryAsync(ct);
             }
         }
-        await tx.CommitAsync(ct);
+        tx.Commit();
     }
     /// <summary>Pattern is exactly 3+7+1+14+5+15 and cannot represent skipped positions.</summary>
     internal static string BuildDpsId(string city, string issuer, string series, long number)
@@ -383,12 +383,12 @@ WHERE NFSeCampinas_RPSTentativaID=@ID AND JsonEnvio IS NOT NULL;", [P("@Status",
         var amounts = AuthorizedNfseAmounts.ParseForFiscalPersistence(result.FinalXml);
         amounts.ValidateIdentity(d.IssuerDocument, d.RecipientDocument, d.Number!.Value, d.Series,
             d.Competence);
-        await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
-        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        await using var cmd = Command(c, CompleteSql, [P("@ID", d.Id), P("@EmpresaID", d.CompanyId), P("@Tentativa", attempt.Id),
+        using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
+        using var tx = c.BeginTransaction(IsolationLevel.Serializable);
+        using var cmd = Command(c, CompleteSql, [P("@ID", d.Id), P("@EmpresaID", d.CompanyId), P("@Tentativa", attempt.Id),
             P("@Xml", result.FinalXml), P("@Raw", result.RawResponse), P("@Chave", result.Key), P("@Numero", long.Parse(amounts.Number, CultureInfo.InvariantCulture)),
             P("@Cadastro", (int)Utils.SyncUserIDSistema)], tx);
-        await cmd.ExecuteNonQueryAsync(ct); await tx.CommitAsync(ct);
+        await cmd.ExecuteNonQueryAsync(ct); tx.Commit();
         // Authorization is durable here. A failed side rate is repairable by reconciliation, but
         // must not force a duplicate DPS for a document already accepted.
         try { new NfseBillingStore(connectionString).SynchronizeRate(d.Id); }
@@ -422,14 +422,14 @@ SELECT NFSeCampinas_RPSRemessaID,1,LEFT(@Mensagem,2000),0,SerieRPS,NumeroRPS,Dat
     }
     private async Task<DataTable> ReadAsync(string sql, SqlParameter[] parameters, CancellationToken ct)
     {
-        await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
-        await using var cmd = Command(c, sql, parameters);
-        await using var r = await cmd.ExecuteReaderAsync(ct); var t = new DataTable(); t.Load(r); return t;
+        using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
+        using var cmd = Command(c, sql, parameters);
+        using var r = await cmd.ExecuteReaderAsync(ct); var t = new DataTable(); t.Load(r); return t;
     }
     private async Task ExecuteAsync(string sql, SqlParameter[] parameters, CancellationToken ct)
     {
-        await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
-        await using var cmd = Command(c, sql, parameters);
+        using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
+        using var cmd = Command(c, sql, parameters);
         await cmd.ExecuteNonQueryAsync(ct);
     }
     private static SqlCommand Command(SqlConnection c, string sql, SqlParameter[] ps, SqlTransaction? tx = null)
@@ -498,9 +498,9 @@ WHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='
     public async Task<long> CreateCancellationAsync(NfseDocument d, string xml, string json, string eventId, string hash, CancellationToken ct = default)
     {
         if (!cancellationOnly) throw MonthlyOnly();
-        await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
-        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        await using var cmd = Command(c, @"IF NOT EXISTS(SELECT 1 FROM dbo.NFSeCampinas_RPSRemessa WITH(UPDLOCK,HOLDLOCK)
+        using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
+        using var tx = c.BeginTransaction(IsolationLevel.Serializable);
+        using var cmd = Command(c, @"IF NOT EXISTS(SELECT 1 FROM dbo.NFSeCampinas_RPSRemessa WITH(UPDLOCK,HOLDLOCK)
  WHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='DPS' AND Enviada=1 AND Cancelada=0)
  THROW 51112,N'Remessa Nacional autorizada não encontrada.',1;
 IF EXISTS(SELECT 1 FROM dbo.NFSeCampinas_RPSTentativa WITH(UPDLOCK,HOLDLOCK) WHERE NFSeCampinas_RPSRemessaID=@ID AND Operacao='Cancelamento' AND EventoID=@Evento AND Ativa=1)
@@ -509,7 +509,7 @@ ELSE INSERT dbo.NFSeCampinas_RPSTentativa(NFSeCampinas_RPSRemessaID,Operacao,Emp
  OUTPUT inserted.NFSeCampinas_RPSTentativaID VALUES(@ID,'Cancelamento',@EmpresaID,@Ambiente,@Numero,@Serie,@Xml,@Hash,@Json,@Evento,@Chave,N'Preparado');",
             [P("@ID", d.Id), P("@EmpresaID", ProviderId), P("@Ambiente", d.Environment), P("@Numero", d.Number),
             P("@Serie", d.Series), P("@Xml", xml), P("@Hash", hash), P("@Json", json), P("@Evento", eventId), P("@Chave", d.AuthorizedKey)], tx);
-        long result = Convert.ToInt64(await cmd.ExecuteScalarAsync(ct)); await tx.CommitAsync(ct); return result;
+        long result = Convert.ToInt64(await cmd.ExecuteScalarAsync(ct)); tx.Commit(); return result;
     }
     /// <summary>Returns only a durable candidate whose request can be resent idempotently.</summary>
     public async Task<NfseCancellationAttempt?> GetActiveCancellationAsync(long id, CancellationToken ct = default)
@@ -541,9 +541,9 @@ WHERE NFSeCampinas_RPSTentativaID=@ID AND EmpresaID=@EmpresaID AND Operacao='Can
             CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset offset) ? offset.DateTime : null;
         string? reason = eventNode.Descendants(ns + "e101101").Single().Element(ns + "xMotivo")?.Value;
         if (string.IsNullOrWhiteSpace(reason)) reason = null;
-        await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
-        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        await using var cmd = Command(c, @"UPDATE dbo.NFSeCampinas_RPSTentativa SET Status=N'Cancelada',XmlAutorizado=@Xml,RespostaBruta=@Raw,
+        using var c = new SqlConnection(connectionString); await c.OpenAsync(ct);
+        using var tx = c.BeginTransaction(IsolationLevel.Serializable);
+        using var cmd = Command(c, @"UPDATE dbo.NFSeCampinas_RPSTentativa SET Status=N'Cancelada',XmlAutorizado=@Xml,RespostaBruta=@Raw,
 HttpStatus=@Http,Erro=NULL,Ativa=0,DataAtualizacao=GETDATE(),DataFinalizacao=GETDATE()
 WHERE NFSeCampinas_RPSTentativaID=@Tentativa AND NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND Operacao='Cancelamento' AND ChaveAcesso=@Chave AND EventoID=@Evento;
 IF @@ROWCOUNT<>1 THROW 51113,N'Tentativa de cancelamento Nacional não encontrada.',1;
@@ -553,7 +553,7 @@ WHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='
 IF @@ROWCOUNT<>1 THROW 51114,N'Remessa Nacional não encontrada ao confirmar cancelamento.',1;",
             [P("@ID", d.Id), P("@EmpresaID", ProviderId), P("@Tentativa", id), P("@Xml", result.FinalXml), P("@Raw", result.RawResponse), P("@Http", result.HttpStatus),
             P("@Chave", d.AuthorizedKey), P("@Evento", "PRE" + d.AuthorizedKey + "101101"), P("@DataEvento", eventDate), P("@Motivo", reason)], tx);
-        await cmd.ExecuteNonQueryAsync(ct); await tx.CommitAsync(ct);
+        await cmd.ExecuteNonQueryAsync(ct); tx.Commit();
     }
     private Task FailCancellationAsync(long id, string message, bool conclusive, CancellationToken ct)
         => ExecuteAsync(@"UPDATE dbo.NFSeCampinas_RPSRemessa

@@ -95,8 +95,7 @@ public sealed class NfseProcessingStore : INfseProcessingStore, INfseWorkflowSto
         var session=await OpenSessionAsync(ct);
         try
         {
-            await using var tx=(SqlTransaction)await session.Connection.BeginTransactionAsync(
-                IsolationLevel.Serializable,ct);
+            using var tx=session.Connection.BeginTransaction(IsolationLevel.Serializable);
             // This store is bound to the transaction, so every call the action makes through it
             // shares the same connection and the UPDLOCK taken below.
             var store=new NfseProcessingStore(_connectionString,tx);
@@ -128,7 +127,7 @@ public sealed class NfseProcessingStore : INfseProcessingStore, INfseWorkflowSto
             // The action's flag is true only while the claim is still active. It is false when the
             // call goes through the completed-row path.
             var result=await action(store,retryOutcome==1);
-            await tx.CommitAsync(ct);
+            tx.Commit();
             return result;
         }
         finally{await session.DisposeAsync();}
@@ -298,8 +297,8 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
         var session=await OpenSessionAsync(ct);
         NfseDocument document;
         try{
-        await using var cmd=Command(session.Connection,sql,[P("@ID",noteId)]);
-        await using var r=await cmd.ExecuteReaderAsync(ct);if(!await r.ReadAsync(ct))throw new KeyNotFoundException($"NFS-e Nacional {noteId} não encontrada.");
+        using var cmd=Command(session.Connection,sql,[P("@ID",noteId)]);
+        using var r=await cmd.ExecuteReaderAsync(ct);if(!await r.ReadAsync(ct))throw new KeyNotFoundException($"NFS-e Nacional {noteId} não encontrada.");
         // The Envio join matches only authorized rows, so AuthorizedKey and AuthorizedNumber stay
         // null until authorization.
         document=new NfseDocument{Id=r.GetInt64(0),Guid=r.GetGuid(1),CompanyId=r.GetInt32(2),Environment=r.GetByte(3),
@@ -626,7 +625,7 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
     private async Task<IReadOnlyList<XElement>> ReadElementsAsync(SqlConnection c,string sql,long id,
         string elementName,bool parseXml,CancellationToken ct)
     {
-        await using var cmd=Command(c,sql,[P("@ID",id)]);await using var r=await cmd.ExecuteReaderAsync(ct);
+        using var cmd=Command(c,sql,[P("@ID",id)]);using var r=await cmd.ExecuteReaderAsync(ct);
         var result=new List<XElement>();XNamespace ns="http://www.sped.fazenda.gov.br/nfse";
         while(await r.ReadAsync(ct))
         {
@@ -646,10 +645,10 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
         var session=await OpenSessionAsync(ct);
         try
         {
-            await using var command=Command(session.Connection,"dbo.up_resNFModeloServicoNacional_Numeracao",
+            using var command=Command(session.Connection,"dbo.up_resNFModeloServicoNacional_Numeracao",
                 [P("@NFModeloServicoNacionalID",d.Id),P("@EmpresaID",d.CompanyId)]);
             command.CommandType=CommandType.StoredProcedure;
-            await using var reader=await command.ExecuteReaderAsync(ct);
+            using var reader=await command.ExecuteReaderAsync(ct);
             if(!await reader.ReadAsync(ct))
                 throw new InvalidOperationException("A reserva da numeração da DPS não retornou o número gerado.");
             d.Number=reader.GetInt64(0);
@@ -664,12 +663,12 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
     /// </summary>
     public async Task<NfseAttempt?> GetActiveAttemptAsync(long noteId,int environment,CancellationToken ct=default)
     {
-        await using var session=await OpenSessionAsync(ct);
-        await using var cmd=Command(session.Connection,
+        using var session=await OpenSessionAsync(ct);
+        using var cmd=Command(session.Connection,
             "SELECT TOP(1) NFModeloServicoNacionalTentativaEnvioID,XmlAssinado,JsonCompactado,HashSHA256,Situacao,RespostaBruta,Chave FROM dbo.NFModeloServicoNacional_TentativaEnvio "
             +"WHERE NFModeloServicoNacionalID=@ID AND Ambiente=@Ambiente AND Ativa=1 ORDER BY NFModeloServicoNacionalTentativaEnvioID DESC;",
             [P("@ID",noteId),P("@Ambiente",environment)]);
-        await using var r=await cmd.ExecuteReaderAsync(ct);
+        using var r=await cmd.ExecuteReaderAsync(ct);
         return await r.ReadAsync(ct)
             ?new NfseAttempt(r.GetInt64(0),r.GetString(1),r.GetString(2),r.GetString(3),r.GetString(4),S(r,5),S(r,6)):null;
     }
@@ -731,11 +730,11 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
     /// </summary>
     public async Task<NfseCancellationAttempt?> GetActiveCancellationAsync(long noteId,CancellationToken ct=default)
     {
-        await using var session=await OpenSessionAsync(ct);
-        await using var cmd=Command(session.Connection,
+        using var session=await OpenSessionAsync(ct);
+        using var cmd=Command(session.Connection,
             "SELECT TOP(1) NFModeloServicoNacionalCancelamentoID,PedidoXmlAssinado,JsonCompactado,EventoID,HashSHA256,Situacao,RespostaBruta FROM dbo.NFModeloServicoNacional_Cancelamento "
             +"WHERE NFModeloServicoNacionalID=@ID AND Ativa=1 ORDER BY NFModeloServicoNacionalCancelamentoID DESC;",[P("@ID",noteId)]);
-        await using var r=await cmd.ExecuteReaderAsync(ct);
+        using var r=await cmd.ExecuteReaderAsync(ct);
         return await r.ReadAsync(ct)?new NfseCancellationAttempt(r.GetInt64(0),r.GetString(1),r.GetString(2),r.GetString(3),r.GetString(4),r.GetString(5),S(r,6)):null;
     }
 
@@ -806,13 +805,13 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
     }
     private async Task<object?> ScalarOnConnectionAsync(SqlConnection c,string sql,IEnumerable<SqlParameter> ps,CancellationToken ct)
     {
-        await using var cmd=Command(c,sql,ps);
+        using var cmd=Command(c,sql,ps);
         return await cmd.ExecuteScalarAsync(ct);
     }
     private async Task NonQueryAsync(string sql,IEnumerable<SqlParameter> ps,CancellationToken ct)
     {
         var session=await OpenSessionAsync(ct);
-        try{await using var cmd=Command(session.Connection,sql,ps);await cmd.ExecuteNonQueryAsync(ct);}
+        try{using var cmd=Command(session.Connection,sql,ps);await cmd.ExecuteNonQueryAsync(ct);}
         finally{await session.DisposeAsync();}
     }
     private async Task<IReadOnlyList<T>> ReadListAsync<T>(string sql,IEnumerable<SqlParameter> ps,Func<SqlDataReader,T> map,CancellationToken ct)
@@ -820,7 +819,7 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
         var session=await OpenSessionAsync(ct);
         try
         {
-            await using var cmd=Command(session.Connection,sql,ps);await using var r=await cmd.ExecuteReaderAsync(ct);var result=new List<T>();
+            using var cmd=Command(session.Connection,sql,ps);using var r=await cmd.ExecuteReaderAsync(ct);var result=new List<T>();
             while(await r.ReadAsync(ct))result.Add(map(r));
             return result;
         }
@@ -840,9 +839,9 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
         var session=await OpenSessionAsync(ct);
         try
         {
-            await using var tx=(SqlTransaction)await session.Connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+            using var tx=session.Connection.BeginTransaction(IsolationLevel.Serializable);
             await action(new(_connectionString,tx));
-            await tx.CommitAsync(ct);
+            tx.Commit();
         }
         finally{await session.DisposeAsync();}
     }
@@ -862,14 +861,14 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
             await connection.OpenAsync(ct);
             return new(connection,true);
         }
-        catch{await connection.DisposeAsync();throw;}
+        catch{connection.Dispose();throw;}
     }
 
     private readonly record struct ConnectionSession(SqlConnection Connection,bool OwnsConnection)
         : IAsyncDisposable
     {
         public ValueTask DisposeAsync()
-            =>OwnsConnection?Connection.DisposeAsync():ValueTask.CompletedTask;
+            {if(OwnsConnection)Connection.Dispose();return default;}
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using SyriVia;
 using System.Security.Cryptography;
 using System.Globalization;
 using System.Xml;

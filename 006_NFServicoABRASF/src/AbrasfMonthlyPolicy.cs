@@ -99,7 +99,7 @@ internal static class AbrasfMonthlyPolicy
         var subject = string.IsNullOrWhiteSpace(billetUrl)
             ? invoiceType + " - SyncNFe" : "Boleto e " + invoiceType + " - SyncNFe";
         var body = EnviarEmail.EmailClienteNFSeBoletoMensalidade(
-            billetUrl, invoiceUrl, dueDate, recipientName, SyriVia.Utils.MascaraDocumento(recipientDocument));
+            billetUrl, invoiceUrl, dueDate, recipientName, Utils.MascaraDocumento(recipientDocument));
         if (homologation)
         {
             // Homologation invoices get a visible notice appended to the body, so the customer
@@ -124,7 +124,7 @@ internal static class AbrasfMonthlyPolicy
     /// Reduces a CNPJ/CPF to digits only, e.g. "12.345.678/0001-90" becomes "12345678000190", so
     /// masked and unmasked documents compare equal.
     /// </summary>
-    internal static string NormalizeDocument(string document) => SyriVia.Utils.FiltraNumeros(document ?? string.Empty);
+    internal static string NormalizeDocument(string document) => Utils.FiltraNumeros(document ?? string.Empty);
 
     /// <summary>
     /// With no requested documents every candidate is returned. Otherwise each requested document

@@ -34,13 +34,13 @@ SELECT TOP (500) r.NFSeCampinas_RPSRemessaID,r.EmpresaID,r.CPFCNPJPrestador,
     /// </summary>
     public async Task<IReadOnlyList<AbrasfRecoveryCandidate>> ReadPageAsync(long after,string? prestador,CancellationToken ct)
     {
-        await using var connection=new SqlConnection(connectionString);
+        using var connection=new SqlConnection(connectionString);
         await connection.OpenAsync(ct).ConfigureAwait(false);
-        await using var command=new SqlCommand(Query,connection){CommandTimeout=30};
+        using var command=new SqlCommand(Query,connection){CommandTimeout=30};
         command.Parameters.Add("@Ambiente",SqlDbType.Int).Value=SyriVia.Utils.AmbienteEnvioNFSe;
         command.Parameters.Add("@After",SqlDbType.BigInt).Value=after;
         command.Parameters.Add("@Prestador",SqlDbType.VarChar,14).Value=(object?)prestador??DBNull.Value;
-        await using var reader=await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
+        using var reader=await command.ExecuteReaderAsync(ct).ConfigureAwait(false);
         var results=new List<AbrasfRecoveryCandidate>();
         // NULL text columns become empty strings, so callers see "" rather than null.
         string Text(string name)=>reader[name] is DBNull?"":Convert.ToString(reader[name])!;

@@ -1,3 +1,4 @@
+using SyriVia;
 using System.Text;
 using System.Xml;
 using NFServicoABRASF.Servico;
@@ -44,7 +45,7 @@ public sealed class AbrasfXmlRecoveryWorker
         var report = Path.Combine(folder, $"consulta_{clock():yyyyMMdd_HHmmssfff}_{Guid.NewGuid():N}.csv");
         // AutoFlush keeps every row written so far in the file even if the run stops on
         // cancellation or an exception.
-        await using var writer = new StreamWriter(report, false, new UTF8Encoding(true)) { AutoFlush = true };
+        using var writer = new StreamWriter(report, false, new UTF8Encoding(true)) { AutoFlush = true };
         await writer.WriteLineAsync("Remessa;Prestador;Nota;Emissao;DataConsulta;CanceladaV2;Operacao;Formato;Resultado;Arquivo;Erro");
         int saved = 0, existing = 0, missing = 0, failed = 0;
         // Keyset cursor: readPage receives the last ID seen, with 0 meaning start from the

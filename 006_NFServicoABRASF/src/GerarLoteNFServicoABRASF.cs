@@ -28,6 +28,7 @@ using System.Threading;
 using SyriVia.Models.Billet;
 using SyriVia.Services.Billet;
 using SyriVia.Services.Fiscal;
+using SyriVia.Services.Concurrency;
 using SyriVia.Services.Invoices;
 
 namespace NFServicoABRASF
@@ -1120,7 +1121,7 @@ namespace NFServicoABRASF
 
             foreach (NFSeCampinas_RPSRemessa rpsRemessa in remessasPendentes)
             {
-                ProximoNumeroRPS = SyriVia.Utils.getUltimoNumeroRPS(rpsRemessa.EmpresaID) + 1L;
+                ProximoNumeroRPS = Utils.getUltimoNumeroRPS(rpsRemessa.EmpresaID) + 1L;
 
                 int ct = 1;
                 while (ct <= 3)
@@ -2065,7 +2066,7 @@ namespace NFServicoABRASF
                 EmpresaID = GetInt(row, "EmpresaOrigemID"),
                 RazaoSocial = GetString(row, "RazaoSocial"),
                 NomeFantasia = GetString(row, "NomeFantasia"),
-                TipoEmpresa = GetString(row, "TipoEmpresa") == "J" ? eTipoEmpresa.Jurídica.ToString() : eTipoEmpresa.Física.ToString(),
+                TipoEmpresa = GetString(row, "TipoEmpresa") == "J" ? eTipoEmpresa.Juridica.ToString() : eTipoEmpresa.Fisica.ToString(),
                 CNPJ = GetString(row, "CNPJ"),
                 IE = GetString(row, "IE"),
                 IM = GetString(row, "IM"),

@@ -1,7 +1,7 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
-using Utils;
+using static SyriVia.Utils;
 using NFServicoABRASF.Servico;
 
 namespace NFServicoABRASF.Servico

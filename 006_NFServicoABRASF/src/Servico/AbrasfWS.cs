@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
-using Utils;
+using static SyriVia.Utils;
 
 namespace NFServicoABRASF.Servico
 {

@@ -78,7 +78,7 @@ namespace NFServicoABRASF.Servico
                 {
                     // Cleanup failures are logged and swallowed so Dispose never throws. If the
                     // logger itself fails, that error is ignored too.
-                    try { Log.Write("Falha ao limpar temporários ABRASF: " + error.Message); } catch { }
+                    try { Utils.Write("Falha ao limpar temporários ABRASF: " + error.Message); } catch { }
                 }
             }
         }
@@ -893,19 +893,19 @@ namespace NFServicoABRASF.Servico
                     else
                     {
                         docAssinado = false;
-                        Log.Write(string.Format("{0} - Não foi possivel assinar o documento. Motivo: {1}", DateTime.Now, a.mensagemResultado));
+                        Utils.Write(string.Format("{0} - Não foi possivel assinar o documento. Motivo: {1}", DateTime.Now, a.mensagemResultado));
                     }
                 }
                 catch (Exception _error)
                 {
-                    Log.Write(_error.Message + " - " + _error.StackTrace);
+                    Utils.Write(_error.Message + " - " + _error.StackTrace);
                 }
 
 
             }
             else
             {
-                Log.Write("Certificado não encontrado");
+                Utils.Write("Certificado não encontrado");
                 // In read-only mode a missing certificate throws and does not touch the
                 // remittance. Otherwise the remittance with the stored id is stopped, but only
                 // when it exists and has a GUID.

@@ -1,4 +1,4 @@
-using Utils;
+using static SyriVia.Utils;
 
 namespace NFServicoABRASF.Servico
 {
