@@ -250,7 +250,7 @@ namespace NFModelo5565_lib.SEFAZ
                 // to the ST fields, and its only FCP fields are the ST ones.
                 case eTributacaoICMS.Isenta_ST:
                     Utils.insertXmlElement(doc, icmsPart, "CST", Extensions.int2str((int)(p_icms.CST), 2));
-                    Utils.insertXmlElement(doc, icmsPart, "modBC", ((int)(p_icms.Modalidade)).ToString());
+                    Utils.insertXmlElement(doc, icmsPart, "modBCST", ((int)p_icms.Modalidade_ST).ToString());
 
                     if (p_icms.IVA > 0)
                         Utils.insertXmlElement(doc, icmsPart, "pMVAST", Extensions.dec2str(p_icms.IVA, 2, true));

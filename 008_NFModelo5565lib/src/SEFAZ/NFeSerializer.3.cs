@@ -63,7 +63,7 @@ public partial class NFeSerializer
 
        if (p_ipi.Codigo_Selo != "")
        {
-           Utils.insertIfNotEmpty(doc, ipiinfo, "cSeki", p_ipi.Codigo_Selo);
+           Utils.insertIfNotEmpty(doc, ipiinfo, "cSelo", p_ipi.Codigo_Selo);
        }
 
        if (p_ipi.Quantidade_Selo != 0)

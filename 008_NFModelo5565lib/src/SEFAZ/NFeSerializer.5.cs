@@ -180,14 +180,13 @@ namespace NFModelo5565_lib.SEFAZ
             Utils.insertIfNotEmpty(doc, tot, "nVol", vol.Numeracao);
             Utils.insertIfNotEmpty(doc, tot, "pesoL", Extensions.dec2str(vol.Peso_Liquido, 3, false));
             Utils.insertIfNotEmpty(doc, tot, "pesoB", Extensions.dec2str(vol.Peso_Bruto, 3, false));
-            // lacres is attached whenever the list has entries, even if every seal string turns
-            // out empty.
+            // One lacres per seal, as the layout has it; a blank seal still gets its lacres.
             if (vol.Lacres.Count > 0)
             {
-                XmlElement lacres = doc.CreateElement("lacres");
-                tot.AppendChild(lacres);
                 foreach (string val in vol.Lacres)
                 {
+                    XmlElement lacres = doc.CreateElement("lacres");
+                    tot.AppendChild(lacres);
                     Utils.insertIfNotEmpty(doc, lacres, "nLacre", val);
                 }
             }
@@ -286,9 +285,9 @@ namespace NFModelo5565_lib.SEFAZ
             getCobranca(doc, infNFe);
             getPagamento(doc, infNFe);
             getIntermediador(doc, infNFe);
-            getCompra(doc, infNFe);
             getInfoAdicional(doc, infNFe);
             getExporta(doc, infNFe);
+            getCompra(doc, infNFe);
             getRespTec(doc, infNFe);
             getProtocolo(doc, infNFe);
         }
@@ -512,10 +511,10 @@ namespace NFModelo5565_lib.SEFAZ
             }
 
             Utils.insertIfNotEmpty(doc, dest, "ISUF", _nfe.InfoNfe.Destinatario.Suframa);
-            Utils.insertIfNotEmpty(doc, dest, "email", _nfe.InfoNfe.Destinatario.Email);
             // The recipient IM is included only when the ISSQN total has a positive service value.
             if (_nfe.InfoNfe.Totais.ISSQN != null && _nfe.InfoNfe.Totais.ISSQN.Servico > 0)
                 Utils.insertIfNotEmpty(doc, dest, "IM", _nfe.InfoNfe.Destinatario.IM);
+            Utils.insertIfNotEmpty(doc, dest, "email", _nfe.InfoNfe.Destinatario.Email);
         }
 
         private void getAutXML(XmlDocument doc, XmlNode node)

@@ -7,8 +7,9 @@ namespace NFModelo5565_lib.SEFAZ
     /// The address of one SEFAZ web service for an environment, layout version, UF and function
     /// ("envio", "retorno", "consulta", "status", "inutilizacao", "retornoEvento", "cancelamento",
     /// "download"). The list comes from the data file NFModelo5565_lib.SefazUrl.txt beside the
-    /// library; the setting SYNCNFE_SEFAZ_URL_BASE (e.g. http://127.0.0.1:8086) puts its scheme, host
-    /// and port in place of every address's, so a run here talks to this machine.
+    /// program (copied there with the library); the setting SYNCNFE_SEFAZ_URL_BASE (e.g.
+    /// http://127.0.0.1:8086) puts its scheme, host and port in place of every address's, so a run
+    /// here talks to this machine.
     /// </summary>
     public class SefazUrl
     {
@@ -27,10 +28,9 @@ namespace NFModelo5565_lib.SEFAZ
         /// </summary>
         public static List<SefazUrl> GetSefazList()
         {
-            string pasta = Path.GetDirectoryName(typeof(SefazUrl).Assembly.Location) ?? AppDomain.CurrentDomain.BaseDirectory;
             string urlBase = Environment.GetEnvironmentVariable(VariavelUrlBase);
             var lista = new List<SefazUrl>();
-            foreach (string linha in File.ReadAllLines(Path.Combine(pasta, ArquivoDados)))
+            foreach (string linha in File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ArquivoDados)))
             {
                 if (linha.Trim().Length == 0 || linha.TrimStart().StartsWith("#"))
                     continue;
