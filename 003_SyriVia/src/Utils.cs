@@ -532,7 +532,18 @@ namespace SyriVia
             var erro = new ErrorComando();
             DataTable dt = cn.ExecutaSelect(ref erro);
             if (dt == null) throw new InvalidOperationException("Não foi possível carregar os municípios: " + erro.Mensagem);
-            return Newtonsoft.Json.JsonConvert.SerializeObject(dt);
+            // The codes go out as text whatever the column type, as the Municipios model holds them.
+            return Newtonsoft.Json.JsonConvert.SerializeObject(dt.AsEnumerable().Select(r => new
+            {
+                MunicipioID = Convert.ToInt32(r["MunicipioID"], CultureInfo.InvariantCulture),
+                Codigo = Convert.ToString(r["Codigo"], CultureInfo.InvariantCulture),
+                Nome = Convert.ToString(r["Nome"], CultureInfo.InvariantCulture),
+                NomeX = Convert.ToString(r["NomeX"], CultureInfo.InvariantCulture),
+                UFCodigo = Convert.ToString(r["UFCodigo"], CultureInfo.InvariantCulture),
+                UFNome = Convert.ToString(r["UFNome"], CultureInfo.InvariantCulture),
+                UFSigla = Convert.ToString(r["UFSigla"], CultureInfo.InvariantCulture),
+                CodSIAFI = Convert.ToString(r["CodSIAFI"], CultureInfo.InvariantCulture)
+            }));
         }
 
         /// <summary>Last RPS number the company used in NFSeCampinas_RPSRemessa; 0 when it has none.</summary>
