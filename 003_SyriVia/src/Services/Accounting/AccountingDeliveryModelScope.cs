@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using SyriVia.Classes.Common;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 

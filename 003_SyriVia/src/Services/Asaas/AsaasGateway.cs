@@ -10,6 +10,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
+using Clientes = SyriVia.Services.MercadoPago.Requests.Clientes;
+using ClientesEnderecos = SyriVia.Services.MercadoPago.Requests.ClientesEnderecos;
 
 namespace SyriVia.Services.Asaas
 {

@@ -1,5 +1,6 @@
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
+using SyriVia.Models.Enums;
 
 namespace SyriVia.Services.Asaas
 {
@@ -83,7 +84,7 @@ namespace SyriVia.Services.Asaas
                 return Fail(SyncAsaasGatewayConfigurationError.WrongCompany, $"Gateway Asaas {referencia} pertence a outra empresa. ID: {expectedGatewayId}.");
             }
 
-            if (gateway.Tipo != (int)TipoGatewayPagamento.Asaas)
+            if (gateway.Tipo != (int)GatewayTipo.Asaas)
             {
                 return Fail(SyncAsaasGatewayConfigurationError.WrongType, $"Gateway Asaas {referencia} está configurado com tipo inválido. ID: {expectedGatewayId}.");
             }

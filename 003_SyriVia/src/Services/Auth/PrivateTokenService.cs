@@ -30,7 +30,7 @@ public static class PrivateTokenService
     /// </summary>
     public static bool Matches(string? privateToken, byte[]? expectedHash)
     {
-        if (expectedHash == null || expectedHash.Length != SHA256.HashSizeInBytes) return false;
+        if (expectedHash == null || expectedHash.Length != 32) return false;
         var actualHash = ComputeHash(privateToken);
         return actualHash != null && actualHash.Length == expectedHash.Length
             && CryptographicOperations.FixedTimeEquals(actualHash, expectedHash);

@@ -152,7 +152,7 @@ public sealed class PublicAccessService
         // The key is the HMAC of the whole token string. TryAdd is atomic, so when the same token
         // is presented twice at once only one call succeeds. The entry expires together with the
         // token.
-        if (!consumed.TryAdd(Sign(command.TokenEmpresa), DateTime.UnixEpoch.AddSeconds(token.Expires)))
+        if (!consumed.TryAdd(Sign(command.TokenEmpresa), new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(token.Expires)))
             return PublicAccessResult.Failure("Token já utilizado. Entre novamente.");
         return Success(user, token.EmpresaID, command.IP, token.Redirect);
     }

@@ -1,8 +1,6 @@
 using SyriVia.Domain.Commands;
 using SyriVia.Classes.AcessoBanco.Cadastros;
-using SyriVia.Classes.Common;
 using SyriVia.Services.Auth;
-using SyriVia.Utilities.Utility;
 using System;
 using System.Data.SqlClient;
 using System.Security.Cryptography;

@@ -1,7 +1,6 @@
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoBanco.Cadastros;
 using SyriVia.Classes.AcessoBanco.Configuracoes;
-using SyriVia.Enum;
 using SyriVia.Services.Invoices;
 using SyriVia.Services.XmlFiscal;
 using System.Xml;

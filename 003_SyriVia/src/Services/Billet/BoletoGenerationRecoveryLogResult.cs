@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using SyriVia.Classes.AcessoBanco.Logs;
 
 namespace SyriVia.Services.Billet
 {

@@ -1,5 +1,4 @@
 using SyriVia.BusinessObject;
-using SyriVia.Classes.AcessoBanco.Boleto;
 using SyriVia.Classes.AcessoBanco.Cadastros;
 using SyriVia.Classes.AcessoBanco.Financeiro;
 using SyriVia.Classes.AcessoDados.Cadastros;

@@ -1,7 +1,6 @@
 using SyriVia.Classes.AcessoDados;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Financeiro;
-using SyriVia.Classes.Helpers;
 using SyriVia.Services.XmlFiscal;
 
 namespace SyriVia.Services.Boletos;

@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Financeiro;
 

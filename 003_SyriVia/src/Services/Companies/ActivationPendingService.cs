@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using SyriVia.Services.Payments;
-using static Connection;
+using static SyriVia.Connection;
 using static SyriVia.Services.Payments.SaleReceivableCalendar;
 
 namespace SyriVia.Services.Companies

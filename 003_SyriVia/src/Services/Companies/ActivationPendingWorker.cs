@@ -180,7 +180,7 @@ ORDER BY ISNULL(p.ConsultaFaixa,'20000101'),p.PendenciaID", ("@slot", slot)).Fir
                     // Every non-success status sets the rate-limit deadline, but only 429 gets
                     // this message. Other statuses fall through to EnsureSuccessStatusCode, which
                     // throws.
-                    if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                    if (response.StatusCode == (HttpStatusCode)429)
                         throw new InvalidOperationException("Limite da API atingido. Consulta reagendada.");
                 }
                 response.EnsureSuccessStatusCode();

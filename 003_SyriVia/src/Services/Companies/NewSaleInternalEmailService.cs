@@ -4,7 +4,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using static SyriVia.Classes.Funcoes.Utils;
+using static SyriVia.Utils;
 
 namespace SyriVia.Services.Companies
 {

@@ -12,7 +12,7 @@ public sealed partial class DisparosRepository
         // name is chosen from two literals only, so it never carries caller text into the SQL.
         string table = string.Equals(channel, "whatsapp", StringComparison.OrdinalIgnoreCase) ? "dbo.DisparosWhatsappTecnico" : "dbo.DisparosFilaEmail";
         string sql = $"SELECT COUNT(*) FROM {table} WHERE RegraID=@RegraID AND DataCadastro>=@Inicio AND DataCadastro<@Fim";
-        await using var cn = await OpenAsync(ct); await using var cmd = new SqlCommand(sql, cn);
+        using var cn = await OpenAsync(ct); using var cmd = new SqlCommand(sql, cn);
         cmd.Parameters.AddWithValue("@RegraID", ruleID);
         // Counts the half-open day [reference.Date, next day), using whatever clock DataCadastro
         // was stored with.
@@ -25,10 +25,10 @@ public sealed partial class DisparosRepository
     public async Task<long?> ReserveWhatsappAsync(DisparoRegra rule, DisparoContextoFinanceiro context,
         int channelId, DateTime reference, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
+        using var cn = await OpenAsync(ct);
         // The NOT EXISTS guard makes a repeated IdempotencyKey insert nothing; SCOPE_IDENTITY() is
         // then NULL and the method returns null, which the caller reads as "already reserved".
-        await using var cmd = new SqlCommand(@"INSERT dbo.DisparosWhatsappTecnico(RegraID,CanalWhatsappID,Evento,EmpresaClienteID,PessoaID,ContaReceberID,IdempotencyKey)
+        using var cmd = new SqlCommand(@"INSERT dbo.DisparosWhatsappTecnico(RegraID,CanalWhatsappID,Evento,EmpresaClienteID,PessoaID,ContaReceberID,IdempotencyKey)
 SELECT @RegraID,@CanalID,@Evento,@EmpresaID,@PessoaID,@ContaID,@Key
 WHERE NOT EXISTS(SELECT 1 FROM dbo.DisparosWhatsappTecnico WHERE IdempotencyKey=@Key); SELECT CAST(SCOPE_IDENTITY() AS BIGINT);", cn);
         FillDispatchParameters(cmd, rule, context, "whatsapp", reference);
@@ -69,8 +69,8 @@ ORDER BY 2 DESC", search, channel, status, evento, start, end, ct);
         string evento, DateTime? start, DateTime? end, CancellationToken ct = default)
     {
         var result = new List<DisparoHistoricoItem>();
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = BuildFilterCommand(@"SELECT TOP(500) h.HistoricoEmailID,h.DataEvento,ISNULL(p.RazaoSocial,''),h.Evento,'E-mail',h.Destino,h.Status,h.Detalhe
+        using var cn = await OpenAsync(ct);
+        using var cmd = BuildFilterCommand(@"SELECT TOP(500) h.HistoricoEmailID,h.DataEvento,ISNULL(p.RazaoSocial,''),h.Evento,'E-mail',h.Destino,h.Status,h.Detalhe
 FROM dbo.DisparosHistoricoEmail h LEFT JOIN dbo.Pessoas p ON p.PessoaID=h.PessoaID
 WHERE (@Canal='' OR @Canal='E-mail') AND (@Status='' OR h.Status=@Status) AND (@Evento='' OR h.Evento=@Evento)
 AND (@Search='' OR p.RazaoSocial LIKE '%'+@Search+'%' OR h.Destino LIKE '%'+@Search+'%' OR h.Detalhe LIKE '%'+@Search+'%')
@@ -82,7 +82,7 @@ WHERE (@Canal='' OR @Canal='WhatsApp') AND (@Status='' OR w.StatusEntrega=@Statu
 AND (@Search='' OR p.RazaoSocial LIKE '%'+@Search+'%' OR w.StatusDetalhe LIKE '%'+@Search+'%')
 AND (@Start IS NULL OR w.DataCadastro>=@Start) AND (@End IS NULL OR w.DataCadastro<DATEADD(day,1,@End))
 ORDER BY 2 DESC", cn, search, channel, status, evento, start, end);
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct)) result.Add(new() { HistoricoID = rd.GetInt64(0),
             Quando = DateTime.SpecifyKind(rd.GetDateTime(1), DateTimeKind.Utc), Cliente = GetString(rd,2), Evento = GetString(rd,3),
             Canal = GetString(rd,4), Destino = GetString(rd,5), Status = GetString(rd,6), Detalhe = GetString(rd,7) });
@@ -91,10 +91,10 @@ ORDER BY 2 DESC", cn, search, channel, status, evento, start, end);
 
     public async Task<bool> CancelEmailAsync(long id, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
+        using var cn = await OpenAsync(ct);
         // Only waiting rows can be cancelled; a row already claimed ('enviando') or finished is
         // left as is, and false is returned.
-        await using var cmd = new SqlCommand("UPDATE dbo.DisparosFilaEmail SET Status='cancelado' WHERE FilaEmailID=@Id AND Status='aguardando'", cn);
+        using var cmd = new SqlCommand("UPDATE dbo.DisparosFilaEmail SET Status='cancelado' WHERE FilaEmailID=@Id AND Status='aguardando'", cn);
         cmd.Parameters.AddWithValue("@Id", id);
         int rows = await cmd.ExecuteNonQueryAsync(ct);
         return rows > 0;
@@ -102,11 +102,11 @@ ORDER BY 2 DESC", cn, search, channel, status, evento, start, end);
 
     public async Task<bool> RetryEmailAsync(long id, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
+        using var cn = await OpenAsync(ct);
         // Only failed rows can be retried. The next attempt is due immediately, but Tentativas is
         // not reset, so one more failure with the count already at 3 or above marks the row
         // 'falhou' again at once.
-        await using var cmd = new SqlCommand(@"UPDATE dbo.DisparosFilaEmail SET Status='aguardando',ProximaTentativa=SYSUTCDATETIME(),
+        using var cmd = new SqlCommand(@"UPDATE dbo.DisparosFilaEmail SET Status='aguardando',ProximaTentativa=SYSUTCDATETIME(),
 ProcessandoDesde=NULL,UltimoErro=NULL WHERE FilaEmailID=@Id AND Status='falhou'", cn);
         cmd.Parameters.AddWithValue("@Id", id);
         int rows = await cmd.ExecuteNonQueryAsync(ct);
@@ -117,18 +117,18 @@ ProcessandoDesde=NULL,UltimoErro=NULL WHERE FilaEmailID=@Id AND Status='falhou'"
         CancellationToken ct = default)
     {
         var result = new List<(long, DisparoFilaItem, string, string)>();
-        await using var cn = await OpenAsync(ct);
+        using var cn = await OpenAsync(ct);
         // Rows locked by another claimer are skipped (READPAST) and the chosen ones are held
         // (UPDLOCK) until the UPDATE marks them 'enviando', so concurrent workers never receive
         // the same row; Tentativas is bumped here, before the send is attempted.
-        await using var cmd = new SqlCommand(@";WITH claimed AS (
+        using var cmd = new SqlCommand(@";WITH claimed AS (
 SELECT TOP(@Take) * FROM dbo.DisparosFilaEmail WITH (UPDLOCK, READPAST, ROWLOCK)
 WHERE Status='aguardando' AND ProximaTentativa<=SYSUTCDATETIME() ORDER BY FilaEmailID)
 UPDATE claimed SET Status='enviando',Tentativas=Tentativas+1,ProcessandoDesde=SYSUTCDATETIME()
 OUTPUT inserted.FilaEmailID,inserted.DataCadastro,inserted.Evento,inserted.Destino,inserted.Status,inserted.Tentativas,
 inserted.Assunto,inserted.Mensagem;", cn);
         cmd.Parameters.AddWithValue("@Take", take);
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct))
         {
             // Quando is not marked UTC here, unlike in GetHistoryAsync.
@@ -141,8 +141,8 @@ inserted.Assunto,inserted.Mensagem;", cn);
 
     public async Task FinishEmailAsync(long id, bool success, string? detail, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var tx = cn.BeginTransaction();
+        using var cn = await OpenAsync(ct);
+        using var tx = cn.BeginTransaction();
         try
         {
             string status = success ? "aceito" : "falhou";
@@ -152,10 +152,10 @@ inserted.Assunto,inserted.Mensagem;", cn);
             // back to 'aguardando'.
             string update = success ? "UPDATE dbo.DisparosFilaEmail SET Status='aceito',EnviadoEm=SYSUTCDATETIME(),ProcessandoDesde=NULL,UltimoErro=NULL WHERE FilaEmailID=@Id" :
                 "UPDATE dbo.DisparosFilaEmail SET Status=CASE WHEN Tentativas>=3 THEN 'falhou' ELSE 'aguardando' END,ProximaTentativa=DATEADD(minute,CASE WHEN Tentativas=1 THEN 1 WHEN Tentativas=2 THEN 5 ELSE 30 END,SYSUTCDATETIME()),ProcessandoDesde=NULL,UltimoErro=@Detail WHERE FilaEmailID=@Id";
-            await using (var cmd = new SqlCommand(update, cn, tx)) { cmd.Parameters.AddWithValue("@Id", id); cmd.Parameters.AddWithValue("@Detail", detail ?? (object)DBNull.Value); await cmd.ExecuteNonQueryAsync(ct); }
+            using (var cmd = new SqlCommand(update, cn, tx)) { cmd.Parameters.AddWithValue("@Id", id); cmd.Parameters.AddWithValue("@Detail", detail ?? (object)DBNull.Value); await cmd.ExecuteNonQueryAsync(ct); }
             // The history row copies the queue row after the update, inside the same transaction,
             // so a failing insert rolls back the status change too.
-            await using var hist = new SqlCommand(@"INSERT INTO dbo.DisparosHistoricoEmail(FilaEmailID,RegraID,Evento,EmpresaClienteID,PessoaID,
+            using var hist = new SqlCommand(@"INSERT INTO dbo.DisparosHistoricoEmail(FilaEmailID,RegraID,Evento,EmpresaClienteID,PessoaID,
 ContaReceberID,Destino,Assunto,Status,Detalhe)
 SELECT FilaEmailID,RegraID,Evento,EmpresaClienteID,PessoaID,ContaReceberID,Destino,Assunto,@Status,@Detail FROM dbo.DisparosFilaEmail WHERE FilaEmailID=@Id", cn, tx);
             hist.Parameters.AddWithValue("@Id", id); hist.Parameters.AddWithValue("@Status", status); hist.Parameters.AddWithValue("@Detail", detail ?? (object)DBNull.Value);
@@ -175,11 +175,11 @@ CAST(CASE WHEN cr.DataVencimento<DATEADD(day,-5,CAST(GETDATE() AS date)) THEN 1 
 FROM dbo.ContasReceber cr WITH (NOLOCK) INNER JOIN dbo.Pessoas p WITH (NOLOCK) ON p.PessoaID=cr.PessoaID
 WHERE ISNULL(cr.Cancelado,0)=0 AND ISNULL(cr.Quitado,0)=0";
         var result = new List<DisparoContextoFinanceiro>();
-        await using var cn = await OpenAsync(ct);
+        using var cn = await OpenAsync(ct);
         // This query has no filter beyond open and not cancelled, so its timeout is raised to 60
         // s.
-        await using var cmd = new SqlCommand(sql, cn) { CommandTimeout = 60 };
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var cmd = new SqlCommand(sql, cn) { CommandTimeout = 60 };
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct)) result.Add(new() { ContaReceberID = rd.GetInt32(0), PessoaID = rd.GetInt64(1),
             EmpresaClienteID = rd.GetInt32(2), Cliente = GetString(rd,3), Email = GetString(rd,4), Whatsapp = GetString(rd,5),
             Valor = rd.GetDecimal(6), Vencimento = rd.GetDateTime(7), Pagamento = GetDate(rd,8), NumeroFatura = GetString(rd,9), Bloqueado = rd.GetBoolean(10) });
@@ -193,10 +193,10 @@ cr.Valor,cr.DataVencimento,cr.DataQuitado,cr.NumeroLancamento
 FROM dbo.ContasReceber cr INNER JOIN dbo.Pessoas p ON p.PessoaID=cr.PessoaID
 WHERE ISNULL(cr.Cancelado,0)=0 AND ISNULL(cr.Quitado,0)=1 AND cr.DataQuitado>=@Inicio AND cr.DataQuitado<@Fim";
         var result = new List<DisparoContextoFinanceiro>();
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand(sql, cn);
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand(sql, cn);
         cmd.Parameters.AddWithValue("@Inicio", date.Date); cmd.Parameters.AddWithValue("@Fim", date.Date.AddDays(1));
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct)) result.Add(new() { ContaReceberID = rd.GetInt32(0), PessoaID = rd.GetInt64(1),
             EmpresaClienteID = rd.GetInt32(2), Cliente = GetString(rd,3), Email = GetString(rd,4), Whatsapp = GetString(rd,5),
             Valor = rd.GetDecimal(6), Vencimento = rd.GetDateTime(7), Pagamento = GetDate(rd,8), NumeroFatura = GetString(rd,9) });
@@ -260,15 +260,15 @@ ORDER BY pg.RazaoSocial;";
 
         var itens = new List<DisparoBroadcastDestinatario>();
         int total = 0;
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand(sql, cn);
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand(sql, cn);
         cmd.Parameters.AddWithValue("@Search", (search ?? "").Trim());
         // OFFSET is (page-1)*pageSize, computed from the raw pageSize before the clamp below, so a
         // page size above 500 still skips the caller's full page; e.g. page 3, size 50 skips 100
         // rows, and page 0 or lower clamps to offset 0.
         cmd.Parameters.AddWithValue("@Offset", Math.Max(0, (page - 1) * pageSize));
         cmd.Parameters.AddWithValue("@PageSize", Math.Clamp(pageSize, 1, 500));
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct))
         {
             // Total comes from COUNT(*) OVER() computed before paging, so every row repeats it; an

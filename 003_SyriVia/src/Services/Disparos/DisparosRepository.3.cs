@@ -25,8 +25,8 @@ WHERE (@Search='' OR ISNULL(c.Nome,'') LIKE '%'+@Search+'%') AND (@Status='' OR 
 ORDER BY c.CampanhaID DESC OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;";
         var items = new List<DisparoCampanha>();
         int total = 0;
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand(sql, cn);
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand(sql, cn);
         cmd.Parameters.AddWithValue("@Search", (search ?? string.Empty).Trim());
         cmd.Parameters.AddWithValue("@Status", (status ?? string.Empty).Trim());
         // A page below 1 gives offset 0. The offset uses the raw pageSize while the fetch size is
@@ -34,7 +34,7 @@ ORDER BY c.CampanhaID DESC OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;";
         // come back.
         cmd.Parameters.AddWithValue("@Offset", Math.Max(0,(page-1)*pageSize));
         cmd.Parameters.AddWithValue("@PageSize", Math.Clamp(pageSize,1,100));
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while(await rd.ReadAsync(ct)){ total=rd.GetInt32(14);
             // CriadoEm is stored in UTC, so its Kind is set to Utc without changing the value.
             string appAudience=GetString(rd,2); items.Add(new DisparoCampanha{CampanhaID=rd.GetInt64(0),Nome=rd.IsDBNull(1)?null:rd.GetString(1),TipoAlvo=appAudience,PublicoRotulo=DisparosPublicos.Rotulo(appAudience),CanalWhatsappID=rd.IsDBNull(3)?null:rd.GetInt32(3),IntervaloSegundos=rd.GetInt32(4),TotalDestinatarios=rd.GetInt32(5),Enviados=rd.GetInt32(6),Falhas=rd.GetInt32(7),Status=GetString(rd,8),CriadoEm=DateTime.SpecifyKind(rd.GetDateTime(9),DateTimeKind.Utc),IniciadoEm=GetUtcDate(rd,10),ConcluidoEm=GetUtcDate(rd,11),Canal=GetString(rd,12),DiaVencimento=rd.IsDBNull(13)?null:rd.GetByte(13),PausaCodigo=rd.IsDBNull(15)?null:rd.GetString(15),PausaMotivo=rd.IsDBNull(16)?null:rd.GetString(16),MensagemDisponivel=rd.GetBoolean(17),FalhasReenviaveis=rd.GetInt32(18)}); }
@@ -50,13 +50,13 @@ WHERE a.CampanhaID=@Camp AND (@Search='' OR p.RazaoSocial LIKE '%'+@Search+'%' O
 ORDER BY a.AlvoID OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;";
         var items = new List<DisparoCampanhaAlvoView>();
         int total = 0;
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand(sql, cn);
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand(sql, cn);
         cmd.Parameters.AddWithValue("@Camp", campanhaID);
         cmd.Parameters.AddWithValue("@Search", (search ?? string.Empty).Trim());
         cmd.Parameters.AddWithValue("@Offset", Math.Max(0,(page-1)*pageSize));
         cmd.Parameters.AddWithValue("@PageSize", Math.Clamp(pageSize,1,100));
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while(await rd.ReadAsync(ct)) { total=rd.GetInt32(6);
             items.Add(new DisparoCampanhaAlvoView{AlvoID=rd.GetInt64(0),Cliente=GetString(rd,1),Documento=GetString(rd,2),
                 Status=GetString(rd,3),Detalhe=rd.IsDBNull(4)?null:rd.GetString(4),ProcessadoEm=GetUtcDate(rd,5)}); }
@@ -64,27 +64,27 @@ ORDER BY a.AlvoID OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;";
     }
     public async Task<bool> CancelCampanhaAsync(long id, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
+        using var cn = await OpenAsync(ct);
         // Only campaigns that are queued, running, paused or cancelling can be cancelled. It
         // returns false when the id is missing or the campaign is already in a final state.
-        await using var cmd = new SqlCommand("UPDATE dbo.DisparosCampanhas SET Status='cancelada', ConcluidoEm=SYSUTCDATETIME(), MensagemTemporaria=NULL, PausaCodigo=NULL, PausaMotivo=NULL WHERE CampanhaID=@Id AND Status IN ('na_fila','em_andamento','pausada','cancelando')", cn);
+        using var cmd = new SqlCommand("UPDATE dbo.DisparosCampanhas SET Status='cancelada', ConcluidoEm=SYSUTCDATETIME(), MensagemTemporaria=NULL, PausaCodigo=NULL, PausaMotivo=NULL WHERE CampanhaID=@Id AND Status IN ('na_fila','em_andamento','pausada','cancelando')", cn);
         cmd.Parameters.AddWithValue("@Id", id);
         return await cmd.ExecuteNonQueryAsync(ct)>0;
     }
 
     public async Task<List<(long AlvoID,int ContaReceberID,long PessoaID)>> GetPendingAlvosAsync(long campanhaID,int take,CancellationToken ct=default)
     {
-        await using var cn=await OpenAsync(ct);
+        using var cn=await OpenAsync(ct);
         // Pending targets come in AlvoID order, so repeated calls go through a campaign in the
         // same order as rows are marked.
-        await using var cmd=new SqlCommand("SELECT TOP(@Take) AlvoID, ContaReceberID, PessoaID FROM dbo.DisparosCampanhaAlvos WHERE CampanhaID=@Camp AND Status='pendente' ORDER BY AlvoID",cn);
+        using var cmd=new SqlCommand("SELECT TOP(@Take) AlvoID, ContaReceberID, PessoaID FROM dbo.DisparosCampanhaAlvos WHERE CampanhaID=@Camp AND Status='pendente' ORDER BY AlvoID",cn);
         cmd.Parameters.AddWithValue("@Take",take);cmd.Parameters.AddWithValue("@Camp",campanhaID);
-        await using var rd=await cmd.ExecuteReaderAsync(ct); var result=new List<(long,int,long)>();
+        using var rd=await cmd.ExecuteReaderAsync(ct); var result=new List<(long,int,long)>();
         while(await rd.ReadAsync(ct)) result.Add((rd.GetInt64(0),rd.GetInt32(1),rd.GetInt64(2))); return result;
     }
     public async Task MarkAlvoAsync(long campanhaID,long alvoID,bool success,string? externalID,string? detalhe,CancellationToken ct=default)
     {
-        await using var cn=await OpenAsync(ct);await using var cmd=new SqlCommand(
+        using var cn=await OpenAsync(ct);using var cmd=new SqlCommand(
 @"UPDATE dbo.DisparosCampanhaAlvos SET Status=@Status, ExternalID=@Ext, Detalhe=@Det, ProcessadoEm=SYSUTCDATETIME() WHERE AlvoID=@Id;
 UPDATE dbo.DisparosCampanhas SET Enviados=Enviados+@Env, Falhas=Falhas+@Fal WHERE CampanhaID=@Camp;",cn);
         cmd.Parameters.AddWithValue("@Status",success?"enviado":"falhou");cmd.Parameters.AddWithValue("@Ext",(object?)externalID??DBNull.Value);cmd.Parameters.AddWithValue("@Det",(object?)detalhe??DBNull.Value);
@@ -93,7 +93,7 @@ UPDATE dbo.DisparosCampanhas SET Enviados=Enviados+@Env, Falhas=Falhas+@Fal WHER
     }
     public async Task<string> GetCampanhaStatusAsync(long campanhaID,CancellationToken ct=default)
     {
-        await using var cn=await OpenAsync(ct);await using var cmd=new SqlCommand("SELECT Status FROM dbo.DisparosCampanhas WHERE CampanhaID=@Id",cn);
+        using var cn=await OpenAsync(ct);using var cmd=new SqlCommand("SELECT Status FROM dbo.DisparosCampanhas WHERE CampanhaID=@Id",cn);
         cmd.Parameters.AddWithValue("@Id",campanhaID);
         // A missing campaign, or a NULL status, gives an empty string.
         return await cmd.ExecuteScalarAsync(ct) as string ?? string.Empty;
@@ -104,7 +104,7 @@ UPDATE dbo.DisparosCampanhas SET Enviados=Enviados+@Env, Falhas=Falhas+@Fal WHER
         // 'em_andamento'. A cancelled or paused campaign is never overwritten. It is 'falhou' when
         // nothing was sent, 'concluida_com_falhas' when some targets failed, and 'concluida'
         // otherwise. The temporary message is kept only for WhatsApp campaigns with failures.
-        await using var cn=await OpenAsync(ct);await using var cmd=new SqlCommand(
+        using var cn=await OpenAsync(ct);using var cmd=new SqlCommand(
 @"IF NOT EXISTS(SELECT 1 FROM dbo.DisparosCampanhaAlvos WHERE CampanhaID=@Camp AND Status='pendente')
 UPDATE dbo.DisparosCampanhas SET Status=CASE WHEN Enviados=0 AND Falhas>0 THEN 'falhou' WHEN Falhas>0 THEN 'concluida_com_falhas' ELSE 'concluida' END,
     ConcluidoEm=SYSUTCDATETIME(), MensagemTemporaria=CASE WHEN Falhas>0 AND Canal='whatsapp' THEN MensagemTemporaria ELSE NULL END
@@ -121,7 +121,7 @@ WHERE CampanhaID=@Camp AND Status='em_andamento';",cn);
             $"pagamento_confirmado|{contaReceberID}|{paidAt:O}"))).ToLowerInvariant();
         // The NOT EXISTS check and the INSERT are one statement but take no lock hint, so two
         // concurrent calls with the same key can both pass the check.
-        await using var cn=await OpenAsync(ct);await using var cmd=new SqlCommand(
+        using var cn=await OpenAsync(ct);using var cmd=new SqlCommand(
 @"INSERT dbo.DisparosEventosPendentes(Evento,EmpresaClienteID,PessoaID,ContaReceberID,ReferenciaEm,IdempotencyKey)
 SELECT 'pagamento_confirmado',@Empresa,@Pessoa,@Conta,@Referencia,@Key
 WHERE NOT EXISTS(SELECT 1 FROM dbo.DisparosEventosPendentes WHERE IdempotencyKey=@Key)",cn);
@@ -135,10 +135,10 @@ WHERE NOT EXISTS(SELECT 1 FROM dbo.DisparosEventosPendentes WHERE IdempotencyKey
         // workers skip rows another worker has locked, so no event is claimed twice at once. A
         // claim older than 10 minutes counts as abandoned and can be taken again. The OUTPUT
         // clause returns only the rows this call stamped.
-        await using var cn=await OpenAsync(ct);await using var cmd=new SqlCommand(
+        using var cn=await OpenAsync(ct);using var cmd=new SqlCommand(
 @";WITH claimed AS (SELECT TOP(@Take) * FROM dbo.DisparosEventosPendentes WITH (UPDLOCK,READPAST,ROWLOCK) WHERE Evento='pagamento_confirmado' AND ProcessadoEm IS NULL AND (ProcessandoEm IS NULL OR ProcessandoEm<DATEADD(minute,-10,SYSUTCDATETIME())) ORDER BY EventoPendenteID)
 UPDATE claimed SET ProcessandoEm=SYSUTCDATETIME() OUTPUT inserted.EventoPendenteID,inserted.ContaReceberID,inserted.ReferenciaEm;",cn);
-        cmd.Parameters.AddWithValue("@Take",take);await using var rd=await cmd.ExecuteReaderAsync(ct);var result=new List<DisparoEventoPendente>();
+        cmd.Parameters.AddWithValue("@Take",take);using var rd=await cmd.ExecuteReaderAsync(ct);var result=new List<DisparoEventoPendente>();
         while(await rd.ReadAsync(ct))result.Add(new DisparoEventoPendente{EventoPendenteID=rd.GetInt64(0),ContaReceberID=rd.GetInt32(1),ReferenciaEm=rd.GetDateTime(2)});
         return result;
     }
@@ -146,7 +146,7 @@ UPDATE claimed SET ProcessandoEm=SYSUTCDATETIME() OUTPUT inserted.EventoPendente
     {
         // When processed is false, ProcessadoEm is cleared along with the claim stamp, so
         // ClaimPaymentsAsync can pick the event up again straight away.
-        await using var cn=await OpenAsync(ct);await using var cmd=new SqlCommand("UPDATE dbo.DisparosEventosPendentes SET ProcessadoEm=CASE WHEN @Processed=1 THEN SYSUTCDATETIME() ELSE NULL END,ProcessandoEm=NULL WHERE EventoPendenteID=@Id",cn);
+        using var cn=await OpenAsync(ct);using var cmd=new SqlCommand("UPDATE dbo.DisparosEventosPendentes SET ProcessadoEm=CASE WHEN @Processed=1 THEN SYSUTCDATETIME() ELSE NULL END,ProcessandoEm=NULL WHERE EventoPendenteID=@Id",cn);
         cmd.Parameters.AddWithValue("@Id",id);cmd.Parameters.AddWithValue("@Processed",processed);await cmd.ExecuteNonQueryAsync(ct);
     }
     /// <summary>
@@ -185,9 +185,9 @@ FROM dbo.ContasReceber cr WITH (NOLOCK)
 INNER JOIN dbo.Boletos b WITH (NOLOCK) ON " + BoletoMatchWhere("cr") + @"
 WHERE cr.ContaReceberID=@Conta
 ORDER BY " + BoletoMatchOrderBy("cr");
-        await using var cn=await OpenAsync(ct);
-        await using var cmd=new SqlCommand(sql,cn);cmd.Parameters.AddWithValue("@Conta",contaReceberID);
-        await using var rd=await cmd.ExecuteReaderAsync(ct);return await rd.ReadAsync(ct)?ReadBoleto(rd,0,1,2):(null,null);
+        using var cn=await OpenAsync(ct);
+        using var cmd=new SqlCommand(sql,cn);cmd.Parameters.AddWithValue("@Conta",contaReceberID);
+        using var rd=await cmd.ExecuteReaderAsync(ct);return await rd.ReadAsync(ct)?ReadBoleto(rd,0,1,2):(null,null);
     }
     public async Task<DisparoContextoFinanceiro?> GetFinancialContextAsync(int contaID,CancellationToken ct=default)
     {
@@ -198,8 +198,8 @@ ORDER BY " + BoletoMatchOrderBy("cr");
 FROM dbo.ContasReceber cr INNER JOIN dbo.Pessoas p ON p.PessoaID=cr.PessoaID
 OUTER APPLY (SELECT TOP 1 b.GUID,b.Link,b.LinhaDigitavel FROM dbo.Boletos b WITH (NOLOCK) WHERE {BoletoMatchWhere("cr")} ORDER BY {BoletoMatchOrderBy("cr")}) bol
 WHERE cr.ContaReceberID=@Conta";
-        await using var cn=await OpenAsync(ct);
-        await using var cmd=new SqlCommand(sql,cn);cmd.Parameters.AddWithValue("@Conta",contaID);await using var rd=await cmd.ExecuteReaderAsync(ct);
+        using var cn=await OpenAsync(ct);
+        using var cmd=new SqlCommand(sql,cn);cmd.Parameters.AddWithValue("@Conta",contaID);using var rd=await cmd.ExecuteReaderAsync(ct);
         if(!await rd.ReadAsync(ct))return null;
         (string? Link,string? Linha) boleto=ReadBoleto(rd,10,11,12);
         return new DisparoContextoFinanceiro{ContaReceberID=rd.GetInt32(0),PessoaID=rd.GetInt64(1),EmpresaClienteID=rd.GetInt32(2),
@@ -209,7 +209,7 @@ WHERE cr.ContaReceberID=@Conta";
     }
     public async Task UpdateWhatsappTechnicalAsync(long id,string status,string? delivery,string? external,string? detail,CancellationToken ct=default)
     {
-        await using var cn=await OpenAsync(ct);await using var cmd=new SqlCommand(
+        using var cn=await OpenAsync(ct);using var cmd=new SqlCommand(
 @"UPDATE dbo.DisparosWhatsappTecnico SET Status=@Status,StatusEntrega=@Delivery,ExternalID=COALESCE(@External,ExternalID),StatusDetalhe=@Detail,StatusAtualizadoEm=SYSUTCDATETIME(),EnviadoEm=CASE WHEN @Status='enviado' THEN SYSUTCDATETIME() ELSE EnviadoEm END WHERE WhatsappTecnicoID=@Id",cn);
         cmd.Parameters.AddWithValue("@Id",id);cmd.Parameters.AddWithValue("@Status",status);cmd.Parameters.AddWithValue("@Delivery",delivery);cmd.Parameters.AddWithValue("@External",(object?)external??DBNull.Value);cmd.Parameters.AddWithValue("@Detail",(object?)detail??DBNull.Value);
         await cmd.ExecuteNonQueryAsync(ct);

@@ -14,20 +14,21 @@ using BoletoReqs = SyriVia.Services.TorveDor.Requests;
 
 namespace SyriVia.Services.Disparos
 {
+    using Boletos = SyriVia.Classes.AcessoDados.Financeiro.Boletos;
     public sealed partial class DisparosRepository
     {
         // Cria a campanha + os destinatários (em lote de 200) na mesma transação.
         public async Task<long> CriarCampanhaAsync(DisparoCampanha campanha, string mensagem, string? assunto,
             IReadOnlyList<(int contaReceberId, long pessoaId)> alvos, int userID, CancellationToken ct)
         {
-            await using var connection = await OpenAsync(ct);
-            await using var trans = (SqlTransaction)await connection.BeginTransactionAsync(ct);
+            using var connection = await OpenAsync(ct);
+            using var trans = connection.BeginTransaction();
             try
             {
                 const string insertCampanha =
                     @"INSERT dbo.DisparosCampanhas(Nome,TipoAlvo,Canal,CanalWhatsappID,IntervaloSegundos,MensagemTemporaria,AssuntoTemporario,TotalDestinatarios,Status,CadastroID,DiaVencimento)
                       OUTPUT inserted.CampanhaID VALUES(@Nome,@TipoAlvo,@CanalTipo,@CanalWpp,@Intervalo,@Msg,@Assunto,@Total,'na_fila',@User,@DiaVencimento)";
-                await using var cmd = new SqlCommand(insertCampanha, connection, trans);
+                using var cmd = new SqlCommand(insertCampanha, connection, trans);
                 cmd.Parameters.AddWithValue("@Nome", campanha.Nome ?? (object)DBNull.Value);
                 cmd.Parameters.AddWithValue("@TipoAlvo", campanha.TipoAlvo);
                 // DiaVencimento is typed as TinyInt, so any value outside 0–255 fails when the
@@ -53,7 +54,7 @@ namespace SyriVia.Services.Disparos
                 {
                     var lote = alvos.Skip(offset).Take(200).ToList();
                     var sb = new StringBuilder("INSERT dbo.DisparosCampanhaAlvos(CampanhaID,ContaReceberID,PessoaID) VALUES ");
-                    await using var cmdLote = new SqlCommand(null, connection, trans);
+                    using var cmdLote = new SqlCommand(null, connection, trans);
                     for (int i = 0; i < lote.Count; i++)
                     {
                         if (i > 0) sb.Append(',');
@@ -67,14 +68,14 @@ namespace SyriVia.Services.Disparos
                     await cmdLote.ExecuteNonQueryAsync(ct);
                 }
 
-                await trans.CommitAsync(ct);
+                trans.Commit();
                 return campanhaID;
             }
             catch
             {
                 // Any failure after the transaction starts, including a failed batch or a
                 // cancellation, rolls back the campaign and every recipient inserted so far.
-                await trans.RollbackAsync(ct);
+                trans.Rollback();
                 throw;
             }
         }
@@ -90,14 +91,14 @@ namespace SyriVia.Services.Disparos
             const string sql = @"SELECT ApiKey, Sandbox FROM dbo.GatewayPagamentos
 WHERE GatewayPagamentoID = @Gateway AND EmpresaID = @Empresa AND Tipo = @Tipo";
 
-            await using var command = new SqlCommand(sql, connection);
+            using var command = new SqlCommand(sql, connection);
             // GatewayPagamentoID must be set here, because .Value throws if it is null.
             command.Parameters.Add("@Gateway", SqlDbType.Int).Value = boleto.GatewayPagamentoID!.Value;
             command.Parameters.Add("@Empresa", SqlDbType.Int).Value = boleto.EmpresaID;
             command.Parameters.Add("@Tipo", SqlDbType.Int).Value = 3;
 
             BoletoReqs.CredentialsRequest credenciais;
-            await using (var reader = await command.ExecuteReaderAsync(ct))
+            using (var reader = await command.ExecuteReaderAsync(ct))
             {
                 // Null is returned when no row matches this gateway, company and Tipo, or when the
                 // ApiKey is empty.

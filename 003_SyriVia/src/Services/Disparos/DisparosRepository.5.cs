@@ -18,10 +18,10 @@ public sealed partial class DisparosRepository
     /// </summary>
     public async Task<(string Status, string? PausaCodigo, int? CanalWhatsappID)?> GetCampanhaAsync(long campanhaID, CancellationToken ct)
     {
-        await using var conn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("SELECT Status, PausaCodigo, CanalWhatsappID FROM dbo.DisparosCampanhas WHERE CampanhaID=@Id", conn);
+        using var conn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("SELECT Status, PausaCodigo, CanalWhatsappID FROM dbo.DisparosCampanhas WHERE CampanhaID=@Id", conn);
         cmd.Parameters.AddWithValue("@Id", campanhaID);
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         // Only the first row is read, so a duplicate CampanhaID would go unnoticed.
         if (!await rd.ReadAsync(ct)) return null;
         // GetString is the class's own helper, unlike the direct reader calls below.

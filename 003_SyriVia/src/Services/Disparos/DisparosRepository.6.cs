@@ -1,9 +1,7 @@
 using System.Data.SqlClient;
 using SyriVia.Classes;
 using SyriVia.Classes.AcessoBanco.Financeiro;
-using SyriVia.Classes.AcessoBanco.WhatsApp;
 using SyriVia.Classes.AcessoDados.Financeiro;
-using SyriVia.Classes.AcessoDados.WhatsApp;
 using SyriVia.BusinessObject;
 using SyriVia.Services.Boletos;
 using SyriVia.Services.TorveDor;
@@ -22,8 +20,8 @@ public sealed partial class DisparosRepository
         // Only the date part is kept. The base query and the preparation step compare due dates by
         // day.
         var today = _today().Date;
-        await using var conn = await OpenAsync(ct);
-        await using var cmd = new System.Data.SqlClient.SqlCommand(
+        using var conn = await OpenAsync(ct);
+        using var cmd = new System.Data.SqlClient.SqlCommand(
             "SET NOCOUNT ON;\r\n"
             + SyriVia.Classes.AcessoBanco.Financeiro.ContasReceber.BuildInadimplentesBaseSql(" AND c.PessoaID = @PessoaID AND (@DiaVencimento IS NULL OR DAY(c.DataVencimento) = @DiaVencimento)")
             + "\r\n"
@@ -32,7 +30,7 @@ public sealed partial class DisparosRepository
             + "ORDER BY b.DataVencimentoRealDate, b.ContaReceberID;",
             conn);
         AddInadimplentesParameters(cmd, diaVencimento, pessoaId, today);
-        await using var reader = await cmd.ExecuteReaderAsync(ct);
+        using var reader = await cmd.ExecuteReaderAsync(ct);
         var pendencias = new List<DisparoPendencia>();
         var cliente = string.Empty;
         var email = string.Empty;
@@ -66,7 +64,7 @@ public sealed partial class DisparosRepository
         }
         // The reader must be closed before the same connection is reused for the gateway lookup
         // below.
-        await reader.CloseAsync();
+        reader.Close();
 
         if (pendencias.Count == 0)
             return null;
@@ -212,7 +210,7 @@ public sealed partial class DisparosRepository
     public async Task<int> CreateCampanhaFilaAsync(long campanhaID, string mensagem, CancellationToken ct)
     {
         using var conn = await OpenAsync(ct);
-        await using var transaction = (SqlTransaction)await conn.BeginTransactionAsync(ct);
+        using var transaction = conn.BeginTransaction();
         try
         {
             using (var cmd = new SqlCommand("UPDATE dbo.DisparoCampanhas SET Mensagem=@Mensagem WHERE CampanhaID=@CampanhaID", conn, transaction))
@@ -286,12 +284,12 @@ public sealed partial class DisparosRepository
             foreach (var item in itens)
                 item.CampanhaItemID = DisparosCampanhaItensBD.atInsert(item);
 
-            await transaction.CommitAsync(ct);
+            transaction.Commit();
             return itens.Count;
         }
         catch
         {
-            await transaction.RollbackAsync(ct);
+            transaction.Rollback();
             throw;
         }
     }

@@ -12,12 +12,12 @@ public sealed partial class DisparosRepository
         // The key depends only on campaign and target, so every retry for the same pair maps to
         // one technical row; the prefix keeps it apart from keys built for rules.
         var key = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"disparo_massa|{campanhaId}|{alvoId}"))).ToLowerInvariant();
-        await using var cn = await OpenAsync(ct);
+        using var cn = await OpenAsync(ct);
         // Only a row still marked 'falhou' is retried in place, which bumps Tentativas and sets
         // EnviadoEm on success. If the key exists with any other status, the update touches
         // nothing and the NOT EXISTS guard blocks a second insert, so a sent message is never
         // overwritten or duplicated.
-        await using var cmd = new SqlCommand("""
+        using var cmd = new SqlCommand("""
 UPDATE dbo.DisparosWhatsappTecnico SET CanalWhatsappID=@CanalID,Status=@Status,ExternalID=@Ext,StatusEntrega=@Entrega,StatusDetalhe=@Detalhe,
     StatusAtualizadoEm=SYSUTCDATETIME(),EnviadoEm=CASE WHEN @Sucesso=1 THEN SYSUTCDATETIME() ELSE EnviadoEm END,Tentativas=Tentativas+1
 WHERE IdempotencyKey=@Key AND Status='falhou';
@@ -38,8 +38,8 @@ WHERE NOT EXISTS(SELECT 1 FROM dbo.DisparosWhatsappTecnico WHERE IdempotencyKey=
     /// </summary>
     public async Task InsertBroadcastEmailHistoryAsync(DisparoContextoFinanceiro context, string destino, string? assunto, bool success, string? detalhe, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
 INSERT dbo.DisparosHistoricoEmail(RegraID,Evento,EmpresaClienteID,PessoaID,ContaReceberID,Destino,Assunto,Status,Detalhe)
 VALUES(NULL,'disparo_massa',@Empresa,@Pessoa,@Conta,@Destino,@Assunto,@Status,@Detalhe)
 """, cn);
@@ -53,8 +53,8 @@ VALUES(NULL,'disparo_massa',@Empresa,@Pessoa,@Conta,@Destino,@Assunto,@Status,@D
     /// </summary>
     public async Task UpdateWhatsappDeliveryByExternalAsync(string externalID, string status, string delivery, string? detail, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
 UPDATE dbo.DisparosWhatsappTecnico SET Status=@Status,StatusEntrega=@Delivery,StatusDetalhe=@Detail,StatusAtualizadoEm=SYSUTCDATETIME() WHERE ExternalID=@External
 """, cn);
         cmd.Parameters.AddWithValue("@External", externalID); cmd.Parameters.AddWithValue("@Status", status); cmd.Parameters.AddWithValue("@Delivery", delivery); cmd.Parameters.AddWithValue("@Detail", (object?)detail ?? DBNull.Value);
@@ -91,7 +91,7 @@ UPDATE dbo.DisparosWhatsappTecnico SET Status=@Status,StatusEntrega=@Delivery,St
     private static async Task<List<int>> GetRuleDaysAsync(SqlConnection cn, int ruleId, CancellationToken ct)
     {
         // Days come back in ascending order.
-        var result = new List<int>(); await using var cmd = new SqlCommand("SELECT DiasReferencia FROM dbo.DisparosRegrasDias WHERE RegraID=@Id ORDER BY DiasReferencia", cn); cmd.Parameters.AddWithValue("@Id", ruleId); await using var rd = await cmd.ExecuteReaderAsync(ct); while (await rd.ReadAsync(ct)) result.Add(rd.GetInt32(0)); return result;
+        var result = new List<int>(); using var cmd = new SqlCommand("SELECT DiasReferencia FROM dbo.DisparosRegrasDias WHERE RegraID=@Id ORDER BY DiasReferencia", cn); cmd.Parameters.AddWithValue("@Id", ruleId); using var rd = await cmd.ExecuteReaderAsync(ct); while (await rd.ReadAsync(ct)) result.Add(rd.GetInt32(0)); return result;
     }
 
     private static SqlCommand BuildRuleCommand(string sql, SqlConnection cn, SqlTransaction tx, DisparoRegra r, int userID)
@@ -105,7 +105,7 @@ UPDATE dbo.DisparosWhatsappTecnico SET Status=@Status,StatusEntrega=@Delivery,St
     /// <summary>
     /// True only when at least one row was changed, so a missing id gives false.
     /// </summary>
-    private async Task<bool> ExecuteRuleMutationAsync(string sql, int id, bool value, int userID, CancellationToken ct) { await using var cn = await OpenAsync(ct); await using var cmd = new SqlCommand(sql, cn); cmd.Parameters.AddWithValue("@Id", id); cmd.Parameters.AddWithValue("@Value", value); cmd.Parameters.AddWithValue("@UserID", userID); return await cmd.ExecuteNonQueryAsync(ct) > 0; }
+    private async Task<bool> ExecuteRuleMutationAsync(string sql, int id, bool value, int userID, CancellationToken ct) { using var cn = await OpenAsync(ct); using var cmd = new SqlCommand(sql, cn); cmd.Parameters.AddWithValue("@Id", id); cmd.Parameters.AddWithValue("@Value", value); cmd.Parameters.AddWithValue("@UserID", userID); return await cmd.ExecuteNonQueryAsync(ct) > 0; }
     private static void FillDispatchParameters(SqlCommand cmd, DisparoRegra r, DisparoContextoFinanceiro c, string canal, DateTime reference)
     {
         cmd.Parameters.AddWithValue("@RegraID", r.RegraID); cmd.Parameters.AddWithValue("@Evento", r.Evento); cmd.Parameters.AddWithValue("@EmpresaID", c.EmpresaClienteID); cmd.Parameters.AddWithValue("@PessoaID", c.PessoaID); cmd.Parameters.AddWithValue("@ContaID", c.ContaReceberID);
@@ -118,7 +118,7 @@ UPDATE dbo.DisparosWhatsappTecnico SET Status=@Status,StatusEntrega=@Delivery,St
     {
         // Column order is fixed by position: the SQL must return these eleven columns in this
         // exact order.
-        var result = new List<DisparoFilaItem>(); await using var cn = await OpenAsync(ct); await using var cmd = BuildFilterCommand(sql, cn, search, channel, status, evento, start, end); await using var rd = await cmd.ExecuteReaderAsync(ct);
+        var result = new List<DisparoFilaItem>(); using var cn = await OpenAsync(ct); using var cmd = BuildFilterCommand(sql, cn, search, channel, status, evento, start, end); using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct)) result.Add(new DisparoFilaItem { FilaID = rd.GetInt64(0), Quando = DateTime.SpecifyKind(rd.GetDateTime(1), DateTimeKind.Utc), Cliente = GetString(rd, 2), Evento = GetString(rd, 3), Canal = GetString(rd, 4), Destino = GetString(rd, 5), Status = GetString(rd, 6), Tentativas = rd.GetInt32(7), Detalhe = GetString(rd, 8), PodeReprocessar = rd.GetBoolean(9), PodeCancelar = rd.GetBoolean(10) });
         return result;
     }

@@ -47,8 +47,8 @@ OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;
     {
         // Page size is held between 1 and 500; for example 0 becomes 1 and 1000 becomes 500.
         pageSize = Math.Clamp(pageSize, 1, 500);
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand(BuildInadimplentesRecipientsSql(), cn);
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand(BuildInadimplentesRecipientsSql(), cn);
         AddInadimplentesParameters(cmd, diaVencimento);
         cmd.Parameters.Add("@Canal", SqlDbType.NVarChar, 20).Value = canal;
         cmd.Parameters.Add("@Search", SqlDbType.NVarChar, -1).Value = (search ?? string.Empty).Trim();
@@ -56,7 +56,7 @@ OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;
         // int.MaxValue, so page 10 with size 500 gives offset 4500 and huge pages do not overflow.
         cmd.Parameters.Add("@Offset", SqlDbType.Int).Value = (int)Math.Min(int.MaxValue, (Math.Max(1L, page) - 1L) * pageSize);
         cmd.Parameters.Add("@PageSize", SqlDbType.Int).Value = pageSize;
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         // The count query always returns a row, so the first read is taken without checking.
         await rd.ReadAsync(ct);
         var total = rd.GetInt32(0);
@@ -74,8 +74,8 @@ OFFSET @Offset ROWS FETCH NEXT @PageSize ROWS ONLY;
         // An empty list or more than 500 targets returns an empty list without a query; each
         // target adds two parameters, so 500 targets use 1000.
         if (alvos.Count == 0 || alvos.Count > 500) return new List<(int, long)>();
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand { Connection = cn };
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand { Connection = cn };
         var values = new List<string>();
         for (var i = 0; i < alvos.Count; i++) { values.Add($"(@Conta{i},@Pessoa{i})"); cmd.Parameters.Add($"@Conta{i}", SqlDbType.Int).Value = alvos[i].ContaReceberID; cmd.Parameters.Add($"@Pessoa{i}", SqlDbType.BigInt).Value = alvos[i].PessoaID; }
         // Only pairs still overdue and with a valid contact for the channel survive. Several
@@ -88,16 +88,16 @@ INNER JOIN (VALUES {string.Join(",", values)}) a(ContaReceberID,PessoaID)
 ON a.ContaReceberID=b.ContaReceberID AND a.PessoaID=b.PessoaID
 WHERE {BroadcastContatoWhere(canal)} GROUP BY p.PessoaID;";
         AddInadimplentesParameters(cmd, diaVencimento);
-        var result = new List<(int, long)>(); await using var rd = await cmd.ExecuteReaderAsync(ct);
+        var result = new List<(int, long)>(); using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct)) result.Add((rd.GetInt32(0), rd.GetInt64(1))); return result;
     }
 
     public async Task PauseCampanhaAsync(long campanhaID, string codigo, string motivo, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
+        using var cn = await OpenAsync(ct);
         // Only queued or running campaigns are paused; any other status is left as is, with no
         // error.
-        await using var cmd = new SqlCommand("""
+        using var cmd = new SqlCommand("""
 UPDATE dbo.DisparosCampanhas SET Status='pausada', PausaCodigo=@Codigo, PausaMotivo=@Motivo
 WHERE CampanhaID=@Id AND Status IN ('na_fila','em_andamento')
 """, cn);

@@ -46,12 +46,12 @@ public sealed partial class DisparosRepository
 
     public async Task<DisparoEmailConfiguracao> GetEmailAsync(CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
             SELECT TOP(1) ServidorSMTP, Porta, SSL, EmailRemetente, Usuario, Senha
             FROM dbo.ConfiguracoesEmail WHERE EmpresaID=1 ORDER BY ConfiguracaoEmailID DESC
             """, cn);
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         // With no mail configuration row, null is returned.
         if (!await rd.ReadAsync(ct)) return null;
         return new DisparoEmailConfiguracao
@@ -64,8 +64,8 @@ public sealed partial class DisparosRepository
 
     public async Task SaveEmailAsync(DisparoEmailConfiguracao item, int userID, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
             IF EXISTS(SELECT 1 FROM dbo.ConfiguracoesEmail WHERE EmpresaID=1)
              UPDATE dbo.ConfiguracoesEmail SET ServidorSMTP=@Servidor, Porta=@Porta, SSL=@SSL, EmailRemetente=@Remetente,
                Usuario=@Usuario, Senha=CASE WHEN NULLIF(@Senha,'') IS NULL THEN Senha ELSE @Senha END WHERE EmpresaID=1;
@@ -86,11 +86,11 @@ public sealed partial class DisparosRepository
 
     public async Task<DisparoConfiguracao> GetConfiguracaoAsync(CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
             SELECT TOP(1) IntervaloDisparoSegundos, NumerosTeste, LimiteDiarioWhatsapp FROM dbo.DisparosConfiguracao WHERE ConfiguracaoID=1
             """, cn);
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         // With no configuration row, the defaults of DisparoConfiguracao are returned instead of
         // null.
         if (!await rd.ReadAsync(ct)) return new DisparoConfiguracao();
@@ -104,8 +104,8 @@ public sealed partial class DisparosRepository
 
     public async Task SaveConfiguracaoAsync(DisparoConfiguracao item, int userID, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
             IF EXISTS(SELECT 1 FROM dbo.DisparosConfiguracao WHERE ConfiguracaoID=1)
              UPDATE dbo.DisparosConfiguracao SET IntervaloDisparoSegundos=@Intervalo, NumerosTeste=@NumerosTeste, LimiteDiarioWhatsapp=@Limite, AtualizadoEm=SYSUTCDATETIME(), ModificaID=@UserID WHERE ConfiguracaoID=1;
             ELSE
@@ -125,17 +125,17 @@ public sealed partial class DisparosRepository
     public async Task<List<DisparoCanalWhatsapp>> GetWhatsappChannelsAsync(CancellationToken ct = default)
     {
         var result = new List<DisparoCanalWhatsapp>();
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("SELECT CanalWhatsappID, GUID, Numero, Status, AtivoDisparos, AtualizadoEm, EnvioPausado, EnvioPausaCodigo, EnvioPausaMotivo, EnvioPausadoAte FROM dbo.DisparosCanaisWhatsapp ORDER BY CanalWhatsappID DESC", cn);
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("SELECT CanalWhatsappID, GUID, Numero, Status, AtivoDisparos, AtualizadoEm, EnvioPausado, EnvioPausaCodigo, EnvioPausaMotivo, EnvioPausadoAte FROM dbo.DisparosCanaisWhatsapp ORDER BY CanalWhatsappID DESC", cn);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct)) result.Add(new DisparoCanalWhatsapp { CanalWhatsappID = rd.GetInt32(0), GUID = rd.GetGuid(1), Numero = GetString(rd,2), Status = GetString(rd,3), AtivoDisparos = rd.GetBoolean(4), AtualizadoEm = GetDate(rd,5), EnvioPausado = !rd.IsDBNull(6) && rd.GetBoolean(6), EnvioPausaCodigo = rd.IsDBNull(7) ? null : rd.GetString(7), EnvioPausaMotivo = rd.IsDBNull(8) ? null : rd.GetString(8), EnvioPausadoAte = GetUtcDate(rd,9) });
         return result;
     }
 
     public async Task<DisparoCanalWhatsapp> UpsertWhatsappChannelAsync(string numero, int userID, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
             DECLARE @out TABLE(CanalWhatsappID INT, GUID UNIQUEIDENTIFIER, Numero VARCHAR(20), Status VARCHAR(30), AtivoDisparos BIT, AtualizadoEm DATETIME2);
             IF EXISTS(SELECT 1 FROM dbo.DisparosCanaisWhatsapp WHERE Numero=@Numero)
              UPDATE dbo.DisparosCanaisWhatsapp SET AtivoDisparos=1, AtualizadoEm=SYSUTCDATETIME() OUTPUT inserted.CanalWhatsappID,inserted.GUID,inserted.Numero,inserted.Status,inserted.AtivoDisparos,inserted.AtualizadoEm INTO @out WHERE Numero=@Numero;
@@ -144,29 +144,29 @@ public sealed partial class DisparosRepository
             SELECT TOP(1) * FROM @out;
             """, cn);
         cmd.Parameters.AddWithValue("@Numero", numero);
-        await using var rd = await cmd.ExecuteReaderAsync(ct); await rd.ReadAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct); await rd.ReadAsync(ct);
         return new DisparoCanalWhatsapp{CanalWhatsappID=rd.GetInt32(0),GUID=rd.GetGuid(1),Numero=GetString(rd,2),Status=GetString(rd,3),AtivoDisparos=rd.GetBoolean(4),AtualizadoEm=GetDate(rd,5)};
     }
 
     public async Task SetWhatsappStatusAsync(Guid guid, string status, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("UPDATE dbo.DisparosCanaisWhatsapp SET Status=@Status, AtualizadoEm=SYSUTCDATETIME() WHERE GUID=@GUID", cn);
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("UPDATE dbo.DisparosCanaisWhatsapp SET Status=@Status, AtualizadoEm=SYSUTCDATETIME() WHERE GUID=@GUID", cn);
         cmd.Parameters.AddWithValue("@GUID", guid); cmd.Parameters.AddWithValue("@Status", status); await cmd.ExecuteNonQueryAsync(ct);
     }
 
     public async Task<bool> SetWhatsappActiveAsync(Guid guid, bool ativo, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("UPDATE dbo.DisparosCanaisWhatsapp SET AtivoDisparos=@Ativo, AtualizadoEm=SYSUTCDATETIME() WHERE GUID=@GUID", cn);
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("UPDATE dbo.DisparosCanaisWhatsapp SET AtivoDisparos=@Ativo, AtualizadoEm=SYSUTCDATETIME() WHERE GUID=@GUID", cn);
         // True only when a channel with that GUID was updated.
         cmd.Parameters.AddWithValue("@GUID", guid); cmd.Parameters.AddWithValue("@Ativo", ativo); return await cmd.ExecuteNonQueryAsync(ct)>0;
     }
 
     public async Task<bool> RemoveWhatsappChannelAsync(Guid guid, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
             DECLARE @id INT = (SELECT CanalWhatsappID FROM dbo.DisparosCanaisWhatsapp WHERE GUID=@GUID);
             IF @id IS NOT NULL
             BEGIN
@@ -183,8 +183,8 @@ public sealed partial class DisparosRepository
     public async Task<List<DisparoRegra>> GetRulesAsync(string search = null, CancellationToken ct = default)
     {
         var rules = new List<DisparoRegra>();
-        await using var cn = await OpenAsync(ct);
-        await using var cmd = new SqlCommand("""
+        using var cn = await OpenAsync(ct);
+        using var cmd = new SqlCommand("""
             SELECT r.RegraID,r.Nome,r.Evento,r.Ativa,r.Horario,r.LimiteDiarioWhatsapp,r.LimiteDiarioEmail,
             r.MensagemWhatsapp,r.AssuntoEmail,r.MensagemEmail,
             ((SELECT COUNT(*) FROM dbo.DisparosHistoricoEmail h WHERE h.RegraID=r.RegraID AND h.Status<>'falhou')
@@ -196,11 +196,11 @@ public sealed partial class DisparosRepository
         // A null or blank search becomes '' and matches every rule that is not deleted. Any other
         // text is placed inside a LIKE pattern, so % and _ typed by the user act as wildcards.
         cmd.Parameters.AddWithValue("@Search", search?.Trim() ?? string.Empty);
-        await using var rd = await cmd.ExecuteReaderAsync(ct);
+        using var rd = await cmd.ExecuteReaderAsync(ct);
         while (await rd.ReadAsync(ct)) rules.Add(new DisparoRegra { RegraID=rd.GetInt32(0),Nome=GetString(rd,1),Evento=GetString(rd,2),Ativa=rd.GetBoolean(3),Horario=rd.GetTimeSpan(4),LimiteDiarioWhatsapp=GetInt(rd,5),LimiteDiarioEmail=GetInt(rd,6),MensagemWhatsapp=GetString(rd,7),AssuntoEmail=GetString(rd,8),MensagemEmail=GetString(rd,9),Envios=rd.GetInt32(10),Falhas=rd.GetInt32(11) });
         // The reader must be closed before the same connection runs the per-rule day queries.
         // Otherwise the connection would still have an open reader.
-        await rd.CloseAsync();
+        rd.Close();
         foreach (var r in rules) r.Dias = await GetRuleDaysAsync(cn,r.RegraID,ct);
         return rules;
     }
@@ -212,28 +212,28 @@ public sealed partial class DisparosRepository
     public async Task<DisparoRegra> GetRuleAsync(int id, CancellationToken ct = default) { var rules = await GetRulesAsync(null, ct); return rules.FirstOrDefault(x => x.RegraID==id); }
     public async Task<int> SaveRuleAsync(DisparoRegra rule, int userID, CancellationToken ct = default)
     {
-        await using var cn = await OpenAsync(ct);
-        await using var tx = cn.BeginTransaction();
+        using var cn = await OpenAsync(ct);
+        using var tx = cn.BeginTransaction();
         try{
             int id = rule.RegraID;
             if(id>0){
                 // The Excluida=0 guard leaves soft-deleted rules unchanged.
-                await using var cmd=BuildRuleCommand("UPDATE dbo.DisparosRegras SET Nome=@Nome,Evento=@Evento,Ativa=@Ativa,Horario=@Horario,\r\nLimiteDiarioWhatsapp=@Whatsapp,LimiteDiarioEmail=@Email,MensagemWhatsapp=@MensagemWhatsapp,AssuntoEmail=@AssuntoEmail,MensagemEmail=@MensagemEmail,ModificaID=@UserID,DataModifica=SYSUTCDATETIME() WHERE RegraID=@Id AND Excluida=0",cn,tx,rule,userID);
+                using var cmd=BuildRuleCommand("UPDATE dbo.DisparosRegras SET Nome=@Nome,Evento=@Evento,Ativa=@Ativa,Horario=@Horario,\r\nLimiteDiarioWhatsapp=@Whatsapp,LimiteDiarioEmail=@Email,MensagemWhatsapp=@MensagemWhatsapp,AssuntoEmail=@AssuntoEmail,MensagemEmail=@MensagemEmail,ModificaID=@UserID,DataModifica=SYSUTCDATETIME() WHERE RegraID=@Id AND Excluida=0",cn,tx,rule,userID);
                 cmd.Parameters.AddWithValue("@Id",id);
                 await cmd.ExecuteNonQueryAsync(ct);
             }else{
-                await using var cmd=BuildRuleCommand("INSERT dbo.DisparosRegras(Nome,Evento,Ativa,Horario,LimiteDiarioWhatsapp,LimiteDiarioEmail,MensagemWhatsapp,AssuntoEmail,MensagemEmail,CadastroID)\r\nOUTPUT inserted.RegraID VALUES(@Nome,@Evento,@Ativa,@Horario,@Whatsapp,@Email,@MensagemWhatsapp,@AssuntoEmail,@MensagemEmail,@UserID)",cn,tx,rule,userID);
+                using var cmd=BuildRuleCommand("INSERT dbo.DisparosRegras(Nome,Evento,Ativa,Horario,LimiteDiarioWhatsapp,LimiteDiarioEmail,MensagemWhatsapp,AssuntoEmail,MensagemEmail,CadastroID)\r\nOUTPUT inserted.RegraID VALUES(@Nome,@Evento,@Ativa,@Horario,@Whatsapp,@Email,@MensagemWhatsapp,@AssuntoEmail,@MensagemEmail,@UserID)",cn,tx,rule,userID);
                 // OUTPUT inserted.RegraID gives the new ID, so the days below are tied to the
                 // inserted rule.
                 id=Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
             }
             // Days are replaced as a whole set inside the same transaction. Any failure rolls back
             // both the rule and its days.
-            await using(var cmd=new SqlCommand("DELETE dbo.DisparosRegrasDias WHERE RegraID=@Id",cn,tx)){cmd.Parameters.AddWithValue("@Id",id);await cmd.ExecuteNonQueryAsync(ct);}
+            using(var cmd=new SqlCommand("DELETE dbo.DisparosRegrasDias WHERE RegraID=@Id",cn,tx)){cmd.Parameters.AddWithValue("@Id",id);await cmd.ExecuteNonQueryAsync(ct);}
             // Distinct keeps repeated days from producing duplicate rows. For example, [3, 3, 7]
             // stores 3 and 7.
             foreach(int day in rule.Dias.Distinct()) {
-                await using var cmd=new SqlCommand("INSERT dbo.DisparosRegrasDias(RegraID,DiasReferencia) VALUES(@Id,@Dia)",cn,tx);
+                using var cmd=new SqlCommand("INSERT dbo.DisparosRegrasDias(RegraID,DiasReferencia) VALUES(@Id,@Dia)",cn,tx);
                 cmd.Parameters.AddWithValue("@Id",id);cmd.Parameters.AddWithValue("@Dia",day);await cmd.ExecuteNonQueryAsync(ct);
             }
             tx.Commit();
@@ -249,11 +249,11 @@ public sealed partial class DisparosRepository
 
     public async Task<long?> EnqueueEmailAsync(DisparoRegra rule, DisparoContextoFinanceiro context, string destination, string subject, string message, DateTime reference, CancellationToken ct = default)
     {
-        await using var cn=await OpenAsync(ct);
+        using var cn=await OpenAsync(ct);
         // Inserts only when no queued e-mail already has this IdempotencyKey. When the key exists,
         // nothing is inserted in this scope, SCOPE_IDENTITY() yields NULL, and the method returns
         // null instead of a new queue ID.
-        await using var cmd=new SqlCommand("INSERT dbo.DisparosFilaEmail(RegraID,Evento,EmpresaClienteID,PessoaID,ContaReceberID,Destino,Assunto,Mensagem,IdempotencyKey)\r\nSELECT @RegraID,@Evento,@EmpresaID,@PessoaID,@ContaID,@Destino,@Assunto,@Mensagem,@Key\r\nWHERE NOT EXISTS(SELECT 1 FROM dbo.DisparosFilaEmail WHERE IdempotencyKey=@Key); SELECT CAST(SCOPE_IDENTITY() AS BIGINT);",cn);
+        using var cmd=new SqlCommand("INSERT dbo.DisparosFilaEmail(RegraID,Evento,EmpresaClienteID,PessoaID,ContaReceberID,Destino,Assunto,Mensagem,IdempotencyKey)\r\nSELECT @RegraID,@Evento,@EmpresaID,@PessoaID,@ContaID,@Destino,@Assunto,@Mensagem,@Key\r\nWHERE NOT EXISTS(SELECT 1 FROM dbo.DisparosFilaEmail WHERE IdempotencyKey=@Key); SELECT CAST(SCOPE_IDENTITY() AS BIGINT);",cn);
         FillDispatchParameters(cmd, rule, context, "email", reference);
         cmd.Parameters.AddWithValue("@Destino",destination);cmd.Parameters.AddWithValue("@Assunto",subject);cmd.Parameters.AddWithValue("@Mensagem",message);
         object r=await cmd.ExecuteScalarAsync(ct);

@@ -577,7 +577,7 @@ namespace SyriVia.Services.Disparos
                     config.Senha)
             };
             using var email = new MailMessage(config.Remetente!, destino, assunto, corpoHtml) { IsBodyHtml = true };
-            await smtp.SendMailAsync(email, ct);
+            await smtp.SendMailAsync(email);
         }
 
         public async Task ProcessarFilaEmailAsync(CancellationToken ct = default)
@@ -595,7 +595,7 @@ namespace SyriVia.Services.Disparos
                 {
                     using var smtp = new SmtpClient(config.Servidor!, config.Porta) { EnableSsl = config.SSL, Credentials = new NetworkCredential(string.IsNullOrWhiteSpace(config.Usuario) ? config.Remetente : config.Usuario, config.Senha) };
                     using var email = new MailMessage(config.Remetente!, item.Destino!, assunto!, html!) { IsBodyHtml = true };
-                    await smtp.SendMailAsync(email, ct);
+                    await smtp.SendMailAsync(email);
                     await _repository.FinishEmailAsync(id, true, null, ct);
                 }
                 catch (Exception ex)
@@ -605,11 +605,18 @@ namespace SyriVia.Services.Disparos
             }
         }
 
+        // MailAddress.TryCreate (.NET 5) on net48: the constructor throws for a blank or malformed address.
+        private static bool TryCreateMailAddress(string? address)
+        {
+            try { _ = new MailAddress(address!); return true; }
+            catch (Exception ex) when (ex is ArgumentException or FormatException) { return false; }
+        }
+
         public async Task TestarEmailAsync(string destination, CancellationToken ct = default)
         {
             // The address is validated before reading configuration, so a bad address is reported
             // even when SMTP is not set up.
-            if (!MailAddress.TryCreate(destination, out _))
+            if (!TryCreateMailAddress(destination))
                 throw new InvalidOperationException("Informe um e-mail válido.");
             var config = await _repository.GetEmailAsync(ct) ?? throw new InvalidOperationException("Configure o SMTP antes de enviar o teste.");
             if (string.IsNullOrWhiteSpace(config.Senha))
@@ -626,7 +633,7 @@ namespace SyriVia.Services.Disparos
                 config.Remetente!, destination, "Teste de e-mail — Disparos SyncNFe",
                 "<p>Seu canal de e-mail está configurado corretamente.</p>")
             { IsBodyHtml = true };
-            await smtp.SendMailAsync(email, ct);
+            await smtp.SendMailAsync(email);
         }
         private static bool DeveDisparar(DisparoRegra rule, DisparoContextoFinanceiro context, DateTime today)
         {

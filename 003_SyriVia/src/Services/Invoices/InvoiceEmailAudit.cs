@@ -227,7 +227,7 @@ public sealed class InvoiceEmailAudit : IDisposable
     {
         var audit = Current;
         // With no ambient audit, the message is sent without any recording.
-        if (audit == null) { await smtp.SendMailAsync(message, token).ConfigureAwait(false); return; }
+        if (audit == null) { await smtp.SendMailAsync(message).ConfigureAwait(false); return; }
         // Credentials are added to the mask list before any message text is cleaned, so they never
         // reach the stored audit.
         if (smtp.Credentials is NetworkCredential nc)
@@ -245,7 +245,7 @@ public sealed class InvoiceEmailAudit : IDisposable
         audit.Record("enviando", "Mensagem encaminhada ao servidor SMTP.");
         try
         {
-            await smtp.SendMailAsync(message, token).ConfigureAwait(false);
+            await smtp.SendMailAsync(message).ConfigureAwait(false);
             audit.Record("aceito", "Aceito pelo servidor de e-mail. A entrega ao destinatário não foi confirmada.");
         }
         catch (SmtpFailedRecipientException recipient)

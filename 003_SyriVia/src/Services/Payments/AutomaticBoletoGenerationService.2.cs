@@ -12,6 +12,7 @@ using SyriVia.Services.Billet;
 
 namespace SyriVia.Services.Payments
 {
+    using Boletos = SyriVia.Classes.AcessoDados.Financeiro.Boletos;
     public sealed class AutomaticBoletoGenerationService
     {
         internal const int BilletEmailMaxConcurrency = 5;

@@ -184,7 +184,7 @@ namespace SyriVia.Services.Payments
                     // The stream is opened with FileShare.Delete. The file is moved later in this
                     // same block while the stream is still held by the await using, and without
                     // this share mode File.Move could fail on an open handle.
-                    await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                    using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                     var readResult = new BoletoBancarioService().LerRetorno(conta, stream);
                     var liquidacoes = (readResult.Items ?? new List<BoletoReturnReadItem>())
                         .Where(IsLiquidationOccurrence)

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using BoletoNetCore;
-using SyriVia.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyriVia.BusinessObject;
@@ -14,22 +13,10 @@ using SyriVia.Classes.AcessoBanco.Cadastros;
 using SyriVia.Classes.AcessoBanco.Financeiro;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Financeiro;
-using SyriVia.Classes.Negocios.Cadastros;
-using SyriVia.Classes.Negocios.Financeiro;
-using SyriVia.Classes.Utilidades;
-using SyriVia.Classes.Utilidades.Email;
-using SyriVia.Models.Asaas;
 using SyriVia.Models.Enums;
-using SyriVia.Models.Paytime;
 using SyriVia.Services.Billet;
-using SyriVia.Services.Financeiro;
-using SyriVia.Services.GatewaysPagamentos.Asaas;
 using SyriVia.Services.GatewaysPagamentos.GalaxPay;
 using SyriVia.Services.GatewaysPagamentos.GalaxPay.Requests;
-using SyriVia.Services.GatewaysPagamentos.GalaxPay.Responses;
-using SyriVia.Services.GatewaysPagamentos.Paytime.Requests;
-using SyriVia.Services.GatewaysPagamentos.Paytime;
-using SyriVia.Services.GatewaysPagamentos.PayTime;
 
 namespace SyriVia.Services.Payments;
 
@@ -138,7 +125,7 @@ namespace SyriVia.Services.Payments;
             // By default the polling window is yesterday through today, whole dates only.
             var from = (dateFrom ?? DateTime.Today.AddDays(-1)).Date;
             var to = (dateTo ?? DateTime.Today).Date;
-            var gateways = (_dtGatewayPagamentos.SelectListByTipoGlobal((short)EGatewayPagamento.GALAXPAY) ?? new List<SyriVia.Classes.AcessoDados.Cadastros.GatewayPagamentos>())
+            var gateways = (_dtGatewayPagamentos.SelectListByTipoGlobal((short)GatewayTipo.GalaxPay) ?? new List<SyriVia.Classes.AcessoDados.Cadastros.GatewayPagamentos>())
                 .Where(item => item != null && item.Ativo)
                 .ToList();
 
@@ -183,7 +170,7 @@ namespace SyriVia.Services.Payments;
 
                         foreach (var transaction in transactions.OfType<JObject>())
                         {
-                            var status = PaymentStatusNormalizer.Normalize((short)EGatewayPagamento.GALAXPAY, PagamentoTipo.BOLETO, transaction);
+                            var status = PaymentStatusNormalizer.Normalize((short)GatewayTipo.GalaxPay, PagamentoTipo.BOLETO, transaction);
                             if (!status.PagamentoEfetuado)
                             {
                                 result.Ignored++;
@@ -195,7 +182,7 @@ namespace SyriVia.Services.Payments;
                             var boletoGuid = TryParseGuid(status.Reference);
                             var settlementResult = await _paymentSettlementService.ApplyAsync(new PaymentSettlementRequest
                             {
-                                GatewayTipo = (short)EGatewayPagamento.GALAXPAY,
+                                GatewayTipo = (short)GatewayTipo.GalaxPay,
                                 PaymentType = PagamentoTipo.BOLETO,
                                 Source = PaymentProcessingSource.GatewayPolling,
                                 Gateway = gateway,

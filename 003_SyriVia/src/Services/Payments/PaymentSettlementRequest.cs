@@ -6,6 +6,7 @@ using System;
 
 namespace SyriVia.Services.Payments
 {
+    using Boletos = SyriVia.Classes.AcessoDados.Financeiro.Boletos;
     /// <summary>
     /// Alternative keys for finding the receivable or slip. Each may be left null.
     /// </summary>

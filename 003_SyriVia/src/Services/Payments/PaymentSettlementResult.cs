@@ -5,6 +5,7 @@ using System;
 
 namespace SyriVia.Services.Payments
 {
+    using Boletos = SyriVia.Classes.AcessoDados.Financeiro.Boletos;
     /// <summary>
     /// Outcome flags are independent and may be true together. All start false, counts at zero and
     /// AppliedAmount at zero.

@@ -10,16 +10,14 @@ using SyriVia;
 using SyriVia.BusinessObject;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Financeiro;
-using SyriVia.Classes.Funcoes.Beneficios;
 using SyriVia.Classes.Funcoes.Email;
 using SyriVia.Models.Enums;
-using SyriVia.Services.PgdasServer;
-using SyriVia.Services.QueueSql;
 using SyriVia.Services.Reactivation;
 using SyriVia.Services.Commercial;
 using AcessoBanco = SyriVia.Classes.AcessoBanco;
 
 namespace SyriVia.Services.Payments;
+using Boletos = SyriVia.Classes.AcessoDados.Financeiro.Boletos;
 
 public class PaymentSettlementService
 {

@@ -189,7 +189,7 @@ public sealed class PlanAdditionService
 
         var paymentType = ResolvePaymentType(payload);
         var settlement = PaymentStatusNormalizer.Normalize(
-            PaymentGatewayType.ASAAS,
+            (int)GatewayTipo.Asaas,
             paymentType,
             payload ?? new JObject());
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using SyriVia.Classes.AcessoDados.Financeiro;
-using SyriVia.Classes.Helpers;
 using SyriVia.Models.Enums;
 using Newtonsoft.Json.Linq;
 

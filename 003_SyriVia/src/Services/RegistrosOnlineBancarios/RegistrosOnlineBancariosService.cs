@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 
 namespace SyriVia.Services.RegistrosOnlineBancarios
 {
+    using Boletos = SyriVia.Classes.AcessoDados.Financeiro.Boletos;
     public class RegistrarBoletoBancoRequest
     {
         public string CodigoBanco { get; set; } = string.Empty;

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using SyriVia.Services.PagSeguro.Objetos.Charges;
+using Clientes = SyriVia.Services.MercadoPago.Requests.Clientes;
+using ClientesEnderecos = SyriVia.Services.MercadoPago.Requests.ClientesEnderecos;
 
 namespace SyriVia.Services.Asaas.Requests
 {

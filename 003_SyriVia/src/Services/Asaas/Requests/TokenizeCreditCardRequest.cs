@@ -1,4 +1,6 @@
 using Newtonsoft.Json;
+using Clientes = SyriVia.Services.MercadoPago.Requests.Clientes;
+using ClientesEnderecos = SyriVia.Services.MercadoPago.Requests.ClientesEnderecos;
 
 namespace SyriVia.Services.Asaas.Requests
 {

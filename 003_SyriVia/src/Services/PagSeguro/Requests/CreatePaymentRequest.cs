@@ -1,5 +1,6 @@
 using SyriVia.Services.PagSeguro.Objetos.Charges;
 using System.Collections.Generic;
+using ClientesEnderecos = SyriVia.Services.MercadoPago.Requests.ClientesEnderecos;
 
 namespace SyriVia.Services.PagSeguro.Requests
 {

@@ -1,7 +1,6 @@
 using BoletoNetCore;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using SyriVia.Classes.AcessoDados.Cadastros;
-using ValbeVo_PDF.Classes;
 using System;
 using System.IO;
 using System.Net.Http;

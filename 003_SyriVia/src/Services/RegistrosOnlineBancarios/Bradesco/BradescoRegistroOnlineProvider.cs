@@ -24,10 +24,12 @@ using SyriVia.Classes.AcessoDados.Cadastros;
 using SyriVia.Classes.AcessoDados.Financeiro;
 using SyriVia.Models.Enums;
 using SyriVia.Services.Billet;
-using Utils = SyriVia.Classes.Utils;
+using Utils = SyriVia.Utils;
 
 namespace SyriVia.Services.RegistrosOnlineBancarios.Bradesco
 {
+    using ContasBancarias = SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias;
+    using Boletos = SyriVia.Classes.AcessoDados.Financeiro.Boletos;
     /// <summary>
     /// Registers one payment slip per call with the bank: validates the request, builds the JSON
     /// payload, wraps it in an attached CMS signature, posts it and maps the reply into a

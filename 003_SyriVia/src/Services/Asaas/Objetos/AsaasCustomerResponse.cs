@@ -1,0 +1,4 @@
+namespace SyriVia.Services.Asaas.Objetos
+{
+    public class AsaasCustomerResponse { }
+}

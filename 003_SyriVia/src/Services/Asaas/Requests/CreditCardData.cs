@@ -1,0 +1,5 @@
+namespace SyriVia.Services.Asaas.Requests
+{
+    public class CreditCardData { }
+    public class CreditCardHolderInfoData { }
+}

@@ -1,0 +1,4 @@
+namespace SyriVia.Services.Asaas.Requests
+{
+    public class ListPaymentsRequest { }
+}

@@ -1,0 +1,4 @@
+namespace SyriVia.Services.GatewaysPagamentos.GalaxPay
+{
+    public class GalaxPayGateway { }
+}

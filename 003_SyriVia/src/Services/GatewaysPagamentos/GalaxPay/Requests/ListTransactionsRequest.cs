@@ -1,0 +1,5 @@
+namespace SyriVia.Services.GatewaysPagamentos.GalaxPay.Requests
+{
+    public class ListTransactionsRequest { }
+    public class CredentialsRequest { }
+}

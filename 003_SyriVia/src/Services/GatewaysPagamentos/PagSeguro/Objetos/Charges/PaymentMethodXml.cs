@@ -1,0 +1,4 @@
+namespace SyriVia.Services.GatewaysPagamentos.PagSeguro.Objetos.Charges
+{
+    public class PaymentMethodXml { }
+}

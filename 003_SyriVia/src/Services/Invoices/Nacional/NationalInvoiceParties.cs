@@ -1,0 +1,4 @@
+namespace SyriVia.Services.Invoices.Nacional;
+
+public sealed class PrestadorImpresso { }
+public sealed class TomadorImpresso { }

@@ -1,0 +1,5 @@
+namespace SyriVia.Services.PagSeguro.Objetos.PIX
+{
+    public class PIXResponse { }
+    public class Devolucao { }
+}

@@ -1,0 +1,3 @@
+namespace SyriVia.Services.Payments;
+
+public class PaymentNotificationService { }

@@ -1,0 +1,4 @@
+namespace SyriVia.Services.RegistrosOnlineBancarios.Bradesco
+{
+    public sealed class BradescoTituloRegistroRequest { }
+}

@@ -1,0 +1,4 @@
+namespace SyriVia.Services.TorveDor
+{
+    public class BnException : Exception { }
+}
