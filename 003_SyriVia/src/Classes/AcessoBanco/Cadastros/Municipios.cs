@@ -176,7 +176,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 						UFSigla = @UFSigla, 
 						CodSIAFI = @CodSIAFI, 
 						NomeX = @NomeX
-						WHERE GUID = @GUID");
+						WHERE MunicipioID = @MunicipioID");
 
 			_cn.ComandoSQL.CommandText = sqlUpdate;
 
@@ -187,6 +187,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@UFSigla", classe.UFSigla));
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@CodSIAFI", classe.CodSIAFI));
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@NomeX", classe.NomeX));
+			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@MunicipioID", classe.MunicipioID));
 
 			ErrorComando err = _cn.ExecutaComando(false);
             // Logging happens only when the update touched at least one row.
