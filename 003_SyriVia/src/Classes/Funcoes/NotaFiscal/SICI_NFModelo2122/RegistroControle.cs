@@ -462,7 +462,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SICI_NFModelo2122
         public String GeraDownload(String path)
         {
             /* Gerando Pacote */
-            string dirSICI = string.Format("{0}\\{3}_{1}{2}", path, _anoReferencia, _mesReferencia, _siciID);
+            string dirSICI = string.Format("{0}/{3}_{1}{2}", path, _anoReferencia, _mesReferencia, _siciID);
             if (!Directory.Exists(dirSICI))
             {
                 Directory.CreateDirectory(dirSICI);

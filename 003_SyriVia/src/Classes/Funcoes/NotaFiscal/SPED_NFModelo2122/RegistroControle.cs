@@ -209,7 +209,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo2122
         {
             // Uses the id from GerarArquivos, so GerarArquivos must run first; here the month is
             // not zero-padded.
-            string dir = string.Format(@"{0}\{6}_{1}{2}{3}{4}{5}", path, _anoReferencia, _mesReferencia, _status, _perfilFiscalNome, _atividade, _spedID);
+            string dir = string.Format(@"{0}/{6}_{1}{2}{3}{4}{5}", path, _anoReferencia, _mesReferencia, _status, _perfilFiscalNome, _atividade, _spedID);
             if (!System.IO.Directory.Exists(dir))
             {
                 System.IO.Directory.CreateDirectory(dir);

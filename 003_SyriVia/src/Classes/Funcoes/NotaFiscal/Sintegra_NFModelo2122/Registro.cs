@@ -220,7 +220,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122
         public string GeraDownload(string path)
         {             
             //cria uma nova pasta de arquivos.
-            string dir = $"{path}\\{_sintegraID}_{_anoReferencia}{_mesReferencia}{_status}";
+            string dir = $"{path}/{_sintegraID}_{_anoReferencia}{_mesReferencia}{_status}";
 
             if (!Directory.Exists(dir))
             {

@@ -276,7 +276,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
         {
             // The month is not zero-padded, so 2024 with month 3 gives 20243 in the folder and zip
             // names.
-            var diretorio = $"{path}\\{_remessaID}_{this._anoReferencia}{this._mesReferencia}{this._status}";
+            var diretorio = $"{path}/{_remessaID}_{this._anoReferencia}{this._mesReferencia}{this._status}";
             if(!Directory.Exists(diretorio))
             {
                 Directory.CreateDirectory(diretorio);

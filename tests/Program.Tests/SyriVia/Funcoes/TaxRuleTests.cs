@@ -1,0 +1,82 @@
+using System;
+using SyriVia.Classes.Funcoes.NotaFiscal;
+using SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62;
+using Xunit;
+
+namespace Program.Tests.SyriVia.Funcoes;
+
+/// <summary>The tax rules the NFCom/NF-e inserts and the 007/008 serializers rest on.</summary>
+public class TaxRuleTests
+{
+    [Theory]
+    [InlineData(3, 1.005, 0, 0, 3.02)]      // cents rounded half away from zero
+    [InlineData(2, 10, 5, 1.5, 16.5)]       // gross - discount + other charges
+    [InlineData(1, 10, 15, 0, 0)]           // a discount above the gross gives zero, not a negative
+    [InlineData(-2, 10, -5, -1, 0)]         // negative inputs are clamped to zero
+    public void NFCom_item_total(decimal qtd, decimal unit, decimal desconto, decimal outras, decimal esperado)
+    {
+        Assert.Equal(esperado, NFModelo62ItemTotalCalculator.Calculate(qtd, unit, desconto, outras));
+    }
+
+    [Theory]
+    [InlineData("01", false, true, "01")]
+    [InlineData(" 49 ", false, true, "49")]
+    [InlineData("", true, true, "07")]      // blank takes the import default only when asked
+    [InlineData(null, false, false, "")]
+    [InlineData("1", false, false, "1")]    // no padding here
+    [InlineData("03", false, false, "03")]  // not an allowed NFCom CST
+    public void NFCom_pis_cofins_cst(string? cst, bool padraoImportacao, bool valido, string normalizado)
+    {
+        Assert.Equal(valido, NFModelo62PisCofinsCst.TryNormalizar(cst, padraoImportacao, out var resultado));
+        Assert.Equal(normalizado, resultado);
+    }
+
+    [Fact]
+    public void NFCom_pis_cofins_cst_from_database_and_import_configuration()
+    {
+        Assert.True(NFModelo62PisCofinsCst.TryNormalizarCodigoBanco("7", out var banco));
+        Assert.Equal("07", banco);
+        Assert.False(NFModelo62PisCofinsCst.TryNormalizarCodigoBanco("-1", out _));
+
+        // The configured code replaces the item's own; a blank configured code falls back to 07.
+        Assert.True(NFModelo62PisCofinsCst.TryResolverImportacao("01", true, "49", out var configurado));
+        Assert.Equal("49", configurado);
+        Assert.True(NFModelo62PisCofinsCst.TryResolverImportacao("01", true, " ", out var padrao));
+        Assert.Equal("07", padrao);
+        Assert.Throws<InvalidOperationException>(() => NFModelo62PisCofinsCst.FormatarCodigoXml(-1));
+    }
+
+    [Theory]
+    [InlineData(3, 1, 1, true)]
+    [InlineData(4, 2, 2, true)]
+    [InlineData(5, 4, 1, true)]   // MEI: CRT 4 on NF-e, 1 on NFCom
+    [InlineData(1, 3, 3, false)]
+    [InlineData(9, 3, 3, false)]  // invalid codes count as normal regime
+    public void Tax_regime_to_crt(int sistema, int crtNFe, int crtNFCom, bool simples)
+    {
+        Assert.Equal(crtNFe, SistemaTributacaoPolicy.ObterCrtNFe(sistema));
+        Assert.Equal(crtNFCom, SistemaTributacaoPolicy.ObterCrtNFCom(sistema));
+        Assert.Equal(simples, SistemaTributacaoPolicy.EhSimplesNacional(sistema));
+        Assert.Equal(sistema >= 1 && sistema <= 7, SistemaTributacaoPolicy.EhValido(sistema));
+    }
+
+    [Theory]
+    [InlineData(3, 2026, 12, 31, true)]
+    [InlineData(3, 2027, 1, 1, false)]  // the Simples exemption ends with 2026
+    [InlineData(1, 2026, 6, 1, false)]  // normal regime always carries IBS/CBS
+    public void IBS_CBS_omitted_for_Simples_until_2026(int sistema, int ano, int mes, int dia, bool omite)
+    {
+        Assert.Equal(omite, IBSCBSRegimePolicy.DeveOmitirIbsCbsPorSistemaTributacao(sistema, new DateTime(ano, mes, dia)));
+    }
+
+    [Theory]
+    [InlineData(1, true)]
+    [InlineData(2, true)]
+    [InlineData(4, true)]
+    [InlineData(3, false)]
+    public void IBS_CBS_by_crt(int crt, bool omite)
+    {
+        Assert.Equal(omite, IBSCBSRegimePolicy.DeveOmitirIbsCbsPorCrt(crt, new DateTime(2026, 3, 1)));
+        Assert.False(IBSCBSRegimePolicy.DeveOmitirIbsCbsPorCrt(crt, new DateTime(2027, 3, 1)));
+    }
+}
