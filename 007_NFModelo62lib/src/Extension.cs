@@ -20,10 +20,19 @@ namespace NFModelo62_lib
         };
 
         /// <summary>
-        /// The value with a dot and the given number of decimals, e.g. 4.5 with 2 gives "4.50". A zero
-        /// gives "" unless mostraZero is set, so optional tags written with insertIfNotEmpty are left out.
+        /// The value with a dot and two decimals, e.g. 4.5 gives "4.50"; a zero gives "", so an optional
+        /// tag written with insertIfNotEmpty is left out.
         /// </summary>
-        public static string dec2str(this decimal valor, int casas = 2, bool mostraZero = false)
+        public static string dec2str(this decimal valor)
+        {
+            return dec2str(valor, 2, false);
+        }
+
+        /// <summary>
+        /// The value with a dot and the given number of decimals, e.g. 4.5 with 4 gives "4.5000"; a zero
+        /// is written too ("0.0000") unless mostraZero is false, which gives "".
+        /// </summary>
+        public static string dec2str(this decimal valor, int casas, bool mostraZero = true)
         {
             if (valor == 0 && !mostraZero)
                 return string.Empty;

@@ -376,7 +376,7 @@ namespace NFModelo62_lib.SEFAZ
             Utils.insertXmlElement(doc, ide, "mod", _nf.InfoNfcom.Identificacao.Modelo.ToString());
             Utils.insertXmlElement(doc, ide, "serie", _nf.InfoNfcom.Identificacao.Serie.ToString());
             Utils.insertXmlElement(doc, ide, "nNF", _nf.InfoNfcom.Identificacao.Numero.ToString());
-            Utils.insertXmlElement(doc, ide, "cNF", _nf.InfoNfcom.Identificacao.Codigo.ToString());
+            Utils.insertXmlElement(doc, ide, "cNF", NFModelo62_lib.Extension.int2str(_nf.InfoNfcom.Identificacao.Codigo, 7));
             Utils.insertXmlElement(doc, ide, "cDV", _nf.InfoNfcom.Identificacao.Digito_Verificador.ToString());
             Utils.insertXmlElement(doc, ide, "dhEmi", _nf.InfoNfcom.Identificacao.Emissao.ToString("yyyy-MM-ddTHH:mm:sszzz"));
             Utils.insertXmlElement(doc, ide, "tpEmis", ((int)_nf.InfoNfcom.Identificacao.Tipo).ToString());
