@@ -14,18 +14,21 @@ public class ConcurrencyGateTests
     [Fact]
     public void Gate_holds_at_most_its_count_and_gives_up_on_shutdown()
     {
-        using var gate = new FiscalGlobalConcurrencyGate("SyncNFe_Test_" + Guid.NewGuid().ToString("N"), 1);
+        string name = "Global\\SyncNFe_Test_" + Guid.NewGuid().ToString("N");
+        using var gate = new FiscalGlobalConcurrencyGate(name, 1);
+        using var sameName = new FiscalGlobalConcurrencyGate(name, 1);
         var first = gate.Acquire(() => false);
         Assert.NotNull(first);
 
         int checks = 0;
         Assert.Null(gate.Acquire(() => ++checks > 2));
+        Assert.Null(sameName.Acquire(() => ++checks > 4));
 
         first.Dispose();
         first.Dispose();
         using var second = gate.Acquire(() => false);
         Assert.NotNull(second);
-        Assert.Null(gate.Acquire(() => ++checks > 4));
+        Assert.Null(gate.Acquire(() => ++checks > 6));
     }
 
     [Theory]
