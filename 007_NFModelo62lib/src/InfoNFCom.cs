@@ -338,10 +338,10 @@ namespace NFModelo62_lib
             if (icms == null)
                 return null;
 
-            eTributacaoICMS cst;
+            ItemNF.Impostos.eTributacaoICMS cst;
             // An unparsable ICMS CST falls back to INTEGRAL instead of failing.
             if (!Enum.TryParse(icms.CST.ToString(), out cst))
-                cst = eTributacaoICMS.INTEGRAL;
+                cst = ItemNF.Impostos.eTributacaoICMS.INTEGRAL;
 
             ItemNF.Impostos.ICMS classe = new ICMS
             {

@@ -5,11 +5,9 @@ namespace NFModelo62_lib
     public static class Log
     {
         /// <summary>
-        /// The log folder comes from the assembly's code base URI with the "file:\" prefix
-        /// stripped, and a trailing backslash is appended so file names can be concatenated
-        /// directly.
+        /// The log folder is the one holding the assembly.
         /// </summary>
-        private static string _path = String.Format(@"{0}\", Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase)).Replace(@"file:\", "");
+        private static string _path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         public static string _nameAdd = "";
 
         public static void Write(string texto)
@@ -23,7 +21,7 @@ namespace NFModelo62_lib
             {
                 // One file per day, named as log{nameAdd}_{yyyyMMdd}.txt; for nameAdd "X" on a day
                 // like 20240105 the file is logX_20240105.txt.
-                var caminho = String.Format(@"{0}\log{2}_{1}.txt", _path, DateTime.Today.ToString("yyyyMMdd"), nameAdd);
+                var caminho = Path.Combine(_path, String.Format("log{1}_{0}.txt", DateTime.Today.ToString("yyyyMMdd"), nameAdd));
                 // The fallback name carries the process id, so two processes that both fail to
                 // reach the main file never write to the same fallback.
                 var caminhoFallback = Path.Combine(

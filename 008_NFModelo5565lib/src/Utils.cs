@@ -403,30 +403,34 @@ namespace NFModelo5565_lib
         /// </summary>
         public static void SaveXmlDocument(XmlDocument doc, String fileName, bool indentado)
         {
-            // The check and the set are separate steps, so two threads can both pass the loop. An
-            // exception while writing leaves the flag true and blocks later saves.
+            // The check and the set are separate steps, so two threads can both pass the loop.
             while (wait)
             {
                 Thread.Sleep(100);
             }
             wait = true;
-
-            if (File.Exists(fileName))
+            try
             {
-                File.Delete(fileName);
-            }
+                if (File.Exists(fileName))
+                {
+                    File.Delete(fileName);
+                }
 
-            // UTF-8 written without a byte order mark.
-            XmlTextWriter writer = new XmlTextWriter(fileName, new UTF8Encoding(false));
-            if (indentado)
+                // UTF-8 written without a byte order mark.
+                XmlTextWriter writer = new XmlTextWriter(fileName, new UTF8Encoding(false));
+                if (indentado)
+                {
+                    writer.Formatting = Formatting.Indented;
+                }
+                doc.WriteTo(writer);
+                writer.Flush();
+                writer.Close();
+            }
+            finally
             {
-                writer.Formatting = Formatting.Indented;
+                // A failed save still frees the next one.
+                wait = false;
             }
-            doc.WriteTo(writer);
-            writer.Flush();
-            writer.Close();
-
-            wait = false;
         }
 
         /// <summary>

@@ -869,9 +869,8 @@ namespace NFModelo5565_lib.SEFAZ
             // Validation throws on the first schema error, so nothing is saved or sent for an
             // invalid request.
             validaInutilizacao(ad.XMLDocAssinado);
-            // The name has the form ENVIO_INUT_<first>a<last>_serie<series>.xml, joined to path
-            // with a backslash.
-            Utils.SaveXmlDocument(ad.XMLDocAssinado, string.Format("{0}\\ENVIO_INUT_{1}a{2}_serie{3}.xml", path, numero, final, serie));
+            // The name has the form ENVIO_INUT_<first>a<last>_serie<series>.xml, inside path.
+            Utils.SaveXmlDocument(ad.XMLDocAssinado, Path.Combine(path, string.Format("ENVIO_INUT_{0}a{1}_serie{2}.xml", numero, final, serie)));
 
             ISefazWS client = SefazWs.GetWS(tipo, _versao, uf, _emissao);
             client.Certificate = this._certificate;
