@@ -871,7 +871,7 @@ namespace SyriVia.Services.Asaas
             // An explicit due date wins. Otherwise the date of now plus the PIX expiry in Brasília
             // time is used, by default 1800 seconds. Only the date part is sent.
             var vencimento = request.DataVencimento?.Date
-                            ?? Utils.ObterDataExpiracaoBrasilia(DateTime.UtcNow, request.PixExpirationSeconds ?? 1800).Date;
+                            ?? SyriVia.Models.Funcoes.Utils.ObterDataExpiracaoBrasilia(DateTime.UtcNow, request.PixExpirationSeconds ?? 1800).Date;
 
             return vencimento.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }

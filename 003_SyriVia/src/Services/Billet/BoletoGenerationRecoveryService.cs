@@ -33,7 +33,7 @@ namespace SyriVia.Services.Billet
             DateTime? adjustedContaDueDate,
             string failureStage,
             string error,
-            string externalIdentifier)
+            string externalIdentifier = null)
         {
             var result = new BoletoGenerationRecoveryLogResult();
 

@@ -23,6 +23,8 @@ using SyriVia.Services.RegistrosOnlineBancarios;
 using AcessoBancoCadastros = SyriVia.Classes.AcessoBanco.Cadastros;
 using AcessoBancoFinanceiro = SyriVia.Classes.AcessoBanco.Financeiro;
 using PagSeguroItem = SyriVia.Services.PagSeguro.Objetos.Charges.Item;
+using Clientes = SyriVia.Services.MercadoPago.Requests.Clientes;
+using ClientesEnderecos = SyriVia.Services.MercadoPago.Requests.ClientesEnderecos;
 
 namespace SyriVia.Services.Billet
 {

@@ -149,7 +149,7 @@ WHERE e.EmpresaID<>@SyncEmpresaID
 	{
 		// Fiscal calculation needs an open reservation transaction; without one this fails instead
 		// of running outside the lock.
-		if (!Connection.TryCreateCurrentSharedCommand(throwOnMissingTransaction: true, out var command))
+		if (!Connection.TryCreateCurrentSharedCommand(true, out var command))
 			throw new InvalidOperationException("O cálculo fiscal exige a transação de reserva do boleto.");
 		return command;
 	}

@@ -119,7 +119,7 @@ public static class BilletDueDateUpdatePolicy
 
         if (contaReceber.Quitado ||
             contaReceber.DataQuitado.HasValue ||
-            contaReceber.Status != ContaReceberStatus.EmAberto)
+            contaReceber.Status != (int)ContasReceber.StatusConta.AReceber)
         {
             return "Título já quitado ou fora do status em aberto.";
         }

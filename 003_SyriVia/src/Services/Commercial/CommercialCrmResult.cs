@@ -12,7 +12,7 @@ namespace SyriVia.Services.Commercial
         public long? LeadId { get; set; }
         public Guid? LeadGuid { get; set; }
 
-        public static CommercialCrmResult Ok(long? leadId, Guid? leadGuid) =>
+        public static CommercialCrmResult Ok(long? leadId = null, Guid? leadGuid = null) =>
             new CommercialCrmResult { Success = true, LeadId = leadId, LeadGuid = leadGuid };
 
         public static CommercialCrmResult Fail(string message) =>

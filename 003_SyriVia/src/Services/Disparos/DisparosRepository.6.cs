@@ -151,7 +151,7 @@ public sealed partial class DisparosRepository
                 && TorveDorLinhaDigitavel.Validar(linha) is null
                 && !linhaPorBoleto.TryGetValue(effectiveBoleto.BoletoID, out linha))
             {
-                linha = await ConsultarLinhaTorveDorAsync(conn, effectiveBoleto, ct);
+                linha = await ObterLinhaDigitavelTorveDorAsync(effectiveBoleto, conn, ct);
                 linhaPorBoleto[effectiveBoleto.BoletoID] = linha;
             }
 

@@ -145,8 +145,8 @@ namespace SyriVia.Services.Disparos
             if (context.LinkBoleto is null && context.LinhaDigitavel is null && ReferenciaBoleto(rule))
             {
                 var boleto = await _repository.GetBoletoAsync(context.ContaReceberID, ct);
-                context.LinkBoleto = boleto.LinkBoleto;
-                context.LinhaDigitavel = boleto.LinhaDigitavel;
+                context.LinkBoleto = boleto.Link;
+                context.LinhaDigitavel = boleto.Linha;
             }
 
             // E-mail is only enqueued here; the queue worker sends it. This happens independently
@@ -308,13 +308,13 @@ namespace SyriVia.Services.Disparos
                             // sent at all. The revalidation below repeats the lookup with the
                             // stricter flags.
                             context = tipoAlvo == "inadimplentes"
-                                ? await _repository.GetInadimplentesContextAsync(
+                                ? await _repository.LoadInadimplentesAsync(
                                     pessoaId,
-                                    ct,
-                                    false,
-                                    0,
                                     diaVencimento,
-                                    false)
+                                    0,
+                                    false,
+                                    false,
+                                    ct)
                                 : await _repository.GetFinancialContextAsync(contaId, ct);
                             if (context is null)
                             {
@@ -342,13 +342,13 @@ namespace SyriVia.Services.Disparos
                             // precisa impedir a cobrança no instante em que o cliente volta.
                             if (tipoAlvo == "inadimplentes")
                             {
-                                context = await _repository.GetInadimplentesContextAsync(
+                                context = await _repository.LoadInadimplentesAsync(
                                     pessoaId,
-                                    ct,
-                                    true,
-                                    0,
                                     diaVencimento,
-                                    true);
+                                    0,
+                                    true,
+                                    true,
+                                    ct);
                                 if (context is null)
                                 {
                                     await _repository.MarkAlvoAsync(campanhaId, alvoId, false, null,
@@ -538,13 +538,13 @@ namespace SyriVia.Services.Disparos
 
         public async Task<(bool Ok, string Mensagem)> RetomarCampanhaAsync(long campanhaID, CancellationToken ct = default)
         {
-            var info = await _repository.GetCampanhaPausaAsync(campanhaID, ct);
+            var info = await _repository.GetCampanhaAsync(campanhaID, ct);
             if (info is null || info.Value.Status != "pausada")
                 return (false, "Somente campanhas pausadas podem ser retomadas.");
 
             var canais = await _repository.GetWhatsappChannelsAsync(ct);
             var canaisParaLiberar = canais.Where(x =>
-                x.EnvioPausado && (info.Value.CanalID is null || x.CanalWhatsappID == info.Value.CanalID));
+                x.EnvioPausado && (info.Value.CanalWhatsappID is null || x.CanalWhatsappID == info.Value.CanalWhatsappID));
             foreach (var canal in canaisParaLiberar)
             {
                 // Resuming is refused while a WhatsApp restriction on the channel is still in the

@@ -256,7 +256,7 @@ namespace SyriVia.Services.Invoices
                     log);
 
                 Attachment? xmlAttachment = InvoiceEmailContentHelper.CreateXmlAttachment(
-                    nota.Modelo == 65 ? XmlFiscalModelo.Modelo65 : XmlFiscalModelo.Modelo55,
+                    nota.Modelo == 65 ? XmlFiscalModelo.NFe65 : XmlFiscalModelo.NFe55,
                     InvoiceEmailContentHelper.FirstNonEmpty(documentoEmail.EmitenteCNPJ, nota.EmitenteCNPJ, empresa.CNPJ),
                     InvoiceEmailContentHelper.FirstNonEmpty(documentoEmail.Chave, envio?.Chave),
                     document,

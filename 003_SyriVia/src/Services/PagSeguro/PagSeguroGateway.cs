@@ -524,7 +524,7 @@ namespace SyriVia.Services.PagSeguro
                     if (responseOriginal == null)
                         throw new PSException(404, "not_found", "Pagamento não encontrado.");
 
-                    var jsonOriginal = JsonConvert.SerializeObject(responseOriginal);
+                    string jsonOriginal = JsonConvert.SerializeObject(responseOriginal);
                     var pagamentoOriginal = JsonConvert.DeserializeObject<PIXResponse>(jsonOriginal)
                         ?? throw new PSException(500, "unexpected_error", "Não foi possível interpretar a resposta do pagamento PIX.");
 
@@ -774,11 +774,11 @@ namespace SyriVia.Services.PagSeguro
 
                 // Monta URL da requisição
                 var route = MetodosApi.ConsultarParcelamento(
-                    isCredit: tipoPagamento == SyriVia.Models.Enums.PagamentoTipo.CREDIT_CARD,
-                    amount: request.ValorTotal,
-                    bin: bin,
-                    maxInstallmentNoInterest: request.MaximoParcelas,
-                    maxInstallment: request.MaximoParcelasSemJuros
+                    credito: tipoPagamento == SyriVia.Models.Enums.PagamentoTipo.CREDIT_CARD,
+                    valorCentavos: request.ValorTotal,
+                    cartaoBin: bin,
+                    maxParcelas: request.MaximoParcelas,
+                    maxParcelasSemJuros: request.MaximoParcelasSemJuros
                 );
 
                 // Executa a requisição

@@ -14,6 +14,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using UsuarioBO = SyriVia.BusinessObject.UsuarioBO;
+using Clientes = SyriVia.Services.MercadoPago.Requests.Clientes;
+using ClientesEnderecos = SyriVia.Services.MercadoPago.Requests.ClientesEnderecos;
 
 namespace SyriVia.Services.Payments;
 

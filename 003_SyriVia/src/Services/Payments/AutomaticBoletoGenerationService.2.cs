@@ -748,7 +748,7 @@ namespace SyriVia.Services.Payments
             // Non-sandbox gateways sort first (false before true), then lowest ID, so production
             // is preferred whenever one is active.
             List<GatewayPagamentos> gateways = (_gatewayPagamentosDb.SelectListByEmpresaID(empresaId) ?? new List<GatewayPagamentos>())
-                .Where(item => item != null && item.Ativo && item.Tipo == (int)GatewayPagamentos.GatewayTipos.TorveDor)
+                .Where(item => item != null && item.Ativo && item.Tipo == (int)SyriVia.Models.Enums.GatewayTipo.TorveDor)
                 .OrderBy(item => item.Sandbox)
                 .ThenBy(item => item.GatewayPagamentoID)
                 .ToList();

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using BoletoNetCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SyriVia.BusinessObject;

@@ -31,5 +31,7 @@ public enum PaymentProcessingSource
     BillingInitial,
     BankReturn,
     GatewayPolling,
-    RecurringBilling
+    RecurringBilling,
+    Unknown,
+    BackgroundServicePolling
 }

@@ -703,15 +703,15 @@ public class PaymentSettlementService
 
         // The conta id comes from the boleto first, then from a single settlement link. With
         // neither, the checkout conta is used, and it is null outside the initial checkout.
-        int? contaId = target.Boleto?.ContaReceberID ?? (settlementLinks.Count == 1 ? settlementLinks[0].ContaReceberId : null);
+        int? contaId = target.Boleto?.ContaReceberID ?? (settlementLinks.Count == 1 ? settlementLinks[0].contaReceberId : null);
         target.MatchedConta = contaId.HasValue ? _dtContasReceber.SelectByID(contaId.Value) : checkoutConta;
 
         // FirstOrDefault on a struct link yields a default value with Quitado false when nothing
         // matches, which is why Quitado alone is tested next rather than a null check.
-        var settledLink = settlementLinks.FirstOrDefault(link => link.Quitado && link.ContaReceberId != contaId);
-        if (settledLink.Quitado)
+        var settledLink = settlementLinks.FirstOrDefault(link => link.quitado && link.contaReceberId != contaId);
+        if (settledLink.quitado)
         {
-            target.LinkConflict = $"O ID do boleto do Asaas já consta quitado no título {settledLink.ContaReceberId}. Baixa pendente de conferência.";
+            target.LinkConflict = $"O ID do boleto do Asaas já consta quitado no título {settledLink.contaReceberId}. Baixa pendente de conferência.";
         }
         else if (checkoutConta != null && contaId.HasValue && contaId.Value != checkoutConta.ContaReceberID)
         {

@@ -11,6 +11,8 @@ using SyriVia.Services.Payments;
 using System.Globalization;
 using System.Net;
 using System.Data.SqlClient;
+using Clientes = SyriVia.Services.MercadoPago.Requests.Clientes;
+using ClientesEnderecos = SyriVia.Services.MercadoPago.Requests.ClientesEnderecos;
 
 namespace SyriVia.Services.PlanAdditions;
 

@@ -373,7 +373,7 @@ public static class HistoricalReceivableDescriptions
     ];
 
     public static void ValidateProcedures(SqlConnection cn,
-        SqlTransaction tx, string? database = null)
+        SqlTransaction tx = null, string? database = null)
     {
         foreach (string procedure in Procedures)
         {

@@ -153,7 +153,7 @@ namespace SyriVia.Services.Asaas.SDK
         /// </summary>
         public Task<object> RequestAsync(
             (string value1, string value2) metodoApi,
-            object body)
+            object body = null)
         {
             // new HttpMethod fails on an invalid verb string, so value2 must be a valid method
             // name such as "GET".

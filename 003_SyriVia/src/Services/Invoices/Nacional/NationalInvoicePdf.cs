@@ -20,7 +20,7 @@ public static class NationalInvoicePdf
     public static string RenderHtml(NationalPrintData data, string? watermark = null, bool includeWatermark = true)
     {
         // Same watermark rule as Render; only the HTML part of the rendered result is used.
-        string markup = NationalDanfseDocument.Render(data, includeWatermark ? watermark : string.Empty).Html;
+        string markup = NationalDanfseDocument.Render(data, includeWatermark ? watermark : string.Empty).Svg;
         // Wraps the markup in a container with a document role and an accessible label so the
         // preview can be styled and announced separately from the host page.
         return "<div class=\"national-danfse\" role=\"document\" aria-label=\"Prévia do DANFSe\">" + markup + "</div>";

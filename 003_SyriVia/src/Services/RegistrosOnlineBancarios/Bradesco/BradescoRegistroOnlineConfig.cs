@@ -1,5 +1,3 @@
-using BoletoNetCore;
-using Org.BouncyCastle.Bcpg.OpenPgp;
 using SyriVia.Classes.AcessoDados.Cadastros;
 using System;
 using System.IO;

@@ -28,6 +28,7 @@ using Utils = SyriVia.Utils;
 
 namespace SyriVia.Services.RegistrosOnlineBancarios.Bradesco
 {
+    using Bancos = SyriVia.Classes.AcessoBanco.Cadastros.Bancos;
     using ContasBancarias = SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias;
     using Boletos = SyriVia.Classes.AcessoDados.Financeiro.Boletos;
     /// <summary>
