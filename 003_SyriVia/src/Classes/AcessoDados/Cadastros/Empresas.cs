@@ -96,6 +96,9 @@ namespace SyriVia.Classes.AcessoDados.Cadastros
         /// <summary>Telefone and Celular, the filled ones, joined by " / ".</summary>
         public string Telefones => string.Join(" / ", new[] { Telefone, Celular }.Where(t => !string.IsNullOrWhiteSpace(t)));
 
+        /// <summary>Description of the tax regime (SistemaTributacaoPolicy); "" for an unknown code.</summary>
+        public string SistTributacao_Str => SyriVia.Classes.Funcoes.NotaFiscal.SistemaTributacaoPolicy.ObterDescricao(SistTributacao);
+
         public string TipoEmpresaStr => TipoEmpresa == "J" || TipoEmpresa == "Juridica" ? "Jurídica" : TipoEmpresa == "F" || TipoEmpresa == "Fisica" ? "Física" : TipoEmpresa;
 
         /// <summary>
