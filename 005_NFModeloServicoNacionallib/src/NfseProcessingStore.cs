@@ -316,7 +316,7 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
         };
         // The reader is closed before the next command because all queries below share this one
         // connection.
-        await r.CloseAsync();await LoadStructuredFieldsAsync(session.Connection,document,ct);
+        r.Close();await LoadStructuredFieldsAsync(session.Connection,document,ct);
         // Each optional table contributes its XmlBloco, parsed as XML and stored under the short
         // block name. Blank values are skipped.
         foreach(var(table,name)in OptionalTables)
@@ -346,7 +346,7 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
     /// </summary>
     private async Task LoadStructuredFieldsAsync(SqlConnection connection,NfseDocument document,CancellationToken ct)
     {
-        await using(var command=Command(connection,
+        using(var command=Command(connection,
             """
             SELECT
             t.CodigoPais,t.EnderecoExteriorCodigoPostal,t.EnderecoExteriorCidade,t.EnderecoExteriorEstado,
@@ -362,7 +362,7 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
             LEFT JOIN dbo.NFModeloServicoNacional_Valores v ON v.NFModeloServicoNacionalID=n.NFModeloServicoNacionalID
             WHERE n.NFModeloServicoNacionalID=@ID;
             """,[P("@ID",document.Id)]))
-        await using(var reader=await command.ExecuteReaderAsync(ct))
+        using(var reader=await command.ExecuteReaderAsync(ct))
         {
             if(await reader.ReadAsync(ct))
             {
@@ -402,12 +402,12 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
             }
         }
 
-        await using(var command=Command(connection,
+        using(var command=Command(connection,
             """
             SELECT InscricaoImobiliariaFiscal,CodigoObra,CodigoCIB,CEP,CodigoMunicipio,Logradouro,Numero,Complemento,Bairro,XmlBloco
             FROM dbo.NFModeloServicoNacional_Servico_Obra WHERE NFModeloServicoNacionalID=@ID;
             """,[P("@ID",document.Id)]))
-        await using(var reader=await command.ExecuteReaderAsync(ct))
+        using(var reader=await command.ExecuteReaderAsync(ct))
             if(await reader.ReadAsync(ct))
                 document.Work=new Obra
                 {
@@ -426,12 +426,12 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
                     }:null
                 };
 
-        await using(var command=Command(connection,
+        using(var command=Command(connection,
             """
             SELECT Nome,DataInicio,DataFim,IdentificacaoEvento,CEP,CodigoMunicipio,CodigoPais,Logradouro,Numero,Complemento,Bairro,XmlBloco
             FROM dbo.NFModeloServicoNacional_Servico_AtividadeEvento WHERE NFModeloServicoNacionalID=@ID;
             """,[P("@ID",document.Id)]))
-        await using(var reader=await command.ExecuteReaderAsync(ct))
+        using(var reader=await command.ExecuteReaderAsync(ct))
             if(await reader.ReadAsync(ct))
                 document.ActivityEvent=new AtividadeEvento
                 {
@@ -452,10 +452,10 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
                     }:null
                 };
 
-        await using(var command=Command(connection,
+        using(var command=Command(connection,
             "SELECT DocumentoResponsabilidadeTecnica,DocumentoReferencia,NumeroPedido,InformacoesComplementares,XmlBloco FROM dbo.NFModeloServicoNacional_Servico_InformacoesComplementares WHERE NFModeloServicoNacionalID=@ID;",
             [P("@ID",document.Id)]))
-        await using(var reader=await command.ExecuteReaderAsync(ct))
+        using(var reader=await command.ExecuteReaderAsync(ct))
             if(await reader.ReadAsync(ct))
                 document.ComplementaryInformation=new InformacoesComplementares
                 {
@@ -466,10 +466,10 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
                     XmlBloco=NamedString(reader,"XmlBloco")
                 };
 
-        await using(var command=Command(connection,
+        using(var command=Command(connection,
             "SELECT PercentualDeducaoReducao,ValorDeducaoReducao,XmlBloco FROM dbo.NFModeloServicoNacional_Valores_DeducaoReducao WHERE NFModeloServicoNacionalID=@ID;",
             [P("@ID",document.Id)]))
-        await using(var reader=await command.ExecuteReaderAsync(ct))
+        using(var reader=await command.ExecuteReaderAsync(ct))
             if(await reader.ReadAsync(ct))document.DeductionReduction=new DeducaoReducao
             {
                 Percentual=NamedDecimal(reader,"PercentualDeducaoReducao"),
@@ -477,12 +477,12 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
                 XmlBloco=NamedString(reader,"XmlBloco")
             };
 
-        await using(var command=Command(connection,
+        using(var command=Command(connection,
             """
             SELECT Ordem,TipoDocumento,ChaveNFSe,ChaveNFe,CodigoMunicipioNFSe,NumeroNFSeMunicipal,CodigoVerificacaoNFSe,NumeroNFS,ModeloNFS,SerieNFS,NumeroDocumento,TipoDeducaoReducao,DescricaoOutraDeducao,DataEmissao,TipoDocumentoFornecedor,DocumentoFornecedor,RazaoSocialFornecedor,ValorDocumento,ValorDeducao,XmlBloco
             FROM dbo.NFModeloServicoNacional_Valores_DocumentosDeducaoReducao WHERE NFModeloServicoNacionalID=@ID ORDER BY Ordem;
             """,[P("@ID",document.Id)]))
-        await using(var reader=await command.ExecuteReaderAsync(ct))
+        using(var reader=await command.ExecuteReaderAsync(ct))
             while(await reader.ReadAsync(ct))
                 document.DeductionDocuments.Add(new DocumentoDeducaoReducao
                 {
@@ -508,12 +508,12 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
                     XmlBloco=NamedString(reader,"XmlBloco")
                 });
 
-        await using(var command=Command(connection,
+        using(var command=Command(connection,
             """
             SELECT Ordem,TipoDocumento,TipoChaveDFe,DescricaoTipoChaveDFe,ChaveDocumento,CodigoMunicipioDocumento,NumeroDocumento,DescricaoDocumento,DataEmissao,DataCompetencia,TipoReembolsoRepasseRessarcimento,DescricaoTipoReembolso,TipoDocumentoFornecedor,DocumentoFornecedor,RazaoSocialFornecedor,ValorDocumento,ValorReembolso
             FROM dbo.NFModeloServicoNacional_IBSCBS_DocumentosReembolso WHERE NFModeloServicoNacionalID=@ID ORDER BY Ordem;
             """,[P("@ID",document.Id)]))
-        await using(var reader=await command.ExecuteReaderAsync(ct))
+        using(var reader=await command.ExecuteReaderAsync(ct))
             while(await reader.ReadAsync(ct))
                 document.ReimbursementDocuments.Add(new global::NFModeloServicoNacional_lib.DPS.IBSCBS.DocumentoReembolso
                 {
@@ -536,10 +536,10 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
                     ValorReembolso=NamedDecimal(reader,"ValorReembolso").GetValueOrDefault()
                 });
 
-        await using(var command=Command(connection,
+        using(var command=Command(connection,
             "SELECT FinalidadeNFSe,IndicadorFinal,CodigoIndicadorOperacao,TipoOperacao,TipoEnteGovernamental,IndicadorDestinatario,CST,CodigoClassificacaoTributaria,CodigoCreditoPresumido,CSTTributacaoRegular,CodigoClassificacaoTributariaRegular,PercentualDiferimentoIBSUF,PercentualDiferimentoIBSMunicipio,PercentualDiferimentoCBS,BaseCalculo,AliquotaIBSUF,ValorIBSUF,AliquotaIBSMunicipio,ValorIBSMunicipio,AliquotaCBS,ValorCBS,XmlBloco FROM dbo.NFModeloServicoNacional_IBSCBS WHERE NFModeloServicoNacionalID=@ID;",
             [P("@ID",document.Id)]))
-        await using(var reader=await command.ExecuteReaderAsync(ct))
+        using(var reader=await command.ExecuteReaderAsync(ct))
             if(await reader.ReadAsync(ct))document.IbsCbs=new global::NFModeloServicoNacional_lib.DPS.IBSCBS.IBSCBS
             {
                 FinalidadeNFSe=NamedInt(reader,"FinalidadeNFSe").GetValueOrDefault(),
@@ -663,7 +663,7 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
     /// </summary>
     public async Task<NfseAttempt?> GetActiveAttemptAsync(long noteId,int environment,CancellationToken ct=default)
     {
-        using var session=await OpenSessionAsync(ct);
+        await using var session=await OpenSessionAsync(ct);
         using var cmd=Command(session.Connection,
             "SELECT TOP(1) NFModeloServicoNacionalTentativaEnvioID,XmlAssinado,JsonCompactado,HashSHA256,Situacao,RespostaBruta,Chave FROM dbo.NFModeloServicoNacional_TentativaEnvio "
             +"WHERE NFModeloServicoNacionalID=@ID AND Ambiente=@Ambiente AND Ativa=1 ORDER BY NFModeloServicoNacionalTentativaEnvioID DESC;",
@@ -730,7 +730,7 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
     /// </summary>
     public async Task<NfseCancellationAttempt?> GetActiveCancellationAsync(long noteId,CancellationToken ct=default)
     {
-        using var session=await OpenSessionAsync(ct);
+        await using var session=await OpenSessionAsync(ct);
         using var cmd=Command(session.Connection,
             "SELECT TOP(1) NFModeloServicoNacionalCancelamentoID,PedidoXmlAssinado,JsonCompactado,EventoID,HashSHA256,Situacao,RespostaBruta FROM dbo.NFModeloServicoNacional_Cancelamento "
             +"WHERE NFModeloServicoNacionalID=@ID AND Ativa=1 ORDER BY NFModeloServicoNacionalCancelamentoID DESC;",[P("@ID",noteId)]);

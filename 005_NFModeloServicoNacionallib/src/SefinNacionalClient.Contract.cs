@@ -1,4 +1,5 @@
 using NFModeloServicoNacional_lib.SEFIN;
+using System.Net.Http;
 using System.Security.Authentication;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
