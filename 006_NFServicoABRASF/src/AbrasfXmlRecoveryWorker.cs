@@ -155,7 +155,7 @@ public sealed class AbrasfXmlRecoveryWorker
     /// Retried: timeouts, requests with no status code (no response at all), 408, 429 and any 5xx.
     /// TaskCanceledException counts only when ct itself was not cancelled.
     /// </summary>
-    private static bool IsTransient(Exception ex) => ex is TimeoutException or TaskCanceledException || ex is HttpRequestException and not Servico.AbrasfHttpException || ex is Servico.AbrasfHttpException { StatusCode: null or System.Net.HttpStatusCode.RequestTimeout or (System.Net.HttpStatusCode)429 } || ex is Servico.AbrasfHttpException h && h.StatusCode is { } s && (int)s >= 500;
+    private static bool IsTransient(Exception ex) => ex is TimeoutException or TaskCanceledException || ex is System.Net.Http.HttpRequestException and not Servico.AbrasfHttpException || ex is Servico.AbrasfHttpException { StatusCode: null or System.Net.HttpStatusCode.RequestTimeout or (System.Net.HttpStatusCode)429 } || ex is Servico.AbrasfHttpException h && h.StatusCode is { } s && (int)s >= 500;
     /// <summary>
     /// Every field is quoted. Values starting with =, +, - or @ get a leading apostrophe so
     /// spreadsheets show them as text rather than formulas.
