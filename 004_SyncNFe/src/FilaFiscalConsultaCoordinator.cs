@@ -260,7 +260,7 @@ namespace SyncNFe
                 // A null status code makes the >= 500 check false, so only 429, 5xx or the named
                 // API error code qualify.
                 if (atual is WebServiceApiException apiError
-                    && ((apiError.StatusCode == HttpStatusCode.TooManyRequests
+                    && ((apiError.StatusCode == (HttpStatusCode)429
                         || (int?)apiError.StatusCode >= 500)
                         || string.Equals(apiError.ApiErrorCode,
                             "FilaFiscalTemporariamenteIndisponivel",

@@ -7,10 +7,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
-using SyriVia.Utils;
+using static SyriVia.Utils;
 using Emissor.Infrastructure.Services;
 using App = Emissor.Infrastructure.Services.ConfigManagerService;
-using SyncNFe.View;
 using Emissor.Core.Interfaces;
 
 

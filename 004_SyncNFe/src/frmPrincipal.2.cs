@@ -17,7 +17,6 @@ using NFModelo5565_lib.SEFAZ;
 using NFModelo62_lib;
 using NFModelo62_lib.NF;
 using NFModelo62_lib.SEFAZ;
-using SyncNFe.Models;
 using SyriVia.Services.Logging;
 
 namespace SyncNFe

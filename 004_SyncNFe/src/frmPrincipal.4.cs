@@ -1,5 +1,3 @@
-using Emissor.Core.Documents;
-using Emissor.Core.Diagnostics;
 using Emissor.Core.Models;
 using Emissor.Infrastructure.Services;
 using NFModelo62_lib;
@@ -9,9 +7,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Xml;
 using System.Security.Cryptography.X509Certificates;
-using SyriVia.Services.Sefaz.Transporte;
 using SyriVia.Services.Logging;
-using SyriVia.Services.Security;
 using SyriVia.Services.XmlFiscal;
 
 namespace SyncNFe
@@ -19,17 +15,6 @@ namespace SyncNFe
     public partial class frmPrincipal : Form
     {
         #region Atributos/Propriedades
-        private readonly EnvioFiscalCoordinator _envioFiscalCoordinator;
-        private ListView lvLog;
-        private string _temp;
-        private string _guarda;
-        private string _xmlPath;
-        private string _xmlPathNFCom;
-        private string _versaoNFCom;
-        private string _versao;
-        private readonly ConcurrentDictionary<NFModelo5565_lib.SEFAZ.Lote, ContextoEnvioFiscal> _contextosNFe = new();
-        private readonly ConcurrentDictionary<NFModelo5565_lib.SEFAZ.Lote, IEnvioFiscalAdapter> _adaptadoresNFe = new();
-        public NotifyIcon GetIcon { get; }
         private static bool _minimized = false;
         #endregion
 

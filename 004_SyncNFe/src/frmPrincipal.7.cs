@@ -1,7 +1,5 @@
-using Emissor.Core.Enums;
 using Emissor.Core.Interfaces;
 using Emissor.Core.Models;
-using Emissor.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 using NFModelo5565_lib;
 using NFModelo5565_lib.SEFAZ;
@@ -27,7 +25,6 @@ using System.Web;
 using System.Windows.Forms;
 using System.Xml;
 using static System.Net.WebRequestMethods;
-using Emissor.Infrastructure.Providers;
 using Emissor.Infrastructure.Services;
 
 namespace SyncNFe

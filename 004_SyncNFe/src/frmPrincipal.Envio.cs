@@ -1,4 +1,3 @@
-using Emissor.Core.Protocolo;
 using Emissor.Infrastructure;
 using SyncNFe;
 using NFModelo5565_lib;
@@ -8,8 +7,6 @@ using NFModelo62_lib.SEFAZ;
 using NFModelo5565_lib.NFeXML;
 using Emissor.Core.Interfaces;
 using Emissor.Core.Models;
-using Emissor.Core.Validation;
-using Emissor.Infrastructure.Http;
 using SyriVia.Services.Invoices;
 using System.Linq;
 using System.IO;

@@ -460,8 +460,8 @@ namespace SyncNFe
                 {
                     ConsultarEnviosNFe = () => _apiClient.GetNFeXMLAsync(key).GetAwaiter().GetResult(),
                     ConsultarEnviosNFCom = () => _apiClient.GetNFComXMLAsync(key).GetAwaiter().GetResult(),
-                    ConsultarEnviosNfseNacional = () => ConsultarFilaNfseNacional(key, NfseOperation.Envio),
-                    ConsultarCancelamentosNfseNacional = () => ConsultarFilaNfseNacional(key, NfseOperation.Cancelar),
+                    ConsultarEnviosNfseNacional = () => ConsultarFilaNfseNacional(key, NfseOperation.Send),
+                    ConsultarCancelamentosNfseNacional = () => ConsultarFilaNfseNacional(key, NfseOperation.Cancel),
                     ConsultarCancelamentosNFe = () => _apiClient.GetCancelamentoNFeAsync(key).GetAwaiter().GetResult(),
                     ConsultarCancelamentosNFCom = () => _apiClient.GetCancelamentoNFComAsync(key).GetAwaiter().GetResult(),
                     ConsultarInutilizacoesNFe = () => _apiClient.GetInutilizarNFeAsync(key).GetAwaiter().GetResult(),

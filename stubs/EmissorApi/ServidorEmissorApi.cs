@@ -116,6 +116,8 @@ namespace EmissorApi
                 resposta = Erro(500, ex.GetBaseException().Message);
             }
 
+            Log($"{contexto.Request.HttpMethod} {pedido.Rota} -> {resposta.Status}" +
+                (pedido.EmpresaID > 0 ? $" (EmpresaID {pedido.EmpresaID})" : string.Empty));
             try
             {
                 contexto.Response.StatusCode = resposta.Status;
@@ -131,8 +133,6 @@ namespace EmissorApi
                 // The emitter may have gone (time-out); nothing to answer then.
             }
 
-            Log($"{contexto.Request.HttpMethod} {pedido.Rota} -> {resposta.Status}" +
-                (pedido.EmpresaID > 0 ? $" (EmpresaID {pedido.EmpresaID})" : string.Empty));
         }
 
         private Resposta Despachar(HttpListenerRequest request, Pedido pedido)

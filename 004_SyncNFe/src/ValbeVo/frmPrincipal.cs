@@ -7,7 +7,6 @@ using NFModelo62_lib;
 using NFModeloServicoNacional_lib;
 using Microsoft.Win32;
 using Velopack;
-using ValbeVo;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -23,7 +22,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-namespace ValbeVo
+namespace SyncNFe
 {
     public partial class frmPrincipal : Form
     {

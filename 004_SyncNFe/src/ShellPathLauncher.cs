@@ -1,0 +1,50 @@
+using System.Diagnostics;
+
+namespace SyncNFe;
+
+/// <summary>
+/// Opens a folder or an address with the system's own program (file manager, browser). Never
+/// throws: a failure comes back in error, for the caller to log and show.
+/// </summary>
+internal static class ShellPathLauncher
+{
+    internal static bool TryOpenDirectory(string? path, out Exception? error)
+    {
+        error = null;
+        if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path))
+        {
+            error = new DirectoryNotFoundException($"A pasta '{path ?? string.Empty}' não existe.");
+            return false;
+        }
+
+        return TryStart(Path.GetFullPath(path), out error);
+    }
+
+    internal static bool TryOpenUrl(string? url, out Exception? error)
+    {
+        error = null;
+        if (!Uri.TryCreate(url?.Trim(), UriKind.Absolute, out var uri) ||
+            (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        {
+            error = new ArgumentException($"Endereço inválido: '{url ?? string.Empty}'.", nameof(url));
+            return false;
+        }
+
+        return TryStart(uri.AbsoluteUri, out error);
+    }
+
+    private static bool TryStart(string target, out Exception? error)
+    {
+        error = null;
+        try
+        {
+            using var process = Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            return true;
+        }
+        catch (Exception ex)
+        {
+            error = ex;
+            return false;
+        }
+    }
+}
