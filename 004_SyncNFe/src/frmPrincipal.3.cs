@@ -558,7 +558,7 @@ namespace SyncNFe
         /// Any failure while building the request or finalising goes to the durable block path, and
         /// null is returned.
         /// </summary>
-        private AutorizacaoFinalizadaDto FinalizarAutorizacaoNFeConfirmada(NFe nota, Protocolo protocolo, ContextoEnvioFiscal contexto, DateTime dataEnvio, string versao, bool recuperacaoDuplicidade, XmlDocument xmlProcessadoRecuperado = null, string retornoDuplicidadeOriginal = null)
+        private AutorizacaoFinalizadaDto FinalizarAutorizacaoNFeConfirmada(NFe nota, Protocolo protocolo, ContextoEnvioFiscal contexto, DateTime dataEnvio, string versao, bool recuperacaoDuplicidade = false, XmlDocument xmlProcessadoRecuperado = null, string retornoDuplicidadeOriginal = null)
         {
             try
             {
@@ -584,7 +584,7 @@ namespace SyncNFe
             }
         }
 
-        private AutorizacaoFinalizadaDto FinalizarAutorizacaoNFComConfirmada(NFCom nota, NFComProtocolo protocolo, ContextoEnvioFiscal contexto, DateTime dataEnvio, string versao, bool recuperacaoDuplicidade, XmlDocument xmlProcessadoRecuperado = null, string retornoDuplicidadeOriginal = null)
+        private AutorizacaoFinalizadaDto FinalizarAutorizacaoNFComConfirmada(NFCom nota, NFComProtocolo protocolo, ContextoEnvioFiscal contexto, DateTime dataEnvio, string versao, bool recuperacaoDuplicidade = false, XmlDocument xmlProcessadoRecuperado = null, string retornoDuplicidadeOriginal = null)
         {
             try
             {

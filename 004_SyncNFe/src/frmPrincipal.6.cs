@@ -43,8 +43,7 @@ namespace SyncNFe
                         nota,
                         protocolo,
                         contexto.XmlAssinado,
-                        contexto.CaminhoXml,
-                        tpAmb: 2);
+                        contexto.CaminhoXml);
                 }
 
                 // If the key differs from the attempt's key, the signed XML is loaded for the
@@ -59,8 +58,7 @@ namespace SyncNFe
                             nota,
                             protocolo,
                             contextoProtocolo.XmlAssinado,
-                            contextoProtocolo.CaminhoXml,
-                            tpAmb: 2);
+                            contextoProtocolo.CaminhoXml);
                     }
                     catch (TentativaEnvioBloqueadaException ex)
                     {
@@ -91,8 +89,7 @@ namespace SyncNFe
                         nota,
                         protocolo,
                         contexto.XmlAssinado,
-                        contexto.CaminhoXml,
-                        tpAmb: 2);
+                        contexto.CaminhoXml);
                 }
 
                 if (chaveProtocolo.Length == 44 && _adaptadoresNFCom.TryGetValue(lote, out var adaptador))
@@ -104,8 +101,7 @@ namespace SyncNFe
                             nota,
                             protocolo,
                             contextoProtocolo.XmlAssinado,
-                            contextoProtocolo.CaminhoXml,
-                            tpAmb: 2);
+                            contextoProtocolo.CaminhoXml);
                     }
                     catch (TentativaEnvioBloqueadaException ex)
                     {
@@ -441,8 +437,7 @@ namespace SyncNFe
                 nota,
                 protocoloAutorizado,
                 contextoCandidato.XmlAssinado,
-                contextoCandidato.CaminhoXml,
-                tpAmb: 2);
+                contextoCandidato.CaminhoXml);
             if (!validacao.Aprovado)
             {
                 // A key the authority has authorized, but whose local signed XML fails validation,
@@ -631,8 +626,7 @@ namespace SyncNFe
                 nota,
                 autorizada.Protocolo,
                 contextoCandidato.XmlAssinado,
-                contextoCandidato.CaminhoXml,
-                tpAmb: 2);
+                contextoCandidato.CaminhoXml);
             if (!validacao.Aprovado)
             {
                 throw new TentativaEnvioBloqueadaException(validacao.Motivo);

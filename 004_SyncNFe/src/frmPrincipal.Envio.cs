@@ -4,7 +4,6 @@ using NFModelo5565_lib;
 using NFModelo5565_lib.SEFAZ;
 using NFModelo62_lib;
 using NFModelo62_lib.SEFAZ;
-using NFModelo5565_lib.NFeXML;
 using Emissor.Core.Interfaces;
 using Emissor.Core.Models;
 using SyriVia.Services.Invoices;
