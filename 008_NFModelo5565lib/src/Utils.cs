@@ -684,7 +684,7 @@ namespace NFModelo5565_lib
         public static string DataPath()
         {
             // An unset or blank AppContext value falls back to the assembly folder.
-            if (AppContext.GetData("ValbeVo.Emissor.DataPath") is not string dataPath || string.IsNullOrWhiteSpace(dataPath))
+            if (AppContext.GetData("SyncNFe.Emissor.DataPath") is not string dataPath || string.IsNullOrWhiteSpace(dataPath))
             {
                 return ApplicationPath();
             }

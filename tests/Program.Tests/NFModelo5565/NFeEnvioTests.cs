@@ -61,4 +61,38 @@ public class NFeEnvioTests : IClassFixture<CertificadoTeste>
             Environment.SetEnvironmentVariable(SefazUrl.VariavelUrlBase, antes);
         }
     }
+
+    [Fact]
+    public async Task A_signed_cancellation_reaches_the_event_service_with_its_signature_intact()
+    {
+        const string chave = "35240511222333000181550010000043211123456780";
+        const string resposta = "<soap12:Envelope xmlns:soap12=\"http://www.w3.org/2003/05/soap-envelope\"><soap12:Body>" +
+            "<nfeResultMsg xmlns=\"http://www.portalfiscal.inf.br/nfe/wsdl/NFeRecepcaoEvento4\"><retEnvEvento xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\">" +
+            "<idLote>1</idLote><tpAmb>2</tpAmb><verAplic>TESTE</verAplic><cOrgao>35</cOrgao><cStat>128</cStat><xMotivo>Lote de Evento Processado</xMotivo>" +
+            "</retEnvEvento></nfeResultMsg></soap12:Body></soap12:Envelope>";
+        var antes = Environment.GetEnvironmentVariable(SefazUrl.VariavelUrlBase);
+        using var sefaz = new SefazLocal(resposta);
+        try
+        {
+            Environment.SetEnvironmentVariable(SefazUrl.VariavelUrlBase, sefaz.Base);
+            var lote = new Lote { Versao = "4.00", Certificate = _certificado.Certificado, UFind = "SP", Cnpj = "11222333000181" };
+            var pedido = lote.GetPedidoCancelamentoEvento(eAmbiente.Homologacao, "SP", "11222333000181", 1, 4321,
+                "Cancelada a pedido do cliente por erro de digitacao", chave, "135240000012345");
+
+            var retorno = await lote.EnviarPedidoEvento(pedido, eAmbiente.Homologacao);
+
+            Assert.Contains("<cStat>128</cStat>", retorno);
+            Assert.Equal("/ws/nferecepcaoevento4.asmx", sefaz.Caminho);
+            Assert.Contains("NFeRecepcaoEvento4/nfeRecepcaoEvento", sefaz.ContentType);
+            var enviado = new XmlDocument { PreserveWhitespace = true };
+            enviado.LoadXml(sefaz.Corpo!);
+            var evento = new XmlDocument { PreserveWhitespace = true };
+            evento.LoadXml(enviado.GetElementsByTagName("envEvento")[0]!.OuterXml);
+            Assert.True(NFeExemplo.AssinaturaValida(evento, "infEvento"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(SefazUrl.VariavelUrlBase, antes);
+        }
+    }
 }

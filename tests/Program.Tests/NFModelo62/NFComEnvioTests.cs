@@ -60,4 +60,37 @@ public class NFComEnvioTests : IClassFixture<CertificadoTeste>
             Environment.SetEnvironmentVariable(SefazUrl.VariavelUrlBase, antes);
         }
     }
+
+    [Fact]
+    public async Task A_signed_NFCom_cancellation_reaches_the_event_service_with_its_signature_intact()
+    {
+        const string chave = "35240611222333000181620010000012001012345676";
+        const string resposta = "<soap12:Envelope xmlns:soap12=\"http://www.w3.org/2003/05/soap-envelope\"><soap12:Body>" +
+            "<nfcomResultMsg xmlns=\"http://www.portalfiscal.inf.br/nfcom/wsdl/NFComRecepcaoEvento\"><retEventoNFCom xmlns=\"http://www.portalfiscal.inf.br/nfcom\" versao=\"1.00\">" +
+            "<infEvento><tpAmb>2</tpAmb><verAplic>TESTE</verAplic><cOrgao>35</cOrgao><cStat>135</cStat><xMotivo>Evento registrado</xMotivo></infEvento>" +
+            "</retEventoNFCom></nfcomResultMsg></soap12:Body></soap12:Envelope>";
+        var antes = Environment.GetEnvironmentVariable(SefazUrl.VariavelUrlBase);
+        using var sefaz = new SefazLocal(resposta);
+        try
+        {
+            Environment.SetEnvironmentVariable(SefazUrl.VariavelUrlBase, sefaz.Base);
+            var lote = new LoteNFCom { Versao = "1.00", Certificate = _certificado.Certificado };
+            var pedido = lote.GetPedidoCancelamentoEvento(eAmbienteNFCom.Homologacao, "SP", "11222333000181", 1, 1200,
+                "Cancelamento por erro de faturamento", chave, "3624060000012345");
+
+            var retorno = await lote.EnviarPedidoEvento(pedido, eAmbienteNFCom.Homologacao, "SP");
+
+            Assert.Contains("<cStat>135</cStat>", retorno);
+            Assert.Equal("/WS/NFComRecepcaoEvento/NFComRecepcaoEvento.asmx", sefaz.Caminho);
+            var enviado = new XmlDocument { PreserveWhitespace = true };
+            enviado.LoadXml(sefaz.Corpo!);
+            var evento = new XmlDocument { PreserveWhitespace = true };
+            evento.LoadXml(enviado.GetElementsByTagName("eventoNFCom")[0]!.OuterXml);
+            Assert.True(NFComExemplo.AssinaturaValida(evento, "infEvento"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(SefazUrl.VariavelUrlBase, antes);
+        }
+    }
 }
