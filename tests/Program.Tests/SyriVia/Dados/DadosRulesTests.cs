@@ -125,4 +125,60 @@ public class DadosRulesTests
         Assert.Equal(0m, semPlano.VALORTOTALPLANO);
         Assert.Equal("SERVICO DE EMISSAO.", semPlano.PlanoDescricaoNFSe);
     }
+
+    [Theory]
+    [InlineData(true, 150.0, 0.0, 150.0)]
+    [InlineData(true, 150.0, 149.9, 149.9)]
+    [InlineData(false, 150.0, 150.0, 0.0)]
+    [InlineData(true, 0.0, 20.0, 0.0)]
+    public void Settled_receivable_is_cleared_of_cancellation_and_carries_its_received_amount(bool quitado, double valor, double recebido, double esperado)
+    {
+        var conta = new Dados.Financeiro.ContasReceber
+        {
+            Quitado = quitado, Status = 9, Cancelado = true, CanceladoID = 5, DataCancelado = new DateTime(2025, 1, 2),
+            Valor = (decimal)valor, ValorRecebidoRetorno = (decimal)recebido
+        };
+
+        Call<object>(typeof(Banco.Financeiro.ContasReceber), "NormalizeCancellationWhenSettled", conta);
+        Call<object>(typeof(Banco.Financeiro.ContasReceber), "NormalizeReceiptAmountBySettlementState", conta);
+
+        Assert.Equal((decimal)esperado, conta.ValorRecebidoRetorno);
+        Assert.Equal(quitado ? 1 : 9, conta.Status);
+        Assert.Equal(!quitado, conta.Cancelado == true && conta.CanceladoID == 5 && conta.DataCancelado != null);
+    }
+
+    [Theory]
+    [InlineData("ValorReal", true, "ISNULL(ValorReal, 0) DESC")]
+    [InlineData("VencimentoDoBoleto", false, "BoletoDataVencimento ASC")]
+    [InlineData("NomeSacado; DROP TABLE Boletos", false, "ISNULL(NomeSacado, N'') ASC")]
+    [InlineData(null, true, "ISNULL(NomeSacado, N'') DESC")]
+    public void Delinquent_list_orders_by_mapped_columns_with_a_total_tie_break(string? coluna, bool desc, string inicio)
+    {
+        string orderBy = Call<string>(typeof(Banco.Financeiro.ContasReceber), "ResolveInadimplentesOrderBy", coluna, desc);
+
+        Assert.StartsWith(inicio + ",", orderBy);
+        Assert.EndsWith("ContaReceberID ASC", orderBy);
+        Assert.DoesNotContain("DROP", orderBy);
+    }
+
+    [Fact]
+    public void Due_date_change_without_instalments_is_refused_before_the_database()
+    {
+        var dao = new Banco.Financeiro.ContasReceber(new BO.UsuarioBO { EmpresaID = 1, UserID = 1 });
+
+        Assert.False(dao.ApplyDueDateChangePlan(null));
+        Assert.False(dao.ApplyDueDateChangePlan(new global::SyriVia.Services.Payments.DueDateChangePlan()));
+    }
+
+    [Theory]
+    [InlineData("+55 (11) 98765-4321", "11987654321")]
+    [InlineData("", "11999999999")]
+    [InlineData("3322-1100", "0033221100")]
+    public void Trial_company_phone_is_stored_as_a_10_or_11_digit_masked_number(string telefone, string digitos)
+    {
+        string gravado = Call<string>(typeof(Banco.Cadastros.Empresas), "FormatPhoneForDatabase", telefone);
+
+        Assert.Equal(digitos, global::SyriVia.Utils.FiltraNumeros(gravado));
+        Assert.Equal(global::SyriVia.Utils.MascaraTelefone2(digitos), gravado);
+    }
 }
