@@ -65,6 +65,7 @@ namespace SyriVia
         private static string RecaptchaSecret => Configuracoes.Texto(Sistema, nameof(RecaptchaSecret));
         private static string RecaptchaUrl => Configuracoes.Texto(Sistema, nameof(RecaptchaUrl));
         private static string LogsPath => Configuracoes.Texto(Sistema, nameof(LogsPath));
+        private static string UrlInfoIP => Configuracoes.Texto(Sistema, nameof(UrlInfoIP));
         #endregion
 
         #region enums
@@ -380,14 +381,46 @@ namespace SyriVia
             return $"({d.Substring(0, 2)}) {d.Substring(2, d.Length - 6)}-{d.Substring(d.Length - 4)}";
         }
 
+        private static readonly HttpClient _httpInfoIP = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+
         /// <summary>
-        /// Text of the IP recorded at a sign-up: each address of the comma-separated list on its
-        /// own line, or "Não informado" when empty.
+        /// Text of the IPs recorded at a sign-up (comma-separated), one block per address: the
+        /// address and, when UrlInfoIP is set, what that service tells of it (ViewObject.IP:
+        /// host, city, region, country, location, organisation). A failed look-up leaves just the
+        /// address; no IP gives "Não informado".
         /// </summary>
         public static string TotalInfoIP(string ip)
         {
             var enderecos = (ip ?? string.Empty).Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
-            return enderecos.Length == 0 ? "Não informado" : string.Join("\n", enderecos);
+            if (enderecos.Length == 0) return "Não informado";
+            return string.Join("\n\n", enderecos.Select(endereco =>
+            {
+                var texto = new StringBuilder("IP: " + endereco);
+                var info = ConsultarInfoIP(endereco);
+                if (info != null)
+                {
+                    if (!string.IsNullOrWhiteSpace(info.hostname)) texto.Append("\nHost: " + info.hostname);
+                    string local = string.Join(" - ", new[] { info.city, info.region, info.country }.Where(x => !string.IsNullOrWhiteSpace(x)));
+                    if (local.Length > 0) texto.Append("\nLocal: " + local);
+                    if (!string.IsNullOrWhiteSpace(info.loc)) texto.Append("\nCoordenadas: " + info.loc);
+                    if (!string.IsNullOrWhiteSpace(info.org)) texto.Append("\nOrganização: " + info.org);
+                }
+                return texto.ToString();
+            }));
+        }
+
+        private static ViewObject.IP ConsultarInfoIP(string endereco)
+        {
+            if (string.IsNullOrWhiteSpace(UrlInfoIP) || !System.Net.IPAddress.TryParse(endereco, out _)) return null;
+            try
+            {
+                string json = _httpInfoIP.GetStringAsync(CombineUrl(UrlInfoIP, Uri.EscapeDataString(endereco) + "/json")).GetAwaiter().GetResult();
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<ViewObject.IP>(json);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         /// <summary>
