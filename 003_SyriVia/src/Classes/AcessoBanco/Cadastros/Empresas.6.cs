@@ -622,7 +622,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     emp.CEP = row["CEP"].ToString();
                     emp.Skype = row["Skype"].ToString();
                     emp.CodFistel = row["CodFistel"].ToString();
-                    emp.SistTributacao = (int)(SyriVia.Classes.AcessoDados.Cadastros.Empresas.eSistTributacao)row["SistTributacao"];
+                    emp.SistTributacao = (int)(SyriVia.Enuns.eSistTributacao)row["SistTributacao"];
                     // A NULL SeguimentoEmpresa turns into "" through ToString and is stored as 99.
                     // Any other value must already be an int.
                     emp.SeguimentoEmpresa = row["SeguimentoEmpresa"].ToString() == "" ? 99 : (int)row["SeguimentoEmpresa"];

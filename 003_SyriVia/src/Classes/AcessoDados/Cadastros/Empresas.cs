@@ -11,20 +11,6 @@ namespace SyriVia.Classes.AcessoDados.Cadastros
     public class Empresas
     {
         /// <summary>
-        /// Tax regime as stored in SistTributacao (same codes as SyriVia.Enuns.eSistTributacao).
-        /// </summary>
-        public enum eSistTributacao
-        {
-            LucroPresumido = 1,
-            LucroReal = 2,
-            SimplesNacional = 3,
-            SimplesNacionalComExcesso = 4,
-            SimplesNacionalMEI = 5,
-            EntidadeSemFinsLucrativos = 6,
-            Outros = 7
-        }
-
-        /// <summary>
         /// Business segment as stored in SeguimentoEmpresa; a missing segment is stored as Outros.
         /// </summary>
         public enum eSeguimentoEmpresa
