@@ -285,9 +285,10 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
             {
                 decimal red = 0;
 
+                // The amount left out of the base (SPED D730 VL_RED_BC): 90 at 20% gives 18.
                 if (PercReducaoBase > 0)
                 {
-                    red = ValorTotal - (ValorTotal * (PercReducaoBase / 100));
+                    red = ValorTotal * (PercReducaoBase / 100);
                 }
 
                 return red;
