@@ -128,7 +128,14 @@ namespace SyncNFe
         private Button btnAlterarCertificado;
 
         [DllImport("user32", EntryPoint = "ShowScrollBar")]
-        public static extern bool ShowScrollBar(nint hWnd, int wBar, bool bShow);
+        static extern bool ShowScrollBarWin32(nint hWnd, int wBar, bool bShow);
+
+        /// <summary>
+        /// user32's ShowScrollBar on Windows; under Mono (no user32) the list keeps the scroll bars
+        /// its own toolkit draws, and nothing is changed.
+        /// </summary>
+        public static bool ShowScrollBar(nint hWnd, int wBar, bool bShow)
+            => Environment.OSVersion.Platform == PlatformID.Win32NT && ShowScrollBarWin32(hWnd, wBar, bShow);
 
         /// <summary>
         /// The certificate service is required and throws at once when null; the API client is
