@@ -22,7 +22,7 @@ public sealed class PaymentNotificationService : IPaymentNotificationService
 {
     private const string RoutePrefix = "Payments/Notification/";
     private readonly UsuarioBO _usuario;
-    private readonly PaymentSettlementService _settlement;
+    private PaymentSettlementService? _settlement;
 
     public PaymentNotificationService(UsuarioBO? usuario = null)
     {
@@ -36,8 +36,10 @@ public sealed class PaymentNotificationService : IPaymentNotificationService
             Ativo = true,
             Confirmado = true
         };
-        _settlement = new PaymentSettlementService(_usuario);
     }
+
+    // Built on first use: its data access opens the database, which a rejected notification never needs.
+    private PaymentSettlementService Settlement => _settlement ??= new PaymentSettlementService(_usuario);
 
     public Task<PaymentNotificationProcessResult> ProcessNotificationAsync(PaymentNotificationEnvelope envelope)
         => ProcessAsync(envelope, preserveWhileLocked: true);
@@ -50,7 +52,7 @@ public sealed class PaymentNotificationService : IPaymentNotificationService
 
         int gatewayTipo = gateway?.Tipo ?? conta.PagamentoGateway;
         var status = PaymentStatusNormalizer.Normalize(gatewayTipo, paymentType, payload ?? new JObject());
-        var result = await _settlement.ApplyAsync(new PaymentSettlementRequest
+        var result = await Settlement.ApplyAsync(new PaymentSettlementRequest
         {
             GatewayTipo = gatewayTipo,
             PaymentType = paymentType,
@@ -143,7 +145,7 @@ SELECT @r;"))
         }
 
         var status = PaymentStatusNormalizer.Normalize((int)gateway, paymentType, payment);
-        var settlement = await _settlement.ApplyAsync(new PaymentSettlementRequest
+        var settlement = await Settlement.ApplyAsync(new PaymentSettlementRequest
         {
             GatewayTipo = (int)gateway,
             PaymentType = paymentType,
