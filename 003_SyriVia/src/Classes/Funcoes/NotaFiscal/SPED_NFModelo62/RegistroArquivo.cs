@@ -628,11 +628,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         {
             try
             {
-                var dalSub = new AcessoBancoNF62.NFModelo62_Substituicao(_usuario);
-                var mi = dalSub.GetType().GetMethod("SelectByNotaFiscalID", BindingFlags.Instance | BindingFlags.Public);
-                if (mi == null) return null;
-
-                return mi.Invoke(dalSub, new object[] { notaFiscalId }) as NFModelo62_Substituicao;
+                return new AcessoBancoNF62.NFModelo62GetNFe().SelectSubstituicaoByNotaFiscalID(notaFiscalId);
             }
             catch
             {
