@@ -17,7 +17,9 @@ namespace SyncNFe
         {
             VelopackApp.Build().Run();
 
-            ConfigManagerService.InitializePersistentData();
+            // The NF-e/NFCom libraries keep their data (RetornosErros.txt) in the emitter's data folder too
+            // (net48's AppContext.GetData reads the domain's data).
+            AppDomain.CurrentDomain.SetData("SyncNFe.Emissor.DataPath", ConfigManagerService.InitializePersistentData());
             var settings = Configuracoes.Emissor;
             Utils.Initialize(new CriptografiaService(settings.Sistema, settings.Password));
 
