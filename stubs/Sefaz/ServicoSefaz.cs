@@ -7,7 +7,6 @@
 // it carries; the protocol gets a new number and the signature's digest (digVal). A key already
 // authorized is refused as a duplicate (204), another key for the same issuer/model/series/number too
 // (539), with the markers [chNFe:][nRec:][nProt:] the duplicate helpers read.
-using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
