@@ -11,7 +11,7 @@ using Emissor.Core.Models;
 
 namespace EmissorApi
 {
-    public sealed class ServidorEmissorApi : IDisposable
+    public sealed partial class ServidorEmissorApi : IDisposable
     {
         public const string CabecalhoSessao = "X-SyncNFe-Session";
 
@@ -303,6 +303,7 @@ namespace EmissorApi
             // EmpresaID|IDInutilizacao|sucesso|... and EmpresaID|IDCartaCorrecao|sucesso|...
             _rotas["api/NFe/inutilizar"] = pedido => ConcluirPorCampo(pedido, EstadoApi.FilaInutilizacaoNFe);
             _rotas["api/NFe/carta-correcao"] = pedido => ConcluirPorCampo(pedido, EstadoApi.FilaCartaCorrecaoNFe);
+            RegistrarRotasNfse();
         }
 
         private Resposta Login(Pedido pedido)
