@@ -343,8 +343,8 @@ namespace SyncNFe
             XmlDocument? xmlAssinado = null;
             xmlEmails.AppendChild(emailsXml);
 
-            if (!Directory.Exists(string.Format(@"{0}\{1}", _temp, Lote.Id.ToString())))
-                Directory.CreateDirectory(string.Format(@"{0}\{1}", _temp, Lote.Id.ToString()));
+            if (!Directory.Exists(Path.Combine(_temp, Lote.Id.ToString())))
+                Directory.CreateDirectory(Path.Combine(_temp, Lote.Id.ToString()));
 
             nf.Certificate = cert;
             nf.InfoNfe.Identificacao.Ambiente = nf.InfoNfe.Identificacao.Ambiente;

@@ -528,7 +528,7 @@ namespace SyncNFe
                         // only, so voided ranges from different emitters do not overwrite each
                         // other.
                         Utils.SaveXmlDocument(doc,
-                            $"{_xmlPath}\\INUTILIZACAO_NOTAS_{notaFiscal.Numero}a{notaFiscal.NumeroFinal}_serie{notaFiscal.Serie}_emitente{Utils.limpaNaoNumerico(notaFiscal.EmitenteCNPJ)}.xml");
+                            Path.Combine(_xmlPath, $"INUTILIZACAO_NOTAS_{notaFiscal.Numero}a{notaFiscal.NumeroFinal}_serie{notaFiscal.Serie}_emitente{Utils.limpaNaoNumerico(notaFiscal.EmitenteCNPJ)}.xml"));
 
                         var nomeDocumento = DocumentoFiscalMensagem.ObterNome(notaFiscal.Modelo);
                         string mensagemAviso = $"Os Números de {nomeDocumento} de {notaFiscal.Numero} a {notaFiscal.NumeroFinal} Série {notaFiscal.Serie} foram Inutilizados com sucesso.";
@@ -611,7 +611,7 @@ namespace SyncNFe
         {
             NFModelo5565_lib.SEFAZ.Lote lote = (NFModelo5565_lib.SEFAZ.Lote)sender;
             MoverLoteParaGuardaSeNecessario(_temp, _guarda, lote.Id);
-            Utils.SaveXmlDocument(e.Document, string.Format("{0}\\{1}\\Recibo_{1}.xml", _guarda, lote.Id.ToString()));
+            Utils.SaveXmlDocument(e.Document, Path.Combine(_guarda, lote.Id.ToString(), $"Recibo_{lote.Id}.xml"));
             TentarConfirmarTransmissaoNFeAposRecepcao(lote);
 
             if (lote.StatusLote == NFModelo5565_lib.SEFAZ.eStatusLote.LOTE_NAO_PROCESSADO)

@@ -49,7 +49,7 @@ public partial class frmPrincipal
             case eStatusLote.Sucesso:
 
                 Utils.SaveXmlDocument(e.Document,
-                    $@"{_guarda}\{lote.Id}\Protocolo_{lote.Id}.xml");
+                    Path.Combine(_guarda, lote.Id, $"Protocolo_{lote.Id}.xml"));
 
             foreach (var nota in lote.Notas_Fiscais)
             {
@@ -177,7 +177,7 @@ public partial class frmPrincipal
                             if (validacaoDuplicidade.Aprovado)
                             {
                                 Utils.SaveXmlDocument(documentoConsulta,
-                                    $@"{_guarda}\{lote.Id}\Protocolo_ConsultaNFe_{lote.Id}.xml");
+                                    Path.Combine(_guarda, lote.Id, $"Protocolo_ConsultaNFe_{lote.Id}.xml"));
 
                                 // The recovery context, if any, is preferred; otherwise the one
                                 // stored for the batch is looked up.
@@ -284,7 +284,7 @@ public partial class frmPrincipal
             // Other statuses only save the reply document.
             default:
                     Utils.SaveXmlDocument(e.Document,
-                    $@"{_guarda}\{lote.Id}\Protocolo_{lote.Id}.xml");
+                    Path.Combine(_guarda, lote.Id, $"Protocolo_{lote.Id}.xml"));
                 break;
         }
     }
@@ -324,7 +324,7 @@ public partial class frmPrincipal
                     lote.Id);
 
                 Utils.SaveXmlDocument(e.Document,
-                        $@"{_guardaNFCom}\{lote.Id}\Protocolo_{lote.Id}.xml");
+                        Path.Combine(_guardaNFCom, lote.Id, $"Protocolo_{lote.Id}.xml"));
             }
 
                 if (autorizada)
@@ -405,7 +405,7 @@ public partial class frmPrincipal
                                             lote.Id);
 
                                         Utils.SaveXmlDocument(xmlDoc,
-                                            $@"{_guardaNFCom}\{lote.Id}\Protocolo_ConsultaNFCom_{lote.Id}.xml");
+                                            Path.Combine(_guardaNFCom, lote.Id, $"Protocolo_ConsultaNFCom_{lote.Id}.xml"));
 
                                         if (!_contextosNFCom.TryGetValue(lote, out var contextoAutorizacao))
                                         {
@@ -495,7 +495,7 @@ public partial class frmPrincipal
                                                         lote.Id);
 
                                                     Utils.SaveXmlDocument(xmlDoc2,
-                                                        $@"{_guardaNFCom}\{lote.Id}\Protocolo_ConsultaNFCom_{lote.Id}.xml");
+                                                        Path.Combine(_guardaNFCom, lote.Id, $"Protocolo_ConsultaNFCom_{lote.Id}.xml"));
 
                                                     if (!_contextosNFCom.TryGetValue(lote, out var contextoAutorizacao))
                                                     {
