@@ -7,6 +7,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Xml;
 using Emissor.Core.Models;
 
 namespace EmissorApi
@@ -235,7 +236,13 @@ namespace EmissorApi
                     return Ok<TentativaEnvioDto>(BuscarTentativas(pedido, tipo).LastOrDefault(item => item.Chave == chave));
                 };
                 _rotas[$"api/{tipo}/tentativa/historicas"] = pedido => Ok(BuscarTentativas(pedido, tipo).Where(item => !item.Ativa).Cast<TentativaEnvioDto>().ToList());
-                _rotas[$"api/{tipo}/tentativa/xml-assinado"] = pedido => Ok(string.Empty);
+                _rotas[$"api/{tipo}/tentativa/xml-assinado"] = pedido =>
+                {
+                    var tentativa = Estado.Tentativa(LerTentativa(pedido, tipo).TentativaEnvioID);
+                    return Ok(tentativa == null || tentativa.Tipo != tipo || tentativa.EmpresaID != pedido.EmpresaID || tentativa.Status != "Autorizada"
+                        ? string.Empty
+                        : XmlAssinadoGuardado(pedido.EmpresaID, tipo, tentativa.Chave, out _));
+                };
                 _rotas[$"api/{tipo}/tentativa/gerada"] = pedido =>
                 {
                     Registrar(pedido);
@@ -278,7 +285,7 @@ namespace EmissorApi
                     tentativa.Ativa = false;
                     tentativa.DataFinalizacao = DateTime.Now;
                 });
-                _rotas[$"api/{tipo}/recuperacao/evidencias-protocolo"] = pedido => Ok(new RecuperacaoProtocoloResultadoDto());
+                _rotas[$"api/{tipo}/recuperacao/evidencias-protocolo"] = pedido => Ok(EvidenciasProtocolo(pedido, tipo));
                 _rotas[$"api/{tipo}/autorizacao/finalizar"] = pedido => FinalizarAutorizacao(pedido, tipo, fila);
                 _rotas[$"api/{tipo}/autorizacao/falha-finalizacao"] = pedido => FalhaFinalizacao(pedido, tipo);
 
@@ -456,6 +463,54 @@ namespace EmissorApi
                 CaminhoXmlRelativo = Path.Combine("autorizados-" + tipo, nomeArquivo),
                 EmailStatus = string.Empty
             });
+        }
+
+        /// <summary>
+        /// The signed document (NFe/NFCom) of an authorized key out of the nfeProc/nfcomProc kept
+        /// when the authorization was finalized, and that file's relative path; empty when the API
+        /// holds none (it keeps no signed XML before finalization).
+        /// </summary>
+        private string XmlAssinadoGuardado(int empresaID, string tipo, string chave, out string caminhoRelativo)
+        {
+            caminhoRelativo = string.Empty;
+            string nome = $"{Path.GetFileName(chave ?? string.Empty)}-proc{tipo}.xml";
+            string caminho = Path.Combine(Estado.PastaRecebidos(empresaID, "autorizados-" + tipo), nome);
+            if (string.IsNullOrWhiteSpace(chave) || !File.Exists(caminho)) return string.Empty;
+
+            var proc = new XmlDocument { PreserveWhitespace = true };
+            proc.Load(caminho);
+            caminhoRelativo = Path.Combine("autorizados-" + tipo, nome);
+            return proc.DocumentElement?.ChildNodes.OfType<XmlElement>().FirstOrDefault(item => item.LocalName == tipo)?.OuterXml ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Protocol evidence the API holds for a note: the signed document of its attempt (in the
+        /// request's environment) finalized with the protocol asked for.
+        /// </summary>
+        private RecuperacaoProtocoloResultadoDto EvidenciasProtocolo(Pedido pedido, string tipo)
+        {
+            var request = Ler<RecuperacaoProtocoloRequest>(pedido);
+            var resultado = new RecuperacaoProtocoloResultadoDto();
+            foreach (var tentativa in Estado.Tentativas(tipo, pedido.EmpresaID, request.NotaFiscalID)
+                .Where(item => item.TipoAmbiente == request.TipoAmbiente && item.Status == "Autorizada"))
+            {
+                string xml = XmlAssinadoGuardado(pedido.EmpresaID, tipo, tentativa.Chave, out string caminho);
+                if (xml.Length == 0) continue;
+                resultado.ArquivosInspecionados++;
+                if ((tentativa.NumeroProtocolo ?? string.Empty).Trim() != (request.NumeroProtocolo ?? string.Empty).Trim()) continue;
+                resultado.Candidatos.Add(new RecuperacaoProtocoloCandidatoDto
+                {
+                    TentativaEnvioID = tentativa.ID,
+                    Chave = tentativa.Chave,
+                    XmlAssinado = xml,
+                    DigestValue = tentativa.DigestValue ?? string.Empty,
+                    NumeroLote = tentativa.NumeroLote ?? string.Empty,
+                    OrigemRelativa = caminho,
+                    ProtocoloOrigemRelativa = caminho
+                });
+            }
+
+            return resultado;
         }
 
         private Resposta FalhaFinalizacao(Pedido pedido, string tipo)

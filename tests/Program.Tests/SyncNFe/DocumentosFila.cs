@@ -16,15 +16,15 @@ namespace Program.Tests.SyncNFe;
 internal static class DocumentosFila
 {
     /// <summary>An NF-e 55 or NFC-e 65 of two items, issued a few minutes ago in homologation.</summary>
-    public static string NFe(long notaFiscalID, int modelo, int numero, string gtin = "SEM GTIN")
+    public static string NFe(long notaFiscalID, int modelo, int numero, string gtin = "SEM GTIN", int codigo = 0, DateTime? emissao = null)
     {
         bool nfce = modelo == 65;
         var info = new NFModelo5565_lib.NF.InfoNFe
         {
             Identificacao = new Identificacao("4.00")
             {
-                NotaFiscalID = notaFiscalID, Uf = "SP", Codigo = 12345678 + numero, NatOp = "VENDA DE MERCADORIA", Modelo = modelo, Serie = 1,
-                Numero = numero, Emissao = DateTime.Now.AddMinutes(-5), Tipo = eTipoDocumento.Saida, Codigo_Municipio = 3550308,
+                NotaFiscalID = notaFiscalID, Uf = "SP", Codigo = codigo > 0 ? codigo : 12345678 + numero, NatOp = "VENDA DE MERCADORIA", Modelo = modelo, Serie = 1,
+                Numero = numero, Emissao = emissao ?? DateTime.Now.AddMinutes(-5), Tipo = eTipoDocumento.Saida, Codigo_Municipio = 3550308,
                 Formato_impressao = eFormatoImpressao.Retrato, Forma_emissao = eFormaEmissao.Normal,
                 Ambiente = eAmbiente.Homologacao, Finalidade = eFinalidade.Nfe_normal,
                 Consumidor = nfce ? eConsumidorFinal.ConsumidorFinal : eConsumidorFinal.Nao, PresencaConsumidor = ePresencaConsumidor.Presencial,

@@ -106,6 +106,34 @@ public class EmissaoFiscalTests
     }
 
     [Fact]
+    public async Task The_same_number_under_another_key_on_a_machine_without_its_files_is_recovered_from_the_XML_the_API_kept()
+    {
+        using var emissor = new EmissorEmExecucao(_saida);
+        var emissao = DateTime.Now.AddMinutes(-5);
+        emissor.PorNaFila("NFe", "101.xml", DocumentosFila.NFe(101, 55, 501, emissao: emissao));
+        await emissor.Abrir();
+        var primeira = Assert.Single(Finalizacoes(emissor, "NFe"));
+
+        // The note comes again with another numeric code (another key), to an emitter that no
+        // longer holds the first attempt's files.
+        Directory.Delete(Path.Combine(emissor.Api.DadosEmissor, "NFe55"), true);
+        emissor.PorNaFila("NFe", "101.xml", DocumentosFila.NFe(101, 55, 501, codigo: 87654321, emissao: emissao));
+        emissor.Ciclo();
+
+        // The authority refused the number as a duplicate under another key (539); the first key's
+        // authorization is finalized again from the signed XML the API kept.
+        Assert.Single(emissor.Sefaz.Log(), linha => linha.EndsWith("enviNFe cStat 104/539"));
+        Assert.Contains(emissor.Api.LogApi(), linha => linha.Contains("POST api/NFe/tentativa/xml-assinado -> 200"));
+        var segunda = Finalizacoes(emissor, "NFe")[1];
+        Assert.Equal(primeira.TentativaEnvioID, segunda.TentativaEnvioID);
+        Assert.Equal(primeira.Chave, segunda.Chave);
+        Assert.Equal(primeira.NumeroProtocolo, segunda.NumeroProtocolo);
+        ProtocoloAutorizado(segunda, "NFe", NsNFe);
+        Assert.Empty(emissor.Recebidos("api/NFe/tentativa/erro-manual"));
+        Assert.False(emissor.NaFila("NFe", "101.xml"));
+    }
+
+    [Fact]
     public async Task An_NFCom_in_the_queue_is_authorized_and_finalized()
     {
         using var emissor = new EmissorEmExecucao(_saida);
