@@ -16,7 +16,7 @@ public class NFeEnvioTests : IClassFixture<CertificadoTeste>
 
     public NFeEnvioTests(CertificadoTeste certificado) => _certificado = certificado;
 
-    [Fact(Timeout = 120000)]
+    [Fact(Timeout = 60000)]
     public async Task A_batch_goes_out_schema_valid_and_its_authorisation_is_read_back()
     {
         var nota = NFeExemplo.Criar();
@@ -62,7 +62,7 @@ public class NFeEnvioTests : IClassFixture<CertificadoTeste>
         }
     }
 
-    [Fact(Timeout = 120000)]
+    [Fact(Timeout = 60000)]
     public async Task A_signed_cancellation_reaches_the_event_service_with_its_signature_intact()
     {
         const string chave = "35240511222333000181550010000043211123456780";

@@ -16,7 +16,7 @@ public class NFeInutilizacaoTests : IClassFixture<CertificadoTeste>
 
     public NFeInutilizacaoTests(CertificadoTeste certificado) => _certificado = certificado;
 
-    [Fact(Timeout = 120000)]
+    [Fact(Timeout = 60000)]
     public async Task The_voiding_request_is_signed_fits_its_schema_and_goes_to_the_address_the_setting_names()
     {
         const string resposta = "<soap12:Envelope xmlns:soap12=\"http://www.w3.org/2003/05/soap-envelope\"><soap12:Body>" +

@@ -18,7 +18,7 @@ public class NFComEnvioTests : IClassFixture<CertificadoTeste>
 
     public NFComEnvioTests(CertificadoTeste certificado) => _certificado = certificado;
 
-    [Fact(Timeout = 120000)]
+    [Fact(Timeout = 60000)]
     public async Task A_signed_NFCom_goes_out_compressed_and_its_authorisation_is_read_back()
     {
         var nota = NFComExemplo.Criar();
@@ -61,7 +61,7 @@ public class NFComEnvioTests : IClassFixture<CertificadoTeste>
         }
     }
 
-    [Fact(Timeout = 120000)]
+    [Fact(Timeout = 60000)]
     public async Task A_signed_NFCom_cancellation_reaches_the_event_service_with_its_signature_intact()
     {
         const string chave = "35240611222333000181620010000012001012345676";
