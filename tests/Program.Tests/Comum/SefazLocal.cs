@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
-namespace Program.Tests.NFModelo5565;
+namespace Program.Tests;
 
 /// <summary>
 /// A one-answer HTTP endpoint on 127.0.0.1 for the tests: it keeps the request the library sends

@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 
-namespace Program.Tests.NFModelo5565;
+namespace Program.Tests;
 
 /// <summary>
 /// A self-signed A1 certificate with a private key, made here with openssl for the test run and
@@ -9,7 +9,7 @@ namespace Program.Tests.NFModelo5565;
 /// </summary>
 public sealed class CertificadoTeste : IDisposable
 {
-    private readonly string _pasta = Path.Combine(Path.GetTempPath(), "nfe-cert-" + Guid.NewGuid().ToString("N"));
+    private readonly string _pasta = Path.Combine(Path.GetTempPath(), "cert-teste-" + Guid.NewGuid().ToString("N"));
 
     public X509Certificate2 Certificado { get; }
 
