@@ -6,8 +6,7 @@ namespace Program.Tests;
 
 /// <summary>
 /// A one-answer HTTP endpoint on 127.0.0.1 for the tests: it keeps the request the library sends
-/// and answers it with the text given. It runs on a thread of its own with blocking socket calls,
-/// so a busy thread pool in a full test run can't keep it from answering.
+/// and answers it with the text given, from a thread of its own.
 /// </summary>
 internal sealed class SefazLocal : IDisposable
 {
@@ -22,8 +21,6 @@ internal sealed class SefazLocal : IDisposable
 
     public SefazLocal(string resposta)
     {
-        ThreadPool.GetMinThreads(out int trabalho, out int io);
-        ThreadPool.SetMinThreads(Math.Max(trabalho, 64), Math.Max(io, 64));
         _resposta = resposta;
         _listener.Start();
         Base = "http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
