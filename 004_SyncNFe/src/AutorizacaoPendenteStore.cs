@@ -1,6 +1,6 @@
-using System.Text;
 using System.Text.Json;
 using Emissor.Core.Models;
+using Emissor.Infrastructure.Services;
 
 namespace SyncNFe;
 
@@ -48,20 +48,7 @@ internal sealed class AutorizacaoPendenteStore
         var json = JsonSerializer.Serialize(new Registro { Estado = estado, Request = request }, JsonOptions);
         lock (_sync)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(caminho)!);
-            var temporario = caminho + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                File.WriteAllText(temporario, json, new UTF8Encoding(false));
-                File.Move(temporario, caminho, overwrite: true);
-            }
-            finally
-            {
-                if (File.Exists(temporario))
-                {
-                    File.Delete(temporario);
-                }
-            }
+            ConfigManagerService.WriteAllTextAtomic(caminho, json);
         }
     }
 

@@ -195,7 +195,7 @@ public static class ConfigManagerService
         return EmissorDataPaths.Initialize(ApplicationPath());
     }
 
-    private static void WriteAllTextAtomic(string path, string content)
+    public static void WriteAllTextAtomic(string path, string content)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         string tempPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
