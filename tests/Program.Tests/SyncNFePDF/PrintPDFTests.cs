@@ -12,32 +12,9 @@ namespace Program.Tests.SyncNFePDF;
 /// </summary>
 public class PrintPDFTests
 {
-    static PrintPDFTests()
-    {
-        // A folder of this run's own: the converter extracted into it is the one just built.
-        var root = Path.Combine(Path.GetTempPath(), "syncnfe-pdf-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(root);
-        Environment.SetEnvironmentVariable("SYNCNFE_PDF_TEMP", root);
-    }
+    static PrintPDFTests() => PdfTexto.Preparar();
 
-    private static string Text(byte[] pdf)
-    {
-        var file = Path.GetTempFileName();
-        try
-        {
-            File.WriteAllBytes(file, pdf);
-            using var process = Process.Start(new ProcessStartInfo("pdftotext", "-layout \"" + file + "\" -")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                StandardOutputEncoding = System.Text.Encoding.UTF8
-            });
-            var text = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return text;
-        }
-        finally { File.Delete(file); }
-    }
+    private static string Text(byte[] pdf) => PdfTexto.Texto(pdf);
 
     private static (double Width, double Height) FirstPageSize(byte[] pdf)
     {
