@@ -34,7 +34,7 @@ namespace SyriVia.Services.Boletos
             var document = BuildDocument(empresa, sacado, contaBancaria, boleto, BilletDocumentPurpose.Banking, codigoBanco);
             return new BoletoBancarioBuildResult
             {
-                NossoNumero = NormalizeStoredNossoNumero(contaBancaria, boleto.NossoNumero ?? document.Boleto.NossoNumero ?? document.Boleto.NossoNumeroFormatado ?? string.Empty, codigoBanco),
+                NossoNumero = NormalizeStoredNossoNumero(contaBancaria, (string.IsNullOrWhiteSpace(boleto.NossoNumero) ? null : boleto.NossoNumero) ?? document.Boleto.NossoNumero ?? document.Boleto.NossoNumeroFormatado ?? string.Empty, codigoBanco),
                 LinhaDigitavel = document.Boleto.CodigoBarra?.LinhaDigitavel ?? string.Empty,
                 Barcode = document.Boleto.CodigoBarra?.CodigoDeBarras ?? string.Empty,
                 Link = SyriVia.Services.Billet.PublicBilletUrlHelper.BuildAbsolute(boleto.GUID),
