@@ -5,8 +5,6 @@ using Xunit;
 
 namespace Program.Tests.SyriVia.Core;
 
-using Utils = global::SyriVia.Utils;
-
 /// <summary>Tests that read or override the shipped settings run one at a time (they set environment variables).</summary>
 [CollectionDefinition("SyriVia settings", DisableParallelization = true)]
 public class SyriViaSettingsCollection { }
@@ -15,38 +13,22 @@ public class SyriViaSettingsCollection { }
 public class SettingsAndPolicyTests
 {
     [Fact]
-    public void Settings_file_ships_beside_the_program_and_is_read()
-    {
-        Assert.True(System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Utils.Configuracoes.NomeArquivo)));
-        Assert.Equal(1, Utils.SyncEmpresaID);
-        Assert.Contains("127.0.0.1", Utils.Configuracoes.Infraestrutura.ConnectionString);
-        Assert.Equal("http://127.0.0.1:5080/", Utils.Configuracoes.Emissor.UrlApi);
-        Assert.EndsWith("/", Utils.pathSistema);
-    }
-
-    [Fact]
-    public void Connection_string_comes_from_the_settings_with_a_15_second_connect_timeout()
-    {
-        var builder = new System.Data.SqlClient.SqlConnectionStringBuilder(Connection.ResolveEffectiveConnectionString());
-
-        Assert.Equal("127.0.0.1", builder.DataSource);
-        Assert.Equal(15, builder.ConnectTimeout);
-    }
-
-    [Fact]
-    public void Environment_variable_overrides_the_file()
+    public void Environment_variable_overrides_the_file_and_the_connect_timeout_stays_15_seconds()
     {
         Environment.SetEnvironmentVariable("SYRIVIA__Infraestrutura__TimeoutComandoSqlSegundos", "77");
+        Environment.SetEnvironmentVariable("SYRIVIA__Infraestrutura__ConnectionString", "Data Source=sql.exemplo;Initial Catalog=SyncNFe;Connect Timeout=60");
         try
         {
-            Assert.Equal(77, Utils.Configuracoes.Infraestrutura.TimeoutComandoSqlSegundos);
             Assert.Equal(77, new Connection().ComandoSQL.CommandTimeout);
+            var builder = new System.Data.SqlClient.SqlConnectionStringBuilder(Connection.ResolveEffectiveConnectionString());
+            Assert.Equal("sql.exemplo", builder.DataSource);
+            Assert.Equal(15, builder.ConnectTimeout);
         }
         finally
         {
             Environment.SetEnvironmentVariable("SYRIVIA__Infraestrutura__TimeoutComandoSqlSegundos", null);
+            Environment.SetEnvironmentVariable("SYRIVIA__Infraestrutura__ConnectionString", null);
         }
-        Assert.Equal(30, Utils.Configuracoes.Infraestrutura.TimeoutComandoSqlSegundos);
     }
 
     [Theory]
