@@ -1,4 +1,4 @@
-// Stand-in for the BoletoNetCore package (served by no registry), written from 003_SyriVia's calls:
+// Stand-in for the BoletoNetCore package (served by no registry):
 // the remittance file written for a batch of slips and the return file read back from the bank.
 using System.Collections.Generic;
 using System.IO;

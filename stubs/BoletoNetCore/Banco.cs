@@ -1,4 +1,4 @@
-// Stand-in for the BoletoNetCore package (served by no registry), written from 003_SyriVia's calls:
+// Stand-in for the BoletoNetCore package (served by no registry):
 // a bank's rules for its slips and files. Banco.Instancia gives the bank for a code; only Bradesco
 // (237), the bank the system bills through, is implemented, any other code is refused.
 using System.Collections.Generic;

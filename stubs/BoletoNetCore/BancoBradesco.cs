@@ -1,4 +1,4 @@
-// Stand-in for the BoletoNetCore package (served by no registry), written from 003_SyriVia's calls:
+// Stand-in for the BoletoNetCore package (served by no registry):
 // Bradesco's (237) rules for its slips: "nosso número" of 11 digits with a modulo-11 (base 7) check
 // digit over wallet and number ("P" when the remainder is 1), and the barcode's free field
 // agency(4) + wallet(2) + nosso número(11) + account(7) + 0. The file layouts are in

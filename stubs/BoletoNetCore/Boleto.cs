@@ -1,4 +1,4 @@
-// Stand-in for the BoletoNetCore package (served by no registry), written from 003_SyriVia's calls:
+// Stand-in for the BoletoNetCore package (served by no registry):
 // one bank slip. ValidarDados checks it against its bank's rules and works out the check digit of the
 // "nosso número", the barcode and the digitable line; a slip read from a return file carries the
 // bank's answer (movement code, reasons, amount paid, credit date).

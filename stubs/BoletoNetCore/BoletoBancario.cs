@@ -1,4 +1,4 @@
-// Stand-in for the BoletoNetCore package (served by no registry), written from 003_SyriVia's calls:
+// Stand-in for the BoletoNetCore package (served by no registry):
 // the printable slip. MontaHtmlEmbedded gives a whole HTML page (payer's receipt, cut line, and the
 // "ficha de compensação") with the Interleaved 2 of 5 barcode embedded as an SVG image, so the page
 // needs no other file. Texts are written as given: the caller encodes them for HTML.

@@ -1,4 +1,4 @@
-// Stand-in for the BoletoNetCore package (served by no registry), written from 003_SyriVia's calls:
+// Stand-in for the BoletoNetCore package (served by no registry):
 // the file layouts the Boletos services ask for and the document species a bank account may name.
 namespace BoletoNetCore
 {

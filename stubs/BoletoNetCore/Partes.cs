@@ -1,4 +1,4 @@
-// Stand-in for the BoletoNetCore package (served by no registry), written from 003_SyriVia's calls:
+// Stand-in for the BoletoNetCore package (served by no registry):
 // the parties of a boleto (beneficiary with its bank account, payer) and their address.
 namespace BoletoNetCore
 {

@@ -11,9 +11,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
     /// Header rows of NFCom (model 62), table NFModelo62: insert/update of a note, removal of a
     /// draft with its child rows, the send flags, the e-mail counter, the period reads and links of
     /// the SPED/Sintegra/DICI files, and the print/detail read (header with emitter, recipient,
-    /// send, billing and totals). Written from its callers (NFModelo62SetNFe, Funcoes Inserir/SPED/
-    /// Sintegra/DICI, Services NFComEmailService/InvoicePrintDataBatchShared, 007 GerarLote) and the
-    /// NFModelo62 SQL of the sibling DAOs.
+    /// send, billing and totals).
     /// </summary>
     public class NFModelo62
     {
