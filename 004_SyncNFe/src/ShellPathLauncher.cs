@@ -38,7 +38,10 @@ internal static class ShellPathLauncher
         error = null;
         try
         {
-            using var process = Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            // Off Windows the shell does not open folders or addresses: the desktop's opener does.
+            using var process = Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new ProcessStartInfo(target) { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open", $"\"{target}\"") { UseShellExecute = false });
             return true;
         }
         catch (Exception ex)

@@ -6,10 +6,11 @@
 # ("CN=<NAME>:<CNPJ>"). Nothing is kept but the store entry; it is never a real certificate.
 #
 #   stubs/Sefaz/make-test-certificate.sh [CNPJ] [NAME] [--maquina]
-#   (defaults: 11222333000181 "EMPRESA TESTE LTDA")
+#   (defaults: 12345678000195 "EMPRESA TESTE LTDA", company 7 of stubs/EmissorApi/usuarios.json, for which
+#   the emitter emits)
 set -eu
 
-CNPJ=11222333000181
+CNPJ=12345678000195
 NOME="EMPRESA TESTE LTDA"
 MAQUINA=""
 POSICAO=0
