@@ -10,7 +10,8 @@ namespace Program.Tests.SyncNFe;
 /// <summary>
 /// The main window's emission cycle against the API stand-in: started by the window's load, it polls
 /// every queue with the company key, uploads the XML the API asks for, and a 401 that no stored
-/// session can resume ends the session; the tray menu's exit clears the session.
+/// session can resume ends the session; the tray menu's exit clears the session; its XML-folder and
+/// site entries hand their folder or address to the desktop's opener.
 /// </summary>
 [Collection("EmissorDataPaths")]
 public class CicloEmissaoTests
@@ -122,5 +123,45 @@ public class CicloEmissaoTests
         Assert.False(File.Exists(Path.Combine(api.DadosEmissor, "Session.dat")));
         execucao.Janela.Invoke(new Action(Application.ExitThread));
         Assert.True(execucao.Thread.Join(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public async Task The_tray_XML_folder_and_site_entries_hand_their_folder_or_address_to_xdg_open()
+    {
+        // A stand-in for the desktop's opener, first on PATH, writes down what it is given.
+        string pastaAbridor = Path.Combine(Path.GetTempPath(), "syncnfe-xdg-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(pastaAbridor);
+        string abertos = Path.Combine(pastaAbridor, "abertos.txt");
+        File.WriteAllText(Path.Combine(pastaAbridor, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + abertos + "\"\n");
+        Process.Start(new ProcessStartInfo("chmod", "+x xdg-open") { WorkingDirectory = pastaAbridor, UseShellExecute = false })!.WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", pastaAbridor + Path.PathSeparator + path);
+        try
+        {
+            using var api = new EmissorApiFixture();
+            var cliente = api.NovoCliente();
+            var login = await cliente.StartEmissorLoginAsync(global::SyncNFe.Utils.Encriptar("ana@exemplo.com.br|ana123"));
+            var execucao = Rodar(cliente, login.Identidade);
+            EsperarAte(() => CicloTerminado(execucao), () => Estado(execucao));
+
+            // Each entry as the tray menu runs it; a failure would show a message box, so none waits here.
+            var entradas = new[] { "XMLs NF-e 55", "XML's NFCom 62", "XMLs NFS-e Nacional", "ValbeVo" };
+            foreach (var entrada in entradas)
+                execucao.Janela.BeginInvoke(new Action(() =>
+                    execucao.Janela.GetIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == entrada).PerformClick()));
+            EsperarAte(() => File.Exists(abertos) && File.ReadAllLines(abertos).Length == entradas.Length, () => Estado(execucao));
+
+            string Xmls(string modelo) => Path.Combine(api.DadosEmissor, modelo, "xmls", "12345678000195");
+            Assert.Equal(
+                new[] { Xmls("NFe55"), Xmls("NFCom62"), Xmls("NFSeNacional"), global::SyncNFe.Utils.URL_SiteSync }.OrderBy(item => item),
+                File.ReadAllLines(abertos).OrderBy(item => item));
+            execucao.Janela.Invoke(new Action(Application.ExitThread));
+            Assert.True(execucao.Thread.Join(TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(pastaAbridor, true);
+        }
     }
 }
