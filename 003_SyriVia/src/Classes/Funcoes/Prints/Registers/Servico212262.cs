@@ -65,6 +65,8 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             _totalPorPagina = landscape ? 10 : 15;
 
             _item2 = item;
+            // The detail sheet reads _item, so it gets the fields the two service models share.
+            _item = new ServicosModelo2122 { Codigo = item.Codigo, Descricao = item.Descricao, Unidade = item.UnidadeStr, ValorSugerido = item.ValorSugerido, TipoAssinante = item.TipoAssinante, TipoUtilizacao = item.TipoUtilizacao, AliquotaPISPASEP = item.AliquotaPISPASEP, AliquotaCOFINS = item.AliquotaCOFINS, Ativo = item.Ativo, Cadastro = item.Cadastro, DataCadastro = item.DataCadastro };
             _empresa = empresa;
             _titulo = "Dados do Serviço Modelo 21/22";
             _logoPrints = logoPrints;
