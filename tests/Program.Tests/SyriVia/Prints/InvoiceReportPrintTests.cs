@@ -1,0 +1,83 @@
+using System.Collections.Generic;
+using SyncNFe_PDF;
+using Xunit;
+using Configuracoes = SyriVia.Classes.AcessoDados.Configuracoes;
+using Invoices = SyriVia.Classes.Funcoes.Prints.Invoices;
+using NF2122 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
+using NotaFaturaDados = SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura;
+
+namespace Program.Tests.SyriVia.Prints;
+
+/// <summary>
+/// Invoice and fiscal-report prints from rows made by the caller (no SQL): the model 21/22 invoice, the
+/// Nota Fatura and a SPED report sheet; the PDF's text is read back.
+/// </summary>
+public class InvoiceReportPrintTests
+{
+    static InvoiceReportPrintTests() => PdfTexto.Preparar();
+
+    [Fact]
+    public void Model_21_invoice_in_print_model_2_prints_twenty_items_a_page_with_its_totals()
+    {
+        var nota = new NF2122.NFModelo2122_Importada
+        {
+            NumeroNF = 321, Serie = "U", Modelo = "21", CFOP = "5.307", RazaoSocial = "CLIENTE DA NOTA LTDA",
+            CNPJCPF = "11.222.333/0001-81", IERG = "ISENTO", Endereco = "Rua B", Numero = "5", Complemento = "", Bairro = "Vila Nova",
+            Cidade = "Campinas", Estado = "SP", CEP = "13000-001", Cancelado = false, Observacao = "Pagamento em boleto",
+            DataEmissao = new System.DateTime(2025, 3, 5), DataPrestacao = new System.DateTime(2025, 3, 1)
+        };
+        var itens = new List<NF2122.NFModelo2122_Importada_Itens>();
+        for (var i = 1; i <= 21; i++)
+            itens.Add(new NF2122.NFModelo2122_Importada_Itens { Descricao = "Plano Internet " + i, QtdeFornecida = 1, ValorUnit = 10m, BaseCalculo = 10m, AliquotaICMS = 25m, ICMS = 2.5m });
+        var config = new Configuracoes.ConfiguracoesNF2122 { ModeloImpressao = 2 };
+
+        // The totals are formatted in the thread's culture, pt-BR in the web system.
+        var cultura = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+        Invoices.Modelo2122.Modelos.NotaFiscal print;
+        try { print = new Invoices.Modelo2122.Modelos.NotaFiscal(config, nota, itens, RegisterPrintTests.Empresa(), false, ""); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = cultura; }
+
+        Assert.Equal(2, PrintPDF.GetPageCount(print.PDF));
+        var text = PdfTexto.Texto(print.PDF);
+        foreach (var valor in new[] { "EMPRESA TESTE LTDA", "CLIENTE DA NOTA LTDA", "MODELO 21", "321", "5.307", "Plano Internet 21",
+                                      "R$ 210,00", "R$ 52,50", "Pagamento em boleto", "Paginas 1 / 2", "Paginas 2 / 2" })
+            Assert.Contains(valor, text);
+    }
+
+    [Fact]
+    public void Nota_Fatura_prints_its_items_and_the_total_on_the_last_page()
+    {
+        var nota = new NotaFaturaDados.NotaFatura
+        {
+            NumeroNF = 77, RazaoSocial = "CLIENTE FATURA ME", CNPJCPF = "11.222.333/0001-81", Endereco = "Rua C", Numero = "9",
+            Bairro = "Centro", Municipio = "Campinas", UF = "SP", CEP = "13000-002", Observacao = "Servico de valor adicionado"
+        };
+        var itens = new List<NotaFaturaDados.NotaFatura_Itens>();
+        for (var i = 1; i <= 21; i++) itens.Add(new NotaFaturaDados.NotaFatura_Itens { Descricao = "Suporte Mensal " + i, Quantidade = 1, ValorUnit = 10m, ValorTotal = 10m });
+
+        var print = new Invoices.NotaFatura.NovaImpressao.NotaFatura(nota, itens, RegisterPrintTests.Empresa(), "");
+
+        Assert.Equal(2, PrintPDF.GetPageCount(print.PDF));
+        var text = PdfTexto.Texto(print.PDF);
+        foreach (var valor in new[] { "Nota Fatura", "EMPRESA TESTE LTDA", "CLIENTE FATURA ME", "77", "Suporte Mensal 21",
+                                      "VALOR TOTAL", "210,00", "Servico de valor adicionado", "Página 2 de 2" })
+            Assert.Contains(valor, text);
+    }
+
+    [Fact]
+    public void SPED_sheet_of_a_cancelled_file_prints_its_fields_and_the_cancellation_rows()
+    {
+        var sped = new NF2122.NFModelo2122_SPED
+        {
+            Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Substituto", Perfil = "A", Cadastro = "ana",
+            Cancelado = true, DataCancelado = new System.DateTime(2025, 4, 2, 9, 30, 0)
+        };
+
+        var print = new Invoices.Modelo2122.SPED(sped, RegisterPrintTests.Empresa(), false, "");
+
+        var text = PdfTexto.Texto(print.PDF);
+        foreach (var valor in new[] { "Dados do SPED", "SPED Fiscal Marco", "Março/2025", "Substituição", "Cancelado", "Cancelado Em:", "02/04/2025 09:30:00", "Cancelado Por:", "ana" })
+            Assert.Contains(valor, text);
+    }
+}
