@@ -58,7 +58,7 @@ public class RegisterPrintTests
     }
 
     [Fact]
-    public void Service_detail_of_a_model_62_service_prints_the_fields_both_models_share()
+    public void Service_detail_and_list_of_model_62_services_print_the_fields_both_models_share()
     {
         var servico = new Cadastros.ServicosModelo62
         {
@@ -71,5 +71,11 @@ public class RegisterPrintTests
         var text = PdfTexto.Texto(print.PDF);
         foreach (var valor in new[] { "SRV-62", "Internet Fibra 300M", "R$ 99,90", "05/03/2025 14:07:09", "bruno", "Ativo" })
             Assert.Contains(valor, text);
+
+        var lista = new Registers.Servico212262(new List<Cadastros.ServicosModelo62> { servico }, Empresa(), false, "");
+
+        text = PdfTexto.Texto(lista.PDF);
+        Assert.Contains("Internet Fibra 300M", text);
+        Assert.Contains("Registros: 1", text);
     }
 }

@@ -37,6 +37,9 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         public byte[] PDF;
 
 
+        // The list and detail sheets read _lista and _item, so a model 62 service gives them the fields both service models share.
+        private static ServicosModelo2122 Modelo2122(ServicosModelo62 item) => new ServicosModelo2122 { Codigo = item.Codigo, Descricao = item.Descricao, Unidade = item.UnidadeStr, ValorSugerido = item.ValorSugerido, TipoAssinante = item.TipoAssinante, TipoUtilizacao = item.TipoUtilizacao, AliquotaPISPASEP = item.AliquotaPISPASEP, AliquotaCOFINS = item.AliquotaCOFINS, Ativo = item.Ativo, Cadastro = item.Cadastro, DataCadastro = item.DataCadastro };
+
         public Servico212262(List<ServicosModelo62> lista, AcessoDados.Cadastros.Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
@@ -45,6 +48,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             _totalPorPagina = landscape ? 10 : 15;
 
             _lista2 = lista;
+            _lista = lista.Select(Modelo2122).ToList();
             _empresa = empresa;
             _titulo = "Listagem dos Serviços Modelo 21/22";
             _logoPrints = logoPrints;
@@ -65,8 +69,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
             _totalPorPagina = landscape ? 10 : 15;
 
             _item2 = item;
-            // The detail sheet reads _item, so it gets the fields the two service models share.
-            _item = new ServicosModelo2122 { Codigo = item.Codigo, Descricao = item.Descricao, Unidade = item.UnidadeStr, ValorSugerido = item.ValorSugerido, TipoAssinante = item.TipoAssinante, TipoUtilizacao = item.TipoUtilizacao, AliquotaPISPASEP = item.AliquotaPISPASEP, AliquotaCOFINS = item.AliquotaCOFINS, Ativo = item.Ativo, Cadastro = item.Cadastro, DataCadastro = item.DataCadastro };
+            _item = Modelo2122(item);
             _empresa = empresa;
             _titulo = "Dados do Serviço Modelo 21/22";
             _logoPrints = logoPrints;
