@@ -96,7 +96,7 @@ public static class Utils
     /// The Windows zone id is tried first; where it is unknown the IANA id is used. If neither
     /// exists the exception reaches the caller.
     /// </summary>
-    private static TimeZoneInfo GetBrazilTimeZone()
+    internal static TimeZoneInfo GetBrazilTimeZone()
     {
         try
         {

@@ -233,7 +233,7 @@ namespace SyriVia.Services.Backups
         private static string Format(DateTime? date)
         {
             if (!date.HasValue) return "—";
-            var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(date.Value, DateTimeKind.Utc), TimeZoneInfo.FindSystemTimeZoneById(OperatingSystem.IsWindows() ? "E. South America Standard Time" : "America/Sao_Paulo"));
+            var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(date.Value, DateTimeKind.Utc), SyriVia.Models.Funcoes.Utils.GetBrazilTimeZone());
             return local.ToString("dd/MM/yyyy HH:mm");
         }
         public string Render(string type, string company, string cnpj, DateTime? reference, DateTime? completed, string error, string systemUrl)

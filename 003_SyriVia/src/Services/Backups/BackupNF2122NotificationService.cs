@@ -347,7 +347,7 @@ namespace SyriVia.Services.Backups
         {
             if (!date.HasValue) return "—";
             DateTime local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(date.Value, DateTimeKind.Utc),
-                TimeZoneInfo.FindSystemTimeZoneById(OperatingSystem.IsWindows() ? "E. South America Standard Time" : "America/Sao_Paulo"));
+                SyriVia.Models.Funcoes.Utils.GetBrazilTimeZone());
             return local.ToString("dd/MM/yyyy HH:mm");
         }
 
