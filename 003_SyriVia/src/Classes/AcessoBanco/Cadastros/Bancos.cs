@@ -48,7 +48,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // the log and can't be read once it is gone.
                 var selectAnterior = SelectByGUID(GUID);
 
-                var log = getLogDelete(selectAnterior.Nome);
+                var log = getLogDelete(selectAnterior?.Nome);
 
                 var select = string.Format(@"DELETE FROM Bancos WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = select;
@@ -162,7 +162,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // by field.
                 var selectAnterior = SelectByGUID(classe.GUID.Value);
 
-                var log = getLogUpdate(selectAnterior, classe);
+                var log = selectAnterior != null ? getLogUpdate(selectAnterior, classe) : "";
 
                 var update = string.Format(@"
 						UPDATE Bancos SET 
