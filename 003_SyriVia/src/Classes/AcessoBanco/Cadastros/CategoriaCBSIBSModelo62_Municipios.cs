@@ -199,8 +199,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // A recordsTotal of 0 means the total has not been computed yet, so @QuantidadeTotal
             // is used. Otherwise the value already held by the table model is written back into
             // the query, and the count runs but its result is not used. Resultados counts the rows
-            // this SELECT returns via COUNT_BIG OVER(). There is no extra filter here, so it
-            // equals the total.
+            // matched before OFFSET/FETCH via COUNT_BIG OVER(). There is no extra filter here, so
+            // it equals the total.
             var sqlSelect =
                 $@"
                 SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal,
@@ -244,6 +244,13 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             else
             {
                 sqlInicio.AppendLine($@"ORDER BY c.{pkColumn} ASC");
+            }
+
+            if (datatable.length > 0)
+            {
+                sqlInicio.AppendLine("OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
+                _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             }
 
             _cn.ComandoSQL.CommandText = sqlInicio.ToString();
