@@ -65,6 +65,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // The row is read before deleting so its ID can be passed on and its description
                 // kept for the log text. Once the delete has run, neither can be read back.
                 var Classe = SelectByGUID(GUID);
+                if (Classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." };
                 var log = getLogDelete(Classe.Descricao);
                 // The per-state rows are removed first, so the parent row has no dependents left
                 // when its own DELETE runs in the same batch.
@@ -175,6 +177,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             if (_userBO != null)
             {
                 var Classe = SelectByGUID(classe.GUID.Value);
+                if (Classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
                 var log = getLogUpdate(Classe, classe);
                 var CommandText = $@"
 						UPDATE CategoriaICMSModelo5565 SET 
@@ -229,6 +233,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             if (_userBO != null)
             {
                 var Classe = SelectByGUID(GUID);
+                if (Classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação UpdateAtivo. Registro não encontrado." };
                 // The log states the opposite of the status just read, because the SQL below
                 // inverts whatever value is stored.
                 var log = getLogUpdateAtivo(Classe.Descricao, !Classe.Ativo);
