@@ -36,9 +36,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             {
                 // The row is read before deletion because its UF is needed for the log text and
                 // its ID for IDTabela. Once the DELETE runs, neither can be read any more. If the
-                // GUID does not exist, classe is null and classe.UF throws before any SQL is
+                // GUID does not exist, an error result is returned before any SQL is
                 // executed.
                 SyriVia.Classes.AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs classe = SelectByGUID(GUID);
+                if (classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." };
 
                 // The log text is built before the command runs, but it is only written when
                 // LinhasAfetadas is above zero.
@@ -182,9 +184,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             if (_userBO != null)
             {
                 // The stored row is read before the UPDATE so the log can compare old and new
-                // values field by field. If no row has this GUID, classeOLD is null and
-                // getLogUpdate dereferences it, so the update is never sent in that case.
+                // values field by field. If no row has this GUID, an error result is returned
+                // and the update is never sent in that case.
                 SyriVia.Classes.AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs classeOLD = SelectByGUID(classe.GUID);
+                if (classeOLD == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
 
                 string log = getLogUpdate(classeOLD, classe);
                 // CategoriaICMSID and CadastroID are not in the SET list, so an update can never
