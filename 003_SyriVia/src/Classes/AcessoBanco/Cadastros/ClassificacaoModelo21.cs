@@ -165,7 +165,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                             SyriVia.Classes.AcessoDados.Cadastros.ClassificacaoModelo21 classe = new SyriVia.Classes.AcessoDados.Cadastros.ClassificacaoModelo21()
                             {
                                 ClassificacaoID = int.Parse(row["ClassificacaoID"].ToString()),
-                                Codigo = row["Codigo"].ToString() != "" ? (float)row["Codigo"] : null,
+                                Codigo = row["Codigo"].ToString() != "" ? Convert.ToSingle(row["Codigo"]) : null,
                                 Descricao = row["Descricao"].ToString(),
                                 TipoUtilizacao = row["TipoUtilizacao"].ToString() != "" ? (int)row["TipoUtilizacao"] : null
                             };
