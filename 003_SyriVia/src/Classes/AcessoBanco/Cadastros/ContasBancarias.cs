@@ -706,7 +706,12 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
         {
             if (_userBO != null)
             {
-                return SelectByIDCore(ContaBancariaID);
+                SyriVia.Classes.AcessoDados.Cadastros.ContasBancarias conta = SelectByIDCore(ContaBancariaID);
+                if (conta != null && (long)conta.EmpresaID != (long)_userBO.EmpresaID.Value)
+                {
+                    return null;
+                }
+                return conta;
             }
             else
             {
