@@ -508,7 +508,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
                 return itens;
             }
-            else if (!cError.Success && dt.Rows.Count == 0)
+            else if (itens.Count == 0)
             {
                 SelectizeAjaxPostModelBOOutput s = new SelectizeAjaxPostModelBOOutput();
                 s.Text = "Nenhum plano cadastrado!";
