@@ -48,7 +48,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 				// The row is read before the DELETE so its description can still go into the audit
 				// text; after the delete it would no longer be found.
 				var obj = this.SelectByID(EmpresaPlanoID);
-				string logStr = this.getLogDelete(obj.DescricaoPlano);
+				string logStr = this.getLogDelete(obj?.DescricaoPlano);
 		
 				Comando = @"DELETE FROM EmpresasPlanos WHERE @EmpresaPlanoID = EmpresaPlanoID";
 				_cn.ComandoSQL.CommandText = Comando;
@@ -175,7 +175,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 				// The current row is read before the UPDATE so the log can compare old and new
 				// values.
 				var oldClasse = this.SelectByID(classe.EmpresaPlanoID);
-				string logStr = this.getLogUpdate(oldClasse, classe);
+				string logStr = oldClasse != null ? this.getLogUpdate(oldClasse, classe) : "";
 				
                 Comando = @"
 						UPDATE EmpresasPlanos SET 
