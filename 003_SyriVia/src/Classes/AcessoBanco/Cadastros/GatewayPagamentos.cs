@@ -160,12 +160,15 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
             // A single UPDATE sets Ativo on every row of the company: 1 for the chosen ID and 0
             // for all the others. For example, with gateways 3, 5 and 8, activating 5 leaves only
-            // 5 active. If the ID does not belong to the company, every row is cleared and none
-            // becomes active.
+            // 5 active. If the ID does not belong to the company, no row is changed and the call
+            // reports failure.
             string sql = @"
                 UPDATE GatewayPagamentos
                 SET Ativo = CASE WHEN GatewayPagamentoID = @GatewayPagamentoID THEN 1 ELSE 0 END
-                WHERE EmpresaID = @EmpresaID";
+                WHERE EmpresaID = @EmpresaID
+                  AND EXISTS (SELECT 1 FROM GatewayPagamentos
+                              WHERE EmpresaID = @EmpresaID
+                                AND GatewayPagamentoID = @GatewayPagamentoID)";
 
             _cn.ComandoSQL.CommandText = sql;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", empresaID));
