@@ -177,13 +177,16 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros {
             // Shows announcements from DataInicial, including its time of day, through the whole
             // day of DataFinal, because DataFinal is compared with today's date and not with the
             // current time. The NOT EXISTS hides only a dismissal of the current Versao by this
-            // user and company. Unlike Dismiss, this query does not filter by plan.
+            // user and company. Like Dismiss, this query filters by the company's plan.
             _cn.ComandoSQL.CommandText = @"SELECT mc.MensagensComunicadosID, mc.GUID, mc.Versao, mc.Titulo, mc.Mensagem,
                                                mc.DataInicial, mc.DataFinal, mc.PlanoExibicaoID, mc.Ativo, mc.CadastroID, mc.DataCadastro
                                         FROM dbo.MensagensComunicados mc
                                         WHERE mc.Ativo = 1
                                           AND mc.DataInicial <= GETDATE()
                                           AND mc.DataFinal >= CONVERT(DATE, GETDATE(), 103)
+                                          AND (mc.PlanoExibicaoID = 0 OR EXISTS (
+                                              SELECT 1 FROM dbo.EmpresasPlanos ep
+                                              WHERE ep.EmpresaID = @EmpresaID AND ep.PlanoID = mc.PlanoExibicaoID))
                                           AND NOT EXISTS (
                                               SELECT 1 FROM dbo.MensagensComunicadosDispensas d
                                               WHERE d.MensagensComunicadosID = mc.MensagensComunicadosID
