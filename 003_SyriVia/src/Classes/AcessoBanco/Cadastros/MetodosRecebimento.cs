@@ -54,7 +54,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 SyriVia.Classes.AcessoDados.Cadastros.MetodosRecebimento classe = this.SelectByGUID(GUID);
 
 
-                string strLog = getLogDelete(classe.Descricao);
+                string strLog = getLogDelete(classe?.Descricao);
                 // The filter is written as @GUID = GUID, which has the same meaning as GUID =
                 // @GUID.
                 string strSQL = @"DELETE FROM MetodosRecebimento WHERE @GUID = GUID AND EmpresaID = @EmpresaID";
@@ -210,7 +210,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // and new values field by field.
                 SyriVia.Classes.AcessoDados.Cadastros.MetodosRecebimento _OLD = SelectByGUID((Guid)classe.GUID);
 
-                string strLog = getLogUpdate(_OLD, classe);
+                string strLog = _OLD != null ? getLogUpdate(_OLD, classe) : "";
 
                 string strSQL = string.Format(@"
 						UPDATE MetodosRecebimento SET 
@@ -296,7 +296,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
                 // The log must be built from the state read before the toggle, so it records the
                 // negation of the old value. For example, old Ativo = true gives "INATIVO".
-                string strLog = getLogUpdateAtivo(_OLD.Descricao, !_OLD.Ativo);
+                string strLog = _OLD != null ? getLogUpdateAtivo(_OLD.Descricao, !_OLD.Ativo) : "";
 
                 // Ativo^1 is a bitwise XOR on the bit column, which turns 1 into 0 and 0 into 1 in
                 // a single statement with no separate read.
@@ -458,8 +458,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
             else
             {
-                // With no sort requested, the query orders by select-list ordinal 1.
-                strSQL.AppendLine($@"ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                // With no sort requested, the query orders by the identity column.
+                strSQL.AppendLine($@"ORDER BY mr.MetodoRecebimentoID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
 
             _cn.ComandoSQL.CommandText = strSQL.ToString();
