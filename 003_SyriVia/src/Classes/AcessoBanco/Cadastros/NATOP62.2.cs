@@ -70,11 +70,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                                 {(DataInicio != null ? "AND CAST(n.DataCadastro AS DATE) >= '" + DataInicio.Value.ToString("yyyy-MM-dd") + "'" : "")}
                                 {(DataFim != null ? "AND CAST(n.DataCadastro AS DATE) <= '" + DataFim.Value.ToString("yyyy-MM-dd") + "'" : "")}
                                 {varias}
-                                AND (@Codigo IS NULL OR n.Codigo LIKE '%' + @Codigo + '%' )
+                                AND (@Codigo IS NULL OR @Codigo = '' OR n.Codigo LIKE '%' + @Codigo + '%' )
 				                AND (@NaturezaOperacao IS NULL OR @NaturezaOperacao = '' OR {descricaoExp} LIKE '%' + @NaturezaOperacao + '%' )
-                                AND (@ICMS_CST IS NULL OR n.ICMS_CST LIKE '%' + @ICMS_CST + '%' )
-                                AND (@PIS_CST IS NULL OR n.PIS_CST LIKE '%' + @PIS_CST + '%' )
-                                AND (@COFINS_CST IS NULL OR n.COFINS_CST LIKE '%' + @COFINS_CST + '%' )
+                                AND (@ICMS_CST IS NULL OR @ICMS_CST = '' OR n.ICMS_CST LIKE '%' + @ICMS_CST + '%' )
+                                AND (@PIS_CST IS NULL OR @PIS_CST = '' OR n.PIS_CST LIKE '%' + @PIS_CST + '%' )
+                                AND (@COFINS_CST IS NULL OR @COFINS_CST = '' OR n.COFINS_CST LIKE '%' + @COFINS_CST + '%' )
                                 AND (@Search = '' 
                                     OR n.Codigo LIKE '%' + @Search + '%'
                                     OR n.ICMS_CST LIKE '%' + @Search + '%'
@@ -108,19 +108,19 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 Column columnOrder = datatable.columns[order.column];
                 string dataColumnOrder = columnOrder.data;
                 // The sort column is spliced into the SQL, so only letters, digits and underscores
-                // pass through; anything else sorts by the first select column. GUID sorts by the
+                // pass through; anything else sorts by the numeric id. GUID sorts by the
                 // numeric id instead.
                 if (columnOrder.data == "GUID") dataColumnOrder = "n.NATOP62ID";
-                else if (string.IsNullOrEmpty(dataColumnOrder) || !dataColumnOrder.All(ch => char.IsLetterOrDigit(ch) || ch == '_')) dataColumnOrder = "1";
+                else if (string.IsNullOrEmpty(dataColumnOrder) || !dataColumnOrder.All(ch => char.IsLetterOrDigit(ch) || ch == '_')) dataColumnOrder = "n.NATOP62ID";
                 // Any direction other than DESC, including null, becomes ASC.
                 string dirOrder = order.dir != null && order.dir.ToUpper() == "DESC" ? "DESC" : "ASC";
                 sql.AppendLine($"ORDER BY {dataColumnOrder} {dirOrder} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
             else
             {
-                // Without a requested order, the newest by first column come first. OFFSET/FETCH
+                // Without a requested order, the newest by id come first. OFFSET/FETCH
                 // requires an ORDER BY.
-                sql.AppendLine($"ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                sql.AppendLine($"ORDER BY n.NATOP62ID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
 
             _cn.ComandoSQL.CommandText = sql.ToString();
@@ -129,8 +129,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search != null ? (!string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "") : "");
             // These column filters are always sent as strings, never DBNull, so the "IS NULL"
-            // branches in the SQL do not fire and an empty value matches via LIKE '%%'. Each named
-            // column must be present in the request.
+            // branches in the SQL do not fire; the WHERE treats "" as no filter, so rows whose
+            // column is NULL are kept. Each named column must be present in the request.
             _cn.ComandoSQL.Parameters.AddWithValue("@Codigo", datatable.columns.Find(x => x.data == "Codigo").search.value == null ? "" : datatable.columns.Find(x => x.data == "Codigo").search.value.Trim() ?? "");
             _cn.ComandoSQL.Parameters.AddWithValue("@ICMS_CST", datatable.columns.Find(x => x.data == "ICMS_CST").search.value == null ? "" : datatable.columns.Find(x => x.data == "ICMS_CST").search.value.Trim() ?? "");
             _cn.ComandoSQL.Parameters.AddWithValue("@PIS_CST", datatable.columns.Find(x => x.data == "PIS_CST").search.value == null ? "" : datatable.columns.Find(x => x.data == "PIS_CST").search.value.Trim() ?? "");
