@@ -43,11 +43,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                                 " + (DataIni != null ? ("AND CAST(n.DataCadastro AS DATE) >= '" + DataIni.Value.ToString("yyyy-MM-"+ "dd") + "'") : "") + @"
                                 " + (DataFim != null ? ("AND CAST(n.DataCadastro AS DATE) <= '" + DataFim.Value.ToString("yyyy-MM-"+ "dd") + "'") : "") + @"
                                 AND (@Status IS NULL OR n.Ativo = @Status)
-                                AND (@Codigo IS NULL OR n.Codigo LIKE '%' + @Codigo + '%' )
+                                AND (@Codigo IS NULL OR @Codigo = '' OR n.Codigo LIKE '%' + @Codigo + '%' )
 								AND (@NaturezaOperacao IS NULL OR @NaturezaOperacao = '' OR " + naturezaOperacaoExpr + @" LIKE '%' + @NaturezaOperacao + '%' )
-                                AND (@ICMS_CST IS NULL OR n.ICMS_CST LIKE '%' + @ICMS_CST + '%' )
-                                AND (@PIS_CST IS NULL OR n.PIS_CST LIKE '%' + @PIS_CST + '%' )
-                                AND (@COFINS_CST IS NULL OR n.COFINS_CST LIKE '%' + @COFINS_CST + '%' )
+                                AND (@ICMS_CST IS NULL OR @ICMS_CST = '' OR n.ICMS_CST LIKE '%' + @ICMS_CST + '%' )
+                                AND (@PIS_CST IS NULL OR @PIS_CST = '' OR n.PIS_CST LIKE '%' + @PIS_CST + '%' )
+                                AND (@COFINS_CST IS NULL OR @COFINS_CST = '' OR n.COFINS_CST LIKE '%' + @COFINS_CST + '%' )
                                 AND (@Search = '' 
                                     OR n.Codigo LIKE '%' + @Search + '%'
                                     OR n.ICMS_CST LIKE '%' + @Search + '%'
@@ -102,8 +102,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Status", System.Data.SqlDbType.Bit) { Value = Status.HasValue ? (object)Status.Value : DBNull.Value });
             // Empty or null search becomes "", which the WHERE treats as no search.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.Search != null && datatable.Search != "" ? datatable.Search.Trim() : "");
-            // These filters also send "" when empty; LIKE '%' + '' + '%' matches any non-null
-            // value, so an empty filter only drops rows whose column is NULL.
+            // These filters also send "" when empty; the WHERE treats "" as no filter, so rows
+            // whose column is NULL are kept.
             _cn.ComandoSQL.Parameters.AddWithValue("@Codigo", datatable.Codigo != null && datatable.Codigo != "" ? datatable.Codigo.Trim() : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@ICMS_CST", datatable.ICMS_CST != null && datatable.ICMS_CST != "" ? datatable.ICMS_CST.Trim() : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@PIS_CST", datatable.PIS_CST != null && datatable.PIS_CST != "" ? datatable.PIS_CST.Trim() : "");
