@@ -181,11 +181,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // A null or missing global search becomes "", which makes the @Search = '' branch
             // match every row. Otherwise the text is trimmed before use.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search == null ? "" : !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() ?? "" : "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@NumeroOS", datatable.columns.Find(x => x.data == "NumeroOS").search.value == null ? "" : (datatable.columns.Find(x => x.data == "NumeroOS").search.value.Trim() ?? ""));
-            _cn.ComandoSQL.Parameters.AddWithValue("@RazaoSocial", datatable.columns.Find(x => x.data == "RazaoSocial").search.value == null ? "" : (datatable.columns.Find(x => x.data == "RazaoSocial").search.value.Trim() ?? ""));
-            _cn.ComandoSQL.Parameters.AddWithValue("@StatusOrdem", datatable.columns.Find(x => x.data == "StatusOrdem").search.value == null ? "" : (datatable.columns.Find(x => x.data == "StatusOrdem").search.value.Trim() ?? ""));
-            _cn.ComandoSQL.Parameters.AddWithValue("@FormaPagamento", datatable.columns.Find(x => x.data == "FormaPagamento").search.value == null ? "" : (datatable.columns.Find(x => x.data == "FormaPagamento").search.value.Trim() ?? ""));
-            _cn.ComandoSQL.Parameters.AddWithValue("@Responsavel", datatable.columns.Find(x => x.data == "Responsavel").search.value == null ? "" : (datatable.columns.Find(x => x.data == "Responsavel").search.value.Trim() ?? ""));
+            _cn.ComandoSQL.Parameters.AddWithValue("@NumeroOS", string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "NumeroOS").search.value) ? (object)DBNull.Value : (datatable.columns.Find(x => x.data == "NumeroOS").search.value.Trim() ?? ""));
+            _cn.ComandoSQL.Parameters.AddWithValue("@RazaoSocial", string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "RazaoSocial").search.value) ? (object)DBNull.Value : (datatable.columns.Find(x => x.data == "RazaoSocial").search.value.Trim() ?? ""));
+            _cn.ComandoSQL.Parameters.AddWithValue("@StatusOrdem", string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "StatusOrdem").search.value) ? (object)DBNull.Value : (datatable.columns.Find(x => x.data == "StatusOrdem").search.value.Trim() ?? ""));
+            _cn.ComandoSQL.Parameters.AddWithValue("@FormaPagamento", string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "FormaPagamento").search.value) ? (object)DBNull.Value : (datatable.columns.Find(x => x.data == "FormaPagamento").search.value.Trim() ?? ""));
+            _cn.ComandoSQL.Parameters.AddWithValue("@Responsavel", string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "Responsavel").search.value) ? (object)DBNull.Value : (datatable.columns.Find(x => x.data == "Responsavel").search.value.Trim() ?? ""));
 
             ErrorComando ec = new();
             DataTable tb = _cn.ExecutaSelect(ref ec);
@@ -210,7 +210,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                         ent.DataAgendamento = r["DataAgendamento"].ToString() != "" ? (DateTime?)r["DataAgendamento"] : null;
                         ent.Responsavel = r["Responsavel"].ToString();
                         ent.FormaPagamento = (int)r["FormaPagamento"];
-                        ent.ValorTotal = (decimal)r["ValorTotal"];
+                        ent.ValorTotal = r["ValorTotal"] == DBNull.Value ? 0 : (decimal)r["ValorTotal"];
                         ent.StatusOrdem = (int)r["StatusOrdem"];
                         ent.Cancelado = (bool)r["Cancelado"];
                         ent.DataCadastro = (DateTime)r["DataCadastro"];
