@@ -114,13 +114,14 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // The search text is trimmed. An empty or missing search sends "", which turns off the
             // whole OR block through @Search = ''.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.Search != null && !string.IsNullOrEmpty(datatable.Search) ? datatable.Search.Trim() ?? "" : "");
-            // These filters are sent as "" rather than DBNull, so the IS NULL branch is not taken.
+            // Apart from @Responsavel, which sends DBNull when blank, these filters are sent as ""
+            // rather than DBNull, so the IS NULL branch is not taken.
             // LIKE '%' + '' + '%' then matches every non-null value of the column, while rows
             // where that column is NULL are excluded.
             _cn.ComandoSQL.Parameters.AddWithValue("@RazaoSocial", datatable.RazaoSocial != null ? datatable.RazaoSocial.Trim() ?? "" : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@StatusOrdem", datatable.StatusOrdem != null ? datatable.StatusOrdem.Trim() ?? "" : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@FormaPagamento", datatable.FormaPagamento != null ? datatable.FormaPagamento.Trim() ?? "" : "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@Responsavel", datatable.Responsavel != null ? datatable.Responsavel.Trim() ?? "" : "");
+            _cn.ComandoSQL.Parameters.AddWithValue("@Responsavel", datatable.Responsavel != null && !string.IsNullOrWhiteSpace(datatable.Responsavel) ? (object)datatable.Responsavel.Trim() : System.DBNull.Value);
 
             var errorCmd = new ErrorComando();
             var dt = _cn.ExecutaSelect(ref errorCmd);
