@@ -126,6 +126,12 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 			{
 				strSQL.AppendLine($@"ORDER BY o.OrdemdeServicoItemID ASC ");
 			}
+			if (datatable.length > 0)
+			{
+				strSQL.AppendLine(@"OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY ");
+				_cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
+				_cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
+			}
 
 			_cn.ComandoSQL.CommandText = strSQL.ToString();
 			_cn.ComandoSQL.Parameters.AddWithValue("@OrdemServicoGUID", OrdemServicoGUID);
