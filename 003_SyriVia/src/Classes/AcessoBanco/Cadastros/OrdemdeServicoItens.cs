@@ -55,7 +55,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // The current row is read before the DELETE so that its description and ID are
                 // still available for the audit log afterwards.
                 var objOld = SelectByGUID(GUID);
-                var log = getLogDelete(objOld.Discriminacao);
+                var log = getLogDelete(objOld?.Discriminacao);
 
                 string strComandoSQL = string.Format(@"DELETE FROM OrdemdeServicoItens WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = strComandoSQL;
@@ -164,7 +164,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // The stored values are fetched before the UPDATE so that getLogUpdate can compare
                 // old and new. classe.GUID must have a value.
                 var objOld = SelectByGUID(classe.GUID.Value);
-                var log = getLogUpdate(objOld, classe);
+                var log = objOld != null ? getLogUpdate(objOld, classe) : null;
 
                 // OrdemServicoID and CadastroID are not part of the SET list, so an update never
                 // moves an item to another order or changes who registered it.
