@@ -52,11 +52,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                                 AND (@Codigo IS NULL OR @Codigo = ''
                                     OR CONVERT(VARCHAR(20), p.PessoaID) LIKE '%' + @Codigo + '%'
                                     OR CONVERT(VARCHAR(20), p.Codigo) LIKE '%' + @Codigo + '%')
-                                AND (@RazaoSocial IS NULL OR p.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR p.NomeFantasia LIKE '%' + @RazaoSocial + '%')
-                                AND (@CNPJCPF IS NULL OR dbo.fn_NormalizaDocumentoAlfanumerico(p.CNPJCPF) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJCPF) + '%')
-                                AND (@Email IS NULL OR p.Email LIKE '%' + @Email + '%')
-								AND (@Estado IS NULL OR p.UF LIKE '%' + @Estado + '%')
-								AND (@Cidade IS NULL OR m.Codigo LIKE '%' + @Cidade + '%')
+                                AND (@RazaoSocial IS NULL OR @RazaoSocial = '' OR p.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR p.NomeFantasia LIKE '%' + @RazaoSocial + '%')
+                                AND (@CNPJCPF IS NULL OR @CNPJCPF = '' OR dbo.fn_NormalizaDocumentoAlfanumerico(p.CNPJCPF) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJCPF) + '%')
+                                AND (@Email IS NULL OR @Email = '' OR p.Email LIKE '%' + @Email + '%')
+								AND (@Estado IS NULL OR @Estado = '' OR p.UF LIKE '%' + @Estado + '%')
+								AND (@Cidade IS NULL OR @Cidade = '' OR m.Codigo LIKE '%' + @Cidade + '%')
                                 AND (@Search = '' 
                                     OR CONVERT(VARCHAR(20), p.PessoaID) LIKE '%' + @Search + '%'
                                     OR CONVERT(VARCHAR(20), p.Codigo) LIKE '%' + @Search + '%'
@@ -104,7 +104,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             _cn.ComandoSQL.CommandText = comSQL.ToString();
             _cn.ComandoSQL.Parameters.AddWithValue("@EmpresaID", _userBO.EmpresaID);
             // Text filters are always sent as trimmed strings and never as NULL. An empty value
-            // turns each LIKE into '%%', which matches any non-null column.
+            // skips that filter, so rows with a NULL column still match.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.Search != null ? (!String.IsNullOrEmpty(datatable.Search) ? datatable.Search.Trim() ?? "" : "") : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@Codigo", datatable.Codigo != null ? datatable.Codigo.Trim() ?? "" : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@RazaoSocial", datatable.RazaoSocial != null ? datatable.RazaoSocial.Trim() ?? "" : "");
