@@ -80,7 +80,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros {
                 strSQL.AppendLine(@"
                 UNION
                                 SELECT p.PessoaID, p.Codigo, p.RazaoSocial, p.NomeFantasia, p.CNPJCPF, p.IERG, p.IndicadorIE,
-                                p.Email, p.TipoEmpresa, IIF(p.TipoEmpresa = 'J', 'Jurídica', 'Física') as TipoEmpresaStr, m.Nome as Municipio, p.UF,
+                                p.Email, p.TipoEmpresa, IIF(p.TipoEmpresa = 'J', 'Jurídica, Juridica, PJ', 'Física, Fisica, PF') as TipoEmpresaStr, m.Nome as Municipio, p.UF,
                                 p.Telefone, p.Celular, p.Ativo,
                                 CONVERT(VARCHAR(10), p.DataCadastro, 103) + ' ' + CONVERT(VARCHAR(8), p.DataCadastro, 108) AS GeradoEm,
                                 uc.Nome AS GeradoPor
