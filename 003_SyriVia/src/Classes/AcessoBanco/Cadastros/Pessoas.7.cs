@@ -263,9 +263,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 					Pessoa.Codigo = (int)linha["Codigo"];
 					Pessoa.RazaoSocial = linha["RazaoSocial"].ToString();
 					Pessoa.NomeFantasia = linha["NomeFantasia"].ToString();
-					// This is a direct unboxing cast, so the column value must already be a char.
-					// The single-record methods instead parse the text.
-					Pessoa.TipoEmpresa = (char)linha["TipoEmpresa"];
+					// The text is parsed as in the single-record methods, and a blank column
+					// becomes '\0'.
+					Pessoa.TipoEmpresa = (string.IsNullOrWhiteSpace(linha["TipoEmpresa"].ToString()) ? '\0' : Convert.ToChar(linha["TipoEmpresa"].ToString()));
 					Pessoa.CNPJCPF = linha["CNPJCPF"].ToString();
 					Pessoa.IERG = linha["IERG"].ToString();
 					Pessoa.IM = linha["IM"].ToString();
@@ -351,7 +351,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 					EmpresaID = int.Parse(_dtConsulta.Rows[0]["EmpresaID"].ToString()),
 					RazaoSocial = _dtConsulta.Rows[0]["RazaoSocial"].ToString(),
 					NomeFantasia = _dtConsulta.Rows[0]["NomeFantasia"].ToString(),
-					TipoEmpresa = _dtConsulta.Rows[0]["TipoEmpresa"].ToString()[0],
+					TipoEmpresa = (string.IsNullOrWhiteSpace(_dtConsulta.Rows[0]["TipoEmpresa"].ToString()) ? '\0' : Convert.ToChar(_dtConsulta.Rows[0]["TipoEmpresa"].ToString())),
 					CNPJCPF = _dtConsulta.Rows[0]["CNPJCPF"].ToString(),
 					IERG = _dtConsulta.Rows[0]["IERG"].ToString(),
 					IM = _dtConsulta.Rows[0]["IM"].ToString(),
