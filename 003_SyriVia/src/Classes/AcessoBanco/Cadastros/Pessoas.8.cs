@@ -23,7 +23,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             var sqlString = $@"
                     SELECT DISTINCT 
                         PessoaID, 
-                        RazaoSocial + ' - CNPJ: ' + CNPJCPF + ' - IE: ' + IERG AS Cliente
+                        COALESCE(RazaoSocial, '') + ' - CNPJ: ' + COALESCE(CNPJCPF, '') + ' - IE: ' + COALESCE(IERG, '') AS Cliente
                     FROM Pessoas p WITH (NOLOCK)
                     INNER JOIN PessoasAgrupadas pa WITH (NOLOCK) ON p.PessoaID = pa.PessoaPagadoraID
                     WHERE EmpresaID = 1 AND p.Pagador = 1
