@@ -162,9 +162,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // and never changes which customer owns it.
             BindSnapshotParameters(classe, true);
 
-            // A ModificaID set on the object wins. Otherwise the current user is recorded as the
-            // modifier.
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ModificaID", classe.ModificaID.HasValue ? classe.ModificaID.Value : _userBO.UserID.Value));
+            // The current user is always recorded as the modifier.
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ModificaID", _userBO.UserID.Value));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PessoaCCID", classe.PessoaCCID));
 
             return _cn.ExecutaComando(false);
