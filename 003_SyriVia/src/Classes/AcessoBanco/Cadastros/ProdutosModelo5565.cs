@@ -88,8 +88,17 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             {
                 // The old row is read before the DELETE because afterwards its description and
                 // ProdutoID no longer exist for the audit text. If the GUID is not found for this
-                // company OLD is null, and OLD.Descricao throws before the delete runs.
+                // company OLD is null, and a failure result is returned before the delete runs.
                 var OLD = SelectByGUID(GUID);
+                if (OLD == null)
+                {
+                    return new ErrorComando
+                    {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = @"Erro ao processar a ação Delete. Registro não encontrado."
+                    };
+                }
                 string Log = getLogDelete(OLD.Descricao);
 
                 // EmpresaID in the WHERE keeps a GUID from another company from deleting anything;
@@ -244,9 +253,18 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // stored value and does not show up as a change.
                 classe.EAN = NormalizeEAN(classe.EAN);
                 // The current row must be read before the UPDATE so the audit text can list old
-                // and new values. OLD is null when the GUID is not in this company, and
-                // getLogUpdate then throws before anything is written.
+                // and new values. OLD is null when the GUID is not in this company, and a
+                // failure result is then returned before anything is written.
                 ProdutosModelo5565Dados OLD = SelectByGUID(classe.GUID);
+                if (OLD == null)
+                {
+                    return new ErrorComando
+                    {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = @"Erro ao processar a ação Update. Registro não encontrado."
+                    };
+                }
                 string Log = getLogUpdate(OLD, classe);
 
                 var sql = string.Format(@"
@@ -357,6 +375,15 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // opposite of the stored one. OLD is null if the GUID is not found for this
                 // company.
                 ProdutosModelo5565Dados OLD = SelectByGUID(GUID);
+                if (OLD == null)
+                {
+                    return new ErrorComando
+                    {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = @"Erro ao processar a ação UpdateAtivo. Registro não encontrado."
+                    };
+                }
 
                 string Log = getLogUpdateAtivo(OLD.Descricao, ((OLD.Ativo == true) ? false : true));
 
