@@ -391,11 +391,14 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                                     FROM ServicosModelo2122 WITH (NOLOCK) 
                                     WHERE Codigo = @Codigo  
                                     " + (GUID == null ? "" : " AND GUID <> @GUID") + @"
+                                    " + (_userBO == null ? "" : " AND EmpresaID = @EmpresaID") + @"
                                 ";
 			_cn.ComandoSQL.CommandText = Sql;
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@Codigo", Codigo));
 			if (GUID != null)
 				_cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
+			if (_userBO != null)
+				_cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
 			ErrorComando error = new ErrorComando();
 			DataTable dt = _cn.ExecutaSelect(ref error);
 			// Any matching row means the code is taken. Only existence matters, not the number of
