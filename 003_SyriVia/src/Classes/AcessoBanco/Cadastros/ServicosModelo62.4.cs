@@ -80,13 +80,13 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
             // When a value is already selected, its row is UNIONed in so the current selection
             // stays in the list even if the search text would filter it out. This branch reads
-            // ServicosModelo2122 and fixes TipoCadastro to 1 and ServicoTelecom to true, so its
+            // ServicosModelo62 with the same columns as the first SELECT, so its
             // columns must stay in the same order and types as the first SELECT.
             if (!string.IsNullOrEmpty(selectize.inputValue))
             {
                 cmdText.AppendLine(@"
                 UNION
-				SELECT s.ServicoID, s.Codigo, s.Descricao, s.Modelo, s.TipoAssinante, s.TipoUtilizacao, CAST(1 AS INT) AS TipoCadastro, CAST(1 AS BIT) AS ServicoTelecom, s.ValorSugerido,
+				SELECT s.ServicoID, s.Codigo, s.Descricao, '62' AS Modelo, s.TipoAssinante, s.TipoUtilizacao, s.TipoCadastro, s.ServicoTelecom, s.ValorSugerido,
 										CASE 
 											WHEN TipoAssinante = 1 THEN 'Comercial/Industrial'
 											WHEN TipoAssinante = 2 THEN 'Poder Público'
@@ -103,7 +103,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 											WHEN TipoUtilizacao = 5 THEN 'Multimídia'
 											ELSE 'Outros'
 										END AS TipoUtilizacaoDescricao	
-				                    FROM ServicosModelo2122 s WITH (NOLOCK) 
+				                    FROM ServicosModelo62 s WITH (NOLOCK) 
 				WHERE s.EmpresaID = @EmpresaID AND s.ServicoID = @Value");
                 _cn.ComandoSQL.Parameters.AddWithValue("@Value", selectize.inputValue ?? "");
             }
