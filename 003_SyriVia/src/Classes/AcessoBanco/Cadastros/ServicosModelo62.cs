@@ -381,11 +381,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     : string.Empty;
                 string contratoColumns = hasContratoColumns
                     ? @",
-                        NumeroContrato = @NumeroContrato,
-                        QtdeFaturada = @QtdeFaturada,
-                        TarifaAplicada = @TarifaAplicada,
-                        TipoIsencao = @TipoIsencao,
-                        IndicadorDescontoJudicial = @IndicadorDescontoJudicial"
+                        NumeroContrato = COALESCE(@NumeroContrato, NumeroContrato),
+                        QtdeFaturada = COALESCE(@QtdeFaturada, QtdeFaturada),
+                        TarifaAplicada = COALESCE(@TarifaAplicada, TarifaAplicada),
+                        TipoIsencao = COALESCE(@TipoIsencao, TipoIsencao),
+                        IndicadorDescontoJudicial = COALESCE(@IndicadorDescontoJudicial, IndicadorDescontoJudicial)"
                     : string.Empty;
                 string tipoCadastroColumn = hasTipoCadastro ? "TipoCadastro = @TipoCadastro," : string.Empty;
 
@@ -447,8 +447,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@QtdeBanda", classe.QtdeBanda));
                 if (hasContratoColumns)
                 {
-                    // Update overwrites the contract columns with NULL as well, so any contract
-                    // data already on the row is cleared on every edit made through this method.
+                    // Update sends NULL for the contract columns, and the statement keeps the value
+                    // already on the row whenever the parameter is NULL.
                     _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NumeroContrato", DBNull.Value));
                     _cn.ComandoSQL.Parameters.Add(new SqlParameter("@QtdeFaturada", SqlDbType.BigInt));
                     _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TarifaAplicada", SqlDbType.BigInt));
