@@ -69,7 +69,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 return null;
 
             string qry = string.Format(@"
-				SELECT TopicoTreinamentoID, Descricao, 
+				SELECT TopicoTreinamentoID, Descricao
 			    FROM TopicosTreinamentos WITH (NOLOCK) 
 				WHERE XYZ = @XYZ");
 
