@@ -48,7 +48,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // The row is read before the delete because its TreinamentoID is needed for the
                 // log text and for Logs.IDTabela, and the row is gone afterwards.
                 var obj = SelectByGUID(GUID);
-                string log = this.getLogDelete(obj.TreinamentoID.ToString());
+                string log = this.getLogDelete(obj?.TreinamentoID.ToString());
 
                 string sql = string.Format($@"DELETE FROM Treinamentos WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = sql;
@@ -188,7 +188,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // the new values with themselves.
                 var END = SelectByGUID((Guid)classe.GUID);
 
-                string log = this.getLogUpdate(END, classe);
+                string log = END == null ? "" : this.getLogUpdate(END, classe);
 
                 // Historico is appended with a separating space, not replaced. Example: stored "a"
                 // plus "b" becomes "a b". Callers should pass only the new text.
