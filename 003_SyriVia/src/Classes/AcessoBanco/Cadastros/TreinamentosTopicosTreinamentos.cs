@@ -33,7 +33,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // Pega os dados da classe no banco de dados para gerar o log pedindo para deletar.
                 Classes.AcessoDados.Cadastros.TreinamentosTopicosTreinamentos classebanco = this.SelectByGUID(GUID);
                 // The log labels the link by its TreinamentoID, not by its own id.
-                string log = getLogDelete(classebanco.TreinamentoID.ToString());
+                string log = classebanco == null ? "" : getLogDelete(classebanco.TreinamentoID.ToString());
 
                 string SQL = string.Format(@"DELETE FROM TreinamentosTopicosTreinamentos WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = SQL;
@@ -136,7 +136,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 // Pega os dados da classe no banco de dados antes de alterar, para comparar os campos.
                 Classes.AcessoDados.Cadastros.TreinamentosTopicosTreinamentos classebanco = this.SelectByGUID(classe.GUID);
 
-                string log = getLogUpdate(classebanco, classe);
+                string log = classebanco == null ? "" : getLogUpdate(classebanco, classe);
 
                 // The row is found by GUID, so setting GUID here rewrites it with the same value.
                 // Unlike Insert, CadastroID and DataCadastro come from the caller's object.
@@ -268,7 +268,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
             else
             {
-                strSQL.AppendLine("ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                strSQL.AppendLine("ORDER BY TreinamentoTopicoTreinamentoID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
 
             _cn.ComandoSQL.CommandText = strSQL.ToString();
