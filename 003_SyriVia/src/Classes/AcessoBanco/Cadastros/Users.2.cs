@@ -152,9 +152,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
             else
             {
-                // With no sort requested, results are ordered by the first select column, the
-                // constant total. That gives no stable row order across pages.
-                sQuery.AppendLine($@"ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                // With no sort requested, results are ordered by UserID descending, which gives a
+                // stable row order across pages.
+                sQuery.AppendLine($@"ORDER BY u.UserID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
 
 
