@@ -124,7 +124,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 							Thumb_Imagem = dr["Thumb_Imagem"].ToString(),
 							Thumb_ImagemNome = dr["Thumb_ImagemNome"].ToString(),
 							Thumb_ImagemExtencao = dr["Thumb_ImagemExtencao"].ToString(),
-							Thumb_ImagemTamanho = (long)dr["Thumb_ImagemTamanho"],
+							Thumb_ImagemTamanho = dr["Thumb_ImagemTamanho"] == DBNull.Value ? 0 : (long)dr["Thumb_ImagemTamanho"],
 							CadastroID = (int)dr["CadastroID"],
 							DataCadastro = (DateTime)dr["DataCadastro"],
 						});
