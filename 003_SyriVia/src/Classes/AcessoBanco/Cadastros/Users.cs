@@ -269,8 +269,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             _cn.ComandoSQL.Parameters.AddWithValue("@Ativo", classe.Ativo);
             _cn.ComandoSQL.Parameters.AddWithValue("@Nome", classe.Nome);
             _cn.ComandoSQL.Parameters.AddWithValue("@UserPrincipal", classe.UserPrincipal);
-            // CadastroID records the acting user's id as the creator of the row.
-            _cn.ComandoSQL.Parameters.AddWithValue("@CadastroID", (long)_userBO.UserID.Value);
+            // CadastroID records the acting user's id, or the system user's id when there is
+            // none, as the creator of the row.
+            _cn.ComandoSQL.Parameters.AddWithValue("@CadastroID", _userBO == null ? (long)Utils.SyncUserIDSistema : (long)_userBO.UserID.Value);
             _cn.ComandoSQL.Parameters.AddWithValue("@TipoAcesso", classe.TipoAcesso);
             _cn.ComandoSQL.Parameters.AddWithValue("@CNPJCPF", classe.CNPJCPF);
 
@@ -294,13 +295,13 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                         {
                             Logs Logs = new Logs();
                             Classes.AcessoDados.Logs obj = new Classes.AcessoDados.Logs();
-                            obj.EmpresaID = _userBO.EmpresaID.Value;
+                            obj.EmpresaID = _userBO == null ? classe.EmpresaID.Value : _userBO.EmpresaID.Value;
                             obj.CadastroID = _userBO == null ? (int)Utils.SyncUserIDSistema : _userBO.UserID.Value;
                             obj.IDTabela = classe.UserID;
                             obj.Tabela = "Users";
                             obj.Tela = "Users";
                             obj.Log = log;
-                            obj.IP = _userBO.IP;
+                            obj.IP = _userBO?.IP ?? "0.0.0.0";
                             Logs.Insert(obj);
                         }
                         catch { }
