@@ -39,8 +39,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 
                 string SQL = @"DELETE FROM dbo.ConfiguracoesCertificado
                     WHERE EmpresaID = @EmpresaID
-                      AND EXISTS (SELECT 1 FROM dbo.ConfiguracoesCertificado AS alvo
-                                   WHERE alvo.EmpresaID = @EmpresaID AND alvo.GUID = @GUID)";
+                      AND GUID = @GUID";
                 _cn.ComandoSQL.CommandText = SQL;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
