@@ -156,6 +156,10 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 				}
 
   			AcessoDados.Configuracoes.ConfiguracoesEmail OLD = SelectByGUID(classe.GUID.Value);
+			if (OLD == null)
+			{
+				return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
+			}
 
 			var logs = getLogUpdate(OLD, classe);
 
