@@ -255,7 +255,6 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
             string sqlFim = $@"       FROM ConfiguracoesNF2122 WITH (NOLOCK) 
                                 WHERE EmpresaID = @EmpresaID 
                                 {Ativo}
-                                AND (@Descricao IS NULL OR Descricao LIKE '%' + @Descricao + '%' )
                                 ";
             if (datatable.recordsTotal == 0)
             {
@@ -291,7 +290,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
             _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", (datatable.search != null && !string.IsNullOrEmpty(datatable.search.value)) ? (datatable.search.value.Trim()).ToString() : "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", (datatable.columns.Find(x => x.data == "Descricao").search.value) == null ? "" : (datatable.columns.Find(x => x.data == "Descricao").search.value.Trim()).ToString());
+            _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", (datatable.columns.Find(x => x.data == "Descricao")?.search?.value) == null ? "" : (datatable.columns.Find(x => x.data == "Descricao").search.value.Trim()).ToString());
 
             ErrorComando ret = new ErrorComando();
             DataTable dtRetorno = _cn.ExecutaSelect(ref ret);
