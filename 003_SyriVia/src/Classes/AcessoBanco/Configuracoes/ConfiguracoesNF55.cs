@@ -227,7 +227,6 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                 var queryBaseWhere = @"       FROM ConfiguracoesNF55 WITH (NOLOCK) 
                                 WHERE EmpresaID = @EmpresaID 
                                 " + status + @"
-                                AND (@Descricao IS NULL OR Descricao LIKE '%' + @Descricao + '%' )
                                 ";
                 if (datatable.recordsTotal == 0)
                 {
@@ -265,7 +264,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                 _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
                 _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
                 _cn.ComandoSQL.Parameters.AddWithValue("@Search", (datatable.search != null && !string.IsNullOrEmpty(datatable.search.value)) ? datatable.search.value.Trim() : "");
-                _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", (datatable.columns.Find(x => x.data == "Descricao").search.value != null) ? datatable.columns.Find(x => x.data == "Descricao").search.value.Trim() : "");
+                _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", (datatable.columns.Find(x => x.data == "Descricao")?.search.value != null) ? datatable.columns.Find(x => x.data == "Descricao").search.value.Trim() : "");
 
                 ErrorComando error = new ErrorComando();
                 DataTable dt = _cn.ExecutaSelect(ref error);
@@ -442,6 +441,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 
         public Classes.AcessoDados.Configuracoes.ConfiguracoesNF55 SelectByEmpresaID(long EmpresaID)
         {
+            if (_userBO == null) return null;
             var query = string.Format(@"
 				IF NOT EXISTS (SELECT 1 FROM ConfiguracoesNF55 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID)
 				BEGIN
