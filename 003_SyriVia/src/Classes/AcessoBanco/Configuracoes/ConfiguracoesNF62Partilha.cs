@@ -59,6 +59,8 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                 // The row is read before the delete because the audit message needs its state, and
                 // that value is gone once the row is deleted.
                 Classes.AcessoDados.Configuracoes.ConfiguracoesNF62Partilha configuracoesNF62Partilha = SelectByID(ConfiguracoesNF62PartilhaID);
+                if (configuracoesNF62Partilha == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false };
                 string LOG = getLogDelete(configuracoesNF62Partilha.UFDest);
 
                 // EmpresaID in the filter means a row belonging to another company is not deleted,
@@ -181,6 +183,8 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                 // The stored row is loaded first so the audit message can list only the fields
                 // whose values differ from the new ones.
                 Classes.AcessoDados.Configuracoes.ConfiguracoesNF62Partilha configuracoesNF62Partilha = SelectByID(classe.ConfiguracoesNF62PartilhaID);
+                if (configuracoesNF62Partilha == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false };
                 string LOG = getLogUpdate(configuracoesNF62Partilha, classe);
 
                 // The WHERE clause uses the same EmpresaID as the SET clause. The company column
