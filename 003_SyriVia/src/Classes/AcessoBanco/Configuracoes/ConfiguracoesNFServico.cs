@@ -524,7 +524,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 			try
 			{
 				string strSQL = string.Format(@"
-						UPDATE Configuracoes SET UsarNumeroInicial = @UsarNumeroInicial
+						UPDATE ConfiguracoesNFServico SET UsarNumeroInicial = @UsarNumeroInicial
 						WHERE ConfiguracaoNFServicoID = @ConfiguracaoNFServicoID");
 
 				_cn.ComandoSQL.CommandText = strSQL;
