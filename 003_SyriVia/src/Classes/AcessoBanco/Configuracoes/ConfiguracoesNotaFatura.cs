@@ -29,9 +29,10 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
             {
                 var antes = SelectByGUID(GUID);
                 var log = getLogDelete();
-                string _sql = $@"DELETE FROM ConfiguracoesNotaFatura WHERE @GUID = GUID";
+                string _sql = $@"DELETE FROM ConfiguracoesNotaFatura WHERE @GUID = GUID AND EmpresaID = @EmpresaID";
                 _cn.ComandoSQL.CommandText = _sql;
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@GUID", GUID));
+                _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@EmpresaID", (long)_userBO.EmpresaID.Value));
 
                 var retorno = _cn.ExecutaComando(false);
 
@@ -143,9 +144,10 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 						ObservacaoPadrao = @ObservacaoPadrao, 
 						CasasDecimaisQtde = @CasasDecimaisQtde, 
 						CasasDecimaisValorUnit = @CasasDecimaisValorUnit
-						WHERE GUID = @GUID";
+						WHERE GUID = @GUID AND EmpresaID = @EmpresaID";
                 _cn.ComandoSQL.CommandText = _sql;
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@GUID", classe.GUID));
+                _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@EmpresaID", (long)_userBO.EmpresaID.Value));
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@NumeroIncial", classe.NumeroIncial));
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ObservacaoPadrao", classe.ObservacaoPadrao));
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@CasasDecimaisQtde", classe.CasasDecimaisQtde));
