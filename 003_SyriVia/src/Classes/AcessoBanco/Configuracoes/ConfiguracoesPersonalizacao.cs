@@ -190,7 +190,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                 // first so the log can list each field that changed.
                 var dadosForaBanco = (Classes.AcessoDados.Configuracoes.ConfiguracoesPersonalizacao)SelectByEmpresaID();
 
-                string log = getLogUpdate(dadosForaBanco, classe);
+                string log = dadosForaBanco == null ? "" : getLogUpdate(dadosForaBanco, classe);
 
                 string sql = String.Format(@"
 						UPDATE ConfiguracoesPersonalizacao SET
