@@ -165,6 +165,8 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                 // The stored values are read before the UPDATE runs, so getLogUpdate compares the
                 // previous state with the new one rather than the new values with themselves.
                 SyriVia.Classes.AcessoDados.Configuracoes.ConfiguracoesPreferencias classeOld = SelectByEmpresaID();
+                if (classeOld == null)
+                    return new ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
 
                 // The log text is built before the command runs, so it describes the intended
                 // change. It is only written if at least one row was affected.
