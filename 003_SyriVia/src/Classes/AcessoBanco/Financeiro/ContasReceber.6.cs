@@ -14,20 +14,21 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
             // restored.
             ActivationPendingService.EnsureNoPending(pessoaId);
             _cn.ComandoSQL.CommandType = CommandType.Text;
-            // Restores a zeroed charge only if it is still open, unpaid, uncancelled, not the
+            // Reopens a zeroed charge (status 0 or 3) only if it is unpaid, uncancelled, not the
             // system purchase, has no boleto, and its old amount is either zero or equal to the
             // proven amount, so a different value cannot be put back.
             _cn.ComandoSQL.CommandText = @"
                 UPDATE cr
                 SET cr.Valor = @ValorComprovado,
                     cr.ValorAntigo = @ValorComprovado,
+                    cr.Status = 0,
                     cr.Agrupado = 0,
                     cr.AgrupadoID = NULL,
                     cr.DataAgrupado = NULL
                 FROM ContasReceber cr
                 WHERE cr.ContaReceberID = @ContaReceberID
                   AND cr.PessoaID = @PessoaID
-                  AND cr.Status = 0
+                  AND cr.Status IN (0, 3)
                   AND cr.Quitado = 0
                   AND (cr.Cancelado IS NULL OR cr.Cancelado = 0)
                   AND cr.Parcela <> 'Compra do Sistema'
