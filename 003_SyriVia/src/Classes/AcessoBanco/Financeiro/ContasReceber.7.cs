@@ -114,7 +114,7 @@ public partial class ContasReceber
             this._cn.ComandoSQL.CommandText = @"
                     UPDATE ContasReceber
                     SET Valor = Valor + @Valor +
-                          (SELECT a.Valor
+                          ISNULL((SELECT SUM(a.Valor)
                            FROM ContasReceber a WITH (NOLOCK)
                            WHERE a.PessoaID = @PessoaIDAgrupada
                              AND a.ContaReceberID NOT IN (SELECT b.ContaReceberID FROM Boletos b WITH (NOLOCK) WHERE b.PessoaID = @PessoaIDAgrupada)
@@ -122,7 +122,7 @@ public partial class ContasReceber
                              AND a.Status = 0
                              AND a.ContaReceberID >= @ContaReceberIDAgrupada
                              AND YEAR(a.DataVencimento) = YEAR(@DataVencimentoPagadora)
-                             AND MONTH(a.DataVencimento) = MONTH(@DataVencimentoPagadora)),
+                             AND MONTH(a.DataVencimento) = MONTH(@DataVencimentoPagadora)), 0),
                         Descricao = CASE
                               WHEN Descricao IS NULL OR Descricao = '' THEN @PrefixoGrupo + @Descricao
                               ELSE Descricao + @SeparadorGrupo + @Descricao
@@ -166,7 +166,7 @@ public partial class ContasReceber
             this._cn.ComandoSQL.CommandText = @"
                     UPDATE ContasReceber
                     SET Valor = Valor - @Valor -
-                          (SELECT a.Valor
+                          ISNULL((SELECT SUM(a.Valor)
                            FROM ContasReceber a WITH (NOLOCK)
                            WHERE a.PessoaID = @PessoaIDAgrupada
                              AND a.ContaReceberID NOT IN (SELECT b.ContaReceberID FROM Boletos b WITH (NOLOCK) WHERE b.PessoaID = @PessoaIDAgrupada)
@@ -174,7 +174,7 @@ public partial class ContasReceber
                              AND a.Status = 0
                              AND a.ContaReceberID >= @ContaReceberIDAgrupada
                              AND YEAR(a.DataVencimento) = YEAR(@DataVencimentoPagadora)
-                             AND MONTH(a.DataVencimento) = MONTH(@DataVencimentoPagadora)),
+                             AND MONTH(a.DataVencimento) = MONTH(@DataVencimentoPagadora)), 0),
                         Descricao = @Descricao
                     WHERE ContaReceberID = @ContaReceberID";
             this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@ContaReceberID", Convert.ToInt32(tabela["ContaReceberID"])));
