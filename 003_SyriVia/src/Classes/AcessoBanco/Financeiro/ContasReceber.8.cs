@@ -195,7 +195,7 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
                 FROM ContasReceber cr WITH (NOLOCK)
                 WHERE PessoaID IN (SELECT pe.PessoaSistemaID FROM PessoasAgrupadas pe WITH (NOLOCK) WHERE pe.PessoaPagadoraID = @PessoaID)
                   AND ContaReceberID NOT IN (SELECT c.ContaReceberID FROM ContasReceber c WITH (NOLOCK) WHERE c.PessoaID = @PessoaID)
-                  AND Parcela <> 'Compra do Sistema'
+                  AND (Parcela IS NULL OR Parcela <> 'Compra do Sistema')
                   AND Status = 0
                 ORDER BY PessoaID, DataVencimento, ContaReceberID, ContaOrigemID";
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PessoaID", pessoaPagadoraId));
