@@ -666,6 +666,8 @@ namespace SyriVia.Classes.AcessoBanco.Home
                     LEFT JOIN NFModelo5565_Destinatario d WITH (NOLOCK) ON d.NotaFiscalID = n.NotaFiscalID
                     LEFT JOIN NFModelo5565_Totais t WITH (NOLOCK) ON t.NotaFiscalID = n.NotaFiscalID
                     WHERE n.EmpresaID = @EmpresaID
+                    AND CAST(n.DataEmissao AS datetime2) >= @Start
+                    AND CAST(n.DataEmissao AS datetime2) < DATEADD(DAY, 1, @End)
                     AND (@TipoAmbiente IS NULL OR n.TipoAmbiente = @TipoAmbiente)
                     ORDER BY n.DataEmissao DESC, n.Numero DESC
                 ) nf55");
@@ -692,6 +694,8 @@ namespace SyriVia.Classes.AcessoBanco.Home
                     LEFT JOIN NFModelo62_Destinatario d WITH (NOLOCK) ON d.NotaFiscalID = n.NotaFiscalID
                     LEFT JOIN NFModelo62_Totais t WITH (NOLOCK) ON t.NotaFiscalID = n.NotaFiscalID
                     WHERE n.EmpresaID = @EmpresaID
+                    AND CAST(n.DataEmissao AS datetime2) >= @Start
+                    AND CAST(n.DataEmissao AS datetime2) < DATEADD(DAY, 1, @End)
                     AND (@TipoAmbiente IS NULL OR n.TipoAmbiente = @TipoAmbiente)
                     ORDER BY n.DataEmissao DESC, n.NumeroNF DESC
                 ) nf62");
@@ -714,6 +718,8 @@ namespace SyriVia.Classes.AcessoBanco.Home
                         END AS Status
                     FROM NFModelo2122_Importada n WITH (NOLOCK)
                     WHERE n.EmpresaID = @EmpresaID
+                    AND CAST(ISNULL(n.DataEmissao, n.DataCadastro) AS datetime2) >= @Start
+                    AND CAST(ISNULL(n.DataEmissao, n.DataCadastro) AS datetime2) < DATEADD(DAY, 1, @End)
                     ORDER BY ISNULL(n.DataEmissao, n.DataCadastro) DESC,
                              ISNULL(n.Numero, '') DESC
                 ) nf2122");
@@ -740,6 +746,8 @@ namespace SyriVia.Classes.AcessoBanco.Home
             // 30 per model is more than the 10 returned, so the final top 10 is the same as
             // ordering all notes together.
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PerModelLimit", 30));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Start", start.Date));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@End", end.Date));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", (object)tipoAmbiente ?? DBNull.Value));
 
             return _cn.ExecutaSelect(ref retorno);
