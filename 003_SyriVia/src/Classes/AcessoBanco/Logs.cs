@@ -88,7 +88,6 @@ namespace SyriVia.Classes.AcessoBanco
 			sql.AppendLine($@"
 				SELECT @QuantidadeTotal AS QuantidadeTotal, COUNT_BIG(1) OVER() AS Resultados, 
                 LogID, EmpresaID, Tabela, IDTabela, Log, CadastroID, DataCadastro, GUID, Tela, IP
-				FROM Logs
                 ");
 
 			sql.AppendLine(queryWhere.ToString());
@@ -125,7 +124,7 @@ namespace SyriVia.Classes.AcessoBanco
 
 			// This expects the grid to always send a "Log" column; if it is absent, Find returns
 			// null and this line throws.
-			this._cn.ComandoSQL.Parameters.AddWithValue("@Log", datatable.columns.Find(x => x.data == "Log").search.value.Trim() ?? "");
+			this._cn.ComandoSQL.Parameters.AddWithValue("@Log", datatable.columns.Find(x => x.data == "Log").search.value?.Trim() ?? "");
 
 			ErrorComando erro = new ErrorComando();
 			DataTable dt = this._cn.ExecutaSelect(ref erro);
