@@ -38,6 +38,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122 {
             if (_userBO != null) {
                 //Log
                 NFModelo2122_DICIDados objVL = SelectByGUID(GUID);
+                if (objVL == null) {
+                    return new ErrorComando() {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = "Erro ao processar a ação Delete. Registro não encontrado."
+                    };
+                }
                 string strLOG = getLogDelete(objVL.Descricao);
                 //Final LOG
                 string SQL = $@"DELETE FROM NFModelo2122_DICI WHERE @GUID = GUID";
@@ -131,6 +138,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122 {
             if (_userBO != null) {
                 //Log
                 NFModelo2122_DICIDados objVL = SelectByGUID(classe.GUID!.Value);
+                if (objVL == null) {
+                    return new ErrorComando() {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = "Erro ao processar a ação Update. Registro não encontrado."
+                    };
+                }
                 string strLOG = getLogUpdate(objVL, classe);
                 //Final LOG
 
@@ -178,6 +192,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122 {
             if (_userBO != null) {
                 //Log
                 NFModelo2122_DICIDados objVL = SelectByGUID(GUID);
+                if (objVL == null) {
+                    return new ErrorComando() {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = "Erro ao processar a ação UpdateCancelar. Registro não encontrado."
+                    };
+                }
                 // The log text is built from the state before the update.
                 string strLOG = getLogUpdateCancelar(objVL.Descricao, !objVL.Cancelado);
                 //Final LOG
@@ -218,6 +239,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122 {
             if (_userBO is not null) {
                 //Log
                 NFModelo2122_DICIDados objVL = SelectByGUID(GUID);
+                if (objVL == null) {
+                    return new ErrorComando() {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = "Erro ao processar a ação UpdateAprovar. Registro não encontrado."
+                    };
+                }
                 string strLOG = getLogUpdateAprovar(objVL.Descricao, !objVL.Cancelado);
                 //Final LOG
 
