@@ -37,9 +37,18 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
         {
             if (_userBO != null)
             {
-                // SelectByID returns null when no row matches, so OLD.Master throws here for a
-                // missing ID and the DELETE is never run.
+                // SelectByID returns null when no row matches, so a missing ID returns a failed
+                // result and the DELETE is never run.
                 var OLD = SelectByID(ID);
+                if (OLD == null)
+                {
+                    return new ErrorComando()
+                    {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = "Erro ao processar a ação Delete. Registro não encontrado."
+                    };
+                }
                 string strLog = getLogDelete(OLD.Master);
 
                 // The parameter sits on the left of the comparison; SQL Server treats it the same
@@ -165,8 +174,17 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             if (_userBO != null)
             {
                 // The old row must be read before the UPDATE runs so the log can show the values
-                // before and after. A missing ID makes OLD null and getLogUpdate throws.
+                // before and after. A missing ID makes OLD null and a failed result is returned.
                 var OLD = SelectByID(classe.ID);
+                if (OLD == null)
+                {
+                    return new ErrorComando()
+                    {
+                        LinhasAfetadas = 0,
+                        Success = false,
+                        Mensagem = "Erro ao processar a ação Update. Registro não encontrado."
+                    };
+                }
                 string strLog = getLogUpdate(OLD, classe);
 
                 // EmpresaID and CadastroID are not in the SET list, so an update never changes the
