@@ -197,11 +197,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 
                 #endregion ////////////////////////////////////////////////////////////////////////////////////////
 
+                CommandText.Append(" DECLARE @NumeroNota INT; ");
+
                 foreach (var modelo in modelos)
                 {
                     #region REORDERNAR NOTAS CASO OCORRA CONCORRENCIA
 
-                    CommandText.Append(" DECLARE @NumeroNota INT; ");
+                    CommandText.Append(" SET @NumeroNota = NULL; ");
 
                     CommandText.Append($" SET @NumeroNota = (SELECT TOP 1 NumeroNF FROM   NFModelo2122_Importada WHERE  EmpresaID = { nfs[0].EmpresaID} AND Serie = '{ TextoSql(nfs[0].Serie)}' AND Modelo = '{TextoSql(modelo)}' and CAST(DataCadastro AS DATETIME) > CAST(DATEADD(DAY, -1, GETDATE()) AS DATETIME) GROUP BY NumeroNF HAVING COUNT(*) > 1 ORDER BY NumeroNF) ");
 
