@@ -326,8 +326,8 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DataPrestacaoFinal", classe.Dat
 		{
 			string sql = "";
 			// Appends to the existing note instead of replacing it. Under SQL Server's default
-			// concatenation rules a NULL Observacao stays NULL.
-			sql = $@"UPDATE NFModelo2122_Importada SET Observacao = Observacao + @Observacao
+			// concatenation rules a NULL Observacao is treated as empty before appending.
+			sql = $@"UPDATE NFModelo2122_Importada SET Observacao = ISNULL(Observacao, '') + @Observacao
             WHERE NotaFiscalID = @NotaFiscalID";
 			_cn.ComandoSQL.CommandText = sql;
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", NotaFiscalID));
