@@ -168,8 +168,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             // read, and any further rows are ignored.
             if (error.Success && tabela != null && tabela.Rows.Count > 0)
             {
-                // Total is cast straight to decimal. SUM gives NULL when the invoice has no item
-                // rows, and that DBNull makes the cast throw. With items of 2 × 10.50 and 1 ×
+                // Total is cast to decimal. SUM gives NULL when the invoice has no item
+                // rows, and that DBNull is read as 0. With items of 2 × 10.50 and 1 ×
                 // 5.00, Total is 26.00.
                 return new Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada()
                 {
@@ -224,7 +224,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                     SICIID_Normal = tabela.Rows[0]["SICIID_Normal"].ToString() != "" ? (int?)tabela.Rows[0]["SICIID_Normal"] : null,
                     SICIID_Substituta = tabela.Rows[0]["SICIID_Substituta"].ToString() != "" ? (int?)tabela.Rows[0]["SICIID_Substituta"] : null,
                     DataPrestacaoFinal = tabela.Rows[0]["DataPrestacaoFinal"].ToString() != "" ? (DateTime?)tabela.Rows[0]["DataPrestacaoFinal"] : null,
-                    Total = (decimal)tabela.Rows[0]["Total"],
+                    Total = tabela.Rows[0]["Total"] != DBNull.Value ? (decimal)tabela.Rows[0]["Total"] : 0m,
                     CodigoMunicipio = tabela.Rows[0]["CodigoMunicipio"].ToString()
                 };
             }
