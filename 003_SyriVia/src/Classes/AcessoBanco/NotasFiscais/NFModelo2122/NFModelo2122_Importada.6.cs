@@ -193,7 +193,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                         DataCadastro = (DateTime)dr["DataCadastro"],
                         Cadastro = dr["Cadastro"].ToString(),
                         Cancelado = dr["Cancelado"].ToString() == "" ? null : (bool?)dr["Cancelado"],
-                        Total = (decimal)dr["Total"],
+                        Total = dr["Total"] == DBNull.Value ? 0m : (decimal)dr["Total"],
                     };
                     nfsm7li.Add(nf);
                 }
