@@ -182,7 +182,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			sum(CASE WHEN LEN( REPLACE(REPLACE(REPLACE(REPLACE(n.CNPJCPF,'.',''),'-',''),'/',''),' ','') ) <> 11 THEN 1 ELSE 0 END) AS COUNTPJ, 
 			m.Codigo as MunicipioCodIBGE
             FROM   NFModelo2122_Importada n  WITH (NOLOCK)
-			LEFT JOIN Municipios m ON m.UFSigla = n.Estado and (case when n.MunicipioCodIBGE is null then m.Nome else m.Codigo end) like (case when n.MunicipioCodIBGE is null then '%'+ n.Cidade +'%' else n.MunicipioCodIBGE end)
+			LEFT JOIN Municipios m ON m.UFSigla = n.Estado and m.Codigo = (select top 1 m2.Codigo from Municipios m2 WITH (NOLOCK) where m2.UFSigla = n.Estado and (case when n.MunicipioCodIBGE is null then m2.Nome else m2.Codigo end) like (case when n.MunicipioCodIBGE is null then '%'+ n.Cidade +'%' else n.MunicipioCodIBGE end))
             INNER JOIN NFModelo2122_Importada_Itens i  WITH (NOLOCK) ON n.NotaFiscalID = i.NotaFiscalID            
             WHERE       n.EmpresaID = @EmpresaID and n.Cancelado = 0 and
             (n.DataEmissao BETWEEN @Inicio AND @Fim) and i.GrupoSiciTecnologia > 1
@@ -210,7 +210,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			        WHEN 2  THEN cast(i.QtdeSiciBanda as decimal) END) AS Capacidade,
 			m.Codigo as MunicipioCodIBGE
             FROM   NFModelo2122_Importada n  WITH (NOLOCK)
-			LEFT JOIN Municipios m  WITH (NOLOCK) ON m.UFSigla = n.Estado and (case when n.MunicipioCodIBGE is null then m.Nome else m.Codigo end) like (case when n.MunicipioCodIBGE is null then '%'+ n.Cidade +'%' else n.MunicipioCodIBGE end) 
+			LEFT JOIN Municipios m  WITH (NOLOCK) ON m.UFSigla = n.Estado and m.Codigo = (select top 1 m2.Codigo from Municipios m2 WITH (NOLOCK) where m2.UFSigla = n.Estado and (case when n.MunicipioCodIBGE is null then m2.Nome else m2.Codigo end) like (case when n.MunicipioCodIBGE is null then '%'+ n.Cidade +'%' else n.MunicipioCodIBGE end)) 
 			inner join NFModelo2122_Importada_Itens i  WITH (NOLOCK) ON n.NotaFiscalID = i.NotaFiscalID 
             WHERE       EmpresaID = @EmpresaID and Cancelado = 0 and
                         (DataEmissao BETWEEN @Inicio AND @Fim) 
@@ -246,7 +246,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			WHEN 2  THEN cast(i.QtdeSiciBanda as decimal) END) AS CapacidadePOP
 
             FROM   NFModelo2122_Importada n WITH (NOLOCK)
-			LEFT JOIN Municipios m WITH (NOLOCK) ON m.UFSigla = n.Estado and (case when n.MunicipioCodIBGE is null then m.Nome else m.Codigo end) like (case when n.MunicipioCodIBGE is null then '%'+ n.Cidade +'%' else n.MunicipioCodIBGE end) 
+			LEFT JOIN Municipios m WITH (NOLOCK) ON m.UFSigla = n.Estado and m.Codigo = (select top 1 m2.Codigo from Municipios m2 WITH (NOLOCK) where m2.UFSigla = n.Estado and (case when n.MunicipioCodIBGE is null then m2.Nome else m2.Codigo end) like (case when n.MunicipioCodIBGE is null then '%'+ n.Cidade +'%' else n.MunicipioCodIBGE end)) 
 			inner join NFModelo2122_Importada_Itens i WITH (NOLOCK) ON n.NotaFiscalID = i.NotaFiscalID
             WHERE       EmpresaID = @EmpresaID and Cancelado = 0 and
                         (DataEmissao BETWEEN @Inicio AND @Fim) 
