@@ -231,7 +231,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada_Itens OLD = null;
                 if (!String.IsNullOrEmpty(LoginSuporte))
                 {
-                    OLD = SelectByID(classe.NFItenID, "");
+                    OLD = SelectByID(classe.NFItenID, string.IsNullOrEmpty(NotasAntigas) ? "" : "true");
                     getLogUpdate(OLD, classe);
                 }
 
@@ -241,7 +241,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                     NFModelo2122_Importada_Itens = $"[{Utils.DATABASELEGADO}].dbo.[NFModelo2122_Importada_Itens_Menor_2022]";
                 }
 
-                SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada_Itens _SELECT = SelectByID(classe.NFItenID, "");
+                SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada_Itens _SELECT = SelectByID(classe.NFItenID, string.IsNullOrEmpty(NotasAntigas) ? "" : "true");
                 string log = getLogUpdate(_SELECT, classe);
 
                 var comandoSQL = String.Format(@"
@@ -408,7 +408,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                 sbSql.AppendLine(string.Format(@"
 				SELECT {0} AS QuantidadeTotal,
 				COUNT_BIG(1) OVER() AS Resultados, 
-                NFItenID, GUID, NotaFiscalID, ID, IDVSCOMSyncNFe, Descricao, ValorUnit, BaseCalculo, ICMS, ReducaoBC, Unidade, QtdeContratada, QtdeFornecida, AliquotaICMS, ServIsento, OutrosValores, Desconto, ValorAproxTribFederais, AliqValorAproxTribFederais, ValorAproxTribEstaduais, AliqValorAproxTribEstaduais, ValorAproxTribMunicipais, AliqValorAproxTribMunicipais, CodigoClassificacao, CadastroID, DataCadastro, GrupoSiciBanda, GrupoSiciTecnologia, QtdeSiciBanda, QtdeSiciBandaDedicada, NumeroContrato, QtdeFaturada, TarifaAplicada, AliquotaPISPASEP, PISPASEP, AliquotaCOFINS, COFINS, TipoIsencao, IndicadorDescontoJudicial, DescontoIncondicional, CST, GrupoDiciTipoProduto, GrupoDiciMeioAcesso, GrupoDiciTipoAtendimento, GrupoDiciTipoTecnologia, BaseCalculoPISPASEP, 
+                NFItenID, GUID, NotaFiscalID, ID, IDVSCOMSyncNFe, Descricao, ValorUnit, BaseCalculo, ICMS, ReducaoBC, Unidade, QtdeContratada, QtdeFornecida, AliquotaICMS, ServIsento, OutrosValores, Desconto, ValorAproxTribFederais, AliqValorAproxTribFederais, ValorAproxTribEstaduais, AliqValorAproxTribEstaduais, ValorAproxTribMunicipais, AliqValorAproxTribMunicipais, CodigoClassificacao, CadastroID, DataCadastro, GrupoSiciBanda, GrupoSiciTecnologia, QtdeSiciBanda, QtdeSiciBandaDedicada, NumeroContrato, QtdeFaturada, TarifaAplicada, AliquotaPISPASEP, PISPASEP, AliquotaCOFINS, COFINS, TipoIsencao, IndicadorDescontoJudicial, DescontoIncondicional, CST, GrupoDiciTipoProduto, GrupoDiciMeioAcesso, GrupoDiciTipoAtendimento, GrupoDiciTipoTecnologia, BaseCalculoPISPASEP
                 ", datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString()));
 
                 sbSql.AppendLine(_from);
