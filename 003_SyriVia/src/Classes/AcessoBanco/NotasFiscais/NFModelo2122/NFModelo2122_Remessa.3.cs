@@ -77,7 +77,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 								{(!Ano.HasValue ? "" : "AND CAST(r.Ano AS INT) = '" + Ano.Value.ToString() + "'")}
 								{filtroCancelado}
 								{status}
-                                AND (@Descricao IS NULL OR r.Descricao LIKE '%' + @Descricao + '%' )
+                                AND (@Descricao IS NULL OR @Descricao = '' OR r.Descricao LIKE '%' + @Descricao + '%' )
 								AND (@Search = ''
                                     OR r.Descricao LIKE '%' + @Search + '%'
 									OR r.Mes LIKE '%' + @Search + '%'
