@@ -429,9 +429,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search == null ? "" : string.IsNullOrEmpty(datatable.search.value) ? "" : datatable.search.value.Trim() ?? "");
             // This line requires the grid to send the Descricao, Tipo and Perfil columns, because
             // Find is dereferenced without a null check.
-            _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", datatable.columns.Find(x => x.data == "Descricao").search.value == null ? "" : datatable.columns.Find(x => x.data == "Descricao").search.value.Trim() ?? "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@Tipo", datatable.columns.Find(x => x.data == "Tipo").search.value == null ? "" : datatable.columns.Find(x => x.data == "Tipo").search.value.Trim() ?? "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@Perfil", datatable.columns.Find(x => x.data == "Perfil").search.value == null ? "" : datatable.columns.Find(x => x.data == "Perfil").search.value.Trim() ?? "");
+            _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "Descricao").search.value?.Trim()) ? (object)DBNull.Value : datatable.columns.Find(x => x.data == "Descricao").search.value.Trim());
+            _cn.ComandoSQL.Parameters.AddWithValue("@Tipo", string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "Tipo").search.value?.Trim()) ? (object)DBNull.Value : datatable.columns.Find(x => x.data == "Tipo").search.value.Trim());
+            _cn.ComandoSQL.Parameters.AddWithValue("@Perfil", string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "Perfil").search.value?.Trim()) ? (object)DBNull.Value : datatable.columns.Find(x => x.data == "Perfil").search.value.Trim());
 
             ErrorComando ret = new();
             var dados = _cn.ExecutaSelect(ref ret);
