@@ -170,9 +170,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             // An empty string turns off the free-text clause through the "@Search = ''" test in
             // the WHERE text.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", (datatable.Search == null || string.IsNullOrEmpty(datatable.Search) ? "" : datatable.Search.Trim()) ?? "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", (datatable.Descricao == null ? "" : datatable.Descricao.Trim()) ?? "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@Tipo", (datatable.Tipo == null ? "" : datatable.Tipo.Trim()) ?? "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@Perfil", (datatable.Perfil == null ? "" : datatable.Perfil.Trim()) ?? "");
+            _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", (datatable.Descricao == null || string.IsNullOrEmpty(datatable.Descricao) ? (object)DBNull.Value : datatable.Descricao.Trim()));
+            _cn.ComandoSQL.Parameters.AddWithValue("@Tipo", (datatable.Tipo == null || string.IsNullOrEmpty(datatable.Tipo) ? (object)DBNull.Value : datatable.Tipo.Trim()));
+            _cn.ComandoSQL.Parameters.AddWithValue("@Perfil", (datatable.Perfil == null || string.IsNullOrEmpty(datatable.Perfil) ? (object)DBNull.Value : datatable.Perfil.Trim()));
 
             // Binds one parameter per value split above, in the same order as the placeholders.
             for (int i = 0; i < canceladoValores.Length; i++)
