@@ -25,6 +25,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 // The invoice is loaded before the delete so its number can still go into the
                 // audit text afterwards.
                 classDBO = SelectToLogByGUID(GUID);
+                if (classDBO == null)
+                {
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Nota fiscal não encontrada." };
+                }
 
                 string log = getLogDelete(classDBO.Numero.ToString());
 
