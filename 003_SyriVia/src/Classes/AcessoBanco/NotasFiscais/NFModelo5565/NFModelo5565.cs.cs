@@ -171,8 +171,8 @@ WHERE nf.GUID = @GUID{GetExcluidoInlineFilter("nf")}";
                 // Razao is the recipient's name, because of the alias in the query, not the
                 // issuer's, even though it lands in RazaoSocial.
                 nota.RazaoSocial = row["Razao"].ToString();
-                nota.ValorTotal = (decimal)row["ValorTotal"];
-                nota.TotalProdutos = (decimal)row["TotalProdutos"];
+                nota.ValorTotal = DecimalOrZero("ValorTotal");
+                nota.TotalProdutos = DecimalOrZero("TotalProdutos");
                 // CNPJCPF here is also the recipient's document, the same column read again below
                 // for DestinatarioCNPJ.
                 nota.CNPJCPF = row["CNPJCPF"].ToString();
@@ -242,14 +242,14 @@ WHERE nf.GUID = @GUID{GetExcluidoInlineFilter("nf")}";
                 nota.DestinatarioDataCadastro = DateOrNull("DestinatarioDataCadastro");
 
                 // Totais
-                nota.BaseCalculo_ICMS = decimal.Parse(row["BaseCalculo_ICMS"]?.ToString());
-                nota.Valor_ICMS = decimal.Parse(row["Valor_ICMS"]?.ToString());
-                // From here on, totals use DecimalOrZero. A NULL total, or a note without a Totais
-                // row, reads as 0 rather than null.
+                nota.BaseCalculo_ICMS = DecimalOrZero("BaseCalculo_ICMS");
+                nota.Valor_ICMS = DecimalOrZero("Valor_ICMS");
+                // All totals use DecimalOrZero. A NULL total, or a note without a Totais row,
+                // reads as 0 rather than null.
                 nota.BaseCalculo_ICMSST = DecimalOrZero("BaseCalculo_ICMSST");
                 nota.Valor_ICMSST = DecimalOrZero("Valor_ICMSST");
                 // These reread the TotalProdutos and ValorTotal aliases already assigned to
-                // TotalProdutos and ValorTotal above. This time NULL becomes 0.
+                // TotalProdutos and ValorTotal above.
                 nota.Total_Prod_Serv = DecimalOrZero("TotalProdutos");
                 nota.Total_NF = DecimalOrZero("ValorTotal");
                 nota.Frete = DecimalOrZero("Frete");
@@ -260,7 +260,7 @@ WHERE nf.GUID = @GUID{GetExcluidoInlineFilter("nf")}";
                 nota.PIS = DecimalOrZero("PIS");
                 nota.COFINS = DecimalOrZero("COFINS");
                 nota.OUTRO = DecimalOrZero("OUTRO");
-                nota.TotaisGuid = (Guid)row["TotaisGuid"];
+                nota.TotaisGuid = row["TotaisGuid"] == DBNull.Value ? Guid.Empty : (Guid)row["TotaisGuid"];
                 nota.TotTrib = DecimalOrZero("TotTrib");
                 nota.TOT_Valor_ICMS_FCP_UF_Destino = DecimalOrZero("TOT_Valor_ICMS_FCP_UF_Destino");
                 nota.TOT_Valor_ICMS_UF_Destino = DecimalOrZero("TOT_Valor_ICMS_UF_Destino");
