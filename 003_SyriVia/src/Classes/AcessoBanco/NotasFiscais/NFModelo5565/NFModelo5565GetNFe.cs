@@ -92,6 +92,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 
             // This method does not clear Parameters. The SQL uses no parameters, but any left over
             // from an earlier call are still sent with the batch.
+            cn.ComandoSQL.CommandType = CommandType.Text;
             cn.ComandoSQL.CommandText = sql;
             return ExecutarConsultaConsoleObrigatoria("consultar pendências de envio NFe/NFC-e");
         }
@@ -1084,8 +1085,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                   AND ISNULL(n.Excluido, 0) = 0
                 ORDER BY n.DataCadastro";
 
-            // CommandType and the existing parameters are not reset here, so this method relies on
-            // the previous call having left the command as text with no parameters.
+            // CommandType is reset here, but the existing parameters are not, so this method relies
+            // on the previous call having left the command with no parameters.
+            cn.ComandoSQL.CommandType = CommandType.Text;
             cn.ComandoSQL.CommandText = sql;
             cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Top", quantidadeMaxima));
             cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@EmpresaID", EmpresaID));
@@ -1265,6 +1267,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             COMMIT TRANSACTION;
             ";
 
+            cn.ComandoSQL.CommandType = CommandType.Text;
             cn.ComandoSQL.CommandText = sql;
             cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@EmpresaID", EmpresaID));
 
@@ -1369,6 +1372,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             COMMIT TRANSACTION;
             ";
 
+            cn.ComandoSQL.CommandType = CommandType.Text;
             cn.ComandoSQL.CommandText = sql;
             cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@EmpresaID", EmpresaID));
 
