@@ -33,6 +33,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO == null) { return new ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Delete. UsuarioBO é NULL." }; }
 
             SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Cobranca classeLOG = SelectByGUID(GUID);
+            if (classeLOG == null) { return new ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." }; }
             string strLog = getLogDelete(classeLOG.Numero);
 
             string strSQL = string.Format(@"DELETE FROM NFModelo5565_Cobranca WHERE @GUID = GUID");
@@ -116,6 +117,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO == null) { return new ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Update. UsuarioBO é NULL." }; }
 
             SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Cobranca classeOLD = SelectByGUID(classe.GUID);
+            if (classeOLD == null) { return new ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." }; }
             string strLog = getLogUpdate(classeOLD, classe);
 
 			string strSQL = string.Format(@"
