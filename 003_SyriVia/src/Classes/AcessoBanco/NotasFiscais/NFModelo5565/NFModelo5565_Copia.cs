@@ -286,7 +286,7 @@ FROM dbo.NFModelo5565_Emitente S JOIN #NotaMap M ON M.OldNotaFiscalID = S.NotaFi
                     throw new InvalidOperationException("Não foi possível gravar os emitentes das cópias.");
                 // Child tables that do not exist in this database are skipped. IBS/CBS totals are
                 // copied only when the batch allows IBS/CBS.
-                foreach (var table in childTables.Where(columns.ContainsKey))
+                foreach (var table in childTables.Where(t => columns.ContainsKey(t) && !Eq(t, "NFModelo5565_Emitente")))
                 {
                     ExecutarNonQuery($@"
 INSERT INTO dbo.{Q(table)} ({loader.GetColumnList(table)}) SELECT {loader.GetInsertValues(table)}
