@@ -63,7 +63,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             {
                 DestinatarioDados destinatario = this.SelectByGUID(GUID);
 
-                String logDelete = this.getLogDelete(destinatario.Razao);
+                String logDelete = this.getLogDelete(destinatario?.Razao);
 
                 string strSQL = string.Format(@"DELETE FROM NFModelo5565_Destinatario WHERE @GUID = GUID");
 
@@ -225,6 +225,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 string normalizedRazao = NormalizeText(classe.Razao, 60);
                 string normalizedNomeFantasia = NormalizeText(classe.NomeFantasia, 60);
                 string normalizedIE = NormalizeText(classe.IE, 15);
+                string normalizedIEST = NormalizeText(classe.IEST, 15);
+                string normalizedIM = NormalizeText(classe.IM, 15);
+                string normalizedCNAE = NormalizeText(classe.CNAE, 7);
                 string normalizedLogradouro = NormalizeLogradouro(classe.Logradouro);
                 string normalizedNumero = NormalizeText(classe.Numero, 60);
                 string normalizedComplemento = NormalizeText(classe.Complemento, 60);
@@ -247,6 +250,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 						Razao = @Razao, 
 						NomeFantasia = @NomeFantasia, 
 						IE = @IE, 
+						IEST = @IEST, 
+						IM = @IM, 
+						CNAE = @CNAE, 
 						Logradouro = @Logradouro, 
 						Numero = @Numero, 
 						Complemento = @Complemento, 
@@ -273,6 +279,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@Razao", normalizedRazao));
                 this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@NomeFantasia", normalizedNomeFantasia));
                 this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@IE", normalizedIE));
+                this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@IEST", normalizedIEST));
+                this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@IM", normalizedIM));
+                this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@CNAE", normalizedCNAE));
                 this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@Logradouro", normalizedLogradouro));
                 this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@Numero", normalizedNumero));
                 this._cn.ComandoSQL.Parameters.Add(new SqlParameter("@Complemento", normalizedComplemento));
