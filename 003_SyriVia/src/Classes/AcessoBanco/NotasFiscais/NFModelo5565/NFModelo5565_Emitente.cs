@@ -37,6 +37,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO != null)
             {
                 NFModelo5565_EmitenteBO _item = SelectByGUID(GUID);
+                if (_item == null) { return new ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação Delete. Registro não encontrado." }; }
                 string Log = getLogDelete(_item.Razao);
 
                 string strSQL = string.Format(@"DELETE FROM NFModelo5565_Emitente WHERE @GUID = GUID");
@@ -141,6 +142,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO != null)
             {
                 NFModelo5565_EmitenteBO _itemOLD = SelectByGUID(classe.GUID);
+                if (_itemOLD == null) { return new ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = $"Erro ao processar a ação Update. Registro não encontrado." }; }
                 string Log = getLogUpdate(_itemOLD, classe);
 
                 string Strsql = string.Format(@"
@@ -149,7 +151,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 					Razao = @Razao, 
 					NomeFantasia = @NomeFantasia, 
 					IE = @IE, 
+					IEST = @IEST, 
 					IM = @IM, 
+					CNAE = @CNAE, 
 					Logradouro = @Logradouro, 
 					Numero = @Numero, 
 					Complemento = @Complemento, 
@@ -172,6 +176,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NomeFantasia", classe.NomeFantasia));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@IE", classe.IE));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@IM", classe.IM));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@IEST", classe.IEST));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CNAE", classe.CNAE));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Logradouro", classe.Logradouro));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Numero", classe.Numero));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Complemento", classe.Complemento));
@@ -243,7 +249,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             sbSql.AppendLine($@"
 				SELECT {((datatable.recordsTotal == 0) ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal,
 				COUNT_BIG(1) OVER() AS Resultados, 
-                ID, GUID, NotaFiscalID, CNPJCPF, Razao, NomeFantasia, IE, IEST, IM, CNAE, Logradouro, Numero, Complemento, Bairro, Codigo_Mun, Municipio, UF, CEP, Codigo_Pais, Pais, Telefone, CRT, CadastroID, DataCadastro, 
+                ID, GUID, NotaFiscalID, CNPJCPF, Razao, NomeFantasia, IE, IEST, IM, CNAE, Logradouro, Numero, Complemento, Bairro, Codigo_Mun, Municipio, UF, CEP, Codigo_Pais, Pais, Telefone, CRT, CadastroID, DataCadastro
                 ");
 
             sbSql.AppendLine($@"{strFROM}");
