@@ -193,7 +193,7 @@ _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Erro", cl
 string sqlFrom = @"       FROM NFModelo5565_Erros WITH (NOLOCK) 
                                 WHERE EmpresaID = @EmpresaID 
                                 " + st_Ativo + @"
-                                AND (@Razao IS NULL OR Razao LIKE '%' + @Razao + '%' )
+                                AND (@Razao IS NULL OR Erro LIKE '%' + @Razao + '%' )
                                 ";
             if (datatable.recordsTotal == 0)
             {
@@ -203,7 +203,7 @@ string sqlFrom = @"       FROM NFModelo5565_Erros WITH (NOLOCK)
             sql.AppendLine($@"
 				SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal,
 				COUNT_BIG(1) OVER() AS Resultados, 
-                ID, GUID, NotaFiscalID, DataErro, Erro, CadastroID, DataCadastro, 
+                ID, GUID, NotaFiscalID, DataErro, Erro, CadastroID, DataCadastro
                 ");
             sql.AppendLine(sqlFrom);
             if (datatable.order.Count > 0)
@@ -226,7 +226,7 @@ string sqlFrom = @"       FROM NFModelo5565_Erros WITH (NOLOCK)
             _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", (datatable.search != null ? (!string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "") : ""));
-            _cn.ComandoSQL.Parameters.AddWithValue("@Razao", datatable.columns.Find(x => x.data == "Razao").search.value == null ? "" : datatable.columns.Find(x => x.data == "Razao").search.value.Trim());
+            _cn.ComandoSQL.Parameters.AddWithValue("@Razao", datatable.columns.Find(x => x.data == "Razao")?.search.value == null ? "" : datatable.columns.Find(x => x.data == "Razao").search.value.Trim());
 
             ErrorComando error = new ErrorComando();
             System.Data.DataTable dbdatatable = _cn.ExecutaSelect(ref error);
