@@ -43,6 +43,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             {
                 //obtem informacoes para log
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_InfoAdicionais classe = SelectByGUID(GUID);
+                if (classe == null)
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." };
                 string log = getLogDelete(classe.Texto);
 
                 string strsql = $@"DELETE FROM NFModelo5565_InfoAdicionais WHERE @GUID = GUID";
@@ -150,6 +152,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             {
                 //obtem informacoes para log
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_InfoAdicionais old = SelectByGUID(classe.GUID);
+                if (old == null)
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
                 string log = getLogUpdate(old, classe);
 
                 string strsql = $@"
