@@ -173,11 +173,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                     columnSort = "ID";
                 }
                 string[] sortableColumns = { "ID", "NumeroInicial", "NumeroFinal", "Serie", "Modelo", "TipoAmbiente", "Motivo", "Enviada", "ComErro", "ParadaEnvio", "DataCadastro", "Cadastro" };
-                // Only names in this list reach ORDER BY. Anything else sorts by the first select
-                // column.
+                // Only names in this list reach ORDER BY. Anything else sorts by ID.
                 if (Array.IndexOf(sortableColumns, columnSort) < 0)
                 {
-                    columnSort = "1";
+                    columnSort = "ID";
                 }
                 // Any direction other than "asc", in any case, sorts descending.
                 string sortDir = string.Equals(order.dir, "asc", StringComparison.OrdinalIgnoreCase) ? "ASC" : "DESC";
@@ -185,7 +184,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             }
             else
             {
-                query.AppendLine("ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                query.AppendLine("ORDER BY ID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
 
             _cn.ComandoSQL.CommandText = query.ToString();
