@@ -108,12 +108,12 @@ public class NFModelo5565_Itens
 					INSERT INTO NFModelo5565_Itens 
 					(NotaFiscalID, Tipo, Origem, Codigo, EAN, Descricao, NCM, NVE, CFOP, Unidade, Quantidade, ValorUnit, ValorTotal, 
                     EANTrib, UnidadeTrib, QuantidadeTrib, ValorUnitTrib, Frete, Seguro, Desconto, Outro, CompoeTotalNF, 
-                    NumeroPedidoCompra, ItemPedidoCompra, FCI, TotTrib, Adicao, CEST, InfAdProd, Codigo_Beneficio, Percentual_IPI_Devolvido, Valor_IPI_Devolvido, CadastroID) 
+                    NumeroPedidoCompra, ItemPedidoCompra, FCI, TotTrib, Adicao, CEST, Indicador_Escala, CNPJ_Fabricante, InfAdProd, Codigo_Beneficio, Percentual_IPI_Devolvido, Valor_IPI_Devolvido, CadastroID) 
 					OUTPUT INSERTED.NFItenID, INSERTED.GUID 
 					VALUES 
 					(@NotaFiscalID, @Tipo, @Origem, @Codigo, @EAN, @Descricao, @NCM, @NVE, @CFOP, @Unidade, @Quantidade, @ValorUnit, @ValorTotal, 
                     @EANTrib, @UnidadeTrib, @QuantidadeTrib, @ValorUnitTrib, @Frete, @Seguro, @Desconto, @Outro, @CompoeTotalNF, 
-                    @NumeroPedidoCompra, @ItemPedidoCompra, @FCI, @TotTrib, @Adicao, @CEST, @InfAdProd, @Codigo_Beneficio, @Percentual_IPI_Devolvido, @Valor_IPI_Devolvido, @CadastroID)");
+                    @NumeroPedidoCompra, @ItemPedidoCompra, @FCI, @TotTrib, @Adicao, @CEST, @Indicador_Escala, @CNPJ_Fabricante, @InfAdProd, @Codigo_Beneficio, @Percentual_IPI_Devolvido, @Valor_IPI_Devolvido, @CadastroID)");
 
            
             _cn.ComandoSQL.CommandText = strSQL;
@@ -145,6 +145,8 @@ public class NFModelo5565_Itens
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TotTrib", classe.TotTrib));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Adicao", classe.Adicao));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CEST", classe.CEST));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Indicador_Escala", classe.Indicador_Escala));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CNPJ_Fabricante", classe.CNPJ_Fabricante));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@InfAdProd", classe.InfAdProd));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Codigo_Beneficio", classe.Codigo_Beneficio));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor_IPI_Devolvido", classe.Valor_IPI_Devolvido));
@@ -342,7 +344,7 @@ public class NFModelo5565_Itens
         strSQL.AppendLine($@"
 				SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal,
 				COUNT_BIG(1) OVER() AS Resultados, 
-                NFItenID, GUID, NotaFiscalID, Tipo, Origem, Codigo, EAN, Descricao, NCM, NVE, CFOP, Unidade, Quantidade, ValorUnit, ValorTotal, EANTrib, UnidadeTrib, QuantidadeTrib, ValorUnitTrib, Frete, Seguro, Desconto, Outro, CompoeTotalNF, NumeroPedidoCompra, ItemPedidoCompra, FCI, TotTrib, Adicao, CEST, Indicador_Escala, CNPJ_Fabricante, Codigo_Beneficio, InfAdProd, Valor_IPI_Devolvido, Percentual_IPI_Devolvido, CadastroID, DataCadastro, 
+                NFItenID, GUID, NotaFiscalID, Tipo, Origem, Codigo, EAN, Descricao, NCM, NVE, CFOP, Unidade, Quantidade, ValorUnit, ValorTotal, EANTrib, UnidadeTrib, QuantidadeTrib, ValorUnitTrib, Frete, Seguro, Desconto, Outro, CompoeTotalNF, NumeroPedidoCompra, ItemPedidoCompra, FCI, TotTrib, Adicao, CEST, Indicador_Escala, CNPJ_Fabricante, Codigo_Beneficio, InfAdProd, Valor_IPI_Devolvido, Percentual_IPI_Devolvido, CadastroID, DataCadastro 
                 ");
         strSQL.AppendLine(queryRecords);
 
