@@ -271,6 +271,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 						ValorCreditoSimplesNacional = @ValorCreditoSimplesNacional, 
 						ValorBaseCalculoSTRet = @ValorBaseCalculoSTRet, 
 						ValorSTRet = @ValorSTRet,
+						ReducaoBaseCalculo = @ReducaoBaseCalculo, 
+						ReducaoBaseCalculoST = @ReducaoBaseCalculoST, 
+						ICMSDeson = @ICMSDeson, 
+						MotivoDeson = @MotivoDeson, 
+						ValorICMSOperacao = @ValorICMSOperacao, 
+						PercentualDiferimento = @PercentualDiferimento, 
+						ValoICMSDiferido = @ValoICMSDiferido,
 						Base_FCP = @Base_FCP, 
 						Aliquota_FCP = @Aliquota_FCP, 
 						Valor_FCP = @Valor_FCP, 
@@ -338,6 +345,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Qtd_Tributada_BC_Mono_Retido", classe.Qtd_Tributada_BC_Mono_Retido));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Aliquota_adRem_ICMS_Retido", classe.Aliquota_adRem_ICMS_Retido));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor_Tributado_BC_Mono_Retido", classe.Valor_Tributado_BC_Mono_Retido));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ReducaoBaseCalculo", classe.ReducaoBaseCalculo));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ReducaoBaseCalculoST", classe.ReducaoBaseCalculoST));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ICMSDeson", classe.ICMSDeson));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@MotivoDeson", classe.MotivoDeson));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ValorICMSOperacao", classe.ValorICMSOperacao));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PercentualDiferimento", classe.PercentualDiferimento));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ValoICMSDiferido", classe.ValoICMSDiferido));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", classe.GUID == Guid.Empty ? DBNull.Value : (object)classe.GUID));
 
                 ErrorComando erro = _cn.ExecutaComando(false);
@@ -420,7 +434,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 $@"
 				SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal,
 				COUNT_BIG(1) OVER() AS Resultados, 
-                ID, GUID, NFItenID, NotaFiscalID, Tipo, CST, IVA, Aliquota, ReducaoBaseCalculo, BaseCalculo, Valor, AliquotaST, ReducaoBaseCalculoST, BaseCalculoST, ValorST, PercReducaoBase, PercReducaoBaseST, AliquotaCreditoSimplesNacional, ValorCreditoSimplesNacional, ValorBaseCalculoSTRet, ValorSTRet, ICMSDeson, MotivoDeson, ValorICMSOperacao, PercentualDiferimento, ValoICMSDiferido, Base_FCP, Aliquota_FCP, Valor_FCP, Base_FCP_ST, Aliquota_FCP_ST, Valor_FCP_ST, Base_FCP_Ret, Aliquota_FCP_Ret, Valor_FCP_Ret, ValorBaseCalculoSTRetDest, ValorSTRetDest, Valor_do_ICMS_Proprio_do_Substituto, Qtd_Tributada_BC_Mono, Aliquota_adRem_ICMS, Valor_Tributado_BC_Mono, Qtd_Tributada_BC_Mono_Reten, Aliquota_adRem_ICMS_Reten, Valor_Tributado_BC_Mono_Reten, Percentual_Reducao_Aliquota_AdRem, Motivo_Reducao_AdRem, Qtd_Tributada_BC_Mono_Retido, Aliquota_adRem_ICMS_Retido, Valor_Tributado_BC_Mono_Retido, CadastroID, DataCadastro, 
+                ID, GUID, NFItenID, NotaFiscalID, Tipo, CST, IVA, Aliquota, ReducaoBaseCalculo, BaseCalculo, Valor, AliquotaST, ReducaoBaseCalculoST, BaseCalculoST, ValorST, PercReducaoBase, PercReducaoBaseST, AliquotaCreditoSimplesNacional, ValorCreditoSimplesNacional, ValorBaseCalculoSTRet, ValorSTRet, ICMSDeson, MotivoDeson, ValorICMSOperacao, PercentualDiferimento, ValoICMSDiferido, Base_FCP, Aliquota_FCP, Valor_FCP, Base_FCP_ST, Aliquota_FCP_ST, Valor_FCP_ST, Base_FCP_Ret, Aliquota_FCP_Ret, Valor_FCP_Ret, ValorBaseCalculoSTRetDest, ValorSTRetDest, Valor_do_ICMS_Proprio_do_Substituto, Qtd_Tributada_BC_Mono, Aliquota_adRem_ICMS, Valor_Tributado_BC_Mono, Qtd_Tributada_BC_Mono_Reten, Aliquota_adRem_ICMS_Reten, Valor_Tributado_BC_Mono_Reten, Percentual_Reducao_Aliquota_AdRem, Motivo_Reducao_AdRem, Qtd_Tributada_BC_Mono_Retido, Aliquota_adRem_ICMS_Retido, Valor_Tributado_BC_Mono_Retido, CadastroID, DataCadastro 
                 ");
             strBuilder.AppendLine(sqlCommandFiltro);
 
