@@ -181,7 +181,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 //Realiza um select antes para efetuar Log
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Itens_ICMS_InterEstaduais classePesquisa = SelectByGUID(classe.GUID);
 
-                string Log = getLogUpdate(classePesquisa, classe);
+                string Log = classePesquisa != null ? getLogUpdate(classePesquisa, classe) : "";
                 // Only the tax amounts and rates are changed. NFItenID, NotaFiscalID, Tipo,
                 // CadastroID and DataCadastro keep their stored values, even if they differ on
                 // classe.
@@ -286,7 +286,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             sql.AppendLine($@"
 				SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal,
 				COUNT_BIG(1) OVER() AS Resultados, 
-                ID, GUID, NFItenID, NotaFiscalID, Tipo, BaseCalculoICMSUFDestino, AliquotaICMSUFDestino, ValorICMSUFDestino, ValorICMSUFRemetente, PercICMSFCPUFDestino, ValorICMSFCPUFDestino, AliquotaInterEnvolvidas, PercProvICMSInterEstadual, Base_Calculo_FCP_UF_Destino, CadastroID, DataCadastro, 
+                ID, GUID, NFItenID, NotaFiscalID, Tipo, BaseCalculoICMSUFDestino, AliquotaICMSUFDestino, ValorICMSUFDestino, ValorICMSUFRemetente, PercICMSFCPUFDestino, ValorICMSFCPUFDestino, AliquotaInterEnvolvidas, PercProvICMSInterEstadual, Base_Calculo_FCP_UF_Destino, CadastroID, DataCadastro
                 {queryWhere}");
 
             //Ordem
@@ -324,7 +324,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search != null && !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "");
             // A null search value is sent as "" rather than NULL, so the LIKE runs as '%%'.
-            _cn.ComandoSQL.Parameters.AddWithValue("@ICMS_InterEstaduais", datatable.columns.Find(x => x.data == "ICMS_InterEstaduais").search.value != null ? datatable.columns.Find(x => x.data == "ICMS_InterEstaduais").search.value.Trim() : "");
+            _cn.ComandoSQL.Parameters.AddWithValue("@ICMS_InterEstaduais", datatable.columns.Find(x => x.data == "ICMS_InterEstaduais")?.search.value != null ? datatable.columns.Find(x => x.data == "ICMS_InterEstaduais").search.value.Trim() : "");
             ErrorComando er = new ErrorComando();
             var dt = _cn.ExecutaSelect(ref er);
             if (er.Success && dt != null && dt.Rows.Count > 0)
