@@ -32,6 +32,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO != null)
             {
                 var LOG = SelectByGUID(GUID);
+                if (LOG == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." };
                 String LOGDELETE = getLogDelete(LOG.CNPJCPF);
                 string SQL = string.Format(@"DELETE FROM NFModelo5565_LocalEntrega WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = SQL;
@@ -123,6 +125,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO != null)
             {
                 var LOG = SelectByGUID(classe.GUID);
+                if (LOG == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
                 var LOGUPDATE = getLogUpdate(LOG, classe);
 
                 string SQL = string.Format(@"
