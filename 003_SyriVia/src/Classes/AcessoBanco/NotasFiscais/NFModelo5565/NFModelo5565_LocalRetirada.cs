@@ -72,7 +72,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 var OLD = SelectByGUID(GUID);
                 // The log text is built from the row read before the DELETE, because the row no
                 // longer exists afterwards. OLD.ID is also needed for IDTabela.
-                string logs = getLogDelete(OLD.CNPJCPF);
+                string logs = getLogDelete(OLD?.CNPJCPF);
 
                 string dml = $@"DELETE FROM {nameof(NFModelo5565_LocalRetirada)} WHERE @GUID = {nameof(GUID)}";
 
@@ -212,7 +212,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             {
                 // Se utilizado log de auditoria, lista para comparar e gerar o log com o que foi alterado no update.
                 var OLD = SelectByGUID(classe.GUID);
-                string logs = getLogUpdate(OLD, classe);
+                string logs = OLD == null ? "" : getLogUpdate(OLD, classe);
                 // NotaFiscalID, CadastroID and DataCadastro are not in the SET list, so an update
                 // never changes them, even when classe holds other values.
                 string dml = $@"
