@@ -31,7 +31,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 var oClasse = SelectByGUID(GUID);
 
                 //montando o log
-                var strLog = getLogDelete(oClasse.Descricao);
+                var strLog = getLogDelete(oClasse?.Descricao);
 
                 var strSQL = string.Format(@"DELETE FROM NFModelo5565_Pagamentos WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = strSQL;
@@ -133,7 +133,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 var oldClasse = SelectByGUID(classe.GUID);
 
                 //montando o log
-                var strLog = getLogUpdate(oldClasse, classe);
+                var strLog = oldClasse == null ? "" : getLogUpdate(oldClasse, classe);
 
                 var strSQL = string.Format(@"
 					UPDATE NFModelo5565_Pagamentos SET
@@ -211,7 +211,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 string sqlCountAll = @"       FROM NFModelo5565_Pagamentos WITH (NOLOCK) 
                                 WHERE EmpresaID = @EmpresaID 
                                 " + _Ativos + @"
-                                AND (@Descricao IS NULL OR Descricao LIKE '%' + @Descricao + '%' )
+                                AND (@Descricao IS NULL OR @Descricao = '' OR Descricao LIKE '%' + @Descricao + '%' )
                                 ";
 
                 if (datatable.recordsTotal == 0)
