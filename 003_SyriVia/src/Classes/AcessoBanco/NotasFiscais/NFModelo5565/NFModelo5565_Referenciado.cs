@@ -29,6 +29,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO != null)
             {
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Referenciado NFModelo5565_Referenciado = SelectByGUID(GUID);
+                if (NFModelo5565_Referenciado == null) { return new ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." }; }
 
                 string Log = getLogDelete(NFModelo5565_Referenciado.ChaveNFe);
 
@@ -123,6 +124,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO != null)
             {
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Referenciado OldNFModelo5565_Referenciado = SelectByGUID(classe.GUID);
+                if (OldNFModelo5565_Referenciado == null) { return new ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." }; }
 
                 string Log = getLogUpdate(OldNFModelo5565_Referenciado, classe);
 
