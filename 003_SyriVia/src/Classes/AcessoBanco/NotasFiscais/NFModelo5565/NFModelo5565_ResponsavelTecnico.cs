@@ -26,6 +26,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 				return new ErrorComando { Mensagem = "Erro ao processar a ação Delete. UsuarioBO é NULL.", Success = false, LinhasAfetadas = -1 };
 
 			SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_ResponsavelTecnico itemOLD = this.SelectByGUID(GUID);
+			if (itemOLD == null)
+				return new ErrorComando { Mensagem = "Erro ao processar a ação Delete. Registro não encontrado.", Success = false, LinhasAfetadas = 0 };
 
 			var logTela = this.getLogDelete(itemOLD.ID.ToString());
 
@@ -106,6 +108,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 				return new ErrorComando { Mensagem = "Erro ao processar a ação Update. UsuarioBO é NULL.", Success = false, LinhasAfetadas = -1 };
 
 			SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_ResponsavelTecnico itemOLD = this.SelectByGUID(classe.GUID);
+			if (itemOLD == null)
+				return new ErrorComando { Mensagem = "Erro ao processar a ação Update. Registro não encontrado.", Success = false, LinhasAfetadas = 0 };
 			var logTela = this.getLogUpdate(itemOLD, classe);
 
 			string strSQL = string.Format(@"
