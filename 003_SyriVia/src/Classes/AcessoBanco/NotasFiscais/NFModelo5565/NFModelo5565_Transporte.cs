@@ -53,6 +53,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 			if (_userBO != null)
 			{
 				var cls = SelectByGUID(GUID);
+				if (cls == null)
+					return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." };
 				string logDelete = getLogDelete(cls.Nome);
 				string delete = $@"DELETE FROM NFModelo5565_Transporte WHERE @GUID = GUID";
 				_cn.ComandoSQL.CommandText = delete;
@@ -190,7 +192,16 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 						Volume_Numeracao = @Volume_Numeracao, 
 						Volume_Peso_Liquido = @Volume_Peso_Liquido, 
 						Volume_Peso_Bruto = @Volume_Peso_Bruto, 
-						Volume_Lacres = @Volume_Lacres
+						Volume_Lacres = @Volume_Lacres, 
+						ValorServico = @ValorServico, 
+						BCRet = @BCRet, 
+						AliqIcmsRet = @AliqIcmsRet, 
+						ICMSRet = @ICMSRet, 
+						CFOPTransporte = @CFOPTransporte, 
+						Codigo_MunOcorrencia = @Codigo_MunOcorrencia, 
+						Reboque_Placa = @Reboque_Placa, 
+						Reboque_UF = @Reboque_UF, 
+						Reboque_RTNC = @Reboque_RTNC
 						WHERE GUID = @GUID";
 				_cn.ComandoSQL.CommandText = update;
 				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@GUID", (System.Guid)classe.GUID));
@@ -212,6 +223,15 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Volume_Peso_Liquido", classe.Volume_Peso_Liquido));
 				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Volume_Peso_Bruto", classe.Volume_Peso_Bruto));
 				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Volume_Lacres", classe.Volume_Lacres));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ValorServico", classe.ValorServico));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@BCRet", classe.BCRet));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@AliqIcmsRet", classe.AliqIcmsRet));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@ICMSRet", classe.ICMSRet));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@CFOPTransporte", classe.CFOPTransporte));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Codigo_MunOcorrencia", classe.Codigo_MunOcorrencia == null ? (object)System.DBNull.Value : classe.Codigo_MunOcorrencia));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Reboque_Placa", classe.Reboque_Placa));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Reboque_UF", classe.Reboque_UF));
+				_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Reboque_RTNC", classe.Reboque_RTNC));
 
 				var Retorno = _cn.ExecutaComando(false);
 				if (Retorno.LinhasAfetadas > 0)
@@ -271,7 +291,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 			sb.AppendLine($@"
 				SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal,
 				COUNT_BIG(1) OVER() AS Resultados,
-                ID, GUID, NotaFiscalID, Modalidade, CNPJCPF, Nome, IE, Logradouro, CEP, Municipio, UF, ValorServico, BCRet, AliqIcmsRet, ICMSRet, CFOPTransporte, Codigo_MunOcorrencia, Veiculo_Placa, Veiculo_UF, Veiculo_RTNC, Reboque_Placa, Reboque_UF, Reboque_RTNC, Volume_Quantidade, Volume_Especie, Volume_Marca, Volume_Numeracao, Volume_Peso_Liquido, Volume_Peso_Bruto, Volume_Lacres, CadastroID, DataCadastro,
+                ID, GUID, NotaFiscalID, Modalidade, CNPJCPF, Nome, IE, Logradouro, CEP, Municipio, UF, ValorServico, BCRet, AliqIcmsRet, ICMSRet, CFOPTransporte, Codigo_MunOcorrencia, Veiculo_Placa, Veiculo_UF, Veiculo_RTNC, Reboque_Placa, Reboque_UF, Reboque_RTNC, Volume_Quantidade, Volume_Especie, Volume_Marca, Volume_Numeracao, Volume_Peso_Liquido, Volume_Peso_Bruto, Volume_Lacres, CadastroID, DataCadastro
                 ");
 			sb.AppendLine(@from);
 			if (datatable.order.Count > 0)
