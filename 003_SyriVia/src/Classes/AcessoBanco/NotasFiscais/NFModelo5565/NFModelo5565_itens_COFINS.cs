@@ -43,6 +43,15 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (this._userBO != null)
             {
                 var classeItem = SelectByGUID(GUID);
+                if (classeItem == null)
+                {
+                    return new ErrorComando()
+                    {
+                        LinhasAfetadas = -1,
+                        Success = false,
+                        Mensagem = "Erro ao processar a ação Delete. Registro não encontrado."
+                    };
+                }
                 string vLog = getLogDelete(classeItem.CST.ToString());
                 string sql = string.Format(@"DELETE FROM NFModelo5565_itens_COFINS WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = sql;
@@ -156,12 +165,23 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (this._userBO != null)
             {
                 var classeItem = SelectByGUID(classe.GUID);
+                if (classeItem == null)
+                {
+                    return new ErrorComando()
+                    {
+                        LinhasAfetadas = -1,
+                        Success = false,
+                        Mensagem = "Erro ao processar a ação Update. Registro não encontrado."
+                    };
+                }
                 string vLog = getLogUpdate(classeItem, classe);
                 string sql = string.Format(@"
 						UPDATE NFModelo5565_itens_COFINS SET 
 						CST = @CST, 
 						BaseCalculo = @BaseCalculo, 
+						Quantidade = @Quantidade, 
 						Aliquota = @Aliquota, 
+						AliquotaReais = @AliquotaReais, 
 						Valor = @Valor
 						WHERE GUID = @GUID");
 
@@ -172,6 +192,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@BaseCalculo", classe.BaseCalculo));
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Quantidade", classe.Quantidade));
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Aliquota", classe.Aliquota));
+                _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@AliquotaReais", classe.AliquotaReais));
                 _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Valor", classe.Valor));
 
                 var ret = _cn.ExecutaComando();
