@@ -36,7 +36,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             {
                 var classe = SelectByGUID(GUID);
 
-                string log = getLogDelete(classe.Descricao_ANP);
+                string log = getLogDelete(classe?.Descricao_ANP);
 
                 string sql = string.Format("DELETE FROM NFModelo5565_itens_Combustivel WHERE @GUID = GUID");
 
@@ -187,7 +187,7 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", (long)_userBO.User
             {
                 var oldclasse = SelectByGUID(classe.GUID);
 
-                string log = getLogUpdate(oldclasse, classe);
+                string log = oldclasse != null ? getLogUpdate(oldclasse, classe) : "";
 
                 string sql = string.Format(@"
 						UPDATE NFModelo5565_itens_Combustivel SET 
