@@ -127,7 +127,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 string log = this.getLogUpdate(old, classe);
                 string comandoSQL = String.Format(@"
 						UPDATE NFModelo5565_itens_IPI SET 
+						ClasseEnquadramento = @ClasseEnquadramento, 
+						CNPJProdutor = @CNPJProdutor, 
+						CodigoSelo = @CodigoSelo, 
+						QuantidadeSelo = @QuantidadeSelo, 
 						CodigoEnquadramento = @CodigoEnquadramento, 
+						Tipo = @Tipo, 
+						Quantidade = @Quantidade, 
 						CST = @CST, 
 						BaseCalculo = @BaseCalculo, 
 						Valor = @Valor, 
@@ -137,6 +143,12 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.CommandText = comandoSQL;
 
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", classe.GUID));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ClasseEnquadramento", classe.ClasseEnquadramento));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CNPJProdutor", classe.CNPJProdutor));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CodigoSelo", classe.CodigoSelo));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@QuantidadeSelo", classe.QuantidadeSelo));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Tipo", classe.Tipo));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Quantidade", classe.Quantidade));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CodigoEnquadramento", classe.CodigoEnquadramento));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CST", classe.CST));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@BaseCalculo", classe.BaseCalculo));
