@@ -69,7 +69,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 				// be fetched for the log entry.
 				AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_itens_PIS oldclasse = SelectByGUID(GUID);//Adicionado para Logs
 
-				string logDelete = getLogDelete(oldclasse.CST.ToString());//Adicionado para Logs
+				string logDelete = getLogDelete(oldclasse?.CST.ToString());//Adicionado para Logs
 
 				string strSql = string.Format(@"DELETE FROM NFModelo5565_itens_PIS WHERE @GUID = GUID");
 
@@ -197,7 +197,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 				// values with the new ones rather than with themselves.
 				AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_itens_PIS oldclasse = SelectByGUID(classe.GUID);//Adicionado para Logs
 
-				string logUpdate = getLogUpdate(oldclasse, classe);//Adicionado para Logs
+				string logUpdate = oldclasse == null ? "" : getLogUpdate(oldclasse, classe);//Adicionado para Logs
 
 				// Only CST, BaseCalculo, Aliquota and Valor are written. The other fields on
 				// classe are still compared in getLogUpdate, but they are never saved.
@@ -327,10 +327,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 				}
 				else
 				{
-					// With no sort requested, the first select-list item, QuantidadeTotal, is the
-					// sort key. It is the same on every row, so paging order is left to SQL
+					// With no sort requested, no sort key is given, so paging order is left to SQL
 					// Server.
-					strSql.AppendLine("ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+					strSql.AppendLine("ORDER BY (SELECT NULL) OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
 				}
 
 				_cn.ComandoSQL.CommandText = strSql.ToString();
