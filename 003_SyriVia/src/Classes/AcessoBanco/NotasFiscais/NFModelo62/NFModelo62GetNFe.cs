@@ -105,6 +105,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                     ORDER BY n.DataCadastro
             COMMIT TRANSACTION;
             ";
+            _cn.ComandoSQL.CommandType = CommandType.Text;
             _cn.ComandoSQL.CommandText = sql;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", empresaId));
             var retorno = new ErrorComando();
@@ -1019,6 +1020,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                     WHERE n.EmpresaID = @EmpresaID and n.Enviada = 0 and n.ComErro = 0
                     ORDER BY n.DataCadastro";
 
+            _cn.ComandoSQL.CommandType = CommandType.Text;
             _cn.ComandoSQL.CommandText = sql;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Top", quantidadeMaxima));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", EmpresaID));
