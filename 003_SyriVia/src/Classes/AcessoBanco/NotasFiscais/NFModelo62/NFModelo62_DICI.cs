@@ -52,12 +52,12 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
         /// <summary>
         /// Allows only letters, digits, '_' and '.', as in "d.Descricao". Anything else falls back
-        /// to ordinal column 1.
+        /// to d.DICIID.
         /// </summary>
         private static string GetColunaOrdenacao(string coluna)
         {
             if (string.IsNullOrEmpty(coluna) || !coluna.All(ch => char.IsLetterOrDigit(ch) || ch == '_' || ch == '.'))
-                return "1";
+                return "d.DICIID";
 
             return coluna;
         }
@@ -79,8 +79,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 // The row is loaded before deleting so the log can name it and record its DICIID.
-                // An unknown GUID makes classe null and throws here.
+                // An unknown GUID makes classe null and returns an error result here.
                 var classe = SelectByGUID(GUID);
+                if (classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." };
 
                 var strLog = getLogDelete(classe.Descricao);
 
@@ -206,6 +208,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 // Update requires classe.GUID to have a value. The stored row is read first so the
                 // log can list old and new values for each changed field.
                 var classeA = SelectByGUID(classe.GUID.Value);
+                if (classeA == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
 
                 string strLog = getLogUpdate(classeA, classe);
 
@@ -259,6 +263,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 var classeA = SelectByGUID(GUID);
+                if (classeA == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação UpdateCancelar. Registro não encontrado." };
 
                 // The status in the log is computed from the value before the change. A record
                 // that is already cancelled is logged as 'ATIVO' even though the SQL always sets
@@ -305,6 +311,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 var classeA = SelectByGUID(GUID);
+                if (classeA == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação UpdateAprovar. Registro não encontrado." };
 
                 // This passes !Cancelado as the approval flag, so the log wording follows the
                 // cancel state, not Aprovada.
@@ -476,13 +484,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                     colunaSql = "d.DICIID";
                 var direcao = linhaOrdenacao.dir?.ToUpper() == "DESC" ? "DESC" : "ASC";
                 // The column name is spliced into the SQL text. GetColunaOrdenacao turns anything
-                // other than letters, digits, '_' and '.' into "1", which sorts by the first
-                // selected column.
+                // other than letters, digits, '_' and '.' into "d.DICIID", which sorts by
+                // insertion order.
                 SQL.AppendLine($"ORDER BY {GetColunaOrdenacao(colunaSql)} {direcao} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
             else
             {
-                SQL.AppendLine("ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                SQL.AppendLine("ORDER BY d.DICIID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
 
             _cn.ComandoSQL.CommandText = SQL.ToString();
@@ -598,8 +606,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
             SQL.AppendLine(SQLBase);
 
-            // Ordering applies only when Order is non-null. Without it, rows are sorted by the
-            // first selected column ascending.
+            // Ordering applies only when Order is non-null. Without it, rows are sorted by
+            // DICIID ascending.
             if (datatable.Order != null)
             {
                 var linhaOrdenacao = datatable.Order;
@@ -612,7 +620,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             }
             else
             {
-                SQL.AppendLine("ORDER BY 1 ASC ");
+                SQL.AppendLine("ORDER BY d.DICIID ASC ");
             }
 
             _cn.ComandoSQL.CommandText = SQL.ToString();
