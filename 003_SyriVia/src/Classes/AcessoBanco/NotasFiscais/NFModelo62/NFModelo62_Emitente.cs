@@ -125,7 +125,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 				// The row is read first because its Razao and ID are gone once the DELETE
 				// succeeds, and the log needs both.
 				var oldClasse = this.SelectByGUID(GUID);
-				string Log = getLogDelete(oldClasse.Razao);
+				string Log = getLogDelete(oldClasse?.Razao);
 
 				string strCmd = string.Format($@"DELETE FROM NFModelo62_Emitente WHERE @GUID = GUID");
 				_cn.ComandoSQL.CommandText = strCmd;
@@ -257,7 +257,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 				// The stored row must be read before the UPDATE runs, or the log would compare the
 				// new values with themselves.
 				var oldClasse = this.SelectByID(classe.ID);
-				var Log = this.getLogUpdate(oldClasse, classe);
+				var Log = oldClasse != null ? this.getLogUpdate(oldClasse, classe) : "";
 
 				string strCmd = $@"
 						UPDATE NFModelo62_Emitente SET 
@@ -427,8 +427,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 				else
 				{
 					// Position 1 in the select list is QuantidadeTotal, the same for every row, so
-					// OFFSET/FETCH paging needs the column order to come from elsewhere.
-					sb.AppendLine($"ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+					// OFFSET/FETCH paging takes its order from ID instead.
+					sb.AppendLine($"ORDER BY ID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
 				}
 				_cn.ComandoSQL.CommandText = sb.ToString();
 				_cn.ComandoSQL.Parameters.AddWithValue("@EmpresaID", _userBO.EmpresaID);
