@@ -50,7 +50,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 			if(_userBO != null)
 			{
 				var classe = SelectByID(ID);
-				string strLog = getLogDelete (classe.ID.ToString());
+				string strLog = getLogDelete (ID.ToString());
 
 				string strComandoSQL = $@"DELETE FROM NFModelo62_Erros WHERE @ID = ID";
 
@@ -165,7 +165,7 @@ _cn.ComandoSQL.Parameters.Add (new SqlParameter ("@Erro", classe.Erro));
 			if(_userBO != null)
 			{
 				var store = SelectByID(classe.ID);
-				string strLog = getLogUpdate(store, classe);
+				string strLog = store != null ? getLogUpdate(store, classe) : "";
 
 				string strComandoSQL = $@"
 						UPDATE NFModelo62_Erros SET 
@@ -192,7 +192,7 @@ _cn.ComandoSQL.Parameters.Add (new SqlParameter ("@GUID", classe.GUID));
 						var log = new SyriVia.Classes.AcessoDados.Logs ();
 						log.EmpresaID = _userBO.EmpresaID.Value;
 						log.CadastroID = _userBO.UserID.Value;
-						log.IDTabela = store.ID;
+						log.IDTabela = classe.ID;
 						log.Tabela = "NFModelo62_Erros";
 						log.Tela = "NFModelo62_Erros";
 						log.Log = strLog;
@@ -266,7 +266,7 @@ _cn.ComandoSQL.Parameters.Add (new SqlParameter ("@GUID", classe.GUID));
             filtroAtivos = string.IsNullOrEmpty(filtroAtivos) ? "" : " AND Ativo in (" + filtroAtivos + ")";
 
             string strWhere = $@"       FROM NFModelo62_Erros WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo62 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {filtroAtivos}
                                 AND (@ID IS NULL OR ID LIKE '%' + @ID + '%' )
                                 ";
