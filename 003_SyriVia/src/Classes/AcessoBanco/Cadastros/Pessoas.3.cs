@@ -81,11 +81,11 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                                 AND (@Codigo IS NULL OR @Codigo = ''
                                     OR CONVERT(VARCHAR(20), p.PessoaID) LIKE '%' + @Codigo + '%'
                                     OR CONVERT(VARCHAR(20), p.Codigo) LIKE '%' + @Codigo + '%')
-                                AND (@RazaoSocial IS NULL OR p.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR p.NomeFantasia LIKE '%' + @RazaoSocial + '%')
-                                AND (@CNPJCPF IS NULL OR dbo.fn_NormalizaDocumentoAlfanumerico(p.CNPJCPF) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJCPF) + '%')
-                                AND (@Email IS NULL OR p.Email LIKE '%' + @Email + '%')
-								AND (@Estado IS NULL OR p.UF LIKE '%' + @Estado + '%')
-								AND (@Cidade IS NULL OR m.Codigo LIKE '%' + @Cidade + '%')
+                                AND (@RazaoSocial IS NULL OR @RazaoSocial = '' OR p.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR p.NomeFantasia LIKE '%' + @RazaoSocial + '%')
+                                AND (@CNPJCPF IS NULL OR @CNPJCPF = '' OR dbo.fn_NormalizaDocumentoAlfanumerico(p.CNPJCPF) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJCPF) + '%')
+                                AND (@Email IS NULL OR @Email = '' OR p.Email LIKE '%' + @Email + '%')
+								AND (@Estado IS NULL OR @Estado = '' OR p.UF LIKE '%' + @Estado + '%')
+								AND (@Cidade IS NULL OR @Cidade = '' OR m.Codigo LIKE '%' + @Cidade + '%')
                                 AND (@Search = '' 
                                     OR CONVERT(VARCHAR(20), p.PessoaID) LIKE '%' + @Search + '%'
                                     OR CONVERT(VARCHAR(20), p.Codigo) LIKE '%' + @Search + '%'
