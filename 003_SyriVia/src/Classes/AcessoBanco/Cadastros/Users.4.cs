@@ -83,7 +83,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     Thumb_Imagem = dt.Rows[0]["Thumb_Imagem"].ToString(),
                     Thumb_ImagemNome = dt.Rows[0]["Thumb_ImagemNome"].ToString(),
                     Thumb_ImagemExtencao = dt.Rows[0]["Thumb_ImagemExtencao"].ToString(),
-                    Thumb_ImagemTamanho = (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
+                    Thumb_ImagemTamanho = dt.Rows[0]["Thumb_ImagemTamanho"].ToString() == "" ? 0 : (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
                     Cadastro = dt.Rows[0]["Cadastro"].ToString(),
                     CadastroID = (Int32)dt.Rows[0]["CadastroID"],
                     DataCadastro = (System.DateTime)dt.Rows[0]["DataCadastro"],
@@ -135,7 +135,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     Thumb_Imagem = dt.Rows[0]["Thumb_Imagem"].ToString(),
                     Thumb_ImagemNome = dt.Rows[0]["Thumb_ImagemNome"].ToString(),
                     Thumb_ImagemExtencao = dt.Rows[0]["Thumb_ImagemExtencao"].ToString(),
-                    Thumb_ImagemTamanho = (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
+                    Thumb_ImagemTamanho = dt.Rows[0]["Thumb_ImagemTamanho"].ToString() == "" ? 0 : (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
                     Cadastro = dt.Rows[0]["Cadastro"].ToString(),
                     CadastroID = (Int32)dt.Rows[0]["CadastroID"],
                     DataCadastro = (System.DateTime)dt.Rows[0]["DataCadastro"],
@@ -186,7 +186,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     Thumb_Imagem = dt.Rows[0]["Thumb_Imagem"].ToString(),
                     Thumb_ImagemNome = dt.Rows[0]["Thumb_ImagemNome"].ToString(),
                     Thumb_ImagemExtencao = dt.Rows[0]["Thumb_ImagemExtencao"].ToString(),
-                    Thumb_ImagemTamanho = (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
+                    Thumb_ImagemTamanho = dt.Rows[0]["Thumb_ImagemTamanho"].ToString() == "" ? 0 : (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
                     Cadastro = dt.Rows[0]["Cadastro"].ToString(),
                     CadastroID = (Int32)dt.Rows[0]["CadastroID"],
                     DataCadastro = (System.DateTime)dt.Rows[0]["DataCadastro"]
@@ -232,7 +232,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     Thumb_Imagem = dt.Rows[0]["Thumb_Imagem"].ToString(),
                     Thumb_ImagemNome = dt.Rows[0]["Thumb_ImagemNome"].ToString(),
                     Thumb_ImagemExtencao = dt.Rows[0]["Thumb_ImagemExtencao"].ToString(),
-                    Thumb_ImagemTamanho = (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
+                    Thumb_ImagemTamanho = dt.Rows[0]["Thumb_ImagemTamanho"].ToString() == "" ? 0 : (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
                     CadastroID = (Int32)dt.Rows[0]["CadastroID"],
                     DataCadastro = (System.DateTime)dt.Rows[0]["DataCadastro"]
                 };
@@ -277,7 +277,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     Thumb_Imagem = dt.Rows[0]["Thumb_Imagem"].ToString(),
                     Thumb_ImagemNome = dt.Rows[0]["Thumb_ImagemNome"].ToString(),
                     Thumb_ImagemExtencao = dt.Rows[0]["Thumb_ImagemExtencao"].ToString(),
-                    Thumb_ImagemTamanho = (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
+                    Thumb_ImagemTamanho = dt.Rows[0]["Thumb_ImagemTamanho"].ToString() == "" ? 0 : (Int64)dt.Rows[0]["Thumb_ImagemTamanho"],
                     CadastroID = (Int32)dt.Rows[0]["CadastroID"],
                     DataCadastro = (System.DateTime)dt.Rows[0]["DataCadastro"]
                 };
