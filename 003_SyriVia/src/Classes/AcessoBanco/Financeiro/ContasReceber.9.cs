@@ -206,7 +206,7 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
                 JOIN Pessoas p ON p.PessoaID = cr.PessoaID
                 WHERE cr.PessoaID IN (SELECT pe.PessoaSistemaID FROM PessoasAgrupadas pe WITH (NOLOCK) WHERE pe.PessoaPagadoraID = @PessoaID)
                   AND cr.ContaReceberID NOT IN (SELECT c.ContaReceberID FROM ContasReceber c WITH (NOLOCK) WHERE c.PessoaID = @PessoaID)
-                  AND cr.Parcela <> 'Compra do Sistema' AND cr.Status = 0
+                  AND (cr.Parcela IS NULL OR cr.Parcela <> 'Compra do Sistema') AND cr.Status = 0
                 ORDER BY cr.PessoaID, cr.DataVencimento, cr.ContaReceberID, cr.ContaOrigemID";
 
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PessoaID", payerId));
