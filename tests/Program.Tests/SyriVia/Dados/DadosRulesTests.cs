@@ -181,4 +181,26 @@ public class DadosRulesTests
         Assert.Equal(digitos, global::SyriVia.Utils.FiltraNumeros(gravado));
         Assert.Equal(global::SyriVia.Utils.MascaraTelefone2(digitos), gravado);
     }
+
+    [Fact]
+    public void Importing_notes_of_two_models_declares_the_renumbering_variable_once()
+    {
+        Dados.NotasFiscais.NFModelo2122.NFModelo2122_Importada Nota(long id, string modelo) => new()
+        {
+            EmpresaID = 1, ID = id, IDVSCOMSyncNFe = id, GUID = Guid.NewGuid(), Modelo = modelo, Serie = "1",
+            RazaoSocial = "Cliente", Endereco = "Rua A", Numero = "1", Complemento = "", Bairro = "Centro",
+            Cidade = "Campinas", Estado = "SP", Observacao = "", DiscriminacaoServicosNF21 = "",
+            DataEmissao = new DateTime(2024, 3, 1), DataPrestacao = new DateTime(2024, 3, 1)
+        };
+        var dao = new Banco.NotasFiscais.NFModelo2122.NFModelo2122_Importada(new BO.UsuarioBO { EmpresaID = 1, UserID = 1 });
+
+        // No server listens here, so the batch is built and its run fails; the text stays on the command.
+        dao.InsertImportada(new() { Nota(1, "21"), Nota(2, "22") }, new(), true, false, 1, false);
+
+        var cn = (global::SyriVia.Connection)dao.GetType().GetField("_cn", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dao)!;
+        string sql = cn.ComandoSQL.CommandText;
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(sql, "up_updVerificaRenumeraNFModelo2122").Count);
+        Assert.Contains("DECLARE @NumeroNota", sql);
+        Assert.Equal(sql.IndexOf("DECLARE @NumeroNota"), sql.LastIndexOf("DECLARE @NumeroNota"));
+    }
 }
