@@ -117,7 +117,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 								{(Ano.HasValue ? "AND CAST(r.Ano AS INT) = '" + Ano + "'" : "")}
                                 {Cancelado}
 								{Status}
-                                AND (@Descricao IS NULL OR r.Descricao LIKE '%' + @Descricao + '%' )
+                                AND (@Descricao IS NULL OR @Descricao = '' OR r.Descricao LIKE '%' + @Descricao + '%' )
 								AND (@Search = '' 
                                     OR r.Descricao LIKE '%' + @Search + '%'
 									OR r.Mes LIKE '%' + @Search + '%'
@@ -184,7 +184,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             // A missing global search becomes "", which the @Search = '' test treats as no search.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", (object)datatable.search?.value?.Trim() ?? "");
             // This throws when the request has no "Descricao" column. A missing value is sent as
-            // "", so the LIKE then matches every description.
+            // "", which the @Descricao = '' test treats as no filter.
             _cn.ComandoSQL.Parameters.AddWithValue("@Descricao", datatable.columns.Find(x => x.data == "Descricao").search.value?.Trim() ?? "");
             for (int idx = 0; idx < valoresCancelado.Count; idx++)
             {
