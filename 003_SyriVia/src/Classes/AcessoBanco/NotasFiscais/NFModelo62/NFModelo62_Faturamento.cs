@@ -45,7 +45,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 #region "LOGS"
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Faturamento OBJECT = SelectByGUID(GUID);
-                string log = getLogDelete(OBJECT.ID.ToString());
+                string log = getLogDelete(OBJECT?.ID.ToString());
 #endregion
                 string cmd = string.Format(@"DELETE FROM NFModelo62_Faturamento WHERE @GUID = GUID");
 
