@@ -47,7 +47,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 var notaFiscalItem = SelectByID(NFItenID);
-                string log = getLogDelete(notaFiscalItem.NFItenID.ToString());
+                string log = getLogDelete(NFItenID.ToString());
 
                 string sql = string.Format(@"DELETE FROM NFModelo62_Itens WHERE @NFItenID = NFItenID");
 
@@ -181,7 +181,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
                 var notaFiscalItem = SelectByID(classe.NFItenID);
 
-                string log = getLogUpdate(notaFiscalItem, classe);
+                string log = notaFiscalItem != null ? getLogUpdate(notaFiscalItem, classe) : string.Empty;
 
                 string sql = $@"
 						UPDATE NFModelo62_Itens SET 
@@ -195,6 +195,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 						ValorUnit = @ValorUnit, 
 						ValorTotal = @ValorTotal, 
 						Desconto = @Desconto, 
+						UnidadeTrib = @UnidadeTrib, 
+						QuantidadeTrib = @QuantidadeTrib, 
+						ValorUnitTrib = @ValorUnitTrib, 
 						Outro = @Outro
 						WHERE NFItenID = @NFItenID";
 
@@ -213,6 +216,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ValorTotal", classe.ValorTotal));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Desconto", classe.Desconto));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Outro", classe.Outro));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@UnidadeTrib", classe.UnidadeTrib));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@QuantidadeTrib", classe.QuantidadeTrib));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ValorUnitTrib", classe.ValorUnitTrib));
 
                 ErrorComando objErro = _cn.ExecutaComando();
 
@@ -1323,7 +1329,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                     COUNT(1) AS TotalServicos,
                     ISNULL(SUM(CASE WHEN ISNULL(s.TipoBanda, 0) = 0 THEN 0 ELSE 1 END), 0) AS TotalServicosComSici,
                     ISNULL(SUM(CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) > 0 THEN 1 ELSE 0 END), 0) AS TotalServicosComSiciEComTecnologia,
-                    ISNULL(SUM(CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) > 0 THEN 0 ELSE 1 END), 0) AS TotalServicosComSiciESemTecnologia,
+                    ISNULL(SUM(CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) <= 0 THEN 1 ELSE 0 END), 0) AS TotalServicosComSiciESemTecnologia,
                     ISNULL(SUM(CASE WHEN ISNULL(s.TipoBanda, 0) = 0 THEN 1 ELSE 0 END), 0) AS TotalServicosSemSici
                 FROM NFModelo62_Itens i WITH (NOLOCK)
                 INNER JOIN NFModelo62 nf WITH (NOLOCK) ON nf.NotaFiscalID = i.NotaFiscalID
