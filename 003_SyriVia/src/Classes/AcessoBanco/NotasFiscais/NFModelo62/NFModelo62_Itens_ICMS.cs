@@ -48,7 +48,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 // Log
                 var oldData = SelectByID(ID);
-                var itemLog = getLogDelete(oldData.ID.ToString());
+                var itemLog = getLogDelete(ID.ToString());
 
                 var cmd = string.Format(@"DELETE FROM NFModelo62_Itens_ICMS WHERE @ID = ID");
 
@@ -168,7 +168,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 var oldData = SelectByID(classe.ID);
                 // Log
-                var itemLog = getLogUpdate(oldData, classe);
+                var itemLog = oldData != null ? getLogUpdate(oldData, classe) : string.Empty;
 
                 var cmd = string.Format(@"
 						UPDATE NFModelo62_Itens_ICMS SET 
@@ -250,7 +250,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 var oldData = SelectByID(classe.ID);
                 // Log
-                var itemLog = getLogUpdate(oldData, classe);
+                var itemLog = oldData != null ? getLogUpdate(oldData, classe) : string.Empty;
 
                 var cmd = string.Format(@"
 						UPDATE NFModelo62_Itens_ICMS SET 
