@@ -13,7 +13,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
     {
         /// <summary>
         /// Only these names may reach the ORDER BY text, because the sort column is spliced into
-        /// the SQL. Anything else falls back to ordinal 1.
+        /// the SQL. Anything else falls back to SPEDID.
         /// </summary>
         private static readonly HashSet<string> _colunasOrdenacaoSPED = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -85,10 +85,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 								{(mes.HasValue ? "AND CAST(s.Mes AS INT) = '" + mes.Value + "'" : "")}
 								{(ano.HasValue ? "AND CAST(s.Ano AS INT) = '" + ano.Value + "'" : "")}
                                 {where}
-                                AND (@Descricao IS NULL OR s.Descricao LIKE '%' + @Descricao + '%' )
-								AND (@Tipo IS NULL OR s.Tipo LIKE '%' + @Tipo + '%' )
-								AND (@Perfil IS NULL OR s.Perfil LIKE '%' + @Perfil + '%' )
-								AND (@Status IS NULL OR s.Status LIKE '%' + @Status + '%' )
+                                AND (@Descricao IS NULL OR @Descricao = '' OR s.Descricao LIKE '%' + @Descricao + '%' )
+								AND (@Tipo IS NULL OR @Tipo = '' OR s.Tipo LIKE '%' + @Tipo + '%' )
+								AND (@Perfil IS NULL OR @Perfil = '' OR s.Perfil LIKE '%' + @Perfil + '%' )
+								AND (@Status IS NULL OR @Status = '' OR s.Status LIKE '%' + @Status + '%' )
 								AND (@Search = '' 
 									OR s.Descricao LIKE '%' + @Search + '%'
                                     OR s.Tipo LIKE '%' + @Search + '%' 
@@ -124,15 +124,15 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 var colname = col.data;
                 // The grid's GUID column is sorted by SPEDID.
                 if (col.data == "GUID") colname = "SPEDID";
-                // A null or unknown column becomes "1", which sorts by the first selected column.
-                if (colname == null || !_colunasOrdenacaoSPED.Contains(colname)) colname = "1";
+                // A null or unknown column becomes "SPEDID", which gives a stable row order.
+                if (colname == null || !_colunasOrdenacaoSPED.Contains(colname)) colname = "SPEDID";
                 // Only ASC or DESC can be emitted, whatever the client sends.
                 var dir = z.dir.ToUpper() == "DESC" ? "DESC" : "ASC";
                 sql.AppendLine(
                     $"ORDER BY {colname} {dir} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
             else
-                sql.AppendLine("ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                sql.AppendLine("ORDER BY SPEDID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
 
             _cn.ComandoSQL.CommandText = sql.ToString();
             _cn.ComandoSQL.Parameters.AddWithValue("@EmpresaID", _userBO.EmpresaID);
