@@ -93,10 +93,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 								{(Mes == null ? "" : "AND CAST(s.Mes AS INT) = '" + Mes.Value.ToString() + "'")}
 								{(Ano == null ? "" : "AND CAST(s.Ano AS INT) = '" + Ano.Value.ToString() + "'")}
 								{sqlSearch}
-                                AND (@Descricao IS NULL OR s.Descricao LIKE '%' + @Descricao + '%' )
-								AND (@Tipo IS NULL OR s.Tipo LIKE '%' + @Tipo + '%' )
-								AND (@Perfil IS NULL OR s.Perfil LIKE '%' + @Perfil + '%' )
-								AND (@Status IS NULL OR s.Status LIKE '%' + @Status + '%' )
+                                AND (@Descricao IS NULL OR @Descricao = '' OR s.Descricao LIKE '%' + @Descricao + '%' )
+								AND (@Tipo IS NULL OR @Tipo = '' OR s.Tipo LIKE '%' + @Tipo + '%' )
+								AND (@Perfil IS NULL OR @Perfil = '' OR s.Perfil LIKE '%' + @Perfil + '%' )
+								AND (@Status IS NULL OR @Status = '' OR s.Status LIKE '%' + @Status + '%' )
 								AND (@Search = '' 
 									OR s.Descricao LIKE '%' + @Search + '%' 
                                     OR s.Tipo LIKE '%' + @Search + '%' 
