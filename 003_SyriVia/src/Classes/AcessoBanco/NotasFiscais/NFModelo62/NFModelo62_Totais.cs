@@ -367,7 +367,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 			strComandoSql.AppendLine(
 				$@"
 				SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal, COUNT_BIG(1) OVER() AS Resultados, 
-                ID, NotaFiscalID, BaseCalculo_ICMS, Valor_ICMS, ICMS_Deson, Total_Prod_Serv, Seguro, Desconto, PIS, COFINS, OUTRO, Total_NF, TotTrib, TOT_Valor_ICMS_FCP_UF_Destino, TOT_Valor_ICMS_UF_Destino, TOT_Valor_ICMS_UF_Remetente, Total_Servico, Base_Calculo_ISSQN, Valor_ISSQN, PIS_ISSQN, COFINS_ISSQN, Data_Prestacao_ISSQN, Deducao_ISSQN, Outro_ISSQN, Descincond_ISSQN, Desccond_ISSQN, Issret_ISSQN, Regtrib_ISSQN, PIS_Retencao, COFINS_Retencao, CSLL_Retencao, Base_IRRF_Retencao, IRRF_Retencao, Valor_FCP, Valor_FCP_Ret, Valor_FUST, Valor_FUNTTEL, 
+                ID, NotaFiscalID, BaseCalculo_ICMS, Valor_ICMS, ICMS_Deson, Total_Prod_Serv, Seguro, Desconto, PIS, COFINS, OUTRO, Total_NF, TotTrib, TOT_Valor_ICMS_FCP_UF_Destino, TOT_Valor_ICMS_UF_Destino, TOT_Valor_ICMS_UF_Remetente, Total_Servico, Base_Calculo_ISSQN, Valor_ISSQN, PIS_ISSQN, COFINS_ISSQN, Data_Prestacao_ISSQN, Deducao_ISSQN, Outro_ISSQN, Descincond_ISSQN, Desccond_ISSQN, Issret_ISSQN, Regtrib_ISSQN, PIS_Retencao, COFINS_Retencao, CSLL_Retencao, Base_IRRF_Retencao, IRRF_Retencao, Valor_FCP, Valor_FCP_Ret, Valor_FUST, Valor_FUNTTEL
                 ");
 
 			strComandoSql.AppendLine(strWhereConsulta);
