@@ -223,7 +223,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 string strFromAndWhere = @"       FROM NFModelo62_itens_PIS_COFINS WITH (NOLOCK) 
                                 WHERE EmpresaID = @EmpresaID 
                                 " + strAtivo + @"
-                                AND (@ IS NULL OR  LIKE '%' + @ + '%' )
+                                AND (@CST = '' OR CST LIKE '%' + @CST + '%' )
                                 ";
 
                 if (datatable.recordsTotal == 0)
@@ -234,7 +234,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
                 sbSql.AppendLine($@"
 				SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal, COUNT_BIG(1) OVER() AS Resultados, 
-                ID, NFItenID, NotaFiscalID, Tipo, CST, Aliquota, BaseCalculo, Valor, 
+                ID, NFItenID, NotaFiscalID, Tipo, CST, Aliquota, BaseCalculo, Valor
                 ");
                 sbSql.AppendLine(strFromAndWhere);
                 if (datatable.order.Count > 0)
@@ -257,7 +257,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
 
                 _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search != null ? (!string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "") : "");
-                _cn.ComandoSQL.Parameters.AddWithValue("@", datatable.columns.Find(x => x.data == "").search.value != null ? datatable.columns.Find(x => x.data == "").search.value.Trim() : "");
+                _cn.ComandoSQL.Parameters.AddWithValue("@CST", datatable.columns.Find(x => x.data == "CST")?.search?.value?.Trim() ?? "");
 
                 ErrorComando ret = new ErrorComando();
                 DataTable dt = _cn.ExecutaSelect(ref ret);
