@@ -39,7 +39,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             }
             SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSDeducao classeAntigo = SelectByGUID(GUID);
 
-            var logDelete = getLogDelete(classeAntigo.NFSeCampinas_RPSDeducaoID.ToString());
+            var logDelete = getLogDelete(classeAntigo?.NFSeCampinas_RPSDeducaoID.ToString());
 
             var query = $"DELETE FROM NFSeCampinas_RPSDeducao WHERE @GUID = GUID";
             this._cn.ComandoSQL.CommandText = query;
@@ -140,7 +140,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             }
 
             SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSDeducao classeAntigo = SelectByGUID(classe.GUID);
-			var logUpdate = getLogUpdate(classeAntigo, classe);
+			var logUpdate = classeAntigo == null ? "" : getLogUpdate(classeAntigo, classe);
 			
 			var query = @"
 						UPDATE NFSeCampinas_RPSDeducao SET 
