@@ -243,7 +243,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             if (datatable.recordsTotal == 0)
             {
 
-                sqlBuilder.AppendLine("DECLARE @QuantidadeTotal BIGINT = (SELECT COUNT_BIG(1) ");
+                sqlBuilder.AppendLine("DECLARE @QuantidadeTotal BIGINT = (SELECT COUNT_BIG(DISTINCT REM.NFSeCampinas_RPSRemessaID) ");
                 sqlBuilder.AppendLine(queryRetorno + "); ");
             }
 
