@@ -218,11 +218,11 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 				// Empty or NULL becomes '\0'; otherwise the first character after trimming is
 				// used, so " S" and "S " both give 'S'. The ID lookup instead uses char.Parse,
 				// which throws unless the text is exactly one character.
-				retorno.TipoRecolhimento = string.IsNullOrEmpty(dt.Rows[0]["TipoRecolhimento"]?.ToString()) ? '\0' : dt.Rows[0]["TipoRecolhimento"].ToString().Trim()[0];
+				retorno.TipoRecolhimento = string.IsNullOrWhiteSpace(dt.Rows[0]["TipoRecolhimento"]?.ToString()) ? '\0' : dt.Rows[0]["TipoRecolhimento"].ToString().Trim()[0];
 				retorno.MunicipioPrestacao = (long)dt.Rows[0]["MunicipioPrestacao"];
 				retorno.MunicipioPrestacaoDescricao = dt.Rows[0]["MunicipioPrestacaoDescricao"].ToString();
-				retorno.Operacao = string.IsNullOrEmpty(dt.Rows[0]["Operacao"]?.ToString()) ? '\0' : dt.Rows[0]["Operacao"].ToString().Trim()[0];
-				retorno.Tributacao = string.IsNullOrEmpty(dt.Rows[0]["Tributacao"]?.ToString()) ? '\0' : dt.Rows[0]["Tributacao"].ToString().Trim()[0];
+				retorno.Operacao = string.IsNullOrWhiteSpace(dt.Rows[0]["Operacao"]?.ToString()) ? '\0' : dt.Rows[0]["Operacao"].ToString().Trim()[0];
+				retorno.Tributacao = string.IsNullOrWhiteSpace(dt.Rows[0]["Tributacao"]?.ToString()) ? '\0' : dt.Rows[0]["Tributacao"].ToString().Trim()[0];
 				retorno.ValorPIS = (decimal)dt.Rows[0]["ValorPIS"];
 				retorno.ValorCOFINS = (decimal)dt.Rows[0]["ValorCOFINS"];
 				retorno.ValorINSS = (decimal)dt.Rows[0]["ValorINSS"];
@@ -241,7 +241,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 				retorno.DataEmissaoRPS = (DateTime)dt.Rows[0]["DataEmissaoRPS"];
 				// Same single-character rule as TipoRecolhimento: '\0' when empty, otherwise the
 				// first non-blank character.
-				retorno.SituacaoRPS = string.IsNullOrEmpty(dt.Rows[0]["SituacaoRPS"]?.ToString()) ? '\0' : dt.Rows[0]["SituacaoRPS"].ToString().Trim()[0];
+				retorno.SituacaoRPS = string.IsNullOrWhiteSpace(dt.Rows[0]["SituacaoRPS"]?.ToString()) ? '\0' : dt.Rows[0]["SituacaoRPS"].ToString().Trim()[0];
 				retorno.SerieRPSSubstituido = dt.Rows[0]["SerieRPSSubstituido"].ToString();
 				retorno.NumeroRPSSubstituido = (int)dt.Rows[0]["NumeroRPSSubstituido"];
 				retorno.NumeroNFSeSubstituida = (int)dt.Rows[0]["NumeroNFSeSubstituida"];
