@@ -73,11 +73,11 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
                         EmailTomador = item["EmailTomador"].ToString(),
                         CodigoAtividade = item["CodigoAtividade"].ToString(),
                         AliquotaAtividade = (decimal)item["AliquotaAtividade"],
-                        TipoRecolhimento = (char)item["TipoRecolhimento"],
+                        TipoRecolhimento = Convert.ToChar(item["TipoRecolhimento"].ToString()),
                         MunicipioPrestacao = (long)item["MunicipioPrestacao"],
                         MunicipioPrestacaoDescricao = item["MunicipioPrestacaoDescricao"].ToString(),
-                        Operacao = (char)item["Operacao"],
-                        Tributacao = (char)item["Tributacao"],
+                        Operacao = Convert.ToChar(item["Operacao"].ToString()),
+                        Tributacao = Convert.ToChar(item["Tributacao"].ToString()),
                         ValorPIS = (decimal)item["ValorPIS"],
                         ValorCOFINS = (decimal)item["ValorCOFINS"],
                         ValorINSS = (decimal)item["ValorINSS"],
@@ -93,7 +93,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
                         SerieRPS = item["SerieRPS"].ToString(),
                         NumeroRPS = (long)item["NumeroRPS"],
                         DataEmissaoRPS = (DateTime)item["DataEmissaoRPS"],
-                        SituacaoRPS = (char)item["SituacaoRPS"],
+                        SituacaoRPS = Convert.ToChar(item["SituacaoRPS"].ToString()),
                         SerieRPSSubstituido = item["SerieRPSSubstituido"].ToString(),
                         NumeroRPSSubstituido = (int)item["NumeroRPSSubstituido"],
                         NumeroNFSeSubstituida = (int)item["NumeroNFSeSubstituida"],
@@ -175,7 +175,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
                     NFSeCampinas_RPSRemessa.AliquotaAtividade = (decimal)item["AliquotaAtividade"];
                     // TipoRecolhimento goes through ToString and Convert.ToChar, which throws
                     // FormatException unless the column text is exactly one character;
-                    // SelectListByXYZ casts the same column straight to char.
+                    // SelectListByXYZ reads the same column the same way.
                     NFSeCampinas_RPSRemessa.TipoRecolhimento = Convert.ToChar(item["TipoRecolhimento"].ToString());
                     NFSeCampinas_RPSRemessa.MunicipioPrestacao = (long)item["MunicipioPrestacao"];
                     NFSeCampinas_RPSRemessa.MunicipioPrestacaoDescricao = item["MunicipioPrestacaoDescricao"].ToString();
