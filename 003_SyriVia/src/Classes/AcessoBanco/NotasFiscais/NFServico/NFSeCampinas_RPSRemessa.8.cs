@@ -24,22 +24,25 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             if (string.IsNullOrEmpty(Descricao))
                 Descricao = @"Envio da nota fiscal interrompido/parado pelo usuário. Caso a nota esteja correta, ela pode ser liberada novamente para envio.";
 
-            // Insere mensagem de erro e atualiza a nota
+            // Atualiza a nota e, somente se ela foi parada, insere mensagem de erro
             // Utiliza CadastroID se a coluna existir (DB novo), senão usa versão antiga
             string strQuery = $@"
-            IF COL_LENGTH('NFSeCampinas_RPSRemessaErrosRetorno', 'CadastroID') IS NOT NULL
-            BEGIN
-                INSERT INTO NFSeCampinas_RPSRemessaErrosRetorno (NFSeCampinas_RPSRemessaID, Descricao, NumeroLote, CadastroID) 
-                VALUES (@NFSeCampinas_RPSRemessaID, @Descricao, '0', @CadastroID)
-            END
-            ELSE
-            BEGIN
-                INSERT INTO NFSeCampinas_RPSRemessaErrosRetorno (NFSeCampinas_RPSRemessaID, Descricao, NumeroLote) 
-                VALUES (@NFSeCampinas_RPSRemessaID, @Descricao, '0')
-            END
-
             UPDATE NFSeCampinas_RPSRemessa SET ComErro = 1
-            WHERE GUID = @GUID AND Enviada = 0 and ComErro = 0";
+            WHERE GUID = @GUID AND Enviada = 0 and ComErro = 0
+
+            IF @@ROWCOUNT > 0
+            BEGIN
+                IF COL_LENGTH('NFSeCampinas_RPSRemessaErrosRetorno', 'CadastroID') IS NOT NULL
+                BEGIN
+                    INSERT INTO NFSeCampinas_RPSRemessaErrosRetorno (NFSeCampinas_RPSRemessaID, Descricao, NumeroLote, CadastroID) 
+                    VALUES (@NFSeCampinas_RPSRemessaID, @Descricao, '0', @CadastroID)
+                END
+                ELSE
+                BEGIN
+                    INSERT INTO NFSeCampinas_RPSRemessaErrosRetorno (NFSeCampinas_RPSRemessaID, Descricao, NumeroLote) 
+                    VALUES (@NFSeCampinas_RPSRemessaID, @Descricao, '0')
+                END
+            END";
 
             _cn.ComandoSQL.CommandText = strQuery;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
