@@ -37,7 +37,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             if (_userBO != null)
             {
                 var itemBD = SelectByGUID(GUID);
-                string logDelete = getLogDelete(itemBD.NFSeCampinas_RPSRemessaAlertasRetornoID.ToString());
+                string logDelete = getLogDelete(itemBD?.NFSeCampinas_RPSRemessaAlertasRetornoID.ToString());
 
                 string sql = $"DELETE FROM NFSeCampinas_RPSRemessaAlertasRetorno WHERE @GUID = GUID";
 
