@@ -32,7 +32,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             if (_userBO != null)
             {
                 var item = SelectByGUID(GUID);
-                var logtemp = getLogDelete(item.NFSeCampinas_RPSRemessa_ItensID.ToString());
+                var logtemp = getLogDelete(item?.NFSeCampinas_RPSRemessa_ItensID.ToString());
 
                 var sql = string.Format($"DELETE FROM NFSeCampinas_RPSRemessa_Itens WHERE @{nameof(GUID)} = GUID");
                 _cn.ComandoSQL.CommandText = sql;
@@ -152,7 +152,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
                 classe.DiscriminacaoServico = classe.DiscriminacaoServico == null ? null : StringUtils.NormalizeFiscalText(classe.DiscriminacaoServico, true);
                 var itemanterior = SelectByID(classe.NFSeCampinas_RPSRemessa_ItensID);
 
-                var logtemp = getLogUpdate(itemanterior, classe);
+                var logtemp = itemanterior == null ? "" : getLogUpdate(itemanterior, classe);
 
                 var sql = @"
 					UPDATE NFSeCampinas_RPSRemessa_Itens SET 
