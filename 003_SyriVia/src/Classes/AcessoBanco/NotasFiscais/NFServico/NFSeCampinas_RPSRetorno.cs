@@ -56,7 +56,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             // for IDTabela.
             Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRetorno oldDados = SelectByGUID(GUID);
 
-            string strLog = getLogDelete(oldDados.NFSeCampinas_RPSRetornoID.ToString());
+            string strLog = getLogDelete(oldDados?.NFSeCampinas_RPSRetornoID.ToString());
 
             string strSQL = string.Format(@"DELETE FROM NFSeCampinas_RPSRetorno WHERE @GUID = GUID");
 
@@ -175,7 +175,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             // them with the new ones.
             Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRetorno oldDados = SelectByGUID(classe.GUID);
 
-            string strLog = getLogUpdate(oldDados, classe);
+            string strLog = oldDados == null ? "" : getLogUpdate(oldDados, classe);
 
             string strSQL = @"
 						UPDATE NFSeCampinas_RPSRetorno SET 
