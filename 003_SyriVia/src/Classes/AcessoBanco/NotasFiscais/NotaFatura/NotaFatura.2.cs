@@ -98,6 +98,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
                             SELECT 1
                             FROM Municipios M
                             WHERE M.UFSigla = NF.UF
+                              AND M.MunicipioID = NF.MunicipioID
                               AND CONVERT(VARCHAR(20), M.Codigo) = @Municipio
                       ))
                       AND (@Descricao = '' OR EXISTS (
