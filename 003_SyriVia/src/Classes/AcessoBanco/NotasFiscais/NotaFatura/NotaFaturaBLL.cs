@@ -295,7 +295,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
                 objnotafatura.Cancelado = (bool)dtDados.Rows[0]["Cancelado"];
                 objnotafatura.DataCancelado = dtDados.Rows[0]["DataCancelado"].ToString() != "" ? (DateTime?)dtDados.Rows[0]["DataCancelado"] : null;
                 // Total is the item sum. For example, items 2 × 10.00 and 1 × 5.50 give 25.50.
-                objnotafatura.Total = (decimal)dtDados.Rows[0]["Total"];
+                objnotafatura.Total = dtDados.Rows[0]["Total"] is DBNull ? 0m : (decimal)dtDados.Rows[0]["Total"];
                 objnotafatura.CodigoMunicipio = dtDados.Rows[0]["CodigoMunicipio"].ToString();
 
                 return objnotafatura;
