@@ -33,7 +33,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             if (_userBO != null)
             {
                 var my_variable = SelectByGUID(GUID);
-                var StrLog = getLogDelete(my_variable.Descricao);
+                var StrLog = getLogDelete(my_variable?.Descricao);
                 string query = $@"DELETE FROM NotaFatura_Itens WHERE @GUID = GUID";
                 _cn.ComandoSQL.CommandText = query;
 
@@ -126,8 +126,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
         {
             if (_userBO != null)
             {
-                var OLD = SelectByGUID(classe.GUID.Value);
-                var StrLog = getLogUpdate(OLD, classe);
+                var OLD = classe.GUID.HasValue ? SelectByGUID(classe.GUID.Value) : null;
+                var StrLog = OLD == null ? "" : getLogUpdate(OLD, classe);
 
                 var query = $@"
 						UPDATE NotaFatura_Itens SET 
