@@ -758,7 +758,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565
 
         //B19-01 Grupo de Pagamento
 
-        public NFModelo5565_Pagamentos_Card CartaoCred { get; }
+        public NFModelo5565_Pagamentos_Card CartaoCred { get; set; }
 
         /// <summary>
         /// Nullable so "no integration type" stays distinct from 0 when written as "tpIntegra".
