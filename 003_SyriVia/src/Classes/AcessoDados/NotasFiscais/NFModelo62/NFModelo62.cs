@@ -124,9 +124,9 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62
 
         /// <summary>
         /// The checks run in priority order, and the first match wins. A pending cancellation or a
-        /// stopped submission hides every other state, including errors. "pendente" needs Cancelado
-        /// to hold false explicitly. When Cancelado is null on an unsent row with no error, the
-        /// result drops through to "enviada".
+        /// stopped submission hides every other state, including errors. "pendente" treats a null
+        /// Cancelado as not cancelled, so an unsent row with no error and Cancelado null is
+        /// reported as "pendente".
         /// </summary>
         public string Status
         {
@@ -140,7 +140,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62
                 {
                     return "envio parado";
                 }
-                else if (!enviada && !comErro && (cancelado.HasValue && !cancelado.Value))
+                else if (!enviada && !comErro && (!cancelado.HasValue || !cancelado.Value))
                 {
                     return "pendente";
                 }
