@@ -290,12 +290,11 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura
         }
 
         /// <summary>
-        /// Convert.ToDateTime on a null date returns DateTime.MinValue, so an invoice that was
-        /// never cancelled shows "01/01/0001 00:00:00" instead of an empty string.
+        /// A null date, as on an invoice that was never cancelled, shows an empty string.
         /// </summary>
         public string DataCancelada_Str
         {
-            get { return Convert.ToDateTime(dataCancelado).ToString("dd/MM/yyyy HH:mm:ss"); }
+            get { return dataCancelado.HasValue ? dataCancelado.Value.ToString("dd/MM/yyyy HH:mm:ss") : string.Empty; }
         }
 
         /// <summary>
