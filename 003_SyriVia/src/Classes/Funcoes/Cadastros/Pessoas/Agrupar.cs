@@ -145,6 +145,12 @@ namespace SyriVia.Classes.Funcoes.Cadastros.Pessoas
                     return (false, Error);
                 }
 
+                if (!vencimentoPagador.DataVencimento.HasValue || !vencimentoEmpresa.DataVencimento.HasValue)
+                {
+                    Error = "Não foi possível localizar as datas de vencimento para zerar os títulos.";
+                    return (false, Error);
+                }
+
                 // Runs only after the payer's values were updated, so the company's titles are
                 // zeroed only once their amounts have been carried over.
                 ZerouAgrupado = _dtContasReceber.ZerarAgrupadorClienteSync(
