@@ -88,7 +88,7 @@ namespace SyriVia.Classes.Funcoes.Certificados
                 "UPDATE dbo.ConfiguracoesCertificado SET Thumbprint = @New "
                 + "WHERE ConfiguracaoCertificadoID = @Id AND EmpresaID = @Empresa "
                 + "AND Thumbprint COLLATE Latin1_General_100_BIN2 = @Old "
-                + "AND Certificado COLLATE Latin1_General_100_BIN2 = @Subject "
+                + "AND ISNULL(Certificado, '') COLLATE Latin1_General_100_BIN2 = @Subject "
                 + "AND ISNULL(CNPJMatriz, '') COLLATE Latin1_General_100_BIN2 = @Matrix "
                 + "AND (Validade = @Expiration OR (Validade IS NULL AND @Expiration IS NULL)) "
                 + "AND ISNULL(ErroCertificado, '') COLLATE Latin1_General_100_BIN2 = @Error";
