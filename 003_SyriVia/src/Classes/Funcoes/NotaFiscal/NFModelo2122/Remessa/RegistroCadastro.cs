@@ -158,5 +158,10 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
                 return false;
             }
         }
+
+        public override int GetHashCode()
+        {
+            return (Cnpj_Cpf == null ? 0 : Cnpj_Cpf.GetHashCode()) ^ (NumeroTerminal == null ? 0 : NumeroTerminal.GetHashCode());
+        }
     }
 }
