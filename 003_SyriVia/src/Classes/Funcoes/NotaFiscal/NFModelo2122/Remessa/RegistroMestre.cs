@@ -70,7 +70,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
             else if (IE.ToUpper() == "ISENTO" || IE.ToUpper() == "ISENTA")
                 registroMestre.Append(Utils.GetString("ISENTO", 14));
             else
-                registroMestre.Append(Utils.GetString((Utils.FiltraNumeros(IE, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(IE, 1).ToString(), 14));
+                registroMestre.Append(Utils.GetString((Utils.FiltraNumeros(IE, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(IE), 14));
             // Hyphens in the name are replaced by spaces before truncation to 35 characters.
             registroMestre.Append(Utils.GetString(RazaoSocial.Replace("-", " "), 35));
             // UF is appended without padding, so it must already be exactly two characters or
@@ -142,7 +142,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
                 else if (IE.ToUpper() == "ISENTO" || IE.ToUpper() == "ISENTA")
                     ie = Utils.GetString("ISENTO", 14);
                 else
-                    ie = Utils.GetString((Utils.FiltraNumeros(IE, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(IE, 1).ToString(), 14);
+                    ie = Utils.GetString((Utils.FiltraNumeros(IE, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(IE), 14);
 
                 string telefone;
 
