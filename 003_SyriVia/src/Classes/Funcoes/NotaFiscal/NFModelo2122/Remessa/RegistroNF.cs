@@ -150,10 +150,10 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
         {
             try
             {
-                // The street number keeps only the value from GetSubStringLetrasCarac; every "00"
-                // becomes "01" and a lone "0" becomes "01".
-                string numero = Utils.GetSubStringLetrasCarac(nota.Numero).Replace("00", "01");
-                if (numero == "0") numero = numero.Replace("0", "01");
+                // The street number keeps only the value from GetSubStringLetrasCarac; a number
+                // made only of zeros becomes "01".
+                string numero = Utils.GetSubStringLetrasCarac(nota.Numero);
+                if (!string.IsNullOrEmpty(numero) && numero.Trim('0').Length == 0) numero = "01";
 
                 string serie = Utils.contemLetras(nota.Serie) ? Utils.GetString(nota.Serie, 3) : Utils.GetNumeros(int.Parse(nota.Serie), 3);
 
