@@ -210,8 +210,7 @@ public class Alterar_NFModelo5565
         _lastDiagnostic = string.Empty;
         var result = false;
 
-        // A null item list is treated as empty in this pass only. The save loop below iterates the
-        // field directly.
+        // A null item list is treated as empty in this pass and in the save loop below.
         foreach (var item in nFModelo5565_Itens ?? new List<NFModelo5565_Itens>())
         {
             if (!HasCombustivelPayload(item))
@@ -249,7 +248,7 @@ public class Alterar_NFModelo5565
             var nfModelo5565_Itens = new Banco.NFModelo5565_Itens(_userBO);
             var nfModelo5565_Itens_Combustivel = new Banco.NFModelo5565_itens_Combustivel(_userBO);
             var nfModelo5565_Itens_Imposto_Importacao = new Banco.NFModelo5565_itens_Imposto_Importacao(_userBO);
-            foreach (var itemOrigem in nFModelo5565_Itens)
+            foreach (var itemOrigem in nFModelo5565_Itens ?? new List<NFModelo5565_Itens>())
             {
                 // Only the listed fields are copied into the row sent to the item update. Fuel and
                 // import data on the source item are saved separately below.
