@@ -96,12 +96,15 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
 
             SyriVia.Classes.AcessoDados.Cadastros.ProdutosModelo5565 produto = _produto;
             SyriVia.Classes.AcessoBanco.Cadastros.CategoriaICMSModelo5565_UFs bcategoriaicmsufs = new SyriVia.Classes.AcessoBanco.Cadastros.CategoriaICMSModelo5565_UFs(_usuario);
-            SyriVia.Classes.AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs catIcms_Emitente = bcategoriaicmsufs.SelectByCategoriaICMSID_UF(produto.ICMSCategoriaID, uf_emitente);
-            SyriVia.Classes.AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs catIcms_Destinatario = bcategoriaicmsufs.SelectByCategoriaICMSID_UF(produto.ICMSCategoriaID, uf_destinatario);
+            SyriVia.Classes.AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs catIcms_Emitente = produto != null ? bcategoriaicmsufs.SelectByCategoriaICMSID_UF(produto.ICMSCategoriaID, uf_emitente) : null;
+            SyriVia.Classes.AcessoDados.Cadastros.CategoriaICMSModelo5565_UFs catIcms_Destinatario = produto != null ? bcategoriaicmsufs.SelectByCategoriaICMSID_UF(produto.ICMSCategoriaID, uf_destinatario) : null;
             SyriVia.Classes.AcessoDados.Cadastros.NATOP natop = this._natop;
 
-            this._AliqICMSAutomaticoInterEstadual = natop.ICMS_Calc_INTerestadual;
-            this._naoSujeitoaIPI = !natop.IPI_Sujeito;
+            if (natop != null)
+            {
+                this._AliqICMSAutomaticoInterEstadual = natop.ICMS_Calc_INTerestadual;
+                this._naoSujeitoaIPI = !natop.IPI_Sujeito;
+            }
             this._quantidade = quantidade;
             this._valor_unitario = valor_unitario;
             this._uf_emitente = uf_emitente;
@@ -421,14 +424,6 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
 
             if (catIbsUf != null)
             {
-                // Deferral is taken from the state value before the reduction below changes it.
-                // For example, 10.00 at a 40 deferral gives 4.00.
-                if (catIbsUf.UsaDiferimentoIBSUF && catIbsUf.DiferimentoIBSUF > 0)
-                {
-                    IBSCBS.IBSUF_PercDif = RoundPerc(catIbsUf.DiferimentoIBSUF);
-                    IBSCBS.IBSUF_Dif = RoundMoney(IBSCBS.ValorIBSUF * (IBSCBS.IBSUF_PercDif / 100m));
-                }
-
                 if ((catIbsUf.UsaReducaoIBSUF || catIbsUf.UsaDevTribIBSUF) && catIbsUf.ReducaoAliquotaIBSUF > 0)
                 {
                     IBSCBS.IBSUF_PercRed = RoundPerc(catIbsUf.ReducaoAliquotaIBSUF);
@@ -437,6 +432,14 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     // and rate are used here.
                     var aliqIbsUfEfetiva = IBSCBS.AliqIBSUF * (1m - (IBSCBS.IBSUF_PercRed / 100m));
                     IBSCBS.ValorIBSUF = RoundMoney(IBSCBS.BaseCalculo * (aliqIbsUfEfetiva / 100m));
+                }
+
+                // Deferral is taken from the state value after the reduction above.
+                // For example, 10.00 at a 40 deferral gives 4.00.
+                if (catIbsUf.UsaDiferimentoIBSUF && catIbsUf.DiferimentoIBSUF > 0)
+                {
+                    IBSCBS.IBSUF_PercDif = RoundPerc(catIbsUf.DiferimentoIBSUF);
+                    IBSCBS.IBSUF_Dif = RoundMoney(IBSCBS.ValorIBSUF * (IBSCBS.IBSUF_PercDif / 100m));
                 }
             }
 
@@ -450,19 +453,19 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                 }
             }
 
-            // As with the state part, the CBS deferral is worked out on the value before any
-            // reduction.
-            if (categoria.UsaDiferimentoCBS && categoria.DiferimentoCBS > 0)
-            {
-                IBSCBS.CBS_PercDif = RoundPerc(categoria.DiferimentoCBS);
-                IBSCBS.CBS_Dif = RoundMoney(IBSCBS.ValorCBS * (IBSCBS.CBS_PercDif / 100m));
-            }
-
             if ((categoria.UsaReducaoCBS || categoria.UsaDevTribCBS) && categoria.ReducaoAliquotaCBS > 0)
             {
                 IBSCBS.CBS_PercRed = RoundPerc(categoria.ReducaoAliquotaCBS);
                 var aliqCbsEfetiva = IBSCBS.AliqCBS * (1m - (IBSCBS.CBS_PercRed / 100m));
                 IBSCBS.ValorCBS = RoundMoney(IBSCBS.BaseCalculo * (aliqCbsEfetiva / 100m));
+            }
+
+            // As with the state part, the CBS deferral is worked out on the value after any
+            // reduction.
+            if (categoria.UsaDiferimentoCBS && categoria.DiferimentoCBS > 0)
+            {
+                IBSCBS.CBS_PercDif = RoundPerc(categoria.DiferimentoCBS);
+                IBSCBS.CBS_Dif = RoundMoney(IBSCBS.ValorCBS * (IBSCBS.CBS_PercDif / 100m));
             }
 
             // The presumed credit uses the unrounded base. A null percentage counts as zero in the
