@@ -193,7 +193,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                         etapa = "Insert_NFModelo5565_Emitente";
                         _nfModelo5565_Emitente.NotaFiscalID = _setNFe.NotaFiscalID;
                         _sucesso = _setNFe.Insert_NFModelo5565_Emitente(_nfModelo5565_Emitente);
-                        if (!_sucesso) { EnsureDiagnosticForFailure(etapa); return false; }
+                        if (!_sucesso) return DesfazerNotaAposFalha(etapa);
                     }
 
                     if (_sucesso)
@@ -201,7 +201,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                         etapa = "Insert_NFModelo5565_Destinatario";
                         _nfModelo5565_Destinatario.NotaFiscalID = _setNFe.NotaFiscalID;
                         _sucesso = _setNFe.Insert_NFModelo5565_Destinatario(_nfModelo5565_Destinatario);
-                        if (!_sucesso) { EnsureDiagnosticForFailure(etapa); return false; }
+                        if (!_sucesso) return DesfazerNotaAposFalha(etapa);
                     }
 
                     if (_sucesso && _nfModelo5565_Transporte != null)
@@ -209,7 +209,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                         etapa = "Insert_NFModelo5565_Transporte";
                         _nfModelo5565_Transporte.NotaFiscalID = _setNFe.NotaFiscalID;
                         _sucesso = _setNFe.Insert_NFModelo5565_Transporte(_nfModelo5565_Transporte);
-                        if (!_sucesso) { EnsureDiagnosticForFailure(etapa); return false; }
+                        if (!_sucesso) return DesfazerNotaAposFalha(etapa);
                     }
 
                     if (_sucesso)
@@ -229,14 +229,14 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                             _sucesso = SetNFModelo5565_Itens();
                         }
 
-                        if (!_sucesso) { EnsureDiagnosticForFailure(etapa); return false; }
+                        if (!_sucesso) return DesfazerNotaAposFalha(etapa);
                     }
 
                     if (_sucesso)
                     {
                         etapa = "SetNFModelo5565_Totais";
                         _sucesso = SetNFModelo5565_Totais();
-                        if (!_sucesso) { EnsureDiagnosticForFailure(etapa); return false; }
+                        if (!_sucesso) return DesfazerNotaAposFalha(etapa);
                     }
 
                     // Billing, payments, referenced notes and authorization parties ignore their
@@ -251,7 +251,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     SetNFModelo5565_GrupoAutorizacao();
                     etapa = "SetNFModelo5565_ResponsavelTecnico";
                     _sucesso = SetNFModelo5565_ResponsavelTecnico();
-                    if (!_sucesso) { EnsureDiagnosticForFailure(etapa); return false; }
+                    if (!_sucesso) return DesfazerNotaAposFalha(etapa);
                     etapa = "SetNFModelo5565_Observacoes_Skipped";
                 }
 
@@ -293,6 +293,22 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
             _lastDiagnostic = string.IsNullOrWhiteSpace(_setNFe.LastMessage)
                 ? etapa + ": returned false"
                 : etapa + ": " + _setNFe.LastMessage;
+        }
+
+        private bool DesfazerNotaAposFalha(string etapa)
+        {
+            EnsureDiagnosticForFailure(etapa);
+            try
+            {
+                if (_nfModelo5565 != null && _nfModelo5565.GUID.HasValue && _nfModelo5565.GUID.Value != Guid.Empty)
+                    _setNFe.Delete(_nfModelo5565.GUID.Value, _userBO);
+            }
+            catch (Exception deleteEx)
+            {
+                _lastDiagnostic = _lastDiagnostic + " | delete: " + deleteEx.GetType().Name + ": " + deleteEx.Message;
+            }
+
+            return false;
         }
 
         private ProdutosModelo5565 GetProduto(long produtoId)
@@ -795,8 +811,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                                                                _nfModelo5565_Destinatario.UF,
                                                                _nfModelo5565_Emitente.UF,
                                                                _nfModelo5565.ConsumidorFinal,
-                                                               _pessoa.TipoEmpresa.Equals("F"),
-                                                               _pessoa.IERG,
+                                                               _pessoa?.TipoEmpresa.Equals("F") ?? true,
+                                                               _IERG,
                                                                item.CompoeTotalNF,
                                                                destinatarioIcmsContribuinte,
                                                                _userBO,
@@ -824,6 +840,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                 item.Descricao = NormalizarDescricaoItem(item.Codigo, item.Descricao);
 
                 _sucesso = _setNFe.Insert_NFModelo5565_Itens(item);
+                if (!_sucesso)
+                    return false;
                 if (_sucesso && _setNFe.NFItenID != 0)
                 {
                     SetNFModelo5565_Itens_IBSCBS(item.Itens_IBSCBS, _setNFe.NFItenID);
@@ -833,7 +851,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     {
                         // Interstate destination ICMS is written only when the recipient's IE
                         // indicator is not 1.
-                        if (_pessoa.IndicadorIE != 1)
+                        if (ind_ie_dest != 1)
                             SetNFModelo5565_Itens_ICMS_InterEstaduais(impostos, _setNFe.NFItenID);
                     }
 
@@ -867,7 +885,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
             }
 
             // Same rule as the import path: an empty item list returns false. An item whose insert
-            // fails is skipped silently and the loop goes on.
+            // fails stops the loop and returns false.
             return !firstItem;
         }
 
