@@ -38,9 +38,9 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
             int codigoPais = CodigoObrigatorio(empresa.CodigoPais, "país");
             Obrigatorio(empresa.NomeMunicipio, "nome do município");
             Obrigatorio(empresa.NomePais, "nome do país");
-            // CNPJ and CEP are checked after removing non-digits, so punctuation alone still
-            // counts as missing.
-            Obrigatorio(Digitos(empresa.CNPJ), "CNPJ");
+            // CNPJ is checked after removing everything but letters and digits, and CEP after
+            // removing non-digits, so punctuation alone still counts as missing.
+            Obrigatorio(Utils.NormalizarDocumentoAlfanumerico(empresa.CNPJ), "CNPJ");
             Obrigatorio(empresa.RazaoSocial, "razão social");
             Obrigatorio(empresa.Logradouro, "logradouro");
             Obrigatorio(empresa.Numero, "número do endereço");
@@ -52,7 +52,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
             // rejected.
             _dados = new NFModelo62_Emitente
             {
-                CNPJCPF = Limitar(Digitos(empresa.CNPJ), 20),
+                CNPJCPF = Limitar(Utils.NormalizarDocumentoAlfanumerico(empresa.CNPJ), 20),
                 Razao = Limitar(empresa.RazaoSocial, 60),
                 NomeFantasia = Limitar(empresa.NomeFantasia, 60),
                 IE = Limitar(Digitos(empresa.IE), 15),
