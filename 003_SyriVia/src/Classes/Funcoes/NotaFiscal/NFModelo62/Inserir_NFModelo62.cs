@@ -824,6 +824,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                     ValorUnit = calc.ValorUnitario,
                     QuantidadeFat = calc.Quantidade,
                     Desconto = calc.Desconto,
+                    Outro = item.Outro,
                     ValorTotal = calc.ValorTotal,
                     Codigo = _servico62.Codigo,
                     CNPJLD = string.IsNullOrWhiteSpace(item.CNPJLD) ? null : Utils.FiltraNumeros(item.CNPJLD),
@@ -858,8 +859,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                 if (NFItenID > 0)
                 {
                     TotalDesconto += nfModelo62_Itens.Desconto;
-                    // Outro is read from the newly built item, where this object initializer never
-                    // sets it.
+                    // Outro is read from the newly built item, which copies it from the source item.
                     TotalOUTRO += nfModelo62_Itens.Outro;
                     TotalTotal_NF += nfModelo62_Itens.ValorTotal;
                     // ValorTotal feeds three totals identically, so Total_NF, Total_Servico and
@@ -873,9 +873,11 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                         set_NFModelo62_Itens_ICMS(NFItenID, nfModelo62_Itens, calc);
                     }
 
-                    // PIS/COFINS rows are written even when the ICMS insert just failed, and their
-                    // own result replaces _retorno.
-                    set_NFModelo62_PIS_COFINS(NFItenID, nfModelo62_Itens, calc);
+                    // PIS/COFINS rows are written only while no earlier sub-step has failed.
+                    if (_retorno)
+                    {
+                        set_NFModelo62_PIS_COFINS(NFItenID, nfModelo62_Itens, calc);
+                    }
 
                     if (servicoComIcms && _retorno)
                     {
@@ -887,17 +889,28 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                         set_NFModelo62_Itens_RetTrib(item, nfModelo62_Itens);
                     }
 
-                    // DICI and the calculated IBS/CBS run without checking _retorno, so a success
-                    // here can overwrite an earlier failure flag.
-                    set_NFModelo62_Itens_DICI(item, NFItenID, _servico62);
+                    // DICI and the calculated IBS/CBS run only while _retorno is still true, so an
+                    // earlier failure flag is kept.
+                    if (_retorno)
+                    {
+                        set_NFModelo62_Itens_DICI(item, NFItenID, _servico62);
+                    }
 
-                    set_NFModelo62_Itens_IBSCBS(NFItenID, calc);
+                    if (_retorno)
+                    {
+                        set_NFModelo62_Itens_IBSCBS(NFItenID, calc);
+                    }
 
                     // The caller-supplied IBS/CBS row is used only when the calculator produced
                     // none and IBS/CBS isn't omitted for the regime.
-                    if (!DeveOmitirIbsCbs() && calc.IBSCBS == null)
+                    if (_retorno && !DeveOmitirIbsCbs() && calc.IBSCBS == null)
                     {
                         set_NFModelo62_Itens_IBSCBS(item.Itens_IBSCBS, NFItenID);
+                    }
+
+                    if (!_retorno)
+                    {
+                        return;
                     }
                 }
             }
@@ -1151,12 +1164,17 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
             nfItens_PIS.Valor = calc.ValorPIS;
             nfItens_PIS.CST = _natop62.PIS_CST;
 
-            // A failed PIS insert sets no message, and the COFINS insert that follows overwrites
-            // _retorno, so a PIS failure is lost when COFINS succeeds.
+            // A failed PIS insert stops before the COFINS row, and Inserir then fills Erro from
+            // the data layer's last message.
             _retorno = _dtNFModelo62SetNFe.Insert_NFModelo62_itens_PIS_COFINS(nfItens_PIS, _usuario);
             if (_retorno)
             { 
                 TotalPIS += nfItens_PIS.Valor;
+            }
+
+            if (!_retorno)
+            {
+                return;
             }
 
             nfItens_COFINS.NFItenID = _NFItenID;
