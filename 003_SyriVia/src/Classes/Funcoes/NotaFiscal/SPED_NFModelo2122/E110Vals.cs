@@ -75,8 +75,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo2122
 						// minus the prior carried credit. Example: 1000 debits, 300 credits, 200
 						// prior credit gives 500.
 						VlSldApurado =
-								(VlTotDebitos + VlAjDebitos + VlTotAjDebitos + VlEstornosDeb)
-								- (VlTotCreditos + VlAjCreditos + VlTotAjCreditos + VlEstornosCred)
+								(VlTotDebitos + VlAjDebitos + VlTotAjDebitos + VlEstornosCred)
+								- (VlTotCreditos + VlAjCreditos + VlTotAjCreditos + VlEstornosDeb)
 								- VlSldCredorAnt;
 
 						// A negative result means nothing is payable and the absolute value
