@@ -44,11 +44,11 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
 
             var caminhoRelativoOs = relativo.Replace('/', Path.DirectorySeparatorChar);
             var candidato = Path.GetFullPath(Path.Combine(contentRootPath, caminhoRelativoOs));
-            var pastaPermitida = Path.GetFullPath(Path.Combine(contentRootPath, "Files"));
+            var pastaPermitida = Path.GetFullPath(Path.Combine(contentRootPath, "Files")) + Path.DirectorySeparatorChar;
 
             // The check runs on the resolved path, so "Files/../x" fails here even though it
-            // passed the prefix test above; the prefix test also accepts a sibling folder whose
-            // name starts with "Files".
+            // passed the prefix test above; the allowed folder ends with a separator, so a sibling
+            // folder whose name starts with "Files" fails too.
             if (!candidato.StartsWith(pastaPermitida, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
