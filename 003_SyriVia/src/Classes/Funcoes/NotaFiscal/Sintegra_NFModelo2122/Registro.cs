@@ -206,7 +206,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122
             {
                 // Invoices are linked to the new file only after the insert succeeds, so a failed
                 // save leaves them unlinked.
-                _dtNota.Update_NFModelo2122_Importada_SintegraID(_idsNota, _sintegraID, eStatus.Normal);
+                _dtNota.Update_NFModelo2122_Importada_SintegraID(_idsNota, _sintegraID, _status);
             }
 
             return _sintegraID;
