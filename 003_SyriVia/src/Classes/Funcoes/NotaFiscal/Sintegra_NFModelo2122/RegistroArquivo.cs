@@ -112,9 +112,10 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122
 
                 destino.Append("11");
                 destino.Append(Utils.GetString(_empresa.Logradouro, 34));
-                // "00" becomes "01" first, then each remaining '0' becomes "01". For example "0"
-                // gives "01" and "100" gives "10101".
-                destino.Append(Utils.GetNumeros(Utils.GetSubStringLetrasCarac(_empresa.Numero).Replace("00", "01").Replace("0", "01"), 5));
+                // A number made only of zeros becomes "01". For example "0" gives "01" and "100"
+                // stays "100".
+                string numero = Utils.GetSubStringLetrasCarac(_empresa.Numero);
+                destino.Append(Utils.GetNumeros((numero.Length > 0 && numero.Trim('0').Length == 0) ? "01" : numero, 5));
                 destino.Append(Utils.GetString(_empresa.Complemento, 22));
                 destino.Append(Utils.GetString(_empresa.Bairro, 15));
                 destino.Append(Utils.GetNumeros(_empresa.CEP, 8));
