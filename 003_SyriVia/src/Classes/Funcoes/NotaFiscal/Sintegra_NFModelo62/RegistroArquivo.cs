@@ -130,10 +130,10 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
                 sb.Append(Utils.GetString(
                     GetEmpresaString("Logradouro", "Endereco", "EnderecoLogradouro").Trim(), 34));
 
-                // Número (5)
-                sb.Append(Utils.GetNumeros(Utils.GetSubStringLetrasCarac(
-                    GetEmpresaString("Numero", "EnderecoNumero", "NumeroEndereco"))
-                        .Replace("00", "01").Replace("0", "01"), 5));
+                // Número (5); a number made only of zeros becomes "01".
+                string numero = Utils.GetSubStringLetrasCarac(
+                    GetEmpresaString("Numero", "EnderecoNumero", "NumeroEndereco"));
+                sb.Append(Utils.GetNumeros((numero.Length > 0 && numero.Trim('0').Length == 0) ? "01" : numero, 5));
 
                 // Complemento (22)
                 sb.Append(Utils.GetString(
