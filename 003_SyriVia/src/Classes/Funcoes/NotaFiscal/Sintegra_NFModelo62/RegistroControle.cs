@@ -294,7 +294,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
 			{
 				// Linking runs only after the insert succeeds, so invoices are never tied to a
 				// report that was not saved.
-				_dtNota.Update_NFModelo62_SintegraID(_idsNota, _sintegraID, eStatus.Normal);
+				_dtNota.Update_NFModelo62_SintegraID(_idsNota, _sintegraID, _status);
 			}
 
 			return _sintegraID;
