@@ -106,7 +106,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122.Modelos
 		{
 			// Only blank lines (double CRLF) are turned into breaks here; single CRLFs survive
 			// until after wrapping, so the inserted line ends count toward the 135-character wrap.
-			string obsItem = WebUtility.HtmlEncode(_item.Observacao).Replace("\r\n\r\n", "<br />");
+			string obsItem = WebUtility.HtmlEncode(_item.Observacao ?? "").Replace("\r\n\r\n", "<br />");
 			// Layouts 2 and 4 wrap the note at 135 characters; other layouts keep the lines as
 			// typed.
 			if (_config2122.ModeloImpressao == 2 || _config2122.ModeloImpressao == 4)
