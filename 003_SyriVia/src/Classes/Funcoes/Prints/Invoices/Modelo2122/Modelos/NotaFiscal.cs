@@ -146,12 +146,12 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122.Modelos
 					{
 						CreateInvoiceItemsModel_2(itensValor, item);
 						resultItens.Append(GetItemsModel_2(itensValor.Produto, itensValor.Valortotal, itensValor.BC, itensValor.Aliquota, styleItems));
-						// The discount row is added after the item row and uses the same
-						// accumulator, so the discount text is added under the item data with <br
-						// />.
+						// The discount row is added after the item row with a fresh accumulator,
+						// so the discount lines form their own row, joined with <br />.
 						if (item.Desconto > 0 || item.DescontoIncondicional > 0)
 						{
 							styleItems = "td-item-middle";
+							itensValor = new Itens_Modelos();
 							CreateInvoiceItemsDiscountModel_2(itensValor, item);
 							resultItens.Append(GetItemsModel_2(itensValor.Produto, itensValor.Valortotal, itensValor.BC, itensValor.Aliquota, styleItems));
 						}
@@ -163,6 +163,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122.Modelos
 						if (item.Desconto > 0 || item.DescontoIncondicional > 0)
 						{
 							styleItems = "td-item-middle";
+							itensValor = new Itens_Modelos();
 							CreateInvoiceItemsDiscountModel_4(itensValor, item);
 							resultItens.Append(GetItemsModel_4(itensValor.Produto, itensValor.Qtd, itensValor.ValorUnit, itensValor.Valortotal, itensValor.BC, itensValor.Aliquota, styleItems));
 						}
@@ -342,8 +343,8 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122.Modelos
 					"<br />&nbsp;" + WebUtility.HtmlEncode(item.Descricao));
 			itensValor.ValorUnit +=
 				(string.IsNullOrEmpty(itensValor.ValorUnit) ?
-					"&nbsp;" + ((item.ValorUnit + (item.Desconto + item.DescontoIncondicional) / item.QtdeFornecida)).ToString("#,##0.#0") :
-					"<br />&nbsp;" + ((item.ValorUnit + (item.Desconto + item.DescontoIncondicional) / item.QtdeFornecida)).ToString("#,##0.#0"));
+					"&nbsp;" + (item.QtdeFornecida == 0 ? item.ValorUnit : (item.ValorUnit + (item.Desconto + item.DescontoIncondicional) / item.QtdeFornecida)).ToString("#,##0.#0") :
+					"<br />&nbsp;" + (item.QtdeFornecida == 0 ? item.ValorUnit : (item.ValorUnit + (item.Desconto + item.DescontoIncondicional) / item.QtdeFornecida)).ToString("#,##0.#0"));
 			// The contracted quantity is shown, while the value columns use the supplied quantity.
 			itensValor.Qtd +=
 				(string.IsNullOrEmpty(itensValor.Qtd) ?
