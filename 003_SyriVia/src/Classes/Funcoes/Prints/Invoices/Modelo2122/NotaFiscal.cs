@@ -403,9 +403,9 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                 countReal++;
 
                 // The first page holds the summary block too, so it takes only 5 items. Later
-                // pages take 7. For 12 items, page 1 closes at 5 and page 2 at 7, which is the
-                // last item, so pagina stays 2.
-                if (((pagina == 1) && c == 5) || ((pagina != 1) && c == 7))
+                // pages take 7. For 12 items, page 1 closes at 5, and page 2 holds the last 7
+                // items and is emitted after the loop with the total row.
+                if ((((pagina == 1) && c == 5) || ((pagina != 1) && c == 7)) && countReal < _listaItens.Count)
                 {
                     string b = string.Format(@"{2}
 					 <table class='pagina-" + pagina + @"'>
@@ -424,8 +424,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
             }
 
             // The total row is always appended after the loop. The final block below therefore
-            // always runs, even when the last page was closed exactly inside the loop. In that
-            // case the total row is emitted on its own, under the same page number.
+            // always runs, and it emits the last page, which the loop never closes.
             html.AppendLine(GetHTMLDetailsTotalItensListItem(_listaItens));
 
             if (!string.IsNullOrEmpty(html.ToString()))
@@ -511,7 +510,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
             // Encoding happens before wrapping, so entities such as &amp; count toward the line
             // width. Blank-line pairs become a single <br /> before wrapping, so they are not
             // split.
-            string observacao = WebUtility.HtmlEncode(_item.Observacao).Replace("\r\n\r\n", "<br />");
+            string observacao = WebUtility.HtmlEncode(_item.Observacao ?? "").Replace("\r\n\r\n", "<br />");
 
             // The wrap width depends on the model: 135 characters for models 2 and 4, 115 for the
             // others. A value outside 1–6 leaves the text unwrapped.
@@ -823,7 +822,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     if (j <= itensporpagina)
                     {
                         i++;
-                        listahtml.AppendFormat(
+                        listahtml.Append(
                             GetHTMLItens(
                                             i.ToString(),
                                             WebUtility.HtmlEncode(item.Descricao),
@@ -852,7 +851,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                             if (j <= itensporpagina)
                             {
                                 i++;
-                                listahtml.AppendFormat(
+                                listahtml.Append(
                                     GetHTMLItens(
                                                     "",
                                                     "Desconto Condicional: (" + WebUtility.HtmlEncode(item.Descricao) + ")",
@@ -879,7 +878,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                             if (j <= itensporpagina)
                             {
                                 i++;
-                                listahtml.AppendFormat(
+                                listahtml.Append(
                                     GetHTMLItens(
                                             "",
                                             "Desconto Incondicional: (" + WebUtility.HtmlEncode(item.Descricao) + ")",
@@ -1143,7 +1142,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     if (contITensPorPag <= itensporpagina)
                     {
                         contITens++;
-                        listaItensPag.AppendFormat(
+                        listaItensPag.Append(
                             GetHTMLItens_Model3(
                                                 contITens.ToString(),
                                                 WebUtility.HtmlEncode(item.Descricao),
@@ -1172,7 +1171,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                             if (contITensPorPag <= itensporpagina)
                             {
                                 contITens++;
-                                listaItensPag.AppendFormat(
+                                listaItensPag.Append(
                                     GetHTMLItens_Model3(
                                                     "",
                                                     "Desconto Condicional: (" + WebUtility.HtmlEncode(item.Descricao) + ")",
@@ -1200,7 +1199,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                             if (contITensPorPag <= itensporpagina)
                             {
                                 contITens++;
-                                listaItensPag.AppendFormat(
+                                listaItensPag.Append(
                                     GetHTMLItens_Model3(
                                                     "",
                                                     "Desconto Incondicional: (" + WebUtility.HtmlEncode(item.Descricao) + ")",
@@ -1466,7 +1465,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     if (contITensPorPag <= itensporpagina)
                     {
                         contITens++;
-                        listaItensPag.AppendFormat(
+                        listaItensPag.Append(
                             GetHTMLItens_Model5(
                                                 contITens.ToString(),
                                                 WebUtility.HtmlEncode(item.Descricao),
@@ -1494,7 +1493,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                             if (contITensPorPag <= itensporpagina)
                             {
                                 contITens++;
-                                listaItensPag.AppendFormat(
+                                listaItensPag.Append(
                                     GetHTMLItens_Model5(
                                                     "",
                                                     "Desconto Condicional: (" + WebUtility.HtmlEncode(item.Descricao) + ")",
@@ -1523,7 +1522,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                             if (contITensPorPag <= itensporpagina)
                             {
                                 contITens++;
-                                listaItensPag.AppendFormat(
+                                listaItensPag.Append(
                                     GetHTMLItens_Model5(
                                                     "",
                                                     "Desconto Incondicional: (" + WebUtility.HtmlEncode(item.Descricao) + ")",
@@ -1797,7 +1796,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     if (contITensPorPag <= itensporpagina)
                     {
                         contITens++;
-                        listaItensPag.AppendFormat(
+                        listaItensPag.Append(
                             GetHTMLItens_Model6(
                                                 contITens.ToString(),
                                                 WebUtility.HtmlEncode(item.Descricao),
@@ -1829,7 +1828,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                             if (contITensPorPag <= itensporpagina)
                             {
                                 contITens++;
-                                listaItensPag.AppendFormat(
+                                listaItensPag.Append(
                                     GetHTMLItens_Model6(
                                                     "",
                                                     "Desconto Condicional: (" + WebUtility.HtmlEncode(item.Descricao) + ")",
@@ -1862,7 +1861,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                             if (contITensPorPag <= itensporpagina)
                             {
                                 contITens++;
-                                listaItensPag.AppendFormat(
+                                listaItensPag.Append(
                                     GetHTMLItens_Model6(
                                                     "",
                                                     "Desconto Incondicional: (" + WebUtility.HtmlEncode(item.Descricao) + ")",
