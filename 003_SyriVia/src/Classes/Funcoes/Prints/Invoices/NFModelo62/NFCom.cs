@@ -588,7 +588,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
                 {
                     valor_icms_fcp_tot = bc_icms_tot = aliq_icms_fcp_tot = 0;
                 }
-                itensPagina.AppendFormat(
+                itensPagina.Append(
                     GetHTMLItensItem(
                         descricao,
                         cfop,
