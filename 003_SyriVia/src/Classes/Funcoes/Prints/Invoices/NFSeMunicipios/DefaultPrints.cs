@@ -191,12 +191,12 @@ public class DefaultPrints
             .Replace("[EXIGENCIAISSQN]", "Exigível")
             .Replace("[MUNICIPIOISSQN]", (_empresa.NomeMunicipio + "-" + _empresa.UF).ToUpper())
             .Replace("[RESPONSAVELRECOLHIMENTOISSQN]", _item.TipoRecolhimento == 'A' ? "PRESTADOR DO SERVIÇO" : "TOMADOR")
-            .Replace("[VALORISSQN_RET]", (_n.ValorServicos * (_item.AliquotaAtividade / 100m)).ToString("C", pt))
+            .Replace("[VALORISSQN_RET]", (_item.TipoRecolhimento == 'A' ? 0m : _n.ValorServicos * (_item.AliquotaAtividade / 100m)).ToString("C", pt))
             // campos opcionais
             .Replace("[DESCONTONFSE]", 0m.ToString("C", pt))
             .Replace("[OUTRASRETENCOES]", 0m.ToString("C", pt))
             .Replace("[CALCULOISSQN]", _n.ValorServicos.ToString("C", pt))
-            .Replace("[RETENCOESTOTAL]", (_n.ValorServicos * (_item.AliquotaAtividade / 100m)).ToString("C", pt))
+            .Replace("[RETENCOESTOTAL]", (_item.TipoRecolhimento == 'A' ? 0m : _n.ValorServicos * (_item.AliquotaAtividade / 100m)).ToString("C", pt))
             .Replace("[DESCONTOINCONDICIONADO]", 0m.ToString("C", pt))
             .Replace("[DESCONTOCONDICIONADO]", 0m.ToString("C", pt))
             // Outras informações
