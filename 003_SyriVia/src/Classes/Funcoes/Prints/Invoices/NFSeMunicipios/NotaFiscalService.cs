@@ -211,13 +211,14 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFSeMunicipios
         }
 
         /// <summary>
-        /// Values may be stored as pt-BR currency text or invariant numbers, so pt-BR is tried
-        /// first. For example, "1.234,56" parses as 1234.56 under pt-BR. Blank or unparseable
+        /// Values may be stored as pt-BR currency text or invariant numbers. Text without a comma is
+        /// read as invariant first, otherwise pt-BR is tried first. For example, "1.234,56" parses as 1234.56 under pt-BR. Blank or unparseable
         /// values count as zero rather than throwing.
         /// </summary>
         private static decimal ParseValorTotal(string valor)
         {
             if (string.IsNullOrWhiteSpace(valor)) return 0m;
+            if (!valor.Contains(',') && decimal.TryParse(valor, NumberStyles.Any, CultureInfo.InvariantCulture, out var invSemVirgula)) return invSemVirgula;
             if (decimal.TryParse(valor, NumberStyles.Currency, new CultureInfo("pt-BR"), out var br)) return br;
             if (decimal.TryParse(valor, NumberStyles.Any, CultureInfo.InvariantCulture, out var inv)) return inv;
             return 0m;
