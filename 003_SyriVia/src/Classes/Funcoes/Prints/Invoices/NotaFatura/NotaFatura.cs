@@ -291,15 +291,17 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NotaFatura
                 // pages hold 7.
                 if ((pagina == 1 && count == 5) || (pagina != 1 && count == 7))
                 {
+                    bool pagina_total = countReal == _listaItens.Count;
+
                     string table =
                         $@"{(pagina == 1 ? html : "")}
 					 <table class='pagina-" + pagina.ToString() + $@"'>
                             <thead>{GetHTMLDetailsItensListHeader()}</thead>
-                            <tbody>{items}</tbody>
+                            <tbody>{items}{(pagina_total ? GetHTMLDetailsTotalItensListItem(_listaItens) : "")}</tbody>
                     </table>";
 
-                    // When the items end exactly on a full page, this page says no more follow,
-                    // yet the total row below still adds a separate page.
+                    // When the items end exactly on a full page, the total row goes on this page
+                    // and no remainder page follows.
                     _bodyFull += _defaultPrints.GetBodyContent(table, pagina.ToString(), countReal < _listaItens.Count);
 
                     pagina = countReal < _listaItens.Count ? pagina + 1 : pagina;
@@ -309,9 +311,10 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NotaFatura
                 }
             }
 
-            // The total row is always added, so this remainder block always runs, even with no
-            // items, and that case gives a header-only page with a zero total.
-            items.AppendLine(GetHTMLDetailsTotalItensListItem(_listaItens));
+            // The total row is added here unless a full last page already holds it; with no
+            // items this gives a header-only page with a zero total.
+            if (count > 0 || _listaItens.Count == 0)
+                items.AppendLine(GetHTMLDetailsTotalItensListItem(_listaItens));
 
             if (!string.IsNullOrEmpty(items.ToString()))
             {
