@@ -132,9 +132,9 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         {
             return $@"
                 <tr>
-					<td class='text-center' style='width: 50px;'>{item.Codigo}</td>
-                    <td>{FormatDescricaoLista(item.Descricao)}</td>
-                    <td class='text-center dataTable-item-1'><b>{item.GeradoEm}</b><br />{item.GeradoPor}</td>
+					<td class='text-center' style='width: 50px;'>{WebUtility.HtmlEncode(Convert.ToString(item.Codigo))}</td>
+                    <td>{WebUtility.HtmlEncode(FormatDescricaoLista(item.Descricao))}</td>
+                    <td class='text-center dataTable-item-1'><b>{WebUtility.HtmlEncode(Convert.ToString(item.GeradoEm))}</b><br />{WebUtility.HtmlEncode(Convert.ToString(item.GeradoPor))}</td>
                     <td class='text-center'><div class='status'>{(item.Ativo ? "Ativo" : "Desativado")}</div></td>
                 </tr>
             ";
