@@ -794,7 +794,8 @@ namespace SyriVia
                 {
                     _comandoSQL.Parameters.RemoveAt(0);
                 }
-                FechaConexao();
+                if (this._transacao == null || this._transacao.Connection == null)
+                    FechaConexao();
             }
 
             return dt;
@@ -838,7 +839,8 @@ namespace SyriVia
                 {
                     _comandoSQL.Parameters.RemoveAt(0);
                 }
-                FechaConexao();
+                if (this._transacao == null || this._transacao.Connection == null)
+                    FechaConexao();
             }
 
             return retorno;
