@@ -586,7 +586,7 @@ SELECT e.EnvioContabilidadeID,d.EnvioContabilidadeDestinatarioID,e.EmpresaID,COA
 FROM dbo.EnviosContabilidadeDestinatarios d WITH (NOLOCK)
 INNER JOIN dbo.EnviosContabilidade e WITH (NOLOCK) ON e.EnvioContabilidadeID=d.EnvioContabilidadeID
 INNER JOIN dbo.Empresas emp WITH (NOLOCK) ON emp.EmpresaID=e.EmpresaID
-WHERE d.TokenHash=@Hash;",("@Hash",hash));
+WHERE d.TokenHash=@Hash AND d.Situacao<>N'Removido';",("@Hash",hash));
         using var r=cmd.ExecuteReader();if(!r.Read())return null;
         return new AccountingDeliveryPublicDocument{DeliveryId=r.GetInt64(0),RecipientId=r.GetInt64(1),CompanyId=r.GetInt32(2),CompanyName=r.GetString(3),Competence=r.GetDateTime(4),ContentType=(AccountingDeliveryContentType)r.GetByte(5),RelativePath=r.IsDBNull(6)?null:r.GetString(6),Length=r.IsDBNull(7)?(long?)null:r.GetInt64(7),ExpiresAt=r.IsDBNull(8)?(DateTimeOffset?)null:r.GetDateTimeOffset(8),PasswordRequired=r.GetBoolean(9),ProtectedPassword=r.IsDBNull(10)?null:r.GetString(10),Status=r.GetString(11)};
     }
