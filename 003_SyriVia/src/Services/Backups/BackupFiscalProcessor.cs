@@ -151,6 +151,7 @@ public sealed class BackupFiscalProcessor
                 {
                     // Recording the failure can itself fail. That is logged and marks the run
                     // unsuccessful, but it does not stop the queue.
+                    success = false;
                     try { repo.Fail(claim, ex.Message); }
                     catch (Exception recordEx) { success = false; log("[BACKUP-FISCAL] Falha ao registrar interrupção: " + recordEx.GetType().Name); }
                     log($"[BACKUP-FISCAL] Empresa {id}, NF {model}: falha ({ex.GetType().Name}). Consulte o diagnóstico do pedido.");
