@@ -346,8 +346,8 @@ public sealed class BackupFiscalWorker
                 // absolute path.
                 string normalized = rawPath.Replace('/', Path.DirectorySeparatorChar)
                     .TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                string candidate = Path.IsPathFullyQualified(rawPath)
-                    ? Path.GetFullPath(rawPath)
+                string candidate = Path.IsPathFullyQualified(normalized)
+                    ? Path.GetFullPath(normalized)
                     : Path.GetFullPath(Path.Combine(settings.ContentRoot, normalized));
                 // The trailing separator makes the prefix test match a whole directory, so a
                 // sibling such as "SPEDGeradosX" is not accepted.
