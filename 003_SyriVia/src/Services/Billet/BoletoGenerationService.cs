@@ -1267,8 +1267,8 @@ namespace SyriVia.Services.Billet
                     PayerAddressState = boleto.EstadoSacado ?? string.Empty,
                     PayerAddressPostcode = StringUtils.FiltraNumeros(boleto.CepSacado ?? string.Empty),
                     MaxOverdueDays = contexto.ContaBancaria?.PrazoVencimento > 0 ? contexto.ContaBancaria.PrazoVencimento : 29,
-                    Fine = boleto.PercentualMultaAtraso > 0 ? boleto.PercentualMultaAtraso : 5m,
-                    Interest = boleto.PercentualJurosDiaAtraso > 0 ? boleto.PercentualJurosDiaAtraso : 10m
+                    Fine = boleto.PercentualMultaAtraso > 0 ? boleto.PercentualMultaAtraso : 0m,
+                    Interest = boleto.PercentualJurosDiaAtraso > 0 ? boleto.PercentualJurosDiaAtraso : 0m
                 };
 
                 var chargeResponse = await gateway.CriarPagamentoAsync(createChargeRequest);
