@@ -666,8 +666,9 @@ namespace SyriVia.Services.Commercial
         }
 
         /// <summary>
-        /// pt-BR is tried first, so "1.234,56" gives 1234.56; the invariant culture then covers
-        /// cases like "1234.56".
+        /// A dot with no comma and not followed by three digits is read as the decimal point, so
+        /// "1234.56" gives 1234.56 while "1.500" stays 1500; otherwise pt-BR is tried first, so
+        /// "1.234,56" gives 1234.56, then the invariant culture.
         /// </summary>
         public static decimal? TryParseMoney(string value)
         {
@@ -675,6 +676,9 @@ namespace SyriVia.Services.Commercial
                 return null;
 
             var text = value.Trim().Replace("R$", string.Empty).Trim();
+            var ponto = text.LastIndexOf('.');
+            if (ponto >= 0 && text.IndexOf(',') < 0 && text.Length - ponto - 1 != 3 && decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var dotMoney))
+                return dotMoney;
             if (decimal.TryParse(text, NumberStyles.Any, new CultureInfo("pt-BR"), out var money))
                 return money;
 
