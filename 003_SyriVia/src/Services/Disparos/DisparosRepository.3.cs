@@ -211,7 +211,7 @@ WHERE cr.ContaReceberID=@Conta";
     {
         using var cn=await OpenAsync(ct);using var cmd=new SqlCommand(
 @"UPDATE dbo.DisparosWhatsappTecnico SET Status=@Status,StatusEntrega=@Delivery,ExternalID=COALESCE(@External,ExternalID),StatusDetalhe=@Detail,StatusAtualizadoEm=SYSUTCDATETIME(),EnviadoEm=CASE WHEN @Status='enviado' THEN SYSUTCDATETIME() ELSE EnviadoEm END WHERE WhatsappTecnicoID=@Id",cn);
-        cmd.Parameters.AddWithValue("@Id",id);cmd.Parameters.AddWithValue("@Status",status);cmd.Parameters.AddWithValue("@Delivery",delivery);cmd.Parameters.AddWithValue("@External",(object?)external??DBNull.Value);cmd.Parameters.AddWithValue("@Detail",(object?)detail??DBNull.Value);
+        cmd.Parameters.AddWithValue("@Id",id);cmd.Parameters.AddWithValue("@Status",status);cmd.Parameters.AddWithValue("@Delivery",(object?)delivery??DBNull.Value);cmd.Parameters.AddWithValue("@External",(object?)external??DBNull.Value);cmd.Parameters.AddWithValue("@Detail",(object?)detail??DBNull.Value);
         await cmd.ExecuteNonQueryAsync(ct);
     }
 }
