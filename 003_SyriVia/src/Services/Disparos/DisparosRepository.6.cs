@@ -255,9 +255,9 @@ public sealed partial class DisparosRepository
                 itens.Add(new DisparosCampanhaItensBD
                 {
                     CampanhaID = campanhaID,
-                    CidadeID = Convert.ToInt32(r["CidadeID"]),
+                    CidadeID = r["CidadeID"] == DBNull.Value ? 0 : Convert.ToInt32(r["CidadeID"]),
                     CidadeNome = Convert.ToString(r["CidadeNome"]) ?? "",
-                    EstadoID = Convert.ToInt32(r["Estado"]),
+                    EstadoID = int.TryParse(Convert.ToString(r["Estado"]), out var estadoId) ? estadoId : 0,
                     ClienteID = Convert.ToInt64(r["PessoaID"]),
                     NomeCliente = Convert.ToString(r["Nome"]) ?? "",
                     TelefoneCliente = Convert.ToString(r["Whatsapp"]) ?? "",
