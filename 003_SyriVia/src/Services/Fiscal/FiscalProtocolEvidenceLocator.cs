@@ -566,9 +566,13 @@ namespace SyriVia.Services.Fiscal
         private static string GetLotNumber(string file, string cnpj)
         {
             var parent = Path.GetFileName(Path.GetDirectoryName(file));
-            // The folder named for the CNPJ is an area root, not a lot. In that case the lot comes
-            // from a Protocolo_/Recibo_ file name, or is empty.
-            if (!string.IsNullOrWhiteSpace(parent) && !string.Equals(parent, cnpj, StringComparison.OrdinalIgnoreCase))
+            var companyDirectory = Path.GetDirectoryName(Path.GetDirectoryName(file));
+            var isAttemptFolder = string.Equals(Path.GetFileName(companyDirectory), cnpj, StringComparison.OrdinalIgnoreCase) &&
+                                  string.Equals(Path.GetFileName(Path.GetDirectoryName(companyDirectory)), "tentativas", StringComparison.OrdinalIgnoreCase);
+            // The folder named for the CNPJ is an area root, and an attempt folder is named for the
+            // invoice ID; neither is a lot. In that case the lot comes from a Protocolo_/Recibo_
+            // file name, or is empty.
+            if (!isAttemptFolder && !string.IsNullOrWhiteSpace(parent) && !string.Equals(parent, cnpj, StringComparison.OrdinalIgnoreCase))
             {
                 var lot = NormalizeLot(parent);
                 if (lot.Length > 0) return lot;
