@@ -26,7 +26,8 @@ public static class SefazRequestTimeoutPolicy {
     /// </summary>
     public const int MaxTimeoutSeconds = 240;
 
-    public static int ResolveTimeoutSeconds() => ParseTimeoutSeconds(null);
+    public static int ResolveTimeoutSeconds()
+        => ParseTimeoutSeconds(Environment.GetEnvironmentVariable(EnvironmentVariableName));
 
     /// <summary>Limite resolvido expresso em milissegundos.</summary>
     public static int ResolveTimeoutMilliseconds()
