@@ -212,9 +212,9 @@ namespace SyriVia.Services.PagSeguro.SDK
 
         public async Task<XmlDocument> SendXmlRequestAsync(string endpoint, HttpMethod method, string body = null)
         {
-            // Email and token travel in the query string without URL encoding. Values containing
-            // '&', '+' or '=' would corrupt the query.
-            string url = $"{endpoint}?email={_email}&token={_token}";
+            // Email and token travel in the query string, URL-encoded so values containing
+            // '&', '+' or '=' keep the query intact.
+            string url = $"{endpoint}?email={Uri.EscapeDataString(_email ?? string.Empty)}&token={Uri.EscapeDataString(_token ?? string.Empty)}";
             var request = new HttpRequestMessage(method, url);
 
             // Bodies are dropped on GET, and whitespace-only bodies are dropped on any method.
