@@ -80,7 +80,19 @@ namespace SyriVia.Services.Payments
 
             // One manifest instance is shared across all accounts in this run, so duplicates are
             // detected across accounts by hash only when the account matches.
-            var processedManifest = LoadProcessedManifest();
+            List<BradescoReturnManifestEntry> processedManifest;
+            try
+            {
+                processedManifest = LoadProcessedManifest();
+            }
+            catch (Exception ex)
+            {
+                result.Failed++;
+                result.Errors.Add($"Controle de retornos processados ilegivel: {ex.Message}");
+                result.Success = false;
+                result.Message = "Bradesco nao executado: nao foi possivel ler o controle de retornos processados.";
+                return result;
+            }
             foreach (var conta in contas)
             {
                 // A failure in one account counts once and does not stop the remaining accounts.
@@ -671,7 +683,7 @@ namespace SyriVia.Services.Payments
             }
             catch
             {
-                return envelopes;
+                throw;
             }
         }
 
