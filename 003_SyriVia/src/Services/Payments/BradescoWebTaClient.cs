@@ -107,9 +107,10 @@ internal sealed class BradescoWebTaClient : IDisposable
                 block = await GetReturnBlockAsync(_sessionControl, block.FileNumber, offset, _blockSize);
                 if (block.Content == null || block.Content.Length == 0)
                 {
-                    // An empty block stops reading early, and the partial content is still stored
-                    // as a complete file.
-                    break;
+                    // An empty block before the reported total means the file is incomplete. It
+                    // is not stored; files already read in full are still handed back.
+                    if (files.Count > 0) return files;
+                    throw new InvalidOperationException("Bloco vazio recebido antes do fim do arquivo de retorno do WebTA.");
                 }
 
                 output.Write(block.Content, 0, block.Content.Length);
