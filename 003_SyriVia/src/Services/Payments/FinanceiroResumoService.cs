@@ -1049,7 +1049,7 @@ namespace SyriVia.Services.Payments
                     break;
                 }
 
-                var tokenStart = FindPathTokenStart(text, markerIndex);
+                var tokenStart = Math.Max(searchFrom, FindPathTokenStart(text, markerIndex));
                 result.Append(text.Substring(searchFrom, tokenStart - searchFrom));
                 result.Append("...\\");
                 // Continuing after the marker means nothing between the token start and the marker
