@@ -87,8 +87,8 @@ namespace SyriVia.Services.Payments
         {
             // Code "Status" is read before "status", and a missing or non-numeric value becomes 0,
             // which falls to "Status desconhecido" with the purchase not validated.
-            var statusCode = payload["Status"]?.Value<int?>() ??
-                             payload["status"]?.Value<int?>() ?? 0;
+            var statusCode = ParseInt(payload["Status"]?.ToString()) ??
+                             ParseInt(payload["status"]?.ToString()) ?? 0;
 
             var statusMensagem = statusCode switch
             {
@@ -370,6 +370,13 @@ namespace SyriVia.Services.Payments
         private static DateTime? ParseDate(string value)
         {
             return PaymentDateParser.Parse(value);
+        }
+
+        private static int? ParseInt(string value)
+        {
+            return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed)
+                ? parsed
+                : null;
         }
 
         private static decimal? ParseDecimal(string value)
