@@ -65,26 +65,36 @@ namespace SyriVia.Services.Payments
             {
                 try
                 {
-                    // Only page 1 is requested, so at most 100 paid charges per gateway are seen
-                    // on each run.
+                    // Pages of up to 100 paid charges are requested until a page returns fewer
+                    // than 100 items.
                     var page = 1;
                     var charges = new List<JObject>();
 
-                    var payload = await gatewayClient.ListarPagamentosAsync(new ListBilletsRequest
+                    while (true)
                     {
-                        CredenciaisTorveDor = new CredentialsRequest
+                        var payload = await gatewayClient.ListarPagamentosAsync(new ListBilletsRequest
                         {
-                            AccessToken = gateway.ApiKey ?? string.Empty,
-                            Sandbox = gateway.Sandbox
-                        },
-                        DateFrom = from,
-                        DateTo = to,
-                        Status = "paid",
-                        Page = page,
-                        PageSize = 100
-                    }) as JObject ?? new JObject();
+                            CredenciaisTorveDor = new CredentialsRequest
+                            {
+                                AccessToken = gateway.ApiKey ?? string.Empty,
+                                Sandbox = gateway.Sandbox
+                            },
+                            DateFrom = from,
+                            DateTo = to,
+                            Status = "paid",
+                            Page = page,
+                            PageSize = 100
+                        }) as JObject ?? new JObject();
 
-                    charges.AddRange(EnumerateCharges(payload));
+                        charges.AddRange(EnumerateCharges(payload));
+
+                        if (EnumerateRootItems(payload).Count() < 100)
+                        {
+                            break;
+                        }
+
+                        page++;
+                    }
 
                     if (!charges.Any())
                     {
