@@ -214,11 +214,11 @@ namespace SyriVia.Services.RegistrosOnlineBancarios.Bradesco
                 nuCpfcnpjPagador = cpfcnpjPagador
             };
 
-            // PercentualDesconto is sent through the money formatter as is, not applied to the
-            // document value. 2.5 becomes "250". The discount runs until the due date.
+            // PercentualDesconto is applied to the document value and the resulting amount is
+            // sent through the money formatter. The discount runs until the due date.
             if (boleto.PercentualDesconto > 0)
             {
-                payload.vlDesconto1 = FormatMoneyToCents(boleto.PercentualDesconto);
+                payload.vlDesconto1 = FormatMoneyToCents(ResolverValorDesconto(boleto, contaBancaria));
                 payload.dataLimiteDesconto1 = boleto.DataVencimento.ToString("dd.MM.yyyy");
             }
 
