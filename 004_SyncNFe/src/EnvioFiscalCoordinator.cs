@@ -143,9 +143,11 @@ internal sealed class EnvioFiscalCoordinator
                 $"Nenhuma tentativa canônica pôde ancorar a recuperação local da chave {chaveNormalizada}.");
         }
 
-        // This path loads the file without calling ValidarXmlCanonico.
+        ValidarMetadados(adapter, tentativaAtiva);
+        // This path validates the file against the recovered key, not the attempt's key.
         var xmlAssinado = new XmlDocument { PreserveWhitespace = false };
         xmlAssinado.Load(caminhoLocal);
+        ValidarXmlEvidenciaProtocolo(adapter, xmlAssinado, chaveNormalizada, ObterDigestValue(xmlAssinado));
         return new ContextoEnvioFiscal
         {
             Tentativa = tentativaAtiva,
