@@ -446,10 +446,10 @@ namespace SyncNFe
                     {
                         var cnpjs = GerarCNPJ(100);
                         int i = 0;
-                        // i advances only when the number already exists, on a gateway timeout, or
-                        // on an exception such as the 1-second timeout. After a successful post it
-                        // stays on the same CNPJ, and the next ExisteCNPJ check is what moves past
-                        // it. Any other non-success status retries the same number right away.
+                        // i advances when the number already exists, on any non-success status, on
+                        // an empty body, or on an exception such as the 1-second timeout. After a
+                        // successful post it stays on the same CNPJ, and the next ExisteCNPJ check
+                        // is what moves past it.
                         while (i < cnpjs.Count)
                         {
                             var cnpj = cnpjs[i];
@@ -481,13 +481,15 @@ namespace SyncNFe
                                                 var cnpjData = JsonSerializer.Deserialize<BuscaCNPJ>(responseData);
                                                 EnviarCNPJ(cnpjData);
                                             }
+                                            else
+                                                i += 1;
                                         }
                                         catch
                                         {
                                             break;
                                         }
                                     }
-                                    else if (retorno.StatusCode == HttpStatusCode.GatewayTimeout)
+                                    else
                                     {
                                         i += 1;
                                     }
