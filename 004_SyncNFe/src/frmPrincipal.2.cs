@@ -30,13 +30,25 @@ namespace SyncNFe
             {
                 foreach (string xmlString in xmlStrings)
                 {
-                    XmlDocument Xml = new XmlDocument();
-                    Xml.LoadXml(xmlString);
-                    NFeSerializer NFe = new NFeSerializer(Xml);
-                    NFe.NFe.NotaFiscalID = NFe.NFe.InfoNfe.Identificacao.NotaFiscalID;
-                    int documentoCodigo = NFe.NFe.InfoNfe.Identificacao.Modelo > 0 ? NFe.NFe.InfoNfe.Identificacao.Modelo : 55;
-                    string documentoNome = DocumentoFiscalMensagem.ObterNome(documentoCodigo);
-                    string processId = $"{NFe.NFe.NotaFiscalID}|{documentoCodigo}|{NFe.NFe.InfoNfe.Identificacao.Serie}|{NFe.NFe.InfoNfe.Identificacao.Numero}";
+                    NFeSerializer NFe;
+                    int documentoCodigo;
+                    string documentoNome;
+                    string processId;
+                    try
+                    {
+                        XmlDocument Xml = new XmlDocument();
+                        Xml.LoadXml(xmlString);
+                        NFe = new NFeSerializer(Xml);
+                        NFe.NFe.NotaFiscalID = NFe.NFe.InfoNfe.Identificacao.NotaFiscalID;
+                        documentoCodigo = NFe.NFe.InfoNfe.Identificacao.Modelo > 0 ? NFe.NFe.InfoNfe.Identificacao.Modelo : 55;
+                        documentoNome = DocumentoFiscalMensagem.ObterNome(documentoCodigo);
+                        processId = $"{NFe.NFe.NotaFiscalID}|{documentoCodigo}|{NFe.NFe.InfoNfe.Identificacao.Serie}|{NFe.NFe.InfoNfe.Identificacao.Numero}";
+                    }
+                    catch (Exception e)
+                    {
+                        this.setLog($"Falha ao ler o XML da NFe: {e.GetBaseException().Message}", true);
+                        continue;
+                    }
                     // Ordinal string set of NotaFiscalID|model|series|number. A note repeated in
                     // the same batch is skipped before any reservation, and a note another cycle
                     // reserved within JanelaSeguraReenvio is skipped as well.
@@ -157,7 +169,7 @@ namespace SyncNFe
             }
 
             // The outer try keeps an unexpected NFCom failure from escaping the cycle. The NFe
-            // loop above has no such guard.
+            // loop above guards the reading of each note instead.
             try
             {
                 HashSet<long> notasIdProcessadasNfComNoCiclo = new HashSet<long>();
