@@ -193,12 +193,15 @@ namespace SyncNFe
                 ListViewItem lvi = null;
                 lvi = new ListViewItem(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));
                 lvi.SubItems.Add($"{DateTime.Now} - Erro durante o serviço de Envio de NFCom 62: SetPastasNFCom(): Erro: {ex.Message}");
-                // Invoke is called here even on the UI thread, and it also needs the list's handle
-                // to exist already.
-                lvLog.Invoke((MethodInvoker)delegate
+                // Invoke is used only off the UI thread; otherwise the item is inserted directly.
+                MethodInvoker inserir = delegate
                 {
                     lvLog.Items.Insert(0, lvi);
-                });
+                };
+                if (lvLog.InvokeRequired)
+                    lvLog.Invoke(inserir);
+                else
+                    inserir();
 
                 Application.DoEvents();
                 return;
@@ -228,10 +231,14 @@ namespace SyncNFe
                 ListViewItem lvi = null;
                 lvi = new ListViewItem(DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"));
                 lvi.SubItems.Add($"{DateTime.Now} - Erro durante o serviço de Envio de NF-e/NFC-e 55/65: setPastas(): Erro: {ex.Message}");
-                lvLog.Invoke((MethodInvoker)delegate
+                MethodInvoker inserir = delegate
                 {
                     lvLog.Items.Insert(0, lvi);
-                });
+                };
+                if (lvLog.InvokeRequired)
+                    lvLog.Invoke(inserir);
+                else
+                    inserir();
 
                 Application.DoEvents();
                 return;
