@@ -172,8 +172,8 @@ namespace NFModeloServicoNacional_lib
             // A stored "IBSCBS" raw block is attached to the typed group, or to a blank one when
             // the document carries none, so the raw XML always travels with the group.
             IBSCBS ibsCbs = Optional(source, "IBSCBS", source.IbsCbs ?? new IBSCBS());
-            ibsCbs.Destinatario = Optional<DPS.IBSCBS.Destinatario>(source, "IBSCBS_dest");
-            ibsCbs.Imovel = Optional<DPS.IBSCBS.Imovel>(source, "IBSCBS_imovel");
+            ibsCbs.Destinatario = Optional<DPS.IBSCBS.Destinatario>(source, "IBSCBS_dest", ibsCbs.Destinatario);
+            ibsCbs.Imovel = Optional<DPS.IBSCBS.Imovel>(source, "IBSCBS_imovel", ibsCbs.Imovel);
             if (source.Environment == 1 && source.ReimbursementDocuments.Count > 0)
             {
                 ibsCbs.DocumentosReembolso = source.ReimbursementDocuments
