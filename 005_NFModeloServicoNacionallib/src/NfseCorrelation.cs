@@ -69,7 +69,7 @@ public static class NfseCorrelation
             var document = SecureParse(xml);
             // Falls back to the infDPS Id attribute when there is no IdDPS element.
             var id = Value(document, "IdDPS") ?? document.Descendants().FirstOrDefault(e => e.Name.LocalName == "infDPS")?.Attribute("Id")?.Value;
-            var issuer = Value(document, "CNPJ") ?? Value(document, "CPF");
+            var issuer = document.Descendants().FirstOrDefault(e => e.Name.LocalName is "CNPJ" or "CPF")?.Value;
             var series = Value(document, "serie");
             var number = Value(document, "nDPS");
             var service = Value(document, "vServ");
