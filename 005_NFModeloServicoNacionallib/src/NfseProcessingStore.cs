@@ -776,7 +776,7 @@ IF OBJECT_ID(N'dbo.NFModeloServicoNacional',N'U') IS NULL OR OBJECT_ID(N'dbo.NFM
     /// Reads the certificate value from the newest configuration row of the company.
     /// </summary>
     public async Task<string> GetCertificateSubjectAsync(int companyId,CancellationToken ct=default)
-        =>Convert.ToString(await ScalarAsync("SELECT TOP(1) Certificado FROM dbo.ConfiguracoesCertificado WHERE EmpresaID=@EmpresaID ORDER BY ConfiguracaoCertificadoID DESC;",[P("@EmpresaID",companyId)],ct))
+        =>(await ScalarAsync("SELECT TOP(1) Certificado FROM dbo.ConfiguracoesCertificado WHERE EmpresaID=@EmpresaID ORDER BY ConfiguracaoCertificadoID DESC;",[P("@EmpresaID",companyId)],ct) is {} value and not DBNull?Convert.ToString(value):null)
             ??throw new InvalidOperationException("Certificado não configurado.");
 
     private static string NormalizeFederalId(string value)
