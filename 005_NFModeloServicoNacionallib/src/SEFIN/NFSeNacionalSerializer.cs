@@ -293,8 +293,8 @@ public class NFSeNacionalSerializer
         if (!string.IsNullOrWhiteSpace(pessoa.Documento))
         {
             // A declared type of CPF, CNPJ or NIF takes precedence. Otherwise the length of the
-            // raw, un-normalised string decides the element name, so punctuation changes the
-            // result: a formatted "123.456.789-01" has 14 characters and is treated as a CNPJ.
+            // normalised string decides the element name, so punctuation does not change the
+            // result: a formatted "123.456.789-01" has 11 characters once normalised and is a CPF.
             var documentType = DocumentElement(pessoa.Documento, pessoa.TipoDocumento);
             InsertXmlElement(doc, node, documentType, documentType == "CPF" || documentType == "CNPJ" ? NormalizeNationalDocument(pessoa.Documento) : pessoa.Documento);
         }
@@ -1069,7 +1069,8 @@ public class NFSeNacionalSerializer
         }
 
         // Lengths 11 and 14 map to CPF and CNPJ. Any other length is treated as a foreign NIF.
-        return document.Length == 11 ? "CPF" : document.Length == 14 ? "CNPJ" : "NIF";
+        var length = NormalizeNationalDocument(document).Length;
+        return length == 11 ? "CPF" : length == 14 ? "CNPJ" : "NIF";
     }
 
     private static string NormalizeNationalDocument(string document)
