@@ -79,10 +79,10 @@ public static class AbrasfAuthorizedNfseParser
     private static DateTime Date(XmlNode parent, string localName)
     {
         var value = Text(parent, localName);
-        // Tries invariant culture first, then pt-BR, so both ISO timestamps and day-first dates
+        // Tries pt-BR first, then invariant culture, so both ISO timestamps and day-first dates
         // such as "05/03/2024" are accepted.
-        if (!DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out var date) &&
-            !DateTime.TryParse(value, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.AllowWhiteSpaces, out date))
+        if (!DateTime.TryParse(value, CultureInfo.GetCultureInfo("pt-BR"), DateTimeStyles.AllowWhiteSpaces, out var date) &&
+            !DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces, out date))
             throw new InvalidOperationException($"O retorno ABRASF contém {localName} inválida: {value}.");
         return date;
     }
