@@ -995,8 +995,8 @@ namespace NFServicoABRASF
         }
 
         /// <summary>
-        /// Older cancellation path: every exception is caught and discarded, so one failure stops
-        /// the rest of the batch with no log line.
+        /// Older cancellation path: every exception is caught and logged, and one failure stops
+        /// the rest of the batch.
         /// </summary>
         public void EnviarLoteCancelamentoPendentes()
         {
@@ -1098,6 +1098,7 @@ namespace NFServicoABRASF
             catch (Exception ex)
             {
                 string msgError = ex.Message;
+                Log.Write(string.Format("{0} - Falha no cancelamento de NFSe pendente; remessas restantes não processadas nesta execução: {1} - {2}", DateTime.Now, msgError, ex.StackTrace));
             }
         }
 
@@ -1207,6 +1208,14 @@ namespace NFServicoABRASF
                                         BancoNFServico.NFSeCampinas_RPSRemessa dtRPSRemessa = new BancoNFServico.NFSeCampinas_RPSRemessa(null);
                                         dtRPSRemessa.Update_ComErro(this.rpsRemessa.NFSeCampinas_RPSRemessaID);
                                     }
+                                    break;
+                                }
+
+                                // Situation 2 (received, not yet processed) has no invoice list;
+                                // the remittance stays pending for a later run without resending.
+                                if (situacao == 2)
+                                {
+                                    Log.Write(string.Format("{0} - Lote do RPS {1} recebido e ainda não processado; remessa permanece pendente.", DateTime.Now, this.rpsRemessa.NumeroRPS));
                                     break;
                                 }
 
