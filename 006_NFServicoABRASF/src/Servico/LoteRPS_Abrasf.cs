@@ -547,7 +547,7 @@ namespace NFServicoABRASF.Servico
                     xml.WriteElementString("NumeroLote", rpsRemessa.NumeroRPS.ToString());
 
                     xml.WriteStartElement("CpfCnpj");
-                    xml.WriteElementString("Cnpj", rpsRemessa.CPFCNPJPrestador);
+                    xml.WriteElementString(rpsRemessa.CPFCNPJPrestador.Length.Equals(14) ? "Cnpj" : "Cpf", rpsRemessa.CPFCNPJPrestador);
                     xml.WriteEndElement();
 
                     xml.WriteElementString("InscricaoMunicipal", rpsRemessa.InscricaoMunicipalPrestador);
