@@ -409,7 +409,7 @@ namespace NFModelo62_lib
                     // invoice's status is left as it was.
                     if (lote.lNFCom.Count > 0)
                     {
-                        lote.Enviar(_AmbienteNFCom, lote.UF);
+                        lote.Enviar(_AmbienteNFCom, lote.UF).GetAwaiter().GetResult();
                     }
                 }
                 catch (System.Exception ex)
@@ -500,8 +500,8 @@ namespace NFModelo62_lib
                     }
                 }
             }
-            // Runs even when the table is null, so a null result from the query throws here.
-            tbNota.Dispose();
+            // Runs even when the table is null, so a null result from the query is skipped here.
+            tbNota?.Dispose();
 
             await GerarLoteCancelamento(notificacoes);
         }
@@ -799,9 +799,13 @@ namespace NFModelo62_lib
         /// </summary>
         private async void lote_MsgRetorno(object sender, NFComEventArgs e)
         {
-            _dtNFModelo62 = new NFModelo62(_userBO);
-            _dtNFModelo62_Envio = new NFModelo62_Envio(_userBO);
-            _dtNFModelo62_Erros = new NFModelo62_Erros(_userBO);
+            // Local copies keep this invoice's folders and data access valid after the await.
+            var _dtNFModelo62 = new NFModelo62(_userBO);
+            var _dtNFModelo62_Envio = new NFModelo62_Envio(_userBO);
+            var _dtNFModelo62_Erros = new NFModelo62_Erros(_userBO);
+            var _tempNFCom = this._tempNFCom;
+            var _guardaNFCom = this._guardaNFCom;
+            var _xmlPathNFCom = this._xmlPathNFCom;
 
             LoteNFCom lote = (LoteNFCom)sender;
 
