@@ -1,9 +1,10 @@
 namespace NFModelo62_lib.ItemNF.Impostos
 {
     /// <summary>
-    /// Unlike the other tax classes here, this one has no Serializable attribute, so binary-style
-    /// serialization of an item that holds it will fail.
+    /// Like the other tax classes here, this one has the Serializable attribute, so binary-style
+    /// serialization of an item that holds it can succeed.
     /// </summary>
+    [System.Serializable]
     public class PIS
     {
         eTributacaoPIS_COFINS _cst;
