@@ -53,9 +53,13 @@ namespace NFModelo62_lib
 
         public override int GetHashCode()
         {
-            // The hash stays reference-based, so equal notes can still land in different buckets
-            // of a hash set or dictionary.
-            return base.GetHashCode();
+            // The hash is built from number and series, matching Equals.
+            object numero = InfoNfcom.Identificacao.Numero;
+            object serie = InfoNfcom.Identificacao.Serie;
+            unchecked
+            {
+                return (numero == null ? 0 : numero.GetHashCode()) * 31 + (serie == null ? 0 : serie.GetHashCode());
+            }
         }
     }
 
