@@ -114,7 +114,7 @@ namespace NFModelo62_lib
                 xml = xml.Replace(@"<?xml version=""1.0"" encoding=""utf-8""?>", "");
                 var handler = CreateHttpClientHandler();
 
-                var soapAction = "http://www.portalfiscal.inf.br/nfcom/wsdl/NFComRecepcaoEvento";
+                var soapAction = "http://www.portalfiscal.inf.br/nfcom/wsdl/NFComRecepcaoEvento/nfcomRecepcaoEvento";
                 // The envelope has no [Url_Xmlns] placeholder, so this Replace has no effect.
                 var strEnvelope = Envelope("http://www.portalfiscal.inf.br/nfcom/wsdl/NFComRecepcaoEvento")
                     .Replace("[msgNF]", xml)
@@ -124,6 +124,7 @@ namespace NFModelo62_lib
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
                 request.Headers.Add("SOAPAction", soapAction);
                 request.Content = new StringContent(strEnvelope, Encoding.UTF8, "application/soap+xml");
+                request.Content.Headers.ContentType.Parameters.Add(new NameValueHeaderValue("action", "\"" + soapAction + "\""));
 
                 using var response = await client.SendAsync(request).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
@@ -162,6 +163,7 @@ namespace NFModelo62_lib
                 var request = new HttpRequestMessage(HttpMethod.Post, url);
                 request.Headers.Add("SOAPAction", soapAction);
                 request.Content = new StringContent(strEnvelope, Encoding.UTF8, "application/soap+xml");
+                request.Content.Headers.ContentType.Parameters.Add(new NameValueHeaderValue("action", "\"" + soapAction + "\""));
 
                 using var response = await client.SendAsync(request).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
