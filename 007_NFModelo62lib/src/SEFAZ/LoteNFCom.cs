@@ -145,6 +145,10 @@ namespace NFModelo62_lib.SEFAZ
             string _cabecalho;
             ISefazWS WS = SefazWs.GetWS(tipo, this._versao, uf);
             WS.Certificate = this._certificate;
+            // Only one document is sent per request, so a list holding more than one NFCom throws
+            // before any call is made.
+            if (_nfcom != null && _nfcom.Count > 1)
+                throw new InvalidOperationException("O lote deve conter apenas uma NFCom por envio.");
             string _xmlDoc = getXmlDoc();
             // The access key of the first NFCom goes into the request. An empty list or a missing
             // key throws here, before any call is made.
