@@ -670,9 +670,9 @@ namespace NFModelo62_lib.SEFAZ
                             Utils.insertIfNotEmpty(doc, gNF, "nNF", Convert.ToString(_nf.InfoNfcom.Substituicao.NumeroDocumentoFiscal_Sub));
                     }
                     Utils.insertIfNotEmpty(doc, gNF, "CompetEmis", _nf.InfoNfcom.Substituicao.CompetenciaEmissao_Sub);
-                    // The hash is computed on every call, so a null or empty Hash115_Sub still
-                    // yields a 44-character value and insertIfNotEmpty never skips it.
-                    Utils.insertIfNotEmpty(doc, gNF, "hash115", GerarHash115Base64(_nf.InfoNfcom.Substituicao.Hash115_Sub));
+                    // The hash is computed only when Hash115_Sub is filled in, so a null or empty
+                    // value leaves hash115 out.
+                    Utils.insertIfNotEmpty(doc, gNF, "hash115", string.IsNullOrEmpty(_nf.InfoNfcom.Substituicao.Hash115_Sub) ? _nf.InfoNfcom.Substituicao.Hash115_Sub : GerarHash115Base64(_nf.InfoNfcom.Substituicao.Hash115_Sub));
                 }
 
                 Utils.insertIfNotEmpty(doc, gSub, "motSub", _nf.InfoNfcom.Substituicao.Motivo_Sub);
@@ -1339,7 +1339,7 @@ namespace NFModelo62_lib.SEFAZ
                 tag.AppendChild(red);
                 Utils.insertXmlElement(doc, red, "pRedAliq", NFModelo62_lib.Extension.dec2str(cbs.Reducao.PercentualReducao, 4, true));
 
-                decimal aliquotaEfetiva = cbs.Aliquota;
+                decimal aliquotaEfetiva = cbs.Aliquota * (1 - (cbs.Reducao.PercentualReducao / 100m));
                 if (compraGov != null)
                 {
                     aliquotaEfetiva = aliquotaEfetiva * (1 - (compraGov.PercentualReducao / 100m));
@@ -1365,7 +1365,7 @@ namespace NFModelo62_lib.SEFAZ
                 XmlElement red = doc.CreateElement("gRed");
                 tag.AppendChild(red);
                 Utils.insertXmlElement(doc, red, "pRedAliq", NFModelo62_lib.Extension.dec2str(mun.Reducao.PercentualReducao, 4, true));
-                decimal aliquotaEfetiva = mun.Aliquota;
+                decimal aliquotaEfetiva = mun.Aliquota * (1 - (mun.Reducao.PercentualReducao / 100m));
                 if (compraGov != null)
                 {
                     aliquotaEfetiva = aliquotaEfetiva * (1 - (compraGov.PercentualReducao / 100m));
@@ -2155,8 +2155,8 @@ namespace NFModelo62_lib.SEFAZ
                 {
                     NFModelo62_lib.ItemNF.ItemNFCom item = new NFModelo62_lib.ItemNF.ItemNFCom();
                     item.N_Item = int.Parse(det.Attributes.GetNamedItem("nItem").InnerText);
-                    item.Chave_Acesso_Anterior = Utils.getElementText(det, this._nsmgr, "./nfcom:chNFComAnt");
-                    item.N_Item_Anterior = Utils.getElementText(det, this._nsmgr, "./nfcom:nItemAnt");
+                    item.Chave_Acesso_Anterior = det.Attributes.GetNamedItem("chNFComAnt")?.InnerText;
+                    item.N_Item_Anterior = det.Attributes.GetNamedItem("nItemAnt")?.InnerText;
 
                     if (det.SelectSingleNode("./nfcom:prod", this._nsmgr) != null)
                     {
