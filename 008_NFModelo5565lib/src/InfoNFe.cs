@@ -346,9 +346,9 @@ namespace NFModelo5565_lib
                     Reboque = new List<Reboque>(),
                     Volume = new List<Volume>()
                 };
-                // A document shorter than 14 characters is moved into CPF, after the carrier is
-                // first built with it as CNPJ.
-                if (transp.Transportador != null && transp.Transportador.CNPJ.Length < 14)
+                // A document with fewer than 14 letters and digits is moved into CPF, after the
+                // carrier is first built with it as CNPJ.
+                if (transp.Transportador != null && SyriVia.Utils.NormalizarDocumentoAlfanumerico(transp.Transportador.CNPJ).Length < 14)
                 {
                     transp.Transportador.CPF = transp.Transportador.CNPJ;
                     transp.Transportador.CNPJ = "";
