@@ -38,9 +38,8 @@ using System.Xml;
         {
             xml = xml.Replace(@"<?xml version=""1.0"" encoding=""utf-8""?>", "");
             string soapAction = "http://www.portalfiscal.inf.br/nfe/wsdl/NFeRecepcaoEvento4/nfeRecepcaoEvento";
-            // This message goes out GZip-compressed and Base64-encoded, not as raw XML like the
-            // other operations.
-            return await EnviarRequisicaoAsync(Compacta(xml), soapAction, "RecepcaoEvento");
+            // This message goes out as raw XML, like the other operations.
+            return await EnviarRequisicaoAsync(xml, soapAction, "NFeRecepcaoEvento4");
         }
         public async Task<string> NFeRecepcaoLote(string xml)
         {
