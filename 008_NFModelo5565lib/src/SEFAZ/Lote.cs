@@ -180,6 +180,7 @@ namespace NFModelo5565_lib.SEFAZ
 			{
                 d = new XmlDocument();
                 d.AppendChild(d.ImportNode(no, true));
+                _ambiente = (eAmbiente)int.Parse(d.GetElementsByTagName("tpAmb")[0].InnerText);
                 s = new NFeSerializer(d);
                 _notas_fiscais.Add(s.NFe);
                 // With a duplicate access key, the note is still added to the list, but only the
