@@ -181,7 +181,7 @@ namespace NFModelo5565_lib.SEFAZ
             if (string.IsNullOrEmpty(raw)) return 0m;
 
             // 1. Tenta Invariante (formato XML: 100.00)
-            if (decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal valInv))
+            if (decimal.TryParse(raw, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out decimal valInv))
                 return valInv;
 
             // 2. Tenta pt-BR (formato Brasil: 100,00)
