@@ -88,7 +88,7 @@ namespace NFModelo5565_lib.SEFAZ
             Utils.insertXmlElement(doc, tot, "vISS", Extensions.dec2str(iss.ISS));
             Utils.insertIfNotEmpty(doc, tot, "vPIS", Extensions.dec2str(iss.PIS));
             Utils.insertIfNotEmpty(doc, tot, "vCOFINS", Extensions.dec2str(iss.COFINS));
-            Utils.insertIfNotEmpty(doc, tot, "dCompet", iss.Data_prestacao.ToString("yyyyMMdd"));
+            Utils.insertIfNotEmpty(doc, tot, "dCompet", iss.Data_prestacao.ToString("yyyy-MM-dd"));
             Utils.insertIfNotEmpty(doc, tot, "vDeducao", Extensions.dec2str(iss.Deducao));
             Utils.insertIfNotEmpty(doc, tot, "vOutro", Extensions.dec2str(iss.Outro));
             Utils.insertIfNotEmpty(doc, tot, "vDescIncond", Extensions.dec2str(iss.Descincond));
