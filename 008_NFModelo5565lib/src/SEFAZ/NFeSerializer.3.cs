@@ -391,7 +391,12 @@ public partial class NFeSerializer
 
        if (ibs.Geral != null)
        {
-           getIBSCBS_Geral(doc, ibscbs, ibs.Geral, compraGov);
+           // A Geral read only to carry the groups below, from an IBSCBS without gIBSCBS, has no
+           // UF, municipal or CBS group and writes no gIBSCBS.
+           if (ibs.Geral.IBSUF != null || ibs.Geral.IBSMun != null || ibs.Geral.CBS != null)
+           {
+               getIBSCBS_Geral(doc, ibscbs, ibs.Geral, compraGov);
+           }
 
            if (ibs.Geral.IBSCBSMono != null)
            {

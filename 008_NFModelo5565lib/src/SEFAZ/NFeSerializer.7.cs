@@ -234,15 +234,20 @@ namespace NFModelo5565_lib.SEFAZ
             var gIBSCBS = el.SelectSingleNode("./nfe:gIBSCBS", _nsmgr);
             if (gIBSCBS != null)
             {
-                // Geral stays unset when gIBSCBS is missing. That is why the check below gates all
-                // the dependent groups.
+                // Geral is only read from gIBSCBS here. When gIBSCBS is missing, an empty Geral is
+                // created below if a dependent group needs it.
                 val.Geral = setIBSCBS_Geral(gIBSCBS);
+            }
+
+            if (val.Geral == null && el.SelectSingleNode("./nfe:gIBSCBSMono | ./nfe:gTransfCred | ./nfe:gAjusteCompet | ./nfe:gEstornoCred | ./nfe:gCredPresOper | ./nfe:gCredPresIBSZFM", _nsmgr) != null)
+            {
+                val.Geral = new IBSCBS_Geral();
             }
 
             // Only the group blocks for single-phase tax, credit transfer, period adjustment,
             // credit reversal, presumed credit and presumed credit of the Manaus free zone are
-            // attached to Geral. If gIBSCBS is absent these groups are skipped entirely, even when
-            // they appear in the XML.
+            // attached to Geral. If gIBSCBS is absent and any of these groups appears in the XML,
+            // they are attached to an empty Geral.
             if (val.Geral != null)
             {
                 var gMono = el.SelectSingleNode("./nfe:gIBSCBSMono", _nsmgr);
