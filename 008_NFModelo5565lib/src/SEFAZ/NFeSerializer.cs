@@ -220,8 +220,8 @@ namespace NFModelo5565_lib.SEFAZ {
             XmlDocument ret = new XmlDocument();
             ret.PreserveWhitespace = false;
             XmlDeclaration xmldecl = ret.CreateXmlDeclaration("1.0", "utf-8", null);
-            XmlElement nfeProc = ret.CreateElement("nfeProc");
-            XmlElement procEvReg = ret.CreateElement("procCancNFe");
+            XmlElement nfeProc = ret.CreateElement("nfeProc", "http://www.portalfiscal.inf.br/nfe");
+            XmlElement procEvReg = ret.CreateElement("procCancNFe", "http://www.portalfiscal.inf.br/nfe");
             XmlElement nfeT = (XmlElement)ret.ImportNode(nfe.DocumentElement, true);
             XmlElement canT = (XmlElement)ret.ImportNode(pedido, true);
             XmlElement pCanT = (XmlElement)ret.ImportNode(protocolo, true);
@@ -231,8 +231,8 @@ namespace NFModelo5565_lib.SEFAZ {
 
             ret.AppendChild(xmldecl);
             ret.AppendChild(nfeProc);
-            // Setting xmlns as a plain attribute only adds the declaration on output; the elements
-            // created here stay in no namespace in the DOM.
+            // The wrapper elements are created in the NF-e namespace; the xmlns attribute declares
+            // it on output.
             nfeProc.SetAttribute("xmlns", "http://www.portalfiscal.inf.br/nfe");
             nfeProc.SetAttribute("versao", versao);
             nfeProc.AppendChild(nfeT);
@@ -251,7 +251,7 @@ namespace NFModelo5565_lib.SEFAZ {
             XmlDocument ret = new XmlDocument();
             ret.PreserveWhitespace = false;
             XmlDeclaration xmldecl = ret.CreateXmlDeclaration("1.0", "utf-8", null);
-            XmlElement procEvento = ret.CreateElement("procEventoNFe");
+            XmlElement procEvento = ret.CreateElement("procEventoNFe", "http://www.portalfiscal.inf.br/nfe");
             XmlElement evento = pedido.SelectSingleNode(".//*[local-name()='evento']") as XmlElement;
             XmlElement retEvento = protocolo.SelectSingleNode(".//*[local-name()='retEvento']") as XmlElement;
 
@@ -384,7 +384,7 @@ namespace NFModelo5565_lib.SEFAZ {
 
         private void getPessoa(XmlDocument doc, XmlNode node, Pessoa pessoa, string uriEndereco, bool incluiFantasia) {
             // Foreign parties (UF "EX") are identified by idEstrangeiro instead of CPF or CNPJ.
-            if (pessoa.Endereco.Uf == "EX") {
+            if (pessoa.Endereco != null && pessoa.Endereco.Uf == "EX") {
                 Utils.insertXmlElement(doc, node, "idEstrangeiro", pessoa.IdEstrangeiro);
             }
             else {
