@@ -201,28 +201,26 @@ namespace NFModelo5565_lib.SEFAZ
             if (this._infProt != null)
             {
                 var _o1 = (XmlElement)this._infProt;
-                // The fields are taken from the first matching tag in the whole document, not from
-                // inside _infProt. Another element with the same name earlier in the document
-                // would be read instead. A missing tpAmb or cStat yields "", and int.Parse then
-                // throws FormatException.
-                this._ambiente = (eAmbiente)int.Parse(Utils.getElementText(doc, "tpAmb"));
-                this._versaoAplic = Utils.getElementText(doc, "verAplic");
-                this._digValue = Utils.getElementText(doc, "digVal");
+                // The fields are taken from the first matching tag inside _infProt. A missing
+                // tpAmb or cStat yields "", and int.Parse then throws FormatException.
+                this._ambiente = (eAmbiente)int.Parse(getInfProtText(_o1, "tpAmb"));
+                this._versaoAplic = getInfProtText(_o1, "verAplic");
+                this._digValue = getInfProtText(_o1, "digVal");
                 // Without dhRecbto, the date stays default(DateTime); nProt is handled the same
                 // way and stays null.
-                if (Utils.getElementText(doc, "dhRecbto") != "")
+                if (getInfProtText(_o1, "dhRecbto") != "")
                 {
-                    this._data_autorizada = DateTime.Parse(Utils.getElementText(doc, "dhRecbto"));
+                    this._data_autorizada = DateTime.Parse(getInfProtText(_o1, "dhRecbto"));
                 }
 
-                if (Utils.getElementText(doc, "nProt") != "")
+                if (getInfProtText(_o1, "nProt") != "")
                 {
-                    this._numero_protocolo = Utils.getElementText(doc, "nProt");
+                    this._numero_protocolo = getInfProtText(_o1, "nProt");
                 }
 
-                this._status_protocolo = int.Parse(Utils.getElementText(doc, "cStat"));
-                this._motivo_protocolo = Utils.getElementText(doc, "xMotivo");
-                this._chave = Utils.getElementText(doc, "chNFe");
+                this._status_protocolo = int.Parse(getInfProtText(_o1, "cStat"));
+                this._motivo_protocolo = getInfProtText(_o1, "xMotivo");
+                this._chave = getInfProtText(_o1, "chNFe");
                 this._autorizada = this._status_protocolo == 100 || this._status_protocolo == 150;
             }
         }
@@ -237,22 +235,22 @@ namespace NFModelo5565_lib.SEFAZ
             if (this._infProt != null)
             {
                 var _o1 = (XmlElement)this._infProt;
-                this._ambiente = (eAmbiente)int.Parse(getElementText(doc, "tpAmb"));
-                this._versaoAplic = getElementText(doc, "verAplic");
-                this._digValue = getElementText(doc, "digVal");
-                if (getElementText(doc, "dhRecbto") != "")
+                this._ambiente = (eAmbiente)int.Parse(getInfProtText(_o1, "tpAmb"));
+                this._versaoAplic = getInfProtText(_o1, "verAplic");
+                this._digValue = getInfProtText(_o1, "digVal");
+                if (getInfProtText(_o1, "dhRecbto") != "")
                 {
-                    this._data_autorizada = DateTime.Parse(getElementText(doc, "dhRecbto"));
+                    this._data_autorizada = DateTime.Parse(getInfProtText(_o1, "dhRecbto"));
                 }
 
-                if (getElementText(doc, "nProt") != "")
+                if (getInfProtText(_o1, "nProt") != "")
                 {
-                    this._numero_protocolo = getElementText(doc, "nProt");
+                    this._numero_protocolo = getInfProtText(_o1, "nProt");
                 }
 
-                this._status_protocolo = int.Parse(getElementText(doc, "cStat"));
-                this._motivo_protocolo = getElementText(doc, "xMotivo");
-                this._chave = getElementText(doc, "chNFe");
+                this._status_protocolo = int.Parse(getInfProtText(_o1, "cStat"));
+                this._motivo_protocolo = getInfProtText(_o1, "xMotivo");
+                this._chave = getInfProtText(_o1, "chNFe");
                 this._autorizada = this._status_protocolo == 100 || this._status_protocolo == 150;
             }
         }
@@ -283,6 +281,15 @@ namespace NFModelo5565_lib.SEFAZ
         public static string getElementText(XmlDocument doc, string tagName)
         {
             var _o1 = doc.GetElementsByTagName(tagName);
+
+            if ((_o1 != null) && (_o1.Count > 0))
+                return (_o1[0].InnerText);
+            return ("");
+        }
+
+        private static string getInfProtText(XmlElement infProt, string tagName)
+        {
+            var _o1 = infProt.GetElementsByTagName(tagName);
 
             if ((_o1 != null) && (_o1.Count > 0))
                 return (_o1[0].InnerText);
