@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Xml;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography;
@@ -22,7 +23,7 @@ public class AssinaturaXmlService : IAssinaturaXmlService
             throw new InvalidOperationException($"Tag '{tagAssinatura}' não encontrada no XML.");
         }
 
-        foreach (XmlElement elemento in elementos)
+        foreach (XmlElement elemento in elementos.Cast<XmlElement>().ToList())
         {
             string idValor = elemento.GetAttribute(idAtributo);
             if (string.IsNullOrEmpty(idValor))
