@@ -12,7 +12,7 @@ namespace Emissor.Infrastructure.Services;
 /// <summary>
 /// Serviço responsável pelos web services da SEFAZ. Executa conexões HTTPS via requisição POST (SOAP)
 /// providenciando o uso de certificado X509 (A1 ou A3) com suporte a TLS 1.2 e TLS 1.3
-/// e tolerância a erros de cadeia do certificado do servidor para permitir SEFAZ legada.
+/// e validação da cadeia do certificado do servidor.
 /// </summary>
 public class SefazHttpService : ISefazHttpService
 {
@@ -30,8 +30,7 @@ public class SefazHttpService : ISefazHttpService
             SslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
             ServerCertificateCustomValidationCallback = (message, cert, chain, errors) =>
             {
-                return errors == System.Net.Security.SslPolicyErrors.None || 
-                       errors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors;
+                return errors == System.Net.Security.SslPolicyErrors.None;
             }
         };
 
