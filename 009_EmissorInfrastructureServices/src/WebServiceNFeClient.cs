@@ -362,7 +362,8 @@ namespace Emissor.Infrastructure.Services
         {
             var response = await PostAsync<ApiResponse<AutorizacaoFinalizadaDto>>(
                 "api/NFe/autorizacao/finalizar",
-                request);
+                request,
+                requestTimeout: _nfComFinalizationTimeout);
 
             // The finalization is accepted only through RequireFinalizacao, which checks the
             // flags, the attempt ID and the saved XML path.
