@@ -1020,7 +1020,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             select count(1) as TotalServicos, 
 	        ISNULL(SUM(CASE WHEN GrupoSiciBanda = 0 THEN 0 ELSE 1 END),0) as TotalServicosComSici, 
 			ISNULL(SUM(CASE WHEN GrupoSiciBanda >= 1 and GrupoSiciTecnologia > 1 THEN 1 ELSE 0 END),0) as TotalServicosComSiciEComTecnologia, 
-			ISNULL(SUM(CASE WHEN GrupoSiciBanda >= 1 and GrupoSiciTecnologia > 1 THEN 0 ELSE 1 END),0) as TotalServicosComSiciESemTecnologia, 
+			ISNULL(SUM(CASE WHEN GrupoSiciBanda >= 1 and GrupoSiciTecnologia <= 1 THEN 1 ELSE 0 END),0) as TotalServicosComSiciESemTecnologia, 
 	        ISNULL(SUM(CASE WHEN GrupoSiciBanda = 0 THEN 1 ELSE 0 END),0) as TotalServicosSemSici
             from NFModelo2122_Importada_Itens WITH (NOLOCK)
             where NotaFiscalID in (select NotaFiscalID from NFModelo2122_Importada WITH (NOLOCK) where EmpresaID = @EmpresaID and year(DataEmissao) = @Ano and month(DataEmissao) = @Mes)");
@@ -1043,7 +1043,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             CASE WHEN GrupoSiciBanda = 0 THEN CAST(0 AS BIT) ELSE CAST(1 AS BIT) END AS ComSici, 
 
             CASE WHEN GrupoSiciBanda >= 1 and GrupoSiciTecnologia > 1 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS ComSiciComTecnologia, 
-            CASE WHEN GrupoSiciBanda >= 1 and GrupoSiciTecnologia > 1 THEN CAST(0 AS BIT) ELSE CAST(1 AS BIT) END AS ComSiciSemTecnologia, 
+            CASE WHEN GrupoSiciBanda >= 1 and GrupoSiciTecnologia <= 1 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS ComSiciSemTecnologia, 
 
             CASE WHEN GrupoSiciBanda = 0 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS SemSici
             FROM NFModelo2122_Importada_Itens WITH (NOLOCK)
