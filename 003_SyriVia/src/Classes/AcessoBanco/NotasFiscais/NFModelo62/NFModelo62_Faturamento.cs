@@ -166,7 +166,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 #region "LOGS"
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Faturamento OLD = SelectByID(classe.ID);
-                string log = getLogUpdate(OLD, classe);
+                string log = OLD != null ? getLogUpdate(OLD, classe) : string.Empty;
                 #endregion
                 string cmd = string.Format(@"
 						UPDATE NFModelo62_Faturamento SET 
