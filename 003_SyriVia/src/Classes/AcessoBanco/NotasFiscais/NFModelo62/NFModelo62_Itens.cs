@@ -1359,7 +1359,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                     CAST(1 AS BIT) AS Todos,
                     CASE WHEN ISNULL(s.TipoBanda, 0) = 0 THEN CAST(0 AS BIT) ELSE CAST(1 AS BIT) END AS ComSici,
                     CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) > 0 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS ComSiciComTecnologia,
-                    CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) > 0 THEN CAST(0 AS BIT) ELSE CAST(1 AS BIT) END AS ComSiciSemTecnologia,
+                    CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) <= 0 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS ComSiciSemTecnologia,
                     CASE WHEN ISNULL(s.TipoBanda, 0) = 0 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS SemSici
                 FROM NFModelo62_Itens i WITH (NOLOCK)
                 INNER JOIN NFModelo62 nf WITH (NOLOCK) ON nf.NotaFiscalID = i.NotaFiscalID
@@ -1391,7 +1391,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                     CAST(1 AS BIT) AS Todos,
                     CASE WHEN ISNULL(s.TipoBanda, 0) = 0 THEN CAST(0 AS BIT) ELSE CAST(1 AS BIT) END AS ComSici,
                     CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) > 0 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS ComSiciComTecnologia,
-                    CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) > 0 THEN CAST(0 AS BIT) ELSE CAST(1 AS BIT) END AS ComSiciSemTecnologia,
+                    CASE WHEN ISNULL(s.TipoBanda, 0) >= 1 AND ISNULL(s.TipoTecnologia, 0) <= 0 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS ComSiciSemTecnologia,
                     CASE WHEN ISNULL(s.TipoBanda, 0) = 0 THEN CAST(1 AS BIT) ELSE CAST(0 AS BIT) END AS SemSici
                 FROM NFModelo62_Itens i WITH (NOLOCK)
                 INNER JOIN NFModelo62 nf WITH (NOLOCK) ON nf.NotaFiscalID = i.NotaFiscalID
