@@ -144,7 +144,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             if (_userBO != null)
             {
                 var itemBD = SelectByGUID(classe.GUID);
-                string logUpdate = getLogUpdate(itemBD, classe);
+                string logUpdate = itemBD == null ? "" : getLogUpdate(itemBD, classe);
 
                 string sql = $@"
 						UPDATE NFSeCampinas_RPSRemessaAlertasRetorno SET 
