@@ -329,7 +329,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
                 obj.Quantidade = (decimal)dt.Rows[0]["Quantidade"];
                 obj.ValorUnitario = (decimal)dt.Rows[0]["ValorUnitario"];
                 obj.ValorTotal = (decimal)dt.Rows[0]["ValorTotal"];
-                obj.Tributavel = string.IsNullOrEmpty(dt.Rows[0]["Tributavel"]?.ToString()) ? '\0' : dt.Rows[0]["Tributavel"].ToString().Trim()[0];
+                obj.Tributavel = string.IsNullOrWhiteSpace(dt.Rows[0]["Tributavel"]?.ToString()) ? '\0' : dt.Rows[0]["Tributavel"].ToString().Trim()[0];
                 obj.DataCadastro = (DateTime)dt.Rows[0]["DataCadastro"];
                 return obj;
             }
