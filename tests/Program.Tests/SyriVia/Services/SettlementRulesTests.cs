@@ -82,6 +82,18 @@ public class SettlementRulesTests
         Assert.Equal("77", normalizado.ExternalId);
     }
 
+    [Theory]
+    [InlineData("{\"Code\":\"C-1\",\"Status\":\"3\"}", 2, true)]
+    [InlineData("{\"Code\":\"C-1\",\"status\":\"PAID\"}", 0, false)]
+    public void PagSeguro_charge_status_code_is_read_and_a_text_status_is_unknown(string json, int interno, bool pago)
+    {
+        var normalizado = PaymentStatusNormalizer.Normalize((int)GatewayTipo.PagSeguro, PagamentoTipo.BOLETO, JObject.Parse(json));
+
+        Assert.Equal(interno, normalizado.StatusInterno);
+        Assert.Equal(pago, normalizado.PagamentoEfetuado);
+        Assert.Equal("C-1", normalizado.ExternalId);
+    }
+
     [Fact]
     public void TorveDor_charge_is_read_from_its_first_payment()
     {
