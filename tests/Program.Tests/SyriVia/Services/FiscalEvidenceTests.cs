@@ -68,6 +68,20 @@ public class FiscalEvidenceTests : IDisposable
     }
 
     [Fact]
+    public void Attempt_folder_named_for_the_invoice_is_not_a_lot()
+    {
+        var chave = Chave();
+        Write(Path.Combine("tentativas", Cnpj, "77", "retorno.xml"), Protocol(chave));
+        Write(Path.Combine("tentativas", Cnpj, "77", "NFe_" + chave + ".xml"), NFe(chave, "abc="));
+
+        var candidate = Assert.Single(Search().Candidates);
+
+        Assert.Equal(chave, candidate.Key);
+        Assert.Equal(string.Empty, candidate.LotNumber);
+        Assert.Equal(Path.Combine("tentativas", Cnpj, "77", "NFe_" + chave + ".xml"), candidate.RelativeXmlPath);
+    }
+
+    [Fact]
     public void Same_key_signed_twice_with_different_digests_is_a_conflict_not_a_candidate()
     {
         var chave = Chave();
