@@ -404,10 +404,10 @@ namespace NFServicoABRASF.Servico
 
                         xml.WriteStartElement("Prestador");
                         xml.WriteStartElement("CpfCnpj");
-                        // The provider document is always sent as Cnpj here, and it comes from the
-                        // values set by the last getDocXML call on this instance. Call getDocXML
-                        // or getDocXMLCancelamento first, or these fields are empty.
-                        xml.WriteElementString("Cnpj", documentoPrestadorAtual);
+                        // The provider document comes from the values set by the last getDocXML
+                        // call on this instance. Call getDocXML or getDocXMLCancelamento first, or
+                        // these fields are empty.
+                        xml.WriteElementString(documentoPrestadorAtual.Length.Equals(14) ? "Cnpj" : "Cpf", documentoPrestadorAtual);
                         xml.WriteEndElement();
                         xml.WriteElementString("InscricaoMunicipal", inscricaoMunicipalAtual);
                         xml.WriteEndElement();
@@ -718,7 +718,7 @@ namespace NFServicoABRASF.Servico
                 xml.WriteElementString("Numero", rpsRetorno.NumeroNFe.ToString());
 
                 xml.WriteStartElement("CpfCnpj");
-                xml.WriteElementString("Cnpj", rpsRemessa.CPFCNPJPrestador);
+                xml.WriteElementString(rpsRemessa.CPFCNPJPrestador.Length.Equals(14) ? "Cnpj" : "Cpf", rpsRemessa.CPFCNPJPrestador);
                 xml.WriteEndElement();
 
                 xml.WriteElementString("InscricaoMunicipal", rpsRemessa.InscricaoMunicipalPrestador);
