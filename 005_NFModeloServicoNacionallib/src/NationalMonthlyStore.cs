@@ -417,7 +417,7 @@ SELECT NFSeCampinas_RPSRemessaID,1,LEFT(@Mensagem,2000),0,SerieRPS,NumeroRPS,Dat
     public async Task<string> GetCertificateSubjectAsync(int companyId, CancellationToken ct = default)
     {
         var t = await ReadAsync(@"SELECT Certificado FROM dbo.ConfiguracoesCertificado WHERE EmpresaID=@EmpresaID;", [P("@EmpresaID", companyId)], ct);
-        if (t.Rows.Count != 1) throw new InvalidOperationException("Certificado do prestador não configurado.");
+        if (t.Rows.Count != 1 || t.Rows[0][0] is DBNull) throw new InvalidOperationException("Certificado do prestador não configurado.");
         return Convert.ToString(t.Rows[0][0])!;
     }
     private async Task<DataTable> ReadAsync(string sql, SqlParameter[] parameters, CancellationToken ct)
