@@ -56,4 +56,31 @@ public class NfseDpsTests
         new NfseSchemaValidator().ValidateCancellation(signed);
         Assert.True(NfseXmlSigner.HasValidSignature(signed, "infPedReg"));
     }
+
+    [Theory]
+    [InlineData("98.765.432/0001-10", "<toma><CNPJ>98765432000110</CNPJ>")]
+    [InlineData("123.456.789-09", "<toma><CPF>12345678909</CPF>")]
+    public void A_punctuated_recipient_document_is_written_as_its_own_element(string document, string expected)
+    {
+        var xml = new NfseDpsBuilder().Build(NfseTestData.Note(2, recipient: document));
+
+        Assert.Contains(expected, xml);
+    }
+
+    [Fact]
+    public void A_typed_ibs_cbs_recipient_and_property_are_declared()
+    {
+        var note = NfseTestData.Note(2);
+        note.IbsCbs = new NFModeloServicoNacional_lib.DPS.IBSCBS.IBSCBS
+        {
+            CodigoIndicadorOperacao = "100301",
+            Destinatario = new NFModeloServicoNacional_lib.DPS.IBSCBS.Destinatario { Documento = "11222333000181", RazaoSocial = "DESTINATARIO LTDA" },
+            Imovel = new NFModeloServicoNacional_lib.DPS.IBSCBS.Imovel { CodigoCIB = "12345678" }
+        };
+
+        var xml = new NfseDpsBuilder().Build(note);
+
+        Assert.Contains("<dest><CNPJ>11222333000181</CNPJ>", xml);
+        Assert.Contains("<imovel><cCIB>12345678</cCIB></imovel>", xml);
+    }
 }

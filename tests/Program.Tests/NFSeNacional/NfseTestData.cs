@@ -10,7 +10,7 @@ internal static class NfseTestData
     internal const string Issuer = "12345678000195";
     internal const string City = "3550308";
 
-    internal static NfseDocument Note(int environment, decimal value = 150m) => new()
+    internal static NfseDocument Note(int environment, decimal value = 150m, string issuer = Issuer, string recipient = "98765432000110") => new()
     {
         Id = 10,
         CompanyId = 7,
@@ -21,12 +21,12 @@ internal static class NfseTestData
         Competence = new DateTime(2025, 3, 1),
         IssuedAt = new DateTimeOffset(2025, 3, 1, 10, 0, 0, TimeSpan.FromHours(-3)),
         IssuingCityCode = City,
-        IssuerDocument = Issuer,
+        IssuerDocument = issuer,
         IssuerDocumentType = "J",
         IssuerMunicipalRegistration = "12345",
         IssuerTaxRegime = "0",
         SimpleNationalOption = 1,
-        RecipientDocument = "98765432000110",
+        RecipientDocument = recipient,
         RecipientDocumentType = "J",
         RecipientName = "CLIENTE TESTE LTDA",
         RecipientPostalCode = "01001000",
