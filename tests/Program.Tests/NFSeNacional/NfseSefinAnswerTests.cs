@@ -36,6 +36,18 @@ public class NfseSefinAnswerTests
     }
 
     [Fact]
+    public void An_authorized_note_of_a_cpf_provider_for_a_cnpj_recipient_is_correlated()
+    {
+        var note = NfseTestData.Note(2, issuer: "12345678909");
+        var signed = new NfseXmlSigner().Sign(new NfseDpsBuilder().Build(note), "infDPS", NfseTestData.Cert);
+        var attempt = new NfseAttempt(1, signed, "{}", null, "Criada", null, note.IdDps!);
+
+        var result = NfseResponseParser.Parse(HttpStatusCode.Created, Authorized(note.AuthorizedKey!, 77, signed));
+
+        Assert.True(NfseCorrelation.MatchesAuthorizedDps(note, attempt, result));
+    }
+
+    [Fact]
     public void An_authorized_note_holding_another_dps_is_not_correlated()
     {
         var note = NfseTestData.Note(2);
