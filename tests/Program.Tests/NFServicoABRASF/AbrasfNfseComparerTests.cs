@@ -31,4 +31,17 @@ public class AbrasfNfseComparerTests
     {
         Assert.Equal(AbrasfComparisonResult.NotFound, AbrasfNfseComparer.Compare(AbrasfXmlSamples.SentLot(), answer));
     }
+
+    [Theory]
+    [InlineData("2025-03-05T10:05:00")]
+    [InlineData("05/03/2025 10:05:00")]
+    public void The_authorized_note_keeps_its_issue_day_and_month(string emissao)
+    {
+        var document = new System.Xml.XmlDocument();
+        document.LoadXml(AbrasfXmlSamples.CompNfse().Replace("2025-03-01T10:05:00", emissao));
+
+        var nota = AbrasfAuthorizedNfseParser.Parse(document);
+
+        Assert.Equal(new DateTime(2025, 3, 5, 10, 5, 0), nota.DataEmissaoRps);
+    }
 }
