@@ -1280,21 +1280,20 @@ namespace NFModelo62_lib.SEFAZ
             // come after gDif/gDevTrib and before the value.
             if (uf.Reducao != null && uf.Aliquota > 0 && uf.Reducao.PercentualReducao > 0)
             {
-                getIBSCBS_Reducao(doc, tag, uf.Reducao, compraGov);
+                getIBSCBS_Reducao(doc, tag, uf.Reducao, compraGov, uf.Aliquota);
             }
 
             Utils.insertXmlElement(doc, tag, "vIBSUF", NFModelo62_lib.Extension.dec2str(uf.Valor, 2, true));
         }
 
-        private void getIBSCBS_Reducao(XmlDocument doc, XmlNode parent, IBSCBS_Reducao red, CompraGovernamental compraGov)
+        private void getIBSCBS_Reducao(XmlDocument doc, XmlNode parent, IBSCBS_Reducao red, CompraGovernamental compraGov, decimal aliquota)
         {
             XmlElement tag = doc.CreateElement("gRed");
             parent.AppendChild(tag);
             Utils.insertXmlElement(doc, tag, "pRedAliq", NFModelo62_lib.Extension.dec2str(red.PercentualReducao, 4, true));
 
-            // UF uses AliquotaBase as the starting rate, while CBS and municipal use their own
-            // Aliquota.
-            decimal aliquotaEfetiva = red.AliquotaBase;
+            // The UF rate is reduced by pRedAliq, as CBS and municipal do with their own Aliquota.
+            decimal aliquotaEfetiva = aliquota * (1 - (red.PercentualReducao / 100m));
             if (compraGov != null)
             {
                 // For example a base rate of 0.1000 with a 20% government reduction gives 0.1000 ×
