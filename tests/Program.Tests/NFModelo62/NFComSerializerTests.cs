@@ -85,4 +85,61 @@ public class NFComSerializerTests : IClassFixture<CertificadoTeste>
         Assert.Equal(99.90m, lida.Totais.Total_NF);
         Assert.Equal("202406", lida.Faturamento.Competencia_Fat);
     }
+
+    [Fact]
+    public void A_reduced_IBS_or_CBS_rate_is_declared_as_the_rate_less_the_reduction()
+    {
+        var nota = NFComExemplo.Criar();
+        nota.InfoNfcom.Produtos[0].Produto.IBSCBS = new NFModelo62_lib.ItemNF.Impostos.IBSCBS
+        {
+            CST = "200",
+            ClassificacaoTributaria = "200001",
+            Geral = new NFModelo62_lib.ItemNF.Impostos.IBSCBS_Geral
+            {
+                BaseCalculo = 99.90m,
+                IBSUF = new NFModelo62_lib.ItemNF.Impostos.IBSCBS_UF { Aliquota = 0.1m, Valor = 0.04m, Reducao = new NFModelo62_lib.ItemNF.Impostos.IBSCBS_Reducao { PercentualReducao = 60m } },
+                IBSMun = new NFModelo62_lib.ItemNF.Impostos.IBSCBS_Municipio { Aliquota = 0.05m, Valor = 0.02m, Reducao = new NFModelo62_lib.ItemNF.Impostos.IBSCBS_Reducao { PercentualReducao = 60m } },
+                ValorIBS = 0.06m,
+                CBS = new NFModelo62_lib.ItemNF.Impostos.IBSCBS_CBS { Aliquota = 0.9m, Valor = 0.36m, Reducao = new NFModelo62_lib.ItemNF.Impostos.IBSCBS_Reducao { PercentualReducao = 60m } }
+            }
+        };
+
+        var documento = new NFComSerializer(nota, _certificado.Certificado, "1.00").Document;
+        string Efetiva(string grupo) => ((XmlElement)documento.GetElementsByTagName(grupo)[0]!).GetElementsByTagName("pAliqEfet")[0]!.InnerText;
+
+        Assert.Equal("0.0400", Efetiva("gIBSUF"));
+        Assert.Equal("0.0200", Efetiva("gIBSMun"));
+        Assert.Equal("0.3600", Efetiva("gCBS"));
+    }
+
+    [Fact]
+    public void A_substitution_of_a_model_21_22_document_without_hash_leaves_hash115_out()
+    {
+        var nota = NFComExemplo.Criar();
+        nota.InfoNfcom.Identificacao.Finalidade = eFinalidade.NFCom_Substituicao;
+        nota.InfoNfcom.Substituicao = new NFModelo62_lib.NF.Substituicao
+        {
+            CNPJFiscal_Sub = "11222333000181", ModeloDocumento_Sub = "21", SerieDocumento_Sub = "1", NumeroDocumentoFiscal_Sub = 77,
+            CompetenciaEmissao_Sub = "202405", Motivo_Sub = "01"
+        };
+
+        var serializer = new NFComSerializer(nota, _certificado.Certificado, "1.00");
+
+        Assert.Single(serializer.Document.GetElementsByTagName("gNF").Cast<XmlNode>());
+        Assert.Empty(serializer.Document.GetElementsByTagName("hash115").Cast<XmlNode>());
+        Assert.Equal("", serializer.Validate(serializer.Document, ""));
+    }
+
+    [Fact]
+    public void The_previous_key_and_item_of_an_item_are_read_back()
+    {
+        var nota = NFComExemplo.Criar();
+        nota.InfoNfcom.Produtos[0].Chave_Acesso_Anterior = "35240511222333000181620010000011991012345670";
+        nota.InfoNfcom.Produtos[0].N_Item_Anterior = "1";
+
+        var lida = new NFComSerializer(new NFComSerializer(nota, _certificado.Certificado, "1.00").Document).NF.InfoNfcom;
+
+        Assert.Equal("35240511222333000181620010000011991012345670", lida.Produtos[0].Chave_Acesso_Anterior);
+        Assert.Equal("1", lida.Produtos[0].N_Item_Anterior);
+    }
 }
