@@ -57,4 +57,19 @@ public class NFeEventoTests : IClassFixture<CertificadoTeste>
 
         Assert.ThrowsAny<Exception>(() => lote.validaCartaCorrecaoEvento(pedido));
     }
+
+    [Fact]
+    public void The_event_distribution_document_is_in_the_NFe_namespace()
+    {
+        var pedido = NovoLote().GetPedidoCancelamentoEvento(eAmbiente.Homologacao, "SP", "11222333000181", 1, 4321,
+            "Cancelada a pedido do cliente por erro de digitacao", Chave, "135240000012345");
+        var retorno = new System.Xml.XmlDocument();
+        retorno.LoadXml("<retEnvEvento xmlns=\"http://www.portalfiscal.inf.br/nfe\" versao=\"1.00\"><retEvento versao=\"1.00\"><infEvento>" +
+            "<tpAmb>2</tpAmb><cStat>135</cStat><xMotivo>Evento registrado e vinculado a NF-e</xMotivo><chNFe>" + Chave + "</chNFe></infEvento></retEvento></retEnvEvento>");
+
+        var procEvento = NFeSerializer.GetNFeDistribuicaoEvento(pedido.DocumentElement!, retorno.DocumentElement!);
+
+        Assert.Equal("procEventoNFe", procEvento.DocumentElement!.LocalName);
+        Assert.Equal("http://www.portalfiscal.inf.br/nfe", procEvento.DocumentElement.NamespaceURI);
+    }
 }

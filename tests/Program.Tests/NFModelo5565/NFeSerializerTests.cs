@@ -92,4 +92,25 @@ public class NFeSerializerTests : IClassFixture<CertificadoTeste>
         Assert.Equal("PEDIDO 77 - ENTREGA EM 2 DIAS", lida.Informacoes_Adicionais.Info_Contribuinte);
         Assert.Equal(eModalidadeFrete.SemFrete, lida.Transporte.Modalidade);
     }
+
+    [Fact]
+    public void A_single_phase_IBS_CBS_group_without_gIBSCBS_is_read_and_written_back()
+    {
+        const string ns = "http://www.portalfiscal.inf.br/nfe";
+        var documento = Assinada();
+        var imposto = documento.GetElementsByTagName("imposto")[0]!;
+        var ibscbs = new XmlDocument();
+        ibscbs.LoadXml($"<IBSCBS xmlns=\"{ns}\"><CST>620</CST><cClassTrib>620001</cClassTrib><gIBSCBSMono>" +
+            "<vTotIBSMonoItem>1.50</vTotIBSMonoItem><vTotCBSMonoItem>2.50</vTotCBSMonoItem></gIBSCBSMono></IBSCBS>");
+        imposto.AppendChild(documento.ImportNode(ibscbs.DocumentElement!, true));
+
+        var lida = new NFeSerializer(documento).NFe;
+        var mono = lida.InfoNfe.Produtos[0].IBSCBS.Geral.IBSCBSMono;
+
+        Assert.Equal(1.50m, mono.TotalIBSMonoItem);
+        Assert.Equal(2.50m, mono.TotalCBSMonoItem);
+        var reescrita = new NFeSerializer(lida, _certificado.Certificado, false, "4.00").Document;
+        Assert.Single(reescrita.GetElementsByTagName("gIBSCBSMono").Cast<XmlNode>());
+        Assert.Empty(reescrita.GetElementsByTagName("gIBSCBS").Cast<XmlNode>());
+    }
 }
