@@ -3,6 +3,7 @@ namespace NFModelo62_lib.ItemNF.Impostos
     /// <summary>
     /// Base, rate and value are stored independently; the value is not derived from the other two.
     /// </summary>
+    [System.Serializable]
     public class COFINS
     {
         private eTributacaoPIS_COFINS _cst;
