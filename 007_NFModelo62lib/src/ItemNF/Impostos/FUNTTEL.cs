@@ -3,6 +3,7 @@ namespace NFModelo62_lib.ItemNF.Impostos
     /// <summary>
     /// Stores base, rate and value as given; nothing here recomputes them.
     /// </summary>
+    [System.Serializable]
     public class FUNTTEL
     {
         private decimal _bc_funttel;
