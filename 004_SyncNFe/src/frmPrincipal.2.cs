@@ -177,10 +177,19 @@ namespace SyncNFe
                 {
                     foreach (string xmlStringNFCom in xmlStringsNFCom)
                     {
-                        XmlDocument XmlNFCom = new XmlDocument();
-                        XmlNFCom.LoadXml(xmlStringNFCom);
-                        NFComSerializer NFe = new NFComSerializer(XmlNFCom);
-                        NFe.NF.NotaFiscalID = NFe.NF.InfoNfcom.Identificacao.NotaFiscalID;
+                        NFComSerializer NFe;
+                        try
+                        {
+                            XmlDocument XmlNFCom = new XmlDocument();
+                            XmlNFCom.LoadXml(xmlStringNFCom);
+                            NFe = new NFComSerializer(XmlNFCom);
+                            NFe.NF.NotaFiscalID = NFe.NF.InfoNfcom.Identificacao.NotaFiscalID;
+                        }
+                        catch (Exception e)
+                        {
+                            this.setLog($"Falha ao ler o XML da NFCom: {e.GetBaseException().Message}", true);
+                            continue;
+                        }
                         // NFCom notes are de-duplicated by NotaFiscalID alone, unlike the
                         // composite key used for NFe.
                         if (!notasIdProcessadasNfComNoCiclo.Add(NFe.NF.NotaFiscalID) || !TentarReservarNota("NFCom", NFe.NF.NotaFiscalID))
