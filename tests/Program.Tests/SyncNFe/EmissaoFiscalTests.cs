@@ -151,6 +151,25 @@ public class EmissaoFiscalTests
     }
 
     [Fact]
+    public async Task A_cut_off_document_in_the_queue_is_skipped_and_the_notes_after_it_are_still_sent()
+    {
+        using var emissor = new EmissorEmExecucao(_saida);
+        string nfe = DocumentosFila.NFe(100, 55, 500);
+        string nfcom = DocumentosFila.NFCom(200, 700);
+        emissor.PorNaFila("NFe", "100.xml", nfe.Substring(0, nfe.Length / 2));
+        emissor.PorNaFila("NFe", "101.xml", DocumentosFila.NFe(101, 55, 501));
+        emissor.PorNaFila("NFCom", "200.xml", nfcom.Substring(0, nfcom.Length / 2));
+        emissor.PorNaFila("NFCom", "201.xml", DocumentosFila.NFCom(201, 701));
+
+        await emissor.Abrir();
+
+        Assert.Equal(101, Assert.Single(Finalizacoes(emissor, "NFe")).NotaFiscalID);
+        Assert.Equal(201, Assert.Single(Finalizacoes(emissor, "NFCom")).NotaFiscalID);
+        Assert.False(emissor.NaFila("NFe", "101.xml"));
+        Assert.False(emissor.NaFila("NFCom", "201.xml"));
+    }
+
+    [Fact]
     public async Task Cancel_requests_for_an_authorized_NFe_and_NFCom_end_in_registered_events_reported_to_the_API()
     {
         using var emissor = new EmissorEmExecucao(_saida);
