@@ -133,6 +133,28 @@ public class InvoicePrintTests
     }
 
     [Fact]
+    public void DanfeCom_prints_an_item_whose_description_has_braces()
+    {
+        var nota = new NotaFiscal62
+        {
+            Modelo = 62, Serie = 1, NumeroNF = 778, TipoAmbiente = 1, DataEmissao = new DateTime(2024, 2, 10), Enviada = true,
+            Emitente = new NFModelo62_Emitente { Razao = "PROVEDOR INTERNET LTDA", CNPJCPF = "11222333000181", IE = "123456789", Municipio = "Campinas", UF = "SP" },
+            Destinatario = new NFModelo62_Destinatario { Razao = "ASSINANTE EXEMPLO", CNPJCPF = "12345678909" },
+            Envio = new NFModelo62_Envio { Chave = "35240211222333000181620010000007781000007780", NumeroProtocolo = "335240000000778" }
+        };
+        var itens = new List<NFModelo62_Itens>
+        {
+            new() { Descricao = "Plano {Fibra} 300M", CFOP = 5307, QuantidadeFat = 1, ValorUnit = 99.9m, ValorTotal = 99.9m }
+        };
+
+        var danfeCom = new DanfeCom(null, nota, itens, Empresa, null, false, "", "", loadFiscalDetails: false);
+
+        var texto = PdfTexto.Texto(danfeCom.PDF);
+        Assert.Contains("Plano {Fibra} 300M", texto);
+        Assert.Contains("R$ 99,90", texto);
+    }
+
+    [Fact]
     public void Municipal_NFSe_in_the_layout_before_ABRASF_prints_provider_taker_items_and_values_twenty_items_a_page()
     {
         var rps = new NFSeCampinas_RPSRemessa

@@ -45,6 +45,98 @@ public class InvoiceReportPrintTests
             Assert.Contains(valor, text);
     }
 
+    private static NF2122.NFModelo2122_Importada NotaModelo21(string observacao) => new NF2122.NFModelo2122_Importada
+    {
+        NumeroNF = 321, Serie = "U", Modelo = "21", CFOP = "5.307", RazaoSocial = "CLIENTE DA NOTA LTDA",
+        CNPJCPF = "11.222.333/0001-81", IERG = "ISENTO", Endereco = "Rua B", Numero = "5", Complemento = "", Bairro = "Vila Nova",
+        Cidade = "Campinas", Estado = "SP", CEP = "13000-001", Cancelado = false, Observacao = observacao,
+        DataEmissao = new System.DateTime(2025, 3, 5), DataPrestacao = new System.DateTime(2025, 3, 1)
+    };
+
+    [Fact]
+    public void Model_21_invoice_without_a_note_prints_a_discounted_item_once_with_its_discount_row()
+    {
+        var itens = new List<NF2122.NFModelo2122_Importada_Itens>
+        {
+            new() { Descricao = "Plano Fibra", QtdeFornecida = 1, ValorUnit = 90m, Desconto = 10m, BaseCalculo = 90m, AliquotaICMS = 25m, ICMS = 22.5m }
+        };
+
+        var print = new Invoices.Modelo2122.Modelos.NotaFiscal(new Configuracoes.ConfiguracoesNF2122 { ModeloImpressao = 2 },
+            NotaModelo21(null), itens, RegisterPrintTests.Empresa(), false, "");
+
+        var text = PdfTexto.Texto(print.PDF);
+        Assert.Contains("Desconto Condicional: (Plano Fibra)", text);
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(text, "Plano Fibra").Count);
+    }
+
+    [Fact]
+    public void Model_21_invoice_in_print_model_4_prints_an_item_with_no_supplied_quantity()
+    {
+        var itens = new List<NF2122.NFModelo2122_Importada_Itens>
+        {
+            new() { Descricao = "Plano Reserva", QtdeFornecida = 0, QtdeContratada = 1, ValorUnit = 10m },
+            new() { Descricao = "Plano Internet", QtdeFornecida = 1, QtdeContratada = 1, ValorUnit = 10m, BaseCalculo = 10m, AliquotaICMS = 25m, ICMS = 2.5m }
+        };
+
+        var print = new Invoices.Modelo2122.Modelos.NotaFiscal(new Configuracoes.ConfiguracoesNF2122 { ModeloImpressao = 4 },
+            NotaModelo21("Pagamento em boleto"), itens, RegisterPrintTests.Empresa(), false, "");
+
+        var text = PdfTexto.Texto(print.PDF);
+        Assert.Contains("Plano Reserva", text);
+        Assert.Contains("Plano Internet", text);
+    }
+
+    [Fact]
+    public void Model_21_invoice_in_print_model_3_prints_items_with_braces_or_no_supplied_quantity_and_no_note()
+    {
+        var itens = new List<NF2122.NFModelo2122_Importada_Itens>
+        {
+            new() { Descricao = "Plano {Fibra} 300M", QtdeFornecida = 1, QtdeContratada = 1, ValorUnit = 10m, BaseCalculo = 10m, AliquotaICMS = 25m, ICMS = 2.5m },
+            new() { Descricao = "Plano Reserva", QtdeFornecida = 0, QtdeContratada = 1, ValorUnit = 10m }
+        };
+
+        var print = new Invoices.Modelo2122.NotaFiscal(new Configuracoes.ConfiguracoesNF2122 { ModeloImpressao = 3 }, null,
+            NotaModelo21(null), itens, RegisterPrintTests.Empresa(), false, "");
+
+        var text = PdfTexto.Texto(print.PDF);
+        Assert.Contains("Plano {Fibra} 300M", text);
+        Assert.Contains("Plano Reserva", text);
+    }
+
+    [Fact]
+    public void Model_21_invoice_sheet_with_five_items_prints_its_data_once_on_one_page_with_the_total()
+    {
+        var itens = new List<NF2122.NFModelo2122_Importada_Itens>();
+        for (var i = 1; i <= 5; i++)
+            itens.Add(new NF2122.NFModelo2122_Importada_Itens { Descricao = "Plano Internet " + i, QtdeFornecida = 1, QtdeContratada = 1, ValorUnit = 10m, ValorTotal = 10m });
+
+        var print = new Invoices.Modelo2122.NotaFiscal(NotaModelo21("Pagamento em boleto"), itens, RegisterPrintTests.Empresa(), false, "");
+
+        Assert.Equal(1, PrintPDF.GetPageCount(print.PDF));
+        var text = PdfTexto.Texto(print.PDF);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "CLIENTE DA NOTA LTDA"));
+        Assert.Contains("Plano Internet 5", text);
+        Assert.Contains("R$ 50,00", text);
+        Assert.Contains("Página 1 de 1", text);
+    }
+
+    [Fact]
+    public void Nota_Fatura_sheet_with_five_items_prints_its_data_once_on_one_page_with_the_total()
+    {
+        var nota = new NotaFaturaDados.NotaFatura { NumeroNF = 78, RazaoSocial = "CLIENTE FATURA ME", Observacao = "Servico de valor adicionado" };
+        var itens = new List<NotaFaturaDados.NotaFatura_Itens>();
+        for (var i = 1; i <= 5; i++) itens.Add(new NotaFaturaDados.NotaFatura_Itens { Descricao = "Suporte Mensal " + i, Quantidade = 1, ValorUnit = 10m, ValorTotal = 10m });
+
+        var print = new Invoices.NotaFatura.NotaFatura(nota, itens, RegisterPrintTests.Empresa(), false, "");
+
+        Assert.Equal(1, PrintPDF.GetPageCount(print.PDF));
+        var text = PdfTexto.Texto(print.PDF);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "CLIENTE FATURA ME"));
+        Assert.Contains("Suporte Mensal 5", text);
+        Assert.Contains("50,00", text);
+        Assert.Contains("Página 1 de 1", text);
+    }
+
     [Fact]
     public void Nota_Fatura_prints_its_items_and_the_total_on_the_last_page()
     {
