@@ -52,7 +52,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
             // A document of 11 digits or fewer (CPF) always gets ISENTO. Otherwise an IE written
             // as ISENTO/ISENTA, or one whose digits parse to zero, also becomes ISENTO, and any
             // other value is written as its digits only.
-            sb.Append(Utils.FiltraNumeros(this.Cnpj_Cpf).Length <= 11 ? Utils.GetString("ISENTO", 14) : (this.IE.ToUpper() == "ISENTO" || this.IE.ToUpper() == "ISENTA") ? Utils.GetString("ISENTO", 14) : Utils.GetString(Utils.FiltraNumeros(this.IE, 1L) == 0 ? "ISENTO" : Utils.FiltraNumeros(this.IE, 1L).ToString(), 14));
+            sb.Append(Utils.FiltraNumeros(this.Cnpj_Cpf).Length <= 11 ? Utils.GetString("ISENTO", 14) : (this.IE.ToUpper() == "ISENTO" || this.IE.ToUpper() == "ISENTA") ? Utils.GetString("ISENTO", 14) : Utils.GetString(Utils.FiltraNumeros(this.IE, 1L) == 0 ? "ISENTO" : Utils.FiltraNumeros(this.IE), 14));
             // Hyphens in the name are turned into spaces before the value is cut or padded to 35
             // characters.
             sb.Append(Utils.GetString(this.RazaoSocial.Replace("-", " "), 35));
@@ -107,7 +107,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
                 var telefone = this.Telefone == "" ? System.Text.RegularExpressions.Regex.Replace(this.TelefoneEmpresa, @"\D", "").PadRight(12, ' ') : long.Parse(System.Text.RegularExpressions.Regex.Replace(this.Telefone, @"\D", "").PadRight(12, ' ')) == 0 ? System.Text.RegularExpressions.Regex.Replace(this.TelefoneEmpresa, @"\D", "").PadRight(12, ' ') : System.Text.RegularExpressions.Regex.Replace(this.Telefone, @"\D", "").PadRight(12, ' ');
                 StringBuilder sb = new StringBuilder(254);
                 sb.Append(Utils.GetNumeros(this.Cnpj_Cpf, 14));
-                sb.Append(Utils.FiltraNumeros(this.Cnpj_Cpf).Length <= 11 ? Utils.GetString("ISENTO", 14) : (this.IE.ToUpper() == "ISENTO" || this.IE.ToUpper() == "ISENTA") ? Utils.GetString("ISENTO", 14) : Utils.GetString(Utils.FiltraNumeros(this.IE, 1L) == 0 ? "ISENTO" : Utils.FiltraNumeros(this.IE, 1L).ToString(), 14));
+                sb.Append(Utils.FiltraNumeros(this.Cnpj_Cpf).Length <= 11 ? Utils.GetString("ISENTO", 14) : (this.IE.ToUpper() == "ISENTO" || this.IE.ToUpper() == "ISENTA") ? Utils.GetString("ISENTO", 14) : Utils.GetString(Utils.FiltraNumeros(this.IE, 1L) == 0 ? "ISENTO" : Utils.FiltraNumeros(this.IE), 14));
                 sb.Append(Utils.GetString(this.RazaoSocial.Replace("-", " "), 35));
                 sb.Append(Utils.GetString(this.Logradouro, 45));
                 sb.Append(Utils.GetNumeros(this.Numero, 5));
