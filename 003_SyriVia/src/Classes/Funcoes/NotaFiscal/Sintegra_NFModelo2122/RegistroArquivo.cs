@@ -155,7 +155,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122
                 // ISENTO or ISENTA, or one whose digits read as 0, is written as ISENTO.
                 string IEFornecedor = (Utils.FiltraNumeros(Nota.CNPJCPF).Length <= 11) ? Utils.GetString("ISENTO", 14)
                     : (Nota.IERG.ToUpper() == "ISENTO" || Nota.IERG.ToUpper() == "ISENTA") ? Utils.GetString("ISENTO", 14) :
-                        Utils.GetString((Utils.FiltraNumeros(Nota.IERG, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(Nota.IERG, 1).ToString(), 14);
+                        Utils.GetString((Utils.FiltraNumeros(Nota.IERG, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(Nota.IERG), 14);
 
                 _linha++;
                 _linha50++;
@@ -215,7 +215,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122
 
                 string IEFornecedor = (Utils.FiltraNumeros(Nota.CNPJCPF).Length <= 11) ? Utils.GetString("ISENTO", 14)
                     : (Nota.IERG.ToUpper() == "ISENTO" || Nota.IERG.ToUpper() == "ISENTA") ? Utils.GetString("ISENTO", 14) :
-                        Utils.GetString((Utils.FiltraNumeros(Nota.IERG, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(Nota.IERG, 1).ToString(), 14);
+                        Utils.GetString((Utils.FiltraNumeros(Nota.IERG, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(Nota.IERG), 14);
 
                 _linha++;
                 _linha76++;
