@@ -271,7 +271,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
             // Agora pega só os números da IE (com suporte aos "-" e "." convertidos)
             long nums = Utils.FiltraNumeros(ie, 1);
             // A registration with no digits, or only zeros, is written as ISENTO.
-            return Utils.GetString(nums == 0 ? "ISENTO" : nums.ToString(), 14);
+            return Utils.GetString(nums == 0 ? "ISENTO" : Utils.FiltraNumeros(ie), 14);
         }
 
         private string BLOCO76(RegistroNF reg)
