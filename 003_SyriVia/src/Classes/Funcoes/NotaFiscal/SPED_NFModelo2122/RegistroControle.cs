@@ -199,7 +199,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo2122
             {
                 // _dtNota is set only when no earlier file existed, so this call relies on the
                 // constructor having loaded invoices.
-                _dtNota.Update_NFModelo2122_Importada_SPEDID(_idsNota, _spedID, eStatus.Normal);
+                _dtNota.Update_NFModelo2122_Importada_SPEDID(_idsNota, _spedID, _status);
             }
 
             return _spedID;
