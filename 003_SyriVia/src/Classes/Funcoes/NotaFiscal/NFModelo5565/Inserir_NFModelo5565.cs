@@ -410,7 +410,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                 // prefix is removed first, so the prefix does not use up the limit.
                 nFModelo5565_Item.Descricao = descricaoItem.Length > 120 ? descricaoItem.Substring(0, 119) : descricaoItem;
 
-                _setNFe.Insert_NFModelo5565_Itens(nFModelo5565_Item);
+                if (!_setNFe.Insert_NFModelo5565_Itens(nFModelo5565_Item))
+                    return false;
                 var item_id = _setNFe.NFItenID;
 
                 if (item_id > 0)
@@ -446,8 +447,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
             }
 
             // Returns false when the list is empty, so a note with no items stops before totals
-            // are written. An item whose insert yields no id still counts, and its taxes and
-            // totals are skipped.
+            // are written. An item whose insert fails stops the loop and returns false; one whose
+            // insert yields no id still counts, and its taxes and totals are skipped.
             return !firstItem;
         }
 
