@@ -96,9 +96,9 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         /// </summary>
         public string DataAprovada_Str { get { return Convert.ToDateTime(DataAprovada).ToString("dd/MM/yyyy HH:mm:ss"); } }
         /// <summary>
-        /// Same as above: while DataCancelado is null, this prints the MinValue date.
+        /// A null DataCancelado, as on a record that was never cancelled, shows an empty string.
         /// </summary>
-        public string DataCancelada_Str { get { return Convert.ToDateTime(DataCancelado).ToString("dd/MM/yyyy HH:mm:ss"); } }
+        public string DataCancelada_Str { get { return DataCancelado.HasValue ? DataCancelado.Value.ToString("dd/MM/yyyy HH:mm:ss") : string.Empty; } }
 
         /// <summary>
         /// Portuguese month name for Mes. A null, zero or out-of-range month falls to the default
