@@ -74,9 +74,9 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         /// </summary>
         public string DataAprovada_Str { get { return Convert.ToDateTime(DataAprovada).ToString("dd/MM/yyyy HH:mm:ss"); } }
         /// <summary>
-        /// Prints "01/01/0001 00:00:00" while DataCancelado is null.
+        /// A null DataCancelado, as on a file that was never cancelled, shows an empty string.
         /// </summary>
-        public string DataCancelada_Str { get { return Convert.ToDateTime(DataCancelado).ToString("dd/MM/yyyy HH:mm:ss"); } }
+        public string DataCancelada_Str { get { return DataCancelado.HasValue ? DataCancelado.Value.ToString("dd/MM/yyyy HH:mm:ss") : string.Empty; } }
         public string Tipo_Str
         {
             get
