@@ -149,11 +149,11 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
             get { return Convert.ToDateTime(dataAprovada).ToString("dd/MM/yyyy HH:mm:ss"); }
         }
         /// <summary>
-        /// A null DataCancelado also prints as "01/01/0001 00:00:00" instead of an empty string.
+        /// A null DataCancelado, as on a file that was never cancelled, shows an empty string.
         /// </summary>
         public string DataCancelada_Str
         {
-            get { return Convert.ToDateTime(dataCancelado).ToString("dd/MM/yyyy HH:mm:ss"); }
+            get { return dataCancelado.HasValue ? dataCancelado.Value.ToString("dd/MM/yyyy HH:mm:ss") : string.Empty; }
         }        
 
         /// <summary>
