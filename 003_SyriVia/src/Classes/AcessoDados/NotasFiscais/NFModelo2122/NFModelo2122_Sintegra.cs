@@ -65,9 +65,9 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         /// </summary>
         public string DataAprovada_Str { get { return Convert.ToDateTime(DataAprovada).ToString("dd/MM/yyyy HH:mm:ss"); } }
         /// <summary>
-        /// Prints the MinValue date while DataCancelado is null.
+        /// A null DataCancelado, as on a file that was never cancelled, shows an empty string.
         /// </summary>
-        public string DataCancelada_Str { get { return Convert.ToDateTime(DataCancelado).ToString("dd/MM/yyyy HH:mm:ss"); } }
+        public string DataCancelada_Str { get { return DataCancelado.HasValue ? DataCancelado.Value.ToString("dd/MM/yyyy HH:mm:ss") : string.Empty; } }
         /// <summary>
         /// The default case maps null and invalid months to "Janeiro".
         /// </summary>
