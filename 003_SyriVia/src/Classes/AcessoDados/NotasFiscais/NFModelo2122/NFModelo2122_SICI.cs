@@ -102,9 +102,9 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         /// </summary>
         public string DataAprovada_Str { get { return Convert.ToDateTime(DataAprovada).ToString("dd/MM/yyyy HH:mm:ss"); } }
         /// <summary>
-        /// Likewise shows the MinValue date while the record is not cancelled.
+        /// A null DataCancelado, as on a record that was never cancelled, shows an empty string.
         /// </summary>
-        public string DataCancelada_Str { get { return Convert.ToDateTime(DataCancelado).ToString("dd/MM/yyyy HH:mm:ss"); } }
+        public string DataCancelada_Str { get { return DataCancelado.HasValue ? DataCancelado.Value.ToString("dd/MM/yyyy HH:mm:ss") : string.Empty; } }
         /// <summary>
         /// Null or out-of-range months fall to the default and read "Janeiro".
         /// </summary>
