@@ -156,10 +156,10 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         /// </summary>
         public string DataPrestacaoFinal_Str { get { return Convert.ToDateTime(this.dataPrestacaoFinal).ToString("dd/MM/yyyy"); } }
         /// <summary>
-        /// The time part is kept here, unlike the other date texts. An uncancelled record still
-        /// formats DateTime.MinValue.
+        /// The time part is kept here, unlike the other date texts. An uncancelled record shows an
+        /// empty string.
         /// </summary>
-        public string DataCancelada_Str { get { return Convert.ToDateTime(this.dataCancelado).ToString("dd/MM/yyyy HH:mm:ss"); } }
+        public string DataCancelada_Str { get { return this.dataCancelado.HasValue ? this.dataCancelado.Value.ToString("dd/MM/yyyy HH:mm:ss") : string.Empty; } }
         /// <summary>
         /// The pt-BR culture is given explicitly, so the text keeps the real symbol and Brazilian
         /// separators on any host culture. For example, 1234.5 becomes "R$ 1.234,50".
