@@ -186,12 +186,11 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62
             get { return Convert.ToDateTime(dataAprovada).ToString("dd/MM/yyyy HH:mm:ss"); }
         }
         /// <summary>
-        /// A null DataCancelado also becomes DateTime.MinValue here, so a file that was never
-        /// cancelled still gets a date string.
+        /// A null DataCancelado, as on a file that was never cancelled, shows an empty string.
         /// </summary>
         public string DataCancelada_Str
         {
-            get { return Convert.ToDateTime(dataCancelado).ToString("dd/MM/yyyy HH:mm:ss"); }
+            get { return dataCancelado.HasValue ? dataCancelado.Value.ToString("dd/MM/yyyy HH:mm:ss") : string.Empty; }
         }
 
         /// <summary>
