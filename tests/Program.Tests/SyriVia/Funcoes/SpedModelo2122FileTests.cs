@@ -110,4 +110,15 @@ public class SpedModelo2122FileTests
         Assert.DoesNotContain(vazio, l => l.StartsWith("|E116|"));
         AssertCounts(vazio);
     }
+
+    [Fact]
+    public void E110_counts_a_credit_reversal_as_debit_and_a_debit_reversal_as_credit()
+    {
+        // (1000 debits + 50 credit reversal) - (300 credits + 20 debit reversal) - 100 prior credit = 630
+        var e110 = E110Vals.FromLinha("|E110|1000,00|0,00|0,00|50,00|300,00|0,00|0,00|20,00|100,00|0,00|0,00|0,00|0,00|0,00|");
+
+        Assert.Equal(630m, e110.VlSldApurado);
+        Assert.Equal(630m, e110.VlIcmsRecolher);
+        Assert.Equal(0m, e110.VlSldCredorTransp);
+    }
 }
