@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using SyriVia.Classes.Funcoes.NotaFiscal.DICI_NFModelo62;
 using Xunit;
@@ -29,5 +30,40 @@ public class DiciFileTests
         Assert.Equal("12345678000190;2025;3;3550308;PJ;URBANO;fibra;internet;FTTH;12.5;2", arquivo[1]);
         // An unknown technology is written as 0.
         Assert.Equal(";2025;3;;;;;;0;100;4", arquivo[2]);
+    }
+}
+
+/// <summary>Fixed-width records of the model 21/22 Convênio 115 remittance and Sintegra files.</summary>
+public class Modelo2122RecordTests
+{
+    [Fact]
+    public void Remessa_master_record_keeps_the_leading_zeros_of_the_IE()
+    {
+        Type tipo = typeof(global::SyriVia.Utils).Assembly.GetType("SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa.RegistroMestre", true)!;
+        object mestre = Activator.CreateInstance(tipo, true)!;
+        tipo.GetProperty("Cnpj_Cpf")!.SetValue(mestre, "12.345.678/0001-95");
+        tipo.GetProperty("IE")!.SetValue(mestre, "001.234.567.0089");
+        tipo.GetProperty("RazaoSocial")!.SetValue(mestre, "CLIENTE LTDA");
+        tipo.GetProperty("UF")!.SetValue(mestre, "MG");
+
+        // CNPJ in 14 positions, then the IE in 14, left-aligned.
+        Assert.Equal("0012345670089 ", mestre.ToString()!.Substring(14, 14));
+    }
+
+    [Theory]
+    [InlineData("100", "00100")]
+    [InlineData("2050", "02050")]
+    [InlineData("S/N", "00001")]   // no number is written as 01
+    public void Sintegra_record_11_writes_the_street_number_as_given(string numero, string esperado)
+    {
+        var empresa = new global::SyriVia.Classes.AcessoDados.Cadastros.Empresas
+        {
+            Logradouro = "RUA DAS FLORES", Numero = numero, Complemento = "", Bairro = "CENTRO", CEP = "01001-000", Telefone = "(11) 3333-4444"
+        };
+        var arquivo = new global::SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122.RegistroArquivo(
+            new List<global::SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122.RegistroNF>(), empresa, "Normal") { NomeResponsavel = "FULANO" };
+
+        // "11", street in 34 positions, then the number in 5.
+        Assert.Equal(esperado, arquivo.BLOCO11().Substring(36, 5));
     }
 }
