@@ -79,4 +79,18 @@ public class TaxRuleTests
         Assert.Equal(omite, IBSCBSRegimePolicy.DeveOmitirIbsCbsPorCrt(crt, new DateTime(2026, 3, 1)));
         Assert.False(IBSCBSRegimePolicy.DeveOmitirIbsCbsPorCrt(crt, new DateTime(2027, 3, 1)));
     }
+
+    [Theory]
+    [InlineData("12.345.678/0001-95", "12345678000195")]
+    [InlineData("12.abc.345/01de-35", "12ABC34501DE35")]   // alphanumeric CNPJ keeps its letters
+    public void NFCom_copy_takes_the_issuer_CNPJ_from_the_current_company(string cnpj, string esperado)
+    {
+        var empresa = new global::SyriVia.Classes.AcessoDados.Cadastros.Empresas
+        {
+            EmpresaID = 7, CNPJ = cnpj, RazaoSocial = "PROVEDOR LTDA", Logradouro = "RUA A", Numero = "10", Bairro = "CENTRO", UF = "SP",
+            CEP = "01001-000", CodigoMunicipio = "3550308", NomeMunicipio = "SAO PAULO", CodigoPais = "1058", NomePais = "BRASIL", SistTributacao = 3
+        };
+
+        Assert.Equal(esperado, new EmitenteCopiaNFCom(empresa, 7).CriarParaNota(null, 1).CNPJCPF);
+    }
 }
