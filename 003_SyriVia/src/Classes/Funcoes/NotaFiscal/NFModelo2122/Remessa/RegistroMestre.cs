@@ -226,8 +226,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
         }
 
         /// <summary>
-        /// Two masters are equal when series and number match; GetHashCode is not overridden, so
-        /// hashed collections will not group by this rule.
+        /// Two masters are equal when series and number match; GetHashCode follows the same rule.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -239,6 +238,11 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
             }
 
             return false;
+        }
+
+        public override int GetHashCode()
+        {
+            return (Serie == null ? 0 : Serie.GetHashCode()) ^ (Numero == null ? 0 : Numero.GetHashCode());
         }
     }
 }
