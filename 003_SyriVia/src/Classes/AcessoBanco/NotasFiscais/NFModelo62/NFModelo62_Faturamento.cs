@@ -45,7 +45,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 #region "LOGS"
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Faturamento OBJECT = SelectByGUID(GUID);
-                string log = getLogDelete(OBJECT.ID.ToString());
+                string log = getLogDelete(OBJECT?.ID.ToString());
 #endregion
                 string cmd = string.Format(@"DELETE FROM NFModelo62_Faturamento WHERE @GUID = GUID");
 
@@ -166,7 +166,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 #region "LOGS"
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Faturamento OLD = SelectByID(classe.ID);
-                string log = getLogUpdate(OLD, classe);
+                string log = OLD != null ? getLogUpdate(OLD, classe) : string.Empty;
                 #endregion
                 string cmd = string.Format(@"
 						UPDATE NFModelo62_Faturamento SET 

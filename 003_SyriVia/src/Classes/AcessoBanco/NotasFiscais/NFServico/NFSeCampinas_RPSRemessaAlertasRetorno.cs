@@ -37,7 +37,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             if (_userBO != null)
             {
                 var itemBD = SelectByGUID(GUID);
-                string logDelete = getLogDelete(itemBD.NFSeCampinas_RPSRemessaAlertasRetornoID.ToString());
+                string logDelete = getLogDelete(itemBD?.NFSeCampinas_RPSRemessaAlertasRetornoID.ToString());
 
                 string sql = $"DELETE FROM NFSeCampinas_RPSRemessaAlertasRetorno WHERE @GUID = GUID";
 
@@ -144,7 +144,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             if (_userBO != null)
             {
                 var itemBD = SelectByGUID(classe.GUID);
-                string logUpdate = getLogUpdate(itemBD, classe);
+                string logUpdate = itemBD == null ? "" : getLogUpdate(itemBD, classe);
 
                 string sql = $@"
 						UPDATE NFSeCampinas_RPSRemessaAlertasRetorno SET 

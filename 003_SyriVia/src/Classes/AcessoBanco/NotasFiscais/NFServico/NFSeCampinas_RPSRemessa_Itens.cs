@@ -32,7 +32,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             if (_userBO != null)
             {
                 var item = SelectByGUID(GUID);
-                var logtemp = getLogDelete(item.NFSeCampinas_RPSRemessa_ItensID.ToString());
+                var logtemp = getLogDelete(item?.NFSeCampinas_RPSRemessa_ItensID.ToString());
 
                 var sql = string.Format($"DELETE FROM NFSeCampinas_RPSRemessa_Itens WHERE @{nameof(GUID)} = GUID");
                 _cn.ComandoSQL.CommandText = sql;
@@ -152,7 +152,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
                 classe.DiscriminacaoServico = classe.DiscriminacaoServico == null ? null : StringUtils.NormalizeFiscalText(classe.DiscriminacaoServico, true);
                 var itemanterior = SelectByID(classe.NFSeCampinas_RPSRemessa_ItensID);
 
-                var logtemp = getLogUpdate(itemanterior, classe);
+                var logtemp = itemanterior == null ? "" : getLogUpdate(itemanterior, classe);
 
                 var sql = @"
 					UPDATE NFSeCampinas_RPSRemessa_Itens SET 
@@ -329,7 +329,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
                 obj.Quantidade = (decimal)dt.Rows[0]["Quantidade"];
                 obj.ValorUnitario = (decimal)dt.Rows[0]["ValorUnitario"];
                 obj.ValorTotal = (decimal)dt.Rows[0]["ValorTotal"];
-                obj.Tributavel = string.IsNullOrEmpty(dt.Rows[0]["Tributavel"]?.ToString()) ? '\0' : dt.Rows[0]["Tributavel"].ToString().Trim()[0];
+                obj.Tributavel = string.IsNullOrWhiteSpace(dt.Rows[0]["Tributavel"]?.ToString()) ? '\0' : dt.Rows[0]["Tributavel"].ToString().Trim()[0];
                 obj.DataCadastro = (DateTime)dt.Rows[0]["DataCadastro"];
                 return obj;
             }

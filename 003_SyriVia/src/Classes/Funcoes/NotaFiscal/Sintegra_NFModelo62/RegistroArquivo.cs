@@ -130,10 +130,10 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
                 sb.Append(Utils.GetString(
                     GetEmpresaString("Logradouro", "Endereco", "EnderecoLogradouro").Trim(), 34));
 
-                // Número (5)
-                sb.Append(Utils.GetNumeros(Utils.GetSubStringLetrasCarac(
-                    GetEmpresaString("Numero", "EnderecoNumero", "NumeroEndereco"))
-                        .Replace("00", "01").Replace("0", "01"), 5));
+                // Número (5); a number made only of zeros becomes "01".
+                string numero = Utils.GetSubStringLetrasCarac(
+                    GetEmpresaString("Numero", "EnderecoNumero", "NumeroEndereco"));
+                sb.Append(Utils.GetNumeros((numero.Length > 0 && numero.Trim('0').Length == 0) ? "01" : numero, 5));
 
                 // Complemento (22)
                 sb.Append(Utils.GetString(
@@ -271,7 +271,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
             // Agora pega só os números da IE (com suporte aos "-" e "." convertidos)
             long nums = Utils.FiltraNumeros(ie, 1);
             // A registration with no digits, or only zeros, is written as ISENTO.
-            return Utils.GetString(nums == 0 ? "ISENTO" : nums.ToString(), 14);
+            return Utils.GetString(nums == 0 ? "ISENTO" : Utils.FiltraNumeros(ie), 14);
         }
 
         private string BLOCO76(RegistroNF reg)

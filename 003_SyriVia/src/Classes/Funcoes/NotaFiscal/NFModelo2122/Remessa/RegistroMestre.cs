@@ -70,7 +70,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
             else if (IE.ToUpper() == "ISENTO" || IE.ToUpper() == "ISENTA")
                 registroMestre.Append(Utils.GetString("ISENTO", 14));
             else
-                registroMestre.Append(Utils.GetString((Utils.FiltraNumeros(IE, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(IE, 1).ToString(), 14));
+                registroMestre.Append(Utils.GetString((Utils.FiltraNumeros(IE, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(IE), 14));
             // Hyphens in the name are replaced by spaces before truncation to 35 characters.
             registroMestre.Append(Utils.GetString(RazaoSocial.Replace("-", " "), 35));
             // UF is appended without padding, so it must already be exactly two characters or
@@ -142,7 +142,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
                 else if (IE.ToUpper() == "ISENTO" || IE.ToUpper() == "ISENTA")
                     ie = Utils.GetString("ISENTO", 14);
                 else
-                    ie = Utils.GetString((Utils.FiltraNumeros(IE, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(IE, 1).ToString(), 14);
+                    ie = Utils.GetString((Utils.FiltraNumeros(IE, 1) == 0) ? "ISENTO" : Utils.FiltraNumeros(IE), 14);
 
                 string telefone;
 
@@ -226,8 +226,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
         }
 
         /// <summary>
-        /// Two masters are equal when series and number match; GetHashCode is not overridden, so
-        /// hashed collections will not group by this rule.
+        /// Two masters are equal when series and number match; GetHashCode follows the same rule.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -239,6 +238,11 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
             }
 
             return false;
+        }
+
+        public override int GetHashCode()
+        {
+            return (Serie == null ? 0 : Serie.GetHashCode()) ^ (Numero == null ? 0 : Numero.GetHashCode());
         }
     }
 }
