@@ -56,9 +56,8 @@ namespace SyriVia
                 t = Nullable.GetUnderlyingType(t) ?? t;
                 return (value == null || value.Equals(DBNull.Value)) ? default(T) : (T)Convert.ChangeType(value, t);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var x = e.Message;
                 return defaultValue;
             }
 

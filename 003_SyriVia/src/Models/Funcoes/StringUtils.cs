@@ -222,8 +222,7 @@ public static class StringUtils
             }
         }
 
-        var retorno = sb.ToString().Normalize(NormalizationForm.FormC);
-        return retorno;
+        return sb.ToString().Normalize(NormalizationForm.FormC);
     }
 
     /// <summary>
