@@ -13,9 +13,9 @@ namespace SyriVia
             if (string.IsNullOrEmpty(value))
                 return string.Empty;
 
-            char[] a = value.ToCharArray();
-            a[0] = char.ToUpper(a[0]);
-            return new string(a);
+            char[] chars = value.ToCharArray();
+            chars[0] = char.ToUpper(chars[0]);
+            return new string(chars);
         }
         public static void Rename(this FileInfo fileInfo, string newName)
         {
