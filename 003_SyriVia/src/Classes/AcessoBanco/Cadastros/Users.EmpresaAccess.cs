@@ -198,7 +198,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 Logs bd = new Logs(null);
                 AcessoDados.Logs log = new AcessoDados.Logs();
                 log.EmpresaID = (empresaId.HasValue && empresaId.Value > 0) ? empresaId.Value : Utils.SyncEmpresaID;
-                log.CadastroID = userId ?? (int)Utils.SyncUserIDSistema;
+                log.CadastroID = userId ?? Utils.SyncUserIDSistema;
                 log.IDTabela = userId ?? 0;
                 log.Tabela = "Auth";
                 log.Tela = "Auth/Login";

@@ -296,7 +296,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                             Logs Logs = new Logs();
                             Classes.AcessoDados.Logs obj = new Classes.AcessoDados.Logs();
                             obj.EmpresaID = _userBO == null ? classe.EmpresaID.Value : _userBO.EmpresaID.Value;
-                            obj.CadastroID = _userBO == null ? (int)Utils.SyncUserIDSistema : _userBO.UserID.Value;
+                            obj.CadastroID = _userBO == null ? Utils.SyncUserIDSistema : _userBO.UserID.Value;
                             obj.IDTabela = classe.UserID;
                             obj.Tabela = "Users";
                             obj.Tela = "Users";

@@ -171,7 +171,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 SyriVia.Classes.AcessoDados.Logs log = new SyriVia.Classes.AcessoDados.Logs
                 {
                     EmpresaID = _userBO.EmpresaID ?? Utils.SyncEmpresaID,
-                    CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema,
+                    CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema,
                     IDTabela = userId,
                     Tabela = "UsersEmpresas",
                     Tela = "UsersEmpresas",

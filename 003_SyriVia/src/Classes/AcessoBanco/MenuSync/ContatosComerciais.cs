@@ -99,7 +99,7 @@ namespace SyriVia.Classes.AcessoBanco.MenuSync
             if (item.DataPrimeiraEntrada == DateTime.MinValue)
                 item.DataPrimeiraEntrada = DateTime.Now;
             if (item.CadastroID <= 0)
-                item.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                item.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
 
             _cn.ComandoSQL.Parameters.Clear();
             _cn.ComandoSQL.CommandText = @"
@@ -593,7 +593,7 @@ namespace SyriVia.Classes.AcessoBanco.MenuSync
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ContatoID", (object)item.ContatoID ?? DBNull.Value));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PessoaID", (object)item.PessoaID ?? DBNull.Value));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", (object)item.EmpresaID ?? DBNull.Value));
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", item.CadastroID > 0 ? item.CadastroID : (_userBO?.UserID ?? (int)Utils.SyncUserIDSistema)));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", item.CadastroID > 0 ? item.CadastroID : (_userBO?.UserID ?? Utils.SyncUserIDSistema)));
         }
 
         private void AddListParameters(DataTableAjaxPostModelBO datatable, string vendedor, string cliente, string origem, string parceiro, string plano, string status, string pago, string treinamento, DateTime? dataInicial, DateTime? dataFinal)

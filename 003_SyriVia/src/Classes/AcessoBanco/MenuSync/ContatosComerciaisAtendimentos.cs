@@ -53,7 +53,7 @@ namespace SyriVia.Classes.AcessoBanco.MenuSync
 
             // The recorder falls back to the logged user, then to the system sync user.
             if (item.CadastroID <= 0)
-                item.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                item.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
 
             // The latest contact must be read before the INSERT, because the sequence check
             // compares the new date and start time against it. A null result means the lead has no
@@ -342,7 +342,7 @@ namespace SyriVia.Classes.AcessoBanco.MenuSync
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Observacao", DbString(item.Observacao)));
             // Repeats Insert's fallback chain, so the value is never 0 or negative when _userBO is
             // null.
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", item.CadastroID > 0 ? item.CadastroID : _userBO?.UserID ?? (int)Utils.SyncUserIDSistema));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", item.CadastroID > 0 ? item.CadastroID : _userBO?.UserID ?? Utils.SyncUserIDSistema));
         }
 
         private void AddListParameters(

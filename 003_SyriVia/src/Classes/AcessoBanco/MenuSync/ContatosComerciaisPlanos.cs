@@ -40,7 +40,7 @@ namespace SyriVia.Classes.AcessoBanco.MenuSync
             // A non-positive CadastroID falls back to the current user, then to the system user
             // ID.
             if (item.CadastroID <= 0)
-                item.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                item.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
 
             // Parameters must be cleared first because the command object is reused across calls
             // on this instance.
@@ -129,7 +129,7 @@ namespace SyriVia.Classes.AcessoBanco.MenuSync
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PlanoAPIID", (object)item.PlanoAPIID ?? DBNull.Value));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DescricaoAPI", DbString(item.DescricaoAPI)));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ValorAPI", item.ValorAPI));
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", item.CadastroID > 0 ? item.CadastroID : (_userBO?.UserID ?? (int)Utils.SyncUserIDSistema)));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", item.CadastroID > 0 ? item.CadastroID : (_userBO?.UserID ?? Utils.SyncUserIDSistema)));
         }
 
         private static AcessoDados.MenuSync.ContatosComerciaisPlanos Map(DataRow row)

@@ -41,7 +41,7 @@ namespace SyriVia.Classes.AcessoBanco.MenuSync
                 item.DataAtendimento = DateTime.Today;
 
             if (item.CadastroID <= 0)
-                item.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                item.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
 
             _cn.ComandoSQL.Parameters.Clear();
             _cn.ComandoSQL.CommandText = @"
@@ -287,7 +287,7 @@ namespace SyriVia.Classes.AcessoBanco.MenuSync
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Tipo", RequiredString(item.Tipo)));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Descricao", RequiredString(item.Descricao)));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@SuporteResponsavel", RequiredString(item.SuporteResponsavel)));
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", item.CadastroID > 0 ? item.CadastroID : (_userBO?.UserID ?? (int)Utils.SyncUserIDSistema)));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", item.CadastroID > 0 ? item.CadastroID : (_userBO?.UserID ?? Utils.SyncUserIDSistema)));
         }
 
         private void AddListParameters(DataTableAjaxPostModelBO datatable, string entrada, string chamadas, string modelo, string cnpjContato, string tipo, string suporte, DateTime? dataInicial, DateTime? dataFinal)
