@@ -65,9 +65,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 					{
 						var logsModel = new Logs();
 						var logs = new SyriVia.Classes.AcessoDados.Logs();
-						logs.EmpresaID = (int) _userBO.EmpresaID.Value;
-						logs.CadastroID = (int) _userBO.UserID.Value;
-						logs.IDTabela = (int) obj.EmpresaPlanoID;
+						logs.EmpresaID = _userBO.EmpresaID.Value;
+						logs.CadastroID = _userBO.UserID.Value;
+						logs.IDTabela = obj.EmpresaPlanoID;
 						logs.Tabela = this.strItem;
 						logs.Tela = this.strItem;
 						logs.Log = logStr;
@@ -146,9 +146,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     {
                         var logsModel = new Logs();
                         var logs = new SyriVia.Classes.AcessoDados.Logs();
-                        logs.EmpresaID = (int) _userBO.EmpresaID.Value;
-                        logs.CadastroID = (int) _userBO.UserID.Value;
-                        logs.IDTabela = (int) classe.EmpresaPlanoID;
+                        logs.EmpresaID = _userBO.EmpresaID.Value;
+                        logs.CadastroID = _userBO.UserID.Value;
+                        logs.IDTabela = classe.EmpresaPlanoID;
                         logs.Tabela = this.strItem;
                         logs.Tela = this.strItem;
                         logs.Log = logStr;
@@ -206,9 +206,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 					{
                         var logsModel = new Logs();
                         var logs = new SyriVia.Classes.AcessoDados.Logs();
-                        logs.EmpresaID = (int) _userBO.EmpresaID.Value;
-                        logs.CadastroID = (int) _userBO.UserID.Value;
-                        logs.IDTabela = (int) oldClasse.EmpresaPlanoID;
+                        logs.EmpresaID = _userBO.EmpresaID.Value;
+                        logs.CadastroID = _userBO.UserID.Value;
+                        logs.IDTabela = oldClasse.EmpresaPlanoID;
                         logs.Tabela = this.strItem;
                         logs.Tela = this.strItem;
                         logs.Log = logStr;

@@ -79,7 +79,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                         classeLogs.EmpresaID = (int)_userBO.EmpresaID;
                         classeLogs.CadastroID = (int)_userBO.UserID;
 
-                        classeLogs.IDTabela = (Int64)classe.MetodoRecebimentoID;
+                        classeLogs.IDTabela = classe.MetodoRecebimentoID;
                         classeLogs.Tabela = "MetodosRecebimento";
                         classeLogs.Tela = "MetodosRecebimento";
                         classeLogs.Log = strLog;
@@ -172,10 +172,10 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
                         SyriVia.Classes.AcessoDados.Logs classeLogs = new AcessoDados.Logs();
 
-                        classeLogs.EmpresaID = (int)_userBO.EmpresaID.Value;
-                        classeLogs.CadastroID = (int)_userBO.UserID.Value;
+                        classeLogs.EmpresaID = _userBO.EmpresaID.Value;
+                        classeLogs.CadastroID = _userBO.UserID.Value;
 
-                        classeLogs.IDTabela = (Int64)classe.MetodoRecebimentoID;
+                        classeLogs.IDTabela = classe.MetodoRecebimentoID;
                         classeLogs.Tabela = "MetodosRecebimento";
                         classeLogs.Tela = "MetodosRecebimento";
                         classeLogs.Log = strLog;
@@ -259,10 +259,10 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
                         SyriVia.Classes.AcessoDados.Logs classeLogs = new AcessoDados.Logs();
 
-                        classeLogs.EmpresaID = (int)_userBO.EmpresaID.Value;
-                        classeLogs.CadastroID = (int)_userBO.UserID.Value;
+                        classeLogs.EmpresaID = _userBO.EmpresaID.Value;
+                        classeLogs.CadastroID = _userBO.UserID.Value;
 
-                        classeLogs.IDTabela = (Int64)_OLD.MetodoRecebimentoID;
+                        classeLogs.IDTabela = _OLD.MetodoRecebimentoID;
                         classeLogs.Tabela = "MetodosRecebimento";
                         classeLogs.Tela = "MetodosRecebimento";
                         classeLogs.Log = strLog;
@@ -315,10 +315,10 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
                         SyriVia.Classes.AcessoDados.Logs classeLogs = new AcessoDados.Logs();
 
-                        classeLogs.EmpresaID = (int)_userBO.EmpresaID.Value;
-                        classeLogs.CadastroID = (int)_userBO.UserID.Value;
+                        classeLogs.EmpresaID = _userBO.EmpresaID.Value;
+                        classeLogs.CadastroID = _userBO.UserID.Value;
 
-                        classeLogs.IDTabela = (Int64)_OLD.MetodoRecebimentoID;
+                        classeLogs.IDTabela = _OLD.MetodoRecebimentoID;
                         classeLogs.Tabela = "MetodosRecebimento";
                         classeLogs.Tela = "MetodosRecebimento";
                         classeLogs.Log = strLog;

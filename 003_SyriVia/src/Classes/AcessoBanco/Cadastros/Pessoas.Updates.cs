@@ -53,7 +53,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                         var itemLog = new SyriVia.Classes.AcessoBanco.Logs(null);
                         var classeLog = new SyriVia.Classes.AcessoDados.Logs();
                         classeLog.EmpresaID = _userBO.EmpresaID.Value;
-                        classeLog.CadastroID = (int)_userBO.UserID.Value;
+                        classeLog.CadastroID = _userBO.UserID.Value;
                         classeLog.IDTabela = oldItem.PessoaID;
                         classeLog.Tabela = "Pessoas";
                         classeLog.Tela = "Cadastro de Novas Vendas";
@@ -140,7 +140,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                     var itemLog = new SyriVia.Classes.AcessoBanco.Logs(null);
                     var classeLog = new SyriVia.Classes.AcessoDados.Logs();
                     classeLog.EmpresaID = _userBO.EmpresaID.Value;
-                    classeLog.CadastroID = (int)_userBO.UserID.Value;
+                    classeLog.CadastroID = _userBO.UserID.Value;
                     classeLog.IDTabela = classe.PessoaID;
                     classeLog.Tabela = "Pessoas";
                     classeLog.Tela = "Configurações de Dados Comerciais";
@@ -235,7 +235,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                         var itemLog = new SyriVia.Classes.AcessoBanco.Logs(null);
                         var classeLog = new SyriVia.Classes.AcessoDados.Logs();
                         classeLog.EmpresaID = _userBO.EmpresaID.Value;
-                        classeLog.CadastroID = (int)_userBO.UserID.Value;
+                        classeLog.CadastroID = _userBO.UserID.Value;
                         classeLog.IDTabela = oldItem.PessoaID;
                         classeLog.Tabela = "Pessoas";
                         classeLog.Tela = "Configurações de Dados Comerciais";
@@ -295,7 +295,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                         var itemLog = new SyriVia.Classes.AcessoBanco.Logs(null);
                         var classeLog = new SyriVia.Classes.AcessoDados.Logs();
                         classeLog.EmpresaID = _userBO.EmpresaID.Value;
-                        classeLog.CadastroID = (int)_userBO.UserID.Value;
+                        classeLog.CadastroID = _userBO.UserID.Value;
                         classeLog.IDTabela = oldItem.PessoaID;
                         classeLog.Tabela = "Pessoas";
                         classeLog.Tela = "Cadastros de Pessoas";

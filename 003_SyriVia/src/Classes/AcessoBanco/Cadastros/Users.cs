@@ -556,7 +556,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
         public ErrorComando UpdateRecuperar(Guid NEWGUID, int UserID)
         {
-            var u = (SyriVia.Classes.AcessoDados.Cadastros.Users)SelectByID(UserID);
+            var u = SelectByID(UserID);
             // The reserved check uses the id read from the database row, and the SQL repeats it
             // through the @ID parameters.
             if (ReservedUserIds.Contains(u.UserID))
@@ -619,7 +619,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
         /// <returns></returns>
         public ErrorComando UpdateRecuperado(Guid RecoveryGUID, string Senha)
         {
-            var u = (SyriVia.Classes.AcessoDados.Cadastros.Users)SelectByRecoveryGUID(RecoveryGUID);
+            var u = SelectByRecoveryGUID(RecoveryGUID);
             if (ReservedUserIds.Contains(u.UserID))
             {
                 return new ErrorComando

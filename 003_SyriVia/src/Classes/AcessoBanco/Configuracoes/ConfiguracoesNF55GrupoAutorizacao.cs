@@ -74,8 +74,8 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 						// The IDs are narrowed to int for the log record. An EmpresaID or UserID
 						// above int.MaxValue would overflow here, and the catch would swallow it,
 						// so no log entry is written.
-						acessoLog.EmpresaID = (int)_userBO.EmpresaID.Value;
-						acessoLog.CadastroID = (int)_userBO.UserID.Value;
+						acessoLog.EmpresaID = _userBO.EmpresaID.Value;
+						acessoLog.CadastroID = _userBO.UserID.Value;
 						acessoLog.IDTabela = grupo.ConfiguracaoNF55GrupoAutorizacaoID;
 						acessoLog.Tabela = "ConfiguracoesNF55GrupoAutorizacao";
 						acessoLog.Tela = "Configurações de Modelo 5565";
@@ -133,8 +133,8 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 					{
 						Logs logs = new Logs();
 						AcessoDados.Logs acessoLog = new AcessoDados.Logs();
-						acessoLog.EmpresaID = (int)_userBO.EmpresaID.Value;
-						acessoLog.CadastroID = (int)_userBO.UserID.Value;
+						acessoLog.EmpresaID = _userBO.EmpresaID.Value;
+						acessoLog.CadastroID = _userBO.UserID.Value;
 						acessoLog.IDTabela = classe.ConfiguracaoNF55GrupoAutorizacaoID;
 						acessoLog.Tabela = "ConfiguracoesNF55GrupoAutorizacao";
 						acessoLog.Tela = "Configurações de Modelo 5565";
@@ -191,8 +191,8 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 					{
 						Logs logs = new Logs();
 						AcessoDados.Logs acessoLog = new AcessoDados.Logs();
-						acessoLog.EmpresaID = (int)_userBO.EmpresaID.Value;
-						acessoLog.CadastroID = (int)_userBO.UserID.Value;
+						acessoLog.EmpresaID = _userBO.EmpresaID.Value;
+						acessoLog.CadastroID = _userBO.UserID.Value;
 						acessoLog.IDTabela = grupo.ConfiguracaoNF55GrupoAutorizacaoID;
 						acessoLog.Tabela = "ConfiguracoesNF55GrupoAutorizacao";
 						acessoLog.Tela = "Configurações de Modelo 5565";

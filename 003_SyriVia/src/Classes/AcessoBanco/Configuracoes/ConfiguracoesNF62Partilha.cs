@@ -69,7 +69,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 
                 _cn.ComandoSQL.CommandText = comandoSQL;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ConfiguracoesNF62PartilhaID", ConfiguracoesNF62PartilhaID));
-                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", (int)_userBO.EmpresaID.Value));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID.Value));
                 ErrorComando error = _cn.ExecutaComando();
 
                 // The audit entry is written only when a row was actually removed, so a delete
@@ -204,7 +204,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 
                 _cn.ComandoSQL.CommandText = comandoSQL;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ConfiguracaoID", classe.ConfiguracaoID));
-                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", (int)_userBO.EmpresaID.Value));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID.Value));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@UFDest", classe.UFDest));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@IEUFDest", classe.IEUFDest));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@AliquotaICMSDest", classe.AliquotaICMSDest));
@@ -406,7 +406,7 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
 
             _cn.ComandoSQL.CommandText = comandoSQL;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ConfiguracoesNF62PartilhaID", ConfiguracoesNF62PartilhaID));
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", (int)_userBO.EmpresaID.Value));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID.Value));
             ErrorComando error = new ErrorComando();
             DataTable data = _cn.ExecutaSelect(ref error);
             if (error.Success && data != null && data.Rows.Count > 0)

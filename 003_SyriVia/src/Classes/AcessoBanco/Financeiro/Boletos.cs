@@ -819,7 +819,7 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
             classe.DataDocumento = DateTime.Parse(row["DataDocumento"].ToString());
             classe.DataVencimento = DateTime.Parse(row["DataVencimento"].ToString());
             classe.NumeroDocumento = row["NumeroDocumento"].ToString();
-            classe.ValorDocumento = row["ValorDocumento"] != DBNull.Value ? (decimal)decimal.Parse(row["ValorDocumento"].ToString()) : (decimal?)null;
+            classe.ValorDocumento = row["ValorDocumento"] != DBNull.Value ? decimal.Parse(row["ValorDocumento"].ToString()) : (decimal?)null;
             classe.NossoNumero = row["NossoNumero"].ToString();
             classe.LinhaDigitavel = row["LinhaDigitavel"].ToString();
 
