@@ -73,8 +73,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 					IDEstrangeiro = _dtConsulta.Rows[0]["IDEstrangeiro"].ToString(),
 					EmpresaOrigemID = ((_dtConsulta.Rows[0]["EmpresaOrigemID"].ToString() == "") ? ((int?)null) : ((int?)_dtConsulta.Rows[0]["EmpresaOrigemID"]))
 				};
-				SyriVia.Classes.AcessoDados.Cadastros.Pessoas pessoas = (SyriVia.Classes.AcessoDados.Cadastros.Pessoas)result;
-				return pessoas;
+				return (SyriVia.Classes.AcessoDados.Cadastros.Pessoas)result;
 			}
 			// Null means no row matched or the query produced no table.
 			return null;

@@ -1106,8 +1106,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Historico", Historico ?? string.Empty));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TreinamentoID", TreinamentoID));
 
-            var cmdRetorno = _cn.ExecutaComando(false);
-            return cmdRetorno;
+            return _cn.ExecutaComando(false);
         }
 
         public bool SelectOpenTrainings(string CNPJ)

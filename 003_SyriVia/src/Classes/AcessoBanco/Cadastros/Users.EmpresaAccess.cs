@@ -70,8 +70,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             DataTable dt = _cn.ExecutaSelect(ref Err);
             if (Err.Success && dt != null && dt.Rows.Count > 0)
             {
-                Classes.AcessoDados.Cadastros.Users user = BuildUserFromRow(dt.Rows[0]);
-                return user;
+                return BuildUserFromRow(dt.Rows[0]);
             }
 
             return null;
@@ -231,8 +230,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             DataTable dt = _cn.ExecutaSelect(ref Err);
             if (Err.Success && dt != null && dt.Rows.Count > 0)
             {
-                Classes.AcessoDados.Cadastros.Users user = BuildUserFromRow(dt.Rows[0]);
-                return user;
+                return BuildUserFromRow(dt.Rows[0]);
             }
 
             return null;
