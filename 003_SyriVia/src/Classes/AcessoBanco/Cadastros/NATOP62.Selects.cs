@@ -25,7 +25,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             if (_userBO == null)
                 return null;
 
-            List<SelectizeAjaxPostModelBOOutput> selectize2 = new List<SelectizeAjaxPostModelBOOutput>();
+            List<SelectizeAjaxPostModelBOOutput> lstSelectize = new List<SelectizeAjaxPostModelBOOutput>();
 
             StringBuilder sql = new StringBuilder();
             //COMMAND TEXT
@@ -102,24 +102,24 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                         Exportacao = (bool)row["Exportacao"]
                     };
 
-                    selectize2.Add(outputData);
+                    lstSelectize.Add(outputData);
                 }
 
-                return selectize2;
+                return lstSelectize;
             }
 
             // This is reached when the query fails or returns no rows. The placeholder has an
             // empty ID, which signals that there is nothing to select.
-            if (selectize2 == null || selectize2.Count == 0)
+            if (lstSelectize == null || lstSelectize.Count == 0)
             {
                 SelectizeAjaxPostModelBOOutput outputData = new SelectizeAjaxPostModelBOOutput();
                 outputData.Text = "Nenhuma natureza de operação cadastrada!";
                 outputData.ID = "";
 
-                selectize2.Add(outputData);
+                lstSelectize.Add(outputData);
             }
 
-            return selectize2;
+            return lstSelectize;
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             else if (envioNFComSVA == "normal" || envioNFComSVA == "0" || envioNFComSVA == "false")
                 naopossuisvaFiltro = false;
 
-            List<SelectizeAjaxPostModelBOOutput> selectize2 = new List<SelectizeAjaxPostModelBOOutput>();
+            List<SelectizeAjaxPostModelBOOutput> lstSelectize = new List<SelectizeAjaxPostModelBOOutput>();
 
             StringBuilder sql = new StringBuilder();
             //COMMAND TEXT
@@ -234,22 +234,22 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                         COFINS_CST = row["COFINS_CST"]?.ToString() ?? string.Empty
                     };
 
-                    selectize2.Add(outputData);
+                    lstSelectize.Add(outputData);
                 }
 
-                return selectize2;
+                return lstSelectize;
             }
 
-            if (selectize2 == null || selectize2.Count == 0)
+            if (lstSelectize == null || lstSelectize.Count == 0)
             {
                 SelectizeAjaxPostModelBOOutput outputData = new SelectizeAjaxPostModelBOOutput();
                 outputData.Text = "Nenhuma NATOP cadastrada!";
                 outputData.ID = "";
 
-                selectize2.Add(outputData);
+                lstSelectize.Add(outputData);
             }
 
-            return selectize2;
+            return lstSelectize;
         }
 
         /// <summary>
