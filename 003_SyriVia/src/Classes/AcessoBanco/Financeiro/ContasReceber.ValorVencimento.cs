@@ -339,16 +339,16 @@ namespace SyriVia.Classes.AcessoBanco.Financeiro
 
         private string getLogDelete(string Nome)
         {
-            var S = new System.Text.StringBuilder();
-            S.Append(strItem + " '" + Nome + "' excluído.");
-            return S.ToString();
+            var strLog = new System.Text.StringBuilder();
+            strLog.Append(strItem + " '" + Nome + "' excluído.");
+            return strLog.ToString();
         }
 
         private string getLogInsert(string Nome)
         {
-            var S = new System.Text.StringBuilder();
-            S.Append(strItem + " '" + Nome + "' inserido.");
-            return S.ToString();
+            var strLog = new System.Text.StringBuilder();
+            strLog.Append(strItem + " '" + Nome + "' inserido.");
+            return strLog.ToString();
         }
 
     }
