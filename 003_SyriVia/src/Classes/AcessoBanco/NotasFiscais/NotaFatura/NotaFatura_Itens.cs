@@ -32,8 +32,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
         {
             if (_userBO != null)
             {
-                var my_variable = SelectByGUID(GUID);
-                var StrLog = getLogDelete(my_variable?.Descricao);
+                var item = SelectByGUID(GUID);
+                var StrLog = getLogDelete(item?.Descricao);
                 string query = $@"DELETE FROM NotaFatura_Itens WHERE @GUID = GUID";
                 _cn.ComandoSQL.CommandText = query;
 
@@ -49,7 +49,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
 
                         _logs.EmpresaID = _userBO.EmpresaID.Value;
                         _logs.CadastroID = _userBO.UserID.Value;
-                        _logs.IDTabela = my_variable.NotaFaturaItemID;
+                        _logs.IDTabela = item.NotaFaturaItemID;
                         _logs.Tabela = "NotaFatura_Itens";
                         _logs.Tela = "Nota Fiscal / Nota Fatura";
                         _logs.Log = StrLog;
