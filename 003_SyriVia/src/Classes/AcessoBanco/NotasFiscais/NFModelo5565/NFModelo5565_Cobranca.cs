@@ -162,7 +162,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO == null) { return null; }
             List<SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Cobranca> listaRet = new List<SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Cobranca>();
 
-            StringBuilder varname1 = new StringBuilder();
+            StringBuilder sql = new StringBuilder();
 
 			// Filtros de status
 			string condicaoAtivos = "";
@@ -196,15 +196,15 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                                 ";
 			if (datatable.recordsTotal == 0)
 			{
-				varname1.AppendLine(@"DECLARE @QuantidadeTotal BIGINT = (SELECT COUNT_BIG(1) ");
-				varname1.AppendLine(condicoesConsulta + "); ");
+				sql.AppendLine(@"DECLARE @QuantidadeTotal BIGINT = (SELECT COUNT_BIG(1) ");
+				sql.AppendLine(condicoesConsulta + "); ");
 			}
-			varname1.AppendLine($@"
+			sql.AppendLine($@"
 				SELECT {(datatable.recordsTotal == 0 ? "@QuantidadeTotal" : datatable.recordsTotal.ToString())} AS QuantidadeTotal,
 				COUNT_BIG(1) OVER() AS Resultados, 
                 ID, GUID, NotaFiscalID, Numero, Vencimento, Valor, Tipo, CadastroID, DataCadastro 
                 ");
-			varname1.AppendLine(condicoesConsulta);
+			sql.AppendLine(condicoesConsulta);
 
             if (datatable.order.Count > 0)
             {
@@ -220,13 +220,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                     orderColumnName = "ID";
                 }
                 string orderDirection = string.Equals(od.dir?.Trim(), "desc", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
-                varname1.AppendLine($"ORDER BY {orderColumnName} {orderDirection} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                sql.AppendLine($"ORDER BY {orderColumnName} {orderDirection} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
             else
             {
-                varname1.AppendLine("ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                sql.AppendLine("ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
-            _cn.ComandoSQL.CommandText = varname1.ToString();
+            _cn.ComandoSQL.CommandText = sql.ToString();
             _cn.ComandoSQL.Parameters.AddWithValue("@EmpresaID", _userBO.EmpresaID);
             if (!string.IsNullOrEmpty(condicaoAtivos))
             {
