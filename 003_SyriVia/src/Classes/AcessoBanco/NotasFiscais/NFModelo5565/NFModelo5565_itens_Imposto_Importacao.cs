@@ -72,7 +72,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         {
             if (_userBO != null)
             {
-                var g = getLogInsert("Imposto_Importacao");
+                var strLog = getLogInsert("Imposto_Importacao");
 
                 string SQL = Utils.Get_InsertSQL_DBCCCHECKIDENT("NFModelo5565_itens_Imposto_Importacao", "ID",
                 string.Format(@"INSERT INTO NFModelo5565_itens_Imposto_Importacao 
@@ -111,7 +111,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                         logsDAL.IDTabela = classe.ID;
                         logsDAL.Tabela = "NFModelo5565_itens_Imposto_Importacao";
                         logsDAL.Tela = "NFModelo5565_itens_Imposto_Importacao";
-                        logsDAL.Log = g;
+                        logsDAL.Log = strLog;
                         logsDAL.IP = _userBO.IP;
                         logBO.Insert(logsDAL);
                     }
