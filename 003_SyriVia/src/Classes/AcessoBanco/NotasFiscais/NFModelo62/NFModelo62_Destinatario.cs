@@ -693,8 +693,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 {
                     if (!string.IsNullOrEmpty(datatable.columns.Find(x => x.data == "Ativo").search.value))
                     {
-                        var arr = datatable.columns.Find(x => x.data == "Ativo").search.value.GetValue<string>("");
-                        Ativo = string.Join(",", (arr ?? "").Split(',').Select(v => v.Trim()).Where(v => int.TryParse(v, out _)));
+                        var valoresAtivo = datatable.columns.Find(x => x.data == "Ativo").search.value.GetValue<string>("");
+                        Ativo = string.Join(",", (valoresAtivo ?? "").Split(',').Select(v => v.Trim()).Where(v => int.TryParse(v, out _)));
                     }
                 }
                 Ativo = string.IsNullOrEmpty(Ativo) ? "" : " AND Ativo in (" + Ativo + ")";
