@@ -119,15 +119,15 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             sql.AppendLine(endFrom);
             if (datatable.order.Count > 0)
             {
-                var z = datatable.order[0];
-                var col = datatable.columns[z.column];
+                var order = datatable.order[0];
+                var col = datatable.columns[order.column];
                 var colname = col.data;
                 // The grid's GUID column is sorted by SPEDID.
                 if (col.data == "GUID") colname = "SPEDID";
                 // A null or unknown column becomes "SPEDID", which gives a stable row order.
                 if (colname == null || !_colunasOrdenacaoSPED.Contains(colname)) colname = "SPEDID";
                 // Only ASC or DESC can be emitted, whatever the client sends.
-                var dir = z.dir.ToUpper() == "DESC" ? "DESC" : "ASC";
+                var dir = order.dir.ToUpper() == "DESC" ? "DESC" : "ASC";
                 sql.AppendLine(
                     $"ORDER BY {colname} {dir} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
