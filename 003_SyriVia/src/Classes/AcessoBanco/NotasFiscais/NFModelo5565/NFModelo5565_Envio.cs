@@ -285,8 +285,8 @@ END CATCH;";
 
                 string log = getLogDelete(old.Chave);
 
-                string c = string.Format(@"DELETE FROM NFModelo5565_Envio WHERE @GUID = GUID");
-                _cn.ComandoSQL.CommandText = c;
+                string sql = string.Format(@"DELETE FROM NFModelo5565_Envio WHERE @GUID = GUID");
+                _cn.ComandoSQL.CommandText = sql;
 
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
 
@@ -339,7 +339,7 @@ END CATCH;";
                 // The INSERT is wrapped by Utils.Get_InsertSQL_DBCCCHECKIDENT for the ID identity
                 // column. Its OUTPUT clause returns the new ID and GUID, which is why the command
                 // runs through ExecutaSelect and not ExecutaComando.
-                string c = Utils.Get_InsertSQL_DBCCCHECKIDENT(
+                string sql = Utils.Get_InsertSQL_DBCCCHECKIDENT(
 @"NFModelo5565_Envio", "ID",
 string.Format(@"
 						INSERT INTO NFModelo5565_Envio 
@@ -353,7 +353,7 @@ string.Format(@"
                         @ProtocoloAprovacao, @CadastroID)")
 );
 
-                _cn.ComandoSQL.CommandText = c;
+                _cn.ComandoSQL.CommandText = sql;
 
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", classe.NotaFiscalID));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Chave", classe.Chave));
@@ -553,7 +553,7 @@ END CATCH";
 
                 string log = getLogUpdate(old, classe);
 
-                string c = string.Format(@"
+                string sql = string.Format(@"
 						UPDATE NFModelo5565_Envio SET 
 						Chave = @Chave, 
 						NumeroLote = @NumeroLote, 
@@ -575,7 +575,7 @@ END CATCH";
 						ProtocoloAprovacao = @ProtocoloAprovacao, 
 						ProtocoloCancelamento = @ProtocoloCancelamento
 						WHERE GUID = @GUID");
-                _cn.ComandoSQL.CommandText = c;
+                _cn.ComandoSQL.CommandText = sql;
 
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", classe.GUID));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Chave", classe.Chave));
@@ -657,7 +657,7 @@ END CATCH";
                     ? $"Cancelamento: {classe.CancelamentoStatus}"
                     : $"Cancelamento: {classe.CancelamentoStatus} - {classe.CancelamentoMotivo}";
 
-                string c = string.Format(@"
+                string sql = string.Format(@"
                         SET XACT_ABORT ON;
 
                         BEGIN TRY
@@ -728,7 +728,7 @@ END CATCH";
                         END CATCH
 						");
                 _cn.ComandoSQL.Parameters.Clear();
-                _cn.ComandoSQL.CommandText = c;
+                _cn.ComandoSQL.CommandText = sql;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", classe.GUID));
                 // NotaFiscalID is taken from the stored row, not from classe, so the note that is
                 // updated is always the one linked to this GUID.
