@@ -973,19 +973,19 @@ END CATCH";
                     var order = datatable.order[0];
                     var column = datatable.columns[order.column];
 
-                    var o = column.data;
+                    var orderColumn = column.data;
 
                     // GUID is sorted by ID. Any column name that is not a plain identifier also
                     // falls back to ID, and any direction other than "asc" sorts descending.
                     if (column.data == "GUID")
-                        o = "ID";
+                        orderColumn = "ID";
 
-                    if (string.IsNullOrEmpty(o) || !Regex.IsMatch(o, @"^[A-Za-z_][A-Za-z0-9_]*$"))
-                        o = "ID";
+                    if (string.IsNullOrEmpty(orderColumn) || !Regex.IsMatch(orderColumn, @"^[A-Za-z_][A-Za-z0-9_]*$"))
+                        orderColumn = "ID";
 
                     var dir = string.Equals(order.dir, "asc", StringComparison.OrdinalIgnoreCase) ? "ASC" : "DESC";
 
-                    sql.AppendLine($"ORDER BY {o} {dir} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                    sql.AppendLine($"ORDER BY {orderColumn} {dir} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
                 }
                 else
                     sql.AppendLine($"ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
