@@ -127,19 +127,19 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 var order = datatable.order[0];
                 var column = datatable.columns[order.column];
 
-                var columnSort1 = column.data;
+                var columnSort = column.data;
                 // Sorting by GUID is mapped to ID, giving a stable order.
                 if (column.data == "GUID")
-                    columnSort1 = "ID";
+                    columnSort = "ID";
                 // The column name is concatenated into ORDER BY, so anything that is not a plain
                 // identifier falls back to ordinal 1, the QuantidadeTotal column, which leaves the
                 // order unspecified.
-                if (columnSort1 == null || !Regex.IsMatch(columnSort1, "^[A-Za-z_][A-Za-z0-9_]*$"))
-                    columnSort1 = "1";
+                if (columnSort == null || !Regex.IsMatch(columnSort, "^[A-Za-z_][A-Za-z0-9_]*$"))
+                    columnSort = "1";
 
                 var direction = string.Equals(order.dir, "desc", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
 
-                sql.AppendLine($"ORDER BY {columnSort1} {direction} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                sql.AppendLine($"ORDER BY {columnSort} {direction} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
             else
                 sql.AppendLine($"ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
@@ -160,10 +160,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             _cn.ComandoSQL.Parameters.AddWithValue("@TipoAmbiente", datatable.columns.Find(x => x.data == "TipoAmbiente").search.value == null ? "" : datatable.columns.Find(x => x.data == "TipoAmbiente").search.value.Trim());
             _cn.ComandoSQL.Parameters.AddWithValue("@Correcao", datatable.columns.Find(x => x.data == "Correcao").search.value == null ? "" : datatable.columns.Find(x => x.data == "Correcao").search.value.Trim());
             _cn.ComandoSQL.Parameters.AddWithValue("@SequenciaEvento", datatable.columns.Find(x => x.data == "SequenciaEvento").search.value == null ? "" : datatable.columns.Find(x => x.data == "SequenciaEvento").search.value.Trim());
-             var error1 = new ErrorComando();
-            var dataTable = _cn.ExecutaSelect(ref error1);
+             var errorComando = new ErrorComando();
+            var dataTable = _cn.ExecutaSelect(ref errorComando);
 
-            if (error1.Success && dataTable != null)
+            if (errorComando.Success && dataTable != null)
                 if (dataTable.Rows.Count > 0)
                 {
 
