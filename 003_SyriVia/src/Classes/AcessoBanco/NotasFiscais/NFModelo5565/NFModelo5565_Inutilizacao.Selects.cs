@@ -39,21 +39,21 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 {
                     ID = long.Parse(dt.Rows[0]["ID"].ToString()),
                     GUID = (Guid?)dt.Rows[0]["GUID"],
-                    CNPJ = (string)dt.Rows[0]["CNPJ"].ToString(),
-                    UF = (string)dt.Rows[0]["UF"].ToString(),
+                    CNPJ = dt.Rows[0]["CNPJ"].ToString(),
+                    UF = dt.Rows[0]["UF"].ToString(),
                     EmpresaID = (int)dt.Rows[0]["EmpresaID"],
                     TipoAmbiente = (int)dt.Rows[0]["TipoAmbiente"],
                     Modelo = (int)dt.Rows[0]["Modelo"],
                     Serie = (int)dt.Rows[0]["Serie"],
                     NumeroInicial = (int)dt.Rows[0]["NumeroInicial"],
                     NumeroFinal = (int)dt.Rows[0]["NumeroFinal"],
-                    Motivo = (string)dt.Rows[0]["Motivo"].ToString(),
+                    Motivo = dt.Rows[0]["Motivo"].ToString(),
                     Enviada = (bool)dt.Rows[0]["Enviada"],
                     DataEnviada = dt.Rows[0]["DataEnviada"].ToString() == "" ? null : (DateTime?)dt.Rows[0]["DataEnviada"],
                     ComErro = (bool)dt.Rows[0]["ComErro"],
                     MotivoErro = dt.Rows[0]["MotivoErro"].ToString(),
                     DataErro = dt.Rows[0]["DataErro"].ToString() == "" ? null : (DateTime?)dt.Rows[0]["DataErro"],
-                    Protocolo = (string)dt.Rows[0]["Protocolo"].ToString(),
+                    Protocolo = dt.Rows[0]["Protocolo"].ToString(),
                     CadastroID = (int)dt.Rows[0]["CadastroID"],
                     DataCadastro = (DateTime)dt.Rows[0]["DataCadastro"],
                 };
@@ -95,24 +95,24 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 {
                     ID = long.Parse(dt.Rows[0]["ID"].ToString()),
                     GUID = (Guid?)dt.Rows[0]["GUID"],
-                    CNPJ = (string)dt.Rows[0]["CNPJ"].ToString(),
-                    UF = (string)dt.Rows[0]["UF"].ToString(),
+                    CNPJ = dt.Rows[0]["CNPJ"].ToString(),
+                    UF = dt.Rows[0]["UF"].ToString(),
                     EmpresaID = (int)dt.Rows[0]["EmpresaID"],
                     TipoAmbiente = (int)dt.Rows[0]["TipoAmbiente"],
                     Modelo = (int)dt.Rows[0]["Modelo"],
                     Serie = (int)dt.Rows[0]["Serie"],
                     NumeroInicial = (int)dt.Rows[0]["NumeroInicial"],
                     NumeroFinal = (int)dt.Rows[0]["NumeroFinal"],
-                    Motivo = (string)dt.Rows[0]["Motivo"].ToString(),
+                    Motivo = dt.Rows[0]["Motivo"].ToString(),
                     Enviada = (bool)dt.Rows[0]["Enviada"],
                     DataEnviada = dt.Rows[0]["DataEnviada"].ToString() == "" ? null : (DateTime?)dt.Rows[0]["DataEnviada"],
                     ComErro = (bool)dt.Rows[0]["ComErro"],
                     MotivoErro = dt.Rows[0]["MotivoErro"].ToString(),
                     DataErro = dt.Rows[0]["DataErro"].ToString() == "" ? null : (DateTime?)dt.Rows[0]["DataErro"],
-                    Protocolo = (string)dt.Rows[0]["Protocolo"].ToString(),
+                    Protocolo = dt.Rows[0]["Protocolo"].ToString(),
                     CadastroID = (int)dt.Rows[0]["CadastroID"],
                     DataCadastro = (DateTime)dt.Rows[0]["DataCadastro"],
-                    Cadastro = (string)dt.Rows[0]["Cadastro"].ToString(),
+                    Cadastro = dt.Rows[0]["Cadastro"].ToString(),
                 };
                 return _classe;
             }
@@ -150,15 +150,15 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                     SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Inutilizacao _classe = new SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_Inutilizacao();
                     _classe.ID = long.Parse(row["ID"].ToString());
                     _classe.GUID = (Guid?)row["GUID"];
-                    _classe.CNPJ = (string)row["CNPJ"].ToString();
-                    _classe.UF = (string)row["UF"].ToString();
+                    _classe.CNPJ = row["CNPJ"].ToString();
+                    _classe.UF = row["UF"].ToString();
                     _classe.EmpresaID = (int)row["EmpresaID"];
                     _classe.TipoAmbiente = (int)row["TipoAmbiente"];
                     _classe.Modelo = (int)row["Modelo"];
                     _classe.Serie = (int)row["Serie"];
                     _classe.NumeroInicial = (int)row["NumeroInicial"];
                     _classe.NumeroFinal = (int)row["NumeroFinal"];
-                    _classe.Motivo = (string)row["Motivo"].ToString();
+                    _classe.Motivo = row["Motivo"].ToString();
                     _classe.Enviada = (bool)row["Enviada"];
                     // DBNull.ToString() gives an empty string, which is how a NULL date becomes
                     // null here. Any non-null value must be a DateTime, or the cast throws.
@@ -167,7 +167,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                     // A NULL error reason is stored as an empty string, not null.
                     _classe.MotivoErro = row["MotivoErro"].ToString();
                     _classe.DataErro = row["DataErro"].ToString() == "" ? null : (DateTime?)row["DataErro"];
-                    _classe.Protocolo = (string)row["Protocolo"].ToString();
+                    _classe.Protocolo = row["Protocolo"].ToString();
                     _classe.CadastroID = (int)row["CadastroID"];
                     _classe.DataCadastro = (DateTime)row["DataCadastro"];
                     lista.Add(_classe);
