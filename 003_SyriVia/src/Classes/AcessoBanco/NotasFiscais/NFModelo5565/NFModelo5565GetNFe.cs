@@ -248,7 +248,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 {
                     // Only the certificate-marking procedure records who made the change, using
                     // the system user ID.
-                    cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@CadastroID", (int)Utils.SyncUserIDSistema));
+                    cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@CadastroID", Utils.SyncUserIDSistema));
                 }
                 return ExecutarComTimeoutConsole(() =>
                 {
@@ -1025,7 +1025,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@NotaFiscalID", notaFiscalId));
             cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Erro", SqlDbType.NVarChar, 2000)
             { Value = mensagem });
-            cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@CadastroID", (int)Utils.SyncUserIDSistema));
+            cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@CadastroID", Utils.SyncUserIDSistema));
             ErrorComando error = new ErrorComando();
             var tabela = cn.ExecutaSelect(ref error);
             cn.ComandoSQL.Parameters.Clear();

@@ -650,7 +650,7 @@ END CATCH";
                 string log = getLogUpdate(old, classe);
 
                 // A missing UserID falls back to the system user for the error row and the log.
-                int usuarioID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                int usuarioID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                 // Example: status 135 with reason "x" gives "Cancelamento: 135 - x"; with a blank
                 // reason it gives "Cancelamento: 135".
                 string motivoErro = string.IsNullOrWhiteSpace(classe.CancelamentoMotivo)
@@ -753,7 +753,7 @@ END CATCH";
                         var logsBanco = new Logs();
                         var Logs = new Classes.AcessoDados.Logs();
                         Logs.EmpresaID = _userBO.EmpresaID.Value;
-                        Logs.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                        Logs.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                         Logs.IDTabela = old.ID;
                         Logs.Tabela = "NFModelo5565_Envio";
                         Logs.Tela = "NFModelo5565_Envio";
@@ -907,7 +907,7 @@ END CATCH";
                     var logsBanco = new Logs();
                     var logs = new Classes.AcessoDados.Logs();
                     logs.EmpresaID = _userBO.EmpresaID.Value;
-                    logs.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                    logs.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                     logs.IDTabela = old.ID;
                     logs.Tabela = "NFModelo5565_Envio";
                     logs.Tela = "NFModelo5565_Envio";

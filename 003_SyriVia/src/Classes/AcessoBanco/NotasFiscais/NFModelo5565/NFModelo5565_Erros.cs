@@ -84,7 +84,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", classe.NotaFiscalID));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DataErro", classe.DataErro));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Erro", classe.Erro));
-                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", _userBO.UserID ?? (int)Utils.SyncUserIDSistema));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", _userBO.UserID ?? Utils.SyncUserIDSistema));
                 _id = 0;
 
                 ErrorComando errorInsert = new ErrorComando();
@@ -113,7 +113,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                     Logs acessoLog = new Logs(null);
                     SyriVia.Classes.AcessoDados.Logs cls = new SyriVia.Classes.AcessoDados.Logs();
                     cls.EmpresaID = _userBO.EmpresaID.Value ;
-                    cls.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                    cls.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                     cls.IDTabela = classe.ID;
                     cls.Tabela = "NFModelo5565_Erros";
                     cls.Tela = "NFModelo5565_Erros";

@@ -1112,7 +1112,7 @@ END CATCH;");
             // that was already recorded.
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Motivo", SqlDbType.NVarChar, 2000) { Value = motivoNormalizado });
             // Failure rows are always written as the system user, never as the caller.
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", (int)Utils.SyncUserIDSistema));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", Utils.SyncUserIDSistema));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ExigirEmissorLocal", exigirEmissorLocal));
 
             return ExecutarOperacaoSegura();
@@ -1916,7 +1916,7 @@ END CATCH;";
                 tentativaEnvioID,
                 envio,
                 recuperacaoDuplicidade,
-                (int)Utils.SyncUserIDSistema);
+                Utils.SyncUserIDSistema);
         }
 
         public TentativaEnvioOperacaoResultado FinalizarAutorizacaoSegura(

@@ -423,7 +423,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 {
                     // Only the certificate maintenance procedure takes @CadastroID. It receives
                     // the sync system user converted to int.
-                    _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", (int)Utils.SyncUserIDSistema));
+                    _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", Utils.SyncUserIDSistema));
                 }
 
                 return ExecutarComTimeoutConsole(() =>
@@ -947,7 +947,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", empresaId));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", notaFiscalId));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Erro", SqlDbType.NVarChar, 2000) { Value = mensagem });
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", (int)Utils.SyncUserIDSistema));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", Utils.SyncUserIDSistema));
 
             var retorno = new ErrorComando();
             var dt = _cn.ExecutaSelect(ref retorno);

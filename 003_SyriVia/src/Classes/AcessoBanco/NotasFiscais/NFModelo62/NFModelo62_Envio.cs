@@ -922,7 +922,7 @@ public List<AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Envio> SelectDataToDa
                     classe.QRCodeURLNota = old.QRCodeURLNota;
                 }
                 string log = getLogUpdate(old, classe);
-                int cadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                int cadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                 string cancelamentoErro = string.IsNullOrWhiteSpace(CancelamentoMotivo)
                     ? $"Cancelamento: {CancelamentoStatus}"
                     : $"Cancelamento: {CancelamentoStatus} - {CancelamentoMotivo}";
@@ -1172,7 +1172,7 @@ public List<AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Envio> SelectDataToDa
                     var logs = new Logs();
                     AcessoDados.Logs logAcesso = new AcessoDados.Logs();
                     logAcesso.EmpresaID = _userBO.EmpresaID.Value;
-                    logAcesso.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                    logAcesso.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                     logAcesso.IDTabela = old.ID;
                     logAcesso.Tabela = "NFModelo62_Envio";
                     logAcesso.Tela = "NFModelo62_Envio";

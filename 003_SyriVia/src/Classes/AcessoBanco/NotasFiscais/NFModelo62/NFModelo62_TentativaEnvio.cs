@@ -642,7 +642,7 @@ END CATCH;");
 
         private static bool CadastroAuditoriaEhValido(int cadastroID)
         {
-            return cadastroID > 0 || cadastroID == (int)Utils.SyncUserIDSistema;
+            return cadastroID > 0 || cadastroID == Utils.SyncUserIDSistema;
         }
 
         /// <summary>
@@ -1265,7 +1265,7 @@ END CATCH;");
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Motivo", SqlDbType.NVarChar, 2000) { Value = motivoNormalizado });
             // The failure history is always attributed to the system user, whoever triggered the
             // call.
-            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", (int)Utils.SyncUserIDSistema));
+            _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CadastroID", Utils.SyncUserIDSistema));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ExigirEmissorLocal", exigirEmissorLocal));
             return ExecutarOperacaoSegura();
         }
@@ -2020,7 +2020,7 @@ END CATCH;";
             // so it is never possible from this overload.
             return FinalizarAutorizacaoSegura(
                 empresaID, tentativaEnvioID, envio, recuperacaoDuplicidade,
-                (int)Utils.SyncUserIDSistema, false, 0, false, null);
+                Utils.SyncUserIDSistema, false, 0, false, null);
         }
 
         public TentativaEnvioOperacaoResultado FinalizarAutorizacaoSegura(
