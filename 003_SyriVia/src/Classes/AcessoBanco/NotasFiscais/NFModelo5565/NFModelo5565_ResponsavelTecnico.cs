@@ -160,8 +160,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 			_cn.ComandoSQL.CommandText = strSQL;
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter($"@EmpresaID", _userBO.EmpresaID));
 			SyriVia.ErrorComando Result = new SyriVia.ErrorComando();
-			var data = _cn.ExecutaSelect(ref Result);
-			return data;
+			return _cn.ExecutaSelect(ref Result);
 		}
 		public List<SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo5565.NFModelo5565_ResponsavelTecnico> SelectDataToDatatable(BusinessObject.DataTableAjaxPostModelBO datatable)
 		{

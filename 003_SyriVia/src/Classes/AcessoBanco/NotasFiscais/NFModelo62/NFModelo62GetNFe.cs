@@ -109,8 +109,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             _cn.ComandoSQL.CommandText = sql;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", empresaId));
             var retorno = new ErrorComando();
-            var dt = _cn.ExecutaSelect(ref retorno);
-            return dt;
+            return _cn.ExecutaSelect(ref retorno);
         }
 
         /// <summary>
@@ -180,8 +179,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             _cn.ComandoSQL.CommandText = sql;
 
             var retorno = new ErrorComando();
-            var dt = _cn.ExecutaSelect(ref retorno);
-            return dt;
+            return _cn.ExecutaSelect(ref retorno);
         }
 
         public List<int> SelectEmpresasNotasPendentesEnvio()

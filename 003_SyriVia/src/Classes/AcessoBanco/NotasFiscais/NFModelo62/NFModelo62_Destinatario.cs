@@ -665,8 +665,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 _cn.ComandoSQL.CommandText = strSQL;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
                 var retorno = new ErrorComando();
-                var dt = _cn.ExecutaSelect(ref retorno);
-                return dt;
+                return _cn.ExecutaSelect(ref retorno);
             }
             else
             {

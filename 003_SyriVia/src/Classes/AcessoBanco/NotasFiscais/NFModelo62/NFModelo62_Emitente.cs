@@ -343,8 +343,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 				// Rows are limited to the company of the signed-in user.
 				_cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
 				ErrorComando oErrorComando = new ErrorComando();
-				var dtResult = _cn.ExecutaSelect(ref oErrorComando);
-				return dtResult;
+				return _cn.ExecutaSelect(ref oErrorComando);
 			}
 			else
 			{

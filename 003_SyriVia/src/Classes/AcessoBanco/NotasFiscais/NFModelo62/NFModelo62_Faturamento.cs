@@ -263,8 +263,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
 
             ErrorComando er = new ErrorComando();
-            DataTable dt = _cn.ExecutaSelect(ref er);
-			return dt;
+            return _cn.ExecutaSelect(ref er);
         }
 
 		public List<SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Faturamento> SelectDataToDatatable(DataTableAjaxPostModelBO datatable)

@@ -317,8 +317,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
 
                 var erro = new ErrorComando();
-                var dt = _cn.ExecutaSelect(ref erro);
-                return dt;
+                return _cn.ExecutaSelect(ref erro);
             }
             else
                 return null;

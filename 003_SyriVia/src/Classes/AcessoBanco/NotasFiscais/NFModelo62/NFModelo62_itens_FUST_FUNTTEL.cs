@@ -32,8 +32,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
             _cn.ComandoSQL.CommandText = query;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ID", id));
-            ErrorComando errorComando = _cn.ExecutaComando(false);
-            return errorComando;
+            return _cn.ExecutaComando(false);
         }
         public ErrorComando Insert(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_itens_FUST_FUNTTEL classe)
         {
@@ -94,8 +93,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@BaseCalculo", classe.BaseCalculo));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor", classe.Valor));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ID", classe.ID));
-            ErrorComando errorComando = _cn.ExecutaComando(false);
-            return errorComando;
+            return _cn.ExecutaComando(false);
         }
         /// <summary>
         /// Returns null on a query error or when no row has the given ID. NOLOCK may return
