@@ -125,12 +125,12 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo5565.Modelos
             using var _ = PdfRenderScope.Ensure();
 
             var itensTodos = _item.NotaFiscalItem ?? new List<NotaFiscalEntity_Itens>();
-            string var1Completo = _item.Info_ContribuINTe;
-            string var2Completo = _item.Info_Fisco;
+            string fullObservation = _item.Info_ContribuINTe;
+            string fullFiscalObservation = _item.Info_Fisco;
             // Portrait output first tries the simple split of a fixed number of items per page
             // with full notes. Landscape always goes to the measured split below.
             if (!_landscape &&
-                TryGenerateCompletePages(itensTodos, var1Completo, var2Completo, out string paginaUnica))
+                TryGenerateCompletePages(itensTodos, fullObservation, fullFiscalObservation, out string paginaUnica))
             {
                 return paginaUnica;
             }
@@ -146,8 +146,8 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo5565.Modelos
                 // For the page-count trial an empty note stays empty and any other note becomes
                 // "...". The trial then measures only whether the items fit, and long notes are
                 // fitted later per page.
-                string observation = string.IsNullOrEmpty(var1Completo) ? var1Completo : "...";
-                string fiscalObservation = string.IsNullOrEmpty(var2Completo) ? var2Completo : "...";
+                string observation = string.IsNullOrEmpty(fullObservation) ? fullObservation : "...";
+                string fiscalObservation = string.IsNullOrEmpty(fullFiscalObservation) ? fullFiscalObservation : "...";
 
                 // This loop tries up to three ways to fit the page. If the full notes fit, it
                 // stops at once. Otherwise it renders a trial: one PDF page ends the loop. If the
@@ -156,8 +156,8 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo5565.Modelos
                 while (true)
                 {
                     int dataAdditionalHeight = GetDataAdditionalHeight(
-                        var1Completo,
-                        var2Completo,
+                        fullObservation,
+                        fullFiscalObservation,
                         itensTodos.GetRange(pos, qtd),
                         1,
                         1,
@@ -236,8 +236,8 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo5565.Modelos
                         itensPagina,
                         numPag,
                         totalPaginas,
-                        var1Completo,
-                        var2Completo,
+                        fullObservation,
+                        fullFiscalObservation,
                         observationOverflow,
                         DataAdditionalMinimumHeight,
                         allowOverflow: true));
@@ -247,27 +247,27 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo5565.Modelos
                 // The notes height is measured again with the real page number and total, because
                 // these change the rendered header.
                 int dataAdditionalHeight = GetDataAdditionalHeight(
-                    var1Completo, var2Completo, itensPagina, numPag, totalPaginas,
+                    fullObservation, fullFiscalObservation, itensPagina, numPag, totalPaginas,
                     observationOverflow, out bool dataAdditionalFieldsFit);
                 // Each note is cut separately only when both together do not fit. The other field
                 // is left empty while one is measured.
-                string var1 = dataAdditionalFieldsFit
-                    ? var1Completo
+                string pageObservation = dataAdditionalFieldsFit
+                    ? fullObservation
                     : FitDataAdditionalField(
-                        var1Completo, false, itensPagina, numPag, totalPaginas,
+                        fullObservation, false, itensPagina, numPag, totalPaginas,
                         observationOverflow, dataAdditionalHeight);
-                string var2 = dataAdditionalFieldsFit
-                    ? var2Completo
+                string pageFiscalObservation = dataAdditionalFieldsFit
+                    ? fullFiscalObservation
                     : FitDataAdditionalField(
-                        var2Completo, true, itensPagina, numPag, totalPaginas,
+                        fullFiscalObservation, true, itensPagina, numPag, totalPaginas,
                         observationOverflow, dataAdditionalHeight);
 
                 htmlCompleto.Append(GetPageHTML(
                     itensPagina,
                     numPag,
                     totalPaginas,
-                    var1,
-                    var2,
+                    pageObservation,
+                    pageFiscalObservation,
                     observationOverflow,
                     dataAdditionalHeight));
             }
