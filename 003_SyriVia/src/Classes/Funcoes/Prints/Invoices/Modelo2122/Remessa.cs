@@ -90,7 +90,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
         /// </summary>
         private IEnumerable<string> GetHTMLList()
         {
-            var pagina0 = 0;
+            var countPagina = 0;
             var countReal = 0;
             var pagina = 1;
             StringBuilder sb = new StringBuilder();
@@ -101,10 +101,10 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                 // rows rather than only after the whole list is built.
                 SyncNFe_PDF.PdfRenderScope.CurrentCancellationToken.ThrowIfCancellationRequested();
                 sb.AppendLine(GetHTMLListItem(item));
-                pagina0++;
+                countPagina++;
                 countReal++;
 
-                if (pagina0 == _totalPorPagina)
+                if (countPagina == _totalPorPagina)
                 {
                     var headerListPaginated = string.Format(@"<table class='pagina-" + pagina.ToString() + @"'>
                             <thead>{0}</thead>
@@ -117,7 +117,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     // page is started.
                     pagina = ((countReal < _lista.Count) ? (pagina + 1) : pagina);
                     sb = new StringBuilder();
-                    pagina0 = 0;
+                    countPagina = 0;
                 }
             }
 

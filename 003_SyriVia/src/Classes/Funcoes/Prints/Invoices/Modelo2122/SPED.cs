@@ -86,7 +86,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
         /// </summary>
         private IEnumerable<string> GetHTMLList()
         {
-            var pagina0 = 0;
+            var countPagina = 0;
             var countReal = 0;
             var pagina = 1;
             StringBuilder sb = new StringBuilder();
@@ -96,10 +96,10 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                 // Checked per row, so a cancelled render stops partway through.
                 SyncNFe_PDF.PdfRenderScope.CurrentCancellationToken.ThrowIfCancellationRequested();
                 sb.AppendLine(GetHTMLListItem(item));
-                pagina0++;
+                countPagina++;
                 countReal++;
 
-                if (pagina0 == _totalPorPagina)
+                if (countPagina == _totalPorPagina)
                 {
                     var headerListPaginated = string.Format(@"<table class='pagina-" + pagina.ToString() + @"'>
                             <thead>{0}</thead>
@@ -111,7 +111,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     // produce no trailing empty page.
                     pagina = ((countReal < _lista.Count) ? (pagina + 1) : pagina);
                     sb = new StringBuilder();
-                    pagina0 = 0;
+                    countPagina = 0;
                 }
             }
 
