@@ -44,8 +44,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
             if (!rel.StartsWith("Files/", StringComparison.OrdinalIgnoreCase))
                 return null;
 
-            string rel2 = rel.Replace('/', Path.DirectorySeparatorChar);
-            string full = Path.GetFullPath(Path.Combine(contentRootPath, rel2));
+            string caminhoRelativoOs = rel.Replace('/', Path.DirectorySeparatorChar);
+            string full = Path.GetFullPath(Path.Combine(contentRootPath, caminhoRelativoOs));
             string filesRoot = Path.GetFullPath(Path.Combine(contentRootPath, "Files"));
 
             // Checked after GetFullPath so ".." segments cannot reach outside the Files folder.
