@@ -156,9 +156,9 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.DICI_NFModelo2122
         
         private string ConvertStringToUtf8Bom(string source)
         {
-            var bytes1 = Encoding.UTF8.GetBytes(source);
-            var bytes2 = Encoding.UTF8.GetPreamble().Concat(bytes1).ToArray();
-            return new UTF8Encoding(true).GetString(bytes2);
+            var bytes = Encoding.UTF8.GetBytes(source);
+            var bytesComBom = Encoding.UTF8.GetPreamble().Concat(bytes).ToArray();
+            return new UTF8Encoding(true).GetString(bytesComBom);
         }
     }
 }

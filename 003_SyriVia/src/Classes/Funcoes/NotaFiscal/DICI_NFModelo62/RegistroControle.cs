@@ -201,11 +201,11 @@ public class RegistroControle
         
     private string ConvertStringToUtf8Bom(string source)
     {
-        var bytes1 = Encoding.UTF8.GetBytes(source);
-        var bytes2 = Encoding.UTF8.GetPreamble().Concat(bytes1).ToArray();
+        var bytes = Encoding.UTF8.GetBytes(source);
+        var bytesComBom = Encoding.UTF8.GetPreamble().Concat(bytes).ToArray();
         // The byte order mark is put back into the string as U+FEFF, so the text written to the
         // file begins with it.
-        return new UTF8Encoding(true).GetString(bytes2);
+        return new UTF8Encoding(true).GetString(bytesComBom);
     }
 
     /// <summary>
