@@ -149,9 +149,9 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
         {
             if(obj is RegistroCadastro)
             {
-                var obj2 = obj as RegistroCadastro;
+                var outro = obj as RegistroCadastro;
 
-                return (obj2.Cnpj_Cpf == Cnpj_Cpf && obj2.NumeroTerminal == NumeroTerminal);
+                return (outro.Cnpj_Cpf == Cnpj_Cpf && outro.NumeroTerminal == NumeroTerminal);
             }
             else
             {

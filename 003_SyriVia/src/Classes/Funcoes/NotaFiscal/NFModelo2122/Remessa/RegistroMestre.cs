@@ -232,9 +232,9 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo2122.Remessa
         {
             if (obj is RegistroMestre)
             {
-                var t = obj as RegistroMestre;
+                var outro = obj as RegistroMestre;
 
-                return t.Serie == Serie && t.Numero == Numero;
+                return outro.Serie == Serie && outro.Numero == Numero;
             }
 
             return false;
