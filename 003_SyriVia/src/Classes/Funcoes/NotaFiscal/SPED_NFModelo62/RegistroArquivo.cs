@@ -656,9 +656,9 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
 
             DateTime di0000 = new DateTime(_DataInicialNF.Year, _DataInicialNF.Month, 1);
             DateTime df0000;
-            DateTime df2 = new DateTime(_DataInicialNF.Year, _DataInicialNF.Month, 1);
-            df2 = df2.AddMonths(1);
-            df0000 = df2.AddDays(-1);
+            DateTime inicioMesSeguinte = new DateTime(_DataInicialNF.Year, _DataInicialNF.Month, 1);
+            inicioMesSeguinte = inicioMesSeguinte.AddMonths(1);
+            df0000 = inicioMesSeguinte.AddDays(-1);
             var codFinalidade = _PerfilFiscal;
 
             // Consolidated files always declare profile "B", whatever profile was passed in.
@@ -778,9 +778,9 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
 
             DateTime di0000 = new DateTime(_DataInicialNF.Year, _DataInicialNF.Month, 1);
             DateTime df;
-            DateTime df2 = new DateTime(_DataInicialNF.Year, _DataInicialNF.Month, 1);
-            df2 = df2.AddMonths(1);
-            df = df2.AddDays(-1);
+            DateTime inicioMesSeguinte = new DateTime(_DataInicialNF.Year, _DataInicialNF.Month, 1);
+            inicioMesSeguinte = inicioMesSeguinte.AddMonths(1);
+            df = inicioMesSeguinte.AddDays(-1);
 
             return string.Format("|E100|{0}|{1}|",
                 di0000.ToString("ddMMyyyy"),
