@@ -356,7 +356,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
 
                 // Adds a 0450 note and bumps the block-0 counters before we know whether the
                 // note's code will be used. Unused notes are pruned after the loop.
-                var codObs0450 = qetBlocoObs_0450(nf);
+                var codObs0450 = getBlocoObs_0450(nf);
 
                 // Only ordinary invoices are consolidated. Replacement and other invoices still go
                 // out as their own D700 records in the same file.
@@ -449,7 +449,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
             var listGeral = new StringBuilder();
 
             listGeral.AppendLine(getBlocoEmpresa_0000());
-            listGeral.AppendLine(qetBlocoAbrirFechar("0001", 0));
+            listGeral.AppendLine(getBlocoAbrirFechar("0001", 0));
             listGeral.AppendLine(getBlocoEmpresa_0005());
             listGeral.AppendLine(getBlocoEmpresaContador_0100());
 
@@ -466,22 +466,22 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
                 listGeral.AppendLine(linha);
 
             // +5 covers the fixed block-0 records: 0000, 0001, 0005, 0100 and 0990 itself.
-            listGeral.AppendLine(qetBlocoAbrirFechar("0990", _linha_bloco0 + 5));
+            listGeral.AppendLine(getBlocoAbrirFechar("0990", _linha_bloco0 + 5));
 
-            listGeral.AppendLine(qetBlocoAbrirFechar("B001", 1));
-            listGeral.AppendLine(qetBlocoAbrirFechar("B990", 2));
+            listGeral.AppendLine(getBlocoAbrirFechar("B001", 1));
+            listGeral.AppendLine(getBlocoAbrirFechar("B990", 2));
 
-            listGeral.AppendLine(qetBlocoAbrirFechar("C001", 1));
-            listGeral.AppendLine(qetBlocoAbrirFechar("C990", 2));
+            listGeral.AppendLine(getBlocoAbrirFechar("C001", 1));
+            listGeral.AppendLine(getBlocoAbrirFechar("C990", 2));
 
             // The indicator is 1 (no data) only when block D has no detail records, otherwise 0.
-            listGeral.AppendLine(qetBlocoAbrirFechar("D001", _linha_blocoD == 0 ? 1 : 0));
+            listGeral.AppendLine(getBlocoAbrirFechar("D001", _linha_blocoD == 0 ? 1 : 0));
             foreach (var linha in _saidaLinhasD)
                 listGeral.AppendLine(linha);
             // +2 counts D001 and D990 on top of the detail records.
-            listGeral.AppendLine(qetBlocoAbrirFechar("D990", _linha_blocoD + 2));
+            listGeral.AppendLine(getBlocoAbrirFechar("D990", _linha_blocoD + 2));
 
-            listGeral.AppendLine(qetBlocoAbrirFechar("E001", 0));
+            listGeral.AppendLine(getBlocoAbrirFechar("E001", 0));
 
             listGeral.AppendLine(getBlocoEmpresa_E100());
             listGeral.AppendLine(getBlocoEmpresa_E110());
@@ -494,20 +494,20 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
                 listGeral.AppendLine(bE116);
 
             // 4 covers E001, E100, E110 and E990.
-            listGeral.AppendLine(qetBlocoAbrirFechar("E990", 4 + existe_E116));
+            listGeral.AppendLine(getBlocoAbrirFechar("E990", 4 + existe_E116));
 
-            listGeral.AppendLine(qetBlocoAbrirFechar("G001", 1));
-            listGeral.AppendLine(qetBlocoAbrirFechar("G990", 2));
+            listGeral.AppendLine(getBlocoAbrirFechar("G001", 1));
+            listGeral.AppendLine(getBlocoAbrirFechar("G990", 2));
 
             getBlocoEmpresa_H000(listGeral);
 
-            listGeral.AppendLine(qetBlocoAbrirFechar("K001", 1));
-            listGeral.AppendLine(qetBlocoAbrirFechar("K990", 2));
+            listGeral.AppendLine(getBlocoAbrirFechar("K001", 1));
+            listGeral.AppendLine(getBlocoAbrirFechar("K990", 2));
 
-            listGeral.AppendLine(qetBlocoAbrirFechar("1001", 0));
+            listGeral.AppendLine(getBlocoAbrirFechar("1001", 0));
             listGeral.AppendLine(getBlocoEmpresa_1010());
-            listGeral.AppendLine(qetBlocoAbrirFechar("1990", 3));
-            listGeral.AppendLine(qetBlocoAbrirFechar("9001", 0));
+            listGeral.AppendLine(getBlocoAbrirFechar("1990", 3));
+            listGeral.AppendLine(getBlocoAbrirFechar("9001", 0));
 
             // These 9900 lines are written straight into the output and never bump _linha. The
             // fixed quantities in 9900/9990/9999 account for them by hand.
@@ -564,12 +564,12 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
 
             // 43 counts the 40 fixed 9900 lines plus 9001, 9990 and 9999, all of block 9.
             int _9990_qtde_registros = 43 + existe_E116 + existe_H005;
-            listGeral.AppendLine(qetBlocoAbrirFechar("9990", _9990_qtde_registros));
+            listGeral.AppendLine(getBlocoAbrirFechar("9990", _9990_qtde_registros));
 
             // 41 counts the 40 fixed 9900 lines, which _linha never saw, plus 9999 itself. Every
             // other record has already been counted in _linha.
             int _9999_qtde_registros = 41 + existe_E116 + existe_H005;
-            listGeral.AppendLine(qetBlocoAbrirFechar("9999", _linha + _9999_qtde_registros));
+            listGeral.AppendLine(getBlocoAbrirFechar("9999", _linha + _9999_qtde_registros));
 
             return listGeral.ToString();
         }
@@ -640,7 +640,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         /// Writes an opening or closing record with the quantity or indicator given, and counts the
         /// line.
         /// </summary>
-        private string qetBlocoAbrirFechar(string numero, int linha)
+        private string getBlocoAbrirFechar(string numero, int linha)
         {
             _linha++;
             return "|" + numero + "|" + linha + "|";
@@ -881,16 +881,16 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         {
             if (_Mes == 2)
             {
-                listGeral.AppendLine(qetBlocoAbrirFechar("H001", 0));
+                listGeral.AppendLine(getBlocoAbrirFechar("H001", 0));
                 listGeral.AppendLine("|H005|3112" + (_Ano - 1).ToString() + "|0,00|01|");
                 // H005 is appended directly, so it is counted by hand.
                 _linha++;
-                listGeral.AppendLine(qetBlocoAbrirFechar("H990", 3));
+                listGeral.AppendLine(getBlocoAbrirFechar("H990", 3));
             }
             else
             {
-                listGeral.AppendLine(qetBlocoAbrirFechar("H001", 1));
-                listGeral.AppendLine(qetBlocoAbrirFechar("H990", 2));
+                listGeral.AppendLine(getBlocoAbrirFechar("H001", 1));
+                listGeral.AppendLine(getBlocoAbrirFechar("H990", 2));
             }
         }
 
@@ -1048,7 +1048,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         /// Each non-blank note gets a new code, even when its text repeats an earlier note. Line
         /// breaks become "&lt;br&gt;", and the text is cut to 255 characters.
         /// </summary>
-        private string qetBlocoObs_0450(NFModelo62 nf)
+        private string getBlocoObs_0450(NFModelo62 nf)
         {
             string cod_obs = "";
             string txtObsReal_ = TiraEspacosInicialFinal(GetStringSemEspacos((nf.Observacao ?? "").Replace("\r\n\r\n", "<br>").Replace("\r\n", "<br>"), 255));
