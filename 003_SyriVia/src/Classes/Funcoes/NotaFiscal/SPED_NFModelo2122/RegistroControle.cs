@@ -216,14 +216,14 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo2122
             }
 
 
-            geraPacore(dir);
+            geraPacote(dir);
 
-            // Returned name matches the zip that geraPacore creates beside the folder, dir +
+            // Returned name matches the zip that geraPacote creates beside the folder, dir +
             // ".zip".
             return string.Format("{5}_{0}{1}{2}{3}{4}.zip", _anoReferencia, _mesReferencia, _status, _perfilFiscalNome, _atividade, _spedID);
         }
 
-        private void geraPacore(string dir)
+        private void geraPacote(string dir)
         {
             salvaArquivo(string.Format(@"{0}/{1}", dir, _nomeArq), _arquivo.ToString());
 

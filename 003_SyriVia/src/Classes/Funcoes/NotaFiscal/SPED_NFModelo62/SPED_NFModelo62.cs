@@ -325,7 +325,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
 
             // Writes the file into the folder, zips the folder next to it and deletes the folder,
             // so only the .zip remains.
-            geraPacore(pasta);
+            geraPacote(pasta);
 
             string relativePath = ArquivoFiscalPathHelper.BuildRelativePath("SPEDGerados", nomeArquivoFinal);
             CaminhoArquivo = relativePath;
@@ -339,7 +339,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
             return CaminhoArquivo;
         }
 
-        private void geraPacore(string dir)
+        private void geraPacote(string dir)
         {
             salvaArquivo(System.IO.Path.Combine(dir, _nomeArq), _arquivo.ToString());
 

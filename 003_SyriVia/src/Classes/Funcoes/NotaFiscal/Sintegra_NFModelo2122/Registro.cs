@@ -228,7 +228,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122
             }
 
             //Grava o pacote com o arquivo sintegra.
-            geraPacore(dir);
+            geraPacote(dir);
 
             // This name matches the zip written next to the folder, because the zip path is the
             // folder path plus ".zip".
@@ -239,7 +239,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo2122
         /// Monta o pacote para download
         /// </summary>
         /// <param name="dir">Diretorio a ser usado</param>        
-        private void geraPacore(string dir)
+        private void geraPacote(string dir)
         {
             //Gera o arquivo do sintegra no diretorio
             salvaArquivo($"{dir}/{_nomeArq}",_arquivo.ToString());

@@ -320,7 +320,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
 
 			// Writes the txt, replaces any zip of the same name, and then deletes the temporary
 			// folder.
-			geraPacore(dirTemp);
+			geraPacote(dirTemp);
 
 			// Mantém pasta lógica atual: ArquivosFiscais/SintegraGerados/arquivo.zip
 			CaminhoArquivo = ArquivoFiscalPathHelper.BuildRelativePath(
@@ -334,7 +334,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.Sintegra_NFModelo62
 			return CaminhoArquivo;
 		}
 
-		private void geraPacore(string dir)
+		private void geraPacote(string dir)
 		{
 			salvaArquivo(Path.Combine(dir, _nomeArq), _arquivo.ToString());
 
