@@ -496,7 +496,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     _base_icms = 0;
                     break;
                 case eTipoIcms.ICMS61:
-                    CalcIcamsBc_Mono_Retido(valor_produto);
+                    CalcIcmsBc_Mono_Retido(valor_produto);
                     _base_icms = 0;
                     break;
                 default:
@@ -694,7 +694,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
         /// This fills only the retained-before group and resets the own-tax ad rem rate. If the
         /// other ad rem fields were set earlier, their amounts are left in place.
         /// </summary>
-        private void CalcIcamsBc_Mono_Retido(decimal valor_produto)
+        private void CalcIcmsBc_Mono_Retido(decimal valor_produto)
         {
             _base_icms = _quantidade * valor_produto;
 
