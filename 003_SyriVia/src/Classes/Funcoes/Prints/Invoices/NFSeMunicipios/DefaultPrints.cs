@@ -31,7 +31,7 @@ public class DefaultPrints
     private readonly NFSeCampinas_RPSRetorno _retorno;
 
     private string _htmlFull = "";
-    private readonly NFSeDto _n;
+    private readonly NFSeDto _nfse;
     private int _pagina = 1;
     private int _totalPaginas = 1;
 
@@ -62,7 +62,7 @@ public class DefaultPrints
 
         // The DTO is built once, here. Later changes to the passed-in entities do not reach the
         // body or header, but GetFooter still reads _item and _empresa directly.
-        _n = MapToDto(_item, _itens, _retorno, _empresa);
+        _nfse = MapToDto(_item, _itens, _retorno, _empresa);
     }
 
     private string GetHeader()
@@ -74,14 +74,14 @@ public class DefaultPrints
 
         // Only the first 8 characters of the verification code are shown. For example, "ABCDEF123"
         // prints as "ABCDEF12". An empty code prints as eight zeros.
-        var codigoVerif = string.IsNullOrEmpty(_n.CodigoVerificacao)
+        var codigoVerif = string.IsNullOrEmpty(_nfse.CodigoVerificacao)
             ? "00000000"
-            : (_n.CodigoVerificacao.Length > 8 ? _n.CodigoVerificacao[..8] : _n.CodigoVerificacao);
+            : (_nfse.CodigoVerificacao.Length > 8 ? _nfse.CodigoVerificacao[..8] : _nfse.CodigoVerificacao);
 
         return header
             .Replace("[LOGO_BRASAO]", _logoPrints)
-            .Replace("[NFSE_NUMERO]", string.IsNullOrEmpty(_n.NumeroNFSe) ? "00000000" : _n.NumeroNFSe.PadLeft(8, '0'))
-            .Replace("[DATAHORAEMISSAO]", _n.DataHoraEmissao == default ? "" : _n.DataHoraEmissao.ToString("dd/MM/yyyy HH:mm:ss"))
+            .Replace("[NFSE_NUMERO]", string.IsNullOrEmpty(_nfse.NumeroNFSe) ? "00000000" : _nfse.NumeroNFSe.PadLeft(8, '0'))
+            .Replace("[DATAHORAEMISSAO]", _nfse.DataHoraEmissao == default ? "" : _nfse.DataHoraEmissao.ToString("dd/MM/yyyy HH:mm:ss"))
             .Replace("[CODIGOVERIFICACAO]", codigoVerif);
     }
 
@@ -92,17 +92,17 @@ public class DefaultPrints
         var imagemFundo = "";
         // The order of these two checks matters. A cancelled note always gets the cancelled mark,
         // even if it was never sent. A sent, non-cancelled note gets no mark at all.
-        if (!_n.Enviada && !_n.Cancelada) imagemFundo = Path.Combine(_pathTempWeb ?? "", "NFeNaoEnviada.png");
-        if (_n.Cancelada) imagemFundo = Path.Combine(_pathTempWeb ?? "", "NFeCancelada.png");
+        if (!_nfse.Enviada && !_nfse.Cancelada) imagemFundo = Path.Combine(_pathTempWeb ?? "", "NFeNaoEnviada.png");
+        if (_nfse.Cancelada) imagemFundo = Path.Combine(_pathTempWeb ?? "", "NFeCancelada.png");
 
         using var bodyStream = assembly.GetManifestResourceStream("SyriVia.Html.Invoices.NFSeMunicipios.DefaultPrints.Body.html");
         using var reader = new StreamReader(bodyStream!, Encoding.UTF8);
         var body = reader.ReadToEnd();
 
         // No authentication URL means no QR image, and the [QRCODE] token is blanked.
-        var qr = string.IsNullOrEmpty(_n.QRCodeUrlAutenticacao)
+        var qr = string.IsNullOrEmpty(_nfse.QRCodeUrlAutenticacao)
             ? ""
-            : "<img src='data:image/jpeg;base64," + Utils.QrcodeToStringBase64(_n.QRCodeUrlAutenticacao) + "' width='90' height='90' style='margin:4px 8px 0 4px'/>";
+            : "<img src='data:image/jpeg;base64," + Utils.QrcodeToStringBase64(_nfse.QRCodeUrlAutenticacao) + "' width='90' height='90' style='margin:4px 8px 0 4px'/>";
 
         return body
             .Replace("[IMAGEMFUNDO]", imagemFundo)
@@ -110,24 +110,24 @@ public class DefaultPrints
             .Replace("[HEADER]", GetHeader())
             .Replace("[QRCODE]", qr)
             // PRESTADOR
-            .Replace("[PRESTADOR_RAZAO]", WebUtility.HtmlEncode(_n.PrestadorRazao))
-            .Replace("[PRESTADOR_END]", WebUtility.HtmlEncode(_n.PrestadorEndereco))
-            .Replace("[PRESTADOR_CNPJ]", WebUtility.HtmlEncode(_n.PrestadorCnpj))
-            .Replace("[PRESTADOR_IM]", WebUtility.HtmlEncode(_n.PrestadorIM))
-            .Replace("[PRESTADOR_TEL]", WebUtility.HtmlEncode(_n.PrestadorTelefone ?? ""))
-            .Replace("[PRESTADOR_EMAIL]", WebUtility.HtmlEncode(_n.PrestadorEmail ?? ""))
+            .Replace("[PRESTADOR_RAZAO]", WebUtility.HtmlEncode(_nfse.PrestadorRazao))
+            .Replace("[PRESTADOR_END]", WebUtility.HtmlEncode(_nfse.PrestadorEndereco))
+            .Replace("[PRESTADOR_CNPJ]", WebUtility.HtmlEncode(_nfse.PrestadorCnpj))
+            .Replace("[PRESTADOR_IM]", WebUtility.HtmlEncode(_nfse.PrestadorIM))
+            .Replace("[PRESTADOR_TEL]", WebUtility.HtmlEncode(_nfse.PrestadorTelefone ?? ""))
+            .Replace("[PRESTADOR_EMAIL]", WebUtility.HtmlEncode(_nfse.PrestadorEmail ?? ""))
             // TOMADOR
-            .Replace("[HEADER_DADOS_TOMADOR]", _n.TomadorNaoIdentificado ? "TOMADOR DO SERVIÇO NÃO IDENTIFICADO" : "TOMADOR DE SERVIÇO")
-            .Replace("[RAZAOSOCIALTOMADOR]", _n.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_n.TomadorRazao))
-            .Replace("[CPFCNPJTOMADOR]", _n.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_n.TomadorCnpjCpf))
-            .Replace("[INSCRICAOMUNICIPALTOMADOR]", _n.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_n.TomadorIM ?? "-"))
-            .Replace("[ENDERECOTOMADOR]", _n.TomadorNaoIdentificado ? "--" : WebUtility.HtmlEncode(_n.TomadorEndereco))
-            .Replace("[MUNICIPIOTOMADOR]", _n.TomadorNaoIdentificado ? "-/--" : WebUtility.HtmlEncode(_n.TomadorMunicipio))
-            .Replace("[UFTOMADOR]", WebUtility.HtmlEncode(_n.TomadorUF ?? ""))
-            .Replace("[EMAILTOMADOR]", _n.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_n.TomadorEmail))
-            .Replace("[TELEFONETOMADOR]", _n.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_n.TomadorTelefone))
+            .Replace("[HEADER_DADOS_TOMADOR]", _nfse.TomadorNaoIdentificado ? "TOMADOR DO SERVIÇO NÃO IDENTIFICADO" : "TOMADOR DE SERVIÇO")
+            .Replace("[RAZAOSOCIALTOMADOR]", _nfse.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_nfse.TomadorRazao))
+            .Replace("[CPFCNPJTOMADOR]", _nfse.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_nfse.TomadorCnpjCpf))
+            .Replace("[INSCRICAOMUNICIPALTOMADOR]", _nfse.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_nfse.TomadorIM ?? "-"))
+            .Replace("[ENDERECOTOMADOR]", _nfse.TomadorNaoIdentificado ? "--" : WebUtility.HtmlEncode(_nfse.TomadorEndereco))
+            .Replace("[MUNICIPIOTOMADOR]", _nfse.TomadorNaoIdentificado ? "-/--" : WebUtility.HtmlEncode(_nfse.TomadorMunicipio))
+            .Replace("[UFTOMADOR]", WebUtility.HtmlEncode(_nfse.TomadorUF ?? ""))
+            .Replace("[EMAILTOMADOR]", _nfse.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_nfse.TomadorEmail))
+            .Replace("[TELEFONETOMADOR]", _nfse.TomadorNaoIdentificado ? "-" : WebUtility.HtmlEncode(_nfse.TomadorTelefone))
             // DISCRIMINAÇÃO
-            .Replace("[DESCRICAOSERVICO]", WebUtility.HtmlEncode(_n.DescricaoServicoCabecalho ?? ""));
+            .Replace("[DESCRICAOSERVICO]", WebUtility.HtmlEncode(_nfse.DescricaoServicoCabecalho ?? ""));
     }
 
     public void GetAbrasf()
@@ -171,42 +171,42 @@ public class DefaultPrints
         var pt = new CultureInfo("pt-BR");
 
         return footerHtml
-            .Replace("[VALORPIS]", _n.ValorPIS.ToString("C", pt))
-            .Replace("[VALORCOFINS]", _n.ValorCOFINS.ToString("C", pt))
-            .Replace("[VALORINSS]", _n.ValorINSS.ToString("C", pt))
-            .Replace("[VALORIR]", _n.ValorIR.ToString("C", pt))
-            .Replace("[VALORCSLL]", _n.ValorCSLL.ToString("C", pt))
+            .Replace("[VALORPIS]", _nfse.ValorPIS.ToString("C", pt))
+            .Replace("[VALORCOFINS]", _nfse.ValorCOFINS.ToString("C", pt))
+            .Replace("[VALORINSS]", _nfse.ValorINSS.ToString("C", pt))
+            .Replace("[VALORIR]", _nfse.ValorIR.ToString("C", pt))
+            .Replace("[VALORCSLL]", _nfse.ValorCSLL.ToString("C", pt))
             .Replace("[ALIQUOTAPIS]", _item.AliquotaPIS.ToString("0.####", CultureInfo.InvariantCulture))
             .Replace("[ALIQUOTACOFINS]", _item.AliquotaCOFINS.ToString("0.####", CultureInfo.InvariantCulture))
             .Replace("[ALIQUOTAINSS]", _item.AliquotaINSS.ToString("0.####", CultureInfo.InvariantCulture))
             .Replace("[ALIQUOTAIR]", _item.AliquotaIR.ToString("0.####", CultureInfo.InvariantCulture))
             .Replace("[ALIQUOTACSLL]", _item.AliquotaCSLL.ToString("0.####", CultureInfo.InvariantCulture))
-            .Replace("[VALORTOTALNOTA]", _n.ValorServicos.ToString("C", pt))
-            .Replace("[VALORLIQUIDONFSE]", (_n.ValorServicos - (_item.ValorPIS + _item.ValorCOFINS + _item.ValorINSS + _item.ValorIR + _item.ValorCSLL)).ToString("C", pt))
-            .Replace("[DEDUCOESISSQN]", _n.ValorDeducoesISS.ToString("C", pt))
-            .Replace("[BASECALCULOISSQN]", _n.BaseCalculoISS.ToString("C", pt))
-            .Replace("[ALIQUOTAISSQN]", _n.AliquotaISS.ToString("#0.##") + " %")
+            .Replace("[VALORTOTALNOTA]", _nfse.ValorServicos.ToString("C", pt))
+            .Replace("[VALORLIQUIDONFSE]", (_nfse.ValorServicos - (_item.ValorPIS + _item.ValorCOFINS + _item.ValorINSS + _item.ValorIR + _item.ValorCSLL)).ToString("C", pt))
+            .Replace("[DEDUCOESISSQN]", _nfse.ValorDeducoesISS.ToString("C", pt))
+            .Replace("[BASECALCULOISSQN]", _nfse.BaseCalculoISS.ToString("C", pt))
+            .Replace("[ALIQUOTAISSQN]", _nfse.AliquotaISS.ToString("#0.##") + " %")
             .Replace("[ALIQUOTAEFETIVAISSQN]", "***")
-            .Replace("[ISSQNDEVIDO]", _n.ISSDevido.ToString("C", pt))
+            .Replace("[ISSQNDEVIDO]", _nfse.ISSDevido.ToString("C", pt))
             .Replace("[EXIGENCIAISSQN]", "Exigível")
             .Replace("[MUNICIPIOISSQN]", (_empresa.NomeMunicipio + "-" + _empresa.UF).ToUpper())
             .Replace("[RESPONSAVELRECOLHIMENTOISSQN]", _item.TipoRecolhimento == 'A' ? "PRESTADOR DO SERVIÇO" : "TOMADOR")
-            .Replace("[VALORISSQN_RET]", (_item.TipoRecolhimento == 'A' ? 0m : _n.ValorServicos * (_item.AliquotaAtividade / 100m)).ToString("C", pt))
+            .Replace("[VALORISSQN_RET]", (_item.TipoRecolhimento == 'A' ? 0m : _nfse.ValorServicos * (_item.AliquotaAtividade / 100m)).ToString("C", pt))
             // campos opcionais
             .Replace("[DESCONTONFSE]", 0m.ToString("C", pt))
             .Replace("[OUTRASRETENCOES]", 0m.ToString("C", pt))
-            .Replace("[CALCULOISSQN]", _n.ValorServicos.ToString("C", pt))
-            .Replace("[RETENCOESTOTAL]", (_item.TipoRecolhimento == 'A' ? 0m : _n.ValorServicos * (_item.AliquotaAtividade / 100m)).ToString("C", pt))
+            .Replace("[CALCULOISSQN]", _nfse.ValorServicos.ToString("C", pt))
+            .Replace("[RETENCOESTOTAL]", (_item.TipoRecolhimento == 'A' ? 0m : _nfse.ValorServicos * (_item.AliquotaAtividade / 100m)).ToString("C", pt))
             .Replace("[DESCONTOINCONDICIONADO]", 0m.ToString("C", pt))
             .Replace("[DESCONTOCONDICIONADO]", 0m.ToString("C", pt))
             // Outras informações
-            .Replace("[MESCOMPETENCIANFOUTRAS]", _n.MesCompetencia ?? "")
-            .Replace("[RECOLIMENTOOUTRAS]", _n.RecolhimentoISS ?? "")
-            .Replace("[TRIBUTACAOOUTRAS]", _n.Tributacao ?? "")
-            .Replace("[CNAEOUTRAS]", _n.CNAE ?? "")
-            .Replace("[DESCRICAOATIVIDADEOUTRAS]", _n.DescricaoAtividade ?? "")
-            .Replace("[SERVICOOUTRAS]", _n.ServicoLC116 ?? "")
-            .Replace("[INFO_COMPLEMENTARES]", _n.ObservacoesHtml ?? "")
+            .Replace("[MESCOMPETENCIANFOUTRAS]", _nfse.MesCompetencia ?? "")
+            .Replace("[RECOLIMENTOOUTRAS]", _nfse.RecolhimentoISS ?? "")
+            .Replace("[TRIBUTACAOOUTRAS]", _nfse.Tributacao ?? "")
+            .Replace("[CNAEOUTRAS]", _nfse.CNAE ?? "")
+            .Replace("[DESCRICAOATIVIDADEOUTRAS]", _nfse.DescricaoAtividade ?? "")
+            .Replace("[SERVICOOUTRAS]", _nfse.ServicoLC116 ?? "")
+            .Replace("[INFO_COMPLEMENTARES]", _nfse.ObservacoesHtml ?? "")
             // RPS
             .Replace("[DATAHORARPS]", _retorno == null ? "" : _retorno.DataEmissaoRPS.ToString("dd/MM/yyyy HH:mm:ss"))
             .Replace("[SERIERPS]", WebUtility.HtmlEncode(_retorno?.SerieRPS ?? ""))
