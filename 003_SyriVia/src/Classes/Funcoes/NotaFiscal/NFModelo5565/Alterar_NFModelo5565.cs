@@ -186,8 +186,8 @@ public class Alterar_NFModelo5565
         // With no session user, operations run under the system user and company ids from Utils.
         _userBO = userBO ?? new UsuarioBO
         {
-            UserID = (int)Utils.SyncUserIDSistema,
-            EmpresaID = (int)Utils.SyncEmpresaID,
+            UserID = Utils.SyncUserIDSistema,
+            EmpresaID = Utils.SyncEmpresaID,
         };
     }
 
