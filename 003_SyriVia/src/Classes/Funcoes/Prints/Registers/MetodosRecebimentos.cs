@@ -83,8 +83,8 @@ namespace SyriVia.Classes.Funcoes.Prints.Registers
         {
             // Stored values are whole percentages; dividing by 100 suits the "P2" format, e.g. 2
             // becomes 0.02, shown as 2.00%.
-            decimal multaAposVencimento = _item.MultaPagamentoAtrasado / ((decimal)100);
-            decimal jurosAposVencimento = _item.JurosPagamentoAtrasado / ((decimal)100);
+            decimal multaAposVencimento = _item.MultaPagamentoAtrasado / 100m;
+            decimal jurosAposVencimento = _item.JurosPagamentoAtrasado / 100m;
 
             string Lb1 = "";
             string Lb2 = "";
