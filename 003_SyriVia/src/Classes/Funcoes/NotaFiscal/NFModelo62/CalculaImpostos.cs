@@ -106,8 +106,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                 decimal aliq = AliquotaICMS;
                 if (aliq <= 0) return 0;
 
-                decimal ValorTot = ValorTotal * (1 - (PercReducaoBase / 100));
-                return ValorTot;
+                return ValorTotal * (1 - (PercReducaoBase / 100));
             }
         }
 
@@ -138,8 +137,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
             {
                 if (EhDiferimento) return 0;
 
-                decimal ValorTot = BaseCalculoICMS;
-                return ValorTot;
+                return BaseCalculoICMS;
             }
         }
 
@@ -155,8 +153,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                 decimal aliq = AliquotaICMS;
                 if (aliq <= 0) return 0;
 
-                decimal ValorIcms = BaseCalculoICMS * (AliquotaICMS / 100);
-                return ValorIcms;
+                return BaseCalculoICMS * (AliquotaICMS / 100);
             }
         }
 
@@ -171,8 +168,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                 decimal aliq = AliquotaFCP;
                 if (aliq <= 0) return 0;
 
-                decimal ValorFcp = BaseCalculoICMS * (AliquotaFCP / 100);
-                return ValorFcp;
+                return BaseCalculoICMS * (AliquotaFCP / 100);
             }
         }
 
@@ -198,8 +194,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                 decimal aliq = AliquotaPIS;
                 if (aliq <= 0) return 0;
 
-                decimal VPIS = BaseCalculoPIS * (AliquotaPIS / 100);
-                return VPIS;
+                return BaseCalculoPIS * (AliquotaPIS / 100);
             }
         }
 
@@ -262,8 +257,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
                 decimal aliq = AliquotaCOFINS;
                 if (aliq <= 0) return 0;
 
-                decimal vcofins = BaseCalculoCOFINS * (AliquotaCOFINS / 100);
-                return vcofins;
+                return BaseCalculoCOFINS * (AliquotaCOFINS / 100);
             }
         }
 

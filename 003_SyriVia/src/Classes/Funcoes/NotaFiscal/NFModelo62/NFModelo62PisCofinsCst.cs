@@ -79,8 +79,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62
             if (cst < 0)
                 throw new InvalidOperationException(CriarMensagemInvalido("PIS/COFINS"));
 
-            var valor = cst.ToString("00", CultureInfo.InvariantCulture);
-            return valor;
+            return cst.ToString("00", CultureInfo.InvariantCulture);
         }
 
         public static string CriarMensagemInvalido(string tributo, string identificacaoItem = null)

@@ -916,8 +916,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         private string getBlocoEmpresa_1010()
         {
             _linha++;
-            string info = "|1010|N|N|N|N|N|N|N|N|N|N|N|N|N|";
-            return info;
+            return "|1010|N|N|N|N|N|N|N|N|N|N|N|N|N|";
         }
 
         /// <summary>
