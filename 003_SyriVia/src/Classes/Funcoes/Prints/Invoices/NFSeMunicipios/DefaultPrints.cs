@@ -287,7 +287,7 @@ public class DefaultPrints
                     </tr>");
         }
 
-        var dto = new NFSeDto
+        return new NFSeDto
         {
             // PRESTADOR
             PrestadorRazao = rps.RazaoSocialPrestador,
@@ -357,7 +357,6 @@ public class DefaultPrints
             MotivoCancelamento = rps.Cancelada ? rps.CanceladaMotivo : "",
             ObservacoesHtml = ""
         };
-        return dto;
     }
 
     private static string BuildQrUrl(NFSeCampinas_RPSRemessa rps, NFSeCampinas_RPSRetorno ret)
