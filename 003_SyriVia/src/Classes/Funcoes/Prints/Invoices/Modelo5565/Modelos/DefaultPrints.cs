@@ -437,7 +437,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo5565.Modelos
         /// <summary>
         /// Constrói o HTML completo de uma página individual.
         /// </summary>
-        private string GetPageHTML(List<NotaFiscalEntity_Itens> itensPagina, int pag, int totalPaginas, string observation, string fiscalObservation, bool compactEmptyRows = false, int dataAdditionalHeight = 200, bool allowOverflow = false)
+        private string GetPageHTML(List<NotaFiscalEntity_Itens> itensPagina, int pag, int totalPaginas, string observation, string fiscalObservation, bool compactEmptyRows = false, int dataAdditionalHeight = DataAdditionalMinimumHeight, bool allowOverflow = false)
         {
             // Without a stored key a fixed 44-character placeholder is used, so the barcode
             // generator still gets input of the expected length.
