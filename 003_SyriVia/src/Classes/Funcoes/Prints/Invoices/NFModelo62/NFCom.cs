@@ -64,8 +64,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
         private NFCom(List<NFModelo62> lista, Empresas empresa, bool landscape, string logoPrints, bool initializeOnly)
         {
             _landscape = landscape;
-            // Landscape uses 8 list rows per page, the same value as LandscapeRowsPerPage.
-            _totalPorPagina = landscape ? 8 : PortraitRowsPerPage;
+            _totalPorPagina = landscape ? LandscapeRowsPerPage : PortraitRowsPerPage;
 
             _lista = lista ?? new List<NFModelo62>();
             _empresa = empresa;
@@ -134,7 +133,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
         public NFCom(NFModelo62 item, Empresas empresa, bool landscape, string logoPrints)
         {
             _landscape = landscape;
-            _totalPorPagina = landscape ? 8 : PortraitRowsPerPage;
+            _totalPorPagina = landscape ? LandscapeRowsPerPage : PortraitRowsPerPage;
 
             _item = item;
             _empresa = empresa;
@@ -158,7 +157,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFModelo62
             // measurement renders many intermediate PDFs.
             using var scope = PdfRenderScope.Ensure();
             _landscape = landscape;
-            _totalPorPagina = landscape ? 8 : PortraitRowsPerPage;
+            _totalPorPagina = landscape ? LandscapeRowsPerPage : PortraitRowsPerPage;
 
             _item = item;
             _servicos = servicos;
