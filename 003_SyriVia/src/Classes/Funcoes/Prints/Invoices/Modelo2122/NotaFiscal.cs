@@ -123,7 +123,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
         /// </summary>
         private IEnumerable<string> GetHTMLList()
         {
-            int c = 0, countReal = 0, pagina = 1;
+            int countPagina = 0, countReal = 0, pagina = 1;
             var html = new StringBuilder();
             foreach (var item in _lista)
             {
@@ -133,17 +133,17 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
 
                 html.AppendLine(GetHTMLListItem(item));
 
-                c++;
+                countPagina++;
                 countReal++;
 
                 // A page closes exactly when it holds _totalPorPagina rows. With 20 notes and 10
                 // per page this fires twice, and the remainder block below is skipped because html
                 // is empty again.
-                if (c == _totalPorPagina)
+                if (countPagina == _totalPorPagina)
                 {
                     // The pagina-N class is only put on full pages. The trailing partial page
                     // below gets a plain table.
-                    string b = string.Format(@"<table class='pagina-" + pagina + @"'>
+                    string tabela = string.Format(@"<table class='pagina-" + pagina + @"'>
                             <thead>{0}</thead>
                             <tbody>{1}</tbody>
                     </table>", GetHTMLListHeader(), html.ToString());
@@ -151,7 +151,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     // The flag tells the page builder whether another page follows. It is false
                     // when this full page holds the last note, as when the count is an exact
                     // multiple of the page size.
-                    yield return _defaultPrints.GetListPageContent(b, pagina.ToString(), countReal < _lista.Count);
+                    yield return _defaultPrints.GetListPageContent(tabela, pagina.ToString(), countReal < _lista.Count);
 
                     // The counter only advances when notes remain. After the last page, pagina
                     // therefore equals the number of pages emitted, and the remainder page reuses
@@ -159,19 +159,19 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     pagina = (countReal < _lista.Count) ? pagina + 1 : pagina;
 
                     html = new StringBuilder();
-                    c = 0;
+                    countPagina = 0;
                 }
             }
 
             //Querys com total de registros diferente de múltiplo exato do total por página
             if (!string.IsNullOrEmpty(html.ToString()))
             {
-                string b = string.Format(@"<table>
+                string tabela = string.Format(@"<table>
                             <thead>{0}</thead>
                             <tbody>{1}</tbody>
                     </table>", GetHTMLListHeader(), html.ToString());
 
-                yield return _defaultPrints.GetListPageContent(b, pagina.ToString(), false);
+                yield return _defaultPrints.GetListPageContent(tabela, pagina.ToString(), false);
             }
 
             //Quando o resultado não retorna nenhum item
@@ -390,24 +390,24 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                 notafiscalhtml = notafiscalhtml.Replace("[OBSERVACAO]", "");
             }
 
-            // c counts rows on the current page and countReal counts all rows. pagina only
+            // countPagina counts rows on the current page and countReal counts all rows. pagina only
             // advances while rows remain, so after the loop it is the last page number used for
             // [PAGINATOTAL].
-            int c = 0, countReal = 0, pagina = 1;
+            int countPagina = 0, countReal = 0, pagina = 1;
             var html = new StringBuilder();
             foreach (var item in _listaItens)
             {
                 html.AppendLine(GetHTMLDetailsItensListItem(item));
 
-                c++;
+                countPagina++;
                 countReal++;
 
                 // The first page holds the summary block too, so it takes only 5 items. Later
                 // pages take 7. For 12 items, page 1 closes at 5, and page 2 holds the last 7
                 // items and is emitted after the loop with the total row.
-                if ((((pagina == 1) && c == 5) || ((pagina != 1) && c == 7)) && countReal < _listaItens.Count)
+                if ((((pagina == 1) && countPagina == 5) || ((pagina != 1) && countPagina == 7)) && countReal < _listaItens.Count)
                 {
-                    string b = string.Format(@"{2}
+                    string tabela = string.Format(@"{2}
 					 <table class='pagina-" + pagina + @"'>
                             <thead>{0}</thead>
                             <tbody>{1}</tbody>
@@ -415,11 +415,11 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     GetHTMLDetailsItensListHeader(), html.ToString(),
                     (pagina == 1) ? notafiscalhtml : "");
 
-                    _bodyFull += _defaultPrints.GetBodyContent(b, pagina.ToString(), countReal < _listaItens.Count);
+                    _bodyFull += _defaultPrints.GetBodyContent(tabela, pagina.ToString(), countReal < _listaItens.Count);
                     pagina = (countReal < _listaItens.Count) ? pagina + 1 : pagina;
 
                     html = new StringBuilder();
-                    c = 0;
+                    countPagina = 0;
                 }
             }
 
@@ -429,7 +429,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
 
             if (!string.IsNullOrEmpty(html.ToString()))
             {
-                string b = string.Format(@"{2}
+                string tabela = string.Format(@"{2}
 					<table>
                             <thead>{0}</thead>
                             <tbody>{1}</tbody>
@@ -437,7 +437,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
                     GetHTMLDetailsItensListHeader(), html.ToString(),
                     (pagina == 1) ? notafiscalhtml : "");
 
-                _bodyFull += _defaultPrints.GetBodyContent(b, pagina.ToString(), false);
+                _bodyFull += _defaultPrints.GetBodyContent(tabela, pagina.ToString(), false);
             }
 
             // Every page was emitted with the [PAGINATOTAL] token. It is filled in once here with
