@@ -43,12 +43,12 @@ namespace SyriVia.Classes.Funcoes.Email
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 |      // TLS 1.1
                                                        SecurityProtocolType.Tls12;       // TLS 1.2
-                EmailEnviarEmail emailDEnviarEmail = new EmailEnviarEmail();
-                emailDEnviarEmail = GetEmailClass(emailDEnviarEmail);
+                EmailEnviarEmail conta = new EmailEnviarEmail();
+                conta = GetEmailClass(conta);
 
                 using (MailMessage mail = new MailMessage())
                 {
-                    MailAddress from = CriarRemetente(emailDEnviarEmail, null, "ValbeVo"); // Remetente
+                    MailAddress from = CriarRemetente(conta, null, "ValbeVo"); // Remetente
 
                     // A null test list is treated as empty, so the fallback recipients below are
                     // used.
@@ -104,7 +104,7 @@ namespace SyriVia.Classes.Funcoes.Email
                     mail.Body = mensagem;
                     // The mail is disposed when this block ends, so the send must be awaited
                     // inside it.
-                    await new SharedSmtpDispatcher(new EmailAccountFileStore(emailDEnviarEmail.ConfigurationPath)).SendAsync(mail).ConfigureAwait(false);
+                    await new SharedSmtpDispatcher(new EmailAccountFileStore(conta.ConfigurationPath)).SendAsync(mail).ConfigureAwait(false);
                     return "true";
                 }
             }
@@ -146,10 +146,10 @@ namespace SyriVia.Classes.Funcoes.Email
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                EmailEnviarEmail emailDEnviarEmail = GetEmailClass(new EmailEnviarEmail());
+                EmailEnviarEmail conta = GetEmailClass(new EmailEnviarEmail());
 
                 using var mail = new MailMessage();
-                mail.From = CriarRemetente(emailDEnviarEmail, null, "ValbeVo");
+                mail.From = CriarRemetente(conta, null, "ValbeVo");
 
                 // In test environments the token goes only to internal recipients and the login is
                 // not checked as an address.
@@ -179,7 +179,7 @@ namespace SyriVia.Classes.Funcoes.Email
                 mail.BodyEncoding = Encoding.UTF8;
                 mail.IsBodyHtml = true;
                 mail.Body = FormatarCorpoPrivateToken(login, privateToken, geradoEm, ambiente);
-                await new SharedSmtpDispatcher(new EmailAccountFileStore(emailDEnviarEmail.ConfigurationPath)).SendAsync(mail).ConfigureAwait(false);
+                await new SharedSmtpDispatcher(new EmailAccountFileStore(conta.ConfigurationPath)).SendAsync(mail).ConfigureAwait(false);
                 return "true";
             }
             catch (FormatException)

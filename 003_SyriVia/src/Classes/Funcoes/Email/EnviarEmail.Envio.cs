@@ -439,37 +439,37 @@ namespace SyriVia.Classes.Funcoes.Email
                 // This sets the process-wide protocol setting, so it affects every other
                 // connection in the process, not only this message.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                EmailEnviarEmail p = new EmailEnviarEmail();
-                p = GetEmailClass(p);
+                EmailEnviarEmail conta = new EmailEnviarEmail();
+                conta = GetEmailClass(conta);
                 
-                using (MailMessage o = new MailMessage())
+                using (MailMessage mail = new MailMessage())
                 {
                     // In test mode the real recipients, the contact copy and any extra hidden copy
                     // are all ignored and only the fixed test addresses receive the mail.
                     if (Utils.Homologacao || Utils.Debug)
                     {         
-                        o.To.Add(new MailAddress("teste1@empresa.example"));
-                        o.To.Add(new MailAddress("teste2@empresa.example"));
-                        o.To.Add(new MailAddress("teste3@empresa.example"));
-                        o.To.Add(new MailAddress("teste4@empresa.example"));
-                        o.To.Add(new MailAddress("teste5@empresa.example"));
+                        mail.To.Add(new MailAddress("teste1@empresa.example"));
+                        mail.To.Add(new MailAddress("teste2@empresa.example"));
+                        mail.To.Add(new MailAddress("teste3@empresa.example"));
+                        mail.To.Add(new MailAddress("teste4@empresa.example"));
+                        mail.To.Add(new MailAddress("teste5@empresa.example"));
                     }
                     else
                     {
-                        AddEmailAddresses(o.To, emailDestinatario);
+                        AddEmailAddresses(mail.To, emailDestinatario);
                         // Adds the contact address as a hidden copy, passing the To list so it is
                         // skipped when it is already a direct recipient.
-                        AddEmailAddresses(o.Bcc, "contato@empresa.example", o.To);
-                        AddEmailAddresses(o.Bcc, emailCopiaOculta, o.To);
+                        AddEmailAddresses(mail.Bcc, "contato@empresa.example", mail.To);
+                        AddEmailAddresses(mail.Bcc, emailCopiaOculta, mail.To);
                     }
 
-                    MailAddress mailAddress = CriarRemetente(p, address_origem, displayname_origem);
-                    o.Subject = FormatarAssuntoPadrao(emailDestinatario, assunto);
-                    o.SubjectEncoding = Encoding.UTF8;
-                    o.From = mailAddress;
-                    o.IsBodyHtml = true;
-                    o.BodyEncoding = Encoding.UTF8;
-                    o.Body = FormatarCorpoPadrao(emailDestinatario, titulo, body);
+                    MailAddress mailAddress = CriarRemetente(conta, address_origem, displayname_origem);
+                    mail.Subject = FormatarAssuntoPadrao(emailDestinatario, assunto);
+                    mail.SubjectEncoding = Encoding.UTF8;
+                    mail.From = mailAddress;
+                    mail.IsBodyHtml = true;
+                    mail.BodyEncoding = Encoding.UTF8;
+                    mail.Body = FormatarCorpoPadrao(emailDestinatario, titulo, body);
 
                     // Attachments are moved into the message, so disposing the message at the end
                     // of the using block also disposes them; callers must not reuse them
@@ -478,13 +478,13 @@ namespace SyriVia.Classes.Funcoes.Email
                     {
                         foreach (Attachment attachment in attachments)
                         {
-                            o.Attachments.Add(attachment);
+                            mail.Attachments.Add(attachment);
                         }
                     }
 
-                    EmailAccountFileStore accountStore = new EmailAccountFileStore(p.ConfigurationPath);
+                    EmailAccountFileStore accountStore = new EmailAccountFileStore(conta.ConfigurationPath);
                     SharedSmtpDispatcher dispatcher = new SharedSmtpDispatcher(accountStore);
-                    await dispatcher.SendAsync(o).ConfigureAwait(false);
+                    await dispatcher.SendAsync(mail).ConfigureAwait(false);
                     // Success is signalled by the string "true"; any failure, including a
                     // malformed address, comes back as the exception text, so callers must compare
                     // against "true".
@@ -518,47 +518,47 @@ namespace SyriVia.Classes.Funcoes.Email
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                EmailEnviarEmail p = new EmailEnviarEmail();
-                p = GetEmailClass(p);
+                EmailEnviarEmail conta = new EmailEnviarEmail();
+                conta = GetEmailClass(conta);
                 
-                using (MailMessage o = new MailMessage())
+                using (MailMessage mail = new MailMessage())
                 {
                     if (Utils.Homologacao || Utils.Debug)
                     {         
-                        o.To.Add(new MailAddress("teste1@empresa.example"));
-                        o.To.Add(new MailAddress("teste2@empresa.example"));
-                        o.To.Add(new MailAddress("teste3@empresa.example"));
-                        o.To.Add(new MailAddress("teste4@empresa.example"));
-                        o.To.Add(new MailAddress("teste5@empresa.example"));
+                        mail.To.Add(new MailAddress("teste1@empresa.example"));
+                        mail.To.Add(new MailAddress("teste2@empresa.example"));
+                        mail.To.Add(new MailAddress("teste3@empresa.example"));
+                        mail.To.Add(new MailAddress("teste4@empresa.example"));
+                        mail.To.Add(new MailAddress("teste5@empresa.example"));
                     }
                     else
                     {
                         // Recipient parsing here is stricter than in EnviarAsync: each entry is
                         // built with MailAddress directly, so one invalid address fails the whole
                         // send.
-                        AdicionarDestinatariosPadrao(o, emailDestinatario, adicionarCopiaOcultaContato);
-                        AdicionarCopiasOcultas(o, emailCopiaOculta);
+                        AdicionarDestinatariosPadrao(mail, emailDestinatario, adicionarCopiaOcultaContato);
+                        AdicionarCopiasOcultas(mail, emailCopiaOculta);
                     }
 
-                    MailAddress mailAddress = CriarRemetente(p, address_origem, displayname_origem);
-                    o.Subject = FormatarAssuntoPadrao(emailDestinatario, assunto);
-                    o.SubjectEncoding = Encoding.UTF8;
-                    o.From = mailAddress;
-                    o.IsBodyHtml = true;
-                    o.BodyEncoding = Encoding.UTF8;
-                    o.Body = FormatarCorpoPadrao(emailDestinatario, titulo, body);
+                    MailAddress mailAddress = CriarRemetente(conta, address_origem, displayname_origem);
+                    mail.Subject = FormatarAssuntoPadrao(emailDestinatario, assunto);
+                    mail.SubjectEncoding = Encoding.UTF8;
+                    mail.From = mailAddress;
+                    mail.IsBodyHtml = true;
+                    mail.BodyEncoding = Encoding.UTF8;
+                    mail.Body = FormatarCorpoPadrao(emailDestinatario, titulo, body);
                     
                     if (attachments != null && attachments.Count > 0)
                     {
                         foreach (Attachment attachment in attachments)
                         {
-                            o.Attachments.Add(attachment);
+                            mail.Attachments.Add(attachment);
                         }
                     }
 
-                    EmailAccountFileStore accountStore = new EmailAccountFileStore(p.ConfigurationPath);
+                    EmailAccountFileStore accountStore = new EmailAccountFileStore(conta.ConfigurationPath);
                     SharedSmtpDispatcher dispatcher = new SharedSmtpDispatcher(accountStore);
-                    await dispatcher.SendAsync(o).ConfigureAwait(false);
+                    await dispatcher.SendAsync(mail).ConfigureAwait(false);
                     return "true";
                 }
             }
