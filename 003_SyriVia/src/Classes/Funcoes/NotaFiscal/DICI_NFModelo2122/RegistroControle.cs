@@ -95,7 +95,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.DICI_NFModelo2122
             _arquivo.Append(reg.GerarArquivo());
             _nomeArq =
                 $"DICI{_anoReferencia:0#}{_mesReferencia:0#}.csv";
-            var x = new Dados.NFModelo2122_DICI
+            var dici = new Dados.NFModelo2122_DICI
             {
                 EmpresaID = _empresaId,
                 Descricao = $"Arquivo DICI Ref.:{_mesReferencia:0#}/{_anoReferencia:0#}",
@@ -107,8 +107,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.DICI_NFModelo2122
             };
 
             _dtDICI = new Banco.NFModelo2122_DICI(_usuario);
-            var inseriu = _dtDICI.Insert(ref x).Success;
-            // The new id is read from the data object's _DICIID rather than from x.
+            var inseriu = _dtDICI.Insert(ref dici).Success;
+            // The new id is read from the data object's _DICIID rather than from dici.
             _diciID = inseriu ? _dtDICI._DICIID : 0;
             if (inseriu)
             {

@@ -125,7 +125,7 @@ public class RegistroControle
         // The "0#" format pads the month to two digits, so March 2024 gives "DICI202403.csv".
         _nomeArq =
             $"DICI{_anoReferencia:0#}{_mesReferencia:0#}.csv";
-        var x = new Dados.NFModelo62_DICI
+        var dici = new Dados.NFModelo62_DICI
         {
             EmpresaID = _empresaId,
             Descricao = $"Arquivo DICI Ref.:{_mesReferencia:0#}/{_anoReferencia:0#}",
@@ -136,10 +136,10 @@ public class RegistroControle
             CadastroID = _cadastroID
         };
         _dtDICI = new Banco.NFModelo62_DICI(_usuario);
-        var inseriu = _dtDICI.Insert(ref x).Success;
-        _diciID = inseriu ? x.DICIID : 0;
+        var inseriu = _dtDICI.Insert(ref dici).Success;
+        _diciID = inseriu ? dici.DICIID : 0;
         // The GUID is kept only after a successful insert; GeraDownload returns null without it.
-        _diciGuid = inseriu ? x.GUID : (Guid?)null;
+        _diciGuid = inseriu ? dici.GUID : (Guid?)null;
         // _dtNota is set only when no report existed at construction, so invoices are linked to
         // the new report id only in that case.
         if (inseriu && _dtNota != null)
