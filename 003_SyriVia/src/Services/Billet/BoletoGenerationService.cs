@@ -1342,7 +1342,7 @@ namespace SyriVia.Services.Billet
 
         private static int ResolverTipoRegistroOnline(int gatewayTipo)
         {
-            return gatewayTipo == 3 ? 11 : 0;
+            return gatewayTipo == (int)GatewayTipo.TorveDor ? 11 : 0;
         }
 
         private static bool TemRegistroOnlineContaBancaria(ContasBancarias contaBancaria)

@@ -95,7 +95,7 @@ WHERE GatewayPagamentoID = @Gateway AND EmpresaID = @Empresa AND Tipo = @Tipo";
             // GatewayPagamentoID must be set here, because .Value throws if it is null.
             command.Parameters.Add("@Gateway", SqlDbType.Int).Value = boleto.GatewayPagamentoID!.Value;
             command.Parameters.Add("@Empresa", SqlDbType.Int).Value = boleto.EmpresaID;
-            command.Parameters.Add("@Tipo", SqlDbType.Int).Value = 3;
+            command.Parameters.Add("@Tipo", SqlDbType.Int).Value = (int)SyriVia.Models.Enums.GatewayTipo.TorveDor;
 
             BoletoReqs.CredentialsRequest credenciais;
             using (var reader = await command.ExecuteReaderAsync(ct))

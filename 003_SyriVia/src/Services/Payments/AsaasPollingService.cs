@@ -61,7 +61,7 @@ public class AsaasPollingService
 
         // Type 2 is the gateway type this job passes everywhere for Asaas; a null list is treated
         // as empty and inactive or null entries are dropped.
-        var gateways = (_dtGatewayPagamentos.SelectListByTipoGlobal(2) ??
+        var gateways = (_dtGatewayPagamentos.SelectListByTipoGlobal((int)GatewayTipo.Asaas) ??
                         new List<Classes.AcessoDados.Cadastros.GatewayPagamentos>())
             .Where(item => item != null && item.Ativo)
             .ToList();
@@ -172,7 +172,7 @@ public class AsaasPollingService
 
         // Normalized before the plan-addition check, but only used after it, so recognized plan
         // additions bypass the paid-status filter and deduplication.
-        var normalizedStatus = PaymentStatusNormalizer.Normalize(2, paymentType.Value, payment);
+        var normalizedStatus = PaymentStatusNormalizer.Normalize((int)GatewayTipo.Asaas, paymentType.Value, payment);
 
         // Plan-addition payments are handled entirely by that service and never reach receivable
         // settlement.
@@ -213,7 +213,7 @@ public class AsaasPollingService
 
         var settlementResult = await _paymentSettlementService.ApplyAsync(new PaymentSettlementRequest
         {
-            GatewayTipo = 2,
+            GatewayTipo = (int)GatewayTipo.Asaas,
             PaymentType = paymentType.Value,
             Source = PaymentProcessingSource.GatewayPolling,
             Gateway = gateway,

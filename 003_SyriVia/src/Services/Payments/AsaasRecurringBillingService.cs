@@ -110,11 +110,11 @@ public class AsaasRecurringBillingService
                 // When the response is not already a JObject it is round-tripped through JSON so
                 // the normalizer always receives a JObject.
                 var payload = response as JObject ?? JObject.Parse(JsonConvert.SerializeObject(response));
-                var normalizedStatus = PaymentStatusNormalizer.Normalize(2, PagamentoTipo.CREDIT_CARD, payload);
+                var normalizedStatus = PaymentStatusNormalizer.Normalize((int)GatewayTipo.Asaas, PagamentoTipo.CREDIT_CARD, payload);
 
                 var settlementResult = await _paymentSettlementService.ApplyAsync(new PaymentSettlementRequest
                 {
-                    GatewayTipo = 2,
+                    GatewayTipo = (int)GatewayTipo.Asaas,
                     PaymentType = PagamentoTipo.CREDIT_CARD,
                     Source = PaymentProcessingSource.RecurringBilling,
                     Gateway = gateway,

@@ -656,12 +656,12 @@ public class PaymentSettlementService
 
     internal static bool IsAsaasBoleto(int gatewayTipo, PagamentoTipo paymentType)
     {
-        return gatewayTipo == 2 && paymentType == PagamentoTipo.BOLETO;
+        return gatewayTipo == (int)GatewayTipo.Asaas && paymentType == PagamentoTipo.BOLETO;
     }
 
     internal static bool IsAsaasPix(int gatewayTipo, PagamentoTipo paymentType)
     {
-        return gatewayTipo == 2 && paymentType == PagamentoTipo.PIX;
+        return gatewayTipo == (int)GatewayTipo.Asaas && paymentType == PagamentoTipo.PIX;
     }
 
     /// <summary>

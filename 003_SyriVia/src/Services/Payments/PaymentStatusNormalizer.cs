@@ -29,19 +29,19 @@ namespace SyriVia.Services.Payments
 
             switch (gatewayTipo)
             {
-                case 2:
+                case (int)GatewayTipo.Asaas:
                     return NormalizeAsaasStatus(payload);
-                case 0:
+                case (int)GatewayTipo.PagSeguro:
                     // Gateway 0 uses two different reply formats. Pix replies carry text statuses,
                     // and other payment types carry numeric codes.
                     return paymentType == PagamentoTipo.PIX
                         ? NormalizePagSeguroPixStatus(payload)
                         : NormalizePagSeguroChargeStatus(payload);
-                case 1:
+                case (int)GatewayTipo.MercadoPago:
                     return NormalizeMercadoPagoStatus(payload);
-                case 3:
+                case (int)GatewayTipo.TorveDor:
                     return NormalizeTorveDorStatus(payload);
-                case 4:
+                case (int)GatewayTipo.GalaxPay:
                     return NormalizeGalaxPayStatus(payload);
                 // An unrecognised gateway number still records the raw status for diagnostics, but
                 // the purchase is never validated.

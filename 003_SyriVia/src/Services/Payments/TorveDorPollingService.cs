@@ -49,7 +49,7 @@ namespace SyriVia.Services.Payments
 
             // A null list becomes empty, and null or inactive gateway entries are dropped. If none
             // remain, the run returns with only a message and Success left at its default.
-            var gateways = (_dtGatewayPagamentos.SelectListByTipoGlobal(3) ?? new List<Classes.AcessoDados.Cadastros.GatewayPagamentos>())
+            var gateways = (_dtGatewayPagamentos.SelectListByTipoGlobal((int)GatewayTipo.TorveDor) ?? new List<Classes.AcessoDados.Cadastros.GatewayPagamentos>())
                 .Where(item => item != null && item.Ativo)
                 .ToList();
 
@@ -103,7 +103,7 @@ namespace SyriVia.Services.Payments
 
                     foreach (var charge in charges)
                     {
-                        var status = PaymentStatusNormalizer.Normalize(3, PagamentoTipo.BOLETO, charge);
+                        var status = PaymentStatusNormalizer.Normalize((int)GatewayTipo.TorveDor, PagamentoTipo.BOLETO, charge);
 
                         if (!status.PagamentoEfetuado)
                         {
@@ -113,7 +113,7 @@ namespace SyriVia.Services.Payments
 
                         var settlement = await _paymentSettlementService.ApplyAsync(new PaymentSettlementRequest
                         {
-                            GatewayTipo = 3,
+                            GatewayTipo = (int)GatewayTipo.TorveDor,
                             PaymentType = PagamentoTipo.BOLETO,
                             Source = PaymentProcessingSource.GatewayPolling,
                             Gateway = gateway,
