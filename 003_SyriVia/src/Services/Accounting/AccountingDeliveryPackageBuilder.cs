@@ -241,7 +241,7 @@ namespace SyriVia.Services.Accounting
         {
             // PDFs are rendered on behalf of the system user, scoped to the company being
             // packaged.
-            var user = new UsuarioBO { EmpresaID = companyId, UserID = (int)Utils.SyncUserIDSistema, Login = "sistema" };
+            var user = new UsuarioBO { EmpresaID = companyId, UserID = Utils.SyncUserIDSistema, Login = "sistema" };
             var company = new EmpresasDb(user).SelectByID(companyId);
             // A missing company throws rather than being reported as missing, since no PDF of any
             // model could be rendered without it.
@@ -345,7 +345,7 @@ namespace SyriVia.Services.Accounting
             var user = new UsuarioBO
             {
                 EmpresaID = companyId,
-                UserID = (int)Utils.SyncUserIDSistema,
+                UserID = Utils.SyncUserIDSistema,
                 Login = "sistema",
             };
             var plans = new EmpresasPlanosDb(user).SelectListByEmpresaID(companyId) ?? new List<EmpresasPlanos>();

@@ -223,7 +223,7 @@ namespace SyriVia.Services.Accounting
 
         private async Task SendRecipientAsync(AccountingDeliveryClaim claim, AccountingDeliveryPackageResult package, string status, DateTimeOffset? expiration, AccountingDeliveryRecipient recipient, AccountingDeliveryModelScope modelScope)
         {
-            var usuario = new UsuarioBO { EmpresaID = claim.CompanyId, UserID = checked((int)Utils.SyncUserIDSistema), Login = "sistema" };
+            var usuario = new UsuarioBO { EmpresaID = claim.CompanyId, UserID = Utils.SyncUserIDSistema, Login = "sistema" };
             var empresa = new SyriVia.Classes.AcessoBanco.Cadastros.Empresas(usuario).SelectByID(claim.CompanyId);
             var testEnvironment = EnviarEmail.UsaDestinatariosInternosNoAmbienteDeTeste();
 

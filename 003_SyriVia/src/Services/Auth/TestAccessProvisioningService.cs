@@ -61,7 +61,7 @@ namespace SyriVia.Services.Auth
                 var empresaCommand = new SyriVia.BusinessObject.UsuarioBO
                 {
                     EmpresaID = 0,
-                    UserID = (int)Utils.SyncUserIDSistema,
+                    UserID = Utils.SyncUserIDSistema,
                     IP = command.IP
                 };
 
@@ -93,7 +93,7 @@ namespace SyriVia.Services.Auth
                 var scopedUsersDao = new Users(new SyriVia.BusinessObject.UsuarioBO
                 {
                     EmpresaID = empresaId,
-                    UserID = (int)Utils.SyncUserIDSistema,
+                    UserID = Utils.SyncUserIDSistema,
                     IP = command.IP
                 });
 
@@ -143,7 +143,7 @@ namespace SyriVia.Services.Auth
                 var systemScopedUsersDao = new Users(new SyriVia.BusinessObject.UsuarioBO
                 {
                     EmpresaID = empresaId,
-                    UserID = (int)Utils.SyncUserIDSistema,
+                    UserID = Utils.SyncUserIDSistema,
                     IP = command.IP
                 });
 

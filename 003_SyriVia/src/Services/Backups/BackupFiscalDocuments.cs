@@ -32,7 +32,7 @@ public sealed class BackupFiscalDocuments : IBackupFiscalDocuments
     /// </summary>
     FiscalDocumentPrintContext CreateContext(int companyId)
     {
-        var user = new UsuarioBO { EmpresaID = companyId, UserID = (int)Utils.SyncUserIDSistema, Login = "sistema" };
+        var user = new UsuarioBO { EmpresaID = companyId, UserID = Utils.SyncUserIDSistema, Login = "sistema" };
         var empresa = new Empresas(user).SelectByID(companyId) ?? throw new InvalidOperationException("Empresa não encontrada.");
         var personalization = new ConfiguracoesPersonalizacao(user).SelectByEmpresaID();
         return new FiscalDocumentPrintContext

@@ -86,7 +86,7 @@ namespace SyriVia.Services.Billet
 
             var boleto = new Boletos();
 
-            var ownBilling = Convert.ToInt32(usuario.EmpresaID) == (int)Utils.SyncEmpresaID;
+            var ownBilling = Convert.ToInt32(usuario.EmpresaID) == Utils.SyncEmpresaID;
             if (!ownBilling)
             {
                 var chargeAdjustment = BuildChargeAdjustment(request, contexto);
@@ -1326,7 +1326,7 @@ namespace SyriVia.Services.Billet
         {
             var valor = conta.Valor;
 
-            if (empresaAtual.EmpresaID == (int)Utils.SyncEmpresaID)
+            if (empresaAtual.EmpresaID == Utils.SyncEmpresaID)
                 return valor;
 
             // The ISS discount applies only to people whose origin company is the current company,

@@ -648,7 +648,7 @@ namespace SyriVia.Services.Commercial
         private int ResolveCadastroId()
         {
             // Events without a user are attributed to the system user ID.
-            return _usuario?.UserID ?? (int)Utils.SyncUserIDSistema;
+            return _usuario?.UserID ?? Utils.SyncUserIDSistema;
         }
 
         /// <summary>

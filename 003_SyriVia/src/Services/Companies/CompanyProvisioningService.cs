@@ -686,7 +686,7 @@ namespace SyriVia.Services.Companies
         /// </summary>
         private int ResolveCadastroUserId()
         {
-            return _usuario?.UserID ?? (int)Utils.SyncUserIDSistema;
+            return _usuario?.UserID ?? Utils.SyncUserIDSistema;
         }
 
         /// <summary>
@@ -730,7 +730,7 @@ namespace SyriVia.Services.Companies
             // user is used, and then the system sync user.
             var usuarioIDTransacao = usuarioEmpresa?.UserID > 0
                 ? usuarioEmpresa.UserID
-                : (_usuario?.UserID > 0 ? _usuario.UserID.Value : (int)Utils.SyncUserIDSistema);
+                : (_usuario?.UserID > 0 ? _usuario.UserID.Value : Utils.SyncUserIDSistema);
 
             // The repositories here are scoped to the new company through this synthetic user, not
             // the selling tenant's _usuario.

@@ -74,7 +74,7 @@ public sealed partial class DisparosRepository
         var dueDateService = _dueDateUpdater(new UsuarioBO
         {
             EmpresaID = 1,
-            UserID = usuarioId > 0 ? usuarioId : (int)Utils.SyncUserIDSistema
+            UserID = usuarioId > 0 ? usuarioId : Utils.SyncUserIDSistema
         });
         var preparedBoletos = new Dictionary<long, BilletDueDatePreparation>();
         var linhaPorBoleto = new Dictionary<long, string>();

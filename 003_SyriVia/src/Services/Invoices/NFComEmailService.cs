@@ -122,7 +122,7 @@ namespace SyriVia.Services.Invoices
             UsuarioBO usuario = ResolveUsuario(empresaID, new UsuarioBO
             {
                 EmpresaID = empresaID,
-                UserID = usuarioID > 0 ? usuarioID : (int)Utils.SyncUserIDSistema,
+                UserID = usuarioID > 0 ? usuarioID : Utils.SyncUserIDSistema,
                 IP = "API"
             });
 
@@ -893,7 +893,7 @@ namespace SyriVia.Services.Invoices
                 return new UsuarioBO
                 {
                     EmpresaID = empresaID,
-                    UserID = (int)Utils.SyncUserIDSistema
+                    UserID = Utils.SyncUserIDSistema
                 };
             }
 
@@ -906,7 +906,7 @@ namespace SyriVia.Services.Invoices
 
             if (!usuario.UserID.HasValue || usuario.UserID.Value <= 0)
             {
-                usuario.UserID = (int)Utils.SyncUserIDSistema;
+                usuario.UserID = Utils.SyncUserIDSistema;
             }
 
             return usuario;

@@ -760,7 +760,7 @@ table {{ width: 100%; border-collapse: collapse; font-size: 8px; }} th, td {{ pa
             return new UsuarioBO
             {
                 EmpresaID = empresaID,
-                UserID = (int)Utils.SyncUserIDSistema,
+                UserID = Utils.SyncUserIDSistema,
                 IP = "0.0.0.0",
                 Ativo = true
             };

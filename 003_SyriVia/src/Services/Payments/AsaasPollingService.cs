@@ -33,8 +33,8 @@ public class AsaasPollingService
     {
         var usuarioInterno = usuario ?? new UsuarioBO
         {
-            EmpresaID = (int)Utils.SyncEmpresaID,
-            UserID = (int)Utils.SyncUserIDSistema,
+            EmpresaID = Utils.SyncEmpresaID,
+            UserID = Utils.SyncUserIDSistema,
             UserNome = "Console Financeiro Asaas",
             Login = "financeiro.asaas@empresa.example",
             IP = "127.0.0.1",

@@ -31,8 +31,8 @@ public class AsaasRecurringBillingService
     {
         _usuario = usuario ?? new UsuarioBO
         {
-            EmpresaID = (int)Utils.SyncEmpresaID,
-            UserID = (int)Utils.SyncUserIDSistema,
+            EmpresaID = Utils.SyncEmpresaID,
+            UserID = Utils.SyncUserIDSistema,
             UserNome = "Console Financeiro Asaas",
             Login = "financeiro.asaas@empresa.example",
             IP = "127.0.0.1",

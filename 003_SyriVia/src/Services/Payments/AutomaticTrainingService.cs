@@ -146,7 +146,7 @@ namespace SyriVia.Services.Payments
                 return vendedorUsuario.UserID;
             }
 
-            return (int)Utils.SyncUserIDSistema;
+            return Utils.SyncUserIDSistema;
         }
 
         private string ResolveTrainingCreatorLabel(string vendedorLogin, int cadastroID)
@@ -158,7 +158,7 @@ namespace SyriVia.Services.Payments
                 return vendedorLogin;
             }
 
-            if (cadastroID == (int)Utils.SyncUserIDSistema)
+            if (cadastroID == Utils.SyncUserIDSistema)
             {
                 return "sistema";
             }

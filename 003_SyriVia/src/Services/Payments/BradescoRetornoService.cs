@@ -49,8 +49,8 @@ namespace SyriVia.Services.Payments
             // Every data access below is scoped to its EmpresaID.
             _usuario = usuario ?? new UsuarioBO
             {
-                EmpresaID = (int)Utils.SyncEmpresaID,
-                UserID = (int)Utils.SyncUserIDSistema,
+                EmpresaID = Utils.SyncEmpresaID,
+                UserID = Utils.SyncUserIDSistema,
                 UserNome = "Console Financeiro Bradesco",
                 Login = "financeiro.bradesco@sistema.example",
                 IP = "127.0.0.1",

@@ -20,8 +20,8 @@ public sealed class BradescoWebTaService
         // Without a caller, work runs as a fixed system user of the sync company.
         _usuario = usuario ?? new UsuarioBO
         {
-            EmpresaID = (int)Utils.SyncEmpresaID,
-            UserID = (int)Utils.SyncUserIDSistema,
+            EmpresaID = Utils.SyncEmpresaID,
+            UserID = Utils.SyncUserIDSistema,
             UserNome = "Console Financeiro WebTA",
             Login = "financeiro.webta@empresa.example",
             IP = "127.0.0.1",

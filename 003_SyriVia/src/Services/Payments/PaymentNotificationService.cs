@@ -28,8 +28,8 @@ public sealed class PaymentNotificationService : IPaymentNotificationService
     {
         _usuario = usuario ?? new UsuarioBO
         {
-            EmpresaID = (int)Utils.SyncEmpresaID,
-            UserID = (int)Utils.SyncUserIDSistema,
+            EmpresaID = Utils.SyncEmpresaID,
+            UserID = Utils.SyncUserIDSistema,
             UserNome = "Notificações de pagamento",
             Login = "notificacoes.pagamento@empresa.example",
             IP = "127.0.0.1",

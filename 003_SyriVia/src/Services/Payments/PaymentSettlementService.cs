@@ -785,7 +785,7 @@ public class PaymentSettlementService
 
         // Uses the same user and date already stamped on the conta, so grouped fees match the main
         // settlement.
-        var quitadoID = conta.QuitadoID ?? (int)(_usuario?.UserID ?? Utils.SyncUserIDSistema);
+        var quitadoID = conta.QuitadoID ?? _usuario?.UserID ?? Utils.SyncUserIDSistema;
         var dataQuitado = conta.DataQuitado ?? status.PaymentDate ?? DateTime.Now;
         var result = _dtContasReceber.UpdateQuitadoAgrupadoPorPagador(
             conta.PessoaID,
@@ -1158,7 +1158,7 @@ public class PaymentSettlementService
     {
         var log = new PagamentoLogs
         {
-            EmpresaID = conta?.EmpresaID ?? (int)Utils.SyncEmpresaID,
+            EmpresaID = conta?.EmpresaID ?? Utils.SyncEmpresaID,
             ContaReceberID = conta?.ContaReceberID,
             BoletoID = boleto?.BoletoID,
             PessoaID = conta?.PessoaID,
@@ -1176,7 +1176,7 @@ public class PaymentSettlementService
             Sucesso = sucesso,
             Mensagem = mensagem,
             IP = envelope?.RemoteIp ?? _usuario?.IP,
-            CadastroID = (int)(_usuario?.UserID ?? Utils.SyncUserIDSistema)
+            CadastroID = _usuario?.UserID ?? Utils.SyncUserIDSistema
         };
 
         _dtPagamentoLogs.Insert(ref log);
@@ -1581,8 +1581,8 @@ public class PaymentSettlementService
     {
         return new UsuarioBO
         {
-            EmpresaID = (int)Utils.SyncEmpresaID,
-            UserID = (int)Utils.SyncUserIDSistema,
+            EmpresaID = Utils.SyncEmpresaID,
+            UserID = Utils.SyncUserIDSistema,
             UserNome = "Console Financeiro",
             Login = "financeiro.console@valbevo.example",
             IP = "127.0.0.1",

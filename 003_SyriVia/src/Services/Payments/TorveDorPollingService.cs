@@ -22,8 +22,8 @@ namespace SyriVia.Services.Payments
             // IDs, so both services act on that account's behalf.
             var usuarioValido = usuario ?? new UsuarioBO
             {
-                EmpresaID = (int)Utils.SyncEmpresaID,
-                UserID = (int)Utils.SyncUserIDSistema,
+                EmpresaID = Utils.SyncEmpresaID,
+                UserID = Utils.SyncUserIDSistema,
                 UserNome = "Console Financeiro TorveDor",
                 Login = "financeiro.torvedor@empresa.example",
                 IP = "127.0.0.1",

@@ -774,8 +774,8 @@ public sealed class PlanAdditionService
 
     private static UsuarioBO CreateTechnicalUser() => new()
     {
-        EmpresaID = (int)Utils.SyncEmpresaID,
-        UserID = (int)Utils.SyncUserIDSistema,
+        EmpresaID = Utils.SyncEmpresaID,
+        UserID = Utils.SyncUserIDSistema,
         UserNome = "Planos temporários",
         Login = "planos.temporarios@emissor.example",
         IP = "127.0.0.1",
