@@ -94,7 +94,7 @@ namespace SyriVia.Services.MercadoPago
                 // Amounts arrive in cents; each line is widened to long before multiplying so that
                 // unit_amount times quantity cannot overflow int. Example: 2 tickets at 4590 cents
                 // plus 1 at 1000 gives 10180 cents.
-                long totalCentavos = (long)request.ItensPedido.Sum(i => (long)i.unit_amount * (long)i.quantity);
+                long totalCentavos = request.ItensPedido.Sum(i => (long)i.unit_amount * (long)i.quantity);
                 // Converts the cent total to currency with two decimals, so 10180 becomes 101.80.
                 // A total of zero or less is rejected below.
                 decimal valorTotal = Math.Round((decimal)totalCentavos / 100m, 2, MidpointRounding.AwayFromZero);
