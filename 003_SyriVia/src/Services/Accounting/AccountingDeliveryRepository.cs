@@ -322,8 +322,7 @@ OUTPUT INSERTED.EnvioContabilidadeID,INSERTED.GUID,INSERTED.EmpresaID,INSERTED.C
        INSERTED.TotalArquivos,INSERTED.DetalhesAusencias;",("@ClaimID",claimId),("@LeaseSeconds",Math.Max(60,(int)lease.TotalSeconds)));
         // No row means nothing was claimable, which is not an error.
         using var r=cmd.ExecuteReader(); if(!r.Read()) return null;
-        var claim=ReadClaim(r,claimId);
-        return claim;
+        return ReadClaim(r,claimId);
     }
 
     /// <summary>

@@ -530,8 +530,7 @@ namespace SyriVia.Services.Payments;
         private static decimal ParseDecimal(object value) => value == DBNull.Value || value == null ? 0m : Convert.ToDecimal(value);
         private static string FirstNotEmpty(params string[] values)
         {
-            var value = (values ?? Array.Empty<string>()).FirstOrDefault(item => !string.IsNullOrWhiteSpace(item))?.Trim() ?? string.Empty;
-            return value;
+            return (values ?? Array.Empty<string>()).FirstOrDefault(item => !string.IsNullOrWhiteSpace(item))?.Trim() ?? string.Empty;
         }
         private static string BuildEmailFailureStatus(string message)
         {
