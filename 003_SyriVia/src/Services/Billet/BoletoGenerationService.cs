@@ -142,7 +142,7 @@ namespace SyriVia.Services.Billet
                                         // Any of these states aborts with an exception. The outer
                                         // catch turns that into a "Preparação fiscal e reserva
                                         // local" failure that has no local record.
-                                        if (contexto.ContaReceber.Quitado || contexto.ContaReceber.Cancelado == true || contexto.ContaReceber.Status != 0)
+                                        if (contexto.ContaReceber.Quitado || contexto.ContaReceber.Cancelado == true || contexto.ContaReceber.Status != (int)ContasReceber.StatusConta.AReceber)
                                         {
                                             throw new InvalidOperationException("A cobrança não está disponível para emissão de boleto.");
                                         }

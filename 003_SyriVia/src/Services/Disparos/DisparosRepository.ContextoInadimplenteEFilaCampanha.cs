@@ -111,7 +111,7 @@ public sealed partial class DisparosRepository
                     // than zero also counts.
                     if (currentReceivable.Quitado
                         || currentReceivable.Cancelado == true
-                        || currentReceivable.Status != 0
+                        || currentReceivable.Status != (int)SyriVia.Classes.AcessoDados.Financeiro.ContasReceber.StatusConta.AReceber
                         || currentReceivable.DataQuitado.HasValue
                         || currentReceivable.DataCancelado.HasValue)
                     {

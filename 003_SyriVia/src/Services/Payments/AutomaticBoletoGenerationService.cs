@@ -562,7 +562,7 @@ namespace SyriVia.Services.Payments
                 return $"Ignorada porque a conta não está mais em aberto (status {conta.Status}).";
             }
 
-            if (conta.FormaPagamento != 1)
+            if (conta.FormaPagamento != (int)FormaPagamento.Boleto)
             {
                 return "Ignorada porque a forma de pagamento deixou de ser boleto.";
             }
@@ -785,7 +785,7 @@ namespace SyriVia.Services.Payments
             return conta != null
                 && conta.Status == (int)ContasReceber.StatusConta.AReceber
                 && conta.Valor > 0
-                && conta.FormaPagamento == 1
+                && conta.FormaPagamento == (int)FormaPagamento.Boleto
                 && !conta.Quitado
                 && !(conta.Cancelado ?? false)
                 && !string.Equals(conta.Parcela?.Trim(), "Compra do Sistema", StringComparison.OrdinalIgnoreCase);
