@@ -547,10 +547,9 @@ namespace SyriVia.Services.RegistrosOnlineBancarios.Bradesco
         private static (string NuCpfcnpj, string FilialCpfcnpj, string CtrlCpfcnpj) QuebrarDocumentoBeneficiario(string documento)
         {
             var digits = Utils.FiltraNumeros(documento ?? string.Empty);
-            // An 11-digit document, matched here by length through the nosso-numero constant that
-            // happens to equal 11, is a CPF: 9-digit base, branch "0000" and 2 check digits. A
+            // An 11-digit document is a CPF: 9-digit base, branch "0000" and 2 check digits. A
             // 14-digit CNPJ splits into 8, 4 and 2 digits.
-            if (digits.Length == BradescoNossoNumeroMaxDigits)
+            if (digits.Length == 11)
             {
                 return (digits.Substring(0, 9), "0000", digits.Substring(9, 2));
             }
