@@ -98,7 +98,7 @@ public sealed class DisparoCampanha
 public sealed class DisparoConfiguracao
 {
     public int IntervaloDisparoSegundos { get; set; } = 30;
-    public int LimiteDiarioWhatsapp { get; set; } = 30;
+    public int LimiteDiarioWhatsapp { get; set; } = DisparoProtecaoEnvio.LimiteDiarioPadrao;
 
     /// <summary>
     /// Trava de teste: quando preenchido, o WhatsApp só é liberado para estes

@@ -98,7 +98,7 @@ public sealed partial class DisparosRepository
         {
             IntervaloDisparoSegundos = rd.IsDBNull(0) ? 30 : rd.GetInt32(0),
             NumerosTeste = rd.IsDBNull(1) ? null : rd.GetString(1),
-            LimiteDiarioWhatsapp = rd.IsDBNull(2) ? 30 : rd.GetInt32(2)
+            LimiteDiarioWhatsapp = rd.IsDBNull(2) ? DisparoProtecaoEnvio.LimiteDiarioPadrao : rd.GetInt32(2)
         };
     }
 

@@ -177,7 +177,7 @@ namespace SyriVia.Services.Disparos
 
             // This limit is per channel and covers all rules. It defaults to 30 when no
             // configuration was passed in.
-            if (await _repository.CountWhatsappHojeAsync(channel.CanalWhatsappID, ct) >= (config?.LimiteDiarioWhatsapp ?? 30))
+            if (await _repository.CountWhatsappHojeAsync(channel.CanalWhatsappID, ct) >= (config?.LimiteDiarioWhatsapp ?? DisparoProtecaoEnvio.LimiteDiarioPadrao))
                 return;
 
             // A null id means the repository did not reserve a send, so nothing goes out. The
@@ -438,7 +438,7 @@ namespace SyriVia.Services.Disparos
                                 // Three unknown WhatsApp failures in a row pause the campaign. Any
                                 // successful send resets the counter to 0.
                                 falhasSeguidas++;
-                                if (falhasSeguidas >= 3)
+                                if (falhasSeguidas >= DisparoProtecaoEnvio.LimiteFalhasSeguidas)
                                 {
                                     await _repository.PauseCampanhaAsync(campanhaId, "falhas_repetidas",
                                         "Falhas repetidas no envio. Confira a conexão do WhatsApp e retome a campanha.", ct);
