@@ -479,13 +479,13 @@ public partial class frmPrincipal
 
                                         if (!string.IsNullOrEmpty(consultaXml))
                                         {
-                                            var xmlDoc2 = new System.Xml.XmlDocument();
-                                            xmlDoc2.LoadXml(consultaXml);
+                                            var xmlDocDuplicada = new System.Xml.XmlDocument();
+                                            xmlDocDuplicada.LoadXml(consultaXml);
 
-                                            var protNFCom2 = NFModelo62_lib.SEFAZ.NFComSerializer.GetProtocoloDeConsultaNFCom(chaveDuplicada, xmlDoc2);
-                                            if (protNFCom2 != null)
+                                            var protNFComDuplicada = NFModelo62_lib.SEFAZ.NFComSerializer.GetProtocoloDeConsultaNFCom(chaveDuplicada, xmlDocDuplicada);
+                                            if (protNFComDuplicada != null)
                                             {
-                                                var validacaoDuplicidadeNFCom = ValidarDuplicidadeNFCom(nota, protNFCom2, lote);
+                                                var validacaoDuplicidadeNFCom = ValidarDuplicidadeNFCom(nota, protNFComDuplicada, lote);
                                                 if (validacaoDuplicidadeNFCom.Aprovado)
                                                 {
                                                     autorizada = true;
@@ -494,18 +494,18 @@ public partial class frmPrincipal
                                                         _guardaNFCom,
                                                         lote.Id);
 
-                                                    Utils.SaveXmlDocument(xmlDoc2,
+                                                    Utils.SaveXmlDocument(xmlDocDuplicada,
                                                         Path.Combine(_guardaNFCom, lote.Id, $"Protocolo_ConsultaNFCom_{lote.Id}.xml"));
 
                                                     if (!_contextosNFCom.TryGetValue(lote, out var contextoAutorizacao))
                                                     {
-                                                        EncerrarAutoaceiteNFComComErro(nota, "Duplicidade do retorno 600 validada, mas o autoaceite não foi concluído porque o contexto canônico não foi localizado.", protNFCom2?.Status_Protocolo);
+                                                        EncerrarAutoaceiteNFComComErro(nota, "Duplicidade do retorno 600 validada, mas o autoaceite não foi concluído porque o contexto canônico não foi localizado.", protNFComDuplicada?.Status_Protocolo);
                                                         continue;
                                                     }
 
                                                     var autorizacaoFinalizada = FinalizarAutorizacaoNFComConfirmada(
                                                         nota,
-                                                        protNFCom2,
+                                                        protNFComDuplicada,
                                                         contextoAutorizacao,
                                                         DateTime.Now,
                                                         _versaoNFCom,
@@ -521,7 +521,7 @@ public partial class frmPrincipal
                                                 {
                                                     var motivoFalhaNFCom = CriarHistoricoFalhaDuplicidadeNFCom(
                                                         nota,
-                                                        protNFCom2,
+                                                        protNFComDuplicada,
                                                         validacaoDuplicidadeNFCom.Motivo,
                                                         cstat + " - " + xmotivo);
 
@@ -630,15 +630,15 @@ public partial class frmPrincipal
             var xmlFilesNFe = _apiClient.GetXMLAsync(key, _xmlPathMin).GetAwaiter().GetResult();
             if (xmlFilesNFe != null)
             {
-                foreach (var x in xmlFilesNFe)
+                foreach (var xmlFileName in xmlFilesNFe)
                 {
-                    var xmlFilePath = Path.Combine(_xmlPath, x);
+                    var xmlFilePath = Path.Combine(_xmlPath, xmlFileName);
                     // Names from the API are only read if they resolve inside the local XML folder
                     // and the file exists.
                     if (CaminhoDentroDaPasta(_xmlPath, xmlFilePath) && File.Exists(xmlFilePath))
                     {
                         var xmlContent = File.ReadAllText(xmlFilePath);
-                        _apiClient.SetXMLAsync(key, _xmlPathMin, xmlContent, x).GetAwaiter().GetResult();
+                        _apiClient.SetXMLAsync(key, _xmlPathMin, xmlContent, xmlFileName).GetAwaiter().GetResult();
                     }
                 }
             }
@@ -646,13 +646,13 @@ public partial class frmPrincipal
             var xmlFilesNFCom = _apiClient.GetXMLNFComAsync(key, _xmlPathMinNFCom).GetAwaiter().GetResult();
             if (xmlFilesNFCom != null)
             {
-                foreach (var x in xmlFilesNFCom)
+                foreach (var xmlFileName in xmlFilesNFCom)
                 {
-                    var xmlFilePath = Path.Combine(_xmlPathNFCom, x);
+                    var xmlFilePath = Path.Combine(_xmlPathNFCom, xmlFileName);
                     if (CaminhoDentroDaPasta(_xmlPathNFCom, xmlFilePath) && File.Exists(xmlFilePath))
                     {
                         var xmlContent = File.ReadAllText(xmlFilePath);
-                        _apiClient.SetXMLNFComAsync(key, _xmlPathMinNFCom, xmlContent, x).GetAwaiter().GetResult();
+                        _apiClient.SetXMLNFComAsync(key, _xmlPathMinNFCom, xmlContent, xmlFileName).GetAwaiter().GetResult();
                     }
                 }
             }
