@@ -299,8 +299,8 @@ namespace SyncNFe_PDF
         {
             if (scale < 2 || scale > 6) throw new ArgumentOutOfRangeException(nameof(scale), "A escala deve estar entre 2 e 6.");
 
-            var title1252 = Encoding.GetEncoding("ISO-8859-8").GetBytes(title);
-            var titleAscii = Encoding.UTF8.GetString(title1252);
+            var titleBytes = Encoding.GetEncoding("ISO-8859-8").GetBytes(title);
+            var titleAscii = Encoding.UTF8.GetString(titleBytes);
 
             var width = (landscape ? 297m : 210m) * scale;
             var height = (landscape ? 210m : 297m) * scale;
@@ -424,8 +424,8 @@ namespace SyncNFe_PDF
                 throw new ArgumentOutOfRangeException(nameof(marginMm));
             }
 
-            var title1252 = Encoding.GetEncoding("ISO-8859-8").GetBytes(title);
-            var titleAscii = Encoding.UTF8.GetString(title1252);
+            var titleBytes = Encoding.GetEncoding("ISO-8859-8").GetBytes(title);
+            var titleAscii = Encoding.UTF8.GetString(titleBytes);
 
             var useRenderScale = renderScale.HasValue && renderScale.Value > 1m;
             // The page shrinks by renderScale, so the margin shrinks by the same factor and ends
