@@ -501,10 +501,10 @@ namespace SyncNFe_PDF
                             graphics.DrawImage(rendered, 0, 0, page.Width.Point, page.Height.Point);
                         }
                     }
-                    using (var output1 = new MemoryStream())
+                    using (var outputStream = new MemoryStream())
                     {
-                        output.Save(output1, false);
-                        return output1.ToArray();
+                        output.Save(outputStream, false);
+                        return outputStream.ToArray();
                     }
                 }
             }
