@@ -217,7 +217,7 @@ namespace SyncNFe
             string path;
             try
             {
-                basePath = FiscalDataPaths.ModelRoot(Utils.DataPath(), "NFSeNacional");
+                basePath = FiscalDataPaths.ModelRoot(Utils.DataPath(), FiscalDataPaths.NfseNacionalDirectoryName);
                 path = NfseArtifactStorage.EnsureCompanyXmlDirectory(basePath, _Cnpj);
             }
             catch (Exception error)
