@@ -408,7 +408,7 @@ namespace SyncNFe
             documentoConsulta.LoadXml(retorno);
             Protocolo protocoloAutorizado = NFeSerializer.GetProtocoloDeConsultaNFe(chave, documentoConsulta);
             if (protocoloAutorizado?.InfProt == null
-                || (protocoloAutorizado.Status_Protocolo != ModeloNfseNacional && protocoloAutorizado.Status_Protocolo != 150))
+                || (protocoloAutorizado.Status_Protocolo != 100 && protocoloAutorizado.Status_Protocolo != 150))
             {
                 return null;
             }

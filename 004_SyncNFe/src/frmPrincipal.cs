@@ -19,7 +19,6 @@ namespace SyncNFe
 {
     public partial class frmPrincipal : Form
     {
-        const int ModeloNfseNacional = 100;
         readonly IWebServiceNFeClient _apiClient;
         readonly ICertificadoService _certificadoService;
         readonly EnvioFiscalCoordinator _envioFiscalCoordinator;
