@@ -281,14 +281,14 @@ namespace SyncNFe
                     // DateTime.Parse reads it back with that same culture.
                     DateTime validadeCertificado = DateTime.Parse(frmCertificado.X509Certificate.GetExpirationDateString());
                     txtCertificado.Text = frmCertificado.X509Certificate.Subject + "\r\nValidade: " + validadeCertificado.ToString("dd/MM/yyyy");
-                    string auxCertificado = txtCertificado.Text;
+                    string certificadoConfigurado = txtCertificado.Text;
                     // The configuration is saved before the certificate is looked up, so a subject
                     // that is not found or is expired is still persisted.
                     Emissor.Infrastructure.Services.ConfigManagerService.SaveCompanyConfig(_EmpresaID, txtCertificado.Text, null);
                     string erroCert = "";
-                    _cert = FindCertificadoPorSubject(ExtrairSubjectCertificado(auxCertificado));
+                    _cert = FindCertificadoPorSubject(ExtrairSubjectCertificado(certificadoConfigurado));
                     if (_cert is null)
-                        erroCert = string.Format("S001 - Rejeição: Certificado não encontrado. Verifique o certificado configurado: {0}.", ExtrairSubjectCertificado(auxCertificado));
+                        erroCert = string.Format("S001 - Rejeição: Certificado não encontrado. Verifique o certificado configurado: {0}.", ExtrairSubjectCertificado(certificadoConfigurado));
                     else if (validadeCertificado < DateTime.Now)
                         erroCert = string.Format("S001 - Rejeição: Certificado expirado. O certificado '{0}' expirou em {1:dd/MM/yyyy}, providencie a aquisição de outro o mais breve.", _cert.Subject, validadeCertificado);
 
