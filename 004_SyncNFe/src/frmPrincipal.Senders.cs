@@ -259,9 +259,9 @@ public partial class frmPrincipal
                         {
                             PersistirRejeicaoNFe(nota.NotaFiscalID, lote.Motivo_Erro);
                             MarcarTentativaNFeRejeitadaSemProtocolo(nota, statusRetorno, lote.Motivo_Erro);
-                            var nomeDocSerp = DocumentoFiscalMensagem.ObterNome(nota.InfoNfe.Identificacao.Modelo);
+                            var nomeDocSemProtocolo = DocumentoFiscalMensagem.ObterNome(nota.InfoNfe.Identificacao.Modelo);
                             var mensagemRejeicao =
-                                $"{nomeDocSerp} Número: {nota.InfoNfe.Identificacao.Numero} Série: {nota.InfoNfe.Identificacao.Serie} foi recusada. Motivo: {lote.Motivo_Erro}";
+                                $"{nomeDocSemProtocolo} Número: {nota.InfoNfe.Identificacao.Numero} Série: {nota.InfoNfe.Identificacao.Serie} foi recusada. Motivo: {lote.Motivo_Erro}";
                             setLog(mensagemRejeicao, true);
                         }
                     }
