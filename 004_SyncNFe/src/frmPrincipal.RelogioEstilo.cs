@@ -5,7 +5,7 @@ namespace SyncNFe;
 
 public partial class frmPrincipal : Form
 {
-    #region teste
+    #region Relógio
 
     /// <summary>
     /// Updates the clock label on the UI thread and then forces a full garbage collection; the flag
