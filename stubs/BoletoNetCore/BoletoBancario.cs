@@ -133,11 +133,11 @@ namespace BoletoNetCore
 
         private static string FormataDocumento(string documento)
         {
-            var d = LinhaCnab.SoDigitos(documento);
-            if (d.Length == 11)
-                return long.Parse(d).ToString(@"000\.000\.000\-00");
-            if (d.Length == 14)
-                return long.Parse(d).ToString(@"00\.000\.000\/0000\-00");
+            var digitos = LinhaCnab.SoDigitos(documento);
+            if (digitos.Length == 11)
+                return long.Parse(digitos).ToString(@"000\.000\.000\-00");
+            if (digitos.Length == 14)
+                return long.Parse(digitos).ToString(@"00\.000\.000\/0000\-00");
             return documento;
         }
 
