@@ -48,7 +48,7 @@ public class BoletoBancarioServiceTests
     private static string[] Linhas(byte[] arquivo) =>
         Encoding.ASCII.GetString(arquivo).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
-    private static string F(string linha, int inicio, int fim) => linha.Substring(inicio - 1, fim - inicio + 1);
+    private static string Campo(string linha, int inicio, int fim) => linha.Substring(inicio - 1, fim - inicio + 1);
 
     private static string Registro(int tamanho, params (int Inicio, string Valor)[] campos)
     {
@@ -102,30 +102,30 @@ public class BoletoBancarioServiceTests
         Assert.Equal(3, registros.Length);
         Assert.All(registros, l => Assert.Equal(400, l.Length));
         var header = registros[0];
-        Assert.Equal("01REMESSA01COBRANCA       ", F(header, 1, 26));
-        Assert.Equal("00000000000004567890", F(header, 27, 46));
-        Assert.Equal("EMPRESA TESTE LTDA", F(header, 47, 76).Trim());
-        Assert.Equal("237BRADESCO       ", F(header, 77, 94));
-        Assert.Equal("MX0000007", F(header, 109, 117));
-        Assert.Equal("000001", F(header, 395, 400));
+        Assert.Equal("01REMESSA01COBRANCA       ", Campo(header, 1, 26));
+        Assert.Equal("00000000000004567890", Campo(header, 27, 46));
+        Assert.Equal("EMPRESA TESTE LTDA", Campo(header, 47, 76).Trim());
+        Assert.Equal("237BRADESCO       ", Campo(header, 77, 94));
+        Assert.Equal("MX0000007", Campo(header, 109, 117));
+        Assert.Equal("000001", Campo(header, 395, 400));
         var detalhe = registros[1];
-        Assert.Equal("1", F(detalhe, 1, 1));
-        Assert.Equal("0" + "009" + "01234" + "0012345" + "6", F(detalhe, 21, 37));
-        Assert.Equal("1001", F(detalhe, 38, 62).Trim());
-        Assert.Equal("20200", F(detalhe, 66, 70));             // fine flag and 2.00 %
-        Assert.Equal("000000042423", F(detalhe, 71, 82));
-        Assert.Equal("01", F(detalhe, 109, 110));
-        Assert.Equal("100325", F(detalhe, 121, 126));
-        Assert.Equal("0000000015075", F(detalhe, 127, 139));
-        Assert.Equal("01N030325", F(detalhe, 148, 156));
-        Assert.Equal("0000000000005", F(detalhe, 161, 173));   // 0.033 % of 150.75 a day, rounded
-        Assert.Equal("0298765432000110", F(detalhe, 219, 234));
-        Assert.Equal("CLIENTE EXEMPLO SA", F(detalhe, 235, 274).Trim());
-        Assert.Equal("AV DOIS, 200", F(detalhe, 275, 314).Trim());
-        Assert.Equal("13025000", F(detalhe, 327, 334));
-        Assert.Equal("000002", F(detalhe, 395, 400));
-        Assert.Equal("9", F(registros[2], 1, 1));
-        Assert.Equal("000003", F(registros[2], 395, 400));
+        Assert.Equal("1", Campo(detalhe, 1, 1));
+        Assert.Equal("0" + "009" + "01234" + "0012345" + "6", Campo(detalhe, 21, 37));
+        Assert.Equal("1001", Campo(detalhe, 38, 62).Trim());
+        Assert.Equal("20200", Campo(detalhe, 66, 70));             // fine flag and 2.00 %
+        Assert.Equal("000000042423", Campo(detalhe, 71, 82));
+        Assert.Equal("01", Campo(detalhe, 109, 110));
+        Assert.Equal("100325", Campo(detalhe, 121, 126));
+        Assert.Equal("0000000015075", Campo(detalhe, 127, 139));
+        Assert.Equal("01N030325", Campo(detalhe, 148, 156));
+        Assert.Equal("0000000000005", Campo(detalhe, 161, 173));   // 0.033 % of 150.75 a day, rounded
+        Assert.Equal("0298765432000110", Campo(detalhe, 219, 234));
+        Assert.Equal("CLIENTE EXEMPLO SA", Campo(detalhe, 235, 274).Trim());
+        Assert.Equal("AV DOIS, 200", Campo(detalhe, 275, 314).Trim());
+        Assert.Equal("13025000", Campo(detalhe, 327, 334));
+        Assert.Equal("000002", Campo(detalhe, 395, 400));
+        Assert.Equal("9", Campo(registros[2], 1, 1));
+        Assert.Equal("000003", Campo(registros[2], 395, 400));
 
         var retorno = servico.LerRetorno(Conta(), Arquivo(
             Registro(400, (1, "02RETORNO01COBRANCA"), (77, "237BRADESCO"), (95, "110325"), (109, "00042"), (395, "000001")),
@@ -184,7 +184,7 @@ public class BoletoBancarioServiceTests
         var remessa = new BoletoBancarioService().GerarRemessa(Empresa, Conta(),
             new[] { new BoletoRemittanceEntry { Sacado = Sacado, Boleto = Boleto("", boletoId) } }, 1);
 
-        Assert.Equal(boletoId.ToString().PadLeft(11, '0') + digito, F(Linhas(remessa.Content)[1], 71, 82));
+        Assert.Equal(boletoId.ToString().PadLeft(11, '0') + digito, Campo(Linhas(remessa.Content)[1], 71, 82));
     }
 
     [Fact]
@@ -199,20 +199,20 @@ public class BoletoBancarioServiceTests
         var linhas = Linhas(remessa.Content);
         Assert.Equal(7, linhas.Length);
         Assert.All(linhas, l => Assert.Equal(240, l.Length));
-        Assert.Equal("23700000", F(linhas[0], 1, 8));
-        Assert.Equal("1", F(linhas[0], 143, 143));
-        Assert.Equal("000007084", F(linhas[0], 158, 166));
-        Assert.Equal("23700011R01", F(linhas[1], 1, 11));
-        Assert.Equal(new[] { "P", "Q", "R" }, new[] { F(linhas[2], 14, 14), F(linhas[3], 14, 14), F(linhas[4], 14, 14) });
-        Assert.Equal("009" + "00000" + "00000004242" + "3", F(linhas[2], 38, 57));
-        Assert.Equal("10032025" + "000000000015075", F(linhas[2], 78, 100));
-        Assert.Equal("2098765432000110", F(linhas[3], 18, 33));
-        Assert.Equal("2", F(linhas[4], 66, 66));
-        Assert.Equal("11032025" + "000000000000200", F(linhas[4], 67, 89));
-        Assert.Equal("5", F(linhas[5], 8, 8));
-        Assert.Equal("000005" + "000001" + "00000000000015075", F(linhas[5], 18, 46));
-        Assert.Equal("23799999", F(linhas[6], 1, 8));
-        Assert.Equal("000001000007", F(linhas[6], 18, 29));
+        Assert.Equal("23700000", Campo(linhas[0], 1, 8));
+        Assert.Equal("1", Campo(linhas[0], 143, 143));
+        Assert.Equal("000007084", Campo(linhas[0], 158, 166));
+        Assert.Equal("23700011R01", Campo(linhas[1], 1, 11));
+        Assert.Equal(new[] { "P", "Q", "R" }, new[] { Campo(linhas[2], 14, 14), Campo(linhas[3], 14, 14), Campo(linhas[4], 14, 14) });
+        Assert.Equal("009" + "00000" + "00000004242" + "3", Campo(linhas[2], 38, 57));
+        Assert.Equal("10032025" + "000000000015075", Campo(linhas[2], 78, 100));
+        Assert.Equal("2098765432000110", Campo(linhas[3], 18, 33));
+        Assert.Equal("2", Campo(linhas[4], 66, 66));
+        Assert.Equal("11032025" + "000000000000200", Campo(linhas[4], 67, 89));
+        Assert.Equal("5", Campo(linhas[5], 8, 8));
+        Assert.Equal("000005" + "000001" + "00000000000015075", Campo(linhas[5], 18, 46));
+        Assert.Equal("23799999", Campo(linhas[6], 1, 8));
+        Assert.Equal("000001000007", Campo(linhas[6], 18, 29));
 
         var retorno = servico.LerRetorno(Conta(tipoArquivoFormato: 0), Arquivo(
             Registro(240, (1, "23700000"), (143, "211032025"), (158, "000015")),
