@@ -22,20 +22,20 @@ public class NfseWorkflowTests
         public Task<NfseDocument> LoadAsync(long noteId, CancellationToken ct = default) => Task.FromResult(Note);
         public Task ReserveNumberAsync(NfseDocument document, CancellationToken ct = default) { Calls.Add("reserva"); return Task.CompletedTask; }
         public Task<NfseAttempt?> GetActiveAttemptAsync(long noteId, int environment, CancellationToken ct = default) => Task.FromResult(Attempt);
-        public Task<NfseAttempt> CreateAttemptAsync(NfseDocument d, string signedXml, string requestJson, string? hash, string origin, CancellationToken ct = default)
-            => Task.FromResult(Attempt = new NfseAttempt(5, signedXml, requestJson, hash, "Criada", null, d.IdDps!));
+        public Task<NfseAttempt> CreateAttemptAsync(NfseDocument document, string signedXml, string requestJson, string? hash, string origin, CancellationToken ct = default)
+            => Task.FromResult(Attempt = new NfseAttempt(5, signedXml, requestJson, hash, "Criada", null, document.IdDps!));
         public Task UpdateAttemptAsync(long id, string status, int? http, string? raw, string? key, string? error, CancellationToken ct = default) { Calls.Add("tentativa:" + status); return Task.CompletedTask; }
-        public Task CompleteSendAsync(NfseDocument d, NfseAttempt a, NfseTransportResult r, CancellationToken ct = default) { Calls.Add("autorizada:" + r.Key); return Task.CompletedTask; }
-        public Task<long> CreateCancellationAsync(NfseDocument d, string xml, string json, string eventId, string hash, CancellationToken ct = default) { Calls.Add("cancelamento:" + eventId); return Task.FromResult(9L); }
+        public Task CompleteSendAsync(NfseDocument document, NfseAttempt attempt, NfseTransportResult result, CancellationToken ct = default) { Calls.Add("autorizada:" + result.Key); return Task.CompletedTask; }
+        public Task<long> CreateCancellationAsync(NfseDocument document, string xml, string json, string eventId, string hash, CancellationToken ct = default) { Calls.Add("cancelamento:" + eventId); return Task.FromResult(9L); }
         public Task<NfseCancellationAttempt?> GetActiveCancellationAsync(long noteId, CancellationToken ct = default) => Task.FromResult<NfseCancellationAttempt?>(null);
         public Task UpdateCancellationAsync(long id, string status, int? http, string? raw, string? error, CancellationToken ct = default) => Task.CompletedTask;
-        public Task CompleteCancellationAsync(NfseDocument d, long id, NfseTransportResult r, CancellationToken ct = default) { Calls.Add("cancelada"); return Task.CompletedTask; }
+        public Task CompleteCancellationAsync(NfseDocument document, long id, NfseTransportResult result, CancellationToken ct = default) { Calls.Add("cancelada"); return Task.CompletedTask; }
         public Task FailAsync(long noteId, NfseOperation op, string message, bool conclusive, CancellationToken ct = default) { Calls.Add("falha:" + op + ":" + message); return Task.CompletedTask; }
         public Task AddAlertAsync(long noteId, long? attemptId, NfseOperation op, string code, string message, CancellationToken ct = default) { Calls.Add("alerta:" + code); return Task.CompletedTask; }
         public Task ReleaseClaimAsync(long noteId, CancellationToken ct = default) { Calls.Add("liberada"); return Task.CompletedTask; }
         public Task<string?> GetCertificateSubjectAsync(int companyId, CancellationToken ct = default) => Task.FromResult<string?>(NfseTestData.Cert.Subject);
-        public Task<long> CreateRecoveredCancellationAsync(NfseDocument d, string xml, string json, string eventId, string hash, NfseTransportResult evidence, CancellationToken ct = default)
-            => CreateCancellationAsync(d, xml, json, eventId, hash, ct);
+        public Task<long> CreateRecoveredCancellationAsync(NfseDocument document, string xml, string json, string eventId, string hash, NfseTransportResult evidence, CancellationToken ct = default)
+            => CreateCancellationAsync(document, xml, json, eventId, hash, ct);
     }
 
     /// <summary>Answers each route with what the case's function returns; keeps the DPS it was sent.</summary>
