@@ -71,12 +71,12 @@ public class BilletDueDateUpdateTests
     [Theory]
     [InlineData(2025, 3, 15, 2025, 3, 17, "tolerância")]   // due on a Saturday, Monday is still on time
     [InlineData(2025, 3, 10, 2025, 3, 10, "não está vencido")]
-    public void Slip_still_payable_without_charge_is_left_alone(int y, int m, int d, int ty, int tm, int td, string motivo)
+    public void Slip_still_payable_without_charge_is_left_alone(int ano, int mes, int dia, int anoAlvo, int mesAlvo, int diaAlvo, string motivo)
     {
         var store = Overdue(gateway: true);
-        store.Conta.DataVencimento = store.Boleto.DataVencimento = new DateTime(y, m, d);
+        store.Conta.DataVencimento = store.Boleto.DataVencimento = new DateTime(ano, mes, dia);
 
-        var result = Service(store).Prepare(5, new DateTime(ty, tm, td), persist: true);
+        var result = Service(store).Prepare(5, new DateTime(anoAlvo, mesAlvo, diaAlvo), persist: true);
 
         Assert.Equal("ignored", result.Status);
         Assert.Contains(motivo, result.Reason);
