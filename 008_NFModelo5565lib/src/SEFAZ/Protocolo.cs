@@ -200,27 +200,27 @@ namespace NFModelo5565_lib.SEFAZ
             this._infProt = doc.GetElementsByTagName("infProt")[0];
             if (this._infProt != null)
             {
-                var _o1 = (XmlElement)this._infProt;
+                var infProt = (XmlElement)this._infProt;
                 // The fields are taken from the first matching tag inside _infProt. A missing
                 // tpAmb or cStat yields "", and int.Parse then throws FormatException.
-                this._ambiente = (eAmbiente)int.Parse(getInfProtText(_o1, "tpAmb"));
-                this._versaoAplic = getInfProtText(_o1, "verAplic");
-                this._digValue = getInfProtText(_o1, "digVal");
+                this._ambiente = (eAmbiente)int.Parse(getInfProtText(infProt, "tpAmb"));
+                this._versaoAplic = getInfProtText(infProt, "verAplic");
+                this._digValue = getInfProtText(infProt, "digVal");
                 // Without dhRecbto, the date stays default(DateTime); nProt is handled the same
                 // way and stays null.
-                if (getInfProtText(_o1, "dhRecbto") != "")
+                if (getInfProtText(infProt, "dhRecbto") != "")
                 {
-                    this._data_autorizada = DateTime.Parse(getInfProtText(_o1, "dhRecbto"));
+                    this._data_autorizada = DateTime.Parse(getInfProtText(infProt, "dhRecbto"));
                 }
 
-                if (getInfProtText(_o1, "nProt") != "")
+                if (getInfProtText(infProt, "nProt") != "")
                 {
-                    this._numero_protocolo = getInfProtText(_o1, "nProt");
+                    this._numero_protocolo = getInfProtText(infProt, "nProt");
                 }
 
-                this._status_protocolo = int.Parse(getInfProtText(_o1, "cStat"));
-                this._motivo_protocolo = getInfProtText(_o1, "xMotivo");
-                this._chave = getInfProtText(_o1, "chNFe");
+                this._status_protocolo = int.Parse(getInfProtText(infProt, "cStat"));
+                this._motivo_protocolo = getInfProtText(infProt, "xMotivo");
+                this._chave = getInfProtText(infProt, "chNFe");
                 this._autorizada = this._status_protocolo == 100 || this._status_protocolo == 150;
             }
         }
@@ -234,23 +234,23 @@ namespace NFModelo5565_lib.SEFAZ
             this._infProt = doc.GetElementsByTagName("infProt")[0];
             if (this._infProt != null)
             {
-                var _o1 = (XmlElement)this._infProt;
-                this._ambiente = (eAmbiente)int.Parse(getInfProtText(_o1, "tpAmb"));
-                this._versaoAplic = getInfProtText(_o1, "verAplic");
-                this._digValue = getInfProtText(_o1, "digVal");
-                if (getInfProtText(_o1, "dhRecbto") != "")
+                var infProt = (XmlElement)this._infProt;
+                this._ambiente = (eAmbiente)int.Parse(getInfProtText(infProt, "tpAmb"));
+                this._versaoAplic = getInfProtText(infProt, "verAplic");
+                this._digValue = getInfProtText(infProt, "digVal");
+                if (getInfProtText(infProt, "dhRecbto") != "")
                 {
-                    this._data_autorizada = DateTime.Parse(getInfProtText(_o1, "dhRecbto"));
+                    this._data_autorizada = DateTime.Parse(getInfProtText(infProt, "dhRecbto"));
                 }
 
-                if (getInfProtText(_o1, "nProt") != "")
+                if (getInfProtText(infProt, "nProt") != "")
                 {
-                    this._numero_protocolo = getInfProtText(_o1, "nProt");
+                    this._numero_protocolo = getInfProtText(infProt, "nProt");
                 }
 
-                this._status_protocolo = int.Parse(getInfProtText(_o1, "cStat"));
-                this._motivo_protocolo = getInfProtText(_o1, "xMotivo");
-                this._chave = getInfProtText(_o1, "chNFe");
+                this._status_protocolo = int.Parse(getInfProtText(infProt, "cStat"));
+                this._motivo_protocolo = getInfProtText(infProt, "xMotivo");
+                this._chave = getInfProtText(infProt, "chNFe");
                 this._autorizada = this._status_protocolo == 100 || this._status_protocolo == 150;
             }
         }
@@ -280,19 +280,19 @@ namespace NFModelo5565_lib.SEFAZ
         /// <param name="tagName"> Nome da tag</param>
         public static string getElementText(XmlDocument doc, string tagName)
         {
-            var _o1 = doc.GetElementsByTagName(tagName);
+            var elementos = doc.GetElementsByTagName(tagName);
 
-            if ((_o1 != null) && (_o1.Count > 0))
-                return (_o1[0].InnerText);
+            if ((elementos != null) && (elementos.Count > 0))
+                return (elementos[0].InnerText);
             return ("");
         }
 
         private static string getInfProtText(XmlElement infProt, string tagName)
         {
-            var _o1 = infProt.GetElementsByTagName(tagName);
+            var elementos = infProt.GetElementsByTagName(tagName);
 
-            if ((_o1 != null) && (_o1.Count > 0))
-                return (_o1[0].InnerText);
+            if ((elementos != null) && (elementos.Count > 0))
+                return (elementos[0].InnerText);
             return ("");
         }
     }
