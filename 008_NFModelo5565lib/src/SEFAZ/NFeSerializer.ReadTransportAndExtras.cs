@@ -13,68 +13,68 @@ namespace NFModelo5565_lib.SEFAZ
         {
             XmlNode nNode;
             XmlNodeList nList;
-            var _o1 = infNFe.SelectSingleNode("./nfe:transp", this._nsmgr);
-            if (_o1 != null)
+            var transp = infNFe.SelectSingleNode("./nfe:transp", this._nsmgr);
+            if (transp != null)
             {
                 int modFrete;
                 this._nfe.InfoNfe.Transporte = new Transporte();
-                Utils.getElementText(_o1, this._nsmgr, "./nfe:modFrete", out modFrete);
+                Utils.getElementText(transp, this._nsmgr, "./nfe:modFrete", out modFrete);
                 // The number is cast straight to the enum without a range check. A value with no
                 // named member is kept as a bare number.
                 this._nfe.InfoNfe.Transporte.Modalidade = (eModalidadeFrete)modFrete;
                 this._nfe.InfoNfe.Transporte.Transportador = new Transportador();
                 // A carrier object is created even when transporta is absent, so all of its fields
                 // may end up holding whatever getElementText returns for a missing element.
-                this._nfe.InfoNfe.Transporte.Transportador.CNPJ = Utils.getElementText(_o1, this._nsmgr, "./nfe:transporta/nfe:CNPJ");
-                this._nfe.InfoNfe.Transporte.Transportador.CPF = Utils.getElementText(_o1, this._nsmgr, "./nfe:transporta/nfe:CPF");
-                this._nfe.InfoNfe.Transporte.Transportador.Nome = Utils.getElementText(_o1, this._nsmgr, "./nfe:transporta/nfe:xNome");
-                this._nfe.InfoNfe.Transporte.Transportador.IE = Utils.getElementText(_o1, this._nsmgr, "./nfe:transporta/nfe:IE");
-                this._nfe.InfoNfe.Transporte.Transportador.Endereco = Utils.getElementText(_o1, this._nsmgr, "./nfe:transporta/nfe:xEnder");
-                this._nfe.InfoNfe.Transporte.Transportador.Municipio = Utils.getElementText(_o1, this._nsmgr, "./nfe:transporta/nfe:xMun");
-                this._nfe.InfoNfe.Transporte.Transportador.UF = Utils.getElementText(_o1, this._nsmgr, "./nfe:transporta/nfe:UF");
+                this._nfe.InfoNfe.Transporte.Transportador.CNPJ = Utils.getElementText(transp, this._nsmgr, "./nfe:transporta/nfe:CNPJ");
+                this._nfe.InfoNfe.Transporte.Transportador.CPF = Utils.getElementText(transp, this._nsmgr, "./nfe:transporta/nfe:CPF");
+                this._nfe.InfoNfe.Transporte.Transportador.Nome = Utils.getElementText(transp, this._nsmgr, "./nfe:transporta/nfe:xNome");
+                this._nfe.InfoNfe.Transporte.Transportador.IE = Utils.getElementText(transp, this._nsmgr, "./nfe:transporta/nfe:IE");
+                this._nfe.InfoNfe.Transporte.Transportador.Endereco = Utils.getElementText(transp, this._nsmgr, "./nfe:transporta/nfe:xEnder");
+                this._nfe.InfoNfe.Transporte.Transportador.Municipio = Utils.getElementText(transp, this._nsmgr, "./nfe:transporta/nfe:xMun");
+                this._nfe.InfoNfe.Transporte.Transportador.UF = Utils.getElementText(transp, this._nsmgr, "./nfe:transporta/nfe:UF");
 
-                nNode = _o1.SelectSingleNode("./nfe:retTransp", this._nsmgr);
+                nNode = transp.SelectSingleNode("./nfe:retTransp", this._nsmgr);
                 // The transp node itself is passed, not the retTransp node found above.
                 // setRetencao must locate its own child.
                 if (nNode is object)
-                    this.setRetencao(_o1);
-                nNode = _o1.SelectSingleNode("./nfe:veicTransp", this._nsmgr);
+                    this.setRetencao(transp);
+                nNode = transp.SelectSingleNode("./nfe:veicTransp", this._nsmgr);
                 if (nNode is object)
-                    this.setVeiculo(_o1);
-                nList = _o1.SelectNodes("./nfe:reboque", this._nsmgr);
+                    this.setVeiculo(transp);
+                nList = transp.SelectNodes("./nfe:reboque", this._nsmgr);
                 // Each helper receives the transp node and selects its own reboque or vol
                 // children.
                 if (nList is object)
-                    this.setReboques(_o1);
-                nList = _o1.SelectNodes("./nfe:vol", this._nsmgr);
+                    this.setReboques(transp);
+                nList = transp.SelectNodes("./nfe:vol", this._nsmgr);
                 if (nList is object)
-                    this.setVolumes(_o1);
+                    this.setVolumes(transp);
             }
         }
 
         private void setInformacaoAdicional(XmlNode infNFe)
         {
-            var _o1 = infNFe.SelectSingleNode("./nfe:infAdic", this._nsmgr);
-            if (_o1 != null)
+            var infAdic = infNFe.SelectSingleNode("./nfe:infAdic", this._nsmgr);
+            if (infAdic != null)
             {
                 this._nfe.InfoNfe.Informacoes_Adicionais = new InformacoesAdicionais();
                 // Clear() is applied to the raw text before storing it. Both fields depend on
                 // whatever that extension does to free-text content.
-                this._nfe.InfoNfe.Informacoes_Adicionais.Info_Contribuinte = Utils.getElementText(_o1, this._nsmgr, "./nfe:infCpl").Clear();
-                this._nfe.InfoNfe.Informacoes_Adicionais.Info_Fisco = Utils.getElementText(_o1, this._nsmgr, "./nfe:infAdFisco").Clear();
+                this._nfe.InfoNfe.Informacoes_Adicionais.Info_Contribuinte = Utils.getElementText(infAdic, this._nsmgr, "./nfe:infCpl").Clear();
+                this._nfe.InfoNfe.Informacoes_Adicionais.Info_Fisco = Utils.getElementText(infAdic, this._nsmgr, "./nfe:infAdFisco").Clear();
             }
         }
 
         private void setExportacao(XmlNode infNFe)
         {
-            var _o1 = infNFe.SelectSingleNode("./nfe:exporta", this._nsmgr);
-            if (_o1 != null)
+            var exporta = infNFe.SelectSingleNode("./nfe:exporta", this._nsmgr);
+            if (exporta != null)
             {
                 this._nfe.InfoNfe.Exportacao = new Exportacao();
                 // The same Clear() normalization used for infAdic is applied to the export fields.
-                this._nfe.InfoNfe.Exportacao.Uf_Embarq = Utils.getElementText(_o1, this._nsmgr, "./nfe:UFSaidaPais").Clear();
-                this._nfe.InfoNfe.Exportacao.Local_Embarq = Utils.getElementText(_o1, this._nsmgr, "./nfe:xLocExporta").Clear();
-                this._nfe.InfoNfe.Exportacao.Local_Despacho = Utils.getElementText(_o1, this._nsmgr, "./nfe:xLocDespacho").Clear();
+                this._nfe.InfoNfe.Exportacao.Uf_Embarq = Utils.getElementText(exporta, this._nsmgr, "./nfe:UFSaidaPais").Clear();
+                this._nfe.InfoNfe.Exportacao.Local_Embarq = Utils.getElementText(exporta, this._nsmgr, "./nfe:xLocExporta").Clear();
+                this._nfe.InfoNfe.Exportacao.Local_Despacho = Utils.getElementText(exporta, this._nsmgr, "./nfe:xLocDespacho").Clear();
             }
         }
 
@@ -82,26 +82,26 @@ namespace NFModelo5565_lib.SEFAZ
         {
             // The intermediary data is written into Identificacao rather than a separate object,
             // so Identificacao must already exist when this runs.
-            var _o1 = infNFe.SelectSingleNode("./nfe:infIntermed", this._nsmgr);
-            if (_o1 != null)
+            var infIntermed = infNFe.SelectSingleNode("./nfe:infIntermed", this._nsmgr);
+            if (infIntermed != null)
             {
-                this._nfe.InfoNfe.Identificacao.CNPJIntermediador = Utils.getElementText(_o1, this._nsmgr, "./nfe:CNPJ");
-                this._nfe.InfoNfe.Identificacao.IDCadIntTran = Utils.getElementText(_o1, this._nsmgr, "./nfe:idCadIntTran");
+                this._nfe.InfoNfe.Identificacao.CNPJIntermediador = Utils.getElementText(infIntermed, this._nsmgr, "./nfe:CNPJ");
+                this._nfe.InfoNfe.Identificacao.IDCadIntTran = Utils.getElementText(infIntermed, this._nsmgr, "./nfe:idCadIntTran");
             }
         }
 
         private void setRespTecnico(XmlNode infNFe)
         {
-            var _o1 = infNFe.SelectSingleNode("./nfe:infRespTec", this._nsmgr);
-            if (_o1 != null)
+            var infRespTec = infNFe.SelectSingleNode("./nfe:infRespTec", this._nsmgr);
+            if (infRespTec != null)
             {
                 // A new ResponsavelTecnico is created only when infRespTec is present. Otherwise a
                 // previously assigned value stays as it was.
                 this._nfe.InfoNfe.ResponsavelTecnico = new ResponsavelTecnico();
-                this._nfe.InfoNfe.ResponsavelTecnico.CNPJ = Utils.getElementText(_o1, this._nsmgr, "./nfe:CNPJ");
-                this._nfe.InfoNfe.ResponsavelTecnico.Contato = Utils.getElementText(_o1, this._nsmgr, "./nfe:xContato");
-                this._nfe.InfoNfe.ResponsavelTecnico.Email = Utils.getElementText(_o1, this._nsmgr, "./nfe:email");
-                this._nfe.InfoNfe.ResponsavelTecnico.TeleFone = Utils.getElementText(_o1, this._nsmgr, "./nfe:fone");
+                this._nfe.InfoNfe.ResponsavelTecnico.CNPJ = Utils.getElementText(infRespTec, this._nsmgr, "./nfe:CNPJ");
+                this._nfe.InfoNfe.ResponsavelTecnico.Contato = Utils.getElementText(infRespTec, this._nsmgr, "./nfe:xContato");
+                this._nfe.InfoNfe.ResponsavelTecnico.Email = Utils.getElementText(infRespTec, this._nsmgr, "./nfe:email");
+                this._nfe.InfoNfe.ResponsavelTecnico.TeleFone = Utils.getElementText(infRespTec, this._nsmgr, "./nfe:fone");
             }
         }
     }
