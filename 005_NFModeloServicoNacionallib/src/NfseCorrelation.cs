@@ -111,8 +111,8 @@ public static class NfseCorrelation
         using var reader = new StringReader(xml);
         // DTDs are prohibited, external resolution is off, and documents are capped at 32 Mi
         // characters.
-        using var xml2 = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 32 * 1024 * 1024 });
-        return XDocument.Load(xml2, LoadOptions.PreserveWhitespace);
+        using var xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 32 * 1024 * 1024 });
+        return XDocument.Load(xmlReader, LoadOptions.PreserveWhitespace);
     }
 
     private static string Value(XDocument d, string name) => d.Descendants().FirstOrDefault(e => e.Name.LocalName == name)?.Value;

@@ -1060,10 +1060,10 @@ namespace NFModelo5565_lib.SEFAZ
         /// </summary>
         public async static System.Threading.Tasks.Task<String> EnviarPedidoCancelamentoServico(XmlDocument doc, eAmbiente tipo,string uf, string versao, X509Certificate2 cert, eFormaEmissao emissao)
         {
-            string versao1 = versao == "1.10" ? "1.07" : versao;
+            string versaoCabecalho = versao == "1.10" ? "1.07" : versao;
             ISefazWS client = SefazWs.GetWS(tipo, versao, uf, emissao);
             client.Certificate = cert;
-            return await client.RetRecepcaoEvento(Utils.getIntegracaoCabecalho(versao1).InnerXml, doc.InnerXml);
+            return await client.RetRecepcaoEvento(Utils.getIntegracaoCabecalho(versaoCabecalho).InnerXml, doc.InnerXml);
         }
         #endregion
 
