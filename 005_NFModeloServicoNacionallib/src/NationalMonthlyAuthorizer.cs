@@ -40,7 +40,7 @@ public sealed class NationalMonthlyAuthorizer : INfseMonthlyAuthorizer
 
         try
         {
-            FiscalWorkerHeartbeat.Current?.Beat("mensal-nacional", (int)SyncEmpresaID);
+            FiscalWorkerHeartbeat.Current?.Beat("mensal-nacional", SyncEmpresaID);
             // The result counts only when both the fiscal and the technical outcome succeed.
             NfseProcessResult result = await workflow.Value
                 .SendAsync(remittanceId, "faturamento-mensal-v2", cancellationToken)

@@ -65,7 +65,7 @@ UPDATE dbo.NFSeCampinas_RPSRemessa SET Enviada=1,ComErro=0,EmProcessamento=0,Dat
     private readonly string connectionString, legacyDatabase;
     private readonly bool monthlyOnly;
     private readonly bool cancellationOnly;
-    private static int ProviderId => (int)Utils.SyncEmpresaID;
+    private static int ProviderId => Utils.SyncEmpresaID;
     /// <summary>Fails before transport if a partial immutable-schema deployment already materialized new columns.</summary>
     public Task ValidateRequiredStructuresAsync(CancellationToken cancellationToken = default) => ExecuteAsync(@"
 IF COL_LENGTH(N'dbo.NFSeCampinas_RPSRemessa',N'DocumentoDPS') IS NULL
@@ -387,7 +387,7 @@ WHERE NFSeCampinas_RPSTentativaID=@ID AND JsonEnvio IS NOT NULL;", [P("@Status",
         using var tx = c.BeginTransaction(IsolationLevel.Serializable);
         using var cmd = Command(c, CompleteSql, [P("@ID", d.Id), P("@EmpresaID", d.CompanyId), P("@Tentativa", attempt.Id),
             P("@Xml", result.FinalXml), P("@Raw", result.RawResponse), P("@Chave", result.Key), P("@Numero", long.Parse(amounts.Number, CultureInfo.InvariantCulture)),
-            P("@Cadastro", (int)Utils.SyncUserIDSistema)], tx);
+            P("@Cadastro", Utils.SyncUserIDSistema)], tx);
         await cmd.ExecuteNonQueryAsync(ct); tx.Commit();
         // Authorization is durable here. A failed side rate is repairable by reconciliation, but
         // must not force a duplicate DPS for a document already accepted.
@@ -402,14 +402,14 @@ UPDATE dbo.NFSeCampinas_RPSRemessa SET ComErro=CASE WHEN @Conclusivo=1 THEN 1 EL
 WHERE NFSeCampinas_RPSRemessaID=@ID AND PadraoEmissao='DPS' AND Enviada=0;
 INSERT dbo.NFSeCampinas_RPSRemessaErrosRetorno(NFSeCampinas_RPSRemessaID,ErroItem,Descricao,NumeroLote,SerieRPS,NumeroRPS,DataEmissaoRPS,CadastroID)
 SELECT NFSeCampinas_RPSRemessaID,1,LEFT(@Erro,2000),0,SerieRPS,NumeroRPS,DataEmissaoRPS,@Cadastro FROM dbo.NFSeCampinas_RPSRemessa WHERE NFSeCampinas_RPSRemessaID=@ID;",
-            [P("@ID", id), P("@Conclusivo", conclusive), P("@Erro", message), P("@Cadastro", (int)Utils.SyncUserIDSistema)], ct);
+            [P("@ID", id), P("@Conclusivo", conclusive), P("@Erro", message), P("@Cadastro", Utils.SyncUserIDSistema)], ct);
         return FailCancellationAsync(id, message, conclusive, ct);
     }
     /// <summary>Records a provider alert, code and message, against the remessa.</summary>
     public Task AddAlertAsync(long id, long? attemptId, NfseOperation op, string code, string message, CancellationToken ct = default)
         => ExecuteAsync(@"
 INSERT dbo.NFSeCampinas_RPSRemessaAlertasRetorno(NFSeCampinas_RPSRemessaID,AlertaItem,Descricao,NumeroLote,SerieRPS,NumeroRPS,DataEmissaoRPS,CadastroID)
-SELECT NFSeCampinas_RPSRemessaID,1,LEFT(@Mensagem,2000),0,SerieRPS,NumeroRPS,DataEmissaoRPS,@Cadastro FROM dbo.NFSeCampinas_RPSRemessa WHERE NFSeCampinas_RPSRemessaID=@ID;", [P("@ID", id), P("@Mensagem", code + ": " + message), P("@Cadastro", (int)Utils.SyncUserIDSistema)], ct);
+SELECT NFSeCampinas_RPSRemessaID,1,LEFT(@Mensagem,2000),0,SerieRPS,NumeroRPS,DataEmissaoRPS,@Cadastro FROM dbo.NFSeCampinas_RPSRemessa WHERE NFSeCampinas_RPSRemessaID=@ID;", [P("@ID", id), P("@Mensagem", code + ": " + message), P("@Cadastro", Utils.SyncUserIDSistema)], ct);
     /// <summary>Callers use this only for non-conclusive recoveries.</summary>
     public Task ReleaseClaimAsync(long id, CancellationToken ct = default)
         => ExecuteAsync("UPDATE dbo.NFSeCampinas_RPSRemessa SET EmProcessamento=0,DataProcessamentoFim=GETDATE()\nWHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='DPS';", [P("@ID", id), P("@EmpresaID", ProviderId)], ct);
@@ -563,5 +563,5 @@ WHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='
 INSERT dbo.NFSeCampinas_RPSRemessaErrosRetorno(NFSeCampinas_RPSRemessaID,ErroItem,Codigo,Descricao,NumeroLote,SerieRPS,NumeroRPS,DataEmissaoRPS,CadastroID)
 SELECT NFSeCampinas_RPSRemessaID,1,1517,LEFT(@Erro,2000),0,SerieRPS,NumeroRPS,DataEmissaoRPS,@Cadastro
 FROM dbo.NFSeCampinas_RPSRemessa WHERE NFSeCampinas_RPSRemessaID=@ID AND EmpresaID=@EmpresaID AND PadraoEmissao='DPS';",
-            [P("@ID", id), P("@EmpresaID", ProviderId), P("@Erro", message), P("@Conclusivo", conclusive), P("@Cadastro", (int)Utils.SyncUserIDSistema)], ct);
+            [P("@ID", id), P("@EmpresaID", ProviderId), P("@Erro", message), P("@Conclusivo", conclusive), P("@Cadastro", Utils.SyncUserIDSistema)], ct);
 }

@@ -983,8 +983,8 @@ namespace NFServicoABRASF
         {
             return new UsuarioBO
             {
-                UserID = (int)SyriVia.Utils.SyncUserIDSistema,
-                EmpresaID = (int)SyriVia.Utils.SyncEmpresaID,
+                UserID = SyriVia.Utils.SyncUserIDSistema,
+                EmpresaID = SyriVia.Utils.SyncEmpresaID,
                 UserNome = "Console NFSe ABRASF",
                 Login = "nfse.abrasf.console@empresa.example",
                 IP = "127.0.0.1",
@@ -1791,7 +1791,7 @@ namespace NFServicoABRASF
             UsuarioBO usuarioTecnico = new UsuarioBO
             {
                 EmpresaID = empresaId,
-                UserID = usuarioBO.UserID ?? (int)SyriVia.Utils.SyncUserIDSistema,
+                UserID = usuarioBO.UserID ?? SyriVia.Utils.SyncUserIDSistema,
                 UserNome = usuarioBO.UserNome,
                 Login = usuarioBO.Login,
                 IP = usuarioBO.IP,

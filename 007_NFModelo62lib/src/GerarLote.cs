@@ -45,7 +45,7 @@ namespace NFModelo62_lib
         /// </summary>
         private UsuarioBO CriarUsuarioBO(NFComCache cache)
         {
-            return new UsuarioBO { EmpresaID = cache.EmpresaID, UserID = cache.CadastroID > 0 ? cache.CadastroID : (int)SyriVia.Utils.SyncUserIDSistema };
+            return new UsuarioBO { EmpresaID = cache.EmpresaID, UserID = cache.CadastroID > 0 ? cache.CadastroID : SyriVia.Utils.SyncUserIDSistema };
         }
 
         public string RaizXmlEventos { get; set; }

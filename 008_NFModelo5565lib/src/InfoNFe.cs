@@ -16,7 +16,7 @@ namespace NFModelo5565_lib
     /// </summary>
     public class InfoNFe
     {
-        private UsuarioBO userBO = new UsuarioBO() { EmpresaID = (int)SyriVia.Utils.SyncEmpresaID, UserID = (int)SyriVia.Utils.SyncUserIDSistema };
+        private UsuarioBO userBO = new UsuarioBO() { EmpresaID = SyriVia.Utils.SyncEmpresaID, UserID = SyriVia.Utils.SyncUserIDSistema };
         private SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565.NFModelo5565 _dtNFModelo5565;
         private NFModelo5565GetNFe _dtNFModelo5565GetNFe;
         private SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565.NFModelo5565_Erros _dtNFModelo5565_Erros;

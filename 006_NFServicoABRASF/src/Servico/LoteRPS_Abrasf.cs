@@ -848,7 +848,7 @@ namespace NFServicoABRASF.Servico
             // localiza o certificado a ser usado na assinatura do xml
             ConfiguracoesCertificado_BO configuracaoCertificado_BO = new ConfiguracoesCertificado_BO(new UsuarioBO
                                                                                                     {
-                                                                                                        UserID = (int)SyriVia.Utils.SyncUserIDSistema
+                                                                                                        UserID = SyriVia.Utils.SyncUserIDSistema
                                                                                                         ,
                                                                                                         EmpresaID = EmpresaID
                                                                                                     });
@@ -912,7 +912,7 @@ namespace NFServicoABRASF.Servico
                 if (readOnly)
                     throw new InvalidOperationException("Certificado do prestador não configurado para consulta ABRASF.");
                 //atualiza remessa RPS como parada
-                NFSeCampinas_RPSRemessa_BO rpsRemessa_BO = new NFSeCampinas_RPSRemessa_BO(new UsuarioBO { EmpresaID = EmpresaID, UserID = (int)SyriVia.Utils.SyncUserIDSistema });
+                NFSeCampinas_RPSRemessa_BO rpsRemessa_BO = new NFSeCampinas_RPSRemessa_BO(new UsuarioBO { EmpresaID = EmpresaID, UserID = SyriVia.Utils.SyncUserIDSistema });
                 NFSeCampinas_RPSRemessa? rpsRemessa = rpsRemessa_BO.SelectByID(_NFSeCampinas_RPSRemessaID);
 
                 if (rpsRemessa != null)
