@@ -133,6 +133,6 @@ namespace NFModelo62_lib.SEFAZ
         /// <summary>
         /// Returns "" for a missing node, so callers test for "" and never for null.
         /// </summary>
-        private string getText(string xPath, XmlNode infProt, XmlNamespaceManager nsmgr) => (string)(infProt.SelectSingleNode(xPath, nsmgr) == null ? "" : infProt.SelectSingleNode(xPath, nsmgr).InnerText);
+        private string getText(string xPath, XmlNode infProt, XmlNamespaceManager nsmgr) => (infProt.SelectSingleNode(xPath, nsmgr) == null ? "" : infProt.SelectSingleNode(xPath, nsmgr).InnerText);
     }
 }
