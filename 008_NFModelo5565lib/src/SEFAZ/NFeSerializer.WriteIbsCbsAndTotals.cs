@@ -203,7 +203,7 @@ namespace NFModelo5565_lib.SEFAZ
             decimal vFCP = 0m, vFCPST = 0m, vFCPSTRet = 0m, vII = 0m;
             decimal vICMSUFDest = 0m, vICMSUFRemet = 0m, vFCPUFDest = 0m;
             decimal PIS = 0m, COFINS = 0m, vIPIDevol = 0m;
-            decimal Q = 0m, V = 0m, W = 0m, X = 0m, Y = 0m, Z = 0m, TT = 0m;
+            decimal vICMSMonoRet = 0m, qBCMono = 0m, vICMSMono = 0m, qBCMonoReten = 0m, vICMSMonoReten = 0m, qBCMonoRet = 0m, vTotTrib = 0m;
             // Itera pelos itens (det)
             if (infNFeNode != null)
             {
@@ -224,7 +224,7 @@ namespace NFModelo5565_lib.SEFAZ
                     {
                         // vTotTrib is read directly under imposto, unlike the tax groups, which
                         // are read from nested children.
-                        TT += GetDecimalValue(impostoNode, "vTotTrib");
+                        vTotTrib += GetDecimalValue(impostoNode, "vTotTrib");
                     }
                         // ICMS
                         XmlNode icmsNode = detNode.SelectSingleNode("./*[local-name()='imposto']/*[starts-with(local-name(), 'ICMS') and local-name() != 'ICMSUFDest']");
@@ -248,12 +248,12 @@ namespace NFModelo5565_lib.SEFAZ
                         // is exactly "4.00"; for any other value these totals stay 0.
                         if (_versao == "4.00")
                         {
-                            V += GetDecimalValue(innerICMS, "qBCMono");
-                            W += GetDecimalValue(innerICMS, "vICMSMono");
-                            X += GetDecimalValue(innerICMS, "qBCMonoReten");
-                            Y += GetDecimalValue(innerICMS, "vICMSMonoReten");
-                            Z += GetDecimalValue(innerICMS, "qBCMonoRet");
-                            Q += GetDecimalValue(innerICMS, "vICMSMonoRet");
+                            qBCMono += GetDecimalValue(innerICMS, "qBCMono");
+                            vICMSMono += GetDecimalValue(innerICMS, "vICMSMono");
+                            qBCMonoReten += GetDecimalValue(innerICMS, "qBCMonoReten");
+                            vICMSMonoReten += GetDecimalValue(innerICMS, "vICMSMonoReten");
+                            qBCMonoRet += GetDecimalValue(innerICMS, "qBCMonoRet");
+                            vICMSMonoRet += GetDecimalValue(innerICMS, "vICMSMonoRet");
                         }
                     }
                    }
@@ -387,13 +387,13 @@ namespace NFModelo5565_lib.SEFAZ
                     PIS = PIS,
                     COFINS = COFINS,
                     Imposto_Importacao = vII,
-                    Qtd_Tributada_BC_Mono = V,
-                    Valor_Tributado_BC_Mono = W,
-                    Qtd_Tributada_BC_Mono_Reten = X,
-                    Valor_Tributado_BC_Mono_Reten = Y,
-                    Qtd_Tributada_BC_Mono_Retido = Z,
-                    Valor_Tributado_BC_Mono_Retido = Q,
-                    TotTrib = TT,
+                    Qtd_Tributada_BC_Mono = qBCMono,
+                    Valor_Tributado_BC_Mono = vICMSMono,
+                    Qtd_Tributada_BC_Mono_Reten = qBCMonoReten,
+                    Valor_Tributado_BC_Mono_Reten = vICMSMonoReten,
+                    Qtd_Tributada_BC_Mono_Retido = qBCMonoRet,
+                    Valor_Tributado_BC_Mono_Retido = vICMSMonoRet,
+                    TotTrib = vTotTrib,
                     Total_NF = 0m 
                 }
             };
