@@ -108,12 +108,12 @@ public partial class NFeSerializer
    {
 	   if (p_ii is not null)
        {
-           XmlElement le = doc.CreateElement("II");
-           node.AppendChild(le);
-           Utils.insertXmlElement(doc, le, "vBC", p_ii.Base_Calculo.dec2str(2));
-           Utils.insertXmlElement(doc, le, "vDespAdu", p_ii.DespAdu.dec2str(2));
-           Utils.insertXmlElement(doc, le, "vII", p_ii.Valor.dec2str(2));
-           Utils.insertXmlElement(doc, le, "vIOF", p_ii.IOF.dec2str(2));
+           XmlElement ii = doc.CreateElement("II");
+           node.AppendChild(ii);
+           Utils.insertXmlElement(doc, ii, "vBC", p_ii.Base_Calculo.dec2str(2));
+           Utils.insertXmlElement(doc, ii, "vDespAdu", p_ii.DespAdu.dec2str(2));
+           Utils.insertXmlElement(doc, ii, "vII", p_ii.Valor.dec2str(2));
+           Utils.insertXmlElement(doc, ii, "vIOF", p_ii.IOF.dec2str(2));
        }
    }
 
@@ -270,27 +270,27 @@ public partial class NFeSerializer
    {
 	   if (p_iss is not null)
        {
-           XmlElement i = doc.CreateElement("ISSQN");
-           node.AppendChild(i);
-           Utils.insertXmlElement(doc, i, "vBC", p_iss.Base_Calculo.dec2str());
-           Utils.insertXmlElement(doc, i, "vAliq", p_iss.Aliquota.dec2str());
-           Utils.insertXmlElement(doc, i, "vISSQN", p_iss.Valor.dec2str());
-           Utils.insertXmlElement(doc, i, "cMunFG", p_iss.Codidgo_municipio.ToString());
+           XmlElement issqn = doc.CreateElement("ISSQN");
+           node.AppendChild(issqn);
+           Utils.insertXmlElement(doc, issqn, "vBC", p_iss.Base_Calculo.dec2str());
+           Utils.insertXmlElement(doc, issqn, "vAliq", p_iss.Aliquota.dec2str());
+           Utils.insertXmlElement(doc, issqn, "vISSQN", p_iss.Valor.dec2str());
+           Utils.insertXmlElement(doc, issqn, "cMunFG", p_iss.Codidgo_municipio.ToString());
            // The "#0##" format pads the service list code to at least three digits, for example 7
            // becomes "007".
-           Utils.insertXmlElement(doc, i, "cListServ", p_iss.Codigo_LS.ToString("#0##"));
-           Utils.insertXmlElement(doc, i, "vDeducao", p_iss.Deducao.dec2str());
-           Utils.insertXmlElement(doc, i, "vOutro", p_iss.Outro.dec2str());
-           Utils.insertXmlElement(doc, i, "vDescIncond", p_iss.DescIncond.dec2str());
-           Utils.insertXmlElement(doc, i, "vDescCond", p_iss.DescCond.dec2str());
-           Utils.insertXmlElement(doc, i, "vISSRet", p_iss.ISSRet.dec2str());
-           Utils.insertXmlElement(doc, i, "indISS", p_iss.indISS.ToString());
-           Utils.insertXmlElement(doc, i, "cServico", p_iss.Codigo_Servico);
-           Utils.insertXmlElement(doc, i, "cMun", p_iss.Codidgo_municipio.ToString());
-           Utils.insertXmlElement(doc, i, "cPais", p_iss.Codigo_pais.ToString());
-           Utils.insertXmlElement(doc, i, "nProcesso", p_iss.Processo);
+           Utils.insertXmlElement(doc, issqn, "cListServ", p_iss.Codigo_LS.ToString("#0##"));
+           Utils.insertXmlElement(doc, issqn, "vDeducao", p_iss.Deducao.dec2str());
+           Utils.insertXmlElement(doc, issqn, "vOutro", p_iss.Outro.dec2str());
+           Utils.insertXmlElement(doc, issqn, "vDescIncond", p_iss.DescIncond.dec2str());
+           Utils.insertXmlElement(doc, issqn, "vDescCond", p_iss.DescCond.dec2str());
+           Utils.insertXmlElement(doc, issqn, "vISSRet", p_iss.ISSRet.dec2str());
+           Utils.insertXmlElement(doc, issqn, "indISS", p_iss.indISS.ToString());
+           Utils.insertXmlElement(doc, issqn, "cServico", p_iss.Codigo_Servico);
+           Utils.insertXmlElement(doc, issqn, "cMun", p_iss.Codidgo_municipio.ToString());
+           Utils.insertXmlElement(doc, issqn, "cPais", p_iss.Codigo_pais.ToString());
+           Utils.insertXmlElement(doc, issqn, "nProcesso", p_iss.Processo);
            // The boolean maps to "1" for true and "2" for false, not to 0 or 1.
-           Utils.insertXmlElement(doc, i, "indIncentivo", p_iss.Ind_Incentivo  ? "1" : "2");
+           Utils.insertXmlElement(doc, issqn, "indIncentivo", p_iss.Ind_Incentivo  ? "1" : "2");
        }
    }
    
@@ -311,11 +311,11 @@ public partial class NFeSerializer
 	   // are positive. A percentage without a value produces nothing.
 	   if ((p_info is not null && p_info.Percentual_IPI_Devolvido > 0 && p_info.Valor_IPI_Devolvido > 0))
        {
-           XmlElement id = doc.CreateElement("impostoDevol");
-           node.AppendChild(id);
-           Utils.insertXmlElement(doc, id, "pDevol", p_info.Percentual_IPI_Devolvido.dec2str(2, true));
+           XmlElement impostoDevol = doc.CreateElement("impostoDevol");
+           node.AppendChild(impostoDevol);
+           Utils.insertXmlElement(doc, impostoDevol, "pDevol", p_info.Percentual_IPI_Devolvido.dec2str(2, true));
            XmlElement ipid = doc.CreateElement("IPI");
-           id.AppendChild(ipid);
+           impostoDevol.AppendChild(ipid);
            Utils.insertXmlElement(doc, ipid, "vIPIDevol", p_info.Valor_IPI_Devolvido.dec2str(2, true));
        }
    }
