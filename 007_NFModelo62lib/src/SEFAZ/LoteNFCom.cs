@@ -78,8 +78,8 @@ namespace NFModelo62_lib.SEFAZ
 
         public Hashtable NFcom
         {
-            get { return _nfcom2; }
-            set { _nfcom2 = value; }
+            get { return _nfcomXml; }
+            set { _nfcomXml = value; }
         }
 
         private X509Certificate2 _certificate;
@@ -107,7 +107,7 @@ namespace NFModelo62_lib.SEFAZ
         /// </summary>
         public event IntegracaoNFComHandle MsgRetorno;
 
-        private Hashtable _nfcom2 = new Hashtable();
+        private Hashtable _nfcomXml = new Hashtable();
 
         public LoteNFCom()
         {
