@@ -2192,7 +2192,7 @@ namespace NFModelo62_lib.SEFAZ
             decimal vProd = 0;
             Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:vProd", out vProd);
 
-            NFModelo62_lib.ItemNF.Produto tempVar = new NFModelo62_lib.ItemNF.Produto
+            NFModelo62_lib.ItemNF.Produto produto = new NFModelo62_lib.ItemNF.Produto
             {
                 Codigo = Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:cProd"),
                 Descricao = Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:xProd"),
@@ -2210,16 +2210,16 @@ namespace NFModelo62_lib.SEFAZ
             decimal valor_outro = 0;
             Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:vOutro", out valor_outro);
 
-            tempVar.Desconto = desconto;
-            tempVar.Valor_Outro = valor_outro;
-            tempVar.Valor_Total_Produto = vProd;
-            tempVar.Data_Expiracao = det.SelectSingleNode("./nfcom:prod/nfcom:dExpiracao", this._nsmgr) != null ? (DateTime?)DateTime.Parse(Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:dExpiracao")) : null;
-            tempVar.Indicador_Devolucao = det.SelectSingleNode("./nfcom:prod/nfcom:indDevolucao", this._nsmgr) != null ? (int?)int.Parse(Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:indDevolucao")) : null;
-            tempVar.ICMS = setImpostosICMS(det);
-            tempVar.PIS = setImpostosPIS(det);
-            tempVar.COFINS = setImpostosCOFINS(det);
+            produto.Desconto = desconto;
+            produto.Valor_Outro = valor_outro;
+            produto.Valor_Total_Produto = vProd;
+            produto.Data_Expiracao = det.SelectSingleNode("./nfcom:prod/nfcom:dExpiracao", this._nsmgr) != null ? (DateTime?)DateTime.Parse(Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:dExpiracao")) : null;
+            produto.Indicador_Devolucao = det.SelectSingleNode("./nfcom:prod/nfcom:indDevolucao", this._nsmgr) != null ? (int?)int.Parse(Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:indDevolucao")) : null;
+            produto.ICMS = setImpostosICMS(det);
+            produto.PIS = setImpostosPIS(det);
+            produto.COFINS = setImpostosCOFINS(det);
 
-            return tempVar;
+            return produto;
         }
 
         private NFModelo62_lib.ItemNF.Impostos.ICMS setImpostosICMS(XmlNode det)
