@@ -19,10 +19,10 @@ namespace NFModelo5565_lib.SEFAZ
             if (_nfe.InfoNfe.Pagamentos != null)
             {
                 var finalidadeNFe = _nfe.InfoNfe.Identificacao.Finalidade;
-                // Despite the variable name, the two purposes checked are adjustment and
+                // The two purposes checked are adjustment and
                 // return/devolution; for both, every payment must use tPag 90 and any other code
                 // aborts serialization.
-                bool isComplementarOuAjuste = finalidadeNFe == eFinalidade.Nfe_ajuste || //2.03 - Ajuste
+                bool isAjusteOuDevolucao = finalidadeNFe == eFinalidade.Nfe_ajuste || //2.03 - Ajuste
                                               finalidadeNFe == eFinalidade.Nfe_devolucao_retorno; //4.00 - Devolução
 
                 XmlElement pag = doc.CreateElement("pag");
@@ -34,7 +34,7 @@ namespace NFModelo5565_lib.SEFAZ
                     // based on the sum of all vPag values, not on a single payment.
                     totalPag += p.ValorPagamento;
                     // Ajuste e Devolução não devem informar meio de pagamento
-                    if (isComplementarOuAjuste && p.MeioPagamento != "90")
+                    if (isAjusteOuDevolucao && p.MeioPagamento != "90")
                     {
                         // The exception is raised partway through the loop, after earlier detPag
                         // elements were built but before pag is attached, so no partial pag
