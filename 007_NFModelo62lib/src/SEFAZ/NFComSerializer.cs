@@ -246,8 +246,8 @@ namespace NFModelo62_lib.SEFAZ
             };
 
             XmlDeclaration dec = v.CreateXmlDeclaration("1.0", "utf-8", null);
-            XmlElement protNFCom = v.CreateElement("nfcomProc", "http://www.portalfiscal.inf.br/nfcom");
-            XmlElement protNFComP = v.CreateElement("protNFCom", "http://www.portalfiscal.inf.br/nfcom");
+            XmlElement protNFCom = v.CreateElement("nfcomProc", NamespaceNFCom);
+            XmlElement protNFComP = v.CreateElement("protNFCom", NamespaceNFCom);
 
             XmlElement NFCom = (XmlElement)v.ImportNode(nfcom.DocumentElement, true);
             XmlElement prot = (XmlElement)v.ImportNode(protocolo, true);
