@@ -14,7 +14,7 @@ namespace NFModeloServicoNacional_lib;
 public sealed class NfseProcessingStore : INfseProcessingStore, INfseWorkflowStore
 {
     /// <summary>Janela de processamento: 15 minutos menos 30 segundos.</summary>
-    public static TimeSpan ProcessingWindow => TimeSpan.FromMinutes(15) - TimeSpan.FromSeconds(30);
+    public static TimeSpan ProcessingWindow => TimeSpan.FromMinutes(StaleClaimMinutes) - TimeSpan.FromSeconds(30);
     private const string AvailableClaim = "(n.EmProcessamento=0 OR n.DataProcessamentoInicio IS NULL OR n.DataProcessamentoInicio<DATEADD(MINUTE,-@Stale,SYSUTCDATETIME()))";
     public const int BatchSize = 500;
     public const int StaleClaimMinutes = 15;
