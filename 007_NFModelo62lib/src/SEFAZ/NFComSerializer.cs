@@ -246,8 +246,8 @@ namespace NFModelo62_lib.SEFAZ
             };
 
             XmlDeclaration dec = v.CreateXmlDeclaration("1.0", "utf-8", null);
-            XmlElement protNFCom = v.CreateElement("nfcomProc", NamespaceNFCom);
-            XmlElement protNFComP = v.CreateElement("protNFCom", NamespaceNFCom);
+            XmlElement nfcomProc = v.CreateElement("nfcomProc", NamespaceNFCom);
+            XmlElement protNFCom = v.CreateElement("protNFCom", NamespaceNFCom);
 
             XmlElement NFCom = (XmlElement)v.ImportNode(nfcom.DocumentElement, true);
             XmlElement prot = (XmlElement)v.ImportNode(protocolo, true);
@@ -258,13 +258,13 @@ namespace NFModelo62_lib.SEFAZ
             string versao = NFCom.ChildNodes[0].Attributes.GetNamedItem("versao").InnerText;
 
             v.AppendChild(dec);
-            v.AppendChild(protNFCom);
-            protNFCom.SetAttribute("versao", versao);
-            protNFCom.AppendChild(NFCom);
-            protNFCom.AppendChild(protNFComP);
+            v.AppendChild(nfcomProc);
+            nfcomProc.SetAttribute("versao", versao);
+            nfcomProc.AppendChild(NFCom);
+            nfcomProc.AppendChild(protNFCom);
 
-            protNFComP.AppendChild(prot);
-            protNFComP.SetAttribute("versao", versao);
+            protNFCom.AppendChild(prot);
+            protNFCom.SetAttribute("versao", versao);
 
             return v;
         }
