@@ -182,7 +182,7 @@ namespace NFModelo5565_lib.SEFAZ
             // actually serialized rather than the object model.
             var totais = GetTotaisSomatorios(node);
 
-            var ttotais = _nfe.InfoNfe.Totais;
+            var totaisModelo = _nfe.InfoNfe.Totais;
 
             decimal somaProdutosItens = 0;
             // vProd is summed straight from the det elements already in the document, so
@@ -214,7 +214,7 @@ namespace NFModelo5565_lib.SEFAZ
             if (totais.ICMS != null)
             {
                 // Quando PreservarTotalNFImportacao=true, preservar vNF oficial — não recalcular derivado.
-                totais.ICMS.Total_NF = _nfe.InfoNfe.PreservarTotalNFImportacao ? ttotais.ICMS.Total_NF : (somaProdutosItens +
+                totais.ICMS.Total_NF = _nfe.InfoNfe.PreservarTotalNFImportacao ? totaisModelo.ICMS.Total_NF : (somaProdutosItens +
                                            totais.ICMS.IPI +
                                            totais.ICMS.Valor_ST +
                                            totais.ICMS.Valor_FCP_ST +
@@ -233,13 +233,13 @@ namespace NFModelo5565_lib.SEFAZ
                 getICMSTotal(doc, total, totais.ICMS);
             }
             // The ISSQN total group is written only when the service amount is positive.
-            if (ttotais.ISSQN != null && ttotais.ISSQN.Servico > 0)
+            if (totaisModelo.ISSQN != null && totaisModelo.ISSQN.Servico > 0)
             {
-                getISSQNTotal(doc, total, ttotais.ISSQN);
+                getISSQNTotal(doc, total, totaisModelo.ISSQN);
             }
-            if (ttotais.Retencoes != null)
+            if (totaisModelo.Retencoes != null)
             {
-                getRetencoes(doc, total, ttotais.Retencoes);
+                getRetencoes(doc, total, totaisModelo.Retencoes);
             }
             // Resolve o totalizador de IBSCBS a partir do XML.
             // Fallback: valor de ISTot informado nos totais.
@@ -250,11 +250,11 @@ namespace NFModelo5565_lib.SEFAZ
                 if (tRTC.IS > 0) getISTot(doc, total, tRTC.IS);
                 getTotaisIBSCBSTot(doc, total, tRTC);
             }
-            else if (ttotais.ISTot > 0) getISTot(doc, total, ttotais.ISTot);
+            else if (totaisModelo.ISTot > 0) getISTot(doc, total, totaisModelo.ISTot);
             // vNFTot is written only when positive, so a zero value leaves the element absent.
-            if (ttotais.vNFTot > 0)
+            if (totaisModelo.vNFTot > 0)
             {
-                Utils.insertXmlElement(doc, total, "vNFTot", ttotais.vNFTot.dec2str(2, true));
+                Utils.insertXmlElement(doc, total, "vNFTot", totaisModelo.vNFTot.dec2str(2, true));
             }
         }
 
