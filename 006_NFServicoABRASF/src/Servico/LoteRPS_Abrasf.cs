@@ -258,18 +258,18 @@ namespace NFServicoABRASF.Servico
         /// <summary>
         /// Envia um lote xml para prefeitura Campinas
         /// </summary>
-        /// <param name="_xdoc">lote assinado para envio a prefeitura</param>
+        /// <param name="caminhoLote">caminho do lote assinado para envio a prefeitura</param>
         /// <returns>retorna o protocolo gerado pela prefeitura</returns>
-        public XmlDocument EnviarLote(string _xdoc)
+        public XmlDocument EnviarLote(string caminhoLote)
         {
             try
             {
 
-                if (!string.IsNullOrEmpty(_xdoc))
+                if (!string.IsNullOrEmpty(caminhoLote))
                 {
                     XmlDocument _doc = new System.Xml.XmlDocument();
                     // The argument is a file path, the one returned by getDocXML, not XML text.
-                    _doc.Load(_xdoc);
+                    _doc.Load(caminhoLote);
 
                     var res = NFSeCampinasWS.GetWS_Abrasf(tipoAmbiente).enviarLote(_doc);
 
@@ -319,17 +319,17 @@ namespace NFServicoABRASF.Servico
         /// <summary>
         /// Envia um lote xml de cancelamento para prefeitura de Campinas
         /// </summary>
-        /// <param name="_xdoc">lote assinado de cancelamento para envio a prefeitura</param>
+        /// <param name="caminhoLote">caminho do lote assinado de cancelamento para envio a prefeitura</param>
         /// <returns>retorna o protocolo gerado pela prefeitura</returns>
-        public XmlDocument EnviarLoteCancelamento(string _xdoc)
+        public XmlDocument EnviarLoteCancelamento(string caminhoLote)
         {
             try
             {
 
-                if (!string.IsNullOrEmpty(_xdoc))
+                if (!string.IsNullOrEmpty(caminhoLote))
                 {
                     XmlDocument _doc = new System.Xml.XmlDocument();
-                    _doc.Load(_xdoc);
+                    _doc.Load(caminhoLote);
 
                     var res = NFSeCampinasWS.GetWS_Abrasf(tipoAmbiente).cancelarNFSe(_doc);
 
