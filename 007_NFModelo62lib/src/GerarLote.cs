@@ -1031,8 +1031,7 @@ namespace NFModelo62_lib
 
         private XmlDocument VerificaXML(string chave)
         {
-            XmlDocument doc = new XmlDocument();
-            return doc;
+            return new XmlDocument();
         }
         /// <summary>
         /// Reads an event reply and records the result. It returns true when the event is treated

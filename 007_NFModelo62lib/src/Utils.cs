@@ -975,9 +975,7 @@ namespace NFModelo62_lib
         {
             AppDomain appDomain = AppDomain.CurrentDomain;
             // RelativeSearchPath, when set, takes precedence over BaseDirectory.
-            string dir = appDomain.RelativeSearchPath ?? appDomain.BaseDirectory;
-
-            return dir;
+            return appDomain.RelativeSearchPath ?? appDomain.BaseDirectory;
         }
 
         public static string DataPath()

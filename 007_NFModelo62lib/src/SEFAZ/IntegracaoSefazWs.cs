@@ -54,8 +54,7 @@ namespace NFModelo62_lib.SEFAZ
                 timeout = SyriVia.Services.Fiscal.SefazRequestTimeoutPolicy.ResolveTimeoutMilliseconds(),
                 certificate = this.Certificate,
             };
-            string retorno = await ws.NFComRecepcaoEvento(xml).ConfigureAwait(false);
-            return retorno;
+            return await ws.NFComRecepcaoEvento(xml).ConfigureAwait(false);
         }
 
         public async Task<string> Consulta(string cabecalho, string xml)
@@ -71,8 +70,7 @@ namespace NFModelo62_lib.SEFAZ
                     timeout = SyriVia.Services.Fiscal.SefazRequestTimeoutPolicy.ResolveTimeoutMilliseconds(),
                     certificate = this.Certificate,
                 };
-                string retorno = await ws.NFComConsulta(xml).ConfigureAwait(false);
-                return retorno;
+                return await ws.NFComConsulta(xml).ConfigureAwait(false);
             }
             catch
             {
@@ -92,8 +90,7 @@ namespace NFModelo62_lib.SEFAZ
                 certificate = this.Certificate,
             };
             
-            string retorno = await ws.NFComRecepcaoLote(xml).ConfigureAwait(false);
-            return retorno;
+            return await ws.NFComRecepcaoLote(xml).ConfigureAwait(false);
         }
 
         public async Task<string> StatusServico()
@@ -109,8 +106,7 @@ namespace NFModelo62_lib.SEFAZ
             };
             // The status request sends only the numeric environment. The cabecalho parameters of
             // the other methods are not used.
-            string retorno = await ws.NFComStatusServico((int)_ambiente).ConfigureAwait(false);
-            return retorno;
+            return await ws.NFComStatusServico((int)_ambiente).ConfigureAwait(false);
         }
 
         #region Métodos Privados
