@@ -204,7 +204,7 @@ namespace NFModelo62_lib
             // qualifying item. getInfoNFCom recomputes the flag afterward.
             nf.TemPartilhaICMS = TemPartilhaICMS(nf, classe.UF, classe.IE_UF_Destino);
 
-            NF.Emitente obj = new NF.Emitente
+            NF.Emitente emitente = new NF.Emitente
             {
                 Cnpj = classe.CNPJCPF.ToString(),
                 Fantasia = classe.NomeFantasia,
@@ -228,7 +228,7 @@ namespace NFModelo62_lib
                 CRT = classe.CRT
             };
 
-            return obj;
+            return emitente;
         }
 
         private NF.Destinatario getDestinatario(SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Destinatario classe)
