@@ -239,12 +239,12 @@ namespace NFModelo5565_lib.SEFAZ
 							
 							// This is null if the note was never cached by the constructor or
 							// getXmlDoc.
-							var auxNfe = (XmlDocument)this.NFe[nota.InfoNfe.Identificacao.Chave];
+							var nfeAssinada = (XmlDocument)this.NFe[nota.InfoNfe.Identificacao.Chave];
 							// This guard keeps repeated processing of the same response from
 							// adding a duplicate key, which would throw.
 							if (!this._nfeDistribuicao.Contains(nota.InfoNfe.Identificacao.Chave))
 							{
-								_nfeDistribuicao.Add(nota.InfoNfe.Identificacao.Chave, NFeSerializer.GetNFeDistribuicao(auxNfe, nota.InfoNfe.Protocolo.InfProt));
+								_nfeDistribuicao.Add(nota.InfoNfe.Identificacao.Chave, NFeSerializer.GetNFeDistribuicao(nfeAssinada, nota.InfoNfe.Protocolo.InfProt));
 							}
 						}
 					}
@@ -303,12 +303,12 @@ namespace NFModelo5565_lib.SEFAZ
 					{
 						nota.InfoNfe.SetProtocolo(xmlRetorno);
 						
-						var auxNfe = (XmlDocument)this.NFe[nota.InfoNfe.Identificacao.Chave];
+						var nfeAssinada = (XmlDocument)this.NFe[nota.InfoNfe.Identificacao.Chave];
 						// Only notes whose protocol and infProt were filled get a distribution
 						// entry. A rejected note is left out.
 						if (nota.InfoNfe.Protocolo != null && nota.InfoNfe.Protocolo.InfProt != null && !this._nfeDistribuicao.Contains(nota.InfoNfe.Identificacao.Chave))
 						{
-							this._nfeDistribuicao.Add(nota.InfoNfe.Identificacao.Chave, NFeSerializer.GetNFeDistribuicao(auxNfe, nota.InfoNfe.Protocolo.InfProt));
+							this._nfeDistribuicao.Add(nota.InfoNfe.Identificacao.Chave, NFeSerializer.GetNFeDistribuicao(nfeAssinada, nota.InfoNfe.Protocolo.InfProt));
 						}
 					}
 				}
@@ -449,23 +449,23 @@ namespace NFModelo5565_lib.SEFAZ
             }
 
             NFeSerializer s;
-            foreach (NFe what in _notas_fiscais)
-                if (!_nfe.ContainsKey(what.InfoNfe.Identificacao.Chave))
+            foreach (NFe nota in _notas_fiscais)
+                if (!_nfe.ContainsKey(nota.InfoNfe.Identificacao.Chave))
                 {
-	                s = new NFeSerializer(what, this._certificate, this.EnviaRgDestinatario, this.Versao);
+	                s = new NFeSerializer(nota, this._certificate, this.EnviaRgDestinatario, this.Versao);
 
 	                // ImportNode makes a deep copy into the batch document. The cached document
 	                // stays separate.
 	                XmlElement nfe = (XmlElement)doc.ImportNode(s.Document.DocumentElement, true);
-	                _nfe.Add(what.InfoNfe.Identificacao.Chave, s.Document);
+	                _nfe.Add(nota.InfoNfe.Identificacao.Chave, s.Document);
 
 	                ntag.AppendChild(nfe);
                 }
                 else
                 {
-	                var nfeAux = (XmlDocument)this._nfe[what.InfoNfe.Identificacao.Chave];
+	                var nfeAssinada = (XmlDocument)this._nfe[nota.InfoNfe.Identificacao.Chave];
 	                
-                    XmlElement nfe = (XmlElement)doc.ImportNode(nfeAux.DocumentElement, true);
+                    XmlElement nfe = (XmlElement)doc.ImportNode(nfeAssinada.DocumentElement, true);
 
                     ntag.AppendChild(nfe);
                 }
