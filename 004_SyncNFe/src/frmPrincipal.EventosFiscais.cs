@@ -621,7 +621,7 @@ namespace SyncNFe
                 System.Threading.Thread.Sleep(3000);
                 lote.ConsultarLote(lote.Ambiente, lote.UF).GetAwaiter().GetResult();
             }
-            else if (lote.StatusLote == NFModelo5565_lib.SEFAZ.eStatusLote.LOTE_PROCESSADO || (int)lote.StatusLote == 402)
+            else if (lote.StatusLote == NFModelo5565_lib.SEFAZ.eStatusLote.LOTE_PROCESSADO || lote.StatusLote == NFModelo5565_lib.SEFAZ.eStatusLote.ProcessadoComErro)
             {
                 lote.ProcessaProtocolo(e.Document.InnerXml, lote.UF);
             }
