@@ -45,7 +45,7 @@ namespace NFModelo62_lib
         /// </summary>
         private UsuarioBO CriarUsuarioBO(NFComCache cache)
         {
-            return new UsuarioBO { EmpresaID = cache.EmpresaID, UserID = cache.CadastroID > 0 ? cache.CadastroID : (int)SyriVia.Utils.SyncUserIDSistema };
+            return new UsuarioBO { EmpresaID = cache.EmpresaID, UserID = cache.CadastroID > 0 ? cache.CadastroID : SyriVia.Utils.SyncUserIDSistema };
         }
 
         public string RaizXmlEventos { get; set; }
@@ -1031,8 +1031,7 @@ namespace NFModelo62_lib
 
         private XmlDocument VerificaXML(string chave)
         {
-            XmlDocument doc = new XmlDocument();
-            return doc;
+            return new XmlDocument();
         }
         /// <summary>
         /// Reads an event reply and records the result. It returns true when the event is treated

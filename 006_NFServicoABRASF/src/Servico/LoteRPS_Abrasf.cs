@@ -258,18 +258,18 @@ namespace NFServicoABRASF.Servico
         /// <summary>
         /// Envia um lote xml para prefeitura Campinas
         /// </summary>
-        /// <param name="_xdoc">lote assinado para envio a prefeitura</param>
+        /// <param name="caminhoLote">caminho do lote assinado para envio a prefeitura</param>
         /// <returns>retorna o protocolo gerado pela prefeitura</returns>
-        public XmlDocument EnviarLote(string _xdoc)
+        public XmlDocument EnviarLote(string caminhoLote)
         {
             try
             {
 
-                if (!string.IsNullOrEmpty(_xdoc))
+                if (!string.IsNullOrEmpty(caminhoLote))
                 {
                     XmlDocument _doc = new System.Xml.XmlDocument();
                     // The argument is a file path, the one returned by getDocXML, not XML text.
-                    _doc.Load(_xdoc);
+                    _doc.Load(caminhoLote);
 
                     var res = NFSeCampinasWS.GetWS_Abrasf(tipoAmbiente).enviarLote(_doc);
 
@@ -319,17 +319,17 @@ namespace NFServicoABRASF.Servico
         /// <summary>
         /// Envia um lote xml de cancelamento para prefeitura de Campinas
         /// </summary>
-        /// <param name="_xdoc">lote assinado de cancelamento para envio a prefeitura</param>
+        /// <param name="caminhoLote">caminho do lote assinado de cancelamento para envio a prefeitura</param>
         /// <returns>retorna o protocolo gerado pela prefeitura</returns>
-        public XmlDocument EnviarLoteCancelamento(string _xdoc)
+        public XmlDocument EnviarLoteCancelamento(string caminhoLote)
         {
             try
             {
 
-                if (!string.IsNullOrEmpty(_xdoc))
+                if (!string.IsNullOrEmpty(caminhoLote))
                 {
                     XmlDocument _doc = new System.Xml.XmlDocument();
-                    _doc.Load(_xdoc);
+                    _doc.Load(caminhoLote);
 
                     var res = NFSeCampinasWS.GetWS_Abrasf(tipoAmbiente).cancelarNFSe(_doc);
 
@@ -848,7 +848,7 @@ namespace NFServicoABRASF.Servico
             // localiza o certificado a ser usado na assinatura do xml
             ConfiguracoesCertificado_BO configuracaoCertificado_BO = new ConfiguracoesCertificado_BO(new UsuarioBO
                                                                                                     {
-                                                                                                        UserID = (int)SyriVia.Utils.SyncUserIDSistema
+                                                                                                        UserID = SyriVia.Utils.SyncUserIDSistema
                                                                                                         ,
                                                                                                         EmpresaID = EmpresaID
                                                                                                     });
@@ -912,7 +912,7 @@ namespace NFServicoABRASF.Servico
                 if (readOnly)
                     throw new InvalidOperationException("Certificado do prestador não configurado para consulta ABRASF.");
                 //atualiza remessa RPS como parada
-                NFSeCampinas_RPSRemessa_BO rpsRemessa_BO = new NFSeCampinas_RPSRemessa_BO(new UsuarioBO { EmpresaID = EmpresaID, UserID = (int)SyriVia.Utils.SyncUserIDSistema });
+                NFSeCampinas_RPSRemessa_BO rpsRemessa_BO = new NFSeCampinas_RPSRemessa_BO(new UsuarioBO { EmpresaID = EmpresaID, UserID = SyriVia.Utils.SyncUserIDSistema });
                 NFSeCampinas_RPSRemessa? rpsRemessa = rpsRemessa_BO.SelectByID(_NFSeCampinas_RPSRemessaID);
 
                 if (rpsRemessa != null)

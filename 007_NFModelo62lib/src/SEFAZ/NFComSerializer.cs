@@ -246,8 +246,8 @@ namespace NFModelo62_lib.SEFAZ
             };
 
             XmlDeclaration dec = v.CreateXmlDeclaration("1.0", "utf-8", null);
-            XmlElement protNFCom = v.CreateElement("nfcomProc", "http://www.portalfiscal.inf.br/nfcom");
-            XmlElement protNFComP = v.CreateElement("protNFCom", "http://www.portalfiscal.inf.br/nfcom");
+            XmlElement nfcomProc = v.CreateElement("nfcomProc", NamespaceNFCom);
+            XmlElement protNFCom = v.CreateElement("protNFCom", NamespaceNFCom);
 
             XmlElement NFCom = (XmlElement)v.ImportNode(nfcom.DocumentElement, true);
             XmlElement prot = (XmlElement)v.ImportNode(protocolo, true);
@@ -258,13 +258,13 @@ namespace NFModelo62_lib.SEFAZ
             string versao = NFCom.ChildNodes[0].Attributes.GetNamedItem("versao").InnerText;
 
             v.AppendChild(dec);
-            v.AppendChild(protNFCom);
-            protNFCom.SetAttribute("versao", versao);
-            protNFCom.AppendChild(NFCom);
-            protNFCom.AppendChild(protNFComP);
+            v.AppendChild(nfcomProc);
+            nfcomProc.SetAttribute("versao", versao);
+            nfcomProc.AppendChild(NFCom);
+            nfcomProc.AppendChild(protNFCom);
 
-            protNFComP.AppendChild(prot);
-            protNFComP.SetAttribute("versao", versao);
+            protNFCom.AppendChild(prot);
+            protNFCom.SetAttribute("versao", versao);
 
             return v;
         }
@@ -2192,7 +2192,7 @@ namespace NFModelo62_lib.SEFAZ
             decimal vProd = 0;
             Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:vProd", out vProd);
 
-            NFModelo62_lib.ItemNF.Produto tempVar = new NFModelo62_lib.ItemNF.Produto
+            NFModelo62_lib.ItemNF.Produto produto = new NFModelo62_lib.ItemNF.Produto
             {
                 Codigo = Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:cProd"),
                 Descricao = Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:xProd"),
@@ -2210,16 +2210,16 @@ namespace NFModelo62_lib.SEFAZ
             decimal valor_outro = 0;
             Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:vOutro", out valor_outro);
 
-            tempVar.Desconto = desconto;
-            tempVar.Valor_Outro = valor_outro;
-            tempVar.Valor_Total_Produto = vProd;
-            tempVar.Data_Expiracao = det.SelectSingleNode("./nfcom:prod/nfcom:dExpiracao", this._nsmgr) != null ? (DateTime?)DateTime.Parse(Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:dExpiracao")) : null;
-            tempVar.Indicador_Devolucao = det.SelectSingleNode("./nfcom:prod/nfcom:indDevolucao", this._nsmgr) != null ? (int?)int.Parse(Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:indDevolucao")) : null;
-            tempVar.ICMS = setImpostosICMS(det);
-            tempVar.PIS = setImpostosPIS(det);
-            tempVar.COFINS = setImpostosCOFINS(det);
+            produto.Desconto = desconto;
+            produto.Valor_Outro = valor_outro;
+            produto.Valor_Total_Produto = vProd;
+            produto.Data_Expiracao = det.SelectSingleNode("./nfcom:prod/nfcom:dExpiracao", this._nsmgr) != null ? (DateTime?)DateTime.Parse(Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:dExpiracao")) : null;
+            produto.Indicador_Devolucao = det.SelectSingleNode("./nfcom:prod/nfcom:indDevolucao", this._nsmgr) != null ? (int?)int.Parse(Utils.getElementText(det, this._nsmgr, "./nfcom:prod/nfcom:indDevolucao")) : null;
+            produto.ICMS = setImpostosICMS(det);
+            produto.PIS = setImpostosPIS(det);
+            produto.COFINS = setImpostosCOFINS(det);
 
-            return tempVar;
+            return produto;
         }
 
         private NFModelo62_lib.ItemNF.Impostos.ICMS setImpostosICMS(XmlNode det)

@@ -86,7 +86,7 @@ namespace SyriVia.Services.Billet
 
             var boleto = new Boletos();
 
-            var ownBilling = Convert.ToInt32(usuario.EmpresaID) == (int)Utils.SyncEmpresaID;
+            var ownBilling = Convert.ToInt32(usuario.EmpresaID) == Utils.SyncEmpresaID;
             if (!ownBilling)
             {
                 var chargeAdjustment = BuildChargeAdjustment(request, contexto);
@@ -142,7 +142,7 @@ namespace SyriVia.Services.Billet
                                         // Any of these states aborts with an exception. The outer
                                         // catch turns that into a "Preparação fiscal e reserva
                                         // local" failure that has no local record.
-                                        if (contexto.ContaReceber.Quitado || contexto.ContaReceber.Cancelado == true || contexto.ContaReceber.Status != 0)
+                                        if (contexto.ContaReceber.Quitado || contexto.ContaReceber.Cancelado == true || contexto.ContaReceber.Status != (int)ContasReceber.StatusConta.AReceber)
                                         {
                                             throw new InvalidOperationException("A cobrança não está disponível para emissão de boleto.");
                                         }
@@ -1326,7 +1326,7 @@ namespace SyriVia.Services.Billet
         {
             var valor = conta.Valor;
 
-            if (empresaAtual.EmpresaID == (int)Utils.SyncEmpresaID)
+            if (empresaAtual.EmpresaID == Utils.SyncEmpresaID)
                 return valor;
 
             // The ISS discount applies only to people whose origin company is the current company,
@@ -1342,7 +1342,7 @@ namespace SyriVia.Services.Billet
 
         private static int ResolverTipoRegistroOnline(int gatewayTipo)
         {
-            return gatewayTipo == 3 ? 11 : 0;
+            return gatewayTipo == (int)GatewayTipo.TorveDor ? 11 : 0;
         }
 
         private static bool TemRegistroOnlineContaBancaria(ContasBancarias contaBancaria)

@@ -31,8 +31,8 @@ public class AsaasRecurringBillingService
     {
         _usuario = usuario ?? new UsuarioBO
         {
-            EmpresaID = (int)Utils.SyncEmpresaID,
-            UserID = (int)Utils.SyncUserIDSistema,
+            EmpresaID = Utils.SyncEmpresaID,
+            UserID = Utils.SyncUserIDSistema,
             UserNome = "Console Financeiro Asaas",
             Login = "financeiro.asaas@empresa.example",
             IP = "127.0.0.1",
@@ -110,11 +110,11 @@ public class AsaasRecurringBillingService
                 // When the response is not already a JObject it is round-tripped through JSON so
                 // the normalizer always receives a JObject.
                 var payload = response as JObject ?? JObject.Parse(JsonConvert.SerializeObject(response));
-                var normalizedStatus = PaymentStatusNormalizer.Normalize(2, PagamentoTipo.CREDIT_CARD, payload);
+                var normalizedStatus = PaymentStatusNormalizer.Normalize((int)GatewayTipo.Asaas, PagamentoTipo.CREDIT_CARD, payload);
 
                 var settlementResult = await _paymentSettlementService.ApplyAsync(new PaymentSettlementRequest
                 {
-                    GatewayTipo = 2,
+                    GatewayTipo = (int)GatewayTipo.Asaas,
                     PaymentType = PagamentoTipo.CREDIT_CARD,
                     Source = PaymentProcessingSource.RecurringBilling,
                     Gateway = gateway,

@@ -285,8 +285,8 @@ END CATCH;";
 
                 string log = getLogDelete(old.Chave);
 
-                string c = string.Format(@"DELETE FROM NFModelo5565_Envio WHERE @GUID = GUID");
-                _cn.ComandoSQL.CommandText = c;
+                string sql = string.Format(@"DELETE FROM NFModelo5565_Envio WHERE @GUID = GUID");
+                _cn.ComandoSQL.CommandText = sql;
 
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
 
@@ -339,7 +339,7 @@ END CATCH;";
                 // The INSERT is wrapped by Utils.Get_InsertSQL_DBCCCHECKIDENT for the ID identity
                 // column. Its OUTPUT clause returns the new ID and GUID, which is why the command
                 // runs through ExecutaSelect and not ExecutaComando.
-                string c = Utils.Get_InsertSQL_DBCCCHECKIDENT(
+                string sql = Utils.Get_InsertSQL_DBCCCHECKIDENT(
 @"NFModelo5565_Envio", "ID",
 string.Format(@"
 						INSERT INTO NFModelo5565_Envio 
@@ -353,7 +353,7 @@ string.Format(@"
                         @ProtocoloAprovacao, @CadastroID)")
 );
 
-                _cn.ComandoSQL.CommandText = c;
+                _cn.ComandoSQL.CommandText = sql;
 
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", classe.NotaFiscalID));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Chave", classe.Chave));
@@ -553,7 +553,7 @@ END CATCH";
 
                 string log = getLogUpdate(old, classe);
 
-                string c = string.Format(@"
+                string sql = string.Format(@"
 						UPDATE NFModelo5565_Envio SET 
 						Chave = @Chave, 
 						NumeroLote = @NumeroLote, 
@@ -575,7 +575,7 @@ END CATCH";
 						ProtocoloAprovacao = @ProtocoloAprovacao, 
 						ProtocoloCancelamento = @ProtocoloCancelamento
 						WHERE GUID = @GUID");
-                _cn.ComandoSQL.CommandText = c;
+                _cn.ComandoSQL.CommandText = sql;
 
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", classe.GUID));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Chave", classe.Chave));
@@ -650,14 +650,14 @@ END CATCH";
                 string log = getLogUpdate(old, classe);
 
                 // A missing UserID falls back to the system user for the error row and the log.
-                int usuarioID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                int usuarioID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                 // Example: status 135 with reason "x" gives "Cancelamento: 135 - x"; with a blank
                 // reason it gives "Cancelamento: 135".
                 string motivoErro = string.IsNullOrWhiteSpace(classe.CancelamentoMotivo)
                     ? $"Cancelamento: {classe.CancelamentoStatus}"
                     : $"Cancelamento: {classe.CancelamentoStatus} - {classe.CancelamentoMotivo}";
 
-                string c = string.Format(@"
+                string sql = string.Format(@"
                         SET XACT_ABORT ON;
 
                         BEGIN TRY
@@ -728,7 +728,7 @@ END CATCH";
                         END CATCH
 						");
                 _cn.ComandoSQL.Parameters.Clear();
-                _cn.ComandoSQL.CommandText = c;
+                _cn.ComandoSQL.CommandText = sql;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", classe.GUID));
                 // NotaFiscalID is taken from the stored row, not from classe, so the note that is
                 // updated is always the one linked to this GUID.
@@ -753,7 +753,7 @@ END CATCH";
                         var logsBanco = new Logs();
                         var Logs = new Classes.AcessoDados.Logs();
                         Logs.EmpresaID = _userBO.EmpresaID.Value;
-                        Logs.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                        Logs.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                         Logs.IDTabela = old.ID;
                         Logs.Tabela = "NFModelo5565_Envio";
                         Logs.Tela = "NFModelo5565_Envio";
@@ -907,7 +907,7 @@ END CATCH";
                     var logsBanco = new Logs();
                     var logs = new Classes.AcessoDados.Logs();
                     logs.EmpresaID = _userBO.EmpresaID.Value;
-                    logs.CadastroID = _userBO.UserID ?? (int)Utils.SyncUserIDSistema;
+                    logs.CadastroID = _userBO.UserID ?? Utils.SyncUserIDSistema;
                     logs.IDTabela = old.ID;
                     logs.Tabela = "NFModelo5565_Envio";
                     logs.Tela = "NFModelo5565_Envio";
@@ -973,19 +973,19 @@ END CATCH";
                     var order = datatable.order[0];
                     var column = datatable.columns[order.column];
 
-                    var o = column.data;
+                    var orderColumn = column.data;
 
                     // GUID is sorted by ID. Any column name that is not a plain identifier also
                     // falls back to ID, and any direction other than "asc" sorts descending.
                     if (column.data == "GUID")
-                        o = "ID";
+                        orderColumn = "ID";
 
-                    if (string.IsNullOrEmpty(o) || !Regex.IsMatch(o, @"^[A-Za-z_][A-Za-z0-9_]*$"))
-                        o = "ID";
+                    if (string.IsNullOrEmpty(orderColumn) || !Regex.IsMatch(orderColumn, @"^[A-Za-z_][A-Za-z0-9_]*$"))
+                        orderColumn = "ID";
 
                     var dir = string.Equals(order.dir, "asc", StringComparison.OrdinalIgnoreCase) ? "ASC" : "DESC";
 
-                    sql.AppendLine($"ORDER BY {o} {dir} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                    sql.AppendLine($"ORDER BY {orderColumn} {dir} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
                 }
                 else
                     sql.AppendLine($"ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");

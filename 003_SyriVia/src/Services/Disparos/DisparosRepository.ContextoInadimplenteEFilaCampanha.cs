@@ -74,7 +74,7 @@ public sealed partial class DisparosRepository
         var dueDateService = _dueDateUpdater(new UsuarioBO
         {
             EmpresaID = 1,
-            UserID = usuarioId > 0 ? usuarioId : (int)Utils.SyncUserIDSistema
+            UserID = usuarioId > 0 ? usuarioId : Utils.SyncUserIDSistema
         });
         var preparedBoletos = new Dictionary<long, BilletDueDatePreparation>();
         var linhaPorBoleto = new Dictionary<long, string>();
@@ -111,7 +111,7 @@ public sealed partial class DisparosRepository
                     // than zero also counts.
                     if (currentReceivable.Quitado
                         || currentReceivable.Cancelado == true
-                        || currentReceivable.Status != 0
+                        || currentReceivable.Status != (int)SyriVia.Classes.AcessoDados.Financeiro.ContasReceber.StatusConta.AReceber
                         || currentReceivable.DataQuitado.HasValue
                         || currentReceivable.DataCancelado.HasValue)
                     {

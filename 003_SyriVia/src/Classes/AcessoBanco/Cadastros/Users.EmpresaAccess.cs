@@ -70,8 +70,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             DataTable dt = _cn.ExecutaSelect(ref Err);
             if (Err.Success && dt != null && dt.Rows.Count > 0)
             {
-                Classes.AcessoDados.Cadastros.Users user = BuildUserFromRow(dt.Rows[0]);
-                return user;
+                return BuildUserFromRow(dt.Rows[0]);
             }
 
             return null;
@@ -198,7 +197,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                 Logs bd = new Logs(null);
                 AcessoDados.Logs log = new AcessoDados.Logs();
                 log.EmpresaID = (empresaId.HasValue && empresaId.Value > 0) ? empresaId.Value : Utils.SyncEmpresaID;
-                log.CadastroID = userId ?? (int)Utils.SyncUserIDSistema;
+                log.CadastroID = userId ?? Utils.SyncUserIDSistema;
                 log.IDTabela = userId ?? 0;
                 log.Tabela = "Auth";
                 log.Tela = "Auth/Login";
@@ -231,8 +230,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             DataTable dt = _cn.ExecutaSelect(ref Err);
             if (Err.Success && dt != null && dt.Rows.Count > 0)
             {
-                Classes.AcessoDados.Cadastros.Users user = BuildUserFromRow(dt.Rows[0]);
-                return user;
+                return BuildUserFromRow(dt.Rows[0]);
             }
 
             return null;
