@@ -633,7 +633,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             string log = getLogUpdatePass(u.Login);
             // The WHERE clause requires Recovery = 1 and the SET clause clears it. A recovery GUID
             // therefore changes the password once; a second call with the same GUID affects 0 rows
-            // and writes no log.
+            // and writes no log. The GUID is valid for 24 hours from RecoveryData on the database
+            // clock that UpdateRecuperar stamped it with; a later call also affects 0 rows.
             string Comando = @"
             UPDATE Users SET 
             Senha = @Senha, 
@@ -643,6 +644,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             ConfirmadoGUID = NULL,
             ConfirmadoDataValidade = NULL
             WHERE RecoveryGUID = @RecoveryGUID AND Recovery = 1
+            AND RecoveryData > DATEADD(HOUR, -24, GETDATE())
             AND UserID NOT IN (@ID1, @ID2, @ID3)";
             _cn.ComandoSQL.CommandText = Comando;
             _cn.ComandoSQL.Parameters.AddWithValue("@Senha", Senha);
