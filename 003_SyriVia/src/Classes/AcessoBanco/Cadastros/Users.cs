@@ -470,12 +470,14 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
             string log = getLogUpdateGUID(myOld.Login);
             // Confirming also activates the account. Reserved ids are left out by the WHERE
-            // clause, so for them 0 rows change and no log is written.
+            // clause, so for them 0 rows change and no log is written. The same holds for a GUID
+            // past the ConfirmadoDataValidade that UpdateConfirmar set.
             string Comando = string.Format(@"
                	UPDATE Users SET 
                         Confirmado = 1,
                         Ativo = 1
 						WHERE ConfirmadoGUID = @ConfirmadoGUID
+                        AND ConfirmadoDataValidade > GETDATE()
                         AND UserID NOT IN (-2147483648, -2147483647, -2147483646)
             ");
             _cn.ComandoSQL.CommandText = Comando;
