@@ -67,16 +67,16 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                                 LEFT JOIN Paises pa WITH (NOLOCK) ON pa.PaisID = e.PaisID
 							    LEFT JOIN Municipios m WITH (NOLOCK) ON m.MunicipioID = e.MunicipioID
                                 WHERE 
-                                (@RazaoSocial IS NULL OR e.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR e.NomeFantasia LIKE '%' + @RazaoSocial + '%' )
+                                (@RazaoSocial IS NULL OR @RazaoSocial = '' OR e.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR e.NomeFantasia LIKE '%' + @RazaoSocial + '%' )
                                 {(dataInicial.HasValue ? "AND CAST(e.CadastroData AS DATE) >= '" + dataInicial.Value.ToString("yyyy-MM-dd") + "'" : "")}
                                 {(dataFinal.HasValue ? "AND CAST(e.CadastroData AS DATE) <= '" + dataFinal.Value.ToString("yyyy-MM-dd") + "'" : "")}
                                 {statusFilterValues}
                                 {financialStatusFilter}
                                 {empresaScopeClause}
-                                AND (@CNPJ IS NULL OR dbo.fn_NormalizaDocumentoAlfanumerico(e.CNPJ) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJ) + '%')
-                                AND (@EmailContato IS NULL OR e.EmailContato LIKE '%' + @EmailContato + '%')
-                                AND (@Estado IS NULL OR e.UF LIKE '%' + @Estado + '%')
-								AND (@Cidade IS NULL OR m.Codigo LIKE '%' + @Cidade + '%')
+                                AND (@CNPJ IS NULL OR @CNPJ = '' OR dbo.fn_NormalizaDocumentoAlfanumerico(e.CNPJ) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJ) + '%')
+                                AND (@EmailContato IS NULL OR @EmailContato = '' OR e.EmailContato LIKE '%' + @EmailContato + '%')
+                                AND (@Estado IS NULL OR @Estado = '' OR e.UF LIKE '%' + @Estado + '%')
+								AND (@Cidade IS NULL OR @Cidade = '' OR m.Codigo LIKE '%' + @Cidade + '%')
                                 AND (@Search = '' 
                                     OR e.RazaoSocial LIKE '%' + @Search + '%' 
                                     OR e.NomeFantasia LIKE '%' + @Search + '%' 
@@ -129,8 +129,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
 
             _cn.ComandoSQL.CommandText = sbList.ToString();
-            // A null or empty input is sent as "", never as DB NULL. For the LIKE filters, ""
-            // produces the pattern '%%', which matches every non-null column value.
+            // A null or empty input is sent as "", never as DB NULL. An empty value skips that
+            // filter, so rows with a NULL column still match.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.Search != null ? (string.IsNullOrEmpty(datatable.Search) ? "" : datatable.Search.Trim() ?? "") : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@RazaoSocial", datatable.RazaoSocial != null ? datatable.RazaoSocial.Trim() ?? "" : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@CNPJ", datatable.CNPJ != null ? datatable.CNPJ.Trim() ?? "" : "");
