@@ -303,9 +303,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 								{(dataIni.HasValue ? $"AND CAST(t.DataCadastro AS DATE) >= '{dataIni.Value:yyyy-MM-dd}'" : "")}
                                 {(dataFim.HasValue ? $"AND CAST(t.DataCadastro AS DATE) <= '{dataFim.Value:yyyy-MM-dd}'" : "")}
                                 {statusFilter}
-                                AND (@RazaoSocial IS NULL OR e.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR e.NomeFantasia LIKE '%' + @RazaoSocial + '%')
-                                AND (@CNPJ IS NULL OR dbo.fn_NormalizaDocumentoAlfanumerico(e.CNPJ) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJ) + '%')
-                                AND (@EmailContato IS NULL OR e.EmailContato LIKE '%' + @EmailContato + '%')
+                                AND (@RazaoSocial IS NULL OR @RazaoSocial = '' OR e.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR e.NomeFantasia LIKE '%' + @RazaoSocial + '%')
+                                AND (@CNPJ IS NULL OR @CNPJ = '' OR dbo.fn_NormalizaDocumentoAlfanumerico(e.CNPJ) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJ) + '%')
+                                AND (@EmailContato IS NULL OR @EmailContato = '' OR e.EmailContato LIKE '%' + @EmailContato + '%')
 								AND (@Search = '' 
                                     OR e.RazaoSocial LIKE '%' + @Search + '%' 
                                     OR e.NomeFantasia LIKE '%' + @Search + '%' 
@@ -384,10 +384,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             // An empty @Search switches off the free-text filter through the @Search = '' test.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search is not null && !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() ?? "" : "");
-            // These filters get '' and never NULL, so the IS NULL branch never applies. LIKE '%%'
-            // still matches every non-NULL value, so an empty filter drops only rows whose column
-            // is NULL. Each column must be present in the request, because Find returns null for a
-            // missing one.
+            // These filters get '' and never NULL. An empty value skips that filter, so rows with
+            // a NULL column still match. Each column must be present in the request, because Find
+            // returns null for a missing one.
             _cn.ComandoSQL.Parameters.AddWithValue("@RazaoSocial", datatable.columns.Find(x => x.data == "RazaoSocial").search.value is null ? "" : datatable.columns.Find(x => x.data == "RazaoSocial").search.value.Trim() ?? "");
             _cn.ComandoSQL.Parameters.AddWithValue("@CNPJ", datatable.columns.Find(x => x.data == "CNPJ").search.value is null ? "" : datatable.columns.Find(x => x.data == "CNPJ").search.value.Trim() ?? "");
             _cn.ComandoSQL.Parameters.AddWithValue("@EmailContato", datatable.columns.Find(x => x.data == "EmailContato").search.value is null ? "" : datatable.columns.Find(x => x.data == "EmailContato").search.value.Trim() ?? "");
@@ -464,9 +463,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
                                 {StatusFilter}
                                 {(dataIni.HasValue ? $"AND CAST(t.DataCadastro AS DATE) >= '{dataIni.Value:yyyy-MM-dd}'" : "")}
                                 {(dataFim.HasValue ? $"AND CAST(t.DataCadastro AS DATE) <= '{dataFim.Value:yyyy-MM-dd}'" : "")}
-                                AND (@RazaoSocial IS NULL OR e.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR e.NomeFantasia LIKE '%' + @RazaoSocial + '%')
-                                AND (@CNPJ IS NULL OR dbo.fn_NormalizaDocumentoAlfanumerico(e.CNPJ) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJ) + '%')
-                                AND (@Email IS NULL OR e.EmailContato LIKE '%' + @Email + '%') 
+                                AND (@RazaoSocial IS NULL OR @RazaoSocial = '' OR e.RazaoSocial LIKE '%' + @RazaoSocial + '%' OR e.NomeFantasia LIKE '%' + @RazaoSocial + '%')
+                                AND (@CNPJ IS NULL OR @CNPJ = '' OR dbo.fn_NormalizaDocumentoAlfanumerico(e.CNPJ) LIKE '%' + dbo.fn_NormalizaDocumentoAlfanumerico(@CNPJ) + '%')
+                                AND (@Email IS NULL OR @Email = '' OR e.EmailContato LIKE '%' + @Email + '%') 
 								AND (@Search = '' 
                                     OR e.RazaoSocial LIKE '%' + @Search + '%' 
                                     OR e.NomeFantasia LIKE '%' + @Search + '%' 
@@ -515,7 +514,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
 
             _cn.ComandoSQL.CommandText = sql.ToString();
-            // A null filter becomes '', so the IS NULL branches never apply, just as in the grid.
+            // A null filter becomes '', which skips that filter, just as in the grid.
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.Search is not null ? ((string)datatable.Search ?? "").Trim() : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@RazaoSocial", datatable.RazaoSocial is not null ? ((string)datatable.RazaoSocial ?? "").Trim() : "");
             _cn.ComandoSQL.Parameters.AddWithValue("@CNPJ", datatable.CNPJCPF is not null ? ((string)datatable.CNPJCPF ?? "").Trim() : "");
