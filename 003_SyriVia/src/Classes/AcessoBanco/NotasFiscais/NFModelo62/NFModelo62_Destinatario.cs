@@ -167,7 +167,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 var classe = SelectByGUID(GUID);
-                var LogClasse = getLogDelete(classe.Razao);
+                var LogClasse = getLogDelete(classe?.Razao);
 
                 var strSQL = string.Format(@"DELETE FROM NFModelo62_Destinatario WHERE @GUID = GUID");
 
