@@ -317,7 +317,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 // The stored row is read before the UPDATE runs so the log records the values as
                 // they were.
                 var objOld = SelectByID(classe.ID);
-                var LogClasse = getLogUpdate(objOld, classe);
+                var LogClasse = objOld != null ? getLogUpdate(objOld, classe) : "";
 
                 var strSQL = string.Format(@"
 						UPDATE NFModelo62_Destinatario SET 
@@ -417,7 +417,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 NormalizeForPersistence(classe);
                 var objOld = SelectByID(classe.ID);
-                var LogClasse = getLogUpdate(objOld, classe);
+                var LogClasse = objOld != null ? getLogUpdate(objOld, classe) : "";
 
                 var strSQL = string.Format(@"
 						UPDATE NFModelo62_Destinatario SET 
