@@ -660,7 +660,7 @@ public List<AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Envio> SelectDataToDa
     string strSqlFrom = @"       FROM NFModelo62_Envio WITH (NOLOCK) 
                                 WHERE EmpresaID = @EmpresaID 
                                 " + ATIVO + @"
-                                AND (@ IS NULL OR  LIKE '%' + @ + '%' )
+                                AND (@ID IS NULL OR ID LIKE '%' + @ID + '%' )
                                 ";
     if (datatable.recordsTotal == 0)
     {
@@ -696,7 +696,7 @@ public List<AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Envio> SelectDataToDa
     _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
     _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
     _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search == null ? "" : !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "");
-    _cn.ComandoSQL.Parameters.AddWithValue("@", datatable.columns.Find(x => x.data == "")?.search?.value == null ? "" : datatable.columns.Find(x => x.data == "").search.value.Trim());
+    _cn.ComandoSQL.Parameters.AddWithValue("@ID", datatable.columns.Find(x => x.data == "ID")?.search?.value == null ? "" : datatable.columns.Find(x => x.data == "ID").search.value.Trim());
 
     ErrorComando resConsulta = new ErrorComando();
     DataTable retorno = _cn.ExecutaSelect(ref resConsulta);
