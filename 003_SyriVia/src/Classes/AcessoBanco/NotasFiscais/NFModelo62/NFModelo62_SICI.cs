@@ -50,8 +50,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 // The row is read before the DELETE because afterwards there is nothing left to
                 // take the description and SICIID from for the audit entry. A GUID that does not
-                // exist makes _classe null, and the next line throws.
+                // exist makes _classe null and returns an error result here.
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_SICI _classe = SelectByGUID(GUID);
+                if (_classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." };
 
                 string strlogD = getLogDelete(_classe.Descricao);
 
@@ -170,6 +172,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 // The stored version is loaded before the UPDATE so getLogUpdate can compare old
                 // and new values field by field. classe.GUID must have a value.
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_SICI _classe = SelectByGUID(classe.GUID.Value);
+                if (_classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
                 string strlogU = getLogUpdate(_classe, classe);
 
                 // Only these six columns change. EmpresaID, CadastroID, and the cancel and approve
@@ -224,6 +228,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_SICI _classe = SelectByGUID(GUID);
+                if (_classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação UpdateCancelar. Registro não encontrado." };
 
                 string strlogU = getLogUpdateCancelar(_classe.Descricao, !_classe.Cancelado);
 
@@ -270,6 +276,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_SICI _classe = SelectByGUID(GUID);
+                if (_classe == null)
+                    return new ErrorComando() { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação UpdateAprovar. Registro não encontrado." };
 
                 string strlogU = getLogUpdateAprovar(_classe.Descricao, !_classe.Cancelado);
 
