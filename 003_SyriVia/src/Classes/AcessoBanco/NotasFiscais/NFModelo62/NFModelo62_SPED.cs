@@ -37,6 +37,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 string sql;
                 DbCommand cmd;
                 var itemBO = SelectByGUID(GUID);
+                if (itemBO == null)
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Delete. Registro não encontrado." };
                 // The description is read before the DELETE because the row no longer exists
                 // afterwards. itemBO also supplies the SPEDID that the audit entry needs.
                 var log = getLogDelete(itemBO.Descricao);
@@ -184,6 +186,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 // The stored row is loaded before the UPDATE so the log can compare old values
                 // with new ones. classe.GUID must therefore be set.
                 var itemBO = SelectByGUID(classe.GUID.Value);
+                if (itemBO == null)
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação Update. Registro não encontrado." };
                 var log = getLogUpdate(itemBO, classe);
 
                 // EmpresaID, CadastroID and the cancel and approve fields are not in this SET
@@ -254,6 +258,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 string sql;
                 DbCommand cmd;
                 var itemBO = SelectByGUID(GUID);
+                if (itemBO == null)
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação UpdateCancelar. Registro não encontrado." };
                 // The log flag is derived from the state before the change. Cancelado is set to 1
                 // in every case, so cancelling a record that is already cancelled overwrites
                 // CanceladoID and DataCancelado.
@@ -308,6 +314,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 string sql;
                 DbCommand cmd;
                 var itemBO = SelectByGUID(GUID);
+                if (itemBO == null)
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Erro ao processar a ação UpdateAprovar. Registro não encontrado." };
                 // As with cancelling, Aprovada is always forced to 1. A second approval replaces
                 // AprovadaID and the date.
                 var log = getLogUpdateAprovar(itemBO.Descricao, !itemBO.Cancelado);
