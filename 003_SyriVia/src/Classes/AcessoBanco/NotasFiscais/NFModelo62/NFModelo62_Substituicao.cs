@@ -40,7 +40,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 var obj = SelectByGUID(GUID);
 
-                string getLog = getLogDelete(obj.ID.ToString());
+                string getLog = getLogDelete(obj?.ID.ToString());
 
                 var query = $@"DELETE FROM NFModelo62_Substituicao WHERE @GUID = GUID";
 
@@ -160,7 +160,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 var obj = SelectByID(classe.ID);
 
-                var getLog = getLogUpdate(obj, classe);
+                var getLog = obj != null ? getLogUpdate(obj, classe) : string.Empty;
 
                 var query = $@"
 						UPDATE NFModelo62_Substituicao SET 
