@@ -43,7 +43,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 			{
 				NFModelo62_totaisBO classeOLD = SelectByID(ID);
 
-				string strLog = getLogDelete(classeOLD.ID.ToString());
+				string strLog = getLogDelete(classeOLD?.ID.ToString());
 
                 string strComandoSQL =
 				$@"DELETE FROM NFModelo62_Totais WHERE @ID = ID";
@@ -194,7 +194,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 			{
 				NFModelo62_totaisBO classeOLD = SelectByID(classe.ID);
 
-				string strLog = getLogUpdate(classeOLD, classe);
+				string strLog = classeOLD != null ? getLogUpdate(classeOLD, classe) : string.Empty;
 
                 string strComandoSQL =
 					$@"
