@@ -34,7 +34,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 var old = this.SelectByID(Id);
-                var strLogDelete = getLogDelete(old.ID);
+                var strLogDelete = getLogDelete(Id);
                 string comandoSQL = "DELETE FROM NFModelo62_itens_PIS_COFINS WHERE ID = @ID";
                 _cn.ComandoSQL.CommandText = comandoSQL;
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ID", Id));
@@ -147,7 +147,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
                 classe.CST = cstNormalizado;
                 var old = this.SelectByID(classe.ID);
-                var strLogUpdate = getLogUpdate(old, classe);
+                var strLogUpdate = old != null ? getLogUpdate(old, classe) : string.Empty;
 
                 string comandoSQL = @"
 						UPDATE NFModelo62_itens_PIS_COFINS SET 
