@@ -50,7 +50,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 NFModelo62_itens_RetTribDados old = SelectByGUID(GUID);
-                string logString = getLogDelete(old.ID.ToString());
+                string logString = getLogDelete(old?.ID.ToString());
 
                 string sSQL = "DELETE FROM NFModelo62_itens_RetTrib WHERE GUID = @GUID";
 
@@ -152,7 +152,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 NFModelo62_itens_RetTribDados old = SelectByGUID(classe.GUID);
-                string logString = getLogUpdate(old, classe);
+                string logString = old != null ? getLogUpdate(old, classe) : string.Empty;
 
                 string sSQL = @"
                     UPDATE NFModelo62_itens_RetTrib SET 
