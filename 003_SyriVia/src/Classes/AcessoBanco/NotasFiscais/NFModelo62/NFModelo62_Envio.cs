@@ -274,7 +274,7 @@ END CATCH;";
             if (_userBO != null)
             {
 				AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Envio registro = SelectByID(ID);
-				string log = getLogDelete(registro.ID.ToString());
+				string log = getLogDelete(registro?.ID.ToString());
               	string strSql = string.Format(@"DELETE FROM NFModelo62_Envio WHERE @ID = ID");
                 _cn.ComandoSQL.CommandText = strSql;
               	_cn.ComandoSQL.Parameters.Add(new SqlParameter("@ID", ID));
