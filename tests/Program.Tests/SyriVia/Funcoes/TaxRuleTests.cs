@@ -1,5 +1,6 @@
 using System;
 using SyriVia.Classes.Funcoes.NotaFiscal;
+using SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565;
 using SyriVia.Classes.Funcoes.NotaFiscal.NFModelo62;
 using Xunit;
 
@@ -44,6 +45,32 @@ public class TaxRuleTests
         Assert.True(NFModelo62PisCofinsCst.TryResolverImportacao("01", true, " ", out var padrao));
         Assert.Equal("07", padrao);
         Assert.Throws<InvalidOperationException>(() => NFModelo62PisCofinsCst.FormatarCodigoXml(-1));
+    }
+
+    [Theory]
+    [InlineData("frete")]
+    public void NFe_ICMS_on_a_charge_given_twice_taxes_each_amount_once(string encargo)
+    {
+        var icms = new Icms(1, 100) { Tipo_icms = eTipoIcms.INTEGRAL, Aliq_icms_intra = 18 };
+        Action<decimal> calc = encargo switch
+        {
+            "frete" => v => icms.CalcFrete(v, false),
+            "seguro" => v => icms.CalcSeguro(v, false),
+            _ => v => icms.CalcDespesas(v, false)
+        };
+
+        calc(100);
+        calc(100);
+
+        // Two charges of 100 at 18: base 200, tax 36 (not 18 + 36 on the running base).
+        var (baseIcms, valorIcms) = encargo switch
+        {
+            "frete" => (icms.Base_icms_frete, icms.Valor_icms_frete),
+            "seguro" => (icms.Base_icms_seguro, icms.Valor_icms_seguro),
+            _ => (icms.Base_icms_desp, icms.Valor_icms_desp)
+        };
+        Assert.Equal(200m, baseIcms);
+        Assert.Equal(36m, valorIcms);
     }
 
     [Theory]

@@ -713,8 +713,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
 
         /// <summary>
         /// This adds to the freight totals, so calling it again for the same item accumulates. Each
-        /// call taxes the running base, not only the new value, so two calls of 100 at 18 give a
-        /// tax of 18 plus 36. Types other than the ones listed leave the freight fields unchanged.
+        /// call taxes only the value it adds, so two calls of 100 at 18 give a tax of 18 plus 18.
+        /// Types other than the ones listed leave the freight fields unchanged.
         /// </summary>
         public void CalcFrete(decimal valor, bool simples)
         {
@@ -724,19 +724,19 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_frete += valor;
-                        _valor_icms_frete += _base_icms_frete * (_aliq_icms_intra / 100);
+                        _valor_icms_frete += valor * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.REDUCAOBC:
                     if (!simples)
                     {
                         _base_icms_frete += valor - valor * _reducao_icms / 100;
-                        _valor_icms_frete += _base_icms_frete * (_aliq_icms_intra / 100);
+                        _valor_icms_frete += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.ST:
                     _base_icms_frete += valor;
-                    _valor_icms_frete += _base_icms_frete * (_aliq_icms_intra / 100);
+                    _valor_icms_frete += valor * (_aliq_icms_intra / 100);
                     // The additions below add zero, so under Simples the freight tax from the
                     // lines above is kept.
                     if (simples) //retenção ST em cima do frete, caso a empresa seja Simples Nacional não deverá calcular ST
@@ -753,7 +753,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_frete += valor - valor * _reducao_icms / 100;
-                        _valor_icms_frete += _base_icms_frete * (_aliq_icms_intra / 100);
+                        _valor_icms_frete += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 default:
