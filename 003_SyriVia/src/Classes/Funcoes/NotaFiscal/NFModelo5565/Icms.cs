@@ -762,8 +762,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
         }
 
         /// <summary>
-        /// This accumulates in the same way as CalcFrete, with the tax on the running insurance
-        /// base each call.
+        /// This accumulates in the same way as CalcFrete, each call taxing only the insurance value
+        /// it adds.
         /// </summary>
         public void CalcSeguro(decimal valor, bool simples)
         {
@@ -773,19 +773,19 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_seguro += valor;
-                        _valor_icms_seguro += _base_icms_seguro * (_aliq_icms_intra / 100);
+                        _valor_icms_seguro += valor * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.REDUCAOBC:
                     if (!simples)
                     {
                         _base_icms_seguro += valor - valor * _reducao_icms / 100;
-                        _valor_icms_seguro += _base_icms_seguro * (_aliq_icms_intra / 100);
+                        _valor_icms_seguro += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.ST:
                     _base_icms_seguro += valor;
-                    _valor_icms_seguro += _base_icms_seguro * (_aliq_icms_intra / 100);
+                    _valor_icms_seguro += valor * (_aliq_icms_intra / 100);
                     if (simples) //retenção ST em cima do seguro, caso a empresa seja Simples Nacional não deverá calcular ST
                         
                     {
@@ -801,7 +801,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_seguro += valor - valor * _reducao_icms / 100;
-                        _valor_icms_seguro += _base_icms_seguro * (_aliq_icms_intra / 100);
+                        _valor_icms_seguro += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 default:
