@@ -50,6 +50,7 @@ public class TaxRuleTests
     [Theory]
     [InlineData("frete")]
     [InlineData("seguro")]
+    [InlineData("despesas")]
     public void NFe_ICMS_on_a_charge_given_twice_taxes_each_amount_once(string encargo)
     {
         var icms = new Icms(1, 100) { Tipo_icms = eTipoIcms.INTEGRAL, Aliq_icms_intra = 18 };

@@ -810,8 +810,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
         }
 
         /// <summary>
-        /// This accumulates in the same way as CalcFrete, with the tax on the running expense base
-        /// each call.
+        /// This accumulates in the same way as CalcFrete, each call taxing only the expense value
+        /// it adds.
         /// </summary>
         public void CalcDespesas(decimal valor, bool simples)
         {
@@ -821,19 +821,19 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_desp += valor;
-                        _valor_icms_desp += _base_icms_desp * (_aliq_icms_intra / 100);
+                        _valor_icms_desp += valor * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.REDUCAOBC:
                     if (!simples)
                     {
                         _base_icms_desp += valor - valor * _reducao_icms / 100;
-                        _valor_icms_desp += _base_icms_desp * (_aliq_icms_intra / 100);
+                        _valor_icms_desp += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.ST:
                     _base_icms_desp += valor;
-                    _valor_icms_desp += _base_icms_desp * (_aliq_icms_intra / 100);
+                    _valor_icms_desp += valor * (_aliq_icms_intra / 100);
                     if (simples) //retenção ST em cima de despesas, caso a empresa seja Simples Nacional não deverá calcular ST
                         
                     {
@@ -849,7 +849,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_desp += valor - valor * _reducao_icms / 100;
-                        _valor_icms_desp += _base_icms_desp * (_aliq_icms_intra / 100);
+                        _valor_icms_desp += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 default:
