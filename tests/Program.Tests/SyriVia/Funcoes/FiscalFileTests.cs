@@ -67,3 +67,33 @@ public class Modelo2122RecordTests
         Assert.Equal(esperado, arquivo.BLOCO11().Substring(36, 5));
     }
 }
+
+/// <summary>The NFCom (model 62) SPED file's D730 groups, built from an invoice's items and ICMS rows.</summary>
+public class SpedModelo62RecordTests
+{
+    [Theory]
+    [InlineData("A", 18, 18)]
+    [InlineData("A1", 0, 0)]   // A1 declares no rate and no ICMS for an exempt CST
+    public void D730_group_of_an_exempt_CST_by_profile(string perfil, decimal aliquota, decimal valorIcms)
+    {
+        var arquivo = new global::SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62.RegistroArquivo(
+            null, null, new global::SyriVia.Classes.AcessoDados.Cadastros.Empresas { EmpresaID = 1 }, null, "Normal", perfil, "0", "", "");
+        var itens = new List<global::SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens>
+        {
+            new() { NFItenID = 1, CFOP = 5307, ValorTotal = 100m }
+        };
+        var icms = new List<global::SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Itens_ICMS>
+        {
+            new() { NFItenID = 1, CST = global::SyriVia.Enuns.eTributacaoICMS.ISENTA, Aliquota = 18m, BaseCalculo = 100m, Valor = 18m }
+        };
+
+        object grupo = ((System.Collections.IList)arquivo.GetType()
+            .GetMethod("BuildD730Groups", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .Invoke(arquivo, new object[] { itens, icms })!)[0]!;
+        decimal Campo(string nome) => (decimal)grupo.GetType().GetProperty(nome)!.GetValue(grupo)!;
+
+        Assert.Equal(100m, Campo("ValorOperacao"));
+        Assert.Equal(aliquota, Campo("Aliquota"));
+        Assert.Equal(valorIcms, Campo("ValorICMS"));
+    }
+}

@@ -150,7 +150,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         private List<string> _produtoChaves = null;
         private List<string> _saidaLinhasD = null;
         /// <summary>
-        /// Holds the profile after NormalizePerfil, so C_CONS is stored here as "C".
+        /// Holds the profile after NormalizePerfil, so C_CONS is stored here as "C" and A1 stays
+        /// "A1" for the branches that test it.
         /// </summary>
         private string _PerfilFiscal = "";
         private string _Atividade = "";
@@ -1357,13 +1358,13 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         }
 
         /// <summary>
-        /// Removes the suffix "1" and maps C_CONS to C. Blank or unknown profiles pass through
-        /// unchanged.
+        /// Removes the suffix "1" from B1 and C1 and maps C_CONS to C. A1 is kept, because the
+        /// D730, E110, E116 and total branches test for it; 0000 writes it as "A". Blank or unknown
+        /// profiles pass through unchanged.
         /// </summary>
         private static string NormalizePerfil(string perfil)
         {
             if (String.IsNullOrWhiteSpace(perfil)) return perfil;
-            if (perfil == "A1") return "A";
             if (perfil == "B1") return "B";
             if (perfil == "C1") return "C";
             if (perfil == "C_CONS") return "C";

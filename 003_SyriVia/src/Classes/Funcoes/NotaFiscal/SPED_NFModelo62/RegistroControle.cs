@@ -61,6 +61,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         private readonly eStatus _status;
         private readonly string _perfilFiscal;
         private readonly string _perfilFiscalNome;
+        private readonly string _perfilFiscalInformado;
         private readonly int _atividade;
         private readonly int? _contadorID;
         private readonly string _NomeArquivoMestre;
@@ -114,6 +115,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
             // Legacy "A1/B1/C1" is stored as "A/B/C". The same value is used in the record, the
             // file name and the duplicate check.
             _perfilFiscal = NormalizePerfil(perfilFiscal);
+            // The file itself gets the profile as given, because its A1 branches test for "A1".
+            _perfilFiscalInformado = perfilFiscal;
             _atividade = atividade;
             _empresaId = empresa.EmpresaID;
             _cadastroID = cadastroID;
@@ -281,7 +284,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.SPED_NFModelo62
         {
             // The file content is built first because the inserted record stores both the text and
             // the name.
-            RegistroArquivo oArq = new RegistroArquivo(_usuario, _nfs, _empresa, _contador, _status.ToString(), _perfilFiscal, _atividade.ToString(), _NomeArquivoMestre, _ChaveArquivoMestre);
+            RegistroArquivo oArq = new RegistroArquivo(_usuario, _nfs, _empresa, _contador, _status.ToString(), _perfilFiscalInformado, _atividade.ToString(), _NomeArquivoMestre, _ChaveArquivoMestre);
             oArq.Mes = _mesReferencia;
             oArq.Ano = _anoReferencia;
 
