@@ -31,18 +31,21 @@ namespace SyriVia.Services.Disparos
         public int Status { get; set; }
         public long? CampanhaItemPendenciaID { get; set; }
 
-        /// <summary>Inserts the item on its own connection and returns the new CampanhaItemID.</summary>
-        public static long atInsert(DisparosCampanhaItensBD item)
+        /// <summary>
+        /// Inserts the item and returns the new CampanhaItemID: on the given connection and transaction,
+        /// or on its own connection when none is given.
+        /// </summary>
+        public static long atInsert(DisparosCampanhaItensBD item, SqlConnection? conn = null, SqlTransaction? transaction = null)
         {
-            using var cn = new SqlConnection(Connection.ResolveEffectiveConnectionString());
-            cn.Open();
+            using var cn = conn == null ? new SqlConnection(Connection.ResolveEffectiveConnectionString()) : null;
+            cn?.Open();
             using var cmd = new SqlCommand("""
 INSERT dbo.DisparoCampanhaItens(CampanhaID,CidadeID,CidadeNome,EstadoID,ClienteID,NomeCliente,TelefoneCliente,MensagemOriginal,MensagemEnviada,
     CodigoResposta,CodigoStatus,MensagemRetorno,Destino,ChatID,DataHoraEnvio,TipoMensagem,ViaPessoa,EnviarWhatsApp,Envido,Status,CampanhaItemPendenciaID)
 OUTPUT inserted.CampanhaItemID
 VALUES(@CampanhaID,@CidadeID,@CidadeNome,@EstadoID,@ClienteID,@NomeCliente,@TelefoneCliente,@MensagemOriginal,@MensagemEnviada,
     @CodigoResposta,@CodigoStatus,@MensagemRetorno,@Destino,@ChatID,@DataHoraEnvio,@TipoMensagem,@ViaPessoa,@EnviarWhatsApp,@Envido,@Status,@CampanhaItemPendenciaID)
-""", cn);
+""", conn ?? cn, transaction);
             cmd.Parameters.AddWithValue("@CampanhaID", item.CampanhaID);
             cmd.Parameters.AddWithValue("@CidadeID", item.CidadeID);
             cmd.Parameters.AddWithValue("@CidadeNome", item.CidadeNome ?? string.Empty);

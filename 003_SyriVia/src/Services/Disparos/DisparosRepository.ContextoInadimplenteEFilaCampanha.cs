@@ -279,10 +279,10 @@ public sealed partial class DisparosRepository
             }
             r.Close();
 
-            // Items are inserted only after the reader is closed and all rows are read. Each item
-            // receives the id assigned on insert.
+            // Items are inserted only after the reader is closed and all rows are read, on the same
+            // connection and transaction. Each item receives the id assigned on insert.
             foreach (var item in itens)
-                item.CampanhaItemID = DisparosCampanhaItensBD.atInsert(item);
+                item.CampanhaItemID = DisparosCampanhaItensBD.atInsert(item, conn, transaction);
 
             transaction.Commit();
             return itens.Count;
