@@ -18,10 +18,9 @@ namespace NFModelo62_lib
     public class Utils
     {
         /// <summary>
-        /// Plain static flag used as a crude lock by SaveXmlDocument; it is not atomic, so two
-        /// threads can both see false and enter together.
+        /// Lock that lets one SaveXmlDocument run at a time.
         /// </summary>
-        static bool wait = false;
+        static readonly object wait = new object();
 
         /// <summary>
         /// Classe para gravar logs
@@ -604,13 +603,8 @@ namespace NFModelo62_lib
 
         public static void SaveXmlDocument(XmlDocument doc, string fileName, bool indentado)
         {
-            // Polls every 100 ms until no other save is running. The wait has no timeout, and the
-            // check-then-set is not atomic.
-            while(wait)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
-            wait = true;
+            // Waits until no other save is running. The wait has no timeout.
+            System.Threading.Monitor.Enter(wait);
             try
             {
                 // The old file is removed first so a shorter document does not leave trailing
@@ -636,7 +630,7 @@ namespace NFModelo62_lib
             }
             finally
             {
-                wait = false;
+                System.Threading.Monitor.Exit(wait);
             }
         }
         /// <summary>

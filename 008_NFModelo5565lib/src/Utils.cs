@@ -17,10 +17,9 @@ namespace NFModelo5565_lib
     public class Utils
     {
         /// <summary>
-        /// Flag that holds back other calls to SaveXmlDocument while a save is running, by polling
-        /// every 100 ms.
+        /// Lock that holds back other calls to SaveXmlDocument while a save is running.
         /// </summary>
-        static bool wait = false;
+        static readonly object wait = new object();
 
         public static XmlDocument getIntegracaoCabecalho()
         {
@@ -403,12 +402,7 @@ namespace NFModelo5565_lib
         /// </summary>
         public static void SaveXmlDocument(XmlDocument doc, String fileName, bool indentado)
         {
-            // The check and the set are separate steps, so two threads can both pass the loop.
-            while (wait)
-            {
-                Thread.Sleep(100);
-            }
-            wait = true;
+            Monitor.Enter(wait);
             try
             {
                 if (File.Exists(fileName))
@@ -429,7 +423,7 @@ namespace NFModelo5565_lib
             finally
             {
                 // A failed save still frees the next one.
-                wait = false;
+                Monitor.Exit(wait);
             }
         }
 
