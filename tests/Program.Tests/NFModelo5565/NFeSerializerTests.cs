@@ -38,6 +38,20 @@ public class NFeSerializerTests : IClassFixture<CertificadoTeste>
         Assert.False(NFeExemplo.AssinaturaValida(documento, "infNFe"));
     }
 
+    [Fact]
+    public void An_IPI_item_with_a_control_seal_validates_and_carries_cSelo()
+    {
+        var nfe = NFeExemplo.Criar();
+        nfe.InfoNfe.Produtos[0].IPI = new NFModelo5565_lib.ItemNF.Impostos.IPI
+        {
+            CST = NFModelo5565_lib.ItemNF.Impostos.eCST_IPI.SaidaNaoTributada, CNPJ_Produtor = "", Codigo_Selo = "SELO123", Quantidade_Selo = 2
+        };
+        var serializer = new NFeSerializer(nfe, _certificado.Certificado, false, "4.00");
+
+        Assert.Equal("", serializer.Validate(serializer.Document, ""));
+        Assert.Equal("SELO123", serializer.Document.GetElementsByTagName("cSelo")[0]?.InnerText);
+    }
+
     [Theory]
     [InlineData("vProd", "12,50")]
     [InlineData("CNPJ", "11.222.333/0001-81")]
