@@ -4,6 +4,7 @@ using Xunit;
 using Configuracoes = SyriVia.Classes.AcessoDados.Configuracoes;
 using Invoices = SyriVia.Classes.Funcoes.Prints.Invoices;
 using NF2122 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
+using NF62 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
 using NotaFaturaDados = SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura;
 
 namespace Program.Tests.SyriVia.Prints;
@@ -171,5 +172,23 @@ public class InvoiceReportPrintTests
         var text = PdfTexto.Texto(print.PDF);
         foreach (var valor in new[] { "Dados do SPED", "SPED Fiscal Marco", "Março/2025", "Substituição", "Cancelado", "Cancelado Em:", "02/04/2025 09:30:00", "Cancelado Por:", "ana" })
             Assert.Contains(valor, text);
+    }
+
+    private static readonly System.DateTime Cancelamento = new System.DateTime(2025, 4, 2, 9, 30, 0);
+
+    /// <summary>Detail sheets of cancelled records made by "ana" and cancelled by "bruno".</summary>
+    public static IEnumerable<object[]> FolhasCanceladas() => new[]
+    {
+        new object[] { "Sintegra 62", (System.Func<byte[]>)(() => new Invoices.NFModelo62.Sintegra(new NF62.NFModelo62_Sintegra
+            { Descricao = "Sintegra Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+    };
+
+    [Theory]
+    [MemberData(nameof(FolhasCanceladas))]
+    public void Detail_sheet_of_a_cancelled_record_names_who_cancelled_it(string folha, System.Func<byte[]> pdf)
+    {
+        var text = PdfTexto.Texto(pdf());
+        Assert.True(System.Text.RegularExpressions.Regex.IsMatch(text, @"Cancelado Por:\s+bruno"), folha + ":\n" + text);
     }
 }

@@ -525,9 +525,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 SELECT
                     si.SintegraID, si.GUID, si.EmpresaID, si.Descricao, si.Ano, si.Mes, si.Status, si.NomeArquivo, si.CaminhoArquivo, si.Arquivo, si.NomeResponsavel,
                     si.CadastroID, si.DataCadastro, si.Cancelado, si.CanceladoID, si.DataCancelado, si.Aprovada, si.AprovadaID, si.DataAprovada,
-                    uc.Nome AS Cadastro
+                    uc.Nome AS Cadastro, uca.Nome AS Cancelador
                 FROM NFModelo62_Sintegra si WITH (NOLOCK)
                 INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = si.CadastroID
+                LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = si.CanceladoID
                 WHERE si.GUID = @GUID";
 
             _cn.ComandoSQL.CommandText = sql;
@@ -613,8 +614,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
 
         /// <summary>
         /// Expects the column names used by the SELECTs above. Status, CaminhoArquivo,
-        /// NomeResponsavel and Cadastro are checked for presence so that result sets without them
-        /// still map. A NULL Descricao, NomeArquivo or Arquivo becomes "" because DBNull.ToString()
+        /// NomeResponsavel, Cadastro and Cancelador are checked for presence so that result sets
+        /// without them still map. A NULL Descricao, NomeArquivo or Arquivo becomes "" because DBNull.ToString()
         /// returns the empty string, and a NULL DataCadastro becomes DateTime.MinValue.
         /// </summary>
         private static NFModelo62_SintegraClasse MapRow(DataRow dr)
@@ -633,6 +634,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 Arquivo = dr["Arquivo"]?.ToString(),
                 NomeResponsavel = dr.Table.Columns.Contains("NomeResponsavel") ? dr["NomeResponsavel"]?.ToString() : null,
                 Cadastro = dr.Table.Columns.Contains("Cadastro") ? dr["Cadastro"]?.ToString() : null,
+                Cancelador = dr.Table.Columns.Contains("Cancelador") ? dr["Cancelador"]?.ToString() : null,
                 CadastroID = dr["CadastroID"] == DBNull.Value ? 0 : (int)dr["CadastroID"],
                 DataCadastro = dr["DataCadastro"] == DBNull.Value ? DateTime.MinValue : (DateTime)dr["DataCadastro"],
                 Cancelado = dr["Cancelado"] != DBNull.Value && (bool)dr["Cancelado"],

@@ -188,6 +188,16 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62
             set { dataCancelado = value; }
         }
 
+        private String cancelador;
+        /// <summary>
+        /// Nome do usuario que cancelou
+        /// </summary>
+        public String Cancelador
+        {
+            get { return cancelador; }
+            set { cancelador = value; }
+        }
+
         private Boolean aprovada;
         /// <summary>
         /// Será aberto uma tela pré-apresentando as NF daquele mês que não esão com este campo como APROVADO.
