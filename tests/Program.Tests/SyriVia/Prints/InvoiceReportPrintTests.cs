@@ -182,6 +182,9 @@ public class InvoiceReportPrintTests
         new object[] { "Sintegra 62", (System.Func<byte[]>)(() => new Invoices.NFModelo62.Sintegra(new NF62.NFModelo62_Sintegra
             { Descricao = "Sintegra Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
             RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "Nota Fatura", (System.Func<byte[]>)(() => new Invoices.NotaFatura.NotaFatura(new NotaFaturaDados.NotaFatura
+            { NumeroNF = 79, RazaoSocial = "CLIENTE FATURA ME", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            new List<NotaFaturaDados.NotaFatura_Itens>(), RegisterPrintTests.Empresa(), false, "").PDF) },
     };
 
     [Theory]

@@ -229,9 +229,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
             return null;
         }
         /// <summary>
-        /// Loads one invoice by its GUID. It adds three things SelectByID does not have: the
-        /// creator's name, the municipality code, and the sum of quantity × unit value over its
-        /// items. Returns null in the same cases as SelectByID.
+        /// Loads one invoice by its GUID. It adds four things SelectByID does not have: the
+        /// creator's name, the canceller's name, the municipality code, and the sum of quantity ×
+        /// unit value over its items. Returns null in the same cases as SelectByID.
         /// </summary>
         public AcessoDados.NotasFiscais.NotaFatura.NotaFatura SelectByGUID(System.Guid GUID)
         {
@@ -243,11 +243,12 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
 				nf.NotaFaturaID, nf.GUID, nf.EmpresaID, nf.PessoaID, nf.DataEmissao, nf.DataPrestacao, nf.NumeroNF, nf.Observacao, 
 				nf.RazaoSocial, nf.NomeFantasia, nf.TipoEmpresa, nf.CNPJCPF, nf.IERG, nf.IM, nf.Email, nf.Telefone, nf.Celular, nf.Endereco, nf.Numero, nf.Complemento, nf.Bairro, 
 				nf.PaisID, nf.Pais, nf.MunicipioID, nf.Municipio, nf.UF, nf.CEP, nf.CadastroID, nf.DataCadastro, nf.CanceladoID, nf.Cancelado, nf.DataCancelado, 
-				uc.Nome as Cadastro,
+				uc.Nome as Cadastro, uca.Nome as Cancelador,
 				(SELECT m.Codigo FROM Municipios m WHERE m.MunicipioID = nf.MunicipioID) as CodigoMunicipio,
 				(SELECT SUM(nf_i.Quantidade * nf_i.ValorUnit) FROM NotaFatura_Itens nf_i WHERE nf_i.NotaFaturaID = nf.NotaFaturaID) as Total
 				FROM NotaFatura nf WITH (NOLOCK)
 				INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = nf.CadastroID
+				LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = nf.CanceladoID
 				WHERE nf.GUID = @GUID";
             _cn.ComandoSQL.CommandText = strSql;
             _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@GUID", GUID));
@@ -294,6 +295,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NotaFatura
                 objnotafatura.CanceladoID = dtDados.Rows[0]["CanceladoID"].ToString() != "" ? (int?)dtDados.Rows[0]["CanceladoID"] : null;
                 objnotafatura.Cancelado = (bool)dtDados.Rows[0]["Cancelado"];
                 objnotafatura.DataCancelado = dtDados.Rows[0]["DataCancelado"].ToString() != "" ? (DateTime?)dtDados.Rows[0]["DataCancelado"] : null;
+                objnotafatura.Cancelador = dtDados.Rows[0]["Cancelador"].ToString();
                 // Total is the item sum. For example, items 2 × 10.00 and 1 × 5.50 give 25.50.
                 objnotafatura.Total = dtDados.Rows[0]["Total"] is DBNull ? 0m : (decimal)dtDados.Rows[0]["Total"];
                 objnotafatura.CodigoMunicipio = dtDados.Rows[0]["CodigoMunicipio"].ToString();

@@ -41,12 +41,13 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura
         private int cadastroID;
         private DateTime dataCadastro;
         /// <summary>
-        /// Cancellation is held in three fields: a nullable id, a flag and a nullable date. Nothing
-        /// here keeps them consistent with one another.
+        /// Cancellation is held in four fields: a nullable id, a flag, a nullable date and the
+        /// canceller's name. Nothing here keeps them consistent with one another.
         /// </summary>
         private int? canceladoID;
         private bool cancelado;
         private DateTime? dataCancelado;
+        private string cancelador;
         private decimal total;
         private string descricaoServico;
         private string codigoMunicipio;
@@ -245,6 +246,12 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura
         {
             get { return dataCancelado; }
             set { dataCancelado = value; }
+        }
+
+        public string Cancelador
+        {
+            get { return cancelador; }
+            set { cancelador = value; }
         }
 
         /// <summary>
