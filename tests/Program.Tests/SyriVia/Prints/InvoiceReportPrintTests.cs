@@ -185,6 +185,9 @@ public class InvoiceReportPrintTests
         new object[] { "Nota Fatura", (System.Func<byte[]>)(() => new Invoices.NotaFatura.NotaFatura(new NotaFaturaDados.NotaFatura
             { NumeroNF = 79, RazaoSocial = "CLIENTE FATURA ME", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
             new List<NotaFaturaDados.NotaFatura_Itens>(), RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "Remessa 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.Remessa(new NF2122.NFModelo2122_Remessa
+            { Descricao = "Remessa Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
     };
 
     [Theory]

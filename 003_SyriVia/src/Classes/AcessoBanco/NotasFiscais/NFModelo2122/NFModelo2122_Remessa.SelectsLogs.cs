@@ -99,9 +99,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 				SELECT r.RemessaId, r.GUID, r.EmpresaID, r.Descricao, r.Ano, r.Mes, r.Status, r.NomeArquivoMestre, r.NomeArquivoItens, r.NomeArquivoCadastro, 
 				r.ArquivoMestre, r.ArquivoItens, r.ArquivoCadastro, r.CadastroID, r.DataCadastro, r.Cancelado, r.CanceladoID, r.DataCancelado, 
 				r.Aprovada, r.AprovadaID, r.DataAprovada, r.NomeArquivoMestre22, r.NomeArquivoItens22, r.NomeArquivoCadastro22, 
-				r.ArquivoMestre22, r.ArquivoItens22, r.ArquivoCadastro22, uc.Nome as Cadastro
+				r.ArquivoMestre22, r.ArquivoItens22, r.ArquivoCadastro22, uc.Nome as Cadastro, uca.Nome as Cancelador
 				FROM NFModelo2122_Remessa r WITH (NOLOCK)  
 				INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = r.CadastroID
+				LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = r.CanceladoID
 				WHERE r.GUID = @GUID");
 			_cn.ComandoSQL.CommandText = sqlCmd;
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", GUID));
@@ -131,6 +132,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 				obj.Cancelado = (Boolean)dt.Rows[0]["Cancelado"];
 				obj.CanceladoID = dt.Rows[0]["CanceladoID"].ToString() == "" ? null : (Int32?)dt.Rows[0]["CanceladoID"];
 				obj.DataCancelado = dt.Rows[0]["DataCancelado"].ToString() == "" ? null : (DateTime?)dt.Rows[0]["DataCancelado"];
+				obj.Cancelador = dt.Rows[0]["Cancelador"].ToString();
 				obj.Aprovada = (Boolean)dt.Rows[0]["Aprovada"];
 				obj.AprovadaID = dt.Rows[0]["AprovadaID"].ToString() == "" ? null : (Int32?)dt.Rows[0]["AprovadaID"];
 				obj.DataAprovada = dt.Rows[0]["DataAprovada"].ToString() == "" ? null : (DateTime?)dt.Rows[0]["DataAprovada"];

@@ -30,6 +30,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         private bool cancelado;
         private Nullable<int> canceladoID;
         private Nullable<DateTime> dataCancelado;
+        private string cancelador;
         private bool aprovada;
         private Nullable<int> aprovadaID;
         private Nullable<DateTime> dataAprovada;
@@ -62,6 +63,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         public bool Cancelado { get => cancelado; set => cancelado = value; }
         public Nullable<int> CanceladoID { get => canceladoID; set => canceladoID = value; }
         public Nullable<DateTime> DataCancelado { get => dataCancelado; set => dataCancelado = value; }
+        public string Cancelador { get => cancelador; set => cancelador = value; }
         public bool Aprovada { get => aprovada; set => aprovada = value; }
         public Nullable<int> AprovadaID { get => aprovadaID; set => aprovadaID = value; }
         public Nullable<DateTime> DataAprovada { get => dataAprovada; set => dataAprovada = value; }
