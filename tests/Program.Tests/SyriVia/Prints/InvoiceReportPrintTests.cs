@@ -188,6 +188,9 @@ public class InvoiceReportPrintTests
         new object[] { "Remessa 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.Remessa(new NF2122.NFModelo2122_Remessa
             { Descricao = "Remessa Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
             RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "Sintegra 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.Sintegra(new NF2122.NFModelo2122_Sintegra
+            { Descricao = "Sintegra Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
     };
 
     [Theory]

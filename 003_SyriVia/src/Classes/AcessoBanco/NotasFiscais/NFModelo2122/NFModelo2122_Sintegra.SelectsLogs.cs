@@ -96,9 +96,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             string query = string.Format(@"
 				SELECT 
 				sin.SintegraID, sin.GUID, sin.EmpresaID, sin.Descricao, sin.Ano, sin.Mes, sin.Status, sin.NomeArquivo, sin.Arquivo, sin.NomeResponsavel, 
-				sin.CadastroID, sin.DataCadastro, sin.Cancelado, sin.CanceladoID, sin.DataCancelado, sin.Aprovada, sin.AprovadaID, sin.DataAprovada, uc.Nome as Cadastro
+				sin.CadastroID, sin.DataCadastro, sin.Cancelado, sin.CanceladoID, sin.DataCancelado, sin.Aprovada, sin.AprovadaID, sin.DataAprovada, uc.Nome as Cadastro, uca.Nome as Cancelador
 				FROM NFModelo2122_Sintegra sin WITH (NOLOCK) 
 				INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = sin.CadastroID
+				LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = sin.CanceladoID
 				WHERE sin.GUID = @GUID");
 
             // atribuição de comando
@@ -136,6 +137,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                         Cancelado = (bool)dt.Rows[0]["Cancelado"],
                         CanceladoID = dt.Rows[0]["CanceladoID"].ToString() == "" ? null : (int?)dt.Rows[0]["CanceladoID"],
                         DataCancelado = dt.Rows[0]["DataCancelado"].ToString() == "" ? null : (DateTime?)dt.Rows[0]["DataCancelado"],
+                        Cancelador = dt.Rows[0]["Cancelador"].ToString(),
                         Aprovada = (bool)dt.Rows[0]["Aprovada"],
                         AprovadaID = dt.Rows[0]["AprovadaID"].ToString() == "" ? null : (int?)dt.Rows[0]["AprovadaID"],
                         DataAprovada = dt.Rows[0]["DataAprovada"].ToString() == "" ? null : (DateTime?)dt.Rows[0]["DataAprovada"]
