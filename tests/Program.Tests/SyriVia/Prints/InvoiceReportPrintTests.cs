@@ -191,6 +191,9 @@ public class InvoiceReportPrintTests
         new object[] { "Sintegra 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.Sintegra(new NF2122.NFModelo2122_Sintegra
             { Descricao = "Sintegra Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
             RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "SICI 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.SICI(new NF2122.NFModelo2122_SICI
+            { Descricao = "SICI Marco", Ano = 2025, Mes = 3, Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
     };
 
     [Theory]

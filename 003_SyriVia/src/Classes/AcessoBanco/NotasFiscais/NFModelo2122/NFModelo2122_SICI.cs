@@ -651,7 +651,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
         }
 
         /// <summary>
-        /// Loads one row by SICIID, with the creator's name from Users; returns null without a user
+        /// Loads one row by SICIID, with the creator's and the canceller's names from Users; returns null without a user
         /// or when no row matches. No EmpresaID filter is applied.
         /// </summary>
         public AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_SICI SelectByID(int SICIID)
@@ -662,9 +662,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             string _strSql = string.Format(@"
 				SELECT 
 				si.SICIID, si.GUID, si.EmpresaID, si.Descricao, si.Ano, si.Mes, si.NomeArquivo, si.Arquivo, si.CadastroID, si.DataCadastro, 
-				si.Cancelado, si.CanceladoID, si.DataCancelado, si.Aprovada, si.AprovadaID, si.DataAprovada, uc.Nome as Cadastro
+				si.Cancelado, si.CanceladoID, si.DataCancelado, si.Aprovada, si.AprovadaID, si.DataAprovada, uc.Nome as Cadastro, uca.Nome as Cancelador
 				FROM NFModelo2122_SICI si WITH (NOLOCK) 
 				INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = si.CadastroID
+				LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = si.CanceladoID
 				WHERE si.SICIID = @SICIID");
             _cn.ComandoSQL.CommandText = _strSql;
             _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@SICIID", SICIID));
@@ -691,6 +692,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                     Cancelado = (bool)dt.Rows[0]["Cancelado"],
                     CanceladoID = dt.Rows[0]["CanceladoID"].ToString() == "" ? (int?)null : (int)dt.Rows[0]["CanceladoID"],
                     DataCancelado = dt.Rows[0]["DataCancelado"].ToString() == "" ? (DateTime?)null : (DateTime)dt.Rows[0]["DataCancelado"],
+                    Cancelador = dt.Rows[0]["Cancelador"].ToString(),
                     Aprovada = (bool)dt.Rows[0]["Aprovada"],
                     AprovadaID = dt.Rows[0]["AprovadaID"].ToString() == "" ? (int?)null : (int)dt.Rows[0]["AprovadaID"],
                     DataAprovada = dt.Rows[0]["DataAprovada"].ToString() == "" ? (DateTime?)null : (DateTime)dt.Rows[0]["DataAprovada"]
@@ -715,9 +717,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
             string _strSql = string.Format(@"
 				SELECT 
 				si.SICIID, si.GUID, si.EmpresaID, si.Descricao, si.Ano, si.Mes, si.NomeArquivo, si.Arquivo, si.CadastroID, si.DataCadastro, 
-				si.Cancelado, si.CanceladoID, si.DataCancelado, si.Aprovada, si.AprovadaID, si.DataAprovada, uc.Nome as Cadastro
+				si.Cancelado, si.CanceladoID, si.DataCancelado, si.Aprovada, si.AprovadaID, si.DataAprovada, uc.Nome as Cadastro, uca.Nome as Cancelador
 				FROM NFModelo2122_SICI si WITH (NOLOCK) 
 				INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = si.CadastroID
+				LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = si.CanceladoID
 				WHERE si.GUID = @GUID");
             _cn.ComandoSQL.CommandText = _strSql;
             _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@GUID", GUID));
@@ -744,6 +747,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                     Cancelado = (bool)dt.Rows[0]["Cancelado"],
                     CanceladoID = dt.Rows[0]["CanceladoID"].ToString() == "" ? (int?)null : (int)dt.Rows[0]["CanceladoID"],
                     DataCancelado = dt.Rows[0]["DataCancelado"].ToString() == "" ? (DateTime?)null : (DateTime)dt.Rows[0]["DataCancelado"],
+                    Cancelador = dt.Rows[0]["Cancelador"].ToString(),
                     Aprovada = (bool)dt.Rows[0]["Aprovada"],
                     AprovadaID = dt.Rows[0]["AprovadaID"].ToString() == "" ? (int?)null : (int)dt.Rows[0]["AprovadaID"],
                     DataAprovada = dt.Rows[0]["DataAprovada"].ToString() == "" ? (DateTime?)null : (DateTime)dt.Rows[0]["DataAprovada"]
