@@ -194,6 +194,9 @@ public class InvoiceReportPrintTests
         new object[] { "SICI 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.SICI(new NF2122.NFModelo2122_SICI
             { Descricao = "SICI Marco", Ano = 2025, Mes = 3, Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
             RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "DICI 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.DICI(new NF2122.NFModelo2122_DICI
+            { Descricao = "DICI Marco", Ano = 2025, Mes = 3, Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
     };
 
     [Theory]

@@ -605,7 +605,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122 {
 
         /// <summary>
         /// Joins Users for the creator's name, so a record whose CadastroID has no Users row is not
-        /// found.
+        /// found, and for the canceller's name, left empty when nobody cancelled it.
         /// </summary>
         public NFModelo2122_DICIDados? SelectByGUID(Guid GUID) {
             if (_userBO == null) {
@@ -615,9 +615,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122 {
             string SQL = $@"
 				SELECT 
 				d.DICIID, d.GUID, d.EmpresaID, d.Descricao, d.Ano, d.Mes, d.NomeArquivo, d.Arquivo, d.CadastroID, d.DataCadastro, 
-				d.Cancelado, d.CanceladoID, d.DataCancelado, d.Aprovada, d.AprovadaID, d.DataAprovada, uc.Nome as Cadastro
+				d.Cancelado, d.CanceladoID, d.DataCancelado, d.Aprovada, d.AprovadaID, d.DataAprovada, uc.Nome as Cadastro, uca.Nome as Cancelador
 				FROM NFModelo2122_DICI d WITH (NOLOCK) 
 				INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = d.CadastroID
+				LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = d.CanceladoID
 				WHERE d.GUID = @GUID";
 
             _cn.ComandoSQL.CommandText = SQL;
@@ -641,6 +642,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122 {
                         Cancelado = (bool)dt.Rows[0]["Cancelado"],
                         CanceladoID = dt.Rows[0]["CanceladoID"].ToString() == "" ? null : (int)dt.Rows[0]["CanceladoID"],
                         DataCancelado = dt.Rows[0]["DataCancelado"].ToString() == "" ? null : (DateTime)dt.Rows[0]["DataCancelado"],
+                        Cancelador = dt.Rows[0]["Cancelador"].ToString()!,
                         Aprovada = (bool)dt.Rows[0]["Aprovada"],
                         AprovadaID = dt.Rows[0]["AprovadaID"].ToString() == "" ? null : (int)dt.Rows[0]["AprovadaID"],
                         DataAprovada = dt.Rows[0]["DataAprovada"].ToString() == "" ? null : (DateTime)dt.Rows[0]["DataAprovada"],

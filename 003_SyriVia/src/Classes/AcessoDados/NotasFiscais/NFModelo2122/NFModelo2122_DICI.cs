@@ -106,6 +106,13 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
             set { dataCancelado = value; }
         }
 
+        private string cancelador;
+        public string Cancelador
+        {
+            get { return cancelador; }
+            set { cancelador = value; }
+        }
+
         private bool aprovada;
         public bool Aprovada
         {
