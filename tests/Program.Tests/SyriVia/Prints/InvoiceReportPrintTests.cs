@@ -197,6 +197,9 @@ public class InvoiceReportPrintTests
         new object[] { "DICI 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.DICI(new NF2122.NFModelo2122_DICI
             { Descricao = "DICI Marco", Ano = 2025, Mes = 3, Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
             RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "SPED 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.SPED(new NF2122.NFModelo2122_SPED
+            { Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Normal", Perfil = "A", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
     };
 
     [Theory]

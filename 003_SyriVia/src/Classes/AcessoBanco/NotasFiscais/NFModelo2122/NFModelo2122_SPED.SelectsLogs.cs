@@ -99,9 +99,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			string Comando = string.Format(@"
 				SELECT 
 				s.SPEDID, s.GUID, s.EmpresaID, s.Descricao, s.Ano, s.Mes, s.Status, s.Perfil, s.Tipo, s.NomeArquivo, s.Arquivo, 
-				s.ContadorID, s.CadastroID, s.DataCadastro, s.Cancelado, s.CanceladoID, s.DataCancelado, s.Aprovada, s.AprovadaID, s.DataAprovada, uc.Nome as Cadastro
+				s.ContadorID, s.CadastroID, s.DataCadastro, s.Cancelado, s.CanceladoID, s.DataCancelado, s.Aprovada, s.AprovadaID, s.DataAprovada, uc.Nome as Cadastro, uca.Nome as Cancelador
 				FROM NFModelo2122_SPED s WITH (NOLOCK) 
 				INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = s.CadastroID
+				LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = s.CanceladoID
 				WHERE s.GUID = @GUID");
 			#region Limpar/Definir a String de comando e Adicionar os parametros
 			_cn.ComandoSQL.CommandText = Comando;
@@ -115,8 +116,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			if (errorComando.Success && dtTable != null && dtTable.Rows.Count > 0)
 			{
 				#region Preenche o Registro
-				// This mapping matches SelectByID plus Cadastro, the registering user's name taken
-				// from the join alias.
+				// This mapping matches SelectByID plus Cadastro and Cancelador, the registering and
+				// the cancelling user's names taken from the join aliases.
 				var NFModelo2122_SPED = new NFModelo2122_SPEDDados
 				{
 					SPEDID = int.Parse(dtTable.Rows[0]["SPEDID"].ToString()),
@@ -137,6 +138,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 					Cancelado = (bool)dtTable.Rows[0]["Cancelado"],
 					CanceladoID = dtTable.Rows[0]["CanceladoID"].ToString() == "" ? null : (int?)dtTable.Rows[0]["CanceladoID"],
 					DataCancelado = dtTable.Rows[0]["DataCancelado"].ToString() == "" ? null : (DateTime?)dtTable.Rows[0]["DataCancelado"],
+					Cancelador = dtTable.Rows[0]["Cancelador"].ToString(),
 					Aprovada = (bool)dtTable.Rows[0]["Aprovada"],
 					AprovadaID = dtTable.Rows[0]["AprovadaID"].ToString() == "" ? null : (int?)dtTable.Rows[0]["AprovadaID"],
 					DataAprovada = dtTable.Rows[0]["DataAprovada"].ToString() == "" ? null : (DateTime?)dtTable.Rows[0]["DataAprovada"]

@@ -32,6 +32,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         private bool cancelado;
         private Nullable<int> canceladoID;
         private Nullable<DateTime> dataCancelado;
+        private string cancelador;
         private bool aprovada;
         private Nullable<int> aprovadaID;
         private Nullable<DateTime> dataAprovada;
@@ -54,6 +55,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         public bool Cancelado { get { return this.cancelado; } set { this.cancelado = value; } }
         public Nullable<int> CanceladoID { get { return this.canceladoID; } set { this.canceladoID = value; } }
         public Nullable<DateTime> DataCancelado { get { return this.dataCancelado; } set { this.dataCancelado = value; } }
+        public string Cancelador { get { return this.cancelador; } set { this.cancelador = value; } }
         public bool Aprovada { get { return this.aprovada; } set { this.aprovada = value; } }
         public Nullable<int> AprovadaID { get { return this.aprovadaID; } set { this.aprovadaID = value; } }
         public Nullable<DateTime> DataAprovada { get { return this.dataAprovada; } set { this.dataAprovada = value; } }
