@@ -200,6 +200,13 @@ public class InvoiceReportPrintTests
         new object[] { "SPED 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.SPED(new NF2122.NFModelo2122_SPED
             { Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Normal", Perfil = "A", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
             RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "Nota Fiscal 21/22", (System.Func<byte[]>)(() =>
+        {
+            var nota = NotaModelo21(null);
+            nota.Cadastro = "ana"; nota.Cancelado = true; nota.DataCancelado = Cancelamento; nota.Cancelador = "bruno";
+            return new Invoices.Modelo2122.NotaFiscal(nota, new List<NF2122.NFModelo2122_Importada_Itens> { new() { Descricao = "Plano Internet", QtdeFornecida = 1, QtdeContratada = 1, ValorUnit = 10m, ValorTotal = 10m } },
+                RegisterPrintTests.Empresa(), false, "").PDF;
+        }) },
     };
 
     [Theory]

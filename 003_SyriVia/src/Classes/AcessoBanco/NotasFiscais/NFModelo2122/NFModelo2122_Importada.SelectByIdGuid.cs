@@ -111,9 +111,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
         }
 
         /// <summary>
-        /// Looks up one invoice by its GUID and adds the issuer's name from Users and Total, the
-        /// sum of QtdeContratada * ValorUnit over its items. It returns null when no row is found
-        /// or the query fails.
+        /// Looks up one invoice by its GUID and adds the issuer's and the canceller's names from
+        /// Users and Total, the sum of QtdeContratada * ValorUnit over its items. It returns null
+        /// when no row is found or the query fails.
         /// </summary>
         public SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122.NFModelo2122_Importada SelectByGUID(Guid GUID, string NotasAntigas = "")
 		{
@@ -146,10 +146,11 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 			nf.DataEmissao, nf.DataPrestacao, nf.NumeroNF, nf.Serie, nf.Observacao, nf.CadastroID, nf.DataCadastro, nf.CanceladoID, nf.Cancelado, nf.DataCancelado, 
 			nf.RemessaId_Normal, nf.RemessaId_Substituta, nf.SPEDID_Normal, nf.SPEDID_Substituta, nf.DiscriminacaoServicosNF21, nf.TipoCliente, 
 			nf.MunicipioCodIBGE, nf.MunicipioCodIBGE as CodigoMunicipio, nf.MunicipioVerificado, nf.CodOperacao, nf.SintegraID_Normal, nf.SintegraID_Substituta, 
-			nf.GUIDTorveDor, nf.DICIID_Normal, nf.DICIID_Substituta, nf.SICIID_Normal, nf.SICIID_Substituta, nf.DataPrestacaoFinal, uc.Nome as Cadastro,
+			nf.GUIDTorveDor, nf.DICIID_Normal, nf.DICIID_Substituta, nf.SICIID_Normal, nf.SICIID_Substituta, nf.DataPrestacaoFinal, uc.Nome as Cadastro, uca.Nome as Cancelador,
 			(SELECT SUM(nf_i.QtdeContratada * nf_i.ValorUnit) from {0} nf_i WHERE nf_i.NotaFiscalID = nf.NotaFiscalID) as Total 
 			FROM {1} nf WITH (NOLOCK)
 			INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = nf.CadastroID
+			LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = nf.CanceladoID
 			WHERE nf.GUID = @GUID", nf_importada_itens, nf_importada);
 
             // The GUID parameter is added to the shared command's collection, so the command must
@@ -207,6 +208,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
                     CanceladoID = tabela.Rows[0]["CanceladoID"].ToString() != "" ? (int?)tabela.Rows[0]["CanceladoID"] : null,
                     Cancelado = tabela.Rows[0]["Cancelado"].ToString() != "" ? (bool?)tabela.Rows[0]["Cancelado"] : null,
                     DataCancelado = tabela.Rows[0]["DataCancelado"].ToString() != "" ? (DateTime?)tabela.Rows[0]["DataCancelado"] : null,
+                    Cancelador = tabela.Rows[0]["Cancelador"].ToString(),
                     RemessaId_Normal = tabela.Rows[0]["RemessaId_Normal"].ToString() != "" ? (int?)tabela.Rows[0]["RemessaId_Normal"] : null,
                     RemessaId_Substituta = tabela.Rows[0]["RemessaId_Substituta"].ToString() != "" ? (int?)tabela.Rows[0]["RemessaId_Substituta"] : null,
                     SPEDID_Normal = tabela.Rows[0]["SPEDID_Normal"].ToString() != "" ? (int?)tabela.Rows[0]["SPEDID_Normal"] : null,

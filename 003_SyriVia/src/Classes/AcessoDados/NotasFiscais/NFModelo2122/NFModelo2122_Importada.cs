@@ -47,6 +47,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         private Int32? canceladoID;
         private Boolean? cancelado;
         private DateTime? dataCancelado;
+        private String cancelador;
         private Int32? remessaId_Normal;
         private Int32? remessaId_Substituta;
         private Int32? spedID_Normal;
@@ -117,6 +118,7 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122
         public Int32? CanceladoID { get { return this.canceladoID; } set { this.canceladoID = value; } }
         public Boolean? Cancelado { get { return this.cancelado; } set { this.cancelado = value; } }
         public DateTime? DataCancelado { get { return this.dataCancelado; } set { this.dataCancelado = value; } }
+        public string Cancelador { get { return this.cancelador; } set { this.cancelador = value; } }
         public Int32? RemessaId_Normal { get { return this.remessaId_Normal; } set { this.remessaId_Normal = value; } }
         public Int32? RemessaId_Substituta { get { return this.remessaId_Substituta; } set { this.remessaId_Substituta = value; } }
         public Int32? SPEDID_Normal { get { return this.spedID_Normal; } set { this.spedID_Normal = value; } }

@@ -263,7 +263,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
     <td style=""padding: 10px; border: 1px solid #dee2e6; color: #3e5569;"">[CANCELADA_RESPONSAVEL]</td>
 </tr>
 ")
-                                       .Replace("[CANCELADA_RESPONSAVEL]", _item.GeradoPor);
+                                       .Replace("[CANCELADA_RESPONSAVEL]", _item.Cancelador);
             }
             else
             {
@@ -338,7 +338,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo2122
     <td colspan=""3"" style=""padding: 10px; border: 1px solid #dee2e6; color: #3e5569;"">[CANCELADA_RESPONSAVEL]</td>
 </tr>
 ")
-                                       .Replace("[CANCELADA_RESPONSAVEL]", _item.GeradoPor);
+                                       .Replace("[CANCELADA_RESPONSAVEL]", _item.Cancelador);
             }
             else
             {
