@@ -207,6 +207,9 @@ public class InvoiceReportPrintTests
             return new Invoices.Modelo2122.NotaFiscal(nota, new List<NF2122.NFModelo2122_Importada_Itens> { new() { Descricao = "Plano Internet", QtdeFornecida = 1, QtdeContratada = 1, ValorUnit = 10m, ValorTotal = 10m } },
                 RegisterPrintTests.Empresa(), false, "").PDF;
         }) },
+        new object[] { "SPED 62", (System.Func<byte[]>)(() => new Invoices.Modelo62.SPED(new NF62.NFModelo62_SPED
+            { Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Normal", Perfil = "A", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
     };
 
     [Theory]
@@ -215,5 +218,19 @@ public class InvoiceReportPrintTests
     {
         var text = PdfTexto.Texto(pdf());
         Assert.True(System.Text.RegularExpressions.Regex.IsMatch(text, @"Cancelado Por:\s+bruno"), folha + ":\n" + text);
+    }
+
+    [Fact]
+    public void Model_62_SPED_sheet_of_an_approved_file_names_who_approved_it()
+    {
+        var sped = new NF62.NFModelo62_SPED
+        {
+            Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Normal", Perfil = "A", Cadastro = "ana",
+            Aprovada = true, DataAprovada = Cancelamento, Aprovador = "carla"
+        };
+
+        var text = PdfTexto.Texto(new Invoices.Modelo62.SPED(sped, RegisterPrintTests.Empresa(), false, "").PDF);
+
+        Assert.Matches(@"Aprovado Por:\s+carla", text);
     }
 }

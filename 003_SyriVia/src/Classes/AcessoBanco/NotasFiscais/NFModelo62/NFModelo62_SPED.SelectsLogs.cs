@@ -82,9 +82,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
         }
 
         /// <summary>
-        /// Loads a report by its unique key and also fills Cadastro with the creating user's name.
-        /// The inner join drops the row when CadastroID has no matching Users entry, and the method
-        /// then returns null as if the key did not exist.
+        /// Loads a report by its unique key and also fills Cadastro, Cancelador and Aprovador with
+        /// the creating, cancelling and approving users' names. The inner join drops the row when
+        /// CadastroID has no matching Users entry, and the method then returns null as if the key
+        /// did not exist.
         /// </summary>
         public NFModelo62_SPED_DTO SelectByGUID(Guid GUID)
         {
@@ -95,9 +96,12 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             string sSQL = String.Format(@"
 				SELECT 
 				s.SPEDID, s.GUID, s.EmpresaID, s.Descricao, s.Ano, s.Mes, s.Status, s.Perfil, s.Tipo, s.NomeArquivo, s.CaminhoArquivo, s.Arquivo,
-				s.ContadorID, s.CadastroID, s.DataCadastro, s.Cancelado, s.CanceladoID, s.DataCancelado, s.Aprovada, s.AprovadaID, s.DataAprovada, uc.Nome as Cadastro
+				s.ContadorID, s.CadastroID, s.DataCadastro, s.Cancelado, s.CanceladoID, s.DataCancelado, s.Aprovada, s.AprovadaID, s.DataAprovada, uc.Nome as Cadastro,
+				uca.Nome as Cancelador, ua.Nome as Aprovador
 				FROM NFModelo62_SPED s WITH (NOLOCK) 
 				INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = s.CadastroID
+				LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = s.CanceladoID
+				LEFT JOIN Users ua WITH (NOLOCK) ON ua.UserID = s.AprovadaID
 				WHERE s.GUID = @GUID");
 
             _cn.ComandoSQL.CommandText = sSQL;
@@ -125,16 +129,19 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 oResult.CaminhoArquivo = dt.Rows[0]["CaminhoArquivo"].ToString();
                 oResult.Arquivo = dt.Rows[0]["Arquivo"].ToString();
                 oResult.ContadorID = (dt.Rows[0]["ContadorID"].ToString() == "" ? (Int64?)null : (Int64?)dt.Rows[0]["ContadorID"]);
-                // Only this lookup fills Cadastro, because only it joins the Users table.
+                // Only this lookup fills Cadastro, Cancelador and Aprovador, because only it joins the
+                // Users table.
                 oResult.Cadastro = dt.Rows[0]["Cadastro"].ToString();
                 oResult.CadastroID = (int)dt.Rows[0]["CadastroID"];
                 oResult.DataCadastro = (DateTime)dt.Rows[0]["DataCadastro"];
                 oResult.Cancelado = (bool)dt.Rows[0]["Cancelado"];
                 oResult.CanceladoID = (dt.Rows[0]["CanceladoID"].ToString() == "" ? (Int32?)null : (Int32?)dt.Rows[0]["CanceladoID"]);
                 oResult.DataCancelado = (dt.Rows[0]["DataCancelado"].ToString() == "" ? (DateTime?)null : (DateTime?)dt.Rows[0]["DataCancelado"]);
+                oResult.Cancelador = dt.Rows[0]["Cancelador"].ToString();
                 oResult.Aprovada = (bool)dt.Rows[0]["Aprovada"];
                 oResult.AprovadaID = (dt.Rows[0]["AprovadaID"].ToString() == "" ? (Int32?)null : (Int32?)dt.Rows[0]["AprovadaID"]);
                 oResult.DataAprovada = (dt.Rows[0]["DataAprovada"].ToString() == "" ? (DateTime?)null : (DateTime?)dt.Rows[0]["DataAprovada"]);
+                oResult.Aprovador = dt.Rows[0]["Aprovador"].ToString();
 
                 return oResult;
             }

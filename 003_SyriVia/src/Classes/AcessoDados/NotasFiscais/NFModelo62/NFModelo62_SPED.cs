@@ -140,6 +140,13 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62
             set { dataCancelado = value; }
         }
 
+        private string cancelador;
+        public string Cancelador
+        {
+            get { return cancelador; }
+            set { cancelador = value; }
+        }
+
         private bool aprovada;
         public bool Aprovada
         {
@@ -159,6 +166,13 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62
         {
             get { return dataAprovada; }
             set { dataAprovada = value; }
+        }
+
+        private string aprovador;
+        public string Aprovador
+        {
+            get { return aprovador; }
+            set { aprovador = value; }
         }
 
         /// <summary>

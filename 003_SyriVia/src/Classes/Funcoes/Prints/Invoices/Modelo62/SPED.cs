@@ -208,7 +208,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo62
     <td style=""font-weight: bolder; text-align: left; color: #fff; background-color: #3056D3 !important; -webkit-print-color-adjust: exact; padding: 10px; border: 1px solid white; width: 100px;"">Aprovado Por:</td>
     <td style=""padding: 10px; border: 1px solid #dee2e6; color: #3e5569;"">[APROVADA_RESPONSAVEL]</td>
 </tr>
-").Replace("[APROVADA_RESPONSAVEL]", _item.GeradoPor);
+").Replace("[APROVADA_RESPONSAVEL]", _item.Aprovador);
             }
             else
             {
@@ -231,7 +231,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.Modelo62
     <td style=""font-weight: bolder; text-align: left; color: #fff; background-color: #3056D3 !important; -webkit-print-color-adjust: exact; padding: 10px; border: 1px solid white; width: 100px;"">Cancelado Por:</td>
     <td style=""padding: 10px; border: 1px solid #dee2e6; color: #3e5569;"">[CANCELADA_RESPONSAVEL]</td>
 </tr>
-").Replace("[CANCELADA_RESPONSAVEL]", _item.GeradoPor);
+").Replace("[CANCELADA_RESPONSAVEL]", _item.Cancelador);
             }
             else
             {
