@@ -5,13 +5,14 @@ using Configuracoes = SyriVia.Classes.AcessoDados.Configuracoes;
 using Invoices = SyriVia.Classes.Funcoes.Prints.Invoices;
 using NF2122 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
 using NF62 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
+using NFServico = SyriVia.Classes.AcessoDados.NotasFiscais.NFServico;
 using NotaFaturaDados = SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura;
 
 namespace Program.Tests.SyriVia.Prints;
 
 /// <summary>
 /// Invoice and fiscal-report prints from rows made by the caller (no SQL): the model 21/22 invoice, the
-/// Nota Fatura and a SPED report sheet; the PDF's text is read back.
+/// Nota Fatura and the detail sheets of the fiscal files and invoices; the PDF's text is read back.
 /// </summary>
 public class InvoiceReportPrintTests
 {
@@ -209,6 +210,9 @@ public class InvoiceReportPrintTests
         }) },
         new object[] { "SPED 62", (System.Func<byte[]>)(() => new Invoices.Modelo62.SPED(new NF62.NFModelo62_SPED
             { Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Normal", Perfil = "A", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "NFS-e municipal", (System.Func<byte[]>)(() => new Invoices.NFSeMunicipios.NotaFiscalService(new NFServico.NFSeCampinas_RPSRemessa
+            { NumeroRPS = 321, RazaoSocialTomador = "TOMADOR EXEMPLO", Enviada = true, Cadastro = "ana", Cancelada = true, CanceladaData = Cancelamento, Cancelador = "bruno" },
             RegisterPrintTests.Empresa(), false, "").PDF) },
     };
 

@@ -132,7 +132,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
         /// <summary>
         /// Looks up a batch by GUID. Besides the stored columns, it returns formatted item totals,
         /// the latest invoice number and verification code, the stalled-sending flag and the
-        /// registering user's name.
+        /// registering and cancelling users' names.
         /// </summary>
         public Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRemessa SelectByGUID(Guid GUID) 
         {
@@ -153,9 +153,11 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
                         ISNULL(RET.NumeroNFe, 0) AS NumeroNFe,
                         RET.CodigoVerificacao,
                         CAST(CASE WHEN {filtroEnvioParado} THEN 1 ELSE 0 END AS bit) AS ParadaEnvio,
-                        uc.Nome As Cadastro
+                        uc.Nome As Cadastro,
+                        uca.Nome As Cancelador
                 FROM    NFSeCampinas_RPSRemessa AS REM WITH (NOLOCK)
                 INNER JOIN Users uc WITH (NOLOCK) ON uc.UserID = REM.CadastroID
+                LEFT JOIN Users uca WITH (NOLOCK) ON uca.UserID = REM.CanceladaID
                 OUTER APPLY (
                     SELECT SUM(IT.ValorTotal) AS ValorTotal,
                            SUM(IT.ValorTotal) AS TotalServico
@@ -267,6 +269,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 				retorno.CanceladaID = dt.Rows[0]["CanceladaID"].ToString() != "" ? (int?)dt.Rows[0]["CanceladaID"] : null;
 				retorno.CanceladaData = dt.Rows[0]["CanceladaData"].ToString() != "" ? (DateTime?)dt.Rows[0]["CanceladaData"] : null;
 				retorno.CanceladaMotivo = dt.Rows[0]["CanceladaMotivo"].ToString();
+				retorno.Cancelador = dt.Rows[0]["Cancelador"].ToString();
 				retorno.CodigoVerificacaoCancelamento = dt.Rows[0]["CodigoVerificacaoCancelamento"].ToString();
 				retorno.NFSeSyncEnvioAutomatico = (bool)dt.Rows[0]["NFSeSyncEnvioAutomatico"];
 				// Formatted with pt-BR currency rules, for example 1234.5 becomes "R$ 1.234,50".

@@ -493,6 +493,13 @@ namespace SyriVia.Classes.AcessoDados.NotasFiscais.NFServico
             set { this.canceladaMotivo = value; }
         }
 
+        private string cancelador = null;
+        public string Cancelador
+        {
+            get { return this.cancelador; }
+            set { this.cancelador = value; }
+        }
+
         private string codigoVerificacaoCancelamento = null;
         public string CodigoVerificacaoCancelamento
         {

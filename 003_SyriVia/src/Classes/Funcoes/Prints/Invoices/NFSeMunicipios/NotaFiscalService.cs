@@ -330,7 +330,7 @@ namespace SyriVia.Classes.Funcoes.Prints.Invoices.NFSeMunicipios
     <td style=""padding: 10px; border: 1px solid #dee2e6; color: #3e5569;"">[CANCELADA_RESPONSAVEL]</td>
 </tr>
 ")
-                    .Replace("[CANCELADA_RESPONSAVEL]", WebUtility.HtmlEncode(_item.GeradoPor));
+                    .Replace("[CANCELADA_RESPONSAVEL]", WebUtility.HtmlEncode(_item.Cancelador));
             }
             else
             {
