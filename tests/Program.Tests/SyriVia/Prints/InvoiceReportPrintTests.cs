@@ -4,13 +4,15 @@ using Xunit;
 using Configuracoes = SyriVia.Classes.AcessoDados.Configuracoes;
 using Invoices = SyriVia.Classes.Funcoes.Prints.Invoices;
 using NF2122 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo2122;
+using NF62 = SyriVia.Classes.AcessoDados.NotasFiscais.NFModelo62;
+using NFServico = SyriVia.Classes.AcessoDados.NotasFiscais.NFServico;
 using NotaFaturaDados = SyriVia.Classes.AcessoDados.NotasFiscais.NotaFatura;
 
 namespace Program.Tests.SyriVia.Prints;
 
 /// <summary>
 /// Invoice and fiscal-report prints from rows made by the caller (no SQL): the model 21/22 invoice, the
-/// Nota Fatura and a SPED report sheet; the PDF's text is read back.
+/// Nota Fatura and the detail sheets of the fiscal files and invoices; the PDF's text is read back.
 /// </summary>
 public class InvoiceReportPrintTests
 {
@@ -171,5 +173,68 @@ public class InvoiceReportPrintTests
         var text = PdfTexto.Texto(print.PDF);
         foreach (var valor in new[] { "Dados do SPED", "SPED Fiscal Marco", "Março/2025", "Substituição", "Cancelado", "Cancelado Em:", "02/04/2025 09:30:00", "Cancelado Por:", "ana" })
             Assert.Contains(valor, text);
+    }
+
+    private static readonly System.DateTime Cancelamento = new System.DateTime(2025, 4, 2, 9, 30, 0);
+
+    /// <summary>Detail sheets of cancelled records made by "ana" and cancelled by "bruno".</summary>
+    public static IEnumerable<object[]> FolhasCanceladas() => new[]
+    {
+        new object[] { "Sintegra 62", (System.Func<byte[]>)(() => new Invoices.NFModelo62.Sintegra(new NF62.NFModelo62_Sintegra
+            { Descricao = "Sintegra Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "Nota Fatura", (System.Func<byte[]>)(() => new Invoices.NotaFatura.NotaFatura(new NotaFaturaDados.NotaFatura
+            { NumeroNF = 79, RazaoSocial = "CLIENTE FATURA ME", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            new List<NotaFaturaDados.NotaFatura_Itens>(), RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "Remessa 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.Remessa(new NF2122.NFModelo2122_Remessa
+            { Descricao = "Remessa Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "Sintegra 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.Sintegra(new NF2122.NFModelo2122_Sintegra
+            { Descricao = "Sintegra Marco", Ano = 2025, Mes = 3, Status = "Normal", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "SICI 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.SICI(new NF2122.NFModelo2122_SICI
+            { Descricao = "SICI Marco", Ano = 2025, Mes = 3, Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "DICI 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.DICI(new NF2122.NFModelo2122_DICI
+            { Descricao = "DICI Marco", Ano = 2025, Mes = 3, Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "SPED 21/22", (System.Func<byte[]>)(() => new Invoices.Modelo2122.SPED(new NF2122.NFModelo2122_SPED
+            { Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Normal", Perfil = "A", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "Nota Fiscal 21/22", (System.Func<byte[]>)(() =>
+        {
+            var nota = NotaModelo21(null);
+            nota.Cadastro = "ana"; nota.Cancelado = true; nota.DataCancelado = Cancelamento; nota.Cancelador = "bruno";
+            return new Invoices.Modelo2122.NotaFiscal(nota, new List<NF2122.NFModelo2122_Importada_Itens> { new() { Descricao = "Plano Internet", QtdeFornecida = 1, QtdeContratada = 1, ValorUnit = 10m, ValorTotal = 10m } },
+                RegisterPrintTests.Empresa(), false, "").PDF;
+        }) },
+        new object[] { "SPED 62", (System.Func<byte[]>)(() => new Invoices.Modelo62.SPED(new NF62.NFModelo62_SPED
+            { Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Normal", Perfil = "A", Cadastro = "ana", Cancelado = true, DataCancelado = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+        new object[] { "NFS-e municipal", (System.Func<byte[]>)(() => new Invoices.NFSeMunicipios.NotaFiscalService(new NFServico.NFSeCampinas_RPSRemessa
+            { NumeroRPS = 321, RazaoSocialTomador = "TOMADOR EXEMPLO", Enviada = true, Cadastro = "ana", Cancelada = true, CanceladaData = Cancelamento, Cancelador = "bruno" },
+            RegisterPrintTests.Empresa(), false, "").PDF) },
+    };
+
+    [Theory]
+    [MemberData(nameof(FolhasCanceladas))]
+    public void Detail_sheet_of_a_cancelled_record_names_who_cancelled_it(string folha, System.Func<byte[]> pdf)
+    {
+        var text = PdfTexto.Texto(pdf());
+        Assert.True(System.Text.RegularExpressions.Regex.IsMatch(text, @"Cancelado Por:\s+bruno"), folha + ":\n" + text);
+    }
+
+    [Fact]
+    public void Model_62_SPED_sheet_of_an_approved_file_names_who_approved_it()
+    {
+        var sped = new NF62.NFModelo62_SPED
+        {
+            Descricao = "SPED Fiscal Marco", Ano = 2025, Mes = 3, Status = "Normal", Perfil = "A", Cadastro = "ana",
+            Aprovada = true, DataAprovada = Cancelamento, Aprovador = "carla"
+        };
+
+        var text = PdfTexto.Texto(new Invoices.Modelo62.SPED(sped, RegisterPrintTests.Empresa(), false, "").PDF);
+
+        Assert.Matches(@"Aprovado Por:\s+carla", text);
     }
 }

@@ -470,12 +470,14 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
             string log = getLogUpdateGUID(myOld.Login);
             // Confirming also activates the account. Reserved ids are left out by the WHERE
-            // clause, so for them 0 rows change and no log is written.
+            // clause, so for them 0 rows change and no log is written. The same holds for a GUID
+            // past the ConfirmadoDataValidade that UpdateConfirmar set.
             string Comando = string.Format(@"
                	UPDATE Users SET 
                         Confirmado = 1,
                         Ativo = 1
 						WHERE ConfirmadoGUID = @ConfirmadoGUID
+                        AND ConfirmadoDataValidade > GETDATE()
                         AND UserID NOT IN (-2147483648, -2147483647, -2147483646)
             ");
             _cn.ComandoSQL.CommandText = Comando;
@@ -633,7 +635,8 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             string log = getLogUpdatePass(u.Login);
             // The WHERE clause requires Recovery = 1 and the SET clause clears it. A recovery GUID
             // therefore changes the password once; a second call with the same GUID affects 0 rows
-            // and writes no log.
+            // and writes no log. The GUID is valid for 24 hours from RecoveryData on the database
+            // clock that UpdateRecuperar stamped it with; a later call also affects 0 rows.
             string Comando = @"
             UPDATE Users SET 
             Senha = @Senha, 
@@ -643,6 +646,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             ConfirmadoGUID = NULL,
             ConfirmadoDataValidade = NULL
             WHERE RecoveryGUID = @RecoveryGUID AND Recovery = 1
+            AND RecoveryData > DATEADD(HOUR, -24, GETDATE())
             AND UserID NOT IN (@ID1, @ID2, @ID3)";
             _cn.ComandoSQL.CommandText = Comando;
             _cn.ComandoSQL.Parameters.AddWithValue("@Senha", Senha);

@@ -167,7 +167,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             if (_userBO != null)
             {
                 var classe = SelectByGUID(GUID);
-                var LogClasse = getLogDelete(classe.Razao);
+                var LogClasse = getLogDelete(classe?.Razao);
 
                 var strSQL = string.Format(@"DELETE FROM NFModelo62_Destinatario WHERE @GUID = GUID");
 
@@ -317,7 +317,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 // The stored row is read before the UPDATE runs so the log records the values as
                 // they were.
                 var objOld = SelectByID(classe.ID);
-                var LogClasse = getLogUpdate(objOld, classe);
+                var LogClasse = objOld != null ? getLogUpdate(objOld, classe) : "";
 
                 var strSQL = string.Format(@"
 						UPDATE NFModelo62_Destinatario SET 
@@ -417,7 +417,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
             {
                 NormalizeForPersistence(classe);
                 var objOld = SelectByID(classe.ID);
-                var LogClasse = getLogUpdate(objOld, classe);
+                var LogClasse = objOld != null ? getLogUpdate(objOld, classe) : "";
 
                 var strSQL = string.Format(@"
 						UPDATE NFModelo62_Destinatario SET 

@@ -274,7 +274,7 @@ END CATCH;";
             if (_userBO != null)
             {
 				AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Envio registro = SelectByID(ID);
-				string log = getLogDelete(registro.ID.ToString());
+				string log = getLogDelete(registro?.ID.ToString());
               	string strSql = string.Format(@"DELETE FROM NFModelo62_Envio WHERE @ID = ID");
                 _cn.ComandoSQL.CommandText = strSql;
               	_cn.ComandoSQL.Parameters.Add(new SqlParameter("@ID", ID));
@@ -660,7 +660,7 @@ public List<AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Envio> SelectDataToDa
     string strSqlFrom = @"       FROM NFModelo62_Envio WITH (NOLOCK) 
                                 WHERE EmpresaID = @EmpresaID 
                                 " + ATIVO + @"
-                                AND (@ IS NULL OR  LIKE '%' + @ + '%' )
+                                AND (@ID IS NULL OR ID LIKE '%' + @ID + '%' )
                                 ";
     if (datatable.recordsTotal == 0)
     {
@@ -696,7 +696,7 @@ public List<AcessoDados.NotasFiscais.NFModelo62.NFModelo62_Envio> SelectDataToDa
     _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
     _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
     _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search == null ? "" : !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "");
-    _cn.ComandoSQL.Parameters.AddWithValue("@", datatable.columns.Find(x => x.data == "")?.search?.value == null ? "" : datatable.columns.Find(x => x.data == "").search.value.Trim());
+    _cn.ComandoSQL.Parameters.AddWithValue("@ID", datatable.columns.Find(x => x.data == "ID")?.search?.value == null ? "" : datatable.columns.Find(x => x.data == "ID").search.value.Trim());
 
     ErrorComando resConsulta = new ErrorComando();
     DataTable retorno = _cn.ExecutaSelect(ref resConsulta);

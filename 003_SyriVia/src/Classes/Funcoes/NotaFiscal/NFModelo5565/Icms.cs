@@ -713,8 +713,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
 
         /// <summary>
         /// This adds to the freight totals, so calling it again for the same item accumulates. Each
-        /// call taxes the running base, not only the new value, so two calls of 100 at 18 give a
-        /// tax of 18 plus 36. Types other than the ones listed leave the freight fields unchanged.
+        /// call taxes only the value it adds, so two calls of 100 at 18 give a tax of 18 plus 18.
+        /// Types other than the ones listed leave the freight fields unchanged.
         /// </summary>
         public void CalcFrete(decimal valor, bool simples)
         {
@@ -724,19 +724,19 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_frete += valor;
-                        _valor_icms_frete += _base_icms_frete * (_aliq_icms_intra / 100);
+                        _valor_icms_frete += valor * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.REDUCAOBC:
                     if (!simples)
                     {
                         _base_icms_frete += valor - valor * _reducao_icms / 100;
-                        _valor_icms_frete += _base_icms_frete * (_aliq_icms_intra / 100);
+                        _valor_icms_frete += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.ST:
                     _base_icms_frete += valor;
-                    _valor_icms_frete += _base_icms_frete * (_aliq_icms_intra / 100);
+                    _valor_icms_frete += valor * (_aliq_icms_intra / 100);
                     // The additions below add zero, so under Simples the freight tax from the
                     // lines above is kept.
                     if (simples) //retenção ST em cima do frete, caso a empresa seja Simples Nacional não deverá calcular ST
@@ -753,7 +753,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_frete += valor - valor * _reducao_icms / 100;
-                        _valor_icms_frete += _base_icms_frete * (_aliq_icms_intra / 100);
+                        _valor_icms_frete += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 default:
@@ -762,8 +762,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
         }
 
         /// <summary>
-        /// This accumulates in the same way as CalcFrete, with the tax on the running insurance
-        /// base each call.
+        /// This accumulates in the same way as CalcFrete, each call taxing only the insurance value
+        /// it adds.
         /// </summary>
         public void CalcSeguro(decimal valor, bool simples)
         {
@@ -773,19 +773,19 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_seguro += valor;
-                        _valor_icms_seguro += _base_icms_seguro * (_aliq_icms_intra / 100);
+                        _valor_icms_seguro += valor * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.REDUCAOBC:
                     if (!simples)
                     {
                         _base_icms_seguro += valor - valor * _reducao_icms / 100;
-                        _valor_icms_seguro += _base_icms_seguro * (_aliq_icms_intra / 100);
+                        _valor_icms_seguro += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.ST:
                     _base_icms_seguro += valor;
-                    _valor_icms_seguro += _base_icms_seguro * (_aliq_icms_intra / 100);
+                    _valor_icms_seguro += valor * (_aliq_icms_intra / 100);
                     if (simples) //retenção ST em cima do seguro, caso a empresa seja Simples Nacional não deverá calcular ST
                         
                     {
@@ -801,7 +801,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_seguro += valor - valor * _reducao_icms / 100;
-                        _valor_icms_seguro += _base_icms_seguro * (_aliq_icms_intra / 100);
+                        _valor_icms_seguro += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 default:
@@ -810,8 +810,8 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
         }
 
         /// <summary>
-        /// This accumulates in the same way as CalcFrete, with the tax on the running expense base
-        /// each call.
+        /// This accumulates in the same way as CalcFrete, each call taxing only the expense value
+        /// it adds.
         /// </summary>
         public void CalcDespesas(decimal valor, bool simples)
         {
@@ -821,19 +821,19 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_desp += valor;
-                        _valor_icms_desp += _base_icms_desp * (_aliq_icms_intra / 100);
+                        _valor_icms_desp += valor * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.REDUCAOBC:
                     if (!simples)
                     {
                         _base_icms_desp += valor - valor * _reducao_icms / 100;
-                        _valor_icms_desp += _base_icms_desp * (_aliq_icms_intra / 100);
+                        _valor_icms_desp += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 case eTipoIcms.ST:
                     _base_icms_desp += valor;
-                    _valor_icms_desp += _base_icms_desp * (_aliq_icms_intra / 100);
+                    _valor_icms_desp += valor * (_aliq_icms_intra / 100);
                     if (simples) //retenção ST em cima de despesas, caso a empresa seja Simples Nacional não deverá calcular ST
                         
                     {
@@ -849,7 +849,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     if (!simples)
                     {
                         _base_icms_desp += valor - valor * _reducao_icms / 100;
-                        _valor_icms_desp += _base_icms_desp * (_aliq_icms_intra / 100);
+                        _valor_icms_desp += (valor - valor * _reducao_icms / 100) * (_aliq_icms_intra / 100);
                     }
                     break;
                 default:
