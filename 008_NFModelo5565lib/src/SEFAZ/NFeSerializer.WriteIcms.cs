@@ -201,9 +201,7 @@ namespace NFModelo5565_lib.SEFAZ
                         Utils.insertXmlElement(doc, icmsPart, "pMVAST", "0.00");
                     // insertIfNotEmpty uses dec2str's default format, not the two-decimal form, so
                     // whether pRedBCST appears depends on what that overload returns for zero.
-                    // This case reads Perc_Reducao_Base, the ICMS own-base reduction, while
-                    // ReducaoBC_ICMS_ST and the SN cases read Perc_Reducao_Base_ST.
-                    Utils.insertIfNotEmpty(doc, icmsPart, "pRedBCST", Extensions.dec2str(p_icms.Perc_Reducao_Base));
+                    Utils.insertIfNotEmpty(doc, icmsPart, "pRedBCST", Extensions.dec2str(p_icms.Perc_Reducao_Base_ST));
                     Utils.insertXmlElement(doc, icmsPart, "vBCST", Extensions.dec2str(p_icms.Valor_Base_ST, 2, true));
                     Utils.insertXmlElement(doc, icmsPart, "pICMSST", Extensions.dec2str(p_icms.Aliquota_ICMS_ST, 2, true));
                     Utils.insertXmlElement(doc, icmsPart, "vICMSST", Extensions.dec2str(p_icms.Valor_ICMS_ST, 2, true));
@@ -256,7 +254,7 @@ namespace NFModelo5565_lib.SEFAZ
                         Utils.insertXmlElement(doc, icmsPart, "pMVAST", Extensions.dec2str(p_icms.IVA, 2, true));
                     else
                         Utils.insertXmlElement(doc, icmsPart, "pMVAST", "0.00");
-                    Utils.insertIfNotEmpty(doc, icmsPart, "pRedBCST", Extensions.dec2str(p_icms.Perc_Reducao_Base));
+                    Utils.insertIfNotEmpty(doc, icmsPart, "pRedBCST", Extensions.dec2str(p_icms.Perc_Reducao_Base_ST));
                     Utils.insertXmlElement(doc, icmsPart, "vBCST", Extensions.dec2str(p_icms.Valor_Base_ST, 2, true));
                     Utils.insertXmlElement(doc, icmsPart, "pICMSST", Extensions.dec2str(p_icms.Aliquota_ICMS_ST, 2, true));
                     Utils.insertXmlElement(doc, icmsPart, "vICMSST", Extensions.dec2str(p_icms.Valor_ICMS_ST, 2, true));

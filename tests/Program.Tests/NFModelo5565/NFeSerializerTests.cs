@@ -53,6 +53,25 @@ public class NFeSerializerTests : IClassFixture<CertificadoTeste>
     }
 
     [Theory]
+    [InlineData(NFModelo5565_lib.ItemNF.Impostos.eTributacaoICMS.ICMS_ST)]
+    [InlineData(NFModelo5565_lib.ItemNF.Impostos.eTributacaoICMS.Isenta_ST)]
+    public void An_ST_item_writes_its_own_ST_base_reduction_as_pRedBCST(NFModelo5565_lib.ItemNF.Impostos.eTributacaoICMS cst)
+    {
+        var nfe = NFeExemplo.Criar();
+        var icms = nfe.InfoNfe.Produtos[0].ICMS;
+        icms.CST = cst;
+        icms.Perc_Reducao_Base = 20m;
+        icms.Perc_Reducao_Base_ST = 40m;
+        icms.Valor_Base_ST = 15m;
+        icms.Aliquota_ICMS_ST = 18m;
+        icms.Valor_ICMS_ST = 2.70m;
+        var serializer = new NFeSerializer(nfe, _certificado.Certificado, false, "4.00");
+
+        Assert.Equal("", serializer.Validate(serializer.Document, ""));
+        Assert.Equal("40.00", serializer.Document.GetElementsByTagName("pRedBCST")[0]?.InnerText);
+    }
+
+    [Theory]
     [InlineData("vProd", "12,50")]
     [InlineData("CNPJ", "11.222.333/0001-81")]
     [InlineData("cUF", "99")]
