@@ -409,7 +409,6 @@ namespace NFModelo5565_lib.SEFAZ
                     break;
 
                 // In the Outros group pRedBC comes after vBC and is written only when positive.
-                // Its pRedBCST, though, reads Perc_Reducao_Base and not the ST reduction.
                 case eTributacaoICMS.Outros:
                     Utils.insertXmlElement(doc, icmsPart, "CST", Extensions.int2str((int)(p_icms.CST), 2));
                     Utils.insertXmlElement(doc, icmsPart, "modBC", ((int)(p_icms.Modalidade)).ToString());
@@ -434,7 +433,7 @@ namespace NFModelo5565_lib.SEFAZ
                         Utils.insertXmlElement(doc, icmsPart, "pMVAST", Extensions.dec2str(p_icms.IVA, 2, true));
                     else
                         Utils.insertXmlElement(doc, icmsPart, "pMVAST", "0.00");
-                    Utils.insertIfNotEmpty(doc, icmsPart, "pRedBCST", Extensions.dec2str(p_icms.Perc_Reducao_Base));
+                    Utils.insertIfNotEmpty(doc, icmsPart, "pRedBCST", Extensions.dec2str(p_icms.Perc_Reducao_Base_ST));
                     Utils.insertXmlElement(doc, icmsPart, "vBCST", Extensions.dec2str(p_icms.Valor_Base_ST, 2, true));
                     Utils.insertXmlElement(doc, icmsPart, "pICMSST", Extensions.dec2str(p_icms.Aliquota_ICMS_ST, 2, true));
                     Utils.insertXmlElement(doc, icmsPart, "vICMSST", Extensions.dec2str(p_icms.Valor_ICMS_ST, 2, true));
@@ -582,7 +581,7 @@ namespace NFModelo5565_lib.SEFAZ
 
                 // SN_900 writes both the own-tax block and the ST block. Its pRedBC goes through
                 // insertIfNotEmpty with an explicit false flag, so whether it is omitted depends
-                // on how dec2str formats the value. The ST part writes no pRedBCST.
+                // on how dec2str formats the value.
                 case eTributacaoICMS.SN_900:
                     Utils.insertXmlElement(doc, icmsPart, "CSOSN", Extensions.int2str((int)(p_icms.CSOSN != 0 ? (eTributacaoICMS)p_icms.CSOSN : p_icms.CST), 3));
                     Utils.insertXmlElement(doc, icmsPart, "modBC", ((int)p_icms.Modalidade).ToString());
@@ -595,6 +594,7 @@ namespace NFModelo5565_lib.SEFAZ
                         Utils.insertXmlElement(doc, icmsPart, "pMVAST", Extensions.dec2str(p_icms.IVA, 2, true));
                     else
                         Utils.insertXmlElement(doc, icmsPart, "pMVAST", "0.00");
+                    Utils.insertIfNotEmpty(doc, icmsPart, "pRedBCST", Extensions.dec2str(p_icms.Perc_Reducao_Base_ST));
                     Utils.insertXmlElement(doc, icmsPart, "vBCST", Extensions.dec2str(p_icms.Valor_Base_ST, 2, true));
                     Utils.insertXmlElement(doc, icmsPart, "pICMSST", Extensions.dec2str(p_icms.Aliquota_ICMS_ST, 2, true));
                     Utils.insertXmlElement(doc, icmsPart, "vICMSST", Extensions.dec2str(p_icms.Valor_ICMS_ST, 2, true));

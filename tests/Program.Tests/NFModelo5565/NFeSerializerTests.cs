@@ -55,6 +55,8 @@ public class NFeSerializerTests : IClassFixture<CertificadoTeste>
     [Theory]
     [InlineData(NFModelo5565_lib.ItemNF.Impostos.eTributacaoICMS.ICMS_ST)]
     [InlineData(NFModelo5565_lib.ItemNF.Impostos.eTributacaoICMS.Isenta_ST)]
+    [InlineData(NFModelo5565_lib.ItemNF.Impostos.eTributacaoICMS.Outros)]
+    [InlineData(NFModelo5565_lib.ItemNF.Impostos.eTributacaoICMS.SN_900)]
     public void An_ST_item_writes_its_own_ST_base_reduction_as_pRedBCST(NFModelo5565_lib.ItemNF.Impostos.eTributacaoICMS cst)
     {
         var nfe = NFeExemplo.Criar();
