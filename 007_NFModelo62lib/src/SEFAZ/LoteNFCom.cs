@@ -369,9 +369,11 @@ namespace NFModelo62_lib.SEFAZ
         /// </summary>
         public void validaCancelamentoEvento(System.Xml.XmlDocument doc)
         {
-            XmlReader rd = null;
+            XmlReader rd = NFComSerializer.CreateSchemaReader("eventoNFCom_v1.00.xsd");
             XmlReaderSettings settings = new XmlReaderSettings();
             settings.ValidationType = ValidationType.Schema;
+            settings.Schemas.Add("http://www.portalfiscal.inf.br/nfcom", NFComSerializer.CreateSchemaReader("tiposGeralNFCom_v1.00.xsd"));
+            settings.Schemas.Add("http://www.w3.org/2000/09/xmldsig#", NFComSerializer.CreateSchemaReader("xmldsig-core-schema_v1.01.xsd"));
             if (rd != null)
                 settings.Schemas.Add("http://www.portalfiscal.inf.br/nfcom", rd);
 

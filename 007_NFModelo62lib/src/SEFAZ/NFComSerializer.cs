@@ -161,7 +161,7 @@ namespace NFModelo62_lib.SEFAZ
             return logErros.ToString();
         }
 
-        private static XmlReader CreateSchemaReader(string schemaFileName)
+        internal static XmlReader CreateSchemaReader(string schemaFileName)
         {
             // The resource name is the default namespace plus the folder path, so moving or
             // renaming the schemas folder breaks this lookup.

@@ -25,4 +25,24 @@ public class NFComEventoTests : IClassFixture<CertificadoTeste>
         Assert.Equal("ID110111" + Chave + "001", ((XmlElement)pedido.GetElementsByTagName("infEvento")[0]!).GetAttribute("Id"));
         Assert.True(NFComExemplo.AssinaturaValida(pedido, "infEvento"));
     }
+
+    [Theory]
+    [InlineData(null, null)]
+    [InlineData("xJust", "curta")]
+    [InlineData("nProt", "36240600000123X5")]
+    [InlineData("chNFCom", "3524061122233300018162001")]
+    public void The_cancellation_event_is_checked_against_the_event_schema(string? elemento, string? valor)
+    {
+        var lote = new LoteNFCom { Versao = "1.00", Certificate = _certificado.Certificado };
+        var pedido = lote.GetPedidoCancelamentoEvento(eAmbienteNFCom.Homologacao, "SP", "11.222.333/0001-81", 1, 1200,
+            "Cancelamento por erro de faturamento", Chave, "3624060000012345");
+
+        if (elemento == null)
+            lote.validaCancelamentoEvento(pedido);
+        else
+        {
+            pedido.GetElementsByTagName(elemento)[0]!.InnerText = valor!;
+            Assert.ThrowsAny<Exception>(() => lote.validaCancelamentoEvento(pedido));
+        }
+    }
 }
