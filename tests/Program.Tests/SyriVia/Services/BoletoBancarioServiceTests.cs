@@ -245,4 +245,25 @@ public class BoletoBancarioServiceTests
             Registro(400, (1, "02RETORNO01COBRANCA"), (77, "341ITAU"), (395, "000001")),
             Registro(400, (1, "9"), (395, "000002")))));
     }
+
+    [Theory]
+    [InlineData("1234-5", "0012345-6", "123400000000012345")]
+    [InlineData("512-3", "12345-6", "051200000000012345")]     // a three-digit agency is padded, not cut at its dash
+    [InlineData("1234-5", "00012345-6", "123400000000012345")] // an account with an extra leading zero keeps seven digits
+    public void Online_registration_negotiation_number_is_agency_and_account_without_their_check_digits(string agencia, string conta, string esperado)
+    {
+        var contaBancaria = Conta();
+        contaBancaria.Agencia = agencia;
+        contaBancaria.Conta = conta;
+        var request = new global::SyriVia.Services.RegistrosOnlineBancarios.RegistrarBoletoBancoRequest
+        {
+            CodigoBanco = "237", Empresa = Empresa, Sacado = Sacado, ContaBancaria = contaBancaria, Boleto = Boleto("4242")
+        };
+        var buildPayload = typeof(global::SyriVia.Services.RegistrosOnlineBancarios.Bradesco.BradescoRegistroOnlineProvider)
+            .GetMethod("BuildPayload", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+
+        var payload = (global::SyriVia.Services.RegistrosOnlineBancarios.Bradesco.BradescoTituloRegistroRequest)buildPayload.Invoke(null, new object[] { request })!;
+
+        Assert.Equal(esperado, payload.nuNegociacao);
+    }
 }

@@ -192,7 +192,7 @@ namespace SyriVia.Services.RegistrosOnlineBancarios.Bradesco
                 ctrlCPFCNPJ = ctrlCPFCNPJ,
                 cdTipoAcesso = "2",
                 idProduto = "09",
-                nuNegociacao = $"{contaBancaria.Agencia.Substring(0, 4)}0000000{contaBancaria.Conta.Split('-', StringSplitOptions.None)[0].PadLeft(7, '0')}",
+                nuNegociacao = $"{ObterAgenciaSemDigito(contaBancaria.Agencia)}0000000{ObterContaSemDigito(contaBancaria.Conta)}",
                 cdBanco = CodigoBancoBradesco.ToString(),
                 tpRegistro = "001",
                 nuTitulo = nossoNumero,
