@@ -76,6 +76,33 @@ public class TaxRuleTests
     }
 
     [Theory]
+    [InlineData(eTipoIcms.ICMS02)]
+    [InlineData(eTipoIcms.ICMS15)]
+    [InlineData(eTipoIcms.ICMS53)]
+    [InlineData(eTipoIcms.ICMS61)]
+    public void NFe_monophase_ICMS_taxes_the_quantity_at_the_ad_rem_rate_whatever_the_price(eTipoIcms tipo)
+    {
+        var icms = new Icms(100, 5.89m)
+        {
+            Tipo_icms = tipo, Aliquota_adRem_ICMS = 1.2571m, Aliquota_adRem_ICMS_Reten = 1.2571m, Aliquota_adRem_ICMS_Retido = 1.2571m
+        };
+
+        icms.Calc(0, 0, false, false, false, false, false);
+
+        // 100 litres at R$ 1.2571 a litre: taxed quantity 100, tax 125.71 (not 589 litres and 740.43).
+        var (quantidade, valor) = tipo == eTipoIcms.ICMS61
+            ? (icms.Qtd_Tributada_BC_Mono_Retido, icms.Valor_Tributado_BC_Mono_Retido)
+            : (icms.Qtd_Tributada_BC_Mono, icms.Valor_Tributado_BC_Mono);
+        Assert.Equal(100m, quantidade);
+        Assert.Equal(125.71m, valor);
+        if (tipo == eTipoIcms.ICMS15)
+        {
+            Assert.Equal(100m, icms.Qtd_Tributada_BC_Mono_Reten);
+            Assert.Equal(125.71m, icms.Valor_Tributado_BC_Mono_Reten);
+        }
+    }
+
+    [Theory]
     [InlineData(3, 1, 1, true)]
     [InlineData(4, 2, 2, true)]
     [InlineData(5, 4, 1, true)]   // MEI: CRT 4 on NF-e, 1 on NFCom

@@ -481,9 +481,9 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
                     _valor_credito_icms_sn = _base_icms * (_aliquota_credito_sn / 100);
                     break;
                 case eTipoIcms.ICMS02:
-                    // In the fixed-rate cases, the helper uses _base_icms to hold quantity times
-                    // price. It is cleared afterwards, so the result is carried only in the
-                    // quantity and amount fields.
+                    // In the fixed-rate cases, the helper uses _base_icms to hold the quantity. It
+                    // is cleared afterwards, so the result is carried only in the quantity and
+                    // amount fields.
                     CalcIcmsBc_Mono(valor_produto);
                     _base_icms = 0;
                     break;
@@ -638,13 +638,13 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
         }
 
         /// <summary>
-        /// _base_icms here holds quantity times price, and the tax is that value times the ad rem
-        /// rate with no division by 100. Other ad rem fields are reset so that only the monophase
-        /// own-tax group is filled.
+        /// _base_icms here holds the quantity, and the tax is that quantity times the ad rem rate
+        /// (an amount per unit) with no division by 100. Other ad rem fields are reset so that only
+        /// the monophase own-tax group is filled.
         /// </summary>
         private void CalcIcmsBc_Mono(decimal valor_produto)
         {
-            _base_icms = _quantidade * valor_produto;
+            _base_icms = _quantidade;
 
             decimal ICMs_Produto = _base_icms * Aliquota_adRem_ICMS;
 
@@ -656,12 +656,12 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
             Aliquota_adRem_ICMS_Retido = 0;
         }
         /// <summary>
-        /// This fills both the own-tax group and the retention group from the same quantity times
-        /// price. Only the retained-before group is reset.
+        /// This fills both the own-tax group and the retention group from the same quantity. Only
+        /// the retained-before group is reset.
         /// </summary>
         private void CalcIcmsBc_Adrem_Reten(decimal valor_produto)
         {
-            _base_icms = _quantidade * valor_produto;
+            _base_icms = _quantidade;
 
             decimal ICMs_Produto = _base_icms * Aliquota_adRem_ICMS;
 
@@ -678,7 +678,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
 
         private void CalcIcmsBc_Mono_Operacao(decimal valor_produto)
         {
-            _base_icms = _quantidade * valor_produto;
+            _base_icms = _quantidade;
 
             decimal ICMs_Produto_Operacao = _base_icms * Aliquota_adRem_ICMS;
 
@@ -696,7 +696,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
         /// </summary>
         private void CalcIcmsBc_Mono_Retido(decimal valor_produto)
         {
-            _base_icms = _quantidade * valor_produto;
+            _base_icms = _quantidade;
 
             decimal ICMs_Produto_Retido = _base_icms * Aliquota_adRem_ICMS_Retido;
 
