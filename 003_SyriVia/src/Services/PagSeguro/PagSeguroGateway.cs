@@ -296,9 +296,9 @@ namespace SyriVia.Services.PagSeguro
                 throw new PSException(400, "bad_request",
                     "Tipo de pagamento não informado ou inválido.");
             }
-            catch (PSException psEx)
+            catch (PSException)
             {
-                throw new PSException(500, "unexpected_error", psEx.Message ?? "");
+                throw;
             }
             catch (Exception ex)
             {
@@ -385,9 +385,9 @@ namespace SyriVia.Services.PagSeguro
                 throw new PSException(400, "bad_request",
                     "Tipo de pagamento não informado ou inválido.");
             }
-            catch (PSException psEx)
+            catch (PSException)
             {
-                throw new PSException(500, "unexpected_error", psEx.Message ?? "");
+                throw;
             }
             catch (Exception ex)
             {
@@ -637,7 +637,7 @@ namespace SyriVia.Services.PagSeguro
                 throw new PSException(400, "bad_request",
                     "Tipo de pagamento não informado ou inválido.");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not PSException)
             {
                 throw new PSException(500, "unexpected_error", ex.Message ?? "");
             }
@@ -719,7 +719,7 @@ namespace SyriVia.Services.PagSeguro
 
                 throw new PSException(400, "bad_request", "Tipo de pagamento inválido ou conteúdo da notificação incompatível.");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not PSException)
             {
                 throw new PSException(500, "unexpected_error", "Erro interno: " + ex.Message);
             }
@@ -784,7 +784,7 @@ namespace SyriVia.Services.PagSeguro
                 // Executa a requisição
                 return await _endpoints.RequestAsync((route.Url, new HttpMethod(route.Method)), null);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not PSException)
             {
                 throw new PSException(500, "unexpected_error", "Erro ao consultar parcelamento: " + ex.Message);
             }
@@ -829,7 +829,7 @@ namespace SyriVia.Services.PagSeguro
                 // XML.
                 return new { session_id = id };
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not PSException)
             {
                 throw new PSException(500, "unexpected_error", "Erro ao consultar SessionID: " + ex.Message);
             }
@@ -867,7 +867,7 @@ namespace SyriVia.Services.PagSeguro
                 // Envia requisição
                 return await _endpoints.RequestAsync((route.Url, new HttpMethod(route.Method)), body);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not PSException)
             {
                 throw new PSException(500, "unexpected_error", "Erro ao consultar SessionID: " + ex.Message);
             }
@@ -1046,7 +1046,7 @@ namespace SyriVia.Services.PagSeguro
 
                 return lista;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not PSException)
             {
                 throw new PSException(500, "unexpected_error", "Erro ao processar parcelas: " + ex.Message);
             }

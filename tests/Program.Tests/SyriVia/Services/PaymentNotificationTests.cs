@@ -8,8 +8,9 @@ using Xunit;
 namespace Program.Tests.SyriVia.Services;
 
 /// <summary>
-/// The payment webhook's intake (route and body are checked before anything is looked up) and the
-/// temporary plan addition it hands Asaas payments to (reference prefix, 30 days from payment).
+/// The payment webhook's intake (route and body are checked before anything is looked up), the
+/// temporary plan addition it hands Asaas payments to (reference prefix, 30 days from payment), and
+/// the PagSeguro gateway's refusal of a request missing its data.
 /// </summary>
 public class PaymentNotificationTests
 {
@@ -25,6 +26,30 @@ public class PaymentNotificationTests
         Assert.False(result.Success);
         Assert.True(result.IsBadRequest);
         Assert.Equal(code, result.ErrorCode);
+    }
+
+    [Theory]
+    [InlineData("criar", 422)]        // no customer or items
+    [InlineData("consultar", 400)]    // no credentials
+    [InlineData("cancelar", 422)]     // no charge id
+    [InlineData("notificacao", 400)]  // no credentials
+    [InlineData("parcelamento", 400)] // no credentials
+    public async Task PagSeguro_request_missing_its_data_is_a_client_error_not_a_server_error(string operacao, int codigo)
+    {
+        var gateway = new global::SyriVia.Services.PagSeguro.PagSeguroGateway();
+        var pedido = new { CredenciaisPagSeguro = operacao == "cancelar" ? new { Token = "token" } : null };
+        Func<Task<object>> chamada = operacao switch
+        {
+            "criar" => () => gateway.CriarPagamentoAsync(pedido, global::SyriVia.Models.Enums.PagamentoTipo.CREDIT_CARD),
+            "consultar" => () => gateway.ConsultarPagamentoAsync(pedido, global::SyriVia.Models.Enums.PagamentoTipo.CREDIT_CARD),
+            "cancelar" => () => gateway.CancelarPagamentoAsync(pedido, global::SyriVia.Models.Enums.PagamentoTipo.CREDIT_CARD),
+            "notificacao" => () => gateway.ConsultarNotificacaoAsync(pedido, global::SyriVia.Models.Enums.PagamentoTipo.CREDIT_CARD),
+            _ => () => gateway.ConsultarParcelamentoAsync(pedido, global::SyriVia.Models.Enums.PagamentoTipo.CREDIT_CARD)
+        };
+
+        var erro = await Assert.ThrowsAsync<global::SyriVia.Services.PagSeguro.SDK.PSException>(chamada);
+
+        Assert.Equal(codigo, erro.Code);
     }
 
     [Fact]
