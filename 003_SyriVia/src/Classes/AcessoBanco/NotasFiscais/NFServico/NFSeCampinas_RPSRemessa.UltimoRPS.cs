@@ -52,8 +52,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 
         public Int64 RetornaUltimoRPS(int EmpresaID)
         {
-            // A return of 0 means there is no user, no submission, or a failed query, and callers
-            // cannot tell these apart.
+            // A return of 0 means there is no user or no submission; a failed query throws.
             if (_userBO == null) //userBO
                 return 0;
             try
@@ -69,16 +68,16 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 
                 if (Erro.Success && TabelaRetorno != null && TabelaRetorno.Rows.Count > 0)
                 {
-                    // MAX returns one row with NULL when the company has no submissions. The cast
-                    // then throws, and the catch below turns that case into 0.
-                    return (long)TabelaRetorno.Rows[0]["NumeroRPS"];
+                    // MAX returns one row with NULL when the company has no submissions: 0.
+                    return TabelaRetorno.Rows[0]["NumeroRPS"] == DBNull.Value ? 0 : (long)TabelaRetorno.Rows[0]["NumeroRPS"];
                 }
                 else
-                    return 0;
+                    throw new System.Data.DataException(Erro.Mensagem);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return 0;
+                // A failed query must not read as "no submission", or callers would reuse numbers.
+                throw new InvalidOperationException("Não foi possível consultar o último número de RPS.", ex);
             }
         }
 

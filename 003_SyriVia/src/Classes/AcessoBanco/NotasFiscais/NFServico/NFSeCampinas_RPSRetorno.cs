@@ -594,16 +594,16 @@ ORDER BY NFSeCampinas_RPSTentativaID DESC";
                 DataTable dt = _cn.ExecutaSelect(ref errorComando);
                 if (errorComando.Success && dt != null && dt.Rows.Count > 0)
                 {
-                    // With no matching rows MAX yields NULL, and the cast throws. The catch then
-                    // turns that, like any other error, into 0.
-                    return (long)dt.Rows[0]["NumeroRPS"];
+                    // With no matching rows MAX yields NULL: the company has no RPS yet, so 0.
+                    return dt.Rows[0]["NumeroRPS"] == DBNull.Value ? 0 : (long)dt.Rows[0]["NumeroRPS"];
                 }
 
-                return 0;
+                throw new DataException(errorComando.Mensagem);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return 0;
+                // A failed query must not read as "no RPS yet", or callers would reuse numbers.
+                throw new InvalidOperationException("Não foi possível consultar o último número de RPS.", ex);
             }
         }
 
