@@ -23,8 +23,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
         /// <summary>
         /// Returns the newest active attempt for the invoice, environment and model, or null.
         /// NOLOCK means the row may be uncommitted or already replaced. It is not filtered by
-        /// company, so the Segura variants are used where ownership matters. An execution error is
-        /// not distinguished from "no row".
+        /// company, so the Segura variants are used where ownership matters. An execution error
+        /// throws through ExecutarSelectSeguro instead of reading as "no row".
         /// </summary>
         public TentativaEnvioDados SelectAtiva(long notaFiscalID, int tipoAmbiente, int modelo)
         {
@@ -37,13 +37,13 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                    AND Modelo = @Modelo
                    AND Ativa = 1
                  ORDER BY ID DESC";
+            _cn.ComandoSQL.Parameters.Clear();
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", notaFiscalID));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Modelo", modelo));
 
-            var error = new ErrorComando();
-            var table = _cn.ExecutaSelect(ref error);
-            if (table == null || table.Rows.Count == 0) return null;
+            var table = ExecutarSelectSeguro();
+            if (table.Rows.Count == 0) return null;
 
             return Map(table.Rows[0]);
         }
@@ -67,6 +67,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                    AND Modelo = @Modelo
                    AND Chave = @Chave
                  ORDER BY Ativa DESC, ID DESC";
+            _cn.ComandoSQL.Parameters.Clear();
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", notaFiscalID));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Modelo", modelo));
@@ -74,17 +75,16 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             // provider before comparison.
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Chave", SqlDbType.VarChar, 44) { Value = chave ?? string.Empty });
 
-            var error = new ErrorComando();
-            var table = _cn.ExecutaSelect(ref error);
-            if (table == null || table.Rows.Count == 0) return null;
+            var table = ExecutarSelectSeguro();
+            if (table.Rows.Count == 0) return null;
 
             return Map(table.Rows[0]);
         }
 
         /// <summary>
         /// The most recent finalized attempt with an authorized protocol (100 or 150) and a
-        /// non-blank key. Ties on DataFinalizacao are broken by ID. Returns null on an execution
-        /// error as well as on no row.
+        /// non-blank key. Ties on DataFinalizacao are broken by ID. Returns null on no row; an
+        /// execution error throws.
         /// </summary>
         public TentativaEnvioDados SelectUltimaAutorizada(
             long notaFiscalID,
@@ -107,9 +107,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Modelo", modelo));
 
-            var error = new ErrorComando();
-            var table = _cn.ExecutaSelect(ref error);
-            if (!error.Success || table == null || table.Rows.Count == 0) return null;
+            var table = ExecutarSelectSeguro();
+            if (table.Rows.Count == 0) return null;
             return Map(table.Rows[0]);
         }
 

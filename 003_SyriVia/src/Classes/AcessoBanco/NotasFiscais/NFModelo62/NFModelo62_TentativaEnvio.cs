@@ -151,8 +151,8 @@ END CATCH;";
         }
 
         /// <summary>
-        /// Reads with NOLOCK and without company checks, so it can see uncommitted rows. It leaves
-        /// earlier parameters on the command, unlike the Segura variants, which clear them.
+        /// Reads with NOLOCK and without company checks, so it can see uncommitted rows. Like the
+        /// Segura variants it clears earlier parameters and throws when the query fails.
         /// </summary>
         public AcessoDados.NotasFiscais.NFModelo62.NFModelo62_TentativaEnvio SelectAtiva(long notaFiscalID, int tipoAmbiente)
         {
@@ -164,12 +164,12 @@ END CATCH;";
                    AND TipoAmbiente = @TipoAmbiente
                    AND Ativa = 1
                  ORDER BY ID DESC";
+            _cn.ComandoSQL.Parameters.Clear();
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", notaFiscalID));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
 
-            var error = new SyriVia.ErrorComando();
-            var rows = _cn.ExecutaSelect(ref error);
-            if (rows == null || rows.Rows.Count == 0)
+            var rows = ExecutarSelectSeguro();
+            if (rows.Rows.Count == 0)
             {
                 return null;
             }
@@ -187,13 +187,13 @@ END CATCH;";
                    AND TipoAmbiente = @TipoAmbiente
                    AND Chave = @Chave
                  ORDER BY Ativa DESC, ID DESC";
+            _cn.ComandoSQL.Parameters.Clear();
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", notaFiscalID));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Chave", SqlDbType.VarChar, 44) { Value = chave ?? string.Empty });
 
-            var error = new SyriVia.ErrorComando();
-            var rows = _cn.ExecutaSelect(ref error);
-            if (rows == null || rows.Rows.Count == 0)
+            var rows = ExecutarSelectSeguro();
+            if (rows.Rows.Count == 0)
             {
                 return null;
             }
@@ -221,9 +221,8 @@ END CATCH;";
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@NotaFiscalID", notaFiscalID));
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TipoAmbiente", tipoAmbiente));
 
-            var error = new SyriVia.ErrorComando();
-            var rows = _cn.ExecutaSelect(ref error);
-            if (rows == null || rows.Rows.Count == 0)
+            var rows = ExecutarSelectSeguro();
+            if (rows.Rows.Count == 0)
             {
                 return null;
             }
