@@ -193,7 +193,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 			return error;
         }
 
-        public ErrorComando SelectDataByEmpresaID()
+        public DataTable SelectDataByEmpresaID()
         {
             if (_userBO == null)
             {
@@ -209,9 +209,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
 
             ErrorComando error = new ErrorComando();
-            _cn.ExecutaSelect(ref error);
-
-            return error;
+            return _cn.ExecutaSelect(ref error);
         }
 
         public List<SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSDeducao> SelectDataToDatatable(DataTableAjaxPostModelBO datatable)

@@ -181,8 +181,8 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 		/// <summary>
 		/// Select data base on EmpresaID
 		/// </summary>
-		/// <returns>ErroComando</returns>
-		public ErrorComando SelectDataByEmpresaID()
+		/// <returns>DataTable</returns>
+		public DataTable SelectDataByEmpresaID()
 		{
 			// Unlike Update, a missing user context here gives null rather than an error result,
 			// so callers must check for null.
@@ -201,8 +201,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
 			// Rows are limited to the company of the current user; no other filter applies.
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
 			ErrorComando retorno = new ErrorComando();
-			_cn.ExecutaSelect(ref retorno);
-			return retorno;
+			return _cn.ExecutaSelect(ref retorno);
 		}
 
 		/// <summary>

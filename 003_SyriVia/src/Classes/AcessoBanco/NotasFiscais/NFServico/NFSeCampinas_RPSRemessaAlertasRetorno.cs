@@ -207,10 +207,10 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             return new ErrorComando() { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Update. UsuarioBO é NULL." };
         }
 
-        public ErrorComando SelectDataByEmpresaID()
+        public DataTable SelectDataByEmpresaID()
         {
             ErrorComando ret = null;
-            if (_userBO == null) return ret;
+            if (_userBO == null) return null;
             ret = new ErrorComando();
 
             string sql = $@"
@@ -221,9 +221,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             _cn.ComandoSQL.CommandText = sql;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
 
-            _cn.ExecutaSelect(ref ret);
-
-            return ret;
+            return _cn.ExecutaSelect(ref ret);
         }
 
         public List<SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRemessaAlertasRetorno> SelectDataToDatatable(DataTableAjaxPostModelBO datatable)

@@ -209,7 +209,7 @@ string strItem = "NFSeCampinas_RPSRemessaErrosRetorno";
 				return new ErrorComando { LinhasAfetadas = -1, Success = false, Mensagem = "Erro ao processar a ação Update. UsuarioBO é NULL." };
 		}
 
-		public ErrorComando SelectDataByEmpresaID()
+		public DataTable SelectDataByEmpresaID()
 		{
 			if (_userBO == null)
 				return null;
@@ -224,8 +224,7 @@ string strItem = "NFSeCampinas_RPSRemessaErrosRetorno";
 			_cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
 
 			ErrorComando error = new ErrorComando();
-			_cn.ExecutaSelect(ref error);
-			return error;
+			return _cn.ExecutaSelect(ref error);
 		}
 
 		public List<AcessoDados.NFSeCampinas_RPSRemessaErrosRetorno> SelectDataToDatatable(DataTableAjaxPostModelBO datatable)

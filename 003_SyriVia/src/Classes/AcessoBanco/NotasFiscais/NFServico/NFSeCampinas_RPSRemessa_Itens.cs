@@ -204,7 +204,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             }
         }
 
-        public ErrorComando SelectDataByEmpresaID()
+        public DataTable SelectDataByEmpresaID()
         {
             if (_userBO == null) return null;
 
@@ -220,7 +220,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             var err = new ErrorComando();
             var dt = _cn.ExecutaSelect(ref err);
 
-            return err;
+            return dt;
         }
 
         public List<SyriVia.Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRemessa_Itens> SelectDataToDatatable(SyriVia.BusinessObject.DataTableAjaxPostModelBO datatable)

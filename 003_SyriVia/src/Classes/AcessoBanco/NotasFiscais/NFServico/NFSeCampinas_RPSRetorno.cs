@@ -237,7 +237,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             return retorno;
         }
 
-        public ErrorComando SelectDataByEmpresaID()
+        public DataTable SelectDataByEmpresaID()
         {
             // Returns null without running anything when no user is set.
             if (_userBO == null) return null!;
@@ -250,8 +250,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFServico
             _cn.ComandoSQL.CommandText = strSQL;
             _cn.ComandoSQL.Parameters.Add(new SqlParameter("@EmpresaID", _userBO.EmpresaID));
             ErrorComando errorComando = new ErrorComando();
-            _cn.ExecutaSelect(ref errorComando);
-            return errorComando;
+            return _cn.ExecutaSelect(ref errorComando);
         }
 
         public List<Classes.AcessoDados.NotasFiscais.NFServico.NFSeCampinas_RPSRetorno> SelectDataToDatatable(DataTableAjaxPostModelBO datatable)
