@@ -303,15 +303,17 @@ namespace SyriVia.Classes.AcessoBanco.Configuracoes
                     campoOrdenacao = "cp.ConfiguracoesNF62PartilhaID";
                 // Any direction other than DESC, in any letter case, is treated as ASC.
                 string direcao = order.dir.ToUpper() == "DESC" ? "DESC" : "ASC";
-                comandoSQL.AppendLine($"ORDER BY {campoOrdenacao} {direcao} ");
+                comandoSQL.AppendLine($"ORDER BY {campoOrdenacao} {direcao} OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
             else
             {
-                comandoSQL.AppendLine("ORDER BY cp.ConfiguracoesNF62PartilhaID ASC ");
+                comandoSQL.AppendLine("ORDER BY cp.ConfiguracoesNF62PartilhaID ASC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
 
             _cn.ComandoSQL.CommandText = comandoSQL.ToString();
             _cn.ComandoSQL.Parameters.AddWithValue("@EmpresaID", _userBO.EmpresaID);
+            _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
+            _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
 
             ErrorComando error = new ErrorComando();
             DataTable data = _cn.ExecutaSelect(ref error);
