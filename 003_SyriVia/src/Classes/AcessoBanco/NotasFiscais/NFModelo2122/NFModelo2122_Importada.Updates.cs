@@ -145,21 +145,21 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DataPrestacaoFinal", classe.Dat
 			}
 			// Order matters. Cidade is fixed first, from the code when one is present or else by
 			// matching the accent-stripped name within the state. The code is then re-derived from
-			// that fixed name, and the row is flagged as verified last. With no code and no name
-			// match, Cidade keeps its value and MunicipioCodIBGE becomes NULL. A code missing from
-			// Municipios sets Cidade to NULL.
+			// that fixed name, and the row is flagged as verified last. A lookup that finds nothing
+			// keeps the stored value: with no code and no name match, Cidade keeps its value and
+			// MunicipioCodIBGE becomes NULL; a code missing from Municipios keeps both values.
 			var sql = $@"
             UPDATE {nomeTabela} SET  
             Cidade = CASE 
 			            WHEN MunicipioCodIBGE is null or MunicipioCodIBGE = ''
 			            THEN ISNULL( (SELECT m.Nome FROM Municipios m WHERE m.UFSigla = Estado AND m.NomeX = dbo.fn_TiraCarac(Cidade)), Cidade)
 			            ELSE 
-				            (SELECT m.Nome FROM Municipios m WHERE m.Codigo = MunicipioCodIBGE) 
+				            ISNULL( (SELECT m.Nome FROM Municipios m WHERE m.Codigo = MunicipioCodIBGE), Cidade) 
 			            END
             WHERE NotaFiscalID = @NotaFiscalID
 
             UPDATE {nomeTabela} SET   
-            MunicipioCodIBGE = (SELECT m.Codigo FROM Municipios m WHERE m.UFSigla = Estado AND m.NomeX = dbo.fn_TiraCarac(Cidade))
+            MunicipioCodIBGE = ISNULL( (SELECT m.Codigo FROM Municipios m WHERE m.UFSigla = Estado AND m.NomeX = dbo.fn_TiraCarac(Cidade)), NULLIF(MunicipioCodIBGE, ''))
             WHERE NotaFiscalID = @NotaFiscalID
 
             UPDATE {nomeTabela} SET  
@@ -193,17 +193,17 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DataPrestacaoFinal", classe.Dat
                                                        FROM Municipios m
                                                       WHERE m.UFSigla = Estado
                                                         AND m.NomeX = dbo.fn_TiraCarac(Cidade)), Cidade)
-                                    ELSE (SELECT m.Nome
+                                    ELSE ISNULL((SELECT m.Nome
                                             FROM Municipios m
-                                           WHERE m.Codigo = MunicipioCodIBGE)
+                                           WHERE m.Codigo = MunicipioCodIBGE), Cidade)
                                 END
                  WHERE MunicipioVerificado = 0;
 
                 UPDATE NFModelo2122_Importada
-                   SET MunicipioCodIBGE = (SELECT m.Codigo
+                   SET MunicipioCodIBGE = ISNULL((SELECT m.Codigo
                                              FROM Municipios m
                                             WHERE m.UFSigla = Estado
-                                              AND m.NomeX = dbo.fn_TiraCarac(Cidade))
+                                              AND m.NomeX = dbo.fn_TiraCarac(Cidade)), NULLIF(MunicipioCodIBGE, ''))
                  WHERE MunicipioVerificado = 0;
 
                 UPDATE NFModelo2122_Importada
