@@ -235,6 +235,14 @@ BEGIN TRY
         THROW 51001, N'A nota está enviada, cancelada, em cancelamento, transmissão ou processamento.', 1;
     END;
 
+    -- NFModelo5565_TentativaEnvio is optional, as in GetDeleteChildrenSql: read only under IF OBJECT_ID.
+    DECLARE @UltimaTentativaID BIGINT = 0;
+    IF OBJECT_ID('NFModelo5565_TentativaEnvio') IS NOT NULL
+        SELECT @UltimaTentativaID = ISNULL(MAX(tentativa.ID), 0)
+          FROM NFModelo5565_TentativaEnvio tentativa WITH (UPDLOCK, HOLDLOCK)
+         WHERE tentativa.NotaFiscalID = @NotaFiscalID;
+
+    IF OBJECT_ID('NFModelo5565_TentativaEnvio') IS NOT NULL
     IF EXISTS (
         SELECT 1
           FROM NFModelo5565_TentativaEnvio tentativa WITH (UPDLOCK, HOLDLOCK)
@@ -266,11 +274,7 @@ BEGIN TRY
 
     IF @ConsultaFiscalConfirmada = 0
        AND (
-            EXISTS (
-                SELECT 1
-                  FROM NFModelo5565_TentativaEnvio tentativa WITH (UPDLOCK, HOLDLOCK)
-                 WHERE tentativa.NotaFiscalID = @NotaFiscalID
-            )
+            @UltimaTentativaID > 0
             OR EXISTS (
                 SELECT 1
                   FROM NFModelo5565_Envio envio WITH (UPDLOCK, HOLDLOCK)
@@ -283,11 +287,7 @@ BEGIN TRY
 
     IF @ConsultaFiscalConfirmada = 1
        AND (
-            ISNULL((
-                SELECT MAX(tentativa.ID)
-                  FROM NFModelo5565_TentativaEnvio tentativa WITH (UPDLOCK, HOLDLOCK)
-                 WHERE tentativa.NotaFiscalID = @NotaFiscalID
-            ), 0) <> ISNULL(@UltimaTentativaIDValidada, -1)
+            @UltimaTentativaID <> ISNULL(@UltimaTentativaIDValidada, -1)
             OR ISNULL((
                 SELECT MAX(envio.ID)
                   FROM NFModelo5565_Envio envio WITH (UPDLOCK, HOLDLOCK)
