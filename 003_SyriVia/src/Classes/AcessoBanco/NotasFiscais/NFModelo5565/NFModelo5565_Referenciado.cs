@@ -188,7 +188,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             filterAtivo = string.IsNullOrEmpty(filterAtivo) ? "" : $" AND Ativo in ({filterAtivo})";
 
             string from = $@"       FROM NFModelo5565_Referenciado WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {filterAtivo}
                                 AND (@ChaveNFe IS NULL OR ChaveNFe LIKE '%' + @ChaveNFe + '%' )
                                 ";
