@@ -251,7 +251,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 
                 ativos = string.IsNullOrEmpty(ativos) || !Regex.IsMatch(ativos, @"^\s*\d+(\s*,\s*\d+)*\s*$") ? "" : " AND Ativo in (" + ativos + ")";
                 string where = $@"       FROM NFModelo5565_itens_COFINS WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {ativos}
                                 AND (@CST IS NULL OR CST LIKE '%' + @CST + '%' )
                                 ";
