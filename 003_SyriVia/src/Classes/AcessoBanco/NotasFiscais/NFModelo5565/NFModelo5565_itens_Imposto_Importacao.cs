@@ -208,9 +208,9 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             }
 
             string sWhere = $@"       FROM NFModelo5565_itens_Imposto_Importacao WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {sAtivos}
-                                AND (@Imposto_Importaca IS NULL OR Imposto_Importaca LIKE '%' + @Imposto_Importaca + '%' )
+                                AND (@ID IS NULL OR ID LIKE '%' + @ID + '%' )
                                 ";
 
             if (datatable.recordsTotal == 0)
@@ -250,7 +250,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search != null && !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "");
-            _cn.ComandoSQL.Parameters.AddWithValue("@Imposto_Importaca", datatable.columns.Find(x => x.data == "Imposto_Importaca").search.value != null ? datatable.columns.Find(x => x.data == "Imposto_Importaca").search.value.Trim() : "");
+            _cn.ComandoSQL.Parameters.AddWithValue("@ID", datatable.columns.Find(x => x.data == "ID")?.search?.value != null ? datatable.columns.Find(x => x.data == "ID").search.value.Trim() : "");
             for (int i = 0; i < ativosValores.Count; i++)
             {
                 _cn.ComandoSQL.Parameters.AddWithValue("@Ativo" + i, ativosValores[i]);
