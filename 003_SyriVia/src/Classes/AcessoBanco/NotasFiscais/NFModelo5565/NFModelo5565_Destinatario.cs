@@ -360,7 +360,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             Ativo = String.IsNullOrEmpty(Ativo) ? "" : " AND Ativo in (" + Ativo + ")";
 
             String strWhere = @"       FROM NFModelo5565_Destinatario WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + Ativo + @"
                                 AND (@Razao IS NULL OR Razao LIKE '%' + @Razao + '%' )
                                 ";
