@@ -48,7 +48,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // The current row is read before the delete so the log can record the name. SelectByID
             // returns null when the ID has no row.
             AcessoDados.Cadastros.Municipios classeOld = this.SelectByID(MunicipioID);
-            string Log = this.getLogDelete(classeOld.Nome);
+            string Log = this.getLogDelete(classeOld?.Nome);
 
             string sqlDelete = string.Format(@"DELETE FROM Municipios WHERE @MunicipioID = MunicipioID");
 
@@ -227,7 +227,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             
             // The old row is read so its MunicipioID can go into the log text and the log entry.
             AcessoDados.Cadastros.Municipios classeOld = this.SelectByID(MunicipioID);
-            string Log = this.getLogUpdateAtivo(classeOld.MunicipioID.ToString(), true);
+            string Log = this.getLogUpdateAtivo(classeOld?.MunicipioID.ToString(), true);
 
             // XOR with 1 flips the bit in the database: 1 becomes 0 and 0 becomes 1. The new state
             // never has to be read first.
