@@ -164,7 +164,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // The stored row is loaded before the update so the log can list each field that
             // changed from old to new.
             AcessoDados.Cadastros.Municipios classeOld = this.SelectByID(classe.MunicipioID);
-            string Log = this.getLogUpdate(classeOld, classe);
+            string Log = classeOld != null ? this.getLogUpdate(classeOld, classe) : "";
 
 
             string sqlUpdate = string.Format(@"
@@ -199,7 +199,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 					AcessoDados.Logs lBO = new AcessoDados.Logs();
 					lBO.EmpresaID = _userBO.EmpresaID.Value;
 					lBO.CadastroID = _userBO.UserID.Value;
-					lBO.IDTabela = classeOld.MunicipioID;
+					lBO.IDTabela = classe.MunicipioID;
 					lBO.Tabela = "Municipios";
 					lBO.Tela = "Municipios";
 					lBO.Log = Log;
