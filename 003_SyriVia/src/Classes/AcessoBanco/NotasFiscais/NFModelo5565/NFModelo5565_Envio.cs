@@ -953,7 +953,7 @@ END CATCH";
                 string sqlWhere = @"       FROM NFModelo5565_Envio WITH (NOLOCK) 
                                 WHERE EmpresaID = @EmpresaID 
                                 " + ativo + @"
-                                AND (@Razao IS NULL OR Razao LIKE '%' + @Razao + '%' )
+                                AND (@Chave IS NULL OR Chave LIKE '%' + @Chave + '%' )
                                 ";
 
                 if (datatable.recordsTotal == 0)
@@ -996,7 +996,7 @@ END CATCH";
                 _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
                 _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
                 _cn.ComandoSQL.Parameters.AddWithValue("@Search", (!string.IsNullOrEmpty(datatable.search?.value) ? datatable.search.value.Trim() : ""));
-                _cn.ComandoSQL.Parameters.AddWithValue("@Razao", (datatable.columns.Find(x => x.data == "Razao").search.value == null ? "" : datatable.columns.Find(x => x.data == "Razao").search.value.Trim()));
+                _cn.ComandoSQL.Parameters.AddWithValue("@Chave", (datatable.columns.Find(x => x.data == "Chave")?.search?.value == null ? "" : datatable.columns.Find(x => x.data == "Chave").search.value.Trim()));
 
                 ErrorComando ret = new ErrorComando();
                 var dt = _cn.ExecutaSelect(ref ret);
