@@ -238,6 +238,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 
 			string strFROM = $@"FROM EmpresasPlanos WITH (NOLOCK)
 				WHERE EmpresaID = @EmpresaID
+				AND (@Search = '' OR DescricaoPlano LIKE '%' + @Search + '%' OR TipoPlano LIKE '%' + @Search + '%')
 				";
 			
 			// The total count is computed only when the caller passes recordsTotal = 0, normally
