@@ -190,7 +190,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 			}
 			condicaoAtivos = string.IsNullOrEmpty(condicaoAtivos) ? "" : " AND Ativo in (" + condicaoAtivos + ")";
 			string condicoesConsulta = @"       FROM NFModelo5565_Cobranca WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + condicaoAtivos + @"
                                 AND (@Numero IS NULL OR Numero LIKE '%' + @Numero + '%' )
                                 ";

@@ -235,7 +235,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             Ativo = string.IsNullOrEmpty(Ativo) ? "" : " AND Ativo in (" + Ativo + ")";
 
             string strFROM = $@" FROM NFModelo5565_Emitente WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {Ativo}
                                 AND (@Razao IS NULL OR Razao LIKE '%' + @Razao + '%' )
                                 ";

@@ -951,7 +951,7 @@ END CATCH";
                 ativo = string.IsNullOrEmpty(ativo) ? "" : " AND Ativo in (" + ativo + ")";
 
                 string sqlWhere = @"       FROM NFModelo5565_Envio WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + ativo + @"
                                 AND (@Chave IS NULL OR Chave LIKE '%' + @Chave + '%' )
                                 ";

@@ -191,7 +191,7 @@ _cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter("@Erro", cl
                     st_Ativo = string.Join(",", datatable.columns.Find(x => x.data == "Ativo").search.value.GetValue("").Split(',').Select(v => v.Trim()).Where(v => int.TryParse(v, out _)));
             st_Ativo = string.IsNullOrEmpty(st_Ativo) ? "" : " AND Ativo in (" + st_Ativo + ")";
 string sqlFrom = @"       FROM NFModelo5565_Erros WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + st_Ativo + @"
                                 AND (@Razao IS NULL OR Erro LIKE '%' + @Razao + '%' )
                                 ";

@@ -266,7 +266,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             #endregion
             #region Query: From
             String from = @"       FROM NFModelo5565_GrupoAutorizacao WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID " + filterStatus + @"
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) " + filterStatus + @"
                                 AND (@Nome IS NULL OR Nome LIKE '%' + @Nome + '%' )
                                 ";
             #endregion

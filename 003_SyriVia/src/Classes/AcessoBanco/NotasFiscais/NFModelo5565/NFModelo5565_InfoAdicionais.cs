@@ -229,7 +229,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 
             //query padrao utilizada para os dois comando (count e select)
             string strsql_from = $@"       FROM NFModelo5565_InfoAdicionais WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {filtrar_ativo}
                                 AND (@Texto IS NULL OR Texto LIKE '%' + @Texto + '%' )
                                 ";

@@ -328,7 +328,7 @@ public class NFModelo5565_Itens
         strAtivo = String.IsNullOrEmpty(strAtivo) ? "" : " AND Ativo in (" + strAtivo + ")";
 
         string queryRecords = @"       FROM NFModelo5565_Itens WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + strAtivo + @"
                                 AND (@Descricao IS NULL OR Descricao LIKE '%' + @Descricao + '%' )
                                 ";

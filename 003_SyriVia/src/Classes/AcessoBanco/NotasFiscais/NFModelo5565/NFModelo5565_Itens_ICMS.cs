@@ -416,7 +416,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             // Sql para filtrar os registros, usado pela query da contagem total e pela qeury principal
             string sqlCommandFiltro = $@"
                                 FROM NFModelo5565_Itens_ICMS WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {filtroBuscaAtivo}
                                 AND (@CST IS NULL OR CST LIKE '%' + @CST + '%' )
                                 ";

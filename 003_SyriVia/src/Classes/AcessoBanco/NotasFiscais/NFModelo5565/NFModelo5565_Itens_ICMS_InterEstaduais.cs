@@ -266,7 +266,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 
             //Criando a Query dinamicamente para muitos Filtros por Empresa
             string queryWhere = @"       FROM NFModelo5565_Itens_ICMS_InterEstaduais WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + ativo + @"
                                 AND (@ICMS_InterEstaduais IS NULL OR ICMS_InterEstaduais LIKE '%' + @ICMS_InterEstaduais + '%' )
                                 ";

@@ -211,7 +211,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 valueDatatableStatus = String.IsNullOrEmpty(valueDatatableStatus) ? "" : " AND Ativo in (" + valueDatatableStatus + ")";
 
                 var baseSQL = @$"       FROM NFModelo5565_LocalEntrega WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {valueDatatableStatus}
                                 AND (@CNPJCPF IS NULL OR CNPJCPF LIKE '%' + @CNPJCPF + '%' )
                                 ";

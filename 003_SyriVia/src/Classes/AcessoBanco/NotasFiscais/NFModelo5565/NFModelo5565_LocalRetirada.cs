@@ -328,7 +328,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 // is always sent as a string, never NULL. An empty filter becomes LIKE '%%', which
                 // matches every row whose CNPJCPF is not NULL.
                 string fromWhere = $@"       FROM NFModelo5565_LocalRetirada WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {Ativo}
                                 AND (@CNPJCPF IS NULL OR CNPJCPF LIKE '%' + @CNPJCPF + '%' )
                                 ";

@@ -209,7 +209,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _Ativos = string.IsNullOrEmpty(_Ativos) ? "" : " AND Ativo in (" + _Ativos + ")";
 
                 string sqlCountAll = @"       FROM NFModelo5565_Pagamentos WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + _Ativos + @"
                                 AND (@Descricao IS NULL OR @Descricao = '' OR Descricao LIKE '%' + @Descricao + '%' )
                                 ";

@@ -155,7 +155,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 			string strSQL = string.Format($@"
 				SELECT ID, GUID, NotaFiscalID, CNPJ, Contato, Email, TeleFone
 				FROM NFModelo5565_ResponsavelTecnico WITH (NOLOCK) 
-				where EmpresaID = @EmpresaID order by 1 desc");
+				where NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) order by 1 desc");
 
 			_cn.ComandoSQL.CommandText = strSQL;
 			_cn.ComandoSQL.Parameters.Add(new System.Data.SqlClient.SqlParameter($"@EmpresaID", _userBO.EmpresaID));
@@ -179,7 +179,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 			Ativo = string.IsNullOrEmpty(Ativo) ? "" : " AND Ativo in (" + Ativo + ")";
 
 			var from = @"       FROM NFModelo5565_ResponsavelTecnico WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + Ativo + @"
                                 AND (@ID IS NULL OR ID LIKE '%' + @ID + '%' )
                                 ";

@@ -289,7 +289,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             }
             numAtivo = string.IsNullOrEmpty(numAtivo) ? "" : " AND Ativo in (" + numAtivo + ")";
             var strFrom = $"       FROM NFModelo5565_Totais WITH (NOLOCK) {Environment.NewLine}" +
-                            $"                                WHERE EmpresaID = @EmpresaID {Environment.NewLine}" +
+                            $"                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) {Environment.NewLine}" +
                             $"                                {numAtivo}{Environment.NewLine}" +
                             $"                                AND (@Total_NF IS NULL OR Total_NF LIKE '%' + @Total_NF + '%' ){Environment.NewLine}" +
                             $"                                ";

@@ -278,7 +278,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 			@andWhereAtivo = string.IsNullOrEmpty(@andWhereAtivo) ? "" : " AND Ativo in (" + @andWhereAtivo + ")";
 
 			string @from = $@"       FROM NFModelo5565_Transporte WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {@andWhereAtivo}
                                 AND (@Nome IS NULL OR Nome LIKE '%' + @Nome + '%' )
                                 ";

@@ -287,7 +287,7 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Percentual_Origem_UF", classe.P
                 filtro_Ativo = string.Join(",", filtro_Ativo.Split(',').Select(v => v.Trim()).Where(v => int.TryParse(v, out _)));
                 filtro_Ativo = string.IsNullOrEmpty(filtro_Ativo) ? "" : " AND Ativo in (" + filtro_Ativo + ")";
 
-                string sFrom = "       FROM NFModelo5565_itens_Combustivel WITH (NOLOCK) \r\n                                WHERE EmpresaID = @EmpresaID \r\n                                " + filtro_Ativo + "\r\n                                AND (@Descricao_ANP IS NULL OR Descricao_ANP LIKE '%' + @Descricao_ANP + '%' )\r\n                                ";
+                string sFrom = "       FROM NFModelo5565_itens_Combustivel WITH (NOLOCK) \r\n                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) \r\n                                " + filtro_Ativo + "\r\n                                AND (@Descricao_ANP IS NULL OR Descricao_ANP LIKE '%' + @Descricao_ANP + '%' )\r\n                                ";
 
                 if (datatable.recordsTotal == 0)
                 {

@@ -214,7 +214,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565 {
 
             string strFROM =
 @"       FROM NFModelo5565_itens_Declaracao_Importacao WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + strAtivo + @"
                                 AND (@NumeroDI IS NULL OR NumeroDI LIKE '%' + @NumeroDI + '%' )
                                 ";

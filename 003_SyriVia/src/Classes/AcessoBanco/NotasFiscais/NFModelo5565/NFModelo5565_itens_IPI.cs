@@ -207,7 +207,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             }
             filtroAtivo = valoresAtivo.Count == 0 ? "" : " AND Ativo in (" + String.Join(",", valoresAtivo.Select((v, i) => "@Ativo" + i)) + ")";
             string filtroWhere = $@"       FROM NFModelo5565_itens_IPI WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {filtroAtivo}
                                 AND (@CST IS NULL OR CST LIKE '%' + @CST + '%' )
                                 ";

@@ -223,7 +223,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             Ativo = string.IsNullOrEmpty(Ativo) ? "" : " AND Ativo in (" + Ativo + ")";
 
             var SQLWhere = $@"       FROM NFModelo5565_itens_ISSQN WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {Ativo}
                                 AND (@CodigoServico IS NULL OR CodigoServico LIKE '%' + @CodigoServico + '%' )
                                 ";

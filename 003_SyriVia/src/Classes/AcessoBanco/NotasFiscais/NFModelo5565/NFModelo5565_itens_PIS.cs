@@ -278,7 +278,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 				// two always count and list the same rows. Any new filter added here changes both
 				// numbers together.
 				var strWhere = $@"       FROM NFModelo5565_itens_PIS WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {Ativo}
                                 AND (@CST IS NULL OR CST LIKE '%' + @CST + '%' )
                                 ";
