@@ -268,7 +268,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             string queryWhere = @"       FROM NFModelo5565_Itens_ICMS_InterEstaduais WITH (NOLOCK) 
                                 WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + ativo + @"
-                                AND (@ICMS_InterEstaduais IS NULL OR ICMS_InterEstaduais LIKE '%' + @ICMS_InterEstaduais + '%' )
+                                AND (@ID IS NULL OR ID LIKE '%' + @ID + '%' )
                                 ";
 
             // The full count runs only when the client sends recordsTotal = 0. On later pages the
@@ -324,7 +324,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search != null && !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "");
             // A null search value is sent as "" rather than NULL, so the LIKE runs as '%%'.
-            _cn.ComandoSQL.Parameters.AddWithValue("@ICMS_InterEstaduais", datatable.columns.Find(x => x.data == "ICMS_InterEstaduais")?.search.value != null ? datatable.columns.Find(x => x.data == "ICMS_InterEstaduais").search.value.Trim() : "");
+            _cn.ComandoSQL.Parameters.AddWithValue("@ID", datatable.columns.Find(x => x.data == "ID")?.search?.value != null ? datatable.columns.Find(x => x.data == "ID").search.value.Trim() : "");
             ErrorComando er = new ErrorComando();
             var dt = _cn.ExecutaSelect(ref er);
             if (er.Success && dt != null && dt.Rows.Count > 0)
