@@ -342,7 +342,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 			_cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", (!string.IsNullOrEmpty(datatable.search?.value) ? (datatable.search?.value.Trim()) ?? "" : ""));
-			_cn.ComandoSQL.Parameters.AddWithValue("@MunicipioID", datatable.columns.Find(x => x.data == "MunicipioID").search.value?.Trim() ?? "");
+			_cn.ComandoSQL.Parameters.AddWithValue("@MunicipioID", datatable.columns.Find(x => x.data == "MunicipioID")?.search?.value?.Trim() ?? "");
             // Parameter names must match the placeholders built from ativoValores, in the same
             // order and count.
             for (int i = 0; i < ativoValores.Length; i++)

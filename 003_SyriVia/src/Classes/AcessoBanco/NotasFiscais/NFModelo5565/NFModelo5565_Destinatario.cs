@@ -403,7 +403,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             this._cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
 
             this._cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search == null ? "" : (!String.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : ""));
-            this._cn.ComandoSQL.Parameters.AddWithValue("@Razao", datatable.columns.Find(x => x.data == "Razao").search.value == null ? "" : datatable.columns.Find(x => x.data == "Razao").search.value.Trim());
+            this._cn.ComandoSQL.Parameters.AddWithValue("@Razao", datatable.columns.Find(x => x.data == "Razao")?.search?.value == null ? "" : datatable.columns.Find(x => x.data == "Razao").search.value.Trim());
 
             ErrorComando error = new ErrorComando();
             System.Data.DataTable dt = _cn.ExecutaSelect(ref error);

@@ -291,7 +291,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
                 _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
                 _cn.ComandoSQL.Parameters.AddWithValue("@Search", datatable.search != null ? (!string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : "") : "");
-                _cn.ComandoSQL.Parameters.AddWithValue("@CST", datatable.columns.Find(x => x.data == "CST").search.value != null ? datatable.columns.Find(x => x.data == "CST").search.value.Trim() : "");
+                _cn.ComandoSQL.Parameters.AddWithValue("@CST", datatable.columns.Find(x => x.data == "CST")?.search?.value != null ? datatable.columns.Find(x => x.data == "CST").search.value.Trim() : "");
 
                 ErrorComando ret = new ErrorComando();
                 DataTable result = _cn.ExecutaSelect(ref ret);
