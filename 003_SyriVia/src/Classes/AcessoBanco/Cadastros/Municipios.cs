@@ -290,7 +290,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // @Ativo parameters are added.
             ativo = (ativoValores.Length == 0 ? "" : " AND Ativo in (" + string.Join(",", ativoValores.Select((v, i) => "@Ativo" + i)) + ")");
             var tradutado = $@"       FROM Municipios WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE 1 = 1 
                                 {ativo}
                                 AND (@MunicipioID IS NULL OR MunicipioID LIKE '%' + @MunicipioID + '%' )
                                 ";
@@ -337,8 +337,6 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
             _cn.ComandoSQL.CommandText = sBuilder.ToString();
 
-			// EmpresaID limits the grid to the current user's company.
-			_cn.ComandoSQL.Parameters.AddWithValue("@EmpresaID", _userBO.EmpresaID);
 			_cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", (!string.IsNullOrEmpty(datatable.search?.value) ? (datatable.search?.value.Trim()) ?? "" : ""));
