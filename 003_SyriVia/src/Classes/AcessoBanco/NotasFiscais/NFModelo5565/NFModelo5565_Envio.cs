@@ -278,12 +278,11 @@ END CATCH;";
             // read first so the log can name its key and the log entry can point to its ID.
             if (_userBO != null)
             {
-                // SelectByGUID returns null when no row matches, and the next line reads
-                // old.Chave, so a GUID that does not exist surfaces here rather than as zero
-                // affected rows.
+                // SelectByGUID returns null when no row matches; the key is then read null-safely,
+                // so a GUID that does not exist ends as zero affected rows.
                 var old = SelectByGUID(GUID);
 
-                string log = getLogDelete(old.Chave);
+                string log = getLogDelete(old?.Chave);
 
                 string sql = string.Format(@"DELETE FROM NFModelo5565_Envio WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = sql;
@@ -551,7 +550,7 @@ END CATCH";
             {
                 var old = SelectByGUID(classe.GUID);
 
-                string log = getLogUpdate(old, classe);
+                string log = old != null ? getLogUpdate(old, classe) : "";
 
                 string sql = string.Format(@"
 						UPDATE NFModelo5565_Envio SET 
@@ -646,6 +645,10 @@ END CATCH";
             if (_userBO != null)
             {
                 var old = SelectByGUID(classe.GUID);
+                if (old == null)
+                {
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Envio da NF-e/NFC-e nao encontrado para registrar o cancelamento." };
+                }
 
                 string log = getLogUpdate(old, classe);
 

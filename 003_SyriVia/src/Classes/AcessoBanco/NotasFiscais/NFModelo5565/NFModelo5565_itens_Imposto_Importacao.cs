@@ -130,7 +130,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             if (_userBO != null)
             {
                 var old = SelectByGUID(classe.GUID);
-                var sLog = getLogUpdate(old, classe);
+                var sLog = old != null ? getLogUpdate(old, classe) : "";
 
                 string SQL = string.Format($@"
 						UPDATE NFModelo5565_itens_Imposto_Importacao SET 
