@@ -30,7 +30,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 				var antigo = SelectByGUID(classe.GUID.Value, classe.NotasAntigas);
 				// The log text is built from the row as read before the UPDATE, so the diff
 				// compares old stored values with the incoming ones.
-				string log = getLogUpdate(antigo, classe);
+				string log = antigo != null ? getLogUpdate(antigo, classe) : "";
 
 				string sql = $@"
 					UPDATE {nomeTabela} SET 
@@ -286,7 +286,7 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DataPrestacaoFinal", classe.Dat
 				var antigo = SelectByGUID(GUID, "");
 				// The log receives the negation of the old Cancelado value. .Value throws if that
 				// column came back null.
-				string log = getLogUpdateCancelar(antigo.NumeroNF.ToString(), !antigo.Cancelado.Value);
+				string log = antigo != null ? getLogUpdateCancelar(antigo.NumeroNF.ToString(), !antigo.Cancelado.Value) : "";
 				string sql = $@"
 				UPDATE NFModelo2122_Importada SET
 				CanceladoID = @CanceladoID, Cancelado = 1 , DataCancelado = GETDATE()
