@@ -48,7 +48,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // The current row is read before the delete so the log can record the name. SelectByID
             // returns null when the ID has no row.
             AcessoDados.Cadastros.Municipios classeOld = this.SelectByID(MunicipioID);
-            string Log = this.getLogDelete(classeOld.Nome);
+            string Log = this.getLogDelete(classeOld?.Nome);
 
             string sqlDelete = string.Format(@"DELETE FROM Municipios WHERE @MunicipioID = MunicipioID");
 
@@ -164,7 +164,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // The stored row is loaded before the update so the log can list each field that
             // changed from old to new.
             AcessoDados.Cadastros.Municipios classeOld = this.SelectByID(classe.MunicipioID);
-            string Log = this.getLogUpdate(classeOld, classe);
+            string Log = classeOld != null ? this.getLogUpdate(classeOld, classe) : "";
 
 
             string sqlUpdate = string.Format(@"
@@ -199,7 +199,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
 					AcessoDados.Logs lBO = new AcessoDados.Logs();
 					lBO.EmpresaID = _userBO.EmpresaID.Value;
 					lBO.CadastroID = _userBO.UserID.Value;
-					lBO.IDTabela = classeOld.MunicipioID;
+					lBO.IDTabela = classe.MunicipioID;
 					lBO.Tabela = "Municipios";
 					lBO.Tela = "Municipios";
 					lBO.Log = Log;
@@ -227,7 +227,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             
             // The old row is read so its MunicipioID can go into the log text and the log entry.
             AcessoDados.Cadastros.Municipios classeOld = this.SelectByID(MunicipioID);
-            string Log = this.getLogUpdateAtivo(classeOld.MunicipioID.ToString(), true);
+            string Log = this.getLogUpdateAtivo(classeOld?.MunicipioID.ToString(), true);
 
             // XOR with 1 flips the bit in the database: 1 becomes 0 and 0 becomes 1. The new state
             // never has to be read first.
@@ -290,7 +290,7 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             // @Ativo parameters are added.
             ativo = (ativoValores.Length == 0 ? "" : " AND Ativo in (" + string.Join(",", ativoValores.Select((v, i) => "@Ativo" + i)) + ")");
             var tradutado = $@"       FROM Municipios WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE 1 = 1 
                                 {ativo}
                                 AND (@MunicipioID IS NULL OR MunicipioID LIKE '%' + @MunicipioID + '%' )
                                 ";
@@ -337,12 +337,10 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
             _cn.ComandoSQL.CommandText = sBuilder.ToString();
 
-			// EmpresaID limits the grid to the current user's company.
-			_cn.ComandoSQL.Parameters.AddWithValue("@EmpresaID", _userBO.EmpresaID);
 			_cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", (!string.IsNullOrEmpty(datatable.search?.value) ? (datatable.search?.value.Trim()) ?? "" : ""));
-			_cn.ComandoSQL.Parameters.AddWithValue("@MunicipioID", datatable.columns.Find(x => x.data == "MunicipioID").search.value?.Trim() ?? "");
+			_cn.ComandoSQL.Parameters.AddWithValue("@MunicipioID", datatable.columns.Find(x => x.data == "MunicipioID")?.search?.value?.Trim() ?? "");
             // Parameter names must match the placeholders built from ativoValores, in the same
             // order and count.
             for (int i = 0; i < ativoValores.Length; i++)

@@ -30,7 +30,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo2122
 				var antigo = SelectByGUID(classe.GUID.Value, classe.NotasAntigas);
 				// The log text is built from the row as read before the UPDATE, so the diff
 				// compares old stored values with the incoming ones.
-				string log = getLogUpdate(antigo, classe);
+				string log = antigo != null ? getLogUpdate(antigo, classe) : "";
 
 				string sql = $@"
 					UPDATE {nomeTabela} SET 
@@ -145,21 +145,21 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DataPrestacaoFinal", classe.Dat
 			}
 			// Order matters. Cidade is fixed first, from the code when one is present or else by
 			// matching the accent-stripped name within the state. The code is then re-derived from
-			// that fixed name, and the row is flagged as verified last. With no code and no name
-			// match, Cidade keeps its value and MunicipioCodIBGE becomes NULL. A code missing from
-			// Municipios sets Cidade to NULL.
+			// that fixed name, and the row is flagged as verified last. A lookup that finds nothing
+			// keeps the stored value: with no code and no name match, Cidade keeps its value and
+			// MunicipioCodIBGE becomes NULL; a code missing from Municipios keeps both values.
 			var sql = $@"
             UPDATE {nomeTabela} SET  
             Cidade = CASE 
 			            WHEN MunicipioCodIBGE is null or MunicipioCodIBGE = ''
 			            THEN ISNULL( (SELECT m.Nome FROM Municipios m WHERE m.UFSigla = Estado AND m.NomeX = dbo.fn_TiraCarac(Cidade)), Cidade)
 			            ELSE 
-				            (SELECT m.Nome FROM Municipios m WHERE m.Codigo = MunicipioCodIBGE) 
+				            ISNULL( (SELECT m.Nome FROM Municipios m WHERE m.Codigo = MunicipioCodIBGE), Cidade) 
 			            END
             WHERE NotaFiscalID = @NotaFiscalID
 
             UPDATE {nomeTabela} SET   
-            MunicipioCodIBGE = (SELECT m.Codigo FROM Municipios m WHERE m.UFSigla = Estado AND m.NomeX = dbo.fn_TiraCarac(Cidade))
+            MunicipioCodIBGE = ISNULL( (SELECT m.Codigo FROM Municipios m WHERE m.UFSigla = Estado AND m.NomeX = dbo.fn_TiraCarac(Cidade)), NULLIF(MunicipioCodIBGE, ''))
             WHERE NotaFiscalID = @NotaFiscalID
 
             UPDATE {nomeTabela} SET  
@@ -193,17 +193,17 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DataPrestacaoFinal", classe.Dat
                                                        FROM Municipios m
                                                       WHERE m.UFSigla = Estado
                                                         AND m.NomeX = dbo.fn_TiraCarac(Cidade)), Cidade)
-                                    ELSE (SELECT m.Nome
+                                    ELSE ISNULL((SELECT m.Nome
                                             FROM Municipios m
-                                           WHERE m.Codigo = MunicipioCodIBGE)
+                                           WHERE m.Codigo = MunicipioCodIBGE), Cidade)
                                 END
                  WHERE MunicipioVerificado = 0;
 
                 UPDATE NFModelo2122_Importada
-                   SET MunicipioCodIBGE = (SELECT m.Codigo
+                   SET MunicipioCodIBGE = ISNULL((SELECT m.Codigo
                                              FROM Municipios m
                                             WHERE m.UFSigla = Estado
-                                              AND m.NomeX = dbo.fn_TiraCarac(Cidade))
+                                              AND m.NomeX = dbo.fn_TiraCarac(Cidade)), NULLIF(MunicipioCodIBGE, ''))
                  WHERE MunicipioVerificado = 0;
 
                 UPDATE NFModelo2122_Importada
@@ -286,7 +286,7 @@ _cn.ComandoSQL.Parameters.Add(new SqlParameter("@DataPrestacaoFinal", classe.Dat
 				var antigo = SelectByGUID(GUID, "");
 				// The log receives the negation of the old Cancelado value. .Value throws if that
 				// column came back null.
-				string log = getLogUpdateCancelar(antigo.NumeroNF.ToString(), !antigo.Cancelado.Value);
+				string log = antigo != null ? getLogUpdateCancelar(antigo.NumeroNF.ToString(), !antigo.Cancelado.Value) : "";
 				string sql = $@"
 				UPDATE NFModelo2122_Importada SET
 				CanceladoID = @CanceladoID, Cancelado = 1 , DataCancelado = GETDATE()

@@ -278,12 +278,11 @@ END CATCH;";
             // read first so the log can name its key and the log entry can point to its ID.
             if (_userBO != null)
             {
-                // SelectByGUID returns null when no row matches, and the next line reads
-                // old.Chave, so a GUID that does not exist surfaces here rather than as zero
-                // affected rows.
+                // SelectByGUID returns null when no row matches; the key is then read null-safely,
+                // so a GUID that does not exist ends as zero affected rows.
                 var old = SelectByGUID(GUID);
 
-                string log = getLogDelete(old.Chave);
+                string log = getLogDelete(old?.Chave);
 
                 string sql = string.Format(@"DELETE FROM NFModelo5565_Envio WHERE @GUID = GUID");
                 _cn.ComandoSQL.CommandText = sql;
@@ -551,7 +550,7 @@ END CATCH";
             {
                 var old = SelectByGUID(classe.GUID);
 
-                string log = getLogUpdate(old, classe);
+                string log = old != null ? getLogUpdate(old, classe) : "";
 
                 string sql = string.Format(@"
 						UPDATE NFModelo5565_Envio SET 
@@ -646,6 +645,10 @@ END CATCH";
             if (_userBO != null)
             {
                 var old = SelectByGUID(classe.GUID);
+                if (old == null)
+                {
+                    return new ErrorComando { LinhasAfetadas = 0, Success = false, Mensagem = "Envio da NF-e/NFC-e nao encontrado para registrar o cancelamento." };
+                }
 
                 string log = getLogUpdate(old, classe);
 
@@ -951,9 +954,9 @@ END CATCH";
                 ativo = string.IsNullOrEmpty(ativo) ? "" : " AND Ativo in (" + ativo + ")";
 
                 string sqlWhere = @"       FROM NFModelo5565_Envio WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 " + ativo + @"
-                                AND (@Razao IS NULL OR Razao LIKE '%' + @Razao + '%' )
+                                AND (@Chave IS NULL OR Chave LIKE '%' + @Chave + '%' )
                                 ";
 
                 if (datatable.recordsTotal == 0)
@@ -996,7 +999,7 @@ END CATCH";
                 _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
                 _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
                 _cn.ComandoSQL.Parameters.AddWithValue("@Search", (!string.IsNullOrEmpty(datatable.search?.value) ? datatable.search.value.Trim() : ""));
-                _cn.ComandoSQL.Parameters.AddWithValue("@Razao", (datatable.columns.Find(x => x.data == "Razao").search.value == null ? "" : datatable.columns.Find(x => x.data == "Razao").search.value.Trim()));
+                _cn.ComandoSQL.Parameters.AddWithValue("@Chave", (datatable.columns.Find(x => x.data == "Chave")?.search?.value == null ? "" : datatable.columns.Find(x => x.data == "Chave").search.value.Trim()));
 
                 ErrorComando ret = new ErrorComando();
                 var dt = _cn.ExecutaSelect(ref ret);

@@ -188,7 +188,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             filterAtivo = string.IsNullOrEmpty(filterAtivo) ? "" : $" AND Ativo in ({filterAtivo})";
 
             string from = $@"       FROM NFModelo5565_Referenciado WITH (NOLOCK) 
-                                WHERE EmpresaID = @EmpresaID 
+                                WHERE NotaFiscalID IN (SELECT NotaFiscalID FROM NFModelo5565 WITH (NOLOCK) WHERE EmpresaID = @EmpresaID) 
                                 {filterAtivo}
                                 AND (@ChaveNFe IS NULL OR ChaveNFe LIKE '%' + @ChaveNFe + '%' )
                                 ";
@@ -228,7 +228,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
             _cn.ComandoSQL.Parameters.AddWithValue("@Start", datatable.start);
             _cn.ComandoSQL.Parameters.AddWithValue("@Length", datatable.length);
             _cn.ComandoSQL.Parameters.AddWithValue("@Search", (datatable.search != null && !string.IsNullOrEmpty(datatable.search.value) ? datatable.search.value.Trim() : ""));
-            _cn.ComandoSQL.Parameters.AddWithValue("@ChaveNFe", (datatable.columns.Find(x => x.data == "ChaveNFe").search.value != null ? datatable.columns.Find(x => x.data == "ChaveNFe").search.value.Trim() : ""));
+            _cn.ComandoSQL.Parameters.AddWithValue("@ChaveNFe", (datatable.columns.Find(x => x.data == "ChaveNFe")?.search?.value != null ? datatable.columns.Find(x => x.data == "ChaveNFe").search.value.Trim() : ""));
 
             ErrorComando ret = new();
             DataTable dt = _cn.ExecutaSelect(ref ret);
