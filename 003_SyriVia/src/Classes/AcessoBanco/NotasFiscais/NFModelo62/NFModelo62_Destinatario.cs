@@ -778,7 +778,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                         classe.Numero = x["Numero"].ToString();
                         classe.Complemento = x["Complemento"].ToString();
                         classe.Bairro = x["Bairro"].ToString();
-                        classe.Codigo_Mun = (int)x["Codigo_Mun"];
+                        classe.Codigo_Mun = x["Codigo_Mun"].ToString() == "" ? 0 : (int)x["Codigo_Mun"];
                         classe.Municipio = x["Municipio"].ToString();
                         classe.UF = x["UF"].ToString();
                         classe.CEP = x["CEP"].ToString();
@@ -844,7 +844,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                         Numero = dt.Rows[0]["Numero"].ToString(),
                         Complemento = dt.Rows[0]["Complemento"].ToString(),
                         Bairro = dt.Rows[0]["Bairro"].ToString(),
-                        Codigo_Mun = (int)dt.Rows[0]["Codigo_Mun"],
+                        Codigo_Mun = dt.Rows[0]["Codigo_Mun"].ToString() == "" ? 0 : (int)dt.Rows[0]["Codigo_Mun"],
                         Municipio = dt.Rows[0]["Municipio"].ToString(),
                         UF = dt.Rows[0]["UF"].ToString(),
                         CEP = dt.Rows[0]["CEP"].ToString(),
@@ -907,7 +907,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                         Numero = dt.Rows[0]["Numero"].ToString(),
                         Complemento = dt.Rows[0]["Complemento"].ToString(),
                         Bairro = dt.Rows[0]["Bairro"].ToString(),
-                        Codigo_Mun = (int)dt.Rows[0]["Codigo_Mun"],
+                        Codigo_Mun = dt.Rows[0]["Codigo_Mun"].ToString() == "" ? 0 : (int)dt.Rows[0]["Codigo_Mun"],
                         Municipio = dt.Rows[0]["Municipio"].ToString(),
                         UF = dt.Rows[0]["UF"].ToString(),
                         CEP = dt.Rows[0]["CEP"].ToString(),
@@ -972,7 +972,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                         Numero = dt.Rows[0]["Numero"].ToString(),
                         Complemento = dt.Rows[0]["Complemento"].ToString(),
                         Bairro = dt.Rows[0]["Bairro"].ToString(),
-                        Codigo_Mun = (int)dt.Rows[0]["Codigo_Mun"],
+                        Codigo_Mun = dt.Rows[0]["Codigo_Mun"].ToString() == "" ? 0 : (int)dt.Rows[0]["Codigo_Mun"],
                         Municipio = dt.Rows[0]["Municipio"].ToString(),
                         UF = dt.Rows[0]["UF"].ToString(),
                         CEP = dt.Rows[0]["CEP"].ToString(),
@@ -1039,7 +1039,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                         classe.Numero = x["Numero"].ToString();
                         classe.Complemento = x["Complemento"].ToString();
                         classe.Bairro = x["Bairro"].ToString();
-                        classe.Codigo_Mun = (int)x["Codigo_Mun"];
+                        classe.Codigo_Mun = x["Codigo_Mun"].ToString() == "" ? 0 : (int)x["Codigo_Mun"];
                         classe.Municipio = x["Municipio"].ToString();
                         classe.UF = x["UF"].ToString();
                         classe.CEP = x["CEP"].ToString();
