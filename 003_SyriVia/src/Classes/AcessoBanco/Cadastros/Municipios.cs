@@ -332,8 +332,9 @@ namespace SyriVia.Classes.AcessoBanco.Cadastros
             }
             else
             {
-                // ORDER BY 1 is an ordinal and refers to the first column of the SELECT list.
-                sBuilder.AppendLine(@"ORDER BY 1 DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
+                // With no sort column the pages follow the key, the same fallback as above, so
+                // paging is stable.
+                sBuilder.AppendLine(@"ORDER BY MunicipioID DESC OFFSET @Start ROWS FETCH NEXT @Length ROWS ONLY");
             }
             _cn.ComandoSQL.CommandText = sBuilder.ToString();
 
