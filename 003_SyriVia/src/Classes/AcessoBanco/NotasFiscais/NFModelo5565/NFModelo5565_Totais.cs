@@ -185,6 +185,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 						UPDATE NFModelo5565_Totais SET 
 						BaseCalculo_ICMS = @BaseCalculo_ICMS, 
 						Valor_ICMS = @Valor_ICMS, 
+						ICMS_Deson = @ICMS_Deson, 
 						BaseCalculo_ICMSST = @BaseCalculo_ICMSST, 
 						Valor_ICMSST = @Valor_ICMSST, 
 						TOT_Valor_ICMS_FCP_UF_Destino = @TOT_Valor_ICMS_FCP_UF_Destino, 
@@ -201,6 +202,25 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
 						Total_Prod_Serv = @Total_Prod_Serv, 
 						{(preservarTotalNF ? string.Empty : "Total_NF = @Total_NF,")}
 						TotTrib = @TotTrib,
+						Total_Servico = @Total_Servico, 
+						Base_Calculo_ISSQN = @Base_Calculo_ISSQN, 
+						Valor_ISSQN = @Valor_ISSQN, 
+						PIS_ISSQN = @PIS_ISSQN, 
+						COFINS_ISSQN = @COFINS_ISSQN, 
+						Data_Prestacao_ISSQN = @Data_Prestacao_ISSQN, 
+						Deducao_ISSQN = @Deducao_ISSQN, 
+						Outro_ISSQN = @Outro_ISSQN, 
+						Descincond_ISSQN = @Descincond_ISSQN, 
+						Desccond_ISSQN = @Desccond_ISSQN, 
+						Issret_ISSQN = @Issret_ISSQN, 
+						Regtrib_ISSQN = @Regtrib_ISSQN, 
+						PIS_Retencao = @PIS_Retencao, 
+						COFINS_Retencao = @COFINS_Retencao, 
+						CSLL_Retencao = @CSLL_Retencao, 
+						Base_IRRF_Retencao = @Base_IRRF_Retencao, 
+						IRRF_Retencao = @IRRF_Retencao, 
+						Base_INSS_Retencao = @Base_INSS_Retencao, 
+						INSS_Retencao = @INSS_Retencao, 
 						Valor_FCP = @Valor_FCP, 
 						Valor_FCP_ST = @Valor_FCP_ST, 
 						Valor_FCP_Ret = @Valor_FCP_Ret, 
@@ -217,6 +237,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@GUID", classe.GUID));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@BaseCalculo_ICMS", classe.BaseCalculo_ICMS));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor_ICMS", classe.Valor_ICMS));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@ICMS_Deson", classe.ICMS_Deson));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@BaseCalculo_ICMSST", classe.BaseCalculo_ICMSST));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor_ICMSST", classe.Valor_ICMSST));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TOT_Valor_ICMS_FCP_UF_Destino", classe.TOT_Valor_ICMS_FCP_UF_Destino));
@@ -239,6 +260,25 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo5565
                 }
                 
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@TotTrib", classe.TotTrib));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Total_Servico", classe.Total_Servico));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Base_Calculo_ISSQN", classe.Base_Calculo_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor_ISSQN", classe.Valor_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PIS_ISSQN", classe.PIS_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@COFINS_ISSQN", classe.COFINS_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Data_Prestacao_ISSQN", classe.Data_Prestacao_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Deducao_ISSQN", classe.Deducao_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Outro_ISSQN", classe.Outro_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Descincond_ISSQN", classe.Descincond_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Desccond_ISSQN", classe.Desccond_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Issret_ISSQN", classe.Issret_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Regtrib_ISSQN", classe.Regtrib_ISSQN));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@PIS_Retencao", classe.PIS_Retencao));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@COFINS_Retencao", classe.COFINS_Retencao));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@CSLL_Retencao", classe.CSLL_Retencao));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Base_IRRF_Retencao", classe.Base_IRRF_Retencao));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@IRRF_Retencao", classe.IRRF_Retencao));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Base_INSS_Retencao", classe.Base_INSS_Retencao));
+                _cn.ComandoSQL.Parameters.Add(new SqlParameter("@INSS_Retencao", classe.INSS_Retencao));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor_FCP", classe.Valor_FCP));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor_FCP_ST", classe.Valor_FCP_ST));
                 _cn.ComandoSQL.Parameters.Add(new SqlParameter("@Valor_FCP_Ret", classe.Valor_FCP_Ret));
