@@ -742,7 +742,8 @@ END CATCH;");
             // does not affect exactly one row, error 51005 rolls back the whole batch. This also
             // happens on a repeated call when the invoice has meanwhile been sent. A second call
             // with the same motivo and protocol status returns 2 (NULL equals NULL here).
-            // Different data returns 4. A Finalizada attempt is never downgraded.
+            // Different data, or an attempt in any other state, returns 4 and rolls the invoice
+            // update back. A Finalizada attempt is never downgraded.
             PrepararComando(@"
 SET XACT_ABORT ON;
 BEGIN TRY
@@ -852,7 +853,7 @@ BEGIN TRY
             RETURN;
         END;
 
-        COMMIT TRAN;
+        ROLLBACK TRAN;
         SELECT 4 AS StatusOperacao, N'A tentativa já está em erro manual com dados diferentes.' AS Mensagem;
         RETURN;
     END;
@@ -875,7 +876,7 @@ BEGIN TRY
         RETURN;
     END;
 
-    COMMIT TRAN;
+    ROLLBACK TRAN;
     SELECT 4 AS StatusOperacao, N'O estado atual da tentativa não permite registrar erro manual.' AS Mensagem;
 END TRY
 BEGIN CATCH
