@@ -576,9 +576,10 @@ END CATCH;");
             // EmTransmissao set), and the company has no ConfiguracoesCertificado row. The lot
             // must equal the one stored on the attempt, because the lot is not changed here.
             // Calling it again on a Transmitida attempt only refreshes DataUltimaTentativa and
-            // returns status 2. A finalized or inactive attempt gets status 4. The attempt's
-            // NotaFiscalID is read before the lock only to name the lock. The state itself is
-            // re-read under UPDLOCK after the lock is held.
+            // returns status 2. A finalized or inactive attempt gets status 4, and the invoice's
+            // DataProcessamentoInicio stamp is rolled back. The attempt's NotaFiscalID is read
+            // before the lock only to name the lock. The state itself is re-read under UPDLOCK
+            // after the lock is held.
             PrepararComando(@"
 SET XACT_ABORT ON;
 BEGIN TRY
@@ -715,7 +716,7 @@ BEGIN TRY
         RETURN;
     END;
 
-    COMMIT TRAN;
+    ROLLBACK TRAN;
     SELECT 4 AS StatusOperacao, N'O estado atual da tentativa não permite marcar transmissão.' AS Mensagem;
 END TRY
 BEGIN CATCH
