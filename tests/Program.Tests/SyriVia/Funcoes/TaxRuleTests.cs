@@ -75,6 +75,18 @@ public class TaxRuleTests
         Assert.Equal(36m, valorIcms);
     }
 
+    [Fact]
+    public void NFe_reduced_base_ICMS_adds_the_reduced_freight_to_the_base_as_to_the_tax()
+    {
+        var icms = new Icms(1, 100) { Tipo_icms = eTipoIcms.REDUCAOBC, Reducao_icms = 20, Aliq_icms_intra = 10 };
+
+        icms.Calc(0, 50, true, false, false, false, false);
+
+        // Price 80 plus freight 40 after the 20% cut: base 120, and 10% of it is the tax 12 (not a base of 130).
+        Assert.Equal(120m, icms.Base_icms);
+        Assert.Equal(12m, icms.Valor_icms);
+    }
+
     [Theory]
     [InlineData(eTipoIcms.ICMS02)]
     [InlineData(eTipoIcms.ICMS15)]

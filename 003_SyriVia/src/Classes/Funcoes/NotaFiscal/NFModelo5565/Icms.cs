@@ -562,7 +562,7 @@ namespace SyriVia.Classes.Funcoes.NotaFiscal.NFModelo5565
             _aliq_icms_real = _aliq_icms_intra;
 
             //Calculando o frete
-            _base_icms += valor_ipi_frete;
+            _base_icms += valor_ipi_frete - valor_ipi_frete * (_reducao_icms / 100);
             _valor_icms += calc_frete;
 
             return icms_produto;
