@@ -901,9 +901,10 @@ END CATCH;");
         {
             // An ErroManual with identical reason and protocol status returns 2. Different data
             // returns 4, so a later call cannot overwrite the first reason. The invoice flags are
-            // updated before this idempotency check, so even the status 2 and 4 paths stop the
-            // invoice again. The join requires Enviada = 0, so a sent invoice leaves @EmpresaNota
-            // null and reports 5 instead of changing anything.
+            // updated before this idempotency check, so the status 2 path stops the invoice
+            // again, while the status 4 paths after the update roll it back. The join requires
+            // Enviada = 0, so a sent invoice leaves @EmpresaNota null and reports 5 instead of
+            // changing anything.
             PrepararComando(@"
 SET XACT_ABORT ON;
 BEGIN TRY
@@ -1010,7 +1011,7 @@ BEGIN TRY
             RETURN;
         END;
 
-        COMMIT TRAN;
+        ROLLBACK TRAN;
         SELECT 4 AS StatusOperacao, N'A tentativa já está em erro manual com dados diferentes.' AS Mensagem;
         RETURN;
     END;
@@ -1033,7 +1034,7 @@ BEGIN TRY
         RETURN;
     END;
 
-    COMMIT TRAN;
+    ROLLBACK TRAN;
     SELECT 4 AS StatusOperacao, N'O estado atual da tentativa não permite registrar erro manual.' AS Mensagem;
 END TRY
 BEGIN CATCH
