@@ -736,7 +736,8 @@ END CATCH;");
             // may be transmitted: it must be EmProcessamento and its company must have no
             // ConfiguracoesCertificado row. The batch number must equal the one stored on the
             // attempt, which compares null as empty. Marking an already Transmitida attempt again
-            // only refreshes DataUltimaTentativa and returns 2.
+            // only refreshes DataUltimaTentativa and returns 2. An attempt in any other state
+            // returns 4, and the invoice's DataProcessamentoInicio stamp is rolled back.
             PrepararComando(@"
 SET XACT_ABORT ON;
 BEGIN TRY
@@ -880,7 +881,7 @@ BEGIN TRY
         RETURN;
     END;
 
-    COMMIT TRAN;
+    ROLLBACK TRAN;
     SELECT 4 AS StatusOperacao, N'O estado atual da tentativa não permite marcar transmissão.' AS Mensagem;
 END TRY
 BEGIN CATCH
