@@ -1243,7 +1243,7 @@ namespace SyriVia.Classes.AcessoBanco.NotasFiscais.NFModelo62
                 destinatario.Numero = dt.Rows[0]["Numero"].ToString();
                 destinatario.Complemento = dt.Rows[0]["Complemento"].ToString();
                 destinatario.Bairro = dt.Rows[0]["Bairro"].ToString();
-                destinatario.Codigo_Mun = (int)dt.Rows[0]["Codigo_Mun"];
+                destinatario.Codigo_Mun = dt.Rows[0]["Codigo_Mun"].ToString() != "" ? (int)dt.Rows[0]["Codigo_Mun"] : 0;
                 destinatario.Municipio = dt.Rows[0]["Municipio"].ToString();
                 destinatario.UF = dt.Rows[0]["UF"].ToString();
                 destinatario.CEP = NormalizarCep(dt.Rows[0]["CEP"].ToString());
