@@ -576,9 +576,10 @@ END CATCH;");
             // EmTransmissao set), and the company has no ConfiguracoesCertificado row. The lot
             // must equal the one stored on the attempt, because the lot is not changed here.
             // Calling it again on a Transmitida attempt only refreshes DataUltimaTentativa and
-            // returns status 2. A finalized or inactive attempt gets status 4. The attempt's
-            // NotaFiscalID is read before the lock only to name the lock. The state itself is
-            // re-read under UPDLOCK after the lock is held.
+            // returns status 2. A finalized or inactive attempt gets status 4, and the invoice's
+            // DataProcessamentoInicio stamp is rolled back. The attempt's NotaFiscalID is read
+            // before the lock only to name the lock. The state itself is re-read under UPDLOCK
+            // after the lock is held.
             PrepararComando(@"
 SET XACT_ABORT ON;
 BEGIN TRY
@@ -715,7 +716,7 @@ BEGIN TRY
         RETURN;
     END;
 
-    COMMIT TRAN;
+    ROLLBACK TRAN;
     SELECT 4 AS StatusOperacao, N'O estado atual da tentativa não permite marcar transmissão.' AS Mensagem;
 END TRY
 BEGIN CATCH
@@ -742,7 +743,8 @@ END CATCH;");
             // does not affect exactly one row, error 51005 rolls back the whole batch. This also
             // happens on a repeated call when the invoice has meanwhile been sent. A second call
             // with the same motivo and protocol status returns 2 (NULL equals NULL here).
-            // Different data returns 4. A Finalizada attempt is never downgraded.
+            // Different data, or an attempt in any other state, returns 4 and rolls the invoice
+            // update back. A Finalizada attempt is never downgraded.
             PrepararComando(@"
 SET XACT_ABORT ON;
 BEGIN TRY
@@ -852,7 +854,7 @@ BEGIN TRY
             RETURN;
         END;
 
-        COMMIT TRAN;
+        ROLLBACK TRAN;
         SELECT 4 AS StatusOperacao, N'A tentativa já está em erro manual com dados diferentes.' AS Mensagem;
         RETURN;
     END;
@@ -875,7 +877,7 @@ BEGIN TRY
         RETURN;
     END;
 
-    COMMIT TRAN;
+    ROLLBACK TRAN;
     SELECT 4 AS StatusOperacao, N'O estado atual da tentativa não permite registrar erro manual.' AS Mensagem;
 END TRY
 BEGIN CATCH
